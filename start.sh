@@ -1,0 +1,16 @@
+#!/usr/bin/env bash
+# Starts the host stand-in with the plug-in loaded and reads the command line from standard input.
+# Builds first when the outputs are missing.
+set -e
+root="$(cd "$(dirname "$0")" && pwd)"
+host="$root/build/Rhino/bin/Debug/net48/Rhino.exe"
+plugin="$root/build/Acute/bin/Debug/net48/Acute.dll"
+if [ ! -f "$host" ] || [ ! -f "$plugin" ] || [ ! -f "$root/build/engine/AcuteRHEngine.dll" ]; then
+  make -s -C "$root/stubs/AcuteRHEngine" >&2
+  make -s -C "$root/stubs/AcuteExe" >&2
+  dotnet build "$root/Acute.slnx" -v q -nologo >&2
+fi
+export ACUTERH_DIR="$root/build/engine"
+export LD_LIBRARY_PATH="$ACUTERH_DIR${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
+export MONO_IOMAP=all
+exec mono "$host" "$plugin"

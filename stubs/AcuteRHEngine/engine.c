@@ -1,0 +1,351 @@
+/*
+ * Stand-in for the native engine AcuteRHEngine.dll (dialogs, panels and licence calls of the
+ * plug-in). No windows: the licence always refuses, VIP is never enabled, and every dialog or poll
+ * takes its answer from the list in ACUTE_ENGINE_ACTIONS (see common.c).
+ *  - A modal dialog returns the next code, or its caller's OK/run code when the list is used up.
+ *    Its settings block comes back as the caller filled it.
+ *  - A modeless dialog or panel opens (0) and keeps a copy of the settings block it was opened
+ *    with. Each poll copies those values back into the caller's (blank) block, takes the next code
+ *    as the button/outcome and returns 1; when the list is used up it reports the window closed
+ *    (-1). Setters that push values into a panel update the kept copy; the rest do nothing.
+ *  - A dialog that hands back text hands back the values it was given, or ACUTE_ENGINE_TEXT.
+ * Sizes below are Marshal.SizeOf of the C# structs named beside them (all strings are ByValTStr).
+ */
+#include "stub.h"
+
+#include <stdio.h>
+#include <stdlib.h>
+#include <string.h>
+
+/* ---------- panels: the values a modeless window was opened with ---------- */
+
+enum { P_XYZ, P_UNROLL, P_THICK, P_JOINT, P_ARRANGE, P_SGROUP, P_GHEIGHT, P_CONNECT, P_CORNER,
+       P_CURVE, P_LPUNCH, P_OBJT, P_PARTINFO, P_SHARE, P_SMARK, P_SUNFOLD, P_SPUNCH, P_BDIM,
+       P_REBUILD, P_COUNT, P_NONE = -1 };
+
+#define SZ_XYZ      64    /* BatchSetXYZ ResizeXyzNative.ResizeXyzIO */
+#define SZ_UNROLL   848   /* SmartUnrollLayout(T) UnrollIO */
+#define SZ_JOINT    1568  /* JointMaker JointNative.JointSplitIO */
+#define SZ_ARRANGE  16    /* SmartArrange BatchArrangeNative.BatchArrangeIO */
+#define SZ_SGROUP   544   /* SmartGroup SmartGroupNative.SmartGroupIO */
+#define SZ_GHEIGHT  328   /* FastGroupByXGap GroupHeightNative.GroupHeightIO */
+#define SZ_CONNECT  544   /* ConnectClosest ConnectNative.ConnectIO */
+#define SZ_CORNER   808   /* CornerSplit CornerSplitNative.CornerSplitIO */
+#define SZ_CURVE    32    /* CurveEdit CurveEditNative.CurveEditIO (double len at offset 0) */
+#define SZ_LPUNCH   88    /* LinePunch LinePunchNative.LinePunchIO */
+#define SZ_OBJT     80    /* ObjectTools ObjectToolsNative.ObjectToolsIO */
+#define SZ_PARTINFO 9000  /* PartInfo PartInfoNative.PartInfoIO */
+#define SZ_SHARE    3092  /* ShareModel ShareModelNative.ShareModelIO */
+#define SZ_SMARK    176   /* SheetMetalUnfold SheetNative.SheetMarkIO */
+#define SZ_SUNFOLD  1408  /* SheetMetalUnfold SheetNative.SheetUnfoldIO (int startNo at offset 8) */
+#define SZ_SPUNCH   152   /* SurfacePunch SurfacePunchNative.SurfacePunchIO */
+#define SZ_BDIM     524   /* BatchSmartDim BatchDimNative.BatchDimIO */
+#define SZ_PROFILE  88    /* chongjianquxian RebuildNative.RebuildProfile */
+
+static struct { unsigned char *data; size_t size; } s_panel[P_COUNT];
+
+static int open_panel(int p, const void *io, size_t size)
+{
+    free(s_panel[p].data);
+    s_panel[p].data = NULL;
+    s_panel[p].size = 0;
+    if (io && size && (s_panel[p].data = malloc(size))) {
+        memcpy(s_panel[p].data, io, size);
+        s_panel[p].size = size;
+    }
+    return 0;   /* 0 = opened */
+}
+
+/* A poll: the panel's values go back into io, the next code into *code (returns 1), or -1 when the
+ * list is used up (the window was closed). */
+static int poll_panel(int p, void *io, size_t size, int *code)
+{
+    if (p != P_NONE && io && s_panel[p].data)
+        memcpy(io, s_panel[p].data, size < s_panel[p].size ? size : s_panel[p].size);
+    int c;
+    if (!next_action(&c)) return -1;
+    if (code) *code = c;
+    return 1;
+}
+
+/* A modal dialog: the next code, or ok when the list is used up. */
+static int dialog(int ok)
+{
+    int c;
+    return next_action(&c) ? c : ok;
+}
+
+/* ---------- licence ---------- */
+
+EXPORT int AcuteAuthEnsure(void) { return 1; }          /* 1 = not activated */
+EXPORT int AcuteAuthVipState(void) { return 0; }        /* 0 = VIP not enabled */
+
+/* ---------- modal dialogs (settings blocks untouched) ---------- */
+
+EXPORT int ShowArcHelperDialog(void *io, const u16 *layers) { (void)io; (void)layers; return dialog(0); }
+EXPORT int ShowAutoRebuildDialog(void *io) { (void)io; return dialog(0); }
+EXPORT int ShowBendFlangeDialog(void *io) { (void)io; return dialog(0); }
+EXPORT int ShowBendMarkDialog(void *io, const u16 *layers) { (void)io; (void)layers; return dialog(0); }
+EXPORT int ShowBoxGenDialog(void *io) { (void)io; return dialog(0); }
+EXPORT int ShowCoincidentLineDialog(void *io, const u16 *layers, const u16 *cur) { (void)io; (void)layers; (void)cur; return dialog(0); }
+EXPORT int ShowConnectDialog(void *io, const u16 *layers) { (void)io; (void)layers; return dialog(0); }
+EXPORT int ShowCurveLenFilterDialog(void *io) { (void)io; return dialog(0); }
+EXPORT int ShowDashedFillDialog(void *io, const u16 *layers) { (void)io; (void)layers; return dialog(0); }
+EXPORT int ShowDualSectionDialog(void *io) { (void)io; return dialog(0); }
+EXPORT int ShowEarTabDialog(void *io) { (void)io; return dialog(0); }
+EXPORT int ShowGroupHeightDialog(void *io) { (void)io; return dialog(0); }
+EXPORT int ShowHvLineFilterDialog(void *io, const u16 *layers) { (void)io; (void)layers; return dialog(0); }
+EXPORT int ShowKeyholeCutDialog(void *io) { (void)io; return dialog(0); }
+EXPORT int ShowPointPunchDialog(void *io) { (void)io; return dialog(0); }
+EXPORT int ShowQuickTextDialog(void *io, const u16 *layers) { (void)io; (void)layers; return dialog(0); }
+EXPORT int ShowResizeXyzDialog(void *io) { (void)io; return dialog(0); }
+EXPORT int ShowShortOverlapDialog(void *io, const u16 *layers, const u16 *cur) { (void)io; (void)layers; (void)cur; return dialog(0); }
+EXPORT int ShowSmartGroupDialog(void *io, const u16 *layers) { (void)io; (void)layers; return dialog(0); }
+EXPORT int ShowSmartMarkDialog(void *io) { (void)io; return dialog(0); }
+EXPORT int ShowSteelHoleDialog(void *io) { (void)io; return dialog(0); }
+EXPORT int ShowTextSerialDialog(void *io, const u16 *layers) { (void)io; (void)layers; return dialog(0); }
+EXPORT int ShowTubeNestDialog(void *io) { (void)io; return dialog(0); }
+/* The hub reopens after every run, so once the list is used up it closes (-1) instead of choosing
+ * a mode again (0 and 2 would loop for ever). */
+EXPORT int ShowTextToolsHub(void) { return dialog(-1); }
+
+/* Key manager: 1 = save. Hands back each row's current key (4th field of "code\tcmd\tname\tkey\n"),
+ * tab-separated, or ACUTE_ENGINE_TEXT. */
+EXPORT int ShowKeyManagerDialog(const u16 *items, u16 *out, int cap)
+{
+    size_t n = 0, len = u16len(items);
+    u16 *t = env_text(&n);
+    if (!t && (t = malloc((len + 1) * sizeof(u16)))) {
+        for (size_t i = 0; i < len;) {
+            size_t e = i, f = 0;
+            while (e < len && items[e] != '\n') e++;
+            for (size_t j = i; j < e; j++) {
+                if (items[j] == '\t') { f++; continue; }
+                if (f == 3 && items[j] != '\r') t[n++] = items[j];
+            }
+            if (e < len) t[n++] = '\t';
+            i = e + 1;
+        }
+        if (n && t[n - 1] == '\t') n--;
+    }
+    put_text(out, cap, t, t ? n : 0);
+    free(t);
+    return dialog(1);
+}
+
+/* ---------- nesting review page (1 = confirm) ---------- */
+
+/* Writes the layer roles it was given as tab-separated integers, or ACUTE_ENGINE_TEXT. */
+static void put_roles(u16 *out, int cap, const int *roles, int n)
+{
+    size_t len = 0;
+    u16 *t = env_text(&len);
+    if (!t && (t = malloc(((size_t)(n > 0 ? n : 0) * 13 + 1) * sizeof(u16)))) {
+        for (int i = 0; i < n && roles; i++) {
+            char b[16];
+            int k = snprintf(b, sizeof b, i ? "\t%d" : "%d", roles[i]);
+            for (int j = 0; j < k; j++) t[len++] = (u16)b[j];
+        }
+    }
+    put_text(out, cap, t, t ? len : 0);
+    free(t);
+}
+
+EXPORT int ShowNestReviewDialog(const double *xy, const int *ringSizes, const int *ringsPerShape, int nParts,
+                                const int *partLayer, const u16 *layerNamesTsv, int nLayers, const int *layerRoleDef,
+                                const double *openXy, const int *openSizes, const int *openLayer, int nOpen,
+                                int *outUse, int *outQty, int partsCap, u16 *outRoles, int outRolesCap)
+{
+    (void)xy; (void)ringSizes; (void)ringsPerShape; (void)nParts; (void)partLayer; (void)layerNamesTsv;
+    (void)openXy; (void)openSizes; (void)openLayer; (void)nOpen; (void)outUse; (void)outQty; (void)partsCap;
+    put_roles(outRoles, outRolesCap, layerRoleDef, nLayers);
+    return dialog(1);
+}
+
+/* Mirror of RhSuperNestingG AcReviewIo: same field order, natural alignment = LayoutKind.Sequential. */
+typedef struct {
+    uint32_t size;
+    void *xy, *ringSizes, *ringsPerShape; int nParts;
+    void *partLayer, *layerNamesTsv; int nLayers; const int *layerRoleDef;
+    void *openXy, *openSizes, *openLayer; int nOpen;
+    int *outUse, *outQty; int partsCap; u16 *outRoles; int outRolesCap;
+    void *detectedQty, *outDetectQtyOn; int nDetectedQty;
+    void *bridgeXY; int nBridge;
+    void *outAutoClose, *outAutoCloseGap, *outRecompute;
+    void *partBatch; int nPartBatch; int nBatch;
+    void *openBatch; int nOpenBatch; void *bridgeBatch; int nBridgeBatch;
+    const int *inUse, *inQty, *inRotMode; int nIn;
+    int *outRotMode; void *outAcquireMore, *outDrawBridges;
+    void *rawXy, *rawSizes, *rawLayer, *rawClosed, *rawBatch; int nRaw;
+    void *dupXy, *dupSizes; int nDup;
+    void *outDelDup, *outTextFollow;
+    int nSheetsIn;
+    void *outAcquireSheets;
+} AcReviewIo;
+
+#define OFF(f) (uint32_t)offsetof(AcReviewIo, f)
+EXPORT uint32_t AcuteReviewIoLayout(uint32_t *outOff, uint32_t cap)
+{
+    static const uint32_t off[] = {
+        OFF(size), OFF(xy), OFF(ringSizes), OFF(ringsPerShape), OFF(nParts), OFF(partLayer),
+        OFF(layerNamesTsv), OFF(nLayers), OFF(layerRoleDef), OFF(openXy), OFF(openSizes), OFF(openLayer),
+        OFF(nOpen), OFF(outUse), OFF(outQty), OFF(partsCap), OFF(outRoles), OFF(outRolesCap),
+        OFF(detectedQty), OFF(outDetectQtyOn), OFF(nDetectedQty), OFF(bridgeXY), OFF(nBridge),
+        OFF(outAutoClose), OFF(outAutoCloseGap), OFF(outRecompute), OFF(partBatch), OFF(nPartBatch),
+        OFF(nBatch), OFF(openBatch), OFF(nOpenBatch), OFF(bridgeBatch), OFF(nBridgeBatch), OFF(inUse),
+        OFF(inQty), OFF(inRotMode), OFF(nIn), OFF(outRotMode), OFF(outAcquireMore), OFF(outDrawBridges),
+        OFF(rawXy), OFF(rawSizes), OFF(rawLayer), OFF(rawClosed), OFF(rawBatch), OFF(nRaw), OFF(dupXy),
+        OFF(dupSizes), OFF(nDup), OFF(outDelDup), OFF(outTextFollow), OFF(nSheetsIn), OFF(outAcquireSheets)
+    };
+    for (uint32_t i = 0; outOff && i < cap && i < sizeof off / sizeof off[0]; i++) outOff[i] = off[i];
+    return (uint32_t)sizeof(AcReviewIo);
+}
+
+/* Hands back the per-part choices it was opened with (in* -> out*) and the layer roles. */
+EXPORT int ShowNestReviewDialog2(AcReviewIo *io)
+{
+    if (!io) return dialog(1);
+    int n = io->nIn < io->partsCap ? io->nIn : io->partsCap;
+    for (int i = 0; i < n; i++) {
+        if (io->outUse && io->inUse) io->outUse[i] = io->inUse[i];
+        if (io->outQty && io->inQty) io->outQty[i] = io->inQty[i];
+        if (io->outRotMode && io->inRotMode) io->outRotMode[i] = io->inRotMode[i];
+    }
+    put_roles(io->outRoles, io->outRolesCap, io->layerRoleDef, io->nLayers);
+    return dialog(1);
+}
+
+/* ---------- modeless dialogs and panels: open (0) ---------- */
+
+EXPORT int ShowAutoFramePanel(const u16 *title, const u16 *groups) { (void)title; (void)groups; return 0; }
+EXPORT int ShowBatchArrangePanel(void *io) { return open_panel(P_ARRANGE, io, SZ_ARRANGE); }
+EXPORT int ShowBatchDimPanel(void *io, const u16 *layers) { (void)layers; return open_panel(P_BDIM, io, SZ_BDIM); }
+EXPORT int ShowBatchPrintPanel(const u16 *printers, const u16 *def, const u16 *pdf, const u16 *frames) { (void)printers; (void)def; (void)pdf; (void)frames; return 0; }
+EXPORT int ShowConnectDialogModeless(void *io, const u16 *layers) { (void)layers; return open_panel(P_CONNECT, io, SZ_CONNECT); }
+EXPORT int ShowCornerSplitDialogModeless(void *io, const u16 *layers, const u16 *fonts) { (void)layers; (void)fonts; return open_panel(P_CORNER, io, SZ_CORNER); }
+EXPORT int ShowCurveEditPanel(void *io) { return open_panel(P_CURVE, io, SZ_CURVE); }
+EXPORT int ShowDimManagerPanel(const u16 *layers, const u16 *styles) { (void)layers; (void)styles; return 0; }
+EXPORT int ShowGroupHeightDialogModeless(void *io) { return open_panel(P_GHEIGHT, io, SZ_GHEIGHT); }
+EXPORT int ShowJointSplitDialogModeless(void *io, const u16 *layers, const u16 *fonts) { (void)layers; (void)fonts; return open_panel(P_JOINT, io, SZ_JOINT); }
+EXPORT int ShowLinePunchDialogModeless(void *io) { return open_panel(P_LPUNCH, io, SZ_LPUNCH); }
+EXPORT int ShowObjectToolsPanel(void *io) { return open_panel(P_OBJT, io, SZ_OBJT); }
+EXPORT int ShowPartInfoDialogModeless(void *io, const u16 *layers, const u16 *fonts) { (void)layers; (void)fonts; return open_panel(P_PARTINFO, io, SZ_PARTINFO); }
+EXPORT int ShowQuickFlangePanel(void) { return 0; }
+EXPORT int ShowResizeXyzDialogModeless(void *io) { return open_panel(P_XYZ, io, SZ_XYZ); }
+EXPORT int ShowShareModelPanel(void *io, int selected) { (void)selected; return open_panel(P_SHARE, io, SZ_SHARE); }
+EXPORT int ShowSheetMarkPanel(void *io, void *owner) { (void)owner; return open_panel(P_SMARK, io, SZ_SMARK); }
+EXPORT int ShowSheetUnfoldPanel(void *io) { return open_panel(P_SUNFOLD, io, SZ_SUNFOLD); }
+EXPORT int ShowSmartGroupDialogModeless(void *io, const u16 *layers) { (void)layers; return open_panel(P_SGROUP, io, SZ_SGROUP); }
+EXPORT int ShowSurfacePunchDialogModeless(void *io) { return open_panel(P_SPUNCH, io, SZ_SPUNCH); }
+EXPORT int ShowThicknessDialogModeless(void *io) { return open_panel(P_THICK, io, SZ_UNROLL); }
+EXPORT int ShowUnrollLayoutDialogModeless(void *io) { return open_panel(P_UNROLL, io, SZ_UNROLL); }
+
+static int s_profiles;   /* number of profiles the rebuild panel was opened with */
+EXPORT int ShowRebuildDialogModeless(void *profiles, int n)
+{
+    s_profiles = profiles && n > 0 ? n : 0;
+    return open_panel(P_REBUILD, profiles, (size_t)s_profiles * SZ_PROFILE);
+}
+
+/* Layer manager: keeps the quick-layer text it was given, for GetQuick. */
+static u16 *s_quick;
+static void keep_quick(const u16 *q) { free(s_quick); s_quick = u16dup(q, u16len(q)); }
+EXPORT int ShowLayerManagerPanel(const u16 *layers, const u16 *linetypes, const u16 *quick) { (void)layers; (void)linetypes; keep_quick(quick); return 0; }
+EXPORT void LayerManagerPanelSetQuick(const u16 *quick, const u16 *info) { (void)info; keep_quick(quick); }
+
+/* Needed length in characters; when it does not fit in cap (terminator included) it reports
+ * len + 1 so the caller retries with a bigger buffer. */
+EXPORT int LayerManagerPanelGetQuick(u16 *buf, int cap)
+{
+    size_t len = 0;
+    u16 *t = env_text(&len);
+    const u16 *src = t ? t : s_quick;
+    if (!t) len = u16len(s_quick);
+    put_text(buf, cap, src, len);
+    free(t);
+    return (int)len < cap ? (int)len : (int)len + 1;
+}
+
+/* ---------- polls: 1 + code, or -1 = window closed ---------- */
+
+EXPORT int AutoFramePanelPoll(void *io, int *action) { return poll_panel(P_NONE, io, 0, action); }
+EXPORT int BatchArrangePanelPoll(void *io, int *action) { return poll_panel(P_ARRANGE, io, SZ_ARRANGE, action); }
+EXPORT int BatchDimPanelPoll(void *io, int *action) { return poll_panel(P_BDIM, io, SZ_BDIM, action); }
+EXPORT int BatchPrintPanelPoll(void *io, int *action) { return poll_panel(P_NONE, io, 0, action); }
+EXPORT int ConnectDialogPoll(void *io, int *outcome) { return poll_panel(P_CONNECT, io, SZ_CONNECT, outcome); }
+EXPORT int CornerSplitDialogPoll(void *io, int *outcome) { return poll_panel(P_CORNER, io, SZ_CORNER, outcome); }
+EXPORT int CurveEditPanelPoll(void *io, int *action) { return poll_panel(P_CURVE, io, SZ_CURVE, action); }
+EXPORT int DimManagerPanelPoll(void *io, int *action) { return poll_panel(P_NONE, io, 0, action); }
+EXPORT int GroupHeightDialogPoll(void *io, int *outcome) { return poll_panel(P_GHEIGHT, io, SZ_GHEIGHT, outcome); }
+EXPORT int JointSplitDialogPoll(void *io, int *outcome) { return poll_panel(P_JOINT, io, SZ_JOINT, outcome); }
+EXPORT int LayerManagerPanelPoll(void *io, int *action) { return poll_panel(P_NONE, io, 0, action); }
+EXPORT int LinePunchDialogPoll(void *io, int *outcome) { return poll_panel(P_LPUNCH, io, SZ_LPUNCH, outcome); }
+EXPORT int ObjectToolsPanelPoll(void *io, int *action) { return poll_panel(P_OBJT, io, SZ_OBJT, action); }
+EXPORT int PartInfoDialogPoll(void *io, int *outcome) { return poll_panel(P_PARTINFO, io, SZ_PARTINFO, outcome); }
+EXPORT int QuickFlangePanelPoll(int *mode) { return poll_panel(P_NONE, NULL, 0, mode); }
+EXPORT int ResizeXyzDialogPoll(void *io, int *outcome) { return poll_panel(P_XYZ, io, SZ_XYZ, outcome); }
+EXPORT int ShareModelPanelPoll(void *io, int *action) { return poll_panel(P_SHARE, io, SZ_SHARE, action); }
+EXPORT int SheetMarkPanelPoll(void *io, int *action) { return poll_panel(P_SMARK, io, SZ_SMARK, action); }
+EXPORT int SheetUnfoldPanelPoll(void *io, int *action) { return poll_panel(P_SUNFOLD, io, SZ_SUNFOLD, action); }
+EXPORT int SmartGroupDialogPoll(void *io, int *outcome) { return poll_panel(P_SGROUP, io, SZ_SGROUP, outcome); }
+EXPORT int SurfacePunchDialogPoll(void *io, int *outcome) { return poll_panel(P_SPUNCH, io, SZ_SPUNCH, outcome); }
+EXPORT int ThicknessDialogPoll(void *io, int *outcome) { return poll_panel(P_THICK, io, SZ_UNROLL, outcome); }
+EXPORT int UnrollLayoutDialogPoll(void *io, int *outcome) { return poll_panel(P_UNROLL, io, SZ_UNROLL, outcome); }
+
+/* The nudge buttons are a side channel of the XYZ panel: no nudge is ever pending (0). */
+EXPORT int ResizeXyzDialogTakeNudge(void *io, int *axis) { (void)io; (void)axis; return 0; }
+
+/* Rebuild: the profiles it was opened with, their count, row 0 selected, the code as outcome. */
+EXPORT int RebuildDialogPoll(void *profiles, int cap, int *outCount, int *outSelected, int *outcome)
+{
+    int n = s_profiles < cap ? s_profiles : cap;
+    int r = poll_panel(P_REBUILD, profiles, (size_t)(n > 0 ? n : 0) * SZ_PROFILE, outcome);
+    if (r == 1) {
+        if (outCount) *outCount = n;
+        if (outSelected) *outSelected = 0;
+    }
+    return r;
+}
+
+/* ---------- pushes into an open panel ---------- */
+
+EXPORT int CurveEditPanelSetLength(double len)
+{
+    if (s_panel[P_CURVE].data) memcpy(s_panel[P_CURVE].data, &len, sizeof len);
+    return 0;
+}
+EXPORT void SheetUnfoldPanelSetValues(const void *io) { open_panel(P_SUNFOLD, io, SZ_SUNFOLD); }
+EXPORT void SheetUnfoldPanelSetStart(int startNo)
+{
+    if (s_panel[P_SUNFOLD].data) memcpy(s_panel[P_SUNFOLD].data + 8, &startNo, sizeof startNo);
+}
+EXPORT void SheetMarkPanelClose(void) { open_panel(P_SMARK, NULL, 0); }
+
+EXPORT void AutoFramePanelSetGroups(const u16 *groups) { (void)groups; }
+EXPORT void AutoFramePanelStatus(const u16 *text, int isError) { (void)text; (void)isError; }
+EXPORT void BatchDimPanelSetLayer(const u16 *layer) { (void)layer; }
+EXPORT void BatchPrintPanelSetFilter(int mode, const u16 *filter) { (void)mode; (void)filter; }
+EXPORT void BatchPrintPanelSetFrames(const u16 *frames) { (void)frames; }
+EXPORT void BatchPrintPanelStatus(const u16 *text, int isError) { (void)text; (void)isError; }
+EXPORT void DimManagerPanelStatus(const u16 *text, int isError) { (void)text; (void)isError; }
+EXPORT void LayerManagerPanelSetLayers(const u16 *data) { (void)data; }
+EXPORT void LayerManagerPanelStatus(const u16 *text, int isError) { (void)text; (void)isError; }
+EXPORT int ObjectToolsPanelSetInfo(const u16 *text) { (void)text; return 0; }
+EXPORT void ShareModelPanelAddHistory(const u16 *name, const u16 *url, const u16 *created, const u16 *expires) { (void)name; (void)url; (void)created; (void)expires; }
+EXPORT void ShareModelPanelSetHistory(const u16 *tsv) { (void)tsv; }
+EXPORT void ShareModelPanelSetSelection(int count) { (void)count; }
+EXPORT void ShareModelPanelSetStatus(int state, const u16 *msg, const u16 *url) { (void)state; (void)msg; (void)url; }
+EXPORT void SheetMarkPanelSetCount(int count) { (void)count; }
+EXPORT void SheetUnfoldPanelSetLayers(const u16 *layers) { (void)layers; }
+EXPORT void SheetUnfoldPanelSetPresets(const u16 *names, const u16 *current) { (void)names; (void)current; }
+
+/* ---------- toolbox: no child windows to embed; the toolbox and quick search "open" (non-zero) ---------- */
+
+typedef void (*ClickFn)(void *ctx, const void *cmd);
+EXPORT void *AcuteEmbedToolboxPanel(void *parent, const unsigned char *spec, ClickFn onClick, void *ctx) { (void)parent; (void)spec; (void)onClick; (void)ctx; return NULL; }
+EXPORT void *AcuteToolboxAttach(void *parent, const unsigned char *spec, ClickFn onClick, void *ctx) { (void)parent; (void)spec; (void)onClick; (void)ctx; return NULL; }
+EXPORT void AcuteToolboxDetach(void) {}
+EXPORT void AcuteDestroyToolboxPanel(void) {}
+EXPORT int AcuteToolboxReload(const unsigned char *spec) { (void)spec; return 1; }
+EXPORT int AcuteRunToolboxWindow(const unsigned char *spec, ClickFn onClick, void *ctx, void *owner) { (void)spec; (void)onClick; (void)ctx; (void)owner; return 1; }
+EXPORT int AcuteRunQuickSearch(const unsigned char *spec, ClickFn onClick, void *ctx, void *owner) { (void)spec; (void)onClick; (void)ctx; (void)owner; return 1; }

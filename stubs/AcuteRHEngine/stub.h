@@ -1,0 +1,35 @@
+/*
+ * Stand-in for the native engine AcuteRHEngine.dll and the kernel32/user32 calls of the plug-in:
+ * shared declarations of the helpers (UTF-16 text, the scripted action list, remembered panel
+ * values) used by engine.c and win32.c.
+ */
+#ifndef ACUTE_STUB_H
+#define ACUTE_STUB_H
+
+#include <stddef.h>
+#include <stdint.h>
+
+/* One UTF-16 code unit: CharSet.Unicode strings are 2-byte, unlike Linux's 4-byte wchar_t. */
+typedef uint16_t u16;
+
+#define EXPORT __attribute__((visibility("default")))
+
+/* Takes the next code of ACUTE_ENGINE_ACTIONS into *code and returns 1, or returns 0 when the list
+ * is used up. A changed value of the variable starts its list again. */
+int next_action(int *code);
+
+size_t u16len(const u16 *s);
+/* UTF-16 to a malloc'd UTF-8 string (NULL for NULL). */
+char *u16_to_utf8(const u16 *s);
+/* UTF-8 bytes to UTF-16 units. Writes at most cap units (out may be NULL to count) and returns the
+ * number of units the whole input needs, or -1 when strict and a sequence is invalid. */
+long utf8_to_u16(const unsigned char *s, size_t n, u16 *out, size_t cap, int strict);
+/* A malloc'd, NUL-terminated copy of len units of s. */
+u16 *u16dup(const u16 *s, size_t len);
+/* Copies len units of src into a buffer of cap units, cut to cap-1 and always NUL-terminated;
+ * returns len. */
+int put_text(u16 *dst, int cap, const u16 *src, size_t len);
+/* ACUTE_ENGINE_TEXT as malloc'd UTF-16, or NULL when it is unset. */
+u16 *env_text(size_t *len);
+
+#endif

@@ -1,0 +1,110 @@
+/*
+ * Stand-in for the host API's document (Rhino.RhinoDoc): one active document with its tables,
+ * units and tolerances, and the document events the plug-in hooks. Undo records are no-ops.
+ */
+using System;
+using Rhino.DocObjects;
+using Rhino.DocObjects.Tables;
+
+namespace Rhino
+{
+    public class DocumentEventArgs : EventArgs
+    {
+        public DocumentEventArgs(RhinoDoc doc) { Document = doc; }
+        public RhinoDoc Document { get; }
+        public uint DocumentSerialNumber => Document?.RuntimeSerialNumber ?? 0;
+    }
+
+    public class DocumentOpenEventArgs : DocumentEventArgs
+    {
+        public DocumentOpenEventArgs(RhinoDoc doc, string fileName) : base(doc) { FileName = fileName; }
+        public string FileName { get; }
+        public bool Merge => false;
+        public bool Reference => false;
+    }
+
+    public class RhinoDoc
+    {
+        static uint s_serial;
+        public static RhinoDoc ActiveDoc { get; private set; }
+
+        public static event EventHandler<LayerTableEventArgs> LayerTableEvent;
+        public static event EventHandler<RhinoObjectEventArgs> AddRhinoObject;
+        public static event EventHandler<RhinoObjectEventArgs> DeleteRhinoObject;
+        public static event EventHandler<RhinoObjectEventArgs> UndeleteRhinoObject;
+        public static event EventHandler<RhinoReplaceObjectEventArgs> ReplaceRhinoObject;
+        public static event EventHandler<RhinoModifyObjectAttributesEventArgs> ModifyObjectAttributes;
+        public static event EventHandler<DocumentEventArgs> ActiveDocumentChanged;
+        public static event EventHandler<DocumentEventArgs> NewDocument;
+        public static event EventHandler<DocumentEventArgs> CloseDocument;
+        public static event EventHandler<DocumentOpenEventArgs> EndOpenDocument;
+        public static event EventHandler<DocumentEventArgs> SelectObjects;
+
+        RhinoDoc()
+        {
+            RuntimeSerialNumber = ++s_serial;
+            Objects = new ObjectTable(this);
+            Layers = new LayerTable(this);
+            Groups = new GroupTable(this);
+            Layers.Reset();
+        }
+
+        /// <summary>Makes a new empty document (units mm, absolute tolerance 0.001) and makes it active.</summary>
+        public static RhinoDoc Create(string modelTemplateFileName)
+        {
+            var d = new RhinoDoc();
+            ActiveDoc = d;
+            NewDocument?.Invoke(null, new DocumentEventArgs(d));
+            ActiveDocumentChanged?.Invoke(null, new DocumentEventArgs(d));
+            return d;
+        }
+        public static RhinoDoc CreateHeadless(string modelTemplateFileName) => Create(modelTemplateFileName);
+
+        /// <summary>Empties the document: objects, groups and layers back to the new state.</summary>
+        public void Clear()
+        {
+            Objects.Clear(); Groups.Clear(); Layers.Reset(); DimStyles.Reset(); Linetypes.Reset(); InstanceDefinitions.Clear();
+            Path = null; Modified = false;
+        }
+
+        public uint RuntimeSerialNumber { get; }
+        public ObjectTable Objects { get; }
+        public LayerTable Layers { get; }
+        public GroupTable Groups { get; }
+        public DimStyleTable DimStyles { get; } = new DimStyleTable();
+        public LinetypeTable Linetypes { get; } = new LinetypeTable();
+        public InstanceDefinitionTable InstanceDefinitions { get; } = new InstanceDefinitionTable();
+        public ViewTable Views { get; } = new ViewTable();
+        public string Path { get; set; }
+        public string Name => Path == null ? "" : System.IO.Path.GetFileName(Path);
+        public bool Modified { get; set; }
+        public UnitSystem ModelUnitSystem { get; set; } = UnitSystem.Millimeters;
+        public double ModelAbsoluteTolerance { get; set; } = 0.001;
+        public double ModelAngleToleranceRadians { get; set; } = Math.PI / 180.0;
+        public double ModelAngleToleranceDegrees => ModelAngleToleranceRadians * 180.0 / Math.PI;
+        public bool ModelSpaceAnnotationScalingEnabled { get; set; } = true;
+        public bool IsHeadless => true;
+
+        public uint BeginUndoRecord(string description) => 1;
+        public bool EndUndoRecord(uint sn) => true;
+        public ObjectAttributes CreateDefaultAttributes() => new ObjectAttributes { LayerIndex = Layers.CurrentLayerIndex };
+
+        internal void RaiseAdd(RhinoObject o) { Modified = true; AddRhinoObject?.Invoke(this, new RhinoObjectEventArgs(o)); }
+        internal void RaiseDelete(RhinoObject o) { Modified = true; DeleteRhinoObject?.Invoke(this, new RhinoObjectEventArgs(o)); }
+        internal void RaiseUndelete(RhinoObject o) { UndeleteRhinoObject?.Invoke(this, new RhinoObjectEventArgs(o)); }
+        internal void RaiseReplace(RhinoObject o) { Modified = true; ReplaceRhinoObject?.Invoke(this, new RhinoReplaceObjectEventArgs(o)); }
+        internal void RaiseModifyAttributes(RhinoObject o, ObjectAttributes oldA, ObjectAttributes newA)
+        { Modified = true; ModifyObjectAttributes?.Invoke(this, new RhinoModifyObjectAttributesEventArgs(this, o, oldA, newA)); }
+        internal void RaiseLayer(LayerTableEventType t, int index) => LayerTableEvent?.Invoke(this, new LayerTableEventArgs(this, t, index));
+    }
+}
+
+namespace Rhino.DocObjects
+{
+    public class RhinoReplaceObjectEventArgs : EventArgs
+    {
+        public RhinoReplaceObjectEventArgs(RhinoObject o) { NewRhinoObject = o; }
+        public RhinoObject NewRhinoObject { get; }
+        public Guid ObjectId => NewRhinoObject.Id;
+    }
+}
