@@ -574,6 +574,5 @@ namespace Rhino.Geometry
         }
         public PolylineCurve ToPolylineCurve() => new PolylineCurve(this);
         public NurbsCurve ToNurbsCurve() => new PolylineCurve(this).ToNurbsCurve();
-        public Point3d[] ToArray() => base.ToArray();
     }
 }

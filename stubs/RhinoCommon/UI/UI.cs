@@ -56,34 +56,21 @@ namespace Rhino.UI
         void PanelClosing(uint documentSerialNumber, bool onCloseDocument);
     }
 
-    /// <summary>Registered panels by type; opening one makes its instance (once) and tells it it is shown.</summary>
+    /// <summary>
+    /// Registered panels by type. The stand-in has no screen to dock a panel on, so opening one
+    /// only marks it visible; its control is never created.
+    /// </summary>
     public static class Panels
     {
         static readonly Dictionary<Guid, Type> s_types = new Dictionary<Guid, Type>();
-        static readonly Dictionary<Guid, object> s_open = new Dictionary<Guid, object>();
-        static readonly Dictionary<Guid, object> s_made = new Dictionary<Guid, object>();
+        static readonly HashSet<Guid> s_open = new HashSet<Guid>();
         public static Size IconSizeInPixels => new Size(32, 32);
         public static void RegisterPanel(PlugIns.PlugIn plugin, Type panelType, string caption, Icon icon) => s_types[panelType.GUID] = panelType;
-        public static void RegisterPanel(PlugIns.PlugIn plugin, Type panelType, string caption, Icon icon, PanelType type) => RegisterPanel(plugin, panelType, caption, icon);
         public static bool IsPanelRegistered(Guid id) => s_types.ContainsKey(id);
-        public static bool IsPanelVisible(Guid id) => s_open.ContainsKey(id);
-        public static void OpenPanel(Guid id)
-        {
-            if (!s_types.TryGetValue(id, out var t) || s_open.ContainsKey(id)) return;
-            if (!s_made.TryGetValue(id, out var p)) s_made[id] = p = Activator.CreateInstance(t);
-            s_open[id] = p;
-            (p as IPanel)?.PanelShown(RhinoDoc.ActiveDoc?.RuntimeSerialNumber ?? 0, ShowPanelReason.Show);
-        }
-        public static void OpenPanel(Guid id, bool makeSelectedPanel) => OpenPanel(id);
-        public static void ClosePanel(Guid id)
-        {
-            if (!s_open.TryGetValue(id, out var p)) return;
-            s_open.Remove(id);
-            (p as IPanel)?.PanelHidden(RhinoDoc.ActiveDoc?.RuntimeSerialNumber ?? 0, ShowPanelReason.Hide);
-        }
-        public static object GetPanel(Guid id) => s_open.TryGetValue(id, out var p) ? p : null;
+        public static bool IsPanelVisible(Guid id) => s_open.Contains(id);
+        public static void OpenPanel(Guid id) { if (s_types.ContainsKey(id)) s_open.Add(id); }
+        public static void ClosePanel(Guid id) => s_open.Remove(id);
     }
-    public enum PanelType { PerDoc = 0, System = 1 }
 
     public class ToolbarGroup
     {

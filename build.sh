@@ -1,0 +1,12 @@
+#!/usr/bin/env bash
+# Builds everything (the C engine stand-in, the Acute.exe stand-in, the plug-in, the host
+# stand-ins) and runs the tests under Mono.
+set -euo pipefail
+root="$(cd "$(dirname "$0")" && pwd)"
+make -s -C "$root/stubs/AcuteRHEngine"
+make -s -C "$root/stubs/AcuteExe"
+export ACUTERH_DIR="$root/build/engine"
+export LD_LIBRARY_PATH="$ACUTERH_DIR${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
+export MONO_IOMAP=all
+dotnet build "$root/Acute.slnx" -v q -nologo
+dotnet test "$root/Acute.slnx" --no-build -nologo -v q "$@"

@@ -1,0 +1,73 @@
+/*
+ * Test helpers: one host document shared by every test (tests run one at a time), command-line
+ * answers fed through Console.SetIn, and the command line's output captured.
+ */
+using System;
+using System.IO;
+using System.Linq;
+using Rhino;
+using Rhino.Runtime;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Acute.Tests
+{
+    public static class Host
+    {
+        public static readonly string Root = FindRoot();
+
+        static string FindRoot()
+        {
+            var d = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+            while (d != null && !File.Exists(Path.Combine(d.FullName, "Acute.slnx"))) d = d.Parent;
+            return d?.FullName ?? throw new InvalidOperationException("repository root not found");
+        }
+
+        /// <summary>The active document, emptied; the engine stand-in's folder set as at the start.</summary>
+        public static RhinoDoc NewDoc()
+        {
+            Environment.SetEnvironmentVariable("ACUTERH_DIR", Path.Combine(Root, "build", "engine"));
+            Environment.SetEnvironmentVariable("ACUTE_ENGINE_ACTIONS", null);
+            Environment.SetEnvironmentVariable("ACUTE_ENGINE_TEXT", null);
+            var doc = RhinoDoc.ActiveDoc ?? RhinoDoc.Create(null);
+            doc.Clear();
+            HostCommandLine.DiscardPending();
+            return doc;
+        }
+
+        /// <summary>Runs the action with the given command-line lines as input; returns what it printed.</summary>
+        public static string Run(Action action, params string[] lines)
+        {
+            var oldIn = Console.In; var oldOut = Console.Out;
+            var output = new StringWriter();
+            Console.SetIn(new StringReader(string.Join("\n", lines) + "\n"));
+            Console.SetOut(output);
+            try { HostCommandLine.DiscardPending(); action(); }
+            finally { Console.SetIn(oldIn); Console.SetOut(oldOut); HostCommandLine.DiscardPending(); }
+            return output.ToString();
+        }
+
+        /// <summary>
+        /// Registers a command that runs a tool's Entry.Run() behind the licence gate, as the tests
+        /// begin there: panels re-run their command through RunScript, which then reaches the tool.
+        /// </summary>
+        public static void Behind(string name, Action entry) => HostCommandLine.Register(new EntryCommand(name, entry));
+
+        class EntryCommand : Rhino.Commands.Command
+        {
+            readonly string _name; readonly Action _entry;
+            public EntryCommand(string name, Action entry) { _name = name; _entry = entry; }
+            public override string EnglishName => _name;
+            protected override Rhino.Commands.Result RunCommand(RhinoDoc doc, Rhino.Commands.RunMode mode)
+            {
+                Acute.Cmd._AcuteDiag.AcuteRun.Scripted = mode == Rhino.Commands.RunMode.Scripted;
+                _entry();
+                return Rhino.Commands.Result.Success;
+            }
+        }
+
+        /// <summary>Types one command line at the host, as the start does.</summary>
+        public static string Type(string line, params string[] more) => Run(() => HostCommandLine.ExecuteLine(line), more);
+    }
+}
