@@ -8,5 +8,7 @@ make -s -C "$root/stubs/AcuteExe"
 export ACUTERH_DIR="$root/build/engine"
 export LD_LIBRARY_PATH="$ACUTERH_DIR${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
 export MONO_IOMAP=all
+# The tests run in build/run, as the start does.
+"$root/stubs/Rhino/workdir.sh" "$root/build/run"
 dotnet build "$root/Acute.slnx" -v q -nologo
 dotnet test "$root/Acute.slnx" --no-build -nologo -v q "$@"

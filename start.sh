@@ -13,7 +13,6 @@ fi
 export ACUTERH_DIR="$root/build/engine"
 export LD_LIBRARY_PATH="$ACUTERH_DIR${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
 export MONO_IOMAP=all
-# The code's Windows folders (C:\Acute\...) resolve under the working folder, build/run. Mono maps
-# their backslashes for file access but not when making folders, so the config folder is made here.
-mkdir -p "$root/build/run/C:/Acute/Rhino/ini" && cd "$root/build/run"
+# The code's Windows folders (C:\Acute\...) resolve under the working folder, build/run.
+"$root/stubs/Rhino/workdir.sh" "$root/build/run" && cd "$root/build/run"
 exec mono "$host" "$plugin"

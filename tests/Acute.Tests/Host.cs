@@ -17,6 +17,9 @@ namespace Acute.Tests
     {
         public static readonly string Root = FindRoot();
 
+        /// <summary>The tests work in build/run, as the start does (build.sh prepares it).</summary>
+        static Host() { Directory.SetCurrentDirectory(Path.Combine(Root, "build", "run")); }
+
         static string FindRoot()
         {
             var d = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
