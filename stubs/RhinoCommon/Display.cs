@@ -8,6 +8,8 @@ using Rhino.Geometry;
 
 namespace Rhino.Display
 {
+    public enum PointStyle { Simple = 1, ControlPoint = 2, ActivePoint = 3, X = 4, Circle = 5 }
+
     public class RhinoViewport
     {
         internal RhinoViewport(string name) { Name = name; }
@@ -18,6 +20,8 @@ namespace Rhino.Display
         public Vector3d CameraY => Vector3d.YAxis;
         public Vector3d CameraZ => Vector3d.ZAxis;
         public Vector3d CameraDirection => -Vector3d.ZAxis;
+        /// <summary>Pixels per model unit at a point: the stand-in's top view shows 1 unit as 1 pixel.</summary>
+        public bool GetWorldToScreenScale(Point3d p, out double pixelsPerUnit) { pixelsPerUnit = 1; return true; }
         public Plane ConstructionPlane() => Plane.WorldXY;
         public Plane GetConstructionPlane() => Plane.WorldXY;
         public Transform GetTransform(DocObjects.CoordinateSystem from, DocObjects.CoordinateSystem to) => Transform.Identity;
@@ -51,6 +55,8 @@ namespace Rhino.Display
         public void DrawCurve(Curve c, Color col) { }
         public void DrawCurve(Curve c, Color col, int thickness) { }
         public void DrawPoint(Point3d p, Color c) { }
+        public void DrawPoint(Point3d p, PointStyle style, int radius, Color c) { }
+        public void DrawArc(Arc a, Color c, int thickness) { }
         public void Draw2dText(string text, Color c, Point3d worldPoint, bool middleJustified) { }
         public void Draw2dText(string text, Color c, Point3d worldPoint, bool middleJustified, int height) { }
         public void DrawDottedLine(Point3d a, Point3d b, Color c) { }

@@ -21,6 +21,9 @@ namespace Rhino
         public static bool IsValidDouble(double x) => x != UnsetValue && !double.IsNaN(x) && !double.IsInfinity(x);
         public static double Clamp(double v, double lo, double hi) => v < lo ? lo : (v > hi ? hi : v);
         public static int Clamp(int v, int lo, int hi) => v < lo ? lo : (v > hi ? hi : v);
+        /// <summary>How many units of 'to' make one unit of 'from'.</summary>
+        public static double UnitScale(UnitSystem from, UnitSystem to) => MetersPer(from) / MetersPer(to);
+        static double MetersPer(UnitSystem u) => u == UnitSystem.Millimeters ? 0.001 : u == UnitSystem.Centimeters ? 0.01 : u == UnitSystem.Inches ? 0.0254 : u == UnitSystem.Feet ? 0.3048 : 1.0;
     }
 
     public static class RhinoApp

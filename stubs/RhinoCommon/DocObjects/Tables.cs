@@ -73,6 +73,7 @@ namespace Rhino.DocObjects.Tables
         public Guid AddArc(Arc a) => Add(new ArcCurve(a));
         public Guid AddArc(Arc a, ObjectAttributes attr) => Add(new ArcCurve(a), attr);
         public Guid AddPoint(Point3d p) => Add(new Geometry.Point(p));
+        public Guid AddTextDot(TextDot dot, ObjectAttributes attr) => Add(dot, attr);
         public Guid AddPoint(Point3d p, ObjectAttributes attr) => Add(new Geometry.Point(p), attr);
         public Guid AddBrep(Brep b) => Add(b);
         public Guid AddBrep(Brep b, ObjectAttributes attr) => Add(b, attr);

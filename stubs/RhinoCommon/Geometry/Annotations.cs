@@ -149,6 +149,18 @@ namespace Rhino.Geometry
         protected override GeometryBase DuplicateCore() { var l = new Leader { Points3D = (Point3d[])Points3D.Clone() }; CopyTo(l); return l; }
     }
 
+    /// <summary>A text dot: a text at a point, the same size on screen whatever the zoom.</summary>
+    public class TextDot : GeometryBase
+    {
+        public TextDot(string text, Point3d location) { Text = text; Point = location; }
+        public string Text { get; set; }
+        public Point3d Point { get; set; }
+        public override BoundingBox GetBoundingBox(bool accurate) => new BoundingBox(Point, Point);
+        public override bool Transform(Transform x) { Point = x * Point; return true; }
+        protected override GeometryBase DuplicateCore() => new TextDot(Text, Point);
+        public override DocObjects.ObjectType ObjectType => DocObjects.ObjectType.TextDot;
+    }
+
     public class Point : GeometryBase
     {
         public Point(Point3d p) { Location = p; }

@@ -104,6 +104,7 @@ namespace Rhino.Geometry
         public static Vector3d operator *(double s, Vector3d a) => a * s;
         public static Vector3d operator /(Vector3d a, double s) => new Vector3d(a.X / s, a.Y / s, a.Z / s);
         public static double operator *(Vector3d a, Vector3d b) => a.X * b.X + a.Y * b.Y + a.Z * b.Z;
+        public static double Multiply(Vector3d a, Vector3d b) => a * b;
         public static bool operator ==(Vector3d a, Vector3d b) => a.X == b.X && a.Y == b.Y && a.Z == b.Z;
         public static bool operator !=(Vector3d a, Vector3d b) => !(a == b);
         public static explicit operator Point3d(Vector3d v) => new Point3d(v.X, v.Y, v.Z);
@@ -143,6 +144,9 @@ namespace Rhino.Geometry
         public double FromY { get => From.Y; set => From.Y = value; }
         public double ToX { get => To.X; set => To.X = value; }
         public double ToY { get => To.Y; set => To.Y = value; }
+        public double FromZ { get => From.Z; set => From.Z = value; }
+        public double ToZ { get => To.Z; set => To.Z = value; }
+        public static Line Unset => new Line(Point3d.Unset, Point3d.Unset);
         public Point3d PointAt(double t) => From + (To - From) * t;
         public Point3d PointAtLength(double d) => From + UnitTangent * d;
         public double ClosestParameter(Point3d p)
@@ -172,6 +176,8 @@ namespace Rhino.Geometry
         public override int GetHashCode() => From.GetHashCode() ^ To.GetHashCode();
     }
 
+    public enum PlaneFitResult { Success = 0, Inconclusive = 1, Failure = -1 }
+
     public struct Plane
     {
         public Point3d Origin;
@@ -199,6 +205,32 @@ namespace Rhino.Geometry
         public static Plane WorldZX => new Plane(Point3d.Origin, Vector3d.ZAxis, Vector3d.XAxis);
         public static Plane Unset => new Plane { Origin = Point3d.Unset, XAxis = Vector3d.Unset, YAxis = Vector3d.Unset, ZAxis = Vector3d.Unset };
         public Vector3d Normal => ZAxis;
+        public static PlaneFitResult FitPlaneToPoints(IEnumerable<Point3d> points, out Plane plane) => FitPlaneToPoints(points, out plane, out _);
+        /// <summary>Least-squares plane: centroid and the smallest-eigenvalue axis of the covariance (Jacobi); err is the largest distance.</summary>
+        public static PlaneFitResult FitPlaneToPoints(IEnumerable<Point3d> points, out Plane plane, out double maximumDeviation)
+        {
+            var p = points.ToList(); plane = Unset; maximumDeviation = 0;
+            if (p.Count < 3) return PlaneFitResult.Failure;
+            var c = new Point3d(p.Average(q => q.X), p.Average(q => q.Y), p.Average(q => q.Z));
+            var m = new double[3, 3];
+            foreach (var q in p) { var d = new[] { q.X - c.X, q.Y - c.Y, q.Z - c.Z }; for (int i = 0; i < 3; i++) for (int j = 0; j < 3; j++) m[i, j] += d[i] * d[j]; }
+            var v = new double[3, 3] { { 1, 0, 0 }, { 0, 1, 0 }, { 0, 0, 1 } };
+            for (int sweep = 0; sweep < 50; sweep++)
+                for (int i = 0; i < 2; i++) for (int j = i + 1; j < 3; j++)
+                {
+                    if (Math.Abs(m[i, j]) < 1e-18) continue;
+                    double th = 0.5 * Math.Atan2(2 * m[i, j], m[j, j] - m[i, i]), cs = Math.Cos(th), sn = Math.Sin(th);
+                    for (int k = 0; k < 3; k++) { double a = m[k, i], b = m[k, j]; m[k, i] = cs * a - sn * b; m[k, j] = sn * a + cs * b; }
+                    for (int k = 0; k < 3; k++) { double a = m[i, k], b = m[j, k]; m[i, k] = cs * a - sn * b; m[j, k] = sn * a + cs * b; }
+                    for (int k = 0; k < 3; k++) { double a = v[k, i], b = v[k, j]; v[k, i] = cs * a - sn * b; v[k, j] = sn * a + cs * b; }
+                }
+            int s = 0; for (int i = 1; i < 3; i++) if (m[i, i] < m[s, s]) s = i;
+            var n = new Vector3d(v[0, s], v[1, s], v[2, s]);
+            if (!n.Unitize()) return PlaneFitResult.Failure;
+            plane = new Plane(c, n); var pl = plane;
+            maximumDeviation = p.Max(q => Math.Abs(pl.DistanceTo(q)));
+            return PlaneFitResult.Success;
+        }
         public bool IsValid => Origin.IsValid && XAxis.IsValid && Math.Abs(XAxis.Length - 1) < 1e-6;
         public Point3d PointAt(double u, double v) => Origin + XAxis * u + YAxis * v;
         public Point3d PointAt(double u, double v, double w) => Origin + XAxis * u + YAxis * v + ZAxis * w;

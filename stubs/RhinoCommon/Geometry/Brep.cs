@@ -50,5 +50,32 @@ namespace Rhino.Geometry
         public override bool Transform(Transform x) { foreach (var l in FaceLoops) l.Transform(x); return true; }
         protected override GeometryBase DuplicateCore() { var b = new Brep(); foreach (var l in FaceLoops) b.FaceLoops.Add(l.Duplicate()); return b; }
         public Brep DuplicateBrep() => (Brep)Duplicate();
+        /// <summary>One planar face per face loop; each face has its one outer loop.</summary>
+        public IList<BrepFace> Faces => FaceLoops.Select(l => new BrepFace(l)).ToList();
+        public IList<BrepLoop> Loops => FaceLoops.Select(l => new BrepLoop(l)).ToList();
+    }
+
+    public enum BrepLoopType { Unknown = 0, Outer = 1, Inner = 2, Slit = 3, CurveOnSurface = 4, PointOnSurface = 5 }
+
+    public class BrepLoop
+    {
+        readonly Polyline _pl;
+        internal BrepLoop(Polyline pl) { _pl = pl; }
+        public BrepLoopType LoopType => BrepLoopType.Outer;
+        public Curve To3dCurve() => new PolylineCurve(_pl);
+    }
+
+    /// <summary>A planar face: u, v are coordinates in the plane of its loop.</summary>
+    public class BrepFace
+    {
+        readonly Plane _plane;
+        internal BrepFace(Polyline pl)
+        {
+            var n = Vector3d.Zero; // Newell normal: follows the loop's winding
+            for (int i = 0; i + 1 < pl.Count; i++) n += Vector3d.CrossProduct(pl[i] - pl[0], pl[i + 1] - pl[0]);
+            _plane = new Plane(pl[0], n);
+        }
+        public bool ClosestPoint(Point3d p, out double u, out double v) => _plane.ClosestParameter(p, out u, out v);
+        public Vector3d NormalAt(double u, double v) => _plane.ZAxis;
     }
 }

@@ -54,7 +54,7 @@ namespace Rhino.Geometry
         public virtual DocObjects.ObjectType ObjectType => DocObjects.ObjectType.None;
     }
 
-    public abstract class Curve : GeometryBase
+    public abstract partial class Curve : GeometryBase
     {
         public override DocObjects.ObjectType ObjectType => DocObjects.ObjectType.Curve;
         /// <summary>Sampled form of the curve: for polyline-like curves their vertices.</summary>
@@ -79,7 +79,7 @@ namespace Rhino.Geometry
         public Vector3d TangentAtEnd => TangentAt(Domain.T1);
         public virtual double GetLength() => Sample().Length;
         public double GetLength(Interval sub) => Math.Abs(LengthAt(sub.T1) - LengthAt(sub.T0));
-        protected double LengthAt(double t)
+        protected virtual double LengthAt(double t)
         {
             var pl = Sample(); double u = Domain.NormalizedParameterAt(t) * pl.SegmentCount;
             double l = 0; int i = 0;
@@ -393,6 +393,40 @@ namespace Rhino.Geometry
             var s = _segs[i]; return s.PointAt(s.Domain.ParameterAt(u - i));
         }
         public override double GetLength() => _segs.Sum(s => s.GetLength());
+        // Parameter i..i+1 of the polycurve's normalized domain is segment i's domain.
+        double Seg(int i, double local) => Domain.ParameterAt((i + _segs[i].Domain.NormalizedParameterAt(local)) / _segs.Count);
+        public override bool ClosestPoint(Point3d p, out double t)
+        {
+            t = Domain.T0; double best = double.MaxValue;
+            for (int i = 0; i < _segs.Count; i++)
+            {
+                _segs[i].ClosestPoint(p, out double u); double d = _segs[i].PointAt(u).DistanceTo(p);
+                if (d < best) { best = d; t = Seg(i, u); }
+            }
+            return _segs.Count > 0;
+        }
+        public override Vector3d TangentAt(double t)
+        {
+            double u = Domain.NormalizedParameterAt(t) * _segs.Count; int i = Math.Min(_segs.Count - 1, Math.Max(0, (int)Math.Floor(u)));
+            return _segs[i].TangentAt(_segs[i].Domain.ParameterAt(u - i));
+        }
+        protected override double LengthAt(double t)
+        {
+            double u = Domain.NormalizedParameterAt(t) * _segs.Count; int i = Math.Min(_segs.Count - 1, Math.Max(0, (int)Math.Floor(u)));
+            var s = _segs[i];
+            return _segs.Take(i).Sum(x => x.GetLength()) + s.GetLength(new Interval(s.Domain.T0, s.Domain.ParameterAt(u - i)));
+        }
+        public override bool LengthParameter(double length, out double t)
+        {
+            double acc = 0; t = Domain.T0;
+            for (int i = 0; i < _segs.Count; i++)
+            {
+                double l = _segs[i].GetLength();
+                if (acc + l >= length || i == _segs.Count - 1) { _segs[i].LengthParameter(length - acc, out double u); t = Seg(i, u); return true; }
+                acc += l;
+            }
+            return false;
+        }
         public override bool TryGetPolyline(out Polyline polyline)
         {
             polyline = null;

@@ -174,6 +174,9 @@ namespace Rhino.Input.Custom
             var o = NewOption(englishOptionName); o.ListValues = listValues.Select(OptName).ToArray(); o.ListIndex = listCurrentIndex; return o.Index;
         }
 
+        public int AddOptionList(UI.LocalizeStringPair optionName, IEnumerable<UI.LocalizeStringPair> listValues, int listCurrentIndex) =>
+            AddOptionList(optionName.English, listValues.Select(v => v.English), listCurrentIndex);
+
         string OptionsText()
         {
             if (_options.Count == 0) return "";
@@ -336,6 +339,10 @@ namespace Rhino.Input.Custom
         public void DrawLineFromPoint(Point3d p, bool showDistance) { _base = p; }
         public void Constrain(Plane plane, bool allowElevator) { }
         public void Constrain(Line line) { }
+        Curve _onCurve;
+        /// <summary>Typed points are moved onto the curve, as a picked point snaps to it.</summary>
+        public bool Constrain(Curve curve, bool allowPickingPointOffObject) { _onCurve = curve; return curve != null; }
+        public Display.RhinoView View() => RhinoDoc.ActiveDoc?.Views.ActiveView;
         public void EnableDrawLineFromPoint(bool enable) { }
         public void PermitObjectSnap(bool permit) { }
         public GetResult Get() => Get(false);
@@ -347,6 +354,7 @@ namespace Rhino.Input.Custom
                 if (c != null) return c.Value;
                 if (ParsePoint(w, out var p))
                 {
+                    if (_onCurve != null && _onCurve.ClosestPoint(p, out double ct)) p = _onCurve.PointAt(ct);
                     PointValue = p;
                     DynamicDraw?.Invoke(this, new GetPointDrawEventArgs(p));
                     return LastResult = GetResult.Point;

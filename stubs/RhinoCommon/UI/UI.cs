@@ -16,6 +16,14 @@ namespace Rhino.UI
     public enum ShowMessageResult { None = 0, OK = 1, Cancel = 2, Abort = 3, Retry = 4, Ignore = 5, Yes = 6, No = 7 }
     public enum ShowPanelReason { Show = 0, ShowOnDeactivate = 1, Hide = 2, HideOnDeactivate = 3 }
 
+    /// <summary>An English option text with its local text; the command line shows the English one.</summary>
+    public class LocalizeStringPair
+    {
+        public LocalizeStringPair(string english, string local) { English = english; Local = local; }
+        public string English { get; }
+        public string Local { get; }
+    }
+
     public static class Dialogs
     {
         /// <summary>Prints the message; a question reads its answer (the button's name) from the command line, Enter for the first.</summary>
