@@ -10,6 +10,8 @@ using Rhino.Input.Custom;
 
 namespace Acute.Cmd.RoundCap
 {
+    internal static class Entry { public static void Run() { RoundCapCommand.Run(); } }
+
     /// <summary>圆头收口结果: 半圆 + 两条留下来的新线(从两条原线砍去共线延伸段)。</summary>
     public class RoundCapResult
     {
