@@ -162,10 +162,11 @@ namespace Acute.Cmd.ConnectClosestPoints
             // Every curve adds both its ends, so the list length is always even and each pass
             // below removes two points.
             var endpoints = new List<Point3d>();
+            var owners = new List<int>();
             foreach (var c in curves)
             {
-                endpoints.Add(c.PointAtStart);
-                endpoints.Add(c.PointAtEnd);
+                endpoints.Add(c.PointAtStart); owners.Add(owners.Count / 2);
+                endpoints.Add(c.PointAtEnd); owners.Add(owners.Count / 2);
             }
 
             if (endpoints.Count < 2)
@@ -175,19 +176,21 @@ namespace Acute.Cmd.ConnectClosestPoints
             try
             {
                 // Each pass takes the first remaining point and links it to its nearest remaining
-                // point, with ties going to the earliest; a curve's own two ends may pair. E.g.
-                // ends (0,0),(5,0) and (6,0),(20,0): (0,0) takes (5,0), drawing over its own
-                // curve, then (6,0) takes (20,0).
+                // end of another curve, with ties going to the earliest; a curve's own two ends
+                // pair only where they coincide (a closed curve), which draws nothing. E.g. ends
+                // (0,0),(5,0) and (6,0),(20,0): (0,0) takes (6,0), then (5,0) takes (20,0); a
+                // lone line gets nothing.
                 while (endpoints.Count > 1)
                 {
-                    var a = endpoints[0];
-                    endpoints.RemoveAt(0);
+                    var a = endpoints[0]; int owner = owners[0];
+                    endpoints.RemoveAt(0); owners.RemoveAt(0);
 
                     int closestIndex = -1;
                     double closestDist = double.MaxValue;
                     for (int j = 0; j < endpoints.Count; j++)
                     {
                         double d = a.DistanceTo(endpoints[j]);
+                        if (owners[j] == owner && d > RhinoMath.ZeroTolerance) continue;
                         if (d < closestDist)
                         {
                             closestDist = d;
@@ -199,7 +202,7 @@ namespace Acute.Cmd.ConnectClosestPoints
                         continue;
 
                     var b = endpoints[closestIndex];
-                    endpoints.RemoveAt(closestIndex);
+                    endpoints.RemoveAt(closestIndex); owners.RemoveAt(closestIndex);
 
                     // Coincident ends are still consumed as a pair but get no zero-length line.
                     if (a.DistanceTo(b) > RhinoMath.ZeroTolerance)

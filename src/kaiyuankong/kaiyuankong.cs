@@ -151,6 +151,7 @@ namespace Acute.Cmd.kaiyuankong
                 // 矩形复制一份；原矩形 → 群「长孔」
                 Guid newRectId = doc.Objects.Transform(rectId, Transform.Identity, false);
                 int slotGroup = doc.Groups.Add("Group_长孔");
+                if (slotGroup < 0) slotGroup = doc.Groups.Add(); // 同名群已有(再次运行): 用新的无名群
                 // The slot group takes the slots, the originally picked curve and the d outline;
                 // the outline is added only if its Add succeeded.
                 var slotGroupObjects = new List<Guid>(slotIds);
@@ -161,6 +162,7 @@ namespace Acute.Cmd.kaiyuankong
 
                 // 圆 + 矩形副本 → 群「圆孔」
                 int circleGroup = doc.Groups.Add("Group_圆孔");
+                if (circleGroup < 0) circleGroup = doc.Groups.Add();
                 // The circle group takes the circles and the duplicated rectangle.
                 var circleGroupObjects = new List<Guid>(circleIds);
                 if (newRectId != Guid.Empty) circleGroupObjects.Add(newRectId);

@@ -115,8 +115,8 @@ namespace Acute.Cmd.xiugaikuangao {
           ratioY = (minY + addedValue) / minY;
         }
 
-        // 提取曲线的本地边界框中心点作为变换锚点
-        Point3d centerPt = bbox.Center;
+        // 提取曲线的本地边界框中心点(工作平面坐标), 换回世界坐标作为变换锚点
+        Point3d centerPt = currentPlane.PointAt(bbox.Center.X, bbox.Center.Y, bbox.Center.Z);
         Plane scalePlane = currentPlane;
         scalePlane.Origin = centerPt;
 
