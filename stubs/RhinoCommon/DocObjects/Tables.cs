@@ -29,7 +29,7 @@ namespace Rhino.DocObjects.Tables
         uint _serial;
         internal ObjectTable(RhinoDoc doc) { _doc = doc; }
         internal IEnumerable<RhinoObject> Live => _objs.Where(o => !o.IsDeleted);
-        internal void Clear() => _objs.Clear();
+        internal void Clear() { _objs.Clear(); _serial = 0; } // a new document numbers its objects from 1 again
         public int Count => Live.Count();
 
         static RhinoObject Wrap(GeometryBase g)

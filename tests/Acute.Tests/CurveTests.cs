@@ -1,0 +1,131 @@
+using System;
+using System.Linq;
+using Rhino;
+using Rhino.Geometry;
+using Xunit;
+using Xunit.Abstractions;
+
+namespace Acute.Tests
+{
+    public class CurveTests
+    {
+        readonly ITestOutputHelper _out;
+        public CurveTests(ITestOutputHelper o) { _out = o; }
+
+        static Curve[] Curves(RhinoDoc d) => d.Objects.Select(o => o.Geometry).OfType<Curve>().ToArray();
+
+        [Fact]
+        public void BreakAtIntersections_TwoCrossingLinesGiveFour()
+        {
+            var doc = Host.NewDoc();
+            Host.Type("_Line 0,0 10,10"); Host.Type("_Line 0,10 10,0");
+            Host.Behind("BreakAtIntersections", Acute.Cmd.BreakAtIntersections.Entry.Run);
+            var o = Host.Type("BreakAtIntersections", "1,2", ""); _out.WriteLine(o);
+            var c = Curves(doc);
+            Assert.Equal(4, c.Length);
+            Assert.All(c, x => Assert.Equal(Math.Sqrt(50), x.GetLength(), 6));
+        }
+
+        static string Run(string name, Action entry, params string[] answers)
+        {
+            Host.Behind(name, entry);
+            return Host.Type(name, answers);
+        }
+        static Curve[] OnLayer(RhinoDoc d, string layer)
+        {
+            int i = d.Layers.FindByFullPath(layer, -1);
+            return d.Objects.Where(o => o.Attributes.LayerIndex == i).Select(o => o.Geometry).OfType<Curve>().ToArray();
+        }
+
+        [Fact]
+        public void BreakCurveAtPickedPoint_SplitsALineInTwo()
+        {
+            var doc = Host.NewDoc();
+            Host.Type("_Line 0,0 10,0");
+            var o = Run("BreakCurveAtPickedPoint", Acute.Cmd.BreakCurveAtPickedPoint.Entry.Run, "1", "4,0.3"); _out.WriteLine(o);
+            Assert.Equal(new[] { 4.0, 6.0 }, Curves(doc).Select(c => Math.Round(c.GetLength(), 6)).OrderBy(x => x));
+        }
+
+        [Fact]
+        public void ExtendToLine_LineReachesTheBoundary()
+        {
+            var doc = Host.NewDoc();
+            Host.Type("_Line 20,-10 20,10"); Host.Type("_Line 0,0 10,0");
+            var o = Run("ExtendToLine", Acute.Cmd.ExtendToLine.Entry.Run, "1", "2", "", ""); _out.WriteLine(o);
+            Assert.Contains(Curves(doc), c => c.PointAtStart.DistanceTo(new Point3d(0, 0, 0)) < 1e-9 && c.PointAtEnd.DistanceTo(new Point3d(20, 0, 0)) < 1e-6);
+        }
+
+        [Fact]
+        public void FilletThroughPoint_ArcThroughPointAndBothLinesTrimmed()
+        {
+            var doc = Host.NewDoc();
+            Host.Type("_Line 0,0 100,0"); Host.Type("_Line 0,0 0,100");
+            var o = Run("FilletThroughPoint", Acute.Cmd.FilletThroughPoint.Entry.Run, "1", "2", "5,5", "", ""); _out.WriteLine(o);
+            var arc = Curves(doc).OfType<ArcCurve>().Single();
+            double r = 5 / (1 - Math.Sqrt(0.5));
+            Assert.Equal(r, arc.Radius, 6);
+            Assert.Equal(new[] { 100 - r, 100 - r }, Curves(doc).Where(c => c.IsLinear()).Select(c => Math.Round(c.GetLength(), 6)).OrderBy(x => x).ToArray().Select(x => Math.Round(x, 6)));
+        }
+
+        [Fact]
+        public void Pianyi_OffsetsAClosedRectangleBy5()
+        {
+            var doc = Host.NewDoc();
+            Host.Type("_Rectangle 0,0 100,50");
+            var o = Run("pianyi", Acute.Cmd.pianyi.Entry.Run, "1", "", "5"); _out.WriteLine(o);
+            var box = Curves(doc).Where(c => c.IsClosed).Select(c => c.GetBoundingBox(true)).OrderByDescending(b => b.Diagonal.Length).First();
+            Assert.Equal(2, Curves(doc).Length);
+            Assert.Equal(new Point3d(-5, -5, 0), box.Min); Assert.Equal(new Point3d(105, 55, 0), box.Max);
+        }
+
+        [Fact]
+        public void TrimOutline_ThreeOverlappingRectanglesGiveOneOutline()
+        {
+            var doc = Host.NewDoc();
+            Host.Type("_Rectangle 0,0 100,50"); Host.Type("_Rectangle 50,20 150,80"); Host.Type("_Rectangle 120,-30 200,40");
+            var o = Run("TrimOutline", Acute.Cmd.TrimOutline.Entry.Run, "1,2,3", "", "自动外轮廓", "", ""); _out.WriteLine(o);
+            var c = Curves(doc);
+            Assert.Single(c);
+            Assert.Equal(100 * 50 + 100 * 60 + 80 * 70 - 50 * 30 - 30 * 20, AreaMassProperties.Compute(c[0]).Area, 6);
+        }
+
+        [Fact]
+        public void CurveOpenCheck_MarksTheGapOfAnOpenPolyline()
+        {
+            var doc = Host.NewDoc();
+            Host.Type("_Polyline 0,0 100,0 100,50 0,50 0,2 ");
+            var o = Run("CurveOpenCheck", Acute.Cmd.CurveOpenCheck.Entry.Run, "1", ""); _out.WriteLine(o);
+            Assert.NotEmpty(OnLayer(doc, "开口检查"));
+        }
+
+        [Fact]
+        public void ConnectClosestPoints_PairsEndsOfDifferentCurves()
+        {
+            var doc = Host.NewDoc();
+            Host.Type("_Line 0,0 5,0"); Host.Type("_Line 6,0 20,0");
+            var o = Run("ConnectClosestPoints", Acute.Cmd.ConnectClosestPoints.Entry.Run, "1,2", "", ""); _out.WriteLine(o);
+            var added = Curves(doc).Skip(2).Select(c => (c.PointAtStart, c.PointAtEnd)).ToArray();
+            Assert.Equal(new[] { (new Point3d(0, 0, 0), new Point3d(6, 0, 0)), (new Point3d(5, 0, 0), new Point3d(20, 0, 0)) }, added);
+        }
+
+        [Fact]
+        public void ConnectClosestPoints_LoneLineGetsNoDuplicate()
+        {
+            var doc = Host.NewDoc();
+            Host.Type("_Line 0,0 5,0");
+            var o = Run("ConnectClosestPoints", Acute.Cmd.ConnectClosestPoints.Entry.Run, "1", "", ""); _out.WriteLine(o);
+            Assert.Single(Curves(doc));
+        }
+
+        [Fact]
+        public void ConnectEnhanced_TwoLinesExtendedToMeet()
+        {
+            var doc = Host.NewDoc();
+            Host.Type("_Line 0,0 10,0"); Host.Type("_Line 20,5 20,30");
+            var o = Run("ConnectEnhanced", Acute.Cmd.ConnectEnhanced.Entry.Run, "1,2"); _out.WriteLine(o);
+            var c = Curves(doc);
+            Assert.Equal(2, c.Length);
+            Assert.Equal(new[] { 20.0, 30.0 }, c.Select(x => Math.Round(x.GetLength(), 6)).OrderBy(x => x));
+        }
+    }
+}
