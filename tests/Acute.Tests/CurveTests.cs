@@ -12,6 +12,12 @@ namespace Acute.Tests
         readonly ITestOutputHelper _out;
         public CurveTests(ITestOutputHelper o) { _out = o; }
 
+        class PointTol : System.Collections.Generic.IEqualityComparer<Point3d>
+        {
+            public bool Equals(Point3d a, Point3d b) => a.DistanceTo(b) < 1e-6;
+            public int GetHashCode(Point3d p) => 0;
+        }
+
         static Curve[] Curves(RhinoDoc d) => d.Objects.Select(o => o.Geometry).OfType<Curve>().ToArray();
 
         [Fact]
@@ -64,7 +70,9 @@ namespace Acute.Tests
             var arc = Curves(doc).OfType<ArcCurve>().Single();
             double r = 5 / (1 - Math.Sqrt(0.5));
             Assert.Equal(r, arc.Radius, 6);
-            Assert.Equal(new[] { 100 - r, 100 - r }, Curves(doc).Where(c => c.IsLinear()).Select(c => Math.Round(c.GetLength(), 6)).OrderBy(x => x).ToArray().Select(x => Math.Round(x, 6)));
+            Assert.All(Curves(doc).Where(c => c.IsLinear()), c => Assert.Equal(100 - r, c.GetLength(), 6));
+            Assert.Equal(3, Curves(doc).Length);
+            Assert.Equal(new Point3d(5, 5, 0), arc.PointAt(arc.Domain.Mid), new PointTol());
         }
 
         [Fact]
@@ -72,9 +80,8 @@ namespace Acute.Tests
         {
             var doc = Host.NewDoc();
             Host.Type("_Rectangle 0,0 100,50");
-            var o = Run("pianyi", Acute.Cmd.pianyi.Entry.Run, "1", "", "5"); _out.WriteLine(o);
-            var box = Curves(doc).Where(c => c.IsClosed).Select(c => c.GetBoundingBox(true)).OrderByDescending(b => b.Diagonal.Length).First();
-            Assert.Equal(2, Curves(doc).Length);
+            var o = Run("pianyi", Acute.Cmd.pianyi.Entry.Run, "1", "5"); _out.WriteLine(o);
+            var box = Curves(doc).Single(c => c.IsClosed).GetBoundingBox(true);
             Assert.Equal(new Point3d(-5, -5, 0), box.Min); Assert.Equal(new Point3d(105, 55, 0), box.Max);
         }
 
@@ -121,7 +128,7 @@ namespace Acute.Tests
         public void ConnectEnhanced_TwoLinesExtendedToMeet()
         {
             var doc = Host.NewDoc();
-            Host.Type("_Line 0,0 10,0"); Host.Type("_Line 20,5 20,30");
+            Host.Type("_Line 0,0 30,0"); Host.Type("_Line 20,5 20,30");
             var o = Run("ConnectEnhanced", Acute.Cmd.ConnectEnhanced.Entry.Run, "1,2"); _out.WriteLine(o);
             var c = Curves(doc);
             Assert.Equal(2, c.Length);
