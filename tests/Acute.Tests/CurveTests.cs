@@ -134,5 +134,110 @@ namespace Acute.Tests
             Assert.Equal(2, c.Length);
             Assert.Equal(new[] { 20.0, 30.0 }, c.Select(x => Math.Round(x.GetLength(), 6)).OrderBy(x => x));
         }
+
+        [Fact]
+        public void RoundCap_HalfRoundOnTwoParallelLines()
+        {
+            var doc = Host.NewDoc();
+            Host.Type("_Line 0,0 100,0"); Host.Type("_Line 0,20 100,20");
+            var o = Run("RoundCap", Acute.Cmd.RoundCap.Entry.Run, "1", "2", "", ""); _out.WriteLine(o);
+            var arc = Curves(doc).OfType<ArcCurve>().Single();
+            Assert.Equal(10, arc.Radius, 6);
+        }
+
+        [Fact]
+        public void RedrawArcCorner_PointRunCornerBecomesATangentArc()
+        {
+            var doc = Host.NewDoc();
+            var pts = new System.Collections.Generic.List<string> { "0,0" };
+            for (int i = 0; i <= 8; i++) { double a = -Math.PI / 2 + i * Math.PI / 16; pts.Add(FormattableString.Invariant($"{50 + 10 * Math.Cos(a)},{10 + 10 * Math.Sin(a)}")); }
+            pts.Add("60,60");
+            Host.Type("_Polyline " + string.Join(" ", pts) + " ");
+            var o = Run("RedrawArcCorner", Acute.Cmd.RedrawArcCorner.Entry.Run, "1", "", "", ""); _out.WriteLine(o);
+            Assert.Contains(Curves(doc).SelectMany(c => c is PolyCurve p ? p.Explode() : new[] { c }), c => c is ArcCurve a && Math.Abs(a.Radius - 10) < 0.05);
+        }
+
+        [Fact]
+        public void MakeDashedCurves_LineCutIntoDashes()
+        {
+            var doc = Host.NewDoc();
+            Host.Type("_Line 0,0 100,0");
+            var o = Run("MakeDashedCurves", Acute.Cmd.MakeDashedCurves.Entry.Run, "SolidLength=8", "GapLength=2", "1", "", ""); _out.WriteLine(o);
+            var c = Curves(doc);
+            Assert.Equal(10, c.Length);
+            Assert.All(c, x => Assert.Equal(8, x.GetLength(), 6));
+        }
+
+        [Fact]
+        public void MidCurveBetweenTwoCurves_MidlineOfTwoLines()
+        {
+            var doc = Host.NewDoc();
+            Host.Type("_Line 0,0 100,0"); Host.Type("_Line 0,20 100,20");
+            var o = Run("MidCurveBetweenTwoCurves", Acute.Cmd.MidCurveBetweenTwoCurves.Entry.Run, "1,2", "", ""); _out.WriteLine(o);
+            var m = Curves(doc).Skip(2).Single();
+            Assert.Equal(new Point3d(0, 10, 0), m.PointAtStart, new PointTol()); Assert.Equal(new Point3d(100, 10, 0), m.PointAtEnd, new PointTol());
+        }
+
+        [Fact]
+        public void FindOpenCurveIn91_AddsTheOpenJoinedCurveOnly()
+        {
+            var doc = Host.NewDoc();
+            Host.Type("_Line 0,0 10,0"); Host.Type("_Line 10,0 10,10"); Host.Type("_Rectangle 50,0 60,10");
+            var o = Run("FindOpenCurveIn91", Acute.Cmd.FindOpenCurveIn91.Entry.Run, "all", "", ""); _out.WriteLine(o);
+            var added = Curves(doc).Skip(3).Single();
+            Assert.False(added.IsClosed); Assert.Equal(20, added.GetLength(), 6);
+        }
+
+        [Fact]
+        public void BatchOffset_OffsetsTheLoopsOfABox()
+        {
+            var doc = Host.NewDoc();
+            Host.Type("_Box 0,0 100,50 10");
+            var o = Run("BatchOffset", Acute.Cmd.BatchOffset.Entry.Run, "5", "1", "", ""); _out.WriteLine(o);
+            var c = Curves(doc);
+            Assert.NotEmpty(c);
+            Assert.Contains(c, x => x.GetBoundingBox(true).Min.DistanceTo(new Point3d(-5, -5, 0)) < 1e-6);
+        }
+
+        [Fact]
+        public void Kaiyuankong_HolesAndSlotsGroupedOnEachRun()
+        {
+            var doc = Host.NewDoc();
+            Host.Type("_Rectangle 0,0 200,100"); Host.Type("_Rectangle 300,0 500,100");
+            var o = Run("kaiyuankong", Acute.Cmd.kaiyuankong.Entry.Run, "1", "10", "100,50", "5", "", "", ""); _out.WriteLine(o);
+            o = Run("kaiyuankong", Acute.Cmd.kaiyuankong.Entry.Run, "2", "10", "400,50", "5", "", "", ""); _out.WriteLine(o);
+            Assert.Equal(4, doc.Objects.SelectMany(x => x.Attributes.GetGroupList() ?? new int[0]).Distinct().Count());
+        }
+
+        [Fact]
+        public void Xiugaikuangao_WidthGrowsAboutTheCentre()
+        {
+            var doc = Host.NewDoc();
+            Host.Type("_Rectangle 200,100 300,150");
+            var o = Run("xiugaikuangao", Acute.Cmd.xiugaikuangao.Entry.Run, "1", "", "10", ""); _out.WriteLine(o);
+            var b = Curves(doc).Single().GetBoundingBox(true);
+            Assert.Equal(new Point3d(195, 100, 0), b.Min, new PointTol()); Assert.Equal(new Point3d(305, 150, 0), b.Max, new PointTol());
+        }
+
+        [Fact]
+        public void Bianzhi_MergesSegmentsIntoOneLine()
+        {
+            var doc = Host.NewDoc();
+            Host.Type("_Line 0,0 5,0"); Host.Type("_Line 5,0 12,0.001");
+            var o = Run("bianzhi", Acute.Cmd.bianzhi.Entry.Run, "1,2", ""); _out.WriteLine(o);
+            var c = Curves(doc).Single();
+            Assert.Equal(new Point3d(0, 0, 0), c.PointAtStart, new PointTol()); Assert.Equal(12, c.GetLength(), 3);
+        }
+
+        [Fact]
+        public void Qunzi_GroupsCurvesByDistance()
+        {
+            var doc = Host.NewDoc();
+            Host.Type("_Rectangle 0,0 10,10"); Host.Type("_Rectangle 12,0 22,10"); Host.Type("_Rectangle 100,0 110,10");
+            var o = Run("qunzi", Acute.Cmd.qunzi.Entry.Run, "all", "", "5", ""); _out.WriteLine(o);
+            var g = doc.Objects.Select(x => x.Attributes.GetGroupList() ?? new int[0]).ToArray();
+            Assert.Single(g[0]); Assert.Equal(g[0], g[1]);
+            Assert.DoesNotContain(g[0][0], g[2]);
+        }
     }
 }
