@@ -205,6 +205,7 @@ namespace Acute.Tests
             var doc = Host.NewDoc();
             Host.Type("_Rectangle 0,0 200,100"); Host.Type("_Rectangle 300,0 500,100");
             var o = Run("kaiyuankong", Acute.Cmd.kaiyuankong.Entry.Run, "1", "10", "100,50", "5", "", "", ""); _out.WriteLine(o);
+            Host.Type("_SelNone");
             o = Run("kaiyuankong", Acute.Cmd.kaiyuankong.Entry.Run, "2", "10", "400,50", "5", "", "", ""); _out.WriteLine(o);
             Assert.Equal(4, doc.Objects.SelectMany(x => x.Attributes.GetGroupList() ?? new int[0]).Distinct().Count());
         }
@@ -234,7 +235,7 @@ namespace Acute.Tests
         {
             var doc = Host.NewDoc();
             Host.Type("_Rectangle 0,0 10,10"); Host.Type("_Rectangle 12,0 22,10"); Host.Type("_Rectangle 100,0 110,10");
-            var o = Run("qunzi", Acute.Cmd.qunzi.Entry.Run, "all", "", "5", ""); _out.WriteLine(o);
+            var o = Run("qunzi", Acute.Cmd.qunzi.Entry.Run, "all", "5", ""); _out.WriteLine(o);
             var g = doc.Objects.Select(x => x.Attributes.GetGroupList() ?? new int[0]).ToArray();
             Assert.Single(g[0]); Assert.Equal(g[0], g[1]);
             Assert.DoesNotContain(g[0][0], g[2]);
