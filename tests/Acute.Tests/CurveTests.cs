@@ -110,7 +110,7 @@ namespace Acute.Tests
         {
             var doc = Host.NewDoc();
             Host.Type("_Line 0,0 5,0"); Host.Type("_Line 6,0 20,0");
-            var o = Run("ConnectClosestPoints", Acute.Cmd.ConnectClosestPoints.Entry.Run, "1,2", "", ""); _out.WriteLine(o);
+            var o = Run("ConnectClosestPoints", Acute.Cmd.ConnectClosestPoints.Entry.Run, "Mode=Pairwise", "1,2", "", ""); _out.WriteLine(o);
             var added = Curves(doc).Skip(2).Select(c => (c.PointAtStart, c.PointAtEnd)).ToArray();
             Assert.Equal(new[] { (new Point3d(0, 0, 0), new Point3d(6, 0, 0)), (new Point3d(5, 0, 0), new Point3d(20, 0, 0)) }, added);
         }
@@ -120,7 +120,7 @@ namespace Acute.Tests
         {
             var doc = Host.NewDoc();
             Host.Type("_Line 0,0 5,0");
-            var o = Run("ConnectClosestPoints", Acute.Cmd.ConnectClosestPoints.Entry.Run, "1", "", ""); _out.WriteLine(o);
+            var o = Run("ConnectClosestPoints", Acute.Cmd.ConnectClosestPoints.Entry.Run, "Mode=Pairwise", "1", "", ""); _out.WriteLine(o);
             Assert.Single(Curves(doc));
         }
 
@@ -239,6 +239,63 @@ namespace Acute.Tests
             var g = doc.Objects.Select(x => x.Attributes.GetGroupList() ?? new int[0]).ToArray();
             Assert.Single(g[0]); Assert.Equal(g[0], g[1]);
             Assert.DoesNotContain(g[0][0], g[2]);
+        }
+
+        static string[] OpenCheckKinds(RhinoDoc d)
+        {
+            int i = d.Layers.FindByFullPath("开口检查", -1);
+            return d.Objects.Where(o => o.Attributes.LayerIndex == i).Select(o => o.Geometry).OfType<TextDot>().Select(t => t.Text.Split(' ')[1]).ToArray();
+        }
+
+        [Theory]
+        [InlineData("_Polyline 0,0 100,0 100,50 0,50 0,2 ", null, "缺口")]
+        [InlineData("_Polyline 0,0 100,0 100,50 0,50 0,0 ", "_Line 50,0 50,30", "T接")]
+        [InlineData("_Polyline 0,0 100,0 100,50 0,50 0,0 ", "_Line 20,0 60,0", "重叠")]
+        public void CurveOpenCheck_NamesGapTJointAndOverlap(string first, string second, string kind)
+        {
+            var doc = Host.NewDoc();
+            Host.Type(first); if (second != null) Host.Type(second);
+            var o = Run("CurveOpenCheck", Acute.Cmd.CurveOpenCheck.Entry.Run, "all", ""); _out.WriteLine(o);
+            Assert.Contains(kind, OpenCheckKinds(doc));
+        }
+
+        [Fact]
+        public void CurveOpenCheck_ClosedRectangleHasNoMarks()
+        {
+            var doc = Host.NewDoc();
+            Host.Type("_Rectangle 0,0 100,50");
+            var o = Run("CurveOpenCheck", Acute.Cmd.CurveOpenCheck.Entry.Run, "all", ""); _out.WriteLine(o);
+            Assert.Empty(OpenCheckKinds(doc));
+        }
+
+        [Fact]
+        public void TrimOutline_LoneClosedCurveIsKeptAsItIs()
+        {
+            var doc = Host.NewDoc();
+            Host.Type("_Rectangle 0,0 100,50"); Host.Type("_Rectangle 50,20 150,80"); Host.Type("_Rectangle 300,0 310,10");
+            var o = Run("TrimOutline", Acute.Cmd.TrimOutline.Entry.Run, "all", "", "自动外轮廓", "", ""); _out.WriteLine(o);
+            var areas = Curves(doc).Select(c => Math.Round(AreaMassProperties.Compute(c).Area, 6)).OrderBy(a => a).ToArray();
+            Assert.Equal(new[] { 100.0, 100 * 50 + 100 * 60 - 50 * 30 }, areas);
+        }
+
+        [Fact]
+        public void TrimOutline_PickedPointKeepsOnlyItsRegion()
+        {
+            var doc = Host.NewDoc();
+            Host.Type("_Rectangle 0,0 100,50"); Host.Type("_Rectangle 50,20 150,80");
+            var o = Run("TrimOutline", Acute.Cmd.TrimOutline.Entry.Run, "all", "75,35", "", ""); _out.WriteLine(o);
+            var c = Curves(doc).Where(x => x.IsClosed).Select(x => x.GetBoundingBox(true)).ToArray();
+            Assert.Contains(c, b => b.Min.DistanceTo(new Point3d(50, 20, 0)) < 1e-6 && b.Max.DistanceTo(new Point3d(100, 50, 0)) < 1e-6);
+        }
+
+        [Fact]
+        public void ConnectClosestPoints_SealClosesAChainWithOneLine()
+        {
+            var doc = Host.NewDoc();
+            Host.Type("_Line 0,0 10,0"); Host.Type("_Line 10,0 10,10");
+            var o = Run("ConnectClosestPoints", Acute.Cmd.ConnectClosestPoints.Entry.Run, "Mode=Seal", "1,2", "", ""); _out.WriteLine(o);
+            var added = Curves(doc).Skip(2).Single();
+            Assert.Equal(Math.Sqrt(200), added.GetLength(), 6);
         }
     }
 }
