@@ -59,6 +59,11 @@ namespace Rhino.Geometry
         {
             if (t0 < t1) return SubCurve(this, Math.Max(t0, Domain.T0), Math.Min(t1, Domain.T1));
             if (!IsClosed || t0 == t1) return null;
+            if (this is ArcCurve ac) // a circle's piece across its seam is still one arc
+            {
+                var ad = ac.Arc.AngleDomain; double a0 = ad.ParameterAt(Domain.NormalizedParameterAt(t0)), a1 = ad.ParameterAt(Domain.NormalizedParameterAt(t1)) + 2 * Math.PI;
+                return new ArcCurve(new Arc(new Circle(ac.Arc.Plane, ac.Radius), new Interval(a0, a1)));
+            }
             var a = SubCurve(this, t0, Domain.T1); var b = SubCurve(this, Domain.T0, t1);
             if (a == null || b == null) return a ?? b;
             var pc = new PolyCurve(); pc.Append(a); pc.Append(b); return pc;
