@@ -29,7 +29,7 @@ namespace Rhino.DocObjects.Tables
         uint _serial;
         internal ObjectTable(RhinoDoc doc) { _doc = doc; }
         internal IEnumerable<RhinoObject> Live => _objs.Where(o => !o.IsDeleted);
-        internal void Clear() => _objs.Clear();
+        internal void Clear() { _objs.Clear(); _serial = 0; } // a new document numbers its objects from 1 again
         public int Count => Live.Count();
 
         static RhinoObject Wrap(GeometryBase g)
@@ -73,6 +73,7 @@ namespace Rhino.DocObjects.Tables
         public Guid AddArc(Arc a) => Add(new ArcCurve(a));
         public Guid AddArc(Arc a, ObjectAttributes attr) => Add(new ArcCurve(a), attr);
         public Guid AddPoint(Point3d p) => Add(new Geometry.Point(p));
+        public Guid AddTextDot(TextDot dot, ObjectAttributes attr) => Add(dot, attr);
         public Guid AddPoint(Point3d p, ObjectAttributes attr) => Add(new Geometry.Point(p), attr);
         public Guid AddBrep(Brep b) => Add(b);
         public Guid AddBrep(Brep b, ObjectAttributes attr) => Add(b, attr);
