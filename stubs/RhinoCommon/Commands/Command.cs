@@ -23,12 +23,10 @@ namespace Rhino.Commands
     public abstract class Command
     {
         static int s_depth;
-        protected Command() { Instance = this; }
         public abstract string EnglishName { get; }
         public virtual string LocalName => EnglishName;
         public Guid Id => GetType().GUID;
         public PlugIns.PlugIn PlugIn { get; internal set; }
-        internal Command Instance { get; }
         protected abstract Result RunCommand(RhinoDoc doc, RunMode mode);
         /// <summary>True while any command runs.</summary>
         public static bool InCommand() => s_depth > 0;

@@ -28,7 +28,7 @@ namespace Rhino.DocObjects
 
     public class ObjectAttributes
     {
-        readonly Dictionary<string, string> _user = new Dictionary<string, string>();
+        Dictionary<string, string> _user = new Dictionary<string, string>();
         List<int> _groups = new List<int>();
         public int LayerIndex { get; set; }
         public string Name { get; set; }
@@ -48,7 +48,7 @@ namespace Rhino.DocObjects
         {
             var a = (ObjectAttributes)MemberwiseClone();
             a._groups = new List<int>(_groups);
-            typeof(ObjectAttributes).GetField("_user", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(a, new Dictionary<string, string>(_user));
+            a._user = new Dictionary<string, string>(_user);
             return a;
         }
         public int[] GetGroupList() => _groups.Count == 0 ? null : _groups.ToArray();

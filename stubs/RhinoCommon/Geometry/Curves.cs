@@ -16,7 +16,6 @@ namespace Rhino.Geometry
     public enum RegionContainment { Disjoint = 0, MutualIntersection = 1, AInsideB = 2, BInsideA = 3 }
     public enum CurveEnd { None = 0, Start = 1, End = 2, Both = 3 }
     public enum CurveExtensionStyle { Line = 0, Arc = 1, Smooth = 2 }
-    public enum ObjectTypeGeometry { }
 
     public abstract class CommonObject : IDisposable
     {
