@@ -259,7 +259,7 @@ namespace Rhino.Geometry
             var segs = new List<(Point3d A, Point3d B)>();
             foreach (var c in curves.Where(c => c != null))
             {
-                var pl = c.Sample().Select(p => { plane.ClosestParameter(p, out double u, out double v); return new Point3d(u, v, 0); }).ToList();
+                var pl = c.SampleIn(plane);
                 for (int i = 0; i + 1 < pl.Count; i++) if (pl[i].DistanceTo(pl[i + 1]) > tol) segs.Add((pl[i], pl[i + 1]));
             }
             // Cut points on each segment: ends, crossings, touching ends of others.
@@ -397,12 +397,12 @@ namespace Rhino.Geometry
             var c = closedPlanarCurve;
             if (c == null || !c.IsClosed || !c.TryGetPlane(out Plane pl, 1e-6)) return null;
             if (c.TryGetCircle(out Circle ci, 1e-9)) return new AreaMassProperties { Area = Math.PI * ci.Radius * ci.Radius, Centroid = ci.Center };
-            var pts = c.Sample().Select(p => { pl.ClosestParameter(p, out double u, out double v); return (u, v); }).ToList();
+            var pts = c.SampleIn(pl);
             double a = 0, cx = 0, cy = 0;
             for (int i = 0; i + 1 < pts.Count; i++)
             {
-                double cr = pts[i].u * pts[i + 1].v - pts[i + 1].u * pts[i].v;
-                a += cr; cx += (pts[i].u + pts[i + 1].u) * cr; cy += (pts[i].v + pts[i + 1].v) * cr;
+                double cr = pts[i].X * pts[i + 1].Y - pts[i + 1].X * pts[i].Y;
+                a += cr; cx += (pts[i].X + pts[i + 1].X) * cr; cy += (pts[i].Y + pts[i + 1].Y) * cr;
             }
             if (Math.Abs(a) < 1e-300) return null;
             return new AreaMassProperties { Area = Math.Abs(a / 2), Centroid = pl.PointAt(cx / (3 * a), cy / (3 * a)) };

@@ -58,6 +58,9 @@ namespace Rhino.Geometry
         public override DocObjects.ObjectType ObjectType => DocObjects.ObjectType.Curve;
         /// <summary>Sampled form of the curve: for polyline-like curves their vertices.</summary>
         internal abstract Polyline Sample();
+        /// <summary>The sampled points in the plane's own coordinates, dropped onto it (Z = 0).</summary>
+        internal List<Point3d> SampleIn(Plane plane) =>
+            Sample().Select(p => { plane.ClosestParameter(p, out double u, out double v); return new Point3d(u, v, 0); }).ToList();
         public virtual Interval Domain { get; set; } = new Interval(0, 1);
         public virtual Point3d PointAt(double t)
         {
@@ -199,14 +202,11 @@ namespace Rhino.Geometry
         public PointContainment Contains(Point3d p, Plane plane, double tol)
         {
             if (!IsClosed) return PointContainment.Unset;
-            var pl = Sample(); var pts = pl.Select(q => { plane.ClosestParameter(q, out double u, out double v); return new Point2d(u, v); }).ToList();
+            var pts = SampleIn(plane);
             plane.ClosestParameter(p, out double px, out double py);
-            var pp = new Point2d(px, py);
+            var pp = new Point3d(px, py, 0);
             for (int i = 0; i + 1 < pts.Count; i++)
-            {
-                var a = new Point3d(pts[i].X, pts[i].Y, 0); var b = new Point3d(pts[i + 1].X, pts[i + 1].Y, 0);
-                if (new Line(a, b).DistanceTo(new Point3d(pp.X, pp.Y, 0), true) <= Math.Max(tol, 1e-9)) return PointContainment.Coincident;
-            }
+                if (new Line(pts[i], pts[i + 1]).DistanceTo(pp, true) <= Math.Max(tol, 1e-9)) return PointContainment.Coincident;
             bool inside = false;
             for (int i = 0, j = pts.Count - 1; i < pts.Count; j = i++)
             {
