@@ -14,7 +14,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using Acute.Cmd.SplitObject;
-using Acute.Cmd.SplitObject.SplitObjNative;
+using static Acute.Cmd.SplitObject.SplitObjNative;
 using Rhino;
 using Rhino.Display;
 using Rhino.DocObjects;

@@ -19,7 +19,7 @@ namespace Acute.Cmd.SplitObject
   using Rhino.Geometry;
   using Rhino.Geometry.Collections;
 
-  using SplitObjNative;
+  using static SplitObjNative;
 
   /// <summary>所有几何运算：射线求交、图形内测试、角点检测、自动切分方案、JSON 输出。</summary>
   public static class SoGeom

@@ -91,3 +91,5 @@ namespace Rhino.DocObjects
 {
     public enum CoordinateSystem { World = 0, Camera = 1, Clip = 2, Screen = 3 }
 }
+// SCAFFOLD ONLY
+namespace Rhino.Display { public class DisplayMaterial {} public class ViewCaptureSettings {} }

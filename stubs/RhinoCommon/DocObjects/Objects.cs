@@ -244,3 +244,5 @@ namespace Rhino.DocObjects
         public ObjectAttributes NewAttributes { get; }
     }
 }
+// SCAFFOLD ONLY
+namespace Rhino.DocObjects { public class InstanceObject : RhinoObject {} }

@@ -608,3 +608,5 @@ namespace Rhino.Geometry
         public NurbsCurve ToNurbsCurve() => new PolylineCurve(this).ToNurbsCurve();
     }
 }
+// SCAFFOLD ONLY
+namespace Rhino.Geometry { public struct Vector2d {} }

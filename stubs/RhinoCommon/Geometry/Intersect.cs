@@ -36,7 +36,7 @@ namespace Rhino.Geometry.Intersect
         IEnumerator IEnumerable.GetEnumerator() => _e.GetEnumerator();
     }
 
-    public static class Intersection
+    public static partial class Intersection
     {
         public static CurveIntersections CurveCurve(Curve a, Curve b, double tol, double overlapTol) =>
             a == null || b == null ? null : new CurveIntersections(Find(a, b, tol, false));

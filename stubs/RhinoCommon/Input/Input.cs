@@ -332,6 +332,7 @@ namespace Rhino.Input.Custom
 
     public class GetPoint : GetBaseClass
     {
+        protected virtual void OnDynamicDraw(GetPointDrawEventArgs e) { }
         public event EventHandler<GetPointDrawEventArgs> DynamicDraw;
         public event EventHandler<GetPointMouseEventArgs> MouseMove;
         Point3d _base = Point3d.Unset;
