@@ -51,7 +51,7 @@ namespace Acute.Cmd.BendFlange
             // ---------- 1. 选对象：曲面 & 整个曲面 & 曲线 ----------
             var go = new GetObject();
             go.SetCommandPrompt("选择要折边的曲面/边/曲线 (选整个曲面 = 折它的所有外边)");
-            go.GeometryFilter = Rhino.DocObjects.ObjectType.Surface | Rhino.DocObjects.ObjectType.Polysrf
+            go.GeometryFilter = Rhino.DocObjects.ObjectType.Surface | Rhino.DocObjects.ObjectType.PolysrfFilter
                               | Rhino.DocObjects.ObjectType.Curve;
             // Sub-object selection is what lets a single brep edge arrive as oref.Edge(), which
             // the loop below checks before anything else.

@@ -46,6 +46,7 @@ namespace Rhino
             Objects = new ObjectTable(this);
             Layers = new LayerTable(this);
             Groups = new GroupTable(this);
+            InstanceDefinitions = new InstanceDefinitionTable(this);
             Layers.Reset();
         }
 
@@ -63,7 +64,7 @@ namespace Rhino
         /// <summary>Empties the document: objects, groups and layers back to the new state.</summary>
         public void Clear()
         {
-            Objects.Clear(); Groups.Clear(); Layers.Reset(); DimStyles.Reset(); Linetypes.Reset(); InstanceDefinitions.Clear();
+            Objects.Clear(); Groups.Clear(); Layers.Reset(); DimStyles.Reset(); Linetypes.Reset(); InstanceDefinitions.Clear(); Fonts.Clear();
             Path = null; Modified = false;
         }
 
@@ -73,7 +74,8 @@ namespace Rhino
         public GroupTable Groups { get; }
         public DimStyleTable DimStyles { get; } = new DimStyleTable();
         public LinetypeTable Linetypes { get; } = new LinetypeTable();
-        public InstanceDefinitionTable InstanceDefinitions { get; } = new InstanceDefinitionTable();
+        public InstanceDefinitionTable InstanceDefinitions { get; }
+        public FontTable Fonts { get; } = new FontTable();
         public ViewTable Views { get; } = new ViewTable();
         public string Path { get; set; }
         public string Name => Path == null ? "" : System.IO.Path.GetFileName(Path);
@@ -84,6 +86,22 @@ namespace Rhino
         public double ModelAngleToleranceDegrees => ModelAngleToleranceRadians * 180.0 / Math.PI;
         public bool ModelSpaceAnnotationScalingEnabled { get; set; } = true;
         public bool IsHeadless => true;
+
+        /// <summary>The name of the model (or page) unit system: "millimeters", "Millimeter", "mm", ...</summary>
+        public string GetUnitSystemName(bool modelUnits, bool capitalize, bool singular, bool abbreviate)
+        {
+            var u = ModelUnitSystem;
+            string name;
+            if (abbreviate)
+                name = u == UnitSystem.Millimeters ? "mm" : u == UnitSystem.Centimeters ? "cm" : u == UnitSystem.Meters ? "m" : u == UnitSystem.Inches ? "in" : u == UnitSystem.Feet ? "ft" : "";
+            else
+            {
+                name = u == UnitSystem.None ? "none" : u.ToString().ToLowerInvariant();
+                if (singular && name.EndsWith("s")) name = name.Substring(0, name.Length - 1);
+                if (singular && name == "feet") name = "foot";
+            }
+            return capitalize && name.Length > 0 ? char.ToUpperInvariant(name[0]) + name.Substring(1) : name;
+        }
 
         public uint BeginUndoRecord(string description) => 1;
         public bool EndUndoRecord(uint sn) => true;

@@ -1,6 +1,8 @@
 /*
  * Stand-in for the host API's document objects (Rhino.DocObjects): objects with attributes,
- * layers, linetypes, dimension styles, fonts, groups' bookkeeping and object references.
+ * layers, linetypes, dimension styles, fonts, groups and object references. Picks in the stand-in
+ * are whole objects, so an object reference names no sub-object (edge, face) unless it was made
+ * with one. Render meshes are not made (no rendering).
  */
 using System;
 using System.Collections.Generic;
@@ -15,7 +17,7 @@ namespace Rhino.DocObjects
     {
         None = 0, Point = 1, PointSet = 2, Curve = 4, Surface = 8, Brep = 0x10, Mesh = 0x20, Light = 0x100,
         Annotation = 0x200, InstanceDefinition = 0x800, InstanceReference = 0x1000, TextDot = 0x2000, Grip = 0x4000,
-        Detail = 0x8000, Hatch = 0x10000, MorphControl = 0x20000, SubD = 0x40000, BrepLoop = 0x80000,
+        Detail = 0x8000, Hatch = 0x10000, MorphControl = 0x20000, SubD = 0x40000, BrepLoop = 0x80000, BrepVertex = 0x100000,
         PolysrfFilter = 0x200000, EdgeFilter = 0x400000, PolyedgeFilter = 0x800000, MeshVertex = 0x01000000,
         MeshEdge = 0x02000000, MeshFace = 0x04000000, Cage = 0x08000000, Phantom = 0x10000000, ClipPlane = 0x20000000,
         Extrusion = 0x40000000, AnyObject = 0xFFFFFFFF
@@ -43,7 +45,16 @@ namespace Rhino.DocObjects
         public ObjectMode Mode { get; set; }
         public bool Visible { get; set; } = true;
         public int DisplayOrder { get; set; }
+        /// <summary>Isocurve density of surfaces: -1 none, 0 edges only, 1 the default.</summary>
+        public int WireDensity { get; set; } = 1;
         public int GroupCount => _groups.Count;
+        /// <summary>The colour the object is drawn in, resolved from its colour source (the layer's for layer, material and parent).</summary>
+        public Color DrawColor(RhinoDoc document)
+        {
+            if (ColorSource == ObjectColorSource.ColorFromObject) return ObjectColor;
+            return document?.Layers.FindIndex(LayerIndex)?.Color ?? ObjectColor;
+        }
+        public Color DrawColor(RhinoDoc document, Guid viewportId) => DrawColor(document);
         public ObjectAttributes Duplicate()
         {
             var a = (ObjectAttributes)MemberwiseClone();
@@ -72,6 +83,8 @@ namespace Rhino.DocObjects
         public Guid Id { get; internal set; } = Guid.NewGuid();
         public int Index { get; internal set; } = -1;
         public bool IsDeleted { get; internal set; }
+        /// <summary>Components of worksession reference files; the stand-in has none.</summary>
+        public bool IsReference => false;
         public virtual string Name { get; set; }
         /// <summary>Names may not be empty, start or end with a space, or hold control characters or brackets.</summary>
         public static bool IsValidComponentName(string name) =>
@@ -104,6 +117,8 @@ namespace Rhino.DocObjects
         public bool GetPersistentLocking() => IsLocked;
         public void SetPersistentLocking(bool v) { }
         public Layer Duplicate() { var l = (Layer)MemberwiseClone(); return l; }
+        /// <summary>Writes this layer's settings back to its document's layer table.</summary>
+        public bool CommitChanges() => Doc != null && Doc.Layers.Modify(this, Index, true);
         public static Layer GetDefaultLayerProperties() => new Layer();
         public override string ToString() => FullPath;
     }
@@ -117,6 +132,15 @@ namespace Rhino.DocObjects
     public class Font
     {
         public Font(string familyName) { FamilyName = familyName; QuartetName = familyName; }
+        /// <summary>The font of a family (quartet) name with the given weight and slant; null for an empty name.</summary>
+        public static Font FromQuartetProperties(string quartetName, bool bold, bool italic) =>
+            string.IsNullOrWhiteSpace(quartetName) ? null : new Font(quartetName) { Bold = bold, Italic = italic };
+        /// <summary>The installed font families (System.Drawing); empty when none can be listed.</summary>
+        public static string[] AvailableFontFaceNames()
+        {
+            try { using (var c = new System.Drawing.Text.InstalledFontCollection()) return c.Families.Select(f => f.Name).ToArray(); }
+            catch { return new string[0]; }
+        }
         public string FamilyName { get; }
         public string QuartetName { get; }
         public string FaceName => FamilyName;
@@ -160,6 +184,11 @@ namespace Rhino.DocObjects
         public ObjectAttributes Attributes { get => _attributes; set => _attributes = value.Duplicate(); }
         public ObjectType ObjectType => _geometry?.ObjectType ?? ObjectType.None;
         public string Name => _attributes.Name;
+        /// <summary>Objects of worksession reference files; the stand-in has none.</summary>
+        public bool IsReference => false;
+        public int[] GetGroupList() => _attributes.GetGroupList();
+        /// <summary>The stand-in makes no render meshes (no rendering): no mesh references come back.</summary>
+        public static ObjRef[] GetRenderMeshes(IEnumerable<RhinoObject> rhinoObjects, bool okToCreate, bool returnAllObjects) => new ObjRef[0];
         public bool IsSelected(bool checkSubObjects) => Selected;
         internal bool Selected;
         public int Select(bool on) => Select(on, true);
@@ -193,11 +222,25 @@ namespace Rhino.DocObjects
         readonly RhinoObject _obj;
         public ObjRef(RhinoObject obj) { _obj = obj; }
         public ObjRef(RhinoDoc doc, Guid id) { _obj = doc?.Objects.FindId(id); }
+        public ObjRef(RhinoObject obj, ComponentIndex ci) { _obj = obj; GeometryComponentIndex = ci; }
         public Guid ObjectId => _obj?.Id ?? Guid.Empty;
+        /// <summary>The picked part of the object; (InvalidType, -1) for the whole object.</summary>
+        public ComponentIndex GeometryComponentIndex { get; } = ComponentIndex.Unset;
         public RhinoObject Object() => _obj;
         public GeometryBase Geometry() => _obj?.Geometry;
         public Curve Curve() => _obj?.Geometry as Curve;
         public Brep Brep() => _obj?.Geometry as Brep;
+        public Surface Surface() => _obj?.Geometry as Surface;
+        /// <summary>The picked face; for a whole one-face Brep, its face.</summary>
+        public BrepFace Face()
+        {
+            var b = Brep(); if (b == null) return null;
+            var ci = GeometryComponentIndex;
+            if (ci.ComponentIndexType == ComponentIndexType.BrepFace) return ci.Index >= 0 && ci.Index < b.FaceCount ? b.Faces[ci.Index] : null;
+            return ci.IsUnset() && b.FaceCount == 1 ? b.Faces[0] : null;
+        }
+        /// <summary>The picked edge; picks in the stand-in are whole objects, so none.</summary>
+        public BrepEdge Edge() => null;
         public TextEntity TextEntity() => _obj?.Geometry as TextEntity;
         public Geometry.Point Point() => _obj?.Geometry as Geometry.Point;
         public Point3d SelectionPoint() => _obj == null ? Point3d.Unset : _obj.Geometry.GetBoundingBox(true).Center;
@@ -222,11 +265,7 @@ namespace Rhino.DocObjects
         public string NameFilter { get; set; }
     }
 
-    public class InstanceDefinition : ModelComponent
-    {
-        internal List<RhinoObject> Objects = new List<RhinoObject>();
-        public RhinoObject[] GetObjects() => Objects.ToArray();
-    }
+    public class Group : ModelComponent { }
 
     public class RhinoObjectEventArgs : EventArgs
     {
@@ -244,5 +283,3 @@ namespace Rhino.DocObjects
         public ObjectAttributes NewAttributes { get; }
     }
 }
-// SCAFFOLD ONLY
-namespace Rhino.DocObjects { public class InstanceObject : RhinoObject {} }

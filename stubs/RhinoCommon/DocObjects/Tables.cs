@@ -1,6 +1,6 @@
 /*
  * Stand-in for the host API's document tables (Rhino.DocObjects.Tables): objects, layers, groups,
- * dimension styles, linetypes, block definitions and views of one document.
+ * dimension styles, linetypes, fonts, block definitions and views of one document.
  */
 using System;
 using System.Collections;
@@ -32,10 +32,11 @@ namespace Rhino.DocObjects.Tables
         internal void Clear() { _objs.Clear(); _serial = 0; } // a new document numbers its objects from 1 again
         public int Count => Live.Count();
 
-        static RhinoObject Wrap(GeometryBase g)
+        internal static RhinoObject Wrap(GeometryBase g)
         {
             switch (g)
             {
+                case InstanceReferenceGeometry _: return new InstanceObject();
                 case Curve _: return new CurveObject();
                 case Brep _: return new BrepObject();
                 case Geometry.Point _: return new PointObject();
@@ -79,11 +80,33 @@ namespace Rhino.DocObjects.Tables
         public Guid AddBrep(Brep b, ObjectAttributes attr) => Add(b, attr);
         public Guid AddText(TextEntity t) => Add(t);
         public Guid AddText(TextEntity t, ObjectAttributes attr) => Add(t, attr);
-        public Guid AddText(string text, Plane plane, double height, string font, bool bold, bool italic)
-            => Add(new TextEntity { PlainText = text, Plane = plane, TextHeight = height, Font = new Font(font) });
+        public Guid AddText(string text, Plane plane, double height, string font, bool bold, bool italic) => AddText(text, plane, height, font, bold, italic, null);
+        public Guid AddText(string text, Plane plane, double height, string font, bool bold, bool italic, ObjectAttributes attr)
+        {
+            if (string.IsNullOrEmpty(text) || height <= 0) return Guid.Empty;
+            return Add(new TextEntity { PlainText = text, Plane = plane, TextHeight = height, DimensionStyleId = _doc.DimStyles.Current.Id, Font = Font.FromQuartetProperties(font, bold, italic) ?? _doc.DimStyles.Current.Font }, attr);
+        }
+        public Guid AddLinearDimension(LinearDimension d) => Add(d);
+        public Guid AddLinearDimension(LinearDimension d, ObjectAttributes attr) => Add(d, attr);
+        /// <summary>A block instance of the definition at the given index.</summary>
+        public Guid AddInstanceObject(int instanceDefinitionIndex, Transform instanceXform) => AddInstanceObject(instanceDefinitionIndex, instanceXform, null);
+        public Guid AddInstanceObject(int instanceDefinitionIndex, Transform instanceXform, ObjectAttributes attr)
+        {
+            var d = _doc.InstanceDefinitions.FindIndex(instanceDefinitionIndex);
+            return d == null ? Guid.Empty : Add(new InstanceReferenceGeometry(d.Id, instanceXform), attr);
+        }
 
         public RhinoObject FindId(Guid id) => id == Guid.Empty ? null : _objs.FirstOrDefault(o => o.Id == id && !o.IsDeleted);
         public RhinoObject Find(uint serial) => _objs.FirstOrDefault(o => o.RuntimeSerialNumber == serial && !o.IsDeleted);
+        public RhinoObject Find(Guid id) => FindId(id);
+        public RhinoObject[] FindByGroup(int groupIndex) => _doc.Groups.GroupMembers(groupIndex);
+        /// <summary>Objects whose attributes or geometry hold the key with a value matching the pattern ('*' and '?' wildcards).</summary>
+        public RhinoObject[] FindByUserString(string key, string value, bool caseSensitive)
+        {
+            var rx = new System.Text.RegularExpressions.Regex("^" + System.Text.RegularExpressions.Regex.Escape(value ?? "*").Replace("\\*", ".*").Replace("\\?", ".") + "$",
+                caseSensitive ? System.Text.RegularExpressions.RegexOptions.Singleline : System.Text.RegularExpressions.RegexOptions.Singleline | System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            return Live.Where(o => new[] { o._attributes.GetUserString(key), o._geometry?.GetUserString(key) }.Any(v => v != null && rx.IsMatch(v))).ToArray();
+        }
         public RhinoObject[] FindByLayer(Layer l) => Live.Where(o => o._attributes.LayerIndex == l.Index).ToArray();
         public RhinoObject[] FindByLayer(string name)
         {
@@ -146,7 +169,9 @@ namespace Rhino.DocObjects.Tables
         public bool Select(Guid id) => Select(id, true);
         public bool Select(Guid id, bool select) { var o = FindId(id); if (o == null) return false; o.Select(select); return true; }
         public bool Select(Guid id, bool select, bool syncHighlight) => Select(id, select);
+        public bool Select(Guid id, bool select, bool syncHighlight, bool persistentSelect) => Select(id, select);
         public int Select(IEnumerable<Guid> ids) => ids.Count(i => Select(i, true));
+        public int Select(IEnumerable<Guid> ids, bool select) => ids.Count(i => Select(i, select));
         public bool Select(ObjRef r) => Select(r.ObjectId, true);
         public int UnselectAll() => UnselectAll(false);
         public int UnselectAll(bool ignorePersistentSelections) { int n = 0; foreach (var o in Live.Where(o => o.Selected)) { o.Selected = false; n++; } return n; }
@@ -274,17 +299,16 @@ namespace Rhino.DocObjects.Tables
     public class GroupTable
     {
         readonly RhinoDoc _doc;
-        readonly List<string> _names = new List<string>();
-        readonly List<bool> _deleted = new List<bool>();
+        readonly List<Group> _groups = new List<Group>();
         internal GroupTable(RhinoDoc doc) { _doc = doc; }
-        internal void Clear() { _names.Clear(); _deleted.Clear(); }
-        public int Count => _names.Count;
+        internal void Clear() => _groups.Clear();
+        public int Count => _groups.Count;
         /// <summary>A new group; -1 when a live group already has the name.</summary>
         public int Add(string name)
         {
             if (!string.IsNullOrEmpty(name) && Find(name) >= 0) return -1;
-            _names.Add(string.IsNullOrEmpty(name) ? "Group" + (_names.Count + 1).ToString("00") : name); _deleted.Add(false);
-            return _names.Count - 1;
+            _groups.Add(new Group { Name = string.IsNullOrEmpty(name) ? "Group" + (_groups.Count + 1).ToString("00") : name, Index = _groups.Count });
+            return _groups.Count - 1;
         }
         public int Add() => Add((string)null);
         public int Add(IEnumerable<Guid> ids) => Add(null, ids);
@@ -295,27 +319,25 @@ namespace Rhino.DocObjects.Tables
         }
         public bool AddToGroup(int g, IEnumerable<Guid> ids)
         {
-            if (g < 0 || g >= _names.Count) return false;
+            if (g < 0 || g >= _groups.Count) return false;
             bool any = false;
             foreach (var id in ids) { var o = _doc.Objects.FindId(id); if (o == null) continue; o._attributes.AddToGroup(g); any = true; }
             return any;
         }
         public bool AddToGroup(int g, Guid id) => AddToGroup(g, new[] { id });
-        public int Find(string name)
-        {
-            for (int i = 0; i < _names.Count; i++) if (!_deleted[i] && string.Equals(_names[i], name, StringComparison.OrdinalIgnoreCase)) return i;
-            return -1;
-        }
-        public string GroupName(int i) => i >= 0 && i < _names.Count ? _names[i] : null;
+        public int Find(string name) => FindName(name)?.Index ?? -1;
+        public Group FindName(string name) => _groups.FirstOrDefault(x => !x.IsDeleted && string.Equals(x.Name, name, StringComparison.OrdinalIgnoreCase));
+        public Group FindIndex(int g) => g >= 0 && g < _groups.Count && !_groups[g].IsDeleted ? _groups[g] : null;
+        public string GroupName(int i) => i >= 0 && i < _groups.Count ? _groups[i].Name : null;
         public RhinoObject[] GroupMembers(int g) => _doc.Objects.Live.Where(o => (o._attributes.GetGroupList() ?? new int[0]).Contains(g)).ToArray();
         public int GroupObjectCount(int g) => GroupMembers(g).Length;
         public bool Delete(int g)
         {
-            if (g < 0 || g >= _names.Count || _deleted[g]) return false;
+            if (FindIndex(g) == null) return false;
             foreach (var o in GroupMembers(g)) o._attributes.RemoveFromGroup(g);
-            _deleted[g] = true; return true;
+            _groups[g].IsDeleted = true; return true;
         }
-        public bool IsDeleted(int g) => g < 0 || g >= _deleted.Count || _deleted[g];
+        public bool IsDeleted(int g) => FindIndex(g) == null;
     }
 
     public class DimStyleTable : IEnumerable<DimensionStyle>
@@ -361,6 +383,7 @@ namespace Rhino.DocObjects.Tables
             _types.Add(t); return t.Index;
         }
         /// <summary>Adds the host's usual named linetypes that are missing; returns true when any was added.</summary>
+        public bool LoadDefaultLinetypes(bool quiet) => LoadDefaultLinetypes();
         public bool LoadDefaultLinetypes()
         {
             bool any = false;
@@ -373,11 +396,53 @@ namespace Rhino.DocObjects.Tables
 
     public class InstanceDefinitionTable : IEnumerable<InstanceDefinition>
     {
+        readonly RhinoDoc _doc;
         readonly List<InstanceDefinition> _defs = new List<InstanceDefinition>();
+        internal InstanceDefinitionTable(RhinoDoc doc) { _doc = doc; }
         internal void Clear() => _defs.Clear();
         public int Count => _defs.Count;
         public InstanceDefinition this[int i] => _defs[i];
+        public InstanceDefinition FindId(Guid id) => _defs.FirstOrDefault(d => d.Id == id && !d.IsDeleted);
+        public InstanceDefinition FindIndex(int i) => i >= 0 && i < _defs.Count && !_defs[i].IsDeleted ? _defs[i] : null;
+        public InstanceDefinition Find(string name) => _defs.FirstOrDefault(d => !d.IsDeleted && string.Equals(d.Name, name, StringComparison.OrdinalIgnoreCase));
+        /// <summary>A new block definition of copies of the geometry, moved so the base point is the origin; -1 for a used name or no geometry.</summary>
+        public int Add(string name, string description, Point3d basePoint, IEnumerable<GeometryBase> geometry, IEnumerable<ObjectAttributes> attributes)
+        {
+            var gs = geometry?.Where(g => g != null).ToList();
+            if (string.IsNullOrEmpty(name) || Find(name) != null || gs == null || gs.Count == 0) return -1;
+            var attrs = attributes?.ToList();
+            var d = new InstanceDefinition { Name = name, Description = description ?? "", Index = _defs.Count };
+            for (int i = 0; i < gs.Count; i++)
+            {
+                var o = ObjectTable.Wrap(gs[i]); o.Doc = _doc; o._geometry = gs[i].Duplicate();
+                o._geometry.Transform(Transform.Translation(Point3d.Origin - basePoint));
+                o._attributes = attrs != null && i < attrs.Count && attrs[i] != null ? attrs[i].Duplicate() : _doc.CreateDefaultAttributes();
+                o._attributes.Mode = ObjectMode.InstanceDefinitionObject;
+                d.Objects.Add(o);
+            }
+            _defs.Add(d); return d.Index;
+        }
+        public int Add(string name, string description, Point3d basePoint, IEnumerable<GeometryBase> geometry) => Add(name, description, basePoint, geometry, null);
         public IEnumerator<InstanceDefinition> GetEnumerator() => _defs.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    /// <summary>The document's fonts: one entry per family, weight and slant asked for.</summary>
+    public class FontTable : IEnumerable<Font>
+    {
+        readonly List<Font> _fonts = new List<Font>();
+        internal void Clear() => _fonts.Clear();
+        public int Count => _fonts.Count;
+        public Font this[int i] => _fonts[i];
+        public Font FindIndex(int i) => i >= 0 && i < _fonts.Count ? _fonts[i] : null;
+        public int FindOrCreate(string face, bool bold, bool italic)
+        {
+            if (string.IsNullOrWhiteSpace(face)) return -1;
+            int i = _fonts.FindIndex(f => string.Equals(f.FamilyName, face, StringComparison.OrdinalIgnoreCase) && f.Bold == bold && f.Italic == italic);
+            if (i >= 0) return i;
+            _fonts.Add(Font.FromQuartetProperties(face, bold, italic)); return _fonts.Count - 1;
+        }
+        public IEnumerator<Font> GetEnumerator() => _fonts.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
