@@ -222,7 +222,7 @@ namespace Rhino.DocObjects
         readonly RhinoObject _obj;
         public ObjRef(RhinoObject obj) { _obj = obj; }
         public ObjRef(RhinoDoc doc, Guid id) { _obj = doc?.Objects.FindId(id); }
-        public ObjRef(RhinoObject obj, ComponentIndex ci) { _obj = obj; GeometryComponentIndex = ci; }
+        internal ObjRef(RhinoObject obj, ComponentIndex ci) { _obj = obj; GeometryComponentIndex = ci; }
         public Guid ObjectId => _obj?.Id ?? Guid.Empty;
         /// <summary>The picked part of the object; (InvalidType, -1) for the whole object.</summary>
         public ComponentIndex GeometryComponentIndex { get; } = ComponentIndex.Unset;
@@ -230,14 +230,15 @@ namespace Rhino.DocObjects
         public GeometryBase Geometry() => _obj?.Geometry;
         public Curve Curve() => _obj?.Geometry as Curve;
         public Brep Brep() => _obj?.Geometry as Brep;
-        public Surface Surface() => _obj?.Geometry as Surface;
+        /// <summary>The surface; for a face or a one-face Brep, the face when faces are surfaces.</summary>
+        public Surface Surface() => _obj?.Geometry as Surface ?? (object)Face() as Surface;
         /// <summary>The picked face; for a whole one-face Brep, its face.</summary>
         public BrepFace Face()
         {
             var b = Brep(); if (b == null) return null;
             var ci = GeometryComponentIndex;
-            if (ci.ComponentIndexType == ComponentIndexType.BrepFace) return ci.Index >= 0 && ci.Index < b.FaceCount ? b.Faces[ci.Index] : null;
-            return ci.IsUnset() && b.FaceCount == 1 ? b.Faces[0] : null;
+            if (ci.ComponentIndexType == ComponentIndexType.BrepFace) return ci.Index >= 0 && ci.Index < b.Faces.Count ? b.Faces[ci.Index] : null;
+            return ci.IsUnset() && b.Faces.Count == 1 ? b.Faces[0] : null;
         }
         /// <summary>The picked edge; picks in the stand-in are whole objects, so none.</summary>
         public BrepEdge Edge() => null;

@@ -264,6 +264,7 @@ namespace Rhino.DocObjects.Tables
         {
             var t = FindIndex(index); if (t == null) return false;
             t.Name = l.Name; t.Color = l.Color; t.IsVisible = l.IsVisible; t.IsLocked = l.IsLocked; t.ParentLayerId = l.ParentLayerId; t.LinetypeIndex = l.LinetypeIndex;
+            t.PlotColor = l.PlotColor; t.PlotWeight = l.PlotWeight; t.IsExpanded = l.IsExpanded;
             _doc.RaiseLayer(LayerTableEventType.Modified, index); return true;
         }
         /// <summary>Deletes an empty layer that is not current and has no sub-layers.</summary>
