@@ -41,6 +41,8 @@ namespace Rhino
         public static void WriteLine() => WriteLine("");
         public static void Write(string s) { Console.Out.Write(s); Console.Out.Flush(); }
         public static void Write(string format, params object[] args) => Write(string.Format(format, args));
+        /// <summary>The command line shows the prompt: the stand-in prints it.</summary>
+        public static void SetCommandPrompt(string prompt) => WriteLine(prompt);
         public static IntPtr MainWindowHandle() => IntPtr.Zero;
         public static void SetFocusToMainWindow() { }
         public static void Wait() { }

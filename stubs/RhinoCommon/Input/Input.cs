@@ -3,7 +3,10 @@
  * prints its text and reads the next word of the stand-in's command line
  * (Rhino.Runtime.HostCommandLine): Enter (empty word) is the default, "!" is Escape, an option's
  * name picks it, Name=value sets a number/toggle/list option. GetObject takes object numbers as
- * _List shows them (comma-separated), "all", or Enter for the selected objects.
+ * _List shows them (comma-separated), "all", or Enter for the selected objects. A typed point is
+ * where the mouse goes: GetPoint raises MouseMove (at the point's pixel in the active viewport)
+ * and DynamicDraw for it before it returns. A getter with a wait duration takes only a word
+ * already on the command line; with none pending it times out without reading a new line.
  */
 using System;
 using System.Collections.Generic;
@@ -81,6 +84,9 @@ namespace Rhino.Input.Custom
     public delegate bool GetObjectGeometryFilter(RhinoObject rhObject, GeometryBase geometry, ComponentIndex componentIndex);
     public struct ComponentIndex { public int Index; }
 
+    /// <summary>Attributes an object must have once it passes the type filter; none set passes all.</summary>
+    [Flags] public enum GeometryAttributeFilter { ClosedCurve = 4, OpenCurve = 8 }
+
     public class CommandLineOption
     {
         internal CommandLineOption(int index, string name) { Index = index; EnglishName = name; }
@@ -95,6 +101,7 @@ namespace Rhino.Input.Custom
     public class OptionToggle
     {
         public OptionToggle(bool initial, string offValue, string onValue) { CurrentValue = initial; OffValue = offValue; OnValue = onValue; }
+        public OptionToggle(bool initial, UI.LocalizeStringPair offValue, UI.LocalizeStringPair onValue) : this(initial, offValue.English, onValue.English) { }
         public bool CurrentValue { get; set; }
         internal string OffValue, OnValue;
     }
@@ -124,8 +131,14 @@ namespace Rhino.Input.Custom
     }
     public class GetPointMouseEventArgs : EventArgs
     {
-        internal GetPointMouseEventArgs(Point3d p) { Point = p; }
+        internal GetPointMouseEventArgs(Point3d p, Display.RhinoViewport vp)
+        {
+            Point = p; Viewport = vp;
+            if (vp != null) { var c = vp.WorldToClient(p); WindowPoint = new System.Drawing.Point((int)Math.Round(c.X), (int)Math.Round(c.Y)); }
+        }
         public Point3d Point { get; }
+        public Display.RhinoViewport Viewport { get; }
+        public System.Drawing.Point WindowPoint { get; }
     }
 
     /// <summary>Shared prompt, options and answer parsing of every getter.</summary>
@@ -162,11 +175,14 @@ namespace Rhino.Input.Custom
         static string OptName(string n) => new string((n ?? "").Where(c => !char.IsWhiteSpace(c)).ToArray());
         CommandLineOption NewOption(string name) { var o = new CommandLineOption(_options.Count + 1, OptName(name)); _options.Add(o); return o; }
         public int AddOption(string englishOption) => NewOption(englishOption).Index;
+        public int AddOption(UI.LocalizeStringPair optionName) => AddOption(optionName.English);
         public int AddOption(string englishOption, string englishValue) => NewOption(englishOption).Index;
         public int AddOption(string englishOption, string englishValue, bool hiddenOnCommandLine) => NewOption(englishOption).Index;
         public int AddOptionToggle(string englishName, ref OptionToggle toggle) { var o = NewOption(englishName); o.Toggle = toggle; return o.Index; }
         public int AddOptionDouble(string englishName, ref OptionDouble d) { var o = NewOption(englishName); o.Double = d; return o.Index; }
         public int AddOptionDouble(string englishName, ref OptionDouble d, string prompt) => AddOptionDouble(englishName, ref d);
+        public int AddOptionDouble(UI.LocalizeStringPair optionName, ref OptionDouble d) => AddOptionDouble(optionName.English, ref d);
+        public int AddOptionToggle(UI.LocalizeStringPair optionName, ref OptionToggle toggle) => AddOptionToggle(optionName.English, ref toggle);
         public int AddOptionInteger(string englishName, ref OptionInteger i) { var o = NewOption(englishName); o.Integer = i; return o.Index; }
         public int AddOptionInteger(string englishName, ref OptionInteger i, string prompt) => AddOptionInteger(englishName, ref i);
         public int AddOptionList(string englishOptionName, IEnumerable<string> listValues, int listCurrentIndex)
@@ -251,10 +267,14 @@ namespace Rhino.Input.Custom
 
     public class GetString : GetBaseClass
     {
+        int _waitMs;
         public void SetDefaultString(string s) { DefaultText = string.IsNullOrEmpty(s) ? null : s; }
+        /// <summary>With a wait, only a word already on the command line answers; else Timeout.</summary>
+        public void SetWaitDuration(int milliseconds) { _waitMs = milliseconds; }
         public GetResult Get() => GetLiteralString();
         public GetResult GetLiteralString()
         {
+            if (_waitMs > 0 && !HostCommandLine.HasPendingWord) return LastResult = GetResult.Timeout;
             var w = Ask();
             var c = Common(w);
             if (c == GetResult.Nothing && !AcceptNothingFlag)
@@ -332,7 +352,8 @@ namespace Rhino.Input.Custom
 
     public class GetPoint : GetBaseClass
     {
-        protected virtual void OnDynamicDraw(GetPointDrawEventArgs e) { }
+        protected virtual void OnDynamicDraw(GetPointDrawEventArgs e) => DynamicDraw?.Invoke(this, e);
+        protected virtual void OnMouseMove(GetPointMouseEventArgs e) => MouseMove?.Invoke(this, e);
         public event EventHandler<GetPointDrawEventArgs> DynamicDraw;
         public event EventHandler<GetPointMouseEventArgs> MouseMove;
         Point3d _base = Point3d.Unset;
@@ -343,6 +364,16 @@ namespace Rhino.Input.Custom
         Curve _onCurve;
         /// <summary>Typed points are moved onto the curve, as a picked point snaps to it.</summary>
         public bool Constrain(Curve curve, bool allowPickingPointOffObject) { _onCurve = curve; return curve != null; }
+        /// <summary>Typed points are taken as typed: the one answering types a point on the Brep.</summary>
+        public bool Constrain(Brep brep, int wireDensity, int faceIndex, bool allowPickingPointOffObject) => brep != null;
+        /// <summary>The picked point's pixel in the active viewport.</summary>
+        public System.Drawing.Point Point2d()
+        {
+            var vp = View()?.ActiveViewport;
+            if (vp == null || !PointValue.IsValid) return System.Drawing.Point.Empty;
+            var c = vp.WorldToClient(PointValue);
+            return new System.Drawing.Point((int)Math.Round(c.X), (int)Math.Round(c.Y));
+        }
         public Display.RhinoView View() => RhinoDoc.ActiveDoc?.Views.ActiveView;
         public void EnableDrawLineFromPoint(bool enable) { }
         public void PermitObjectSnap(bool permit) { }
@@ -357,7 +388,8 @@ namespace Rhino.Input.Custom
                 {
                     if (_onCurve != null && _onCurve.ClosestPoint(p, out double ct)) p = _onCurve.PointAt(ct);
                     PointValue = p;
-                    DynamicDraw?.Invoke(this, new GetPointDrawEventArgs(p));
+                    OnMouseMove(new GetPointMouseEventArgs(p, View()?.ActiveViewport));
+                    OnDynamicDraw(new GetPointDrawEventArgs(p));
                     return LastResult = GetResult.Point;
                 }
                 if (AcceptNumberFlag && ParseNumber(w, out double d)) { NumberValue = d; return LastResult = GetResult.Number; }
@@ -373,6 +405,7 @@ namespace Rhino.Input.Custom
         GetObjectGeometryFilter _custom;
         bool _preselect = true;
         public ObjectType GeometryFilter { get; set; } = ObjectType.AnyObject;
+        public GeometryAttributeFilter GeometryAttributeFilter { get; set; }
         public bool GroupSelect { get; set; }
         public bool SubObjectSelect { get; set; } = true;
         public bool DeselectAllBeforePostSelect { get; set; } = true;
@@ -394,8 +427,15 @@ namespace Rhino.Input.Custom
         public virtual bool CustomGeometryFilter(RhinoObject rhObject, GeometryBase geometry, ComponentIndex componentIndex) => true;
 
         bool Accept(RhinoObject o) =>
-            o != null && !o.IsDeleted && o.IsSelectable(true, false, false, false) && (o.ObjectType & GeometryFilter) != 0
+            o != null && !o.IsDeleted && o.IsSelectable(true, false, false, false) && (o.ObjectType & GeometryFilter) != 0 && AttributesPass(o.Geometry)
             && (_custom == null || _custom(o, o.Geometry, default)) && CustomGeometryFilter(o, o.Geometry, default);
+
+        bool AttributesPass(GeometryBase g)
+        {
+            bool closed = (GeometryAttributeFilter & GeometryAttributeFilter.ClosedCurve) != 0, open = (GeometryAttributeFilter & GeometryAttributeFilter.OpenCurve) != 0;
+            if (closed == open || !(g is Curve c)) return true;
+            return c.IsClosed == closed;
+        }
 
         /// <summary>With grouping on, a picked object brings the other members of its groups.</summary>
         List<RhinoObject> Expand(IEnumerable<RhinoObject> objs, RhinoDoc doc)

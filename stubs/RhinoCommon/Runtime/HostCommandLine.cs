@@ -69,6 +69,9 @@ namespace Rhino.Runtime
             return s_frames[0].Dequeue();
         }
 
+        /// <summary>True when a word of the running script or typed line is still unused (no new line is read).</summary>
+        public static bool HasPendingWord => s_frames.Any(f => f.Count > 0);
+
         /// <summary>Drops the unused words of the current line.</summary>
         public static void DiscardPending() { s_frames[0].Clear(); }
 

@@ -2,6 +2,9 @@
  * Stand-in for the host API's UI services (Rhino.UI, Rhino.ApplicationSettings, Rhino.Runtime
  * host queries): messages print to the command line, panels are registered and opened by type,
  * toolbar files are read as files, command aliases live in memory, colours are the light theme.
+ * Dialogs that ask (layer, colour, file name) print their title and read the answer from the
+ * command line (Rhino.Runtime.HostCommandLine): Enter keeps the default, "!" cancels. The host
+ * has no main window, so RhinoEtoApp.MainWindow is null (Eto dialogs show without an owner).
  */
 using System;
 using System.Collections.Generic;
@@ -43,6 +46,25 @@ namespace Rhino.UI
             var pick = w.Length == 0 ? names[0] : names.FirstOrDefault(n => n.Equals(w, StringComparison.OrdinalIgnoreCase)) ?? names[0];
             return (ShowMessageResult)Enum.Parse(typeof(ShowMessageResult), pick);
         }
+        /// <summary>Lists the layers, then reads a layer's number or full path; Enter keeps the layer given.</summary>
+        public static bool ShowSelectLayerDialog(ref int layerIndex, string dialogTitle, bool showNewLayerButton, bool showSetCurrentButton, ref bool initialSetCurrentState)
+        {
+            var doc = RhinoDoc.ActiveDoc;
+            if (doc == null) return false;
+            RhinoApp.WriteLine("[" + dialogTitle + "]");
+            for (int i = 0; i < doc.Layers.Count; i++) if (!doc.Layers[i].IsDeleted) RhinoApp.WriteLine("  " + i + ": " + doc.Layers[i].FullPath);
+            RhinoApp.WriteLine("图层 (number or full path) <" + (doc.Layers.FindIndex(layerIndex)?.FullPath ?? "") + ">");
+            while (true)
+            {
+                var w = Runtime.HostCommandLine.NextWord();
+                if (w == null || w == "!") return false;
+                if (w.Length == 0) return true;
+                int k = int.TryParse(w, out int n) && doc.Layers.FindIndex(n) != null ? n : doc.Layers.FindByFullPath(w, -1);
+                if (k < 0) k = doc.Layers.FindName(w)?.Index ?? -1;
+                if (k >= 0) { layerIndex = k; return true; }
+                RhinoApp.WriteLine("No layer " + w + ".");
+            }
+        }
         /// <summary>Reads R,G,B from the command line; Enter keeps the colour, Escape cancels.</summary>
         public static bool ShowColorDialog(ref Color color)
         {
@@ -53,6 +75,34 @@ namespace Rhino.UI
             var p = w.Split(',');
             if (p.Length != 3 || !int.TryParse(p[0], out int r) || !int.TryParse(p[1], out int g) || !int.TryParse(p[2], out int b)) return false;
             color = Color.FromArgb(RhinoMath.Clamp(r, 0, 255), RhinoMath.Clamp(g, 0, 255), RhinoMath.Clamp(b, 0, 255));
+            return true;
+        }
+    }
+
+    public static class RhinoEtoApp
+    {
+        /// <summary>The stand-in host has no main window.</summary>
+        public static Eto.Forms.Window MainWindow => null;
+    }
+
+    /// <summary>The save dialog reads a path from the command line; Enter takes the suggested name.</summary>
+    public class SaveFileDialog
+    {
+        public string Title { get; set; } = "";
+        public string Filter { get; set; } = "";
+        public string DefaultExt { get; set; } = "";
+        public string FileName { get; set; } = "";
+        public string InitialDirectory { get; set; } = "";
+        public bool ShowSaveDialog()
+        {
+            string suggested = string.IsNullOrEmpty(FileName) ? "" : (string.IsNullOrEmpty(InitialDirectory) || Path.IsPathRooted(FileName) ? FileName : Path.Combine(InitialDirectory, FileName));
+            RhinoApp.WriteLine(Title + " (" + Filter + ") <" + suggested + ">:");
+            var w = Runtime.HostCommandLine.NextWord();
+            if (w == null || w == "!") return false;
+            string path = w.Length == 0 ? suggested : w;
+            if (path.Length == 0) return false;
+            if (!string.IsNullOrEmpty(DefaultExt) && !Path.HasExtension(path)) path += "." + DefaultExt.TrimStart('.');
+            FileName = Path.GetFullPath(path);
             return true;
         }
     }
