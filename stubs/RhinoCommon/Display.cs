@@ -15,7 +15,7 @@ using Rhino.Geometry;
 
 namespace Rhino.Display
 {
-    public enum PointStyle { Simple = 1, ControlPoint = 2, ActivePoint = 3, X = 4, Circle = 5 }
+    public enum PointStyle { Simple = 0, ControlPoint = 1, ActivePoint = 2, X = 3, RoundSimple = 4, RoundControlPoint = 5, RoundActivePoint = 6, Circle = 4 }
 
     public class RhinoViewport
     {
@@ -107,17 +107,6 @@ namespace Rhino.Display
         public void Dispose() { }
     }
 
-    /// <summary>Text to draw in a plane; drawing it does nothing.</summary>
-    public class Text3d : IDisposable
-    {
-        public Text3d(string text, Plane plane, double height) { Text = text; TextPlane = plane; Height = height; }
-        public string Text { get; set; }
-        public Plane TextPlane { get; set; }
-        public double Height { get; set; }
-        public TextHorizontalAlignment HorizontalAlignment { get; set; }
-        public TextVerticalAlignment VerticalAlignment { get; set; }
-        public void Dispose() { }
-    }
 
     public class DrawEventArgs : EventArgs
     {

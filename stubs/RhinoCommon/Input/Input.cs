@@ -82,7 +82,6 @@ namespace Rhino.Input
 namespace Rhino.Input.Custom
 {
     public delegate bool GetObjectGeometryFilter(RhinoObject rhObject, GeometryBase geometry, ComponentIndex componentIndex);
-    public struct ComponentIndex { public int Index; }
 
     /// <summary>Attributes an object must have once it passes the type filter; none set passes all.</summary>
     [Flags] public enum GeometryAttributeFilter { ClosedCurve = 4, OpenCurve = 8 }
