@@ -1,0 +1,256 @@
+/*
+ * Stand-in for the host API's Brep construction and editing (Rhino.Geometry.Brep statics and
+ * methods, Unroller). Real: planar Breps from closed planar curves (nested curves become holes),
+ * joining faces along coincident edges, capping planar holes, removing holes, converting
+ * extrusions and surfaces, unrolling planar faces (hinged about their shared edges into world XY).
+ * Plainest results, as no served package does them: splitting by Breps returns no pieces, merging
+ * coplanar faces changes nothing, a straight loft is ruled between the curves in order, a pipe is a
+ * straight tube around each span of the rail's sampled polyline, and curved faces unroll flat by
+ * their best-fit plane.
+ */
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Rhino.Input.Custom;
+
+namespace Rhino.Geometry
+{
+    public partial class Brep
+    {
+        public static Brep[] CreatePlanarBreps(Curve inputLoop, double tolerance) => CreatePlanarBreps(new[] { inputLoop }, tolerance);
+        /// <summary>One Brep per outer region: closed planar curves nested an odd number of times are holes of the curve around them.</summary>
+        public static Brep[] CreatePlanarBreps(IEnumerable<Curve> inputLoops, double tolerance)
+        {
+            if (inputLoops == null) return null;
+            double tol = Math.Max(tolerance, 1e-6);
+            var items = new List<Tuple<Curve, Plane, double>>();
+            foreach (var c in inputLoops)
+            {
+                if (c == null || !c.IsClosed || !c.TryGetPlane(out Plane pl, tol)) continue;
+                var m = AreaMassProperties.Compute(c); if (m == null || m.Area <= 0) continue;
+                items.Add(Tuple.Create(c.DuplicateCurve(), Upward(pl), m.Area));
+            }
+            items = items.OrderByDescending(x => x.Item3).ToList();
+            var parent = new int[items.Count]; var depth = new int[items.Count];
+            for (int i = 0; i < items.Count; i++)
+            {
+                parent[i] = -1;
+                for (int j = i - 1; j >= 0; j--)
+                {
+                    var pj = items[j].Item2; var ci = items[i].Item1;
+                    if (Math.Abs(pj.ZAxis * items[i].Item2.ZAxis) < 1 - 1e-6 || Math.Abs(pj.DistanceTo(ci.PointAtStart)) > tol) continue;
+                    var mid = ci.PointAt(ci.Domain.Mid);
+                    if (items[j].Item1.Contains(ci.PointAtStart, pj, tol) == PointContainment.Outside || items[j].Item1.Contains(mid, pj, tol) != PointContainment.Inside) continue;
+                    parent[i] = j; break; // the smallest curve around it (items come largest first)
+                }
+                depth[i] = parent[i] < 0 ? 0 : depth[parent[i]] + 1;
+            }
+            var res = new List<Brep>();
+            for (int i = 0; i < items.Count; i++)
+            {
+                if (depth[i] % 2 == 1) continue;
+                var holes = Enumerable.Range(0, items.Count).Where(k => parent[k] == i && depth[k] % 2 == 1).Select(k => Segments(items[k].Item1)).ToList();
+                var b = new Brep { Tol = tol };
+                b.AddPlanar(items[i].Item2, Segments(items[i].Item1), holes);
+                res.Add(b);
+            }
+            return res.Count == 0 ? null : res.ToArray();
+        }
+        /// <summary>The plane with its normal turned towards +Z (else +Y, else +X).</summary>
+        internal static Plane Upward(Plane pl)
+        {
+            var z = pl.ZAxis;
+            double k = Math.Abs(z.Z) > 1e-9 ? z.Z : Math.Abs(z.Y) > 1e-9 ? z.Y : z.X;
+            if (k < 0) pl.Flip();
+            return pl;
+        }
+
+        /// <summary>Faces of all the Breps, grouped into one Brep per set connected through coincident edges.</summary>
+        public static Brep[] JoinBreps(IEnumerable<Brep> brepsToJoin, double tolerance)
+        {
+            if (brepsToJoin == null) return null;
+            double tol = Math.Max(tolerance, 1e-6);
+            var all = new Brep { Tol = tol };
+            foreach (var b in brepsToJoin) if (b != null) all.Append(b);
+            all.Tol = tol; all.Changed();
+            if (all.F.Count == 0) return new Brep[0];
+            var comp = Enumerable.Range(0, all.F.Count).ToArray();
+            Func<int, int> root = null; root = i => comp[i] == i ? i : (comp[i] = root(comp[i]));
+            foreach (var e in all.Topo.Edges)
+            {
+                var fs = e.AdjacentFaces();
+                for (int k = 1; k < fs.Length; k++) comp[root(fs[k])] = root(fs[0]);
+            }
+            return all.F.GroupBy(f => root(f.Idx)).Select(g =>
+            {
+                var b = new Brep { Tol = tol };
+                foreach (var f in g) b.AddFace((Surface)f.Srf.Duplicate(), f.Lp.Select(l => l.Select(c => c.DuplicateCurve()).ToList()).ToList(), f.Rev);
+                return b;
+            }).ToArray();
+        }
+        public static Brep[] JoinBreps(IEnumerable<Brep> brepsToJoin, double tolerance, double angleTolerance) => JoinBreps(brepsToJoin, tolerance);
+        public bool Join(Brep otherBrep, double tolerance, bool compact) { Append(otherBrep); Tol = Math.Max(Tol, tolerance); Changed(); return true; }
+
+        /// <summary>Each closed planar chain of naked edges gets a planar face, turned away from the Brep's middle.</summary>
+        public Brep CapPlanarHoles(double tolerance)
+        {
+            var naked = DuplicateNakedEdgeCurves(true, true);
+            if (naked.Length == 0) return null;
+            var loops = Curve.JoinCurves(naked, Math.Max(tolerance, 1e-6));
+            var r = DuplicateBrep(); r.Tol = Math.Max(Tol, tolerance);
+            var mid = GetBoundingBox(true).Center; int added = 0;
+            foreach (var lp in loops)
+            {
+                if (!lp.IsClosed || !lp.TryGetPlane(out Plane pl, Math.Max(tolerance, 1e-6))) continue;
+                if ((pl.Origin - mid) * pl.ZAxis < 0) pl.Flip();
+                r.AddPlanar(pl, Segments(lp), new List<List<Curve>>()); added++;
+            }
+            if (added == 0) return null;
+            r.Changed(); return r;
+        }
+        /// <summary>Removes the inner loops named by the component indices (loop indices).</summary>
+        public Brep RemoveHoles(IEnumerable<ComponentIndex> loops, double tolerance)
+        {
+            var drop = new HashSet<int>(loops.Select(CIIndex));
+            var r = DuplicateBrep();
+            var inner = r.Topo.Loops.Where(l => l.LoopType == BrepLoopType.Inner && drop.Contains(l.LoopIndex)).ToList();
+            foreach (var l in inner) l.Face.Lp.Remove(l.Segs);
+            r.Changed(); return r;
+        }
+        public Brep RemoveHoles(double tolerance)
+        {
+            var r = DuplicateBrep(); foreach (var f in r.F) f.Lp.RemoveRange(1, f.Lp.Count - 1); r.Changed(); return r;
+        }
+        /// <summary>Merging coplanar faces is not done by the stand-in: the Brep stays as it is.</summary>
+        public bool MergeCoplanarFaces(double tolerance) => false;
+        public bool MergeCoplanarFaces(double tolerance, double angleTolerance) => false;
+        /// <summary>Splitting by other Breps is not done by the stand-in: no pieces.</summary>
+        public Brep[] Split(Brep cutter, double intersectionTolerance) => new Brep[0];
+        public Brep[] Split(IEnumerable<Brep> cutters, double intersectionTolerance) => new Brep[0];
+
+        public static Brep TryConvertBrep(GeometryBase geometry)
+        {
+            switch (geometry)
+            {
+                case Brep b: return b.DuplicateBrep();
+                case Extrusion e: return e.ToBrep();
+                case BrepFace f: return f.DuplicateFace(false);
+                case Surface s: return CreateFromSurface(s);
+                case SubD d: return d.ToBrep();
+                default: return null;
+            }
+        }
+
+        /// <summary>Straight (ruled) loft between consecutive curves; other loft types are taken as straight too.</summary>
+        public static Brep[] CreateFromLoft(IEnumerable<Curve> curves, Point3d start, Point3d end, LoftType loftType, bool closed)
+        {
+            var cs = curves?.Where(c => c != null).Select(c => c.DuplicateCurve()).ToList();
+            if (cs == null || cs.Count < 2) return null;
+            if (closed) cs.Add(cs[0].DuplicateCurve());
+            var b = new Brep();
+            for (int i = 0; i + 1 < cs.Count; i++)
+            {
+                Curve a = cs[i], c = cs[i + 1];
+                var quad = new List<Point3d> { a.PointAtStart, a.PointAtEnd, c.PointAtEnd, c.PointAtStart };
+                if (a.IsLinear(1e-9) && c.IsLinear(1e-9) && Plane.FitPlaneToPoints(quad, out _, out double dev) == PlaneFitResult.Success && dev <= 1e-6
+                    && b.AddPolygon(quad) != null) continue;
+                var srf = new NurbsSurface(a.DuplicateCurve(), c.DuplicateCurve());
+                var back = c.DuplicateCurve(); back.Reverse();
+                var loop = new List<Curve> { a.DuplicateCurve(), new LineCurve(a.PointAtEnd, c.PointAtEnd), back, new LineCurve(c.PointAtStart, a.PointAtStart) };
+                b.AddFace(srf, new List<List<Curve>> { loop.Where(x => x.GetLength() > 1e-12).ToList() }, false);
+            }
+            return b.F.Count == 0 ? null : new[] { b };
+        }
+
+        /// <summary>A straight tube of the given radius around each span of the rail, flat-capped when asked.</summary>
+        public static Brep[] CreatePipe(Curve rail, double radius, bool localBlending, PipeCapMode cap, bool fitRail, double absoluteTolerance, double angleToleranceRadians)
+        {
+            if (rail == null || radius <= 0) return null;
+            var pl = rail.Sample(); var r = new List<Brep>();
+            for (int i = 0; i + 1 < pl.Count; i++)
+            {
+                var v = pl[i + 1] - pl[i]; if (v.IsTiny(1e-12)) continue;
+                var circle = new ArcCurve(new Circle(new Plane(pl[i], v), radius));
+                r.Add(FromExtrusion(circle, v, cap != PipeCapMode.None));
+            }
+            return r.Count == 0 ? null : r.ToArray();
+        }
+    }
+
+    /// <summary>Unrolls planar faces into world XY: the first face by its plane, the others hinged about shared edges.</summary>
+    public class Unroller
+    {
+        readonly Brep _b; readonly List<GeometryBase> _follow = new List<GeometryBase>();
+        public Unroller(Brep brep) { _b = brep?.DuplicateBrep(); }
+        public Unroller(Surface surface) { _b = surface == null ? null : Brep.TryConvertBrep(surface); }
+        public double AbsoluteTolerance { get; set; } = 0.001;
+        public double RelativeTolerance { get; set; } = 0.01;
+        public bool ExplodeOutput { get; set; }
+        public double ExplodeSpacing { get; set; } = 2;
+        public void AddFollowingGeometry(Point3d point) => _follow.Add(new Point(point));
+        public void AddFollowingGeometry(IEnumerable<Point3d> points) { foreach (var p in points) AddFollowingGeometry(p); }
+        public void AddFollowingGeometry(Curve curve) { if (curve != null) _follow.Add(curve.DuplicateCurve()); }
+        public void AddFollowingGeometry(IEnumerable<Curve> curves) { foreach (var c in curves) AddFollowingGeometry(c); }
+        public void AddFollowingGeometry(TextDot dot) { if (dot != null) _follow.Add(dot.Duplicate()); }
+        public void AddFollowingGeometry(IEnumerable<TextDot> dots) { foreach (var d in dots) AddFollowingGeometry(d); }
+
+        public Brep[] PerformUnroll(out Curve[] unrolledCurves, out Point3d[] unrolledPoints, out TextDot[] unrolledDots)
+        {
+            unrolledCurves = new Curve[0]; unrolledPoints = new Point3d[0]; unrolledDots = new TextDot[0];
+            if (_b == null || _b.F.Count == 0) return new Brep[0];
+            int n = _b.F.Count; var x = new Transform?[n]; var planes = new Plane[n];
+            for (int i = 0; i < n; i++)
+            {
+                var f = _b.F[i];
+                if (!f.TryGetPlane(out planes[i], Math.Max(AbsoluteTolerance, 1e-6)) && !f.TryGetPlane(out planes[i], 1e300)) planes[i] = Plane.WorldXY;
+                if (f.Rev) planes[i].Flip();
+            }
+            double shift = 0;
+            for (int s = 0; s < n; s++)
+            {
+                if (x[s] != null) continue;
+                // Each connected set starts from its first face, laid by its own plane, then set beside the last.
+                var start = Transform.PlaneToPlane(planes[s], Plane.WorldXY);
+                x[s] = start; var queue = new Queue<int>(); queue.Enqueue(s); var group = new List<int>();
+                while (queue.Count > 0)
+                {
+                    int i = queue.Dequeue(); group.Add(i);
+                    foreach (var e in _b.Topo.Edges.Where(e => e.Trims.Count == 2 && e.AdjacentFaces().Contains(i)))
+                    {
+                        int j = e.AdjacentFaces().FirstOrDefault(k => k != i);
+                        if (x[j] != null || j == i) continue;
+                        Point3d a = e.PointAtStart, b = e.PointAtEnd; var axis = b - a; axis.Unitize();
+                        Vector3d ni = planes[i].ZAxis, nj = planes[j].ZAxis;
+                        double ang = Math.Atan2(Vector3d.CrossProduct(nj, ni) * axis, nj * ni);
+                        x[j] = x[i].Value * Transform.Rotation(ang, axis, a);
+                        queue.Enqueue(j);
+                    }
+                }
+                if (s > 0 || ExplodeOutput)
+                {
+                    var bb = BoundingBox.Empty;
+                    foreach (int i in group) bb.Union(_b.F[i].DuplicateFace(false).GetBoundingBox(x[i].Value));
+                    var t = Transform.Translation(shift - bb.Min.X, 0, 0);
+                    foreach (int i in group) x[i] = t * x[i].Value;
+                    shift += bb.Max.X - bb.Min.X + ExplodeSpacing;
+                }
+                else { var bb = BoundingBox.Empty; foreach (int i in group) bb.Union(_b.F[i].DuplicateFace(false).GetBoundingBox(x[i].Value)); shift = bb.Max.X + ExplodeSpacing; }
+            }
+            var flats = new List<Brep>();
+            for (int i = 0; i < n; i++) { var f = _b.F[i].DuplicateFace(false); f.Transform(x[i].Value); flats.Add(f); }
+            Brep[] result = ExplodeOutput ? flats.ToArray() : Brep.JoinBreps(flats, Math.Max(AbsoluteTolerance, 1e-6));
+            // Following geometry moves with the face it lies nearest to.
+            var curves = new List<Curve>(); var pts = new List<Point3d>(); var dots = new List<TextDot>();
+            foreach (var g in _follow)
+            {
+                var at = g is Point p ? p.Location : g is TextDot d ? d.Point : g is Curve c ? c.PointAt(c.Domain.Mid) : Point3d.Origin;
+                int best = 0; double bd = double.MaxValue;
+                for (int i = 0; i < n; i++) { double dd = _b.F[i].ClosestPointOnFace(at, out _, out _).DistanceTo(at); if (dd < bd) { bd = dd; best = i; } }
+                var m = g.Duplicate(); m.Transform(x[best].Value);
+                if (m is Point mp) pts.Add(mp.Location); else if (m is TextDot md) dots.Add(md); else if (m is Curve mc) curves.Add(mc);
+            }
+            unrolledCurves = curves.ToArray(); unrolledPoints = pts.ToArray(); unrolledDots = dots.ToArray();
+            return result;
+        }
+    }
+}
