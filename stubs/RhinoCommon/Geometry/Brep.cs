@@ -4,7 +4,8 @@
  * lofts carry their own surface) bounded by loops of 3D edge curves, the first loop the outer one.
  * The topology is rebuilt from the loops: loop segments that coincide (ends and middle, within the
  * Brep's tolerance) are one edge; an edge used by one face is naked, by two interior. Area, boxes,
- * closest points, point-on-face tests and transforms are real for such shapes.
+ * closest points, point-on-face tests and transforms are real for such shapes. A planar face splits
+ * by curves on it (holes and plugs, or the regions of the arrangement); a curved face comes back whole.
  */
 using System;
 using System.Collections.Generic;
@@ -434,8 +435,60 @@ namespace Rhino.Geometry
             return new PolylineCurve(Dense(curve2d).Select(p => Srf.PointAt(p.X, p.Y)));
         }
         static IEnumerable<Point3d> Dense(Curve c) { var d = c.Domain; return Enumerable.Range(0, 65).Select(i => c.PointAt(d.ParameterAt(i / 64.0))); }
-        /// <summary>Splitting a face by curves: the face comes back whole (no splitting in the stand-in).</summary>
-        public Brep Split(IEnumerable<Curve> curves, double tolerance) => DuplicateFace(false);
+        /// <summary>
+        /// A planar face split by curves on it: closed curves inside the face cut a hole and give the plug as a face;
+        /// curves crossing the loops cut the face into the regions of their arrangement (sampled boundaries).
+        /// Curved faces come back whole.
+        /// </summary>
+        public Brep Split(IEnumerable<Curve> curves, double tolerance)
+        {
+            double tol = Math.Max(tolerance, 1e-6);
+            if (curves == null || !Planar(out Plane pl) || !(Srf is PlaneSurface ps)) return DuplicateFace(false);
+            var cut = curves.Where(c => c != null && c.Sample().All(p => Math.Abs(pl.DistanceTo(p)) <= Math.Max(tol * 10, 1e-3))).Select(c => Curve.OntoPlane(c, pl)).Where(c => c != null && c.GetLength() > tol).ToList();
+            var closedIn = cut.Where(c => c.IsClosed && c.Sample().All(p => Relation(p, pl) == PointFaceRelation.Interior)
+                && !cut.Any(o => o != c && Intersect.Intersection.CurveCurve(c, o, tol, tol)?.Count > 0)).ToList();
+            var crossing = cut.Except(closedIn).ToList();
+            var pieces = new List<List<Curve>>(); // each: outer closed curve, then holes
+            if (crossing.Count > 0)
+            {
+                var all = Lp.Select(l => Brep.JoinLoop(l)).Concat(crossing).ToList();
+                var reg = Curve.CreateBooleanRegions(all, pl, false, tol);
+                for (int i = 0; reg != null && i < reg.RegionCount; i++)
+                {
+                    var rc = reg.RegionCurves(i).ToList(); if (rc.Count == 0) continue;
+                    var probe = Inside(rc[0], pl, tol);
+                    if (probe.IsValid && Relation(probe, pl) == PointFaceRelation.Interior) pieces.Add(rc);
+                }
+            }
+            if (pieces.Count == 0) pieces.Add(Lp.Select(l => Brep.JoinLoop(l)).ToList());
+            foreach (var c in closedIn.OrderByDescending(c => AreaMassProperties.Compute(c)?.Area ?? 0))
+            {
+                var host = pieces.LastOrDefault(pc => pc[0].Contains(c.PointAtStart, pl, tol) == PointContainment.Inside
+                    && pc.Skip(1).All(h => h.Contains(c.PointAtStart, pl, tol) == PointContainment.Outside));
+                if (host == null) continue;
+                host.Add(c.DuplicateCurve()); pieces.Add(new List<Curve> { c.DuplicateCurve() });
+            }
+            if (pieces.Count < 2) return DuplicateFace(false);
+            var b = new Brep { Tol = Math.Max(Owner?.Tol ?? 1e-6, tol) };
+            var srfPl = ps.Pl;
+            foreach (var pc in pieces)
+            {
+                var f = b.AddPlanar(srfPl, Brep.Segments(pc[0]), pc.Skip(1).Select(Brep.Segments).ToList());
+                f.Rev = Rev;
+            }
+            b.Changed(); return b;
+        }
+        /// <summary>A point just inside a closed planar curve, beside the middle of its longest span.</summary>
+        static Point3d Inside(Curve c, Plane pl, double tol)
+        {
+            var s = c.Sample(); if (s.Count < 3) return Point3d.Unset;
+            int k = 0; for (int i = 1; i + 1 < s.Count; i++) if (s[i].DistanceTo(s[i + 1]) > s[k].DistanceTo(s[k + 1])) k = i;
+            var m = (s[k] + s[k + 1]) / 2; var t = s[k + 1] - s[k]; t.Unitize();
+            var side = Vector3d.CrossProduct(pl.ZAxis, t);
+            double h = Math.Max(tol * 5, s[k].DistanceTo(s[k + 1]) * 1e-3);
+            foreach (var p in new[] { m + side * h, m - side * h }) if (c.Contains(p, pl, tol * 0.1) == PointContainment.Inside) return p;
+            return Point3d.Unset;
+        }
     }
 }
 

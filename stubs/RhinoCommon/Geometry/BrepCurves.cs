@@ -20,11 +20,14 @@ namespace Rhino.Geometry
         {
             if (curve == null || face == null) return new Curve[0];
             double tol = Math.Max(tolerance, 1e-6);
-            if (face.TryGetPlane(out Plane pl, 1e-6)) return Intersection.PiecesOnFace(ProjectToPlane(curve, pl), face, pl, tol).ToArray();
+            if (face.TryGetPlane(out Plane pl, 1e-6)) return Intersection.PiecesOnFace(OntoPlane(curve, pl), face, pl, tol).ToArray();
             var d = curve.Domain;
             var pts = Enumerable.Range(0, 65).Select(i => { var p = curve.PointAt(d.ParameterAt(i / 64.0)); face.ClosestPoint(p, out double u, out double v); return face.PointAt(u, v); });
             return new Curve[] { new PolylineCurve(pts) };
         }
+        /// <summary>The curve dropped onto the plane (a copy as it is when it lies there already).</summary>
+        internal static Curve OntoPlane(Curve c, Plane pl) =>
+            c.Sample().All(p => Math.Abs(pl.DistanceTo(p)) <= 1e-9) ? c.DuplicateCurve() : ProjectToPlane(c, pl);
     }
 }
 

@@ -3,7 +3,8 @@
  * methods, Unroller). Real: planar Breps from closed planar curves (nested curves become holes),
  * joining faces along coincident edges, capping planar holes, removing holes, converting
  * extrusions and surfaces, unrolling planar faces (hinged about their shared edges into world XY).
- * Plainest results, as no served package does them: splitting by Breps returns no pieces, merging
+ * Plainest results, as no served package does them: splitting by Breps and solid booleans return
+ * no pieces (a face split by curves comes back whole), merging
  * coplanar faces changes nothing, a straight loft is ruled between the curves in order, a pipe is a
  * straight tube around each span of the rail's sampled polyline, and curved faces unroll flat by
  * their best-fit plane.
@@ -127,6 +128,11 @@ namespace Rhino.Geometry
         /// <summary>Splitting by other Breps is not done by the stand-in: no pieces.</summary>
         public Brep[] Split(Brep cutter, double intersectionTolerance) => new Brep[0];
         public Brep[] Split(IEnumerable<Brep> cutters, double intersectionTolerance) => new Brep[0];
+        /// <summary>Solid booleans are not done by the stand-in: no result.</summary>
+        public static Brep[] CreateBooleanDifference(IEnumerable<Brep> firstSet, IEnumerable<Brep> secondSet, double tolerance) => new Brep[0];
+        public static Brep[] CreateBooleanDifference(Brep firstBrep, Brep secondBrep, double tolerance) => new Brep[0];
+        public static Brep[] CreateBooleanUnion(IEnumerable<Brep> breps, double tolerance) => new Brep[0];
+        public static Brep[] CreateBooleanIntersection(IEnumerable<Brep> firstSet, IEnumerable<Brep> secondSet, double tolerance) => new Brep[0];
 
         public static Brep TryConvertBrep(GeometryBase geometry)
         {
