@@ -1078,7 +1078,7 @@ namespace Acute.Cmd.SmartUnrollLayout
                 }
 
                 var pairing = PairPointsWithFlats(candidates, flatCandidates);
-                var flatCandsPaired = pairing.Item1, flatCandsOut = pairing.Item2;
+                var flatCandsPaired = pairing.Item1; var flatCandsOut = pairing.Item2;
                 Point3d flatRepPaired = flatCandsOut.Count > 0 ? flatCandsOut[0] : BoundingBoxOf(breps).Center;
 
                 item = new UnrolledItem(
