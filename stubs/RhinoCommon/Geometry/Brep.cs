@@ -199,14 +199,17 @@ namespace Rhino.Geometry
         internal static ComponentIndex CI(ComponentKind kind, int index)
         {
             object o = default(ComponentIndex);
-            foreach (var fi in typeof(ComponentIndex).GetFields())
+            foreach (var fi in CIFields())
             {
-                if (fi.Name == "Index") fi.SetValue(o, index);
-                else if (fi.FieldType.IsEnum && Enum.IsDefined(fi.FieldType, kind.ToString())) fi.SetValue(o, Enum.Parse(fi.FieldType, kind.ToString()));
+                if (fi.FieldType.IsEnum) { if (Enum.IsDefined(fi.FieldType, kind.ToString())) fi.SetValue(o, Enum.Parse(fi.FieldType, kind.ToString())); }
+                else if (fi.FieldType == typeof(int) && fi.Name.Contains("Index")) fi.SetValue(o, index);
             }
             return (ComponentIndex)o;
         }
-        internal static int CIIndex(ComponentIndex ci) => (int)(typeof(ComponentIndex).GetField("Index")?.GetValue(ci) ?? -1);
+        internal static int CIIndex(ComponentIndex ci) =>
+            (int)(CIFields().FirstOrDefault(f => f.FieldType == typeof(int) && f.Name.Contains("Index"))?.GetValue(ci) ?? -1);
+        static System.Reflection.FieldInfo[] CIFields() =>
+            typeof(ComponentIndex).GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
 
         /// <summary>Faces, loops, trims, edges and vertices derived from the faces' loops.</summary>
         internal class Topology

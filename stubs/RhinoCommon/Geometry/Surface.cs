@@ -167,7 +167,6 @@ namespace Rhino.Geometry
             Point3d o = x * Pl.Origin, px = x * (Pl.Origin + Pl.XAxis), py = x * (Pl.Origin + Pl.YAxis);
             double sx = o.DistanceTo(px), sy = o.DistanceTo(py);
             Pl = new Plane(o, px - o, py - o); U = new Interval(U.T0 * sx, U.T1 * sx); V = new Interval(V.T0 * sy, V.T1 * sy);
-            if (Vector3d.CrossProduct(px - o, py - o) * Pl.ZAxis < 0) Pl.ZAxis = -Pl.ZAxis;
             return true;
         }
         protected override GeometryBase DuplicateCore() => new PlaneSurface(Pl, U, V);
@@ -218,6 +217,16 @@ namespace Rhino.Geometry
             var t = Profile.TangentAt(u);
             if (Vector3d.CrossProduct(t, Dir).IsTiny(1e-12)) { frame = Plane.Unset; return false; }
             frame = new Plane(PointAt(u, v), t, Vector3d.CrossProduct(Vector3d.CrossProduct(t, Dir), t)); return true;
+        }
+        public override bool ClosestPoint(Point3d p, out double u, out double v)
+        {
+            if (!Profile.IsLinear(1e-9)) return base.ClosestPoint(p, out u, out v);
+            // A parallelogram: least squares in its two directions, each clamped to the domain.
+            Point3d a = Profile.PointAtStart; Vector3d x = Profile.PointAtEnd - a, d = Dir, r = p - a;
+            double xx = x * x, xd = x * d, det = xx - xd * xd, s = 0, w = 0;
+            if (Math.Abs(det) > 1e-300) { s = ((r * x) - xd * (r * d)) / det; w = (xx * (r * d) - xd * (r * x)) / det; }
+            s = RhinoMath.Clamp(s, 0.0, 1.0); w = RhinoMath.Clamp(w, 0.0, Path.Length);
+            u = Profile.Domain.ParameterAt(s); v = w; return true;
         }
         public override Curve IsoCurve(int direction, double c)
         {
