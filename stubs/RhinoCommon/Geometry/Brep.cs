@@ -96,7 +96,7 @@ namespace Rhino.Geometry
         {
             if (surface == null) return null;
             if (surface is BrepFace bf) return bf.DuplicateFace(false);
-            if (surface is Extrusion ex && ex.Capped) return ex.ToBrep();
+            if (surface is Extrusion ex) return ex.ToBrep(); // one face per profile segment
             var s = (Surface)surface.Duplicate();
             Interval u = s.Domain(0), v = s.Domain(1);
             var loop = new List<Curve> { s.IsoCurve(0, v.T0), s.IsoCurve(1, u.T1), s.IsoCurve(0, v.T1), s.IsoCurve(1, u.T0) };

@@ -195,13 +195,11 @@ namespace Rhino.Geometry
         internal Curve Profile; internal Vector3d Path; internal bool Capped;
         internal Extrusion(Curve profile, Vector3d path, bool cap) { Profile = profile; Path = path; Capped = cap; }
         public override DocObjects.ObjectType ObjectType => DocObjects.ObjectType.Extrusion;
-        /// <summary>The planar profile extruded along its plane's normal (upward for a flat curve); a negative height goes the other way.</summary>
+        /// <summary>The planar profile extruded along the normal of the plane its TryGetPlane gives; a negative height goes the other way.</summary>
         public static Extrusion Create(Curve planarCurve, double height, bool cap)
         {
             if (planarCurve == null || !planarCurve.TryGetPlane(out Plane pl, 1e-6) || Math.Abs(height) < 1e-12) return null;
-            var z = pl.ZAxis;
-            if (planarCurve.IsClosed && planarCurve.ClosedCurveOrientation(z) == CurveOrientation.Clockwise) z = -z;
-            return new Extrusion(planarCurve.DuplicateCurve(), z * height, cap && planarCurve.IsClosed);
+            return new Extrusion(planarCurve.DuplicateCurve(), pl.ZAxis * height, cap && planarCurve.IsClosed);
         }
         public Point3d PathStart => Profile.PointAtStart;
         public Point3d PathEnd => Profile.PointAtStart + Path;
