@@ -446,7 +446,7 @@ namespace Rhino.Geometry
         public Brep Split(IEnumerable<Curve> curves, double tolerance)
         {
             double tol = Math.Max(tolerance, 1e-6);
-            if (curves == null || !Planar(out Plane pl) || !(Srf is PlaneSurface ps)) return DuplicateFace(false);
+            if (curves == null || !Planar(out Plane pl)) return DuplicateFace(false);
             var cut = curves.Where(c => c != null && c.Sample().All(p => Math.Abs(pl.DistanceTo(p)) <= Math.Max(tol * 10, 1e-3))).Select(c => Curve.OntoPlane(c, pl)).Where(c => c != null && c.GetLength() > tol).ToList();
             var closedIn = cut.Where(c => c.IsClosed && c.Sample().All(p => Relation(p, pl) == PointFaceRelation.Interior)
                 && !cut.Any(o => o != c && Intersect.Intersection.CurveCurve(c, o, tol, tol)?.Count > 0)).ToList();
@@ -473,7 +473,7 @@ namespace Rhino.Geometry
             }
             if (pieces.Count < 2) return DuplicateFace(false);
             var b = new Brep { Tol = Math.Max(Owner?.Tol ?? 1e-6, tol) };
-            var srfPl = ps.Pl;
+            var srfPl = Srf is PlaneSurface ps ? ps.Pl : pl;
             foreach (var pc in pieces)
             {
                 var f = b.AddPlanar(srfPl, Brep.Segments(pc[0]), pc.Skip(1).Select(Brep.Segments).ToList());

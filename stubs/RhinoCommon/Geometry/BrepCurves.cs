@@ -107,6 +107,20 @@ namespace Rhino.Geometry.Intersect
             return j == null ? r : j.ToList();
         }
 
+        /// <summary>The common line of two planes as a segment reaching past both boxes; null when parallel.</summary>
+        internal static Curve PlanesLine(Plane a, Plane b, BoundingBox boxA, BoundingBox boxB)
+        {
+            var dir = Vector3d.CrossProduct(a.ZAxis, b.ZAxis);
+            if (dir.Length < 1e-9) return null;
+            dir.Unitize();
+            var inA = Vector3d.CrossProduct(dir, a.ZAxis);
+            double den = inA * b.ZAxis; if (Math.Abs(den) < 1e-300) return null;
+            var p0 = a.Origin + inA * (-b.DistanceTo(a.Origin) / den);
+            var bb = BoundingBox.Union(boxA, boxB);
+            double size = bb.Diagonal.Length + p0.DistanceTo(bb.Center) + 1;
+            return new LineCurve(p0 - dir * size, p0 + dir * size);
+        }
+
         /// <summary>Where the plane cuts the Brep: per planar face, the stretches of the common line inside the loops, joined.</summary>
         public static bool BrepPlane(Brep brep, Plane plane, double tolerance, out Curve[] intersectionCurves, out Point3d[] intersectionPoints)
         {
@@ -118,15 +132,8 @@ namespace Rhino.Geometry.Intersect
             {
                 if (f.TryGetPlane(out Plane fp, 1e-6))
                 {
-                    var dir = Vector3d.CrossProduct(fp.ZAxis, plane.ZAxis);
-                    if (dir.Length < 1e-9) continue; // parallel or in the plane: no crossing line
-                    dir.Unitize();
-                    // A point on both planes: from the face origin, towards the cutting plane inside the face plane.
-                    var inFace = Vector3d.CrossProduct(dir, fp.ZAxis);
-                    double den = inFace * plane.ZAxis; if (Math.Abs(den) < 1e-300) continue;
-                    var p0 = fp.Origin + inFace * (-(plane.DistanceTo(fp.Origin)) / den);
-                    double size = f.GetBoundingBox(true).Diagonal.Length + p0.DistanceTo(f.GetBoundingBox(true).Center) + 1;
-                    var line = new LineCurve(p0 - dir * size, p0 + dir * size);
+                    var line = PlanesLine(fp, plane, f.GetBoundingBox(true), f.GetBoundingBox(true));
+                    if (line == null) continue; // parallel or in the plane: no crossing line
                     segs.AddRange(PiecesOnFace(line, f, fp, tol).Where(c => c.GetLength() > tol));
                 }
                 else

@@ -3,8 +3,8 @@
  * methods, Unroller). Real: planar Breps from closed planar curves (nested curves become holes),
  * joining faces along coincident edges, capping planar holes, removing holes, converting
  * extrusions and surfaces, unrolling planar faces (hinged about their shared edges into world XY).
- * Plainest results, as no served package does them: splitting by Breps and solid booleans return
- * no pieces (a face split by curves comes back whole), merging
+ * splitting planar faces by planar cutter faces. Plainest results, as no served package does them:
+ * solid booleans return no pieces, curved faces are not cut, merging
  * coplanar faces changes nothing, a straight loft is ruled between the curves in order, a pipe is a
  * straight tube around each span of the rail's sampled polyline, and curved faces unroll flat by
  * their best-fit plane.
@@ -125,9 +125,54 @@ namespace Rhino.Geometry
         /// <summary>Merging coplanar faces is not done by the stand-in: the Brep stays as it is.</summary>
         public bool MergeCoplanarFaces(double tolerance) => false;
         public bool MergeCoplanarFaces(double tolerance, double angleTolerance) => false;
-        /// <summary>Splitting by other Breps is not done by the stand-in: no pieces.</summary>
-        public Brep[] Split(Brep cutter, double intersectionTolerance) => new Brep[0];
-        public Brep[] Split(IEnumerable<Brep> cutters, double intersectionTolerance) => new Brep[0];
+        public Brep[] Split(Brep cutter, double intersectionTolerance) => Split(new[] { cutter }, intersectionTolerance);
+        /// <summary>
+        /// Split by planar cutter faces: each planar face is cut along its plane's lines with the cutter faces (kept
+        /// within them), and the pieces are grouped across the edges that are not new cuts. No pieces when nothing cuts.
+        /// </summary>
+        public Brep[] Split(IEnumerable<Brep> cutters, double intersectionTolerance)
+        {
+            double tol = Math.Max(intersectionTolerance, 1e-6);
+            var cf = (cutters ?? Enumerable.Empty<Brep>()).Where(c => c != null).SelectMany(c => c.F).ToList();
+            if (cf.Count == 0 || F.Count == 0) return new Brep[0];
+            var all = new Brep { Tol = Math.Max(Tol, tol) };
+            foreach (var f in F)
+            {
+                var lines = new List<Curve>();
+                if (f.TryGetPlane(out Plane fp, 1e-6))
+                    foreach (var g in cf)
+                    {
+                        if (!g.TryGetPlane(out Plane gp, 1e-6)) continue;
+                        var line = Intersect.Intersection.PlanesLine(fp, gp, f.GetBoundingBox(true), g.GetBoundingBox(true));
+                        if (line != null) lines.AddRange(Intersect.Intersection.PiecesOnFace(line, g, gp, tol));
+                    }
+                var parts = lines.Count == 0 ? f.DuplicateFace(false) : f.Split(lines, tol);
+                foreach (var p in parts.F) all.AddFace(p.Srf, p.Lp, p.Rev);
+            }
+            if (all.F.Count == F.Count) return new Brep[0];
+            var old = Topo.Edges;
+            bool IsCut(BrepEdge e)
+            {
+                var m = e.PointAt(e.Domain.Mid);
+                if (old.Any(o => { o.ClosestPoint(m, out double t); return o.PointAt(t).DistanceTo(m) <= tol; })) return false;
+                return cf.Any(g => g.ClosestPointOnFace(m, out _, out _).DistanceTo(m) <= tol * 10);
+            }
+            var comp = Enumerable.Range(0, all.F.Count).ToArray();
+            Func<int, int> root = null; root = i => comp[i] == i ? i : (comp[i] = root(comp[i]));
+            foreach (var e in all.Topo.Edges)
+            {
+                var fs = e.AdjacentFaces(); if (fs.Length < 2 || IsCut(e)) continue;
+                for (int k = 1; k < fs.Length; k++) comp[root(fs[k])] = root(fs[0]);
+            }
+            var groups = all.F.GroupBy(f => root(f.Idx)).ToList();
+            if (groups.Count < 2) return new Brep[0];
+            return groups.Select(g =>
+            {
+                var b = new Brep { Tol = all.Tol };
+                foreach (var f in g) b.AddFace((Surface)f.Srf.Duplicate(), f.Lp.Select(l => l.Select(c => c.DuplicateCurve()).ToList()).ToList(), f.Rev);
+                return b;
+            }).ToArray();
+        }
         /// <summary>Solid booleans are not done by the stand-in: no result.</summary>
         public static Brep[] CreateBooleanDifference(IEnumerable<Brep> firstSet, IEnumerable<Brep> secondSet, double tolerance) => new Brep[0];
         public static Brep[] CreateBooleanDifference(Brep firstBrep, Brep secondBrep, double tolerance) => new Brep[0];
