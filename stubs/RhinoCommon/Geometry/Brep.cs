@@ -28,7 +28,7 @@ namespace Rhino.Geometry
             var f = new BrepFace { Owner = this, Idx = F.Count, Srf = srf, Lp = loops, Rev = reversed };
             F.Add(f); Changed(); return f;
         }
-        internal void Changed() { _topo = null; for (int i = 0; i < F.Count; i++) { F[i].Owner = this; F[i].Idx = i; } }
+        internal void Changed() { _topo = null; for (int i = 0; i < F.Count; i++) { F[i].Owner = this; F[i].Idx = i; F[i].Reset(); } }
         internal Topology Topo => _topo ?? (_topo = new Topology(this));
 
         /// <summary>A closed box from its eight corners (as BoundingBox.GetCorners orders them), faces outward.</summary>
@@ -377,16 +377,31 @@ namespace Rhino.Geometry
         internal PointFaceRelation Relation(Point3d p, Plane pl)
         {
             double tol = Math.Max(Owner?.Tol ?? 1e-6, 1e-6);
-            for (int i = 0; i < Lp.Count; i++)
+            var polys = LoopPolygons(pl);
+            pl.ClosestParameter(p, out double x, out double y);
+            for (int i = 0; i < polys.Count; i++)
             {
-                var c = Brep.JoinLoop(Lp[i]); if (c == null || !c.IsClosed) continue;
-                var r = c.Contains(p, pl, tol);
-                if (r == PointContainment.Coincident) return PointFaceRelation.Boundary;
-                if (i == 0 && r != PointContainment.Inside) return PointFaceRelation.Exterior;
-                if (i > 0 && r == PointContainment.Inside) return PointFaceRelation.Exterior;
+                var q = polys[i]; if (q == null) continue;
+                bool inside = false;
+                for (int a = 0, b = q.Length - 1; a < q.Length; b = a++)
+                {
+                    if (new Line(q[a], q[b]).DistanceTo(new Point3d(x, y, 0), true) <= tol) return PointFaceRelation.Boundary;
+                    if ((q[a].Y > y) != (q[b].Y > y) && x < (q[b].X - q[a].X) * (y - q[a].Y) / (q[b].Y - q[a].Y) + q[a].X) inside = !inside;
+                }
+                if (i == 0 && !inside) return PointFaceRelation.Exterior;
+                if (i > 0 && inside) return PointFaceRelation.Exterior;
             }
             return PointFaceRelation.Interior;
         }
+        Plane _polyPlane; List<Point3d[]> _polys;
+        /// <summary>The loops sampled into the plane's coordinates (kept until the face changes).</summary>
+        List<Point3d[]> LoopPolygons(Plane pl)
+        {
+            if (_polys != null && _polyPlane.Origin == pl.Origin && _polyPlane.XAxis == pl.XAxis && _polyPlane.YAxis == pl.YAxis) return _polys;
+            _polyPlane = pl;
+            return _polys = Lp.Select(l => { var c = Brep.JoinLoop(l); return c == null || !c.IsClosed ? null : c.SampleIn(pl).ToArray(); }).ToList();
+        }
+        internal void Reset() => _polys = null;
         /// <summary>Closest point of the trimmed face.</summary>
         internal Point3d ClosestPointOnFace(Point3d p, out double u, out double v)
         {
@@ -418,7 +433,7 @@ namespace Rhino.Geometry
             if (Lp.Count == 0 || !Planar(out _)) return Srf.GetBoundingBox(accurate);
             var bb = BoundingBox.Empty; foreach (var c in Lp[0]) bb.Union(c.GetBoundingBox(accurate)); return bb;
         }
-        internal void TransformCore(Transform x) { Srf.Transform(x); foreach (var c in Lp.SelectMany(l => l)) c.Transform(x); }
+        internal void TransformCore(Transform x) { Srf.Transform(x); foreach (var c in Lp.SelectMany(l => l)) c.Transform(x); Reset(); }
         public override bool Transform(Transform x) { TransformCore(x); Owner?.Changed(); return true; }
         protected override GeometryBase DuplicateCore() => DuplicateFace(false).F[0];
 
