@@ -1,6 +1,8 @@
 /*
  * Stand-in for the host API's document (Rhino.RhinoDoc): one active document with its tables,
- * units and tolerances, and the document events the plug-in hooks. Undo records are no-ops.
+ * units and tolerances, and the document events the plug-in hooks. Undo records are no-ops. Model
+ * files are written in the stand-in's own text form: a header, then one line per object as _List
+ * shows it.
  */
 using System;
 using Rhino.DocObjects;
@@ -101,6 +103,17 @@ namespace Rhino
                 if (singular && name == "feet") name = "foot";
             }
             return capitalize && name.Length > 0 ? char.ToUpperInvariant(name[0]) + name.Substring(1) : name;
+        }
+
+        public bool WriteFile(string path, Rhino.FileIO.FileWriteOptions options) => WriteText(path, options != null && options.WriteSelectedObjectsOnly);
+        public bool ExportSelected(string path, Rhino.Collections.ArchivableDictionary options) => WriteText(path, true);
+        bool WriteText(string path, bool selectedOnly)
+        {
+            var lines = new System.Collections.Generic.List<string> { "host stand-in model, text form (not a binary model file)" };
+            foreach (var o in Objects)
+                if (!selectedOnly || o.IsSelected(false)) lines.Add(Rhino.Runtime.HostCommandLine.Describe(o, this));
+            try { System.IO.File.WriteAllLines(path, lines); return true; }
+            catch (Exception) { return false; }
         }
 
         public uint BeginUndoRecord(string description) => 1;
