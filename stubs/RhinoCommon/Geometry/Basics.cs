@@ -1,6 +1,6 @@
 /*
  * Stand-in for the host API's basic geometry values (Rhino.Geometry): points, vectors, intervals,
- * lines, planes, transforms, boxes, circles, arcs and polylines, with real math.
+ * lines, planes, transforms, boxes, circles, arcs, rectangles and polylines, with real math.
  */
 using System;
 using System.Collections.Generic;
@@ -15,6 +15,34 @@ namespace Rhino.Geometry
         public Point2d(Point3d p) { X = p.X; Y = p.Y; }
         public double DistanceTo(Point2d o) => Math.Sqrt((X - o.X) * (X - o.X) + (Y - o.Y) * (Y - o.Y));
         public static Point2d Origin => new Point2d(0, 0);
+        public static Vector2d operator -(Point2d a, Point2d b) => new Vector2d(a.X - b.X, a.Y - b.Y);
+        public static Point2d operator +(Point2d a, Vector2d b) => new Point2d(a.X + b.X, a.Y + b.Y);
+        public static Point2d operator -(Point2d a, Vector2d b) => new Point2d(a.X - b.X, a.Y - b.Y);
+        public static bool operator ==(Point2d a, Point2d b) => a.X == b.X && a.Y == b.Y;
+        public static bool operator !=(Point2d a, Point2d b) => !(a == b);
+        public override bool Equals(object o) => o is Point2d p && this == p;
+        public override int GetHashCode() => X.GetHashCode() ^ (Y.GetHashCode() * 31);
+        public override string ToString() => X.ToString("R") + "," + Y.ToString("R");
+    }
+
+    public struct Vector2d
+    {
+        public double X, Y;
+        public Vector2d(double x, double y) { X = x; Y = y; }
+        public double Length => Math.Sqrt(X * X + Y * Y);
+        public bool Unitize()
+        {
+            double l = Length;
+            if (!(l > 0) || double.IsInfinity(l)) return false;
+            X /= l; Y /= l; return true;
+        }
+        public static Vector2d operator +(Vector2d a, Vector2d b) => new Vector2d(a.X + b.X, a.Y + b.Y);
+        public static Vector2d operator -(Vector2d a, Vector2d b) => new Vector2d(a.X - b.X, a.Y - b.Y);
+        public static Vector2d operator -(Vector2d a) => new Vector2d(-a.X, -a.Y);
+        public static Vector2d operator *(Vector2d a, double s) => new Vector2d(a.X * s, a.Y * s);
+        public static Vector2d operator *(double s, Vector2d a) => a * s;
+        public static Vector2d operator /(Vector2d a, double s) => new Vector2d(a.X / s, a.Y / s);
+        public static double operator *(Vector2d a, Vector2d b) => a.X * b.X + a.Y * b.Y;
         public override string ToString() => X.ToString("R") + "," + Y.ToString("R");
     }
 
@@ -169,7 +197,7 @@ namespace Rhino.Geometry
             var u = UnitTangent; var f = From - u * startLength; var t = To + u * endLength; From = f; To = t; return true;
         }
         public bool Transform(Transform x) { From = x * From; To = x * To; return true; }
-        public LineCurve ToNurbsCurve() => new LineCurve(this);
+        public NurbsCurve ToNurbsCurve() => new NurbsCurve(new Polyline { From, To });
         public static bool operator ==(Line a, Line b) => a.From == b.From && a.To == b.To;
         public static bool operator !=(Line a, Line b) => !(a == b);
         public override bool Equals(object o) => o is Line l && this == l;
@@ -250,10 +278,11 @@ namespace Rhino.Geometry
             this = new Plane(o, px - o, py - o); return true;
         }
         public void Flip() { var t = XAxis; XAxis = YAxis; YAxis = t; ZAxis = -ZAxis; }
-        public bool Rotate(double angle, Vector3d axis)
+        public bool Rotate(double angle, Vector3d axis) => Rotate(angle, axis, Origin);
+        public bool Rotate(double angle, Vector3d axis, Point3d center)
         {
-            var r = Geometry.Transform.Rotation(angle, axis, Origin);
-            XAxis = r * XAxis; YAxis = r * YAxis; ZAxis = r * ZAxis; return true;
+            var r = Geometry.Transform.Rotation(angle, axis, center);
+            Origin = r * Origin; XAxis = r * XAxis; YAxis = r * YAxis; ZAxis = r * ZAxis; return true;
         }
     }
 
@@ -483,6 +512,32 @@ namespace Rhino.Geometry
         public BoundingBox BoundingBox => new ArcCurve(this).GetBoundingBox(true);
         public bool Transform(Transform x) { double s = x.ScaleFactor; Plane.Transform(x); Radius *= s; return true; }
         public NurbsCurve ToNurbsCurve() => new ArcCurve(this).ToNurbsCurve();
+        /// <summary>Least-squares circle: best plane of the points, then the algebraic (Kåsa) circle fit in it.</summary>
+        public static bool TryFitCircleToPoints(IEnumerable<Point3d> points, out Circle circle)
+        {
+            circle = default; var p = points.ToList();
+            if (p.Count < 3 || Plane.FitPlaneToPoints(p, out Plane pl) == PlaneFitResult.Failure) return false;
+            // Solve x^2 + y^2 + D x + E y + F = 0 in the plane by normal equations.
+            var m = new double[3, 4];
+            foreach (var q in p)
+            {
+                pl.ClosestParameter(q, out double x, out double y);
+                var r = new[] { x, y, 1.0 }; double b = -(x * x + y * y);
+                for (int i = 0; i < 3; i++) { for (int j = 0; j < 3; j++) m[i, j] += r[i] * r[j]; m[i, 3] += r[i] * b; }
+            }
+            for (int c = 0; c < 3; c++)
+            {
+                int piv = c; for (int r = c + 1; r < 3; r++) if (Math.Abs(m[r, c]) > Math.Abs(m[piv, c])) piv = r;
+                if (Math.Abs(m[piv, c]) < 1e-300) return false;
+                for (int k = 0; k < 4; k++) { var t = m[c, k]; m[c, k] = m[piv, k]; m[piv, k] = t; }
+                for (int r = 0; r < 3; r++) if (r != c) { double f = m[r, c] / m[c, c]; for (int k = 0; k < 4; k++) m[r, k] -= f * m[c, k]; }
+            }
+            double D = m[0, 3] / m[0, 0], E = m[1, 3] / m[1, 1], F = m[2, 3] / m[2, 2];
+            double cx = -D / 2, cy = -E / 2, rr = cx * cx + cy * cy - F;
+            if (!(rr > 0)) return false;
+            var cpl = pl; cpl.Origin = pl.PointAt(cx, cy);
+            circle = new Circle(cpl, Math.Sqrt(rr)); return true;
+        }
     }
 
     public struct Arc
@@ -604,9 +659,51 @@ namespace Rhino.Geometry
             for (int i = Count - 1; i > 0; i--) if (this[i].DistanceTo(this[i - 1]) <= tol && Count > 2) { RemoveAt(i == Count - 1 ? i - 1 : i); n++; }
             return n;
         }
+        /// <summary>Removes inner vertices where the polyline runs on straight within the angle; with includeSeam also the start/end vertex of a closed one.</summary>
+        public int MergeColinearSegments(double angleTolerance, bool includeSeam)
+        {
+            int removed = 0; bool closed = IsClosed;
+            for (int i = Count - 2; i >= 1; i--)
+            {
+                var a = this[i] - this[i - 1]; var b = this[i + 1] - this[i];
+                double ang = Vector3d.VectorAngle(a, b);
+                if (ang != RhinoMath.UnsetValue && ang <= angleTolerance) { RemoveAt(i); removed++; }
+            }
+            if (includeSeam && closed && Count > 4)
+            {
+                var a = this[Count - 1] - this[Count - 2]; var b = this[1] - this[0];
+                double ang = Vector3d.VectorAngle(a, b);
+                if (ang != RhinoMath.UnsetValue && ang <= angleTolerance) { RemoveAt(Count - 1); RemoveAt(0); Add(this[0]); removed++; }
+            }
+            return removed;
+        }
         public PolylineCurve ToPolylineCurve() => new PolylineCurve(this);
         public NurbsCurve ToNurbsCurve() => new PolylineCurve(this).ToNurbsCurve();
     }
 }
-// SCAFFOLD ONLY
-namespace Rhino.Geometry { public struct Vector2d {} }
+
+namespace Rhino.Geometry
+{
+    public struct Rectangle3d
+    {
+        public Plane Plane;
+        public Interval X, Y;
+        public Rectangle3d(Plane plane, Interval x, Interval y) { Plane = plane; X = x; Y = y; }
+        public Rectangle3d(Plane plane, double width, double height) : this(plane, new Interval(0, width), new Interval(0, height)) { }
+        public Rectangle3d(Plane plane, Point3d cornerA, Point3d cornerB)
+        {
+            Plane = plane; plane.ClosestParameter(cornerA, out double x0, out double y0); plane.ClosestParameter(cornerB, out double x1, out double y1);
+            X = new Interval(x0, x1); Y = new Interval(y0, y1);
+        }
+        public double Width => Math.Abs(X.Length);
+        public double Height => Math.Abs(Y.Length);
+        public double Area => Width * Height;
+        public bool IsValid => Plane.IsValid && X.IsValid && Y.IsValid;
+        public Point3d Center => Plane.PointAt(X.Mid, Y.Mid);
+        /// <summary>Corners 0..3 counter-clockwise in the plane from (X.T0, Y.T0).</summary>
+        public Point3d Corner(int i) => i == 0 ? Plane.PointAt(X.T0, Y.T0) : i == 1 ? Plane.PointAt(X.T1, Y.T0) : i == 2 ? Plane.PointAt(X.T1, Y.T1) : Plane.PointAt(X.T0, Y.T1);
+        public Polyline ToPolyline() => new Polyline { Corner(0), Corner(1), Corner(2), Corner(3), Corner(0) };
+        public NurbsCurve ToNurbsCurve() => new NurbsCurve(ToPolyline());
+        public BoundingBox BoundingBox => new BoundingBox(ToPolyline());
+    }
+}

@@ -28,6 +28,7 @@ namespace Rhino.Geometry
                         var iv = new Interval(ad.ParameterAt(a.Domain.NormalizedParameterAt(t0)), ad.ParameterAt(a.Domain.NormalizedParameterAt(t1)));
                         return new ArcCurve(new Arc(new Circle(arc.Plane, arc.Radius), iv)) { Domain = new Interval(t0, t1) };
                     }
+                case NurbsCurve nc: return nc.SubN(t0, t1);
                 case PolyCurve p:
                     {
                         var r = new PolyCurve(); int n = p.SegmentCount;
@@ -48,7 +49,7 @@ namespace Rhino.Geometry
                         var pts = new Polyline { pl.PointAt(u0) };
                         for (int i = (int)Math.Floor(u0) + 1; i < u1 - 1e-9 && i < pl.Count; i++) pts.Add(pl[i]);
                         pts.Add(pl.PointAt(u1));
-                        return c is NurbsCurve ? new NurbsCurve(pts) : (Curve)new PolylineCurve(pts);
+                        return new PolylineCurve(pts);
                     }
             }
         }
@@ -105,7 +106,7 @@ namespace Rhino.Geometry
             }
             Point3d p0 = PointAtStart - TangentAtStart * length, p1 = PointAtEnd + TangentAtEnd * length;
             if (this is LineCurve) return new LineCurve(s ? p0 : PointAtStart, e ? p1 : PointAtEnd);
-            if (this is PolylineCurve || this is NurbsCurve)
+            if (this is PolylineCurve || (this is NurbsCurve n1 && n1.Degree == 1))
             {
                 var pl = Sample().Duplicate(); if (s) pl[0] = p0; if (e) pl[pl.Count - 1] = p1;
                 return this is NurbsCurve ? new NurbsCurve(pl) : (Curve)new PolylineCurve(pl);
@@ -388,7 +389,7 @@ namespace Rhino.Geometry
     }
 
     /// <summary>Area and centroid of a closed planar curve, in its plane.</summary>
-    public class AreaMassProperties
+    public partial class AreaMassProperties
     {
         public double Area { get; private set; }
         public Point3d Centroid { get; private set; }

@@ -1,8 +1,8 @@
 /*
  * Stand-in for the host API's geometry objects (Rhino.Geometry): the GeometryBase root and the
- * curve family. Every curve is evaluated through its own exact form (line, arc) or through a
- * polyline of its points (polyline, NURBS control polygon taken as degree 1, polycurve segments),
- * so length, evaluation, closest point and boxes are real for what the plug-in draws.
+ * curve family. Every curve is evaluated through its own exact form (line, arc, NURBS in
+ * NurbsCurve.cs) or through a polyline of its points (polyline, polycurve segments), so length,
+ * evaluation, closest point and boxes are real for what the plug-in draws.
  */
 using System;
 using System.Collections.Generic;
@@ -166,7 +166,21 @@ namespace Rhino.Geometry
         public virtual bool SetEndPoint(Point3d p) => false;
         public override BoundingBox GetBoundingBox(bool accurate) => new BoundingBox(Sample());
         public virtual Curve[] DuplicateSegments() => new[] { DuplicateCurve() };
-        public virtual int SpanCount => Math.Max(1, Sample().SegmentCount);
+        public int SpanCount => Breaks().Count + 1;
+        /// <summary>Span i: between consecutive breaks (NURBS knots, polyline vertices, polycurve joints) and the domain ends.</summary>
+        public Interval SpanDomain(int i)
+        {
+            var b = Breaks(); b.Insert(0, Domain.T0); b.Add(Domain.T1);
+            if (i < 0 || i + 1 >= b.Count) throw new ArgumentOutOfRangeException(nameof(i));
+            return new Interval(b[i], b[i + 1]);
+        }
+        /// <summary>Parameters inside the domain where the curve may lose smoothness: the sampled vertices of a polyline-like curve.</summary>
+        internal virtual List<double> Breaks()
+        {
+            int n = Sample().SegmentCount; var r = new List<double>();
+            for (int i = 1; i < n; i++) r.Add(Domain.ParameterAt((double)i / n));
+            return r;
+        }
         public virtual int Degree => 1;
         public Point3d[] DivideEquidistant(double distance) => null;
         public double[] DivideByCount(int count, bool includeEnds)
@@ -215,39 +229,47 @@ namespace Rhino.Geometry
             }
             return inside ? PointContainment.Inside : PointContainment.Outside;
         }
-        public static Curve CreateControlPointCurve(IEnumerable<Point3d> pts, int degree) => new NurbsCurve(new Polyline(pts));
-        public static Curve CreateInterpolatedCurve(IEnumerable<Point3d> pts, int degree) => new NurbsCurve(new Polyline(pts));
+        public static Curve CreateControlPointCurve(IEnumerable<Point3d> pts, int degree) => NurbsCurve.Create(false, degree, pts);
+        public static Curve CreateInterpolatedCurve(IEnumerable<Point3d> pts, int degree) => NurbsCurve.Interpolate(pts.ToList(), degree, Vector3d.Unset, Vector3d.Unset);
+        public static Curve CreateInterpolatedCurve(IEnumerable<Point3d> pts, int degree, CurveKnotStyle knots) => CreateInterpolatedCurve(pts, degree);
+        /// <summary>Knots always by chord length here; the tangents are the curve's end directions.</summary>
+        public static Curve CreateInterpolatedCurve(IEnumerable<Point3d> pts, int degree, CurveKnotStyle knots, Vector3d startTangent, Vector3d endTangent) =>
+            NurbsCurve.Interpolate(pts.ToList(), degree, startTangent, endTangent);
 
         /// <summary>Joins curves whose ends meet within the tolerance into polycurves.</summary>
         public static Curve[] JoinCurves(IEnumerable<Curve> input) => JoinCurves(input, RhinoMath.ZeroTolerance * 1e3);
         public static Curve[] JoinCurves(IEnumerable<Curve> input, double tol) => JoinCurves(input, tol, false);
-        public static Curve[] JoinCurves(IEnumerable<Curve> input, double tol, bool preserveDirection)
+        public static Curve[] JoinCurves(IEnumerable<Curve> input, double tol, bool preserveDirection) => JoinCurves(input, tol, preserveDirection, out _);
+        /// <summary>As above; key[i] is the index of the result that input i went into (-1 for a null input).</summary>
+        public static Curve[] JoinCurves(IEnumerable<Curve> input, double tol, bool preserveDirection, out int[] key)
         {
             tol = Math.Max(tol, 1e-9);
-            var pool = input.Where(c => c != null).Select(c => c.DuplicateCurve()).ToList();
+            var all = input.ToList(); key = Enumerable.Repeat(-1, all.Count).ToArray();
+            var pool = Enumerable.Range(0, all.Count).Where(i => all[i] != null).Select(i => (C: all[i].DuplicateCurve(), I: i)).ToList();
             var result = new List<Curve>();
             while (pool.Count > 0)
             {
-                var chain = new List<Curve> { pool[0] }; pool.RemoveAt(0);
+                var chain = new List<(Curve C, int I)> { pool[0] }; pool.RemoveAt(0);
                 bool grown = true;
-                while (grown && !(chain.Count > 0 && ChainClosed(chain, tol)))
+                while (grown && !ChainClosed(chain.Select(x => x.C).ToList(), tol))
                 {
                     grown = false;
-                    var s = chain[0].PointAtStart; var e = chain[chain.Count - 1].PointAtEnd;
+                    var s = chain[0].C.PointAtStart; var e = chain[chain.Count - 1].C.PointAtEnd;
                     for (int i = 0; i < pool.Count; i++)
                     {
-                        var c = pool[i];
-                        if (c.PointAtStart.DistanceTo(e) <= tol) { chain.Add(c); }
-                        else if (!preserveDirection && c.PointAtEnd.DistanceTo(e) <= tol) { c.Reverse(); chain.Add(c); }
-                        else if (c.PointAtEnd.DistanceTo(s) <= tol) { chain.Insert(0, c); }
-                        else if (!preserveDirection && c.PointAtStart.DistanceTo(s) <= tol) { c.Reverse(); chain.Insert(0, c); }
+                        var c = pool[i].C;
+                        if (c.PointAtStart.DistanceTo(e) <= tol) { chain.Add(pool[i]); }
+                        else if (!preserveDirection && c.PointAtEnd.DistanceTo(e) <= tol) { c.Reverse(); chain.Add(pool[i]); }
+                        else if (c.PointAtEnd.DistanceTo(s) <= tol) { chain.Insert(0, pool[i]); }
+                        else if (!preserveDirection && c.PointAtStart.DistanceTo(s) <= tol) { c.Reverse(); chain.Insert(0, pool[i]); }
                         else continue;
                         pool.RemoveAt(i); grown = true; break;
                     }
                 }
-                if (chain.Count == 1) { result.Add(chain[0]); continue; }
+                foreach (var x in chain) key[x.I] = result.Count;
+                if (chain.Count == 1) { result.Add(chain[0].C); continue; }
                 var pc = new PolyCurve();
-                foreach (var c in chain) pc.Append(c);
+                foreach (var x in chain) pc.Append(x.C);
                 result.Add(pc);
             }
             return result.ToArray();
@@ -274,6 +296,7 @@ namespace Rhino.Geometry
         public override bool Reverse() { _line.Flip(); Domain = new Interval(-Domain.T1, -Domain.T0); return true; }
         public override bool SetStartPoint(Point3d p) { _line.From = p; return true; }
         public override bool SetEndPoint(Point3d p) { _line.To = p; return true; }
+        internal override List<double> Breaks() => new List<double>();
     }
 
     public class PolylineCurve : Curve
@@ -328,40 +351,9 @@ namespace Rhino.Geometry
         protected override GeometryBase DuplicateCore() => new ArcCurve(_arc) { Domain = Domain };
         public override bool Reverse() { _arc.Reverse(); Domain = new Interval(-Domain.T1, -Domain.T0); return true; }
         public override BoundingBox GetBoundingBox(bool accurate) => new BoundingBox(Sample());
-    }
-
-    /// <summary>NURBS stand-in: the control polygon evaluated as a degree-1 curve.</summary>
-    public class NurbsCurve : Curve
-    {
-        Polyline _cv;
-        public NurbsCurve(Polyline cv) { _cv = new Polyline(cv); Domain = new Interval(0, Math.Max(1, _cv.Count - 1)); }
-        public NurbsCurve(int degree, int pointCount) { _cv = new Polyline(Enumerable.Repeat(Point3d.Origin, pointCount)); Domain = new Interval(0, Math.Max(1, pointCount - 1)); }
-        internal override Polyline Sample() => _cv;
-        public NurbsCurvePointList Points => new NurbsCurvePointList(_cv);
-        public override bool TryGetPolyline(out Polyline polyline) { polyline = _cv.Duplicate(); return true; }
-        public override bool IsPolyline() => true;
-        public override bool Transform(Transform x) { _cv.Transform(x); return true; }
-        protected override GeometryBase DuplicateCore() => new NurbsCurve(_cv) { Domain = Domain };
-        public override bool Reverse() { _cv.Reverse(); return true; }
-        public override bool SetStartPoint(Point3d p) { _cv[0] = p; return true; }
-        public override bool SetEndPoint(Point3d p) { _cv[_cv.Count - 1] = p; return true; }
-        public static NurbsCurve Create(bool periodic, int degree, IEnumerable<Point3d> pts) => new NurbsCurve(new Polyline(pts));
-    }
-
-    public class NurbsCurvePointList
-    {
-        readonly Polyline _p;
-        internal NurbsCurvePointList(Polyline p) { _p = p; }
-        public int Count => _p.Count;
-        public ControlPoint this[int i] { get => new ControlPoint(_p[i]); set => _p[i] = value.Location; }
-        public bool SetPoint(int i, Point3d p) { _p[i] = p; return true; }
-    }
-
-    public struct ControlPoint
-    {
-        public Point3d Location;
-        public double Weight;
-        public ControlPoint(Point3d p) { Location = p; Weight = 1; }
+        public override NurbsCurve ToNurbsCurve() => NurbsCurve.FromArc(_arc, Domain);
+        internal void SetArc(Arc a) { _arc = a; }
+        internal override List<double> Breaks() => new List<double>();
     }
 
     public class PolyCurve : Curve
@@ -393,7 +385,7 @@ namespace Rhino.Geometry
         }
         public override double GetLength() => _segs.Sum(s => s.GetLength());
         // Parameter i..i+1 of the polycurve's normalized domain is segment i's domain.
-        double Seg(int i, double local) => Domain.ParameterAt((i + _segs[i].Domain.NormalizedParameterAt(local)) / _segs.Count);
+        internal double Seg(int i, double local) => Domain.ParameterAt((i + _segs[i].Domain.NormalizedParameterAt(local)) / _segs.Count);
         public override bool ClosestPoint(Point3d p, out double t)
         {
             t = Domain.T0; double best = double.MaxValue;
@@ -440,5 +432,49 @@ namespace Rhino.Geometry
         public override bool SetEndPoint(Point3d p) => _segs.Count > 0 && _segs[_segs.Count - 1].SetEndPoint(p);
         public override Curve[] DuplicateSegments() => _segs.SelectMany(s => s.DuplicateSegments()).ToArray();
         public Curve[] Explode() => _segs.Select(s => s.DuplicateCurve()).ToArray();
+        internal List<Curve> Segs => _segs;
+        internal override List<double> Breaks()
+        {
+            var r = new List<double>();
+            for (int i = 0; i < _segs.Count; i++)
+            {
+                if (i > 0) r.Add(Seg(i, _segs[i].Domain.T0));
+                r.AddRange(_segs[i].Breaks().Select(t => Seg(i, t)));
+            }
+            return r;
+        }
+        /// <summary>Segments that are polycurves themselves are replaced by their own segments.</summary>
+        public bool RemoveNesting()
+        {
+            bool any = _segs.Any(s => s is PolyCurve);
+            var flat = _segs.SelectMany(s => s is PolyCurve p ? p.Explode() : new[] { s }).ToList();
+            _segs.Clear(); _segs.AddRange(flat); Domain = new Interval(0, _segs.Count); return any;
+        }
+        /// <summary>The segments' NURBS forms joined end to end; straight pieces are raised to the highest degree.</summary>
+        public override NurbsCurve ToNurbsCurve()
+        {
+            var parts = _segs.Select(s => s.ToNurbsCurve()).Where(n => n != null).ToList();
+            if (parts.Count == 0) return null;
+            int deg = parts.Max(n => n.Degree);
+            NurbsCurve r = null;
+            foreach (var n0 in parts)
+            {
+                var n = n0;
+                if (n.Degree != deg)
+                {
+                    if (n.Degree != 1) return base.ToNurbsCurve();
+                    var cv = new List<Point3d> { n.CV[0] }; var k = Enumerable.Repeat(0.0, deg).ToList();
+                    for (int i = 0; i + 1 < n.CV.Count; i++)
+                    {
+                        for (int j = 1; j <= deg; j++) cv.Add(n.CV[i] + (n.CV[i + 1] - n.CV[i]) * ((double)j / deg));
+                        k.AddRange(Enumerable.Repeat((double)(i + 1), deg));
+                    }
+                    n = new NurbsCurve(deg, cv, null, k);
+                }
+                r = r == null ? n : NurbsCurve.Concat(r, n);
+                if (r == null) return base.ToNurbsCurve();
+            }
+            r.Domain = Domain; CopyUserStringsTo(r); return r;
+        }
     }
 }

@@ -1,6 +1,6 @@
 /*
  * Stand-in for the host API's curve intersections (Rhino.Geometry.Intersect): curve–curve,
- * curve–(infinite) line, curve self-intersections and line–line closest points. Curves are taken
+ * curve–(infinite) line, curve self-intersections, line–line closest points and line–box chords. Curves are taken
  * as their sampled polylines (lines and polylines exactly, arcs finely sampled); every crossing
  * found there is then refined onto both true curves by alternate closest-point projection, and
  * collinear stretches come back as overlap events.
@@ -58,6 +58,25 @@ namespace Rhino.Geometry.Intersect
             return tol <= 0 || a.PointAt(ta).DistanceTo(b.PointAt(tb)) <= tol;
         }
         public static bool LineLine(Line a, Line b, out double ta, out double tb) => LineLine(a, b, out ta, out tb, 0, false);
+
+        /// <summary>The chord of the (infinite) line inside the box grown by the tolerance (slab method).</summary>
+        public static bool LineBox(Line line, BoundingBox box, double tolerance, out Interval lineParameters)
+        {
+            lineParameters = Interval.Unset;
+            if (!box.IsValid || !line.IsValid) return false;
+            if (tolerance > 0) box.Inflate(tolerance);
+            double t0 = double.NegativeInfinity, t1 = double.PositiveInfinity;
+            var o = new[] { line.From.X, line.From.Y, line.From.Z }; var d = line.Direction; var dv = new[] { d.X, d.Y, d.Z };
+            var lo = new[] { box.Min.X, box.Min.Y, box.Min.Z }; var hi = new[] { box.Max.X, box.Max.Y, box.Max.Z };
+            for (int i = 0; i < 3; i++)
+            {
+                if (Math.Abs(dv[i]) < 1e-300) { if (o[i] < lo[i] || o[i] > hi[i]) return false; continue; }
+                double a = (lo[i] - o[i]) / dv[i], b = (hi[i] - o[i]) / dv[i];
+                t0 = Math.Max(t0, Math.Min(a, b)); t1 = Math.Min(t1, Math.Max(a, b));
+            }
+            if (t0 > t1) return false;
+            lineParameters = new Interval(t0, t1); return true;
+        }
 
         /// <summary>Closest parameters of two segments (clamped unless infinite); false when parallel.</summary>
         static bool SegSeg(Point3d p1, Point3d q1, Point3d p2, Point3d q2, bool infinite, out double s, out double t)
