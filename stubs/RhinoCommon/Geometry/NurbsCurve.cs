@@ -162,17 +162,27 @@ namespace Rhino.Geometry
             }
             return true;
         }
-        protected override double LengthAt(double t)
+        /// <summary>Arc length between two parameters: Gauss–Legendre (5 nodes) on eight pieces of each span.</summary>
+        double ArcLen(double a, double b)
         {
-            SampleParams(out var pl, out var ts); double l = 0;
-            for (int i = 0; i + 1 < pl.Count; i++)
+            if (b < a) return -ArcLen(b, a);
+            double[] x = { -0.9061798459386640, -0.5384693101056831, 0, 0.5384693101056831, 0.9061798459386640 };
+            double[] w = { 0.2369268850561891, 0.4786286704993665, 0.5688888888888889, 0.4786286704993665, 0.2369268850561891 };
+            double sum = 0; int n = _cv.Count;
+            for (int s = _deg; s <= n - 1; s++)
             {
-                if (ts[i + 1] <= t) { l += pl[i].DistanceTo(pl[i + 1]); continue; }
-                if (ts[i] < t) l += pl[i].DistanceTo(PointAt(t));
-                break;
+                double lo = Math.Max(a, U(s)), hi = Math.Min(b, U(s + 1)); if (!(hi > lo)) continue;
+                double hs = Math.Max(1e-12, (U(s + 1) - U(s)) * 1e-5);
+                for (int k = 0; k < 8; k++)
+                {
+                    double p0 = lo + (hi - lo) * k / 8, p1 = lo + (hi - lo) * (k + 1) / 8, m = (p0 + p1) / 2, r = (p1 - p0) / 2;
+                    for (int i = 0; i < 5; i++) { double t = m + r * x[i]; sum += w[i] * r * (EvalSpan(s, t + hs) - EvalSpan(s, t - hs)).Length / (2 * hs); }
+                }
             }
-            return l;
+            return sum;
         }
+        public override double GetLength() => _deg == 1 ? base.GetLength() : ArcLen(Domain.T0, Domain.T1);
+        protected override double LengthAt(double t) => ArcLen(Domain.T0, t);
         public override bool LengthParameter(double length, out double t)
         {
             SampleParams(out var pl, out var ts); t = Domain.T0; double acc = 0;
@@ -180,8 +190,16 @@ namespace Rhino.Geometry
             for (int i = 0; i + 1 < pl.Count; i++)
             {
                 double sl = pl[i].DistanceTo(pl[i + 1]);
-                if (acc + sl >= length || i == pl.Count - 2) { double f = sl > 0 ? RhinoMath.Clamp((length - acc) / sl, 0, 1) : 0; t = ts[i] + (ts[i + 1] - ts[i]) * f; return true; }
+                if (acc + sl >= length || i == pl.Count - 2) { double f = sl > 0 ? RhinoMath.Clamp((length - acc) / sl, 0, 1) : 0; t = ts[i] + (ts[i + 1] - ts[i]) * f; break; }
                 acc += sl;
+            }
+            if (_deg == 1) return true;
+            var d = Domain;
+            for (int k = 0; k < 8; k++) // Newton on the true arc length
+            {
+                double sp = Derivatives(t, 1, 0)[1].Length; if (!(sp > 0)) break;
+                double nt = RhinoMath.Clamp(t - (ArcLen(d.T0, t) - length) / sp, d.T0, d.T1);
+                bool done = Math.Abs(nt - t) < d.Length * 1e-13; t = nt; if (done) break;
             }
             return true;
         }
@@ -348,7 +366,9 @@ namespace Rhino.Geometry
                 double s = L * k / (M - 1);
                 while (seg < src.Count - 2 && acc + src[seg].DistanceTo(src[seg + 1]) < s) { acc += src[seg].DistanceTo(src[seg + 1]); seg++; }
                 double sl = src[seg].DistanceTo(src[seg + 1]);
-                Q.Add(sl > 0 ? src[seg] + (src[seg + 1] - src[seg]) * RhinoMath.Clamp((s - acc) / sl, 0, 1) : src[seg]);
+                var onPoly = sl > 0 ? src[seg] + (src[seg + 1] - src[seg]) * RhinoMath.Clamp((s - acc) / sl, 0, 1) : src[seg];
+                // onto the true curve (the samples are chords of it)
+                Q.Add(k == 0 ? c.PointAtStart : k == M - 1 ? c.PointAtEnd : c.ClosestPoint(onPoly, out double ct) ? c.PointAt(ct) : onPoly);
                 uu.Add((double)k / (M - 1) * Math.Max(1, n - p));
             }
             var r = new NurbsCurve(p, n);
