@@ -195,7 +195,8 @@ namespace Rhino.Geometry
                 if (s is NurbsCurve n && n.Degree > 1 && (options & CurveSimplifyOptions.SplitAtFullyMultipleKnots) != 0)
                 {
                     var k = n.Knots.ToList(); var cuts = k.Where(x => k.Count(y => y == x) >= n.Degree && x > n.Domain.T0 && x < n.Domain.T1).Distinct().ToList();
-                    pieces.AddRange(cuts.Count > 0 ? n.Split(cuts) : new Curve[] { n });
+                    var all = new List<double> { n.Domain.T0 }; all.AddRange(cuts.OrderBy(x => x)); all.Add(n.Domain.T1);
+                    for (int i = 0; i + 1 < all.Count; i++) { var piece = n.Trim(all[i], all[i + 1]); if (piece != null) pieces.Add(piece); }
                 }
                 else pieces.Add(s);
             }

@@ -182,7 +182,6 @@ namespace Rhino.Geometry
             return r;
         }
         public virtual int Degree => 1;
-        public Point3d[] DivideEquidistant(double distance) => null;
         public double[] DivideByCount(int count, bool includeEnds)
         {
             if (count < 1) return null;
