@@ -164,11 +164,11 @@ namespace Rhino.Geometry
             return pts.Count < 2 ? null : new PolylineCurve(pts);
         }
 
-        /// <summary>A least-squares NURBS with the given point count and degree; the ends are kept (end tangents are not held).</summary>
+        /// <summary>A least-squares NURBS with the given point count and degree; the ends are kept, and the end tangents when asked (open curves).</summary>
         public NurbsCurve Rebuild(int pointCount, int degree, bool preserveTangents)
         {
             if (pointCount < 2 || degree < 1) return null;
-            var r = NurbsCurve.FitTo(this, pointCount, Math.Min(degree, pointCount - 1));
+            var r = NurbsCurve.FitTo(this, pointCount, Math.Min(degree, pointCount - 1), preserveTangents && !IsClosed);
             if (r != null && IsClosed) r.SetEndPoint(r.PointAtStart);
             return r;
         }

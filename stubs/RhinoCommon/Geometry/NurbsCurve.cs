@@ -353,7 +353,7 @@ namespace Rhino.Geometry
         }
 
         /// <summary>Least-squares fit of a clamped uniform B-spline to points spread evenly along the curve; ends kept.</summary>
-        internal static NurbsCurve FitTo(Curve c, int pointCount, int degree)
+        internal static NurbsCurve FitTo(Curve c, int pointCount, int degree, bool keepTangents = false)
         {
             var src = c.Sample(); double L = src.Length;
             if (src.Count < 2 || !(L > 0)) return null;
@@ -373,7 +373,29 @@ namespace Rhino.Geometry
             }
             var r = new NurbsCurve(p, n);
             r._cv[0] = Q[0]; r._cv[n - 1] = Q[M - 1];
-            if (n > 2)
+            Vector3d t0 = c.TangentAtStart, t1 = c.TangentAtEnd;
+            if (keepTangents && n >= 4 && p >= 2 && t0.IsValid && t1.IsValid && !t0.IsZero && !t1.IsZero)
+            {
+                // Second and second-last points slide along the end tangents (scalars a, b); the rest are free.
+                int f = n - 4, m = 2 + 3 * f; var A = new double[m, m + 1]; var row = new double[m];
+                for (int k = 1; k < M - 1; k++)
+                {
+                    var N = r.BasisAll(uu[k]);
+                    var rhs = new Vector3d(Q[k]) - new Vector3d(r._cv[0]) * (N[0] + N[1]) - new Vector3d(r._cv[n - 1]) * (N[n - 1] + N[n - 2]);
+                    for (int c3 = 0; c3 < 3; c3++)
+                    {
+                        Array.Clear(row, 0, m);
+                        row[0] = N[1] * (c3 == 0 ? t0.X : c3 == 1 ? t0.Y : t0.Z); row[1] = -N[n - 2] * (c3 == 0 ? t1.X : c3 == 1 ? t1.Y : t1.Z);
+                        for (int i = 0; i < f; i++) row[2 + 3 * i + c3] = N[i + 2];
+                        double b = c3 == 0 ? rhs.X : c3 == 1 ? rhs.Y : rhs.Z;
+                        for (int i = 0; i < m; i++) { if (row[i] == 0) continue; for (int j = 0; j < m; j++) A[i, j] += row[i] * row[j]; A[i, m] += row[i] * b; }
+                    }
+                }
+                if (!Solve(A, m, 1)) return null;
+                r._cv[1] = r._cv[0] + t0 * A[0, m]; r._cv[n - 2] = r._cv[n - 1] - t1 * A[1, m];
+                for (int i = 0; i < f; i++) r._cv[i + 2] = new Point3d(A[2 + 3 * i, m], A[3 + 3 * i, m], A[4 + 3 * i, m]);
+            }
+            else if (n > 2)
             {
                 int m = n - 2; var A = new double[m, m + 3];
                 for (int k = 1; k < M - 1; k++)
