@@ -300,6 +300,7 @@ namespace Rhino.Geometry
         public int[] TrimIndices() => Trims.Select(t => t.TrimIndex).ToArray();
         public Curve EdgeCurve => C;
         internal override Polyline Sample() => C.Sample();
+        internal override List<double> Breaks() => C.Breaks();
         public override Interval Domain { get => C.Domain; set { } }
         public override Point3d PointAt(double t) => C.PointAt(t);
         public override Vector3d TangentAt(double t) => C.TangentAt(t);

@@ -305,3 +305,12 @@ namespace Rhino.Geometry
         }
     }
 }
+
+namespace Rhino.Geometry
+{
+    public partial class AreaMassProperties
+    {
+        public static AreaMassProperties Compute(Brep brep) { if (brep == null) return null; double a = brep.AreaCentroid(out Point3d c); return a > 0 ? new AreaMassProperties { Area = a, Centroid = c } : null; }
+        public static AreaMassProperties Compute(Surface surface) { if (surface == null) return null; double a = surface.AreaCentroid(out Point3d c); return a > 0 ? new AreaMassProperties { Area = a, Centroid = c } : null; }
+    }
+}
