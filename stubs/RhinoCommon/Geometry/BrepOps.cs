@@ -3,7 +3,7 @@
  * methods, Unroller). Real: planar Breps from closed planar curves (nested curves become holes),
  * joining faces along coincident edges, capping planar holes, removing holes, converting
  * extrusions and surfaces, unrolling planar faces (hinged about their shared edges into world XY).
- * splitting planar faces by planar cutter faces. Plainest results, as no served package does them:
+ * splitting planar faces by planar cutter faces, trimming by a plane. Plainest results, as no served package does them:
  * solid booleans return no pieces, curved faces are not cut, merging
  * coplanar faces changes nothing, a straight loft is ruled between the curves in order, a pipe is a
  * straight tube around each span of the rail's sampled polyline, and curved faces unroll flat by
@@ -172,6 +172,16 @@ namespace Rhino.Geometry
                 foreach (var f in g) b.AddFace((Surface)f.Srf.Duplicate(), f.Lp.Select(l => l.Select(c => c.DuplicateCurve()).ToList()).ToList(), f.Rev);
                 return b;
             }).ToArray();
+        }
+        /// <summary>Keeps what lies behind the plane (against its normal): a split by a plane face wider than the Brep, pieces kept by their box centre.</summary>
+        public Brep[] Trim(Plane cutter, double intersectionTolerance)
+        {
+            double r = GetBoundingBox(true).Diagonal.Length + 1;
+            var rect = new PolylineCurve(new[] { cutter.PointAt(-r, -r), cutter.PointAt(r, -r), cutter.PointAt(r, r), cutter.PointAt(-r, r), cutter.PointAt(-r, -r) });
+            var faces = CreatePlanarBreps(rect, intersectionTolerance);
+            var pieces = faces == null || faces.Length == 0 ? new Brep[0] : Split(faces[0], intersectionTolerance);
+            if (pieces.Length == 0) pieces = new[] { DuplicateBrep() };
+            return pieces.Where(b => cutter.DistanceTo(b.GetBoundingBox(true).Center) < 0).ToArray();
         }
         /// <summary>Solid booleans are not done by the stand-in: no result.</summary>
         public static Brep[] CreateBooleanDifference(IEnumerable<Brep> firstSet, IEnumerable<Brep> secondSet, double tolerance) => new Brep[0];
