@@ -56,20 +56,4 @@ namespace Acute.Cmd.BatchPrint
     public int H;
     public BpImageSize(int w, int h) { W = w; H = h; }
   }
-
-  /// <summary>
-  /// Box is in the reference plane's coordinates, and Z is its height along that plane's normal, as
-  /// ZoomTo uses them.
-  /// </summary>
-  public class BpFrame
-  {
-    public BpBox Box;
-    public List<RhinoObject> Content;
-    public double Z;
-    public string Source;
-    public int Index;
-    public Guid FrameId = Guid.Empty;
-    /// <summary>识别明细（页表最后一列）。</summary>
-    public string Detail;
-  }
 }

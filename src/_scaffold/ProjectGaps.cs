@@ -3,4 +3,3 @@ namespace Acute.Cmd._AcuteString { class _P {} }
 namespace Acute.Cmd.Common { class _P {} }
 namespace Acute.Cmd._AutoJoinRebuild { class _P {} }
 namespace Acute.Cmd.SelectSame { public static class SelectSameNative { public struct SelectSameIO {} } }
-namespace Acute.Cmd.BatchPrint { public class BpBox {} }
