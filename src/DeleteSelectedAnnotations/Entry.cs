@@ -73,7 +73,7 @@ namespace Acute.Cmd.DeleteSelectedAnnotations
             foreach (var obj in selected) if (IsAnnotationObject(obj)) roots.Add(obj.Id);
 
             // Every member of the mark units found among the selection is deleted too.
-            foreach (var unit in DmEngine.MarkUnits(doc, selected))
+            foreach (var unit in Acute.Cmd.DimManager.DmEngine.MarkUnits(doc, selected))
                 foreach (var member in unit.Members) roots.Add(member.Id);
 
             if (roots.Count == 0)

@@ -2,7 +2,6 @@
  * Internal entry point that starts sheet-metal flattening by handing straight off to
  * SheetUnfoldCmd.Run.
  */
-using Acute.Cmd._AcuteString;
 
 namespace Acute.Cmd.SheetMetalUnfold
 {

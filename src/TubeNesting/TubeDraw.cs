@@ -12,7 +12,6 @@ using System.Linq;
 using Rhino;
 using Rhino.DocObjects;
 using Rhino.Geometry;
-using Acute.Cmd.Common;
 
 namespace Acute.Cmd.TubeNesting {
     public static class TubeDraw {

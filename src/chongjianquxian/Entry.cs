@@ -1,7 +1,6 @@
 /*
  * Hands the whole command to AutoJoinRebuild.Run and adds no logic of its own.
  */
-using Acute.Cmd._AutoJoinRebuild;
 
 namespace Acute.Cmd.chongjianquxian
 {
