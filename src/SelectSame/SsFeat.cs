@@ -13,7 +13,8 @@
  * SameShape first rejects on the cheap numbers, then, for planar curves, looks for a turn (and,
  * when allowed, a mirror) about the anchor that lays one item's points onto the other's curves and
  * back within the tolerance: turns are seeded from the points farthest from the anchor and refined
- * by a few rigid least-squares fits to the closest curve points.
+ * by a few least-squares fits of the points to the lines touching the other curves at their
+ * closest points.
  */
 using System;
 using System.Collections.Generic;
@@ -237,8 +238,10 @@ namespace Acute.Cmd.SelectSame
 
         /// <summary>
         /// Turns b by ang (after mirroring y when flip), refines the turn and a small shift by
-        /// rigid least-squares fits of b's points to their closest points on a's curves, and
-        /// accepts when every point of either lies within tol of the other's curves.
+        /// least-squares fits of b's points to the lines touching a's curves at their closest
+        /// points (a Gauss-Newton step on turn and shift, damped a little so a circle, which any
+        /// turn fits, stays put), and accepts when every point of either lies within tol of the
+        /// other's curves.
         /// </summary>
         static bool Fits(SsShape a, SsShape b, double ang, bool flip, double tol)
         {
@@ -249,40 +252,36 @@ namespace Acute.Cmd.SelectSame
                 double y = flip ? -q.Y : q.Y, cs = Math.Cos(ang), sn = Math.Sin(ang);
                 return new Point3d(cs * q.X - sn * y + tx, sn * q.X + cs * y + ty, q.Z);
             };
-            for (int it = 0; it < 4 && turn; it++)
+            for (int it = 0; it < 12 && turn; it++)
             {
-                double mx = 0, my = 0, nx = 0, ny = 0; int n = 0;
-                var pairs = new List<Tuple<Point3d, Point3d>>();
+                var m = new double[3, 3]; var r = new double[3];
                 foreach (var q in b.Samples)
                 {
                     var pq = fwd(q);
-                    var on = Closest(a.Flat, pq);
+                    Vector3d tan;
+                    var on = Closest(a.Flat, pq, out tan);
                     if (!on.IsValid) return false;
-                    pairs.Add(Tuple.Create(pq, on));
-                    mx += pq.X; my += pq.Y; nx += on.X; ny += on.Y; n++;
+                    var nrm = new Vector3d(-tan.Y, tan.X, 0);
+                    if (!nrm.Unitize()) { nrm = pq - on; nrm.Z = 0; if (!nrm.Unitize()) continue; }
+                    double res = nrm.X * (pq.X - on.X) + nrm.Y * (pq.Y - on.Y);
+                    double[] jac = { nrm.X * -pq.Y + nrm.Y * pq.X, nrm.X, nrm.Y };
+                    for (int u = 0; u < 3; u++) { r[u] -= jac[u] * res; for (int v = 0; v < 3; v++) m[u, v] += jac[u] * jac[v]; }
                 }
-                if (n == 0) return false;
-                mx /= n; my /= n; nx /= n; ny /= n;
-                double sxy = 0, sdot = 0;
-                foreach (var pr in pairs)
-                {
-                    double ux = pr.Item1.X - mx, uy = pr.Item1.Y - my, vx = pr.Item2.X - nx, vy = pr.Item2.Y - ny;
-                    sdot += ux * vx + uy * vy; sxy += ux * vy - uy * vx;
-                }
-                double d = Math.Atan2(sxy, sdot);
-                // The fitted turn d about the moved points' centre, then the shift that brings the
-                // centres together, folded into ang, tx, ty.
-                double cs = Math.Cos(d), sn = Math.Sin(d);
-                double ntx = cs * (tx - mx) - sn * (ty - my) + nx;
-                double nty = sn * (tx - mx) + cs * (ty - my) + ny;
-                ang = Norm(ang + d); tx = ntx; ty = nty;
-                if (Math.Abs(d) < 1e-10) break;
+                double damp = 1e-9 * (m[0, 0] + m[1, 1] + m[2, 2] + 1);
+                for (int u = 0; u < 3; u++) m[u, u] += damp;
+                var x = Solve3(m, r);
+                if (x == null) break;
+                double cs = Math.Cos(x[0]), sn = Math.Sin(x[0]);
+                double ntx = cs * tx - sn * ty + x[1], nty = sn * tx + cs * ty + x[2];
+                ang = Norm(ang + x[0]); tx = ntx; ty = nty;
+                if (Math.Abs(x[0]) < 1e-12 && Math.Abs(x[1]) + Math.Abs(x[2]) < 1e-10) break;
             }
             double lim = tol + 1e-9;
+            Vector3d dummy;
             foreach (var q in b.Samples)
             {
                 var pq = fwd(q);
-                var on = Closest(a.Flat, pq);
+                var on = Closest(a.Flat, pq, out dummy);
                 if (!on.IsValid || on.DistanceTo(pq) > lim) return false;
             }
             // Back the other way: a's points moved into b's frame lie on b's curves.
@@ -292,25 +291,48 @@ namespace Acute.Cmd.SelectSame
                 double x = p.X - tx, y = p.Y - ty;
                 double bx = ca * x - sa * y, by = sa * x + ca * y;
                 var q = new Point3d(bx, flip ? -by : by, p.Z);
-                var on = Closest(b.Flat, q);
+                var on = Closest(b.Flat, q, out dummy);
                 if (!on.IsValid || on.DistanceTo(q) > lim) return false;
             }
             return true;
         }
 
+        /// <summary>Solves the 3×3 system m·x = r by elimination with pivoting; null when singular.</summary>
+        static double[] Solve3(double[,] m, double[] r)
+        {
+            var a = new double[3, 4];
+            for (int i = 0; i < 3; i++) { for (int j = 0; j < 3; j++) a[i, j] = m[i, j]; a[i, 3] = r[i]; }
+            for (int c = 0; c < 3; c++)
+            {
+                int piv = c;
+                for (int i = c + 1; i < 3; i++) if (Math.Abs(a[i, c]) > Math.Abs(a[piv, c])) piv = i;
+                if (Math.Abs(a[piv, c]) < 1e-300) return null;
+                for (int j = 0; j < 4; j++) { double t = a[c, j]; a[c, j] = a[piv, j]; a[piv, j] = t; }
+                for (int i = 0; i < 3; i++)
+                {
+                    if (i == c) continue;
+                    double f = a[i, c] / a[c, c];
+                    for (int j = c; j < 4; j++) a[i, j] -= f * a[c, j];
+                }
+            }
+            return new[] { a[0, 3] / a[0, 0], a[1, 3] / a[1, 1], a[2, 3] / a[2, 2] };
+        }
+
         /// <summary>Planar curve shapes are laid flat with every point at height 0; only they may turn.</summary>
         static bool InPlane(SsShape s) => s.Samples.All(p => p.Z == 0);
 
-        static Point3d Closest(List<Curve> curves, Point3d p)
+        /// <summary>The closest point on any of the curves, with the curve's direction there.</summary>
+        static Point3d Closest(List<Curve> curves, Point3d p, out Vector3d tangent)
         {
             Point3d best = Point3d.Unset; double bd = double.MaxValue;
+            tangent = Vector3d.Zero;
             foreach (var c in curves)
             {
                 double t;
                 if (!c.ClosestPoint(p, out t)) continue;
                 var q = c.PointAt(t);
                 double d = q.DistanceTo(p);
-                if (d < bd) { bd = d; best = q; }
+                if (d < bd) { bd = d; best = q; tangent = c.TangentAt(t); }
             }
             return best;
         }
