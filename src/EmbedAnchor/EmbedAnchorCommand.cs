@@ -98,7 +98,7 @@ namespace Acute.Cmd.EmbedAnchor
                     // Dedupe runs on every pass because its result depends on p.Flip, and dups
                     // keeps the count of circles it dropped.
                     holes = EmbedAnchor.Dedupe(circles, p.Flip, tol, out dups);
-                    var rods = EmbedAnchor.Build(holes, p, tol, angTol, withSolids: true);
+                    var rods = EmbedAnchor.Build(holes, p, tol, angTol, solids: true);
                     preview.Set(rods);
                     doc.Views.Redraw();
 
@@ -185,7 +185,7 @@ namespace Acute.Cmd.EmbedAnchor
 
             // The rods are rebuilt from the final parameters. holes still matches p.Flip because
             // accepting does not change p.
-            var finalRods = EmbedAnchor.Build(holes, p, tol, angTol, withSolids: true);
+            var finalRods = EmbedAnchor.Build(holes, p, tol, angTol, solids: true);
 
             // —— 图层 + 生成实体(没有实体的不往文档里放)
             int added = 0, skipped = 0;

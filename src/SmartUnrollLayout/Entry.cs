@@ -1078,7 +1078,7 @@ namespace Acute.Cmd.SmartUnrollLayout
                 }
 
                 var pairing = PairPointsWithFlats(candidates, flatCandidates);
-                var flatCandsPaired = pairing.Item1, flatCandsOut = pairing.Item2;
+                List<Point3d> flatCandsPaired = pairing.Item1, flatCandsOut = pairing.Item2;
                 Point3d flatRepPaired = flatCandsOut.Count > 0 ? flatCandsOut[0] : BoundingBoxOf(breps).Center;
 
                 item = new UnrolledItem(
@@ -1409,7 +1409,7 @@ namespace Acute.Cmd.SmartUnrollLayout
                 PlainText = text,
                 Plane = textPlane,
                 TextHeight = Math.Max(0.1, settings.TextHeight),
-                Justification = settings.TextJustification.ToRhinoJustification()
+                Justification = TextAlignModeExtensions.ToRhinoJustification(settings.TextJustification)
             };
             // 按指定的字体建字,再把 DimensionScale / TextHeight 锁定为字高(免得被注释样式放大)
             AssignTextFont(doc, textEntity, settings.TextFont);

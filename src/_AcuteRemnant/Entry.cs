@@ -72,7 +72,7 @@ namespace Acute.Cmd._AcuteRemnant {
         /// </summary>
         public bool F(int i, int j) { return i >= 0 && j >= 0 && i < Nx && j < Ny && Free[i, j]; }
 
-        public static RemGrid Build(RemRect dom, IList<RemRect> blocks, IList<RemRect> cover) {
+        public static RemGrid Build(RemRect dom, IList<RemRect> blocks, IList<RemRect> cover = null) {
             var xl = new List<double> { dom.X0, dom.X1 };
             var yl = new List<double> { dom.Y0, dom.Y1 };
             Action<IList<RemRect>> add = rs => {
