@@ -324,3 +324,25 @@ namespace Rhino.Geometry
         public static AreaMassProperties Compute(Surface surface) { if (surface == null) return null; double a = surface.AreaCentroid(out Point3d c); return a > 0 ? new AreaMassProperties { Area = a, Centroid = c } : null; }
     }
 }
+
+namespace Rhino.Geometry
+{
+    /// <summary>Volume of a closed Brep of planar faces: a third of the sum over faces of area times centroid·outward normal.</summary>
+    public class VolumeMassProperties
+    {
+        public double Volume { get; private set; }
+        public static VolumeMassProperties Compute(Brep brep)
+        {
+            if (brep == null || !brep.IsSolid) return null;
+            double v = 0;
+            foreach (var f in brep.Faces)
+            {
+                double a = f.AreaCentroid(out Point3d c);
+                if (a <= 0 || !f.ClosestPoint(c, out double u, out double w)) continue;
+                var n = f.NormalAt(u, w); if (f.OrientationIsReversed) n = -n; n.Unitize();
+                v += a * (c.X * n.X + c.Y * n.Y + c.Z * n.Z) / 3;
+            }
+            return new VolumeMassProperties { Volume = Math.Abs(v) };
+        }
+    }
+}
