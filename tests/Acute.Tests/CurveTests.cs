@@ -32,6 +32,29 @@ namespace Acute.Tests
             Assert.All(c, x => Assert.Equal(Math.Sqrt(50), x.GetLength(), 6));
         }
 
+        [Fact]
+        public void EveryCurveCommandTypedReachesTheGate()
+        {
+            var doc = Host.NewDoc();
+            PlugInOnce.Load();
+            var names = new[] { "BreakAtIntersections", "BreakCurveAtPickedPoint", "ConnectClosestPoints", "ConnectEnhanced",
+                "ExtendToLine", "FilletThroughPoint", "RoundCap", "RedrawArcCorner", "MakeDashedCurves", "MidCurveBetweenTwoCurves",
+                "FindOpenCurveIn91", "CurveOpenCheck", "pianyi", "BatchOffset", "kaiyuankong", "xiugaikuangao", "bianzhi", "qunzi", "TrimOutline" };
+            // The plug-in's own command classes, in place of any Host.Behind of other tests.
+            foreach (var t in typeof(Acute.AcutePlugin).Assembly.GetTypes().Where(t => t.Namespace == "Acute.Compiled" && typeof(Rhino.Commands.Command).IsAssignableFrom(t)))
+            {
+                var c = (Rhino.Commands.Command)Activator.CreateInstance(t);
+                if (names.Contains(c.EnglishName)) Rhino.Runtime.HostCommandLine.Register(c);
+            }
+            Host.Type("_Line 0,0 10,10");
+            foreach (var n in names)
+            {
+                Assert.Equal(Rhino.Commands.Result.Cancel, PlugInOnce.Exec(n, out var output, "1", "", ""));
+                Assert.Contains("Acute: 未激活，请输入激活码后使用。", output);
+            }
+            Assert.Single(doc.Objects);
+        }
+
         static string Run(string name, Action entry, params string[] answers)
         {
             Host.Behind(name, entry);
