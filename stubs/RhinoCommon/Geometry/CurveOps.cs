@@ -147,7 +147,10 @@ namespace Rhino.Geometry
         public static Curve ProjectToPlane(Curve curve, Plane plane)
         {
             var c = curve?.DuplicateCurve(); if (c == null) return null;
-            c.Transform(Geometry.Transform.PlanarProjection(plane)); return c;
+            // In a parallel plane the projection is a move; otherwise arcs become NURBS, which project point by point.
+            if (c.TryGetPlane(out Plane cp, 1e-9) && cp.ZAxis.IsParallelTo(plane.ZAxis) != 0)
+            { c.Transform(Geometry.Transform.Translation(plane.ClosestPoint(cp.Origin) - cp.Origin)); return c; }
+            c = c.ToNurbsCurve(); c.Transform(Geometry.Transform.PlanarProjection(plane)); return c;
         }
 
         /// <summary>The two nearest points of this curve and the other.</summary>

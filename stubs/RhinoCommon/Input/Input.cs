@@ -426,8 +426,12 @@ namespace Rhino.Input.Custom
         public virtual bool CustomGeometryFilter(RhinoObject rhObject, GeometryBase geometry, ComponentIndex componentIndex) => true;
 
         bool Accept(RhinoObject o) =>
-            o != null && !o.IsDeleted && o.IsSelectable(true, false, false, false) && (o.ObjectType & GeometryFilter) != 0 && AttributesPass(o.Geometry)
+            o != null && !o.IsDeleted && o.IsSelectable(true, false, false, false) && (PickTypes(o) & GeometryFilter) != 0 && AttributesPass(o.Geometry)
             && (_custom == null || _custom(o, o.Geometry, default)) && CustomGeometryFilter(o, o.Geometry, default);
+
+        /// <summary>A one-face Brep is also picked as a surface, a Brep of more faces as a polysurface.</summary>
+        static ObjectType PickTypes(RhinoObject o) =>
+            o.Geometry is Brep b ? ObjectType.Brep | (b.Faces.Count == 1 ? ObjectType.Surface : ObjectType.PolysrfFilter) : o.ObjectType;
 
         bool AttributesPass(GeometryBase g)
         {
