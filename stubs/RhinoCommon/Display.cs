@@ -22,16 +22,12 @@ namespace Rhino.Display
         internal RhinoViewport(string name) { Name = name; }
         public string Name { get; set; }
         public bool IsParallelProjection => true;
-        public bool IsPerspectiveProjection => false;
         public Vector3d CameraX => Vector3d.XAxis;
         public Vector3d CameraY => Vector3d.YAxis;
-        public Vector3d CameraZ => Vector3d.ZAxis;
         public Vector3d CameraDirection => -Vector3d.ZAxis;
         /// <summary>Pixels per model unit at a point: the stand-in's top view shows 1 unit as 1 pixel.</summary>
         public bool GetWorldToScreenScale(Point3d p, out double pixelsPerUnit) { pixelsPerUnit = 1; return true; }
         public Plane ConstructionPlane() => Plane.WorldXY;
-        public Plane GetConstructionPlane() => Plane.WorldXY;
-        public Transform GetTransform(DocObjects.CoordinateSystem from, DocObjects.CoordinateSystem to) => Transform.Identity;
         public Size Size => new Size(Width, Height);
         public Rectangle Bounds => new Rectangle(0, 0, Width, Height);
         internal const int Width = 1000, Height = 800;
@@ -51,7 +47,6 @@ namespace Rhino.Display
             box.IsValid && box.Max.X >= -Width / 2.0 && box.Min.X <= Width / 2.0 && box.Max.Y >= -Height / 2.0 && box.Min.Y <= Height / 2.0;
         public BoundingBox LastZoom { get; private set; } = BoundingBox.Empty;
         public bool ZoomBoundingBox(BoundingBox box) { LastZoom = box; return box.IsValid; }
-        public bool ZoomExtents() => true;
     }
 
     public class RhinoView
@@ -59,7 +54,6 @@ namespace Rhino.Display
         internal RhinoView(string name) { MainViewport = new RhinoViewport(name); ActiveViewport = MainViewport; }
         public RhinoViewport MainViewport { get; }
         public RhinoViewport ActiveViewport { get; }
-        public Guid ActiveViewportID => Guid.Empty;
         public RhinoDoc Document => RhinoDoc.ActiveDoc;
         public void Redraw() { }
         /// <summary>Nothing is rendered in the stand-in, so there is no bitmap.</summary>
@@ -125,20 +119,10 @@ namespace Rhino.Display
     {
         public bool Enabled { get; set; }
         protected virtual void CalculateBoundingBox(CalculateBoundingBoxEventArgs e) { }
-        protected virtual void PreDrawObjects(DrawEventArgs e) { }
         protected virtual void PostDrawObjects(DrawEventArgs e) { }
         protected virtual void DrawForeground(DrawEventArgs e) { }
-        protected virtual void DrawOverlay(DrawEventArgs e) { }
     }
-}
 
-namespace Rhino.DocObjects
-{
-    public enum CoordinateSystem { World = 0, Camera = 1, Clip = 2, Screen = 3 }
-}
-
-namespace Rhino.Display
-{
     /// <summary>What to capture and on what page; the stand-in keeps the values for FilePdf's report.</summary>
     public class ViewCaptureSettings : IDisposable
     {

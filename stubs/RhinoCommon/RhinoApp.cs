@@ -32,7 +32,6 @@ namespace Rhino
         public static event EventHandler Closing;
         public static int ExeVersion => 8;
         public static Version Version => new Version(8, 0, 0, 0);
-        public static int ExeServiceRelease => 0;
         public static string Name => "Rhinoceros";
         public static UI.ToolbarFileCollection ToolbarFiles { get; } = new UI.ToolbarFileCollection();
 
@@ -44,13 +43,11 @@ namespace Rhino
         /// <summary>The command line shows the prompt: the stand-in prints it.</summary>
         public static void SetCommandPrompt(string prompt) => WriteLine(prompt);
         public static IntPtr MainWindowHandle() => IntPtr.Zero;
-        public static void SetFocusToMainWindow() { }
         public static void Wait() { }
 
         /// <summary>Runs the script through the stand-in's command line; false when a command is unknown or fails.</summary>
         public static bool RunScript(string script, bool echo) => Runtime.HostCommandLine.RunScript(script, echo);
         public static bool RunScript(uint documentSerialNumber, string script, bool echo) => RunScript(script, echo);
-        public static bool ExecuteCommand(RhinoDoc doc, string commandName) => RunScript(commandName, false);
 
         /// <summary>The host raises Idle; handlers that throw are reported, not propagated.</summary>
         public static void RaiseIdle()

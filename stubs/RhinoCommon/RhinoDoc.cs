@@ -14,7 +14,6 @@ namespace Rhino
     {
         public DocumentEventArgs(RhinoDoc doc) { Document = doc; }
         public RhinoDoc Document { get; }
-        public uint DocumentSerialNumber => Document?.RuntimeSerialNumber ?? 0;
     }
 
     public class DocumentOpenEventArgs : DocumentEventArgs
@@ -38,9 +37,7 @@ namespace Rhino
         public static event EventHandler<RhinoModifyObjectAttributesEventArgs> ModifyObjectAttributes;
         public static event EventHandler<DocumentEventArgs> ActiveDocumentChanged;
         public static event EventHandler<DocumentEventArgs> NewDocument;
-        public static event EventHandler<DocumentEventArgs> CloseDocument;
         public static event EventHandler<DocumentOpenEventArgs> EndOpenDocument;
-        public static event EventHandler<DocumentEventArgs> SelectObjects;
 
         RhinoDoc()
         {
@@ -61,7 +58,6 @@ namespace Rhino
             ActiveDocumentChanged?.Invoke(null, new DocumentEventArgs(d));
             return d;
         }
-        public static RhinoDoc CreateHeadless(string modelTemplateFileName) => Create(modelTemplateFileName);
 
         /// <summary>Empties the document: objects, groups and layers back to the new state.</summary>
         public void Clear()
@@ -85,9 +81,7 @@ namespace Rhino
         public UnitSystem ModelUnitSystem { get; set; } = UnitSystem.Millimeters;
         public double ModelAbsoluteTolerance { get; set; } = 0.001;
         public double ModelAngleToleranceRadians { get; set; } = Math.PI / 180.0;
-        public double ModelAngleToleranceDegrees => ModelAngleToleranceRadians * 180.0 / Math.PI;
         public bool ModelSpaceAnnotationScalingEnabled { get; set; } = true;
-        public bool IsHeadless => true;
 
         /// <summary>The name of the model (or page) unit system: "millimeters", "Millimeter", "mm", ...</summary>
         public string GetUnitSystemName(bool modelUnits, bool capitalize, bool singular, bool abbreviate)
@@ -122,7 +116,6 @@ namespace Rhino
 
         internal void RaiseAdd(RhinoObject o) { Modified = true; AddRhinoObject?.Invoke(this, new RhinoObjectEventArgs(o)); }
         internal void RaiseDelete(RhinoObject o) { Modified = true; DeleteRhinoObject?.Invoke(this, new RhinoObjectEventArgs(o)); }
-        internal void RaiseUndelete(RhinoObject o) { UndeleteRhinoObject?.Invoke(this, new RhinoObjectEventArgs(o)); }
         internal void RaiseReplace(RhinoObject o) { Modified = true; ReplaceRhinoObject?.Invoke(this, new RhinoReplaceObjectEventArgs(o)); }
         internal void RaiseModifyAttributes(RhinoObject o, ObjectAttributes oldA, ObjectAttributes newA)
         { Modified = true; ModifyObjectAttributes?.Invoke(this, new RhinoModifyObjectAttributesEventArgs(this, o, oldA, newA)); }

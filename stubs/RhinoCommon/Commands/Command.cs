@@ -30,7 +30,6 @@ namespace Rhino.Commands
         protected abstract Result RunCommand(RhinoDoc doc, RunMode mode);
         /// <summary>True while any command runs.</summary>
         public static bool InCommand() => s_depth > 0;
-        public static bool IsCommand(string name) => Runtime.HostCommandLine.FindCommand(name) != null;
         public static string LastCommandName { get; private set; }
         internal Result Run(RhinoDoc doc, RunMode mode)
         {
@@ -79,7 +78,5 @@ namespace Rhino
     {
         readonly System.Collections.Generic.Dictionary<string, string> _v = new System.Collections.Generic.Dictionary<string, string>();
         public string GetString(string key, string def) => _v.TryGetValue(key, out var s) ? s : def;
-        public void SetString(string key, string value) => _v[key] = value;
-        public bool TryGetString(string key, out string value) => _v.TryGetValue(key, out value);
     }
 }

@@ -2,7 +2,7 @@
  * Stand-in for the host API's blocks (Rhino.DocObjects.InstanceDefinition, InstanceObject and
  * Rhino.Geometry.InstanceReferenceGeometry): a definition keeps its own objects (placed relative
  * to its base point, outside the object table); an instance is a reference to a definition with
- * a transform.
+ * a transform. The plug-in makes no blocks, so the stand-in has no call that adds one.
  */
 using System;
 using System.Collections.Generic;
@@ -23,7 +23,6 @@ namespace Rhino.DocObjects
     {
         InstanceReferenceGeometry Ref => (InstanceReferenceGeometry)Geometry;
         public Transform InstanceXform => Ref?.Xform ?? Transform.Identity;
-        public Point3d InsertionPoint => InstanceXform * Point3d.Origin;
         public InstanceDefinition InstanceDefinition => Ref == null ? null : Doc?.InstanceDefinitions.FindId(Ref.ParentIdefId);
     }
 }

@@ -26,7 +26,7 @@ namespace Rhino.DocObjects
     public enum ObjectLinetypeSource { LinetypeFromLayer = 0, LinetypeFromObject = 1, LinetypeFromParent = 3 }
     public enum ObjectPlotColorSource { PlotColorFromLayer = 0, PlotColorFromObject = 1, PlotColorFromDisplay = 2, PlotColorFromParent = 3 }
     public enum ObjectPlotWeightSource { PlotWeightFromLayer = 0, PlotWeightFromObject = 1, PlotWeightFromParent = 3 }
-    public enum ObjectMode { Normal = 0, Hidden = 1, Locked = 2, InstanceDefinitionObject = 3 }
+    public enum ObjectMode { Normal = 0, Hidden = 1, Locked = 2 }
 
     public class ObjectAttributes
     {
@@ -44,7 +44,6 @@ namespace Rhino.DocObjects
         public ObjectPlotWeightSource PlotWeightSource { get; set; }
         public ObjectMode Mode { get; set; }
         public bool Visible { get; set; } = true;
-        public int DisplayOrder { get; set; }
         /// <summary>Isocurve density of surfaces: -1 none, 0 edges only, 1 the default.</summary>
         public int WireDensity { get; set; } = 1;
         public int GroupCount => _groups.Count;
@@ -112,14 +111,10 @@ namespace Rhino.DocObjects
                 return p != null && p != this ? p.FullPath + "::" + Name : Name;
             }
         }
-        public bool GetPersistentVisibility() => IsVisible;
         public void SetPersistentVisibility(bool v) { }
-        public bool GetPersistentLocking() => IsLocked;
-        public void SetPersistentLocking(bool v) { }
         public Layer Duplicate() { var l = (Layer)MemberwiseClone(); return l; }
         /// <summary>Writes this layer's settings back to its document's layer table.</summary>
         public bool CommitChanges() => Doc != null && Doc.Layers.Modify(this, Index, true);
-        public static Layer GetDefaultLayerProperties() => new Layer();
         public override string ToString() => FullPath;
     }
 
@@ -143,7 +138,6 @@ namespace Rhino.DocObjects
         }
         public string FamilyName { get; }
         public string QuartetName { get; }
-        public string FaceName => FamilyName;
         public bool Bold { get; set; }
         public bool Italic { get; set; }
     }
@@ -204,14 +198,13 @@ namespace Rhino.DocObjects
         public bool IsLocked => _attributes.Mode == ObjectMode.Locked;
         /// <summary>Writes this object's geometry and attributes back to the document.</summary>
         public bool CommitChanges() { Doc?.Objects.RaiseModified(this); return true; }
-        public GeometryBase DuplicateGeometry() => _geometry?.Duplicate();
         public bool IsValid => _geometry != null && _geometry.IsValid;
         public override string ToString() => ObjectType + " " + Id;
     }
 
-    public class CurveObject : RhinoObject { public Curve CurveGeometry => (Curve)Geometry; }
-    public class BrepObject : RhinoObject { public Brep BrepGeometry => (Brep)Geometry; }
-    public class PointObject : RhinoObject { public Geometry.Point PointGeometry => (Geometry.Point)Geometry; }
+    public class CurveObject : RhinoObject { }
+    public class BrepObject : RhinoObject { }
+    public class PointObject : RhinoObject { }
     public class AnnotationObjectBase : RhinoObject { public AnnotationBase AnnotationGeometry => (AnnotationBase)Geometry; }
     public class TextObject : AnnotationObjectBase { public TextEntity TextGeometry => (TextEntity)Geometry; }
     public class DimensionObject : AnnotationObjectBase { }

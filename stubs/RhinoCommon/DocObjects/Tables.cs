@@ -89,13 +89,6 @@ namespace Rhino.DocObjects.Tables
         public Guid AddLinearDimension(LinearDimension d) => Add(d);
         public Guid AddLinearDimension(LinearDimension d, ObjectAttributes attr) => Add(d, attr);
         /// <summary>A block instance of the definition at the given index.</summary>
-        public Guid AddInstanceObject(int instanceDefinitionIndex, Transform instanceXform) => AddInstanceObject(instanceDefinitionIndex, instanceXform, null);
-        public Guid AddInstanceObject(int instanceDefinitionIndex, Transform instanceXform, ObjectAttributes attr)
-        {
-            var d = _doc.InstanceDefinitions.FindIndex(instanceDefinitionIndex);
-            return d == null ? Guid.Empty : Add(new InstanceReferenceGeometry(d.Id, instanceXform), attr);
-        }
-
         public RhinoObject FindId(Guid id) => id == Guid.Empty ? null : _objs.FirstOrDefault(o => o.Id == id && !o.IsDeleted);
         public RhinoObject Find(uint serial) => _objs.FirstOrDefault(o => o.RuntimeSerialNumber == serial && !o.IsDeleted);
         public RhinoObject Find(Guid id) => FindId(id);
@@ -122,7 +115,6 @@ namespace Rhino.DocObjects.Tables
         public bool Delete(RhinoObject o, bool quiet, bool ignoreModes) => (ignoreModes || o?.Attributes.Mode == ObjectMode.Normal) && Delete(o, quiet);
         public bool Delete(ObjRef r, bool quiet) => Delete(r?.Object(), quiet);
         public int Delete(IEnumerable<Guid> ids, bool quiet) => ids.Count(id => Delete(id, quiet));
-        public bool Undelete(RhinoObject o) { if (o == null || !o.IsDeleted) return false; o.IsDeleted = false; _doc.RaiseUndelete(o); return true; }
 
         /// <summary>Replaces the geometry of the object, keeping its id and attributes.</summary>
         public bool Replace(Guid id, GeometryBase g)
@@ -179,7 +171,6 @@ namespace Rhino.DocObjects.Tables
         public bool Hide(Guid id, bool ignoreLayerMode) { var o = FindId(id); if (o == null) return false; o._attributes.Mode = ObjectMode.Hidden; o.Selected = false; return true; }
         public bool Show(Guid id, bool ignoreLayerMode) { var o = FindId(id); if (o == null) return false; o._attributes.Mode = ObjectMode.Normal; return true; }
         public bool Lock(Guid id, bool ignoreLayerMode) { var o = FindId(id); if (o == null) return false; o._attributes.Mode = ObjectMode.Locked; o.Selected = false; return true; }
-        public bool Unlock(Guid id, bool ignoreLayerMode) { var o = FindId(id); if (o == null) return false; o._attributes.Mode = ObjectMode.Normal; return true; }
 
         public IEnumerable<RhinoObject> GetObjectList(ObjectType filter) => Live.Where(o => (o.ObjectType & filter) != 0).ToList();
         public IEnumerable<RhinoObject> GetObjectList(Type t) => Live.Where(t.IsInstanceOfType).ToList();
@@ -331,7 +322,6 @@ namespace Rhino.DocObjects.Tables
         public Group FindIndex(int g) => g >= 0 && g < _groups.Count && !_groups[g].IsDeleted ? _groups[g] : null;
         public string GroupName(int i) => i >= 0 && i < _groups.Count ? _groups[i].Name : null;
         public RhinoObject[] GroupMembers(int g) => _doc.Objects.Live.Where(o => (o._attributes.GetGroupList() ?? new int[0]).Contains(g)).ToArray();
-        public int GroupObjectCount(int g) => GroupMembers(g).Length;
         public bool Delete(int g)
         {
             if (FindIndex(g) == null) return false;
@@ -406,24 +396,6 @@ namespace Rhino.DocObjects.Tables
         public InstanceDefinition FindId(Guid id) => _defs.FirstOrDefault(d => d.Id == id && !d.IsDeleted);
         public InstanceDefinition FindIndex(int i) => i >= 0 && i < _defs.Count && !_defs[i].IsDeleted ? _defs[i] : null;
         public InstanceDefinition Find(string name) => _defs.FirstOrDefault(d => !d.IsDeleted && string.Equals(d.Name, name, StringComparison.OrdinalIgnoreCase));
-        /// <summary>A new block definition of copies of the geometry, moved so the base point is the origin; -1 for a used name or no geometry.</summary>
-        public int Add(string name, string description, Point3d basePoint, IEnumerable<GeometryBase> geometry, IEnumerable<ObjectAttributes> attributes)
-        {
-            var gs = geometry?.Where(g => g != null).ToList();
-            if (string.IsNullOrEmpty(name) || Find(name) != null || gs == null || gs.Count == 0) return -1;
-            var attrs = attributes?.ToList();
-            var d = new InstanceDefinition { Name = name, Description = description ?? "", Index = _defs.Count };
-            for (int i = 0; i < gs.Count; i++)
-            {
-                var o = ObjectTable.Wrap(gs[i]); o.Doc = _doc; o._geometry = gs[i].Duplicate();
-                o._geometry.Transform(Transform.Translation(Point3d.Origin - basePoint));
-                o._attributes = attrs != null && i < attrs.Count && attrs[i] != null ? attrs[i].Duplicate() : _doc.CreateDefaultAttributes();
-                o._attributes.Mode = ObjectMode.InstanceDefinitionObject;
-                d.Objects.Add(o);
-            }
-            _defs.Add(d); return d.Index;
-        }
-        public int Add(string name, string description, Point3d basePoint, IEnumerable<GeometryBase> geometry) => Add(name, description, basePoint, geometry, null);
         public IEnumerator<InstanceDefinition> GetEnumerator() => _defs.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }

@@ -51,7 +51,6 @@ namespace Rhino.Geometry
         public bool MaskEnabled { get; set; }
         public virtual AnnotationType AnnotationType => AnnotationType.Unset;
         public override DocObjects.ObjectType ObjectType => DocObjects.ObjectType.Annotation;
-        public bool HasPropertyOverrides => _override != null;
         public bool SetOverrideDimStyle(DimensionStyle style)
         {
             _override = style?.Duplicate();

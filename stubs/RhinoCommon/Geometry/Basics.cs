@@ -56,9 +56,7 @@ namespace Rhino.Geometry
         public static Point3d Unset => new Point3d(RhinoMath.UnsetValue, RhinoMath.UnsetValue, RhinoMath.UnsetValue);
         public bool IsValid => RhinoMath.IsValidDouble(X) && RhinoMath.IsValidDouble(Y) && RhinoMath.IsValidDouble(Z);
         public double DistanceTo(Point3d o) => (this - o).Length;
-        public double DistanceToSquared(Point3d o) => (this - o).SquareLength;
         public void Transform(Transform x) { this = x * this; }
-        public bool EpsilonEquals(Point3d o, double eps) => Math.Abs(X - o.X) <= eps && Math.Abs(Y - o.Y) <= eps && Math.Abs(Z - o.Z) <= eps;
         public static Vector3d operator -(Point3d a, Point3d b) => new Vector3d(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
         public static Point3d operator +(Point3d a, Vector3d b) => new Point3d(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
         public static Point3d operator +(Point3d a, Point3d b) => new Point3d(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
@@ -120,11 +118,6 @@ namespace Rhino.Geometry
             if (Math.PI - a <= angleTol) return -1;
             return 0;
         }
-        public bool IsPerpendicularTo(Vector3d o, double angleTol = Math.PI / 180.0)
-        {
-            double a = VectorAngle(this, o);
-            return a != RhinoMath.UnsetValue && Math.Abs(a - Math.PI / 2) <= angleTol;
-        }
         public static Vector3d operator +(Vector3d a, Vector3d b) => new Vector3d(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
         public static Vector3d operator -(Vector3d a, Vector3d b) => new Vector3d(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
         public static Vector3d operator -(Vector3d a) => new Vector3d(-a.X, -a.Y, -a.Z);
@@ -168,10 +161,6 @@ namespace Rhino.Geometry
         public Vector3d Direction => To - From;
         public Vector3d UnitTangent { get { var d = Direction; d.Unitize(); return d; } }
         public bool IsValid => From.IsValid && To.IsValid && From != To;
-        public double FromX { get => From.X; set => From.X = value; }
-        public double FromY { get => From.Y; set => From.Y = value; }
-        public double ToX { get => To.X; set => To.X = value; }
-        public double ToY { get => To.Y; set => To.Y = value; }
         public double FromZ { get => From.Z; set => From.Z = value; }
         public double ToZ { get => To.Z; set => To.Z = value; }
         public static Line Unset => new Line(Point3d.Unset, Point3d.Unset);
@@ -189,7 +178,6 @@ namespace Rhino.Geometry
             return PointAt(t);
         }
         public double DistanceTo(Point3d p, bool limitToFiniteSegment) => ClosestPoint(p, limitToFiniteSegment).DistanceTo(p);
-        public double MinimumDistanceTo(Point3d p) => DistanceTo(p, true);
         public BoundingBox BoundingBox => new BoundingBox(new[] { From, To });
         public void Flip() { var t = From; From = To; To = t; }
         public bool Extend(double startLength, double endLength)
@@ -229,7 +217,6 @@ namespace Rhino.Geometry
         }
         public Plane(Plane other) { this = other; }
         public static Plane WorldXY => new Plane(Point3d.Origin, Vector3d.XAxis, Vector3d.YAxis);
-        public static Plane WorldYZ => new Plane(Point3d.Origin, Vector3d.YAxis, Vector3d.ZAxis);
         public static Plane WorldZX => new Plane(Point3d.Origin, Vector3d.ZAxis, Vector3d.XAxis);
         public static Plane Unset => new Plane { Origin = Point3d.Unset, XAxis = Vector3d.Unset, YAxis = Vector3d.Unset, ZAxis = Vector3d.Unset };
         public Vector3d Normal => ZAxis;
@@ -430,7 +417,6 @@ namespace Rhino.Geometry
             toWorld = Translation(new Vector3d(b.Origin)) * toWorld;
             return toWorld * toLocal;
         }
-        public static Transform ChangeBasis(Plane from, Plane to) => PlaneToPlane(from, Plane.WorldXY) is Transform t1 ? Invert(PlaneToPlane(to, Plane.WorldXY)) * t1 : Identity;
         public static Transform PlanarProjection(Plane p)
         {
             var n = p.ZAxis; var m = Identity;
@@ -499,7 +485,6 @@ namespace Rhino.Geometry
         public Point3d Center { get => Plane.Origin; set => Plane.Origin = value; }
         public Vector3d Normal => Plane.ZAxis;
         public double Diameter => 2 * Radius;
-        public double Circumference => 2 * Math.PI * Radius;
         public bool IsValid => Radius > 0 && Plane.IsValid;
         public Point3d PointAt(double t) => Plane.PointAt(Radius * Math.Cos(t), Radius * Math.Sin(t));
         public Vector3d TangentAt(double t) { var v = Plane.XAxis * -Math.Sin(t) + Plane.YAxis * Math.Cos(t); return v; }
@@ -584,9 +569,6 @@ namespace Rhino.Geometry
         public bool IsValid => Radius > 0 && AngleDomain.Length > 0;
         public Point3d Center { get => Plane.Origin; set => Plane.Origin = value; }
         public double Angle => AngleDomain.Length;
-        public double StartAngle => AngleDomain.T0;
-        public double EndAngle => AngleDomain.T1;
-        public double AngleDegrees => RhinoMath.ToDegrees(Angle);
         public double Length => Radius * Angle;
         public double Diameter => Radius * 2;
         public bool IsCircle => Math.Abs(Angle - 2 * Math.PI) < 1e-9;
@@ -619,7 +601,6 @@ namespace Rhino.Geometry
         public Polyline(IEnumerable<Point3d> pts) : base(pts) { }
         public bool IsValid => Count >= 2;
         public bool IsClosed => Count >= 3 && this[0].DistanceTo(this[Count - 1]) <= RhinoMath.ZeroTolerance;
-        public bool IsClosedWithinTolerance(double tol) => Count >= 3 && this[0].DistanceTo(this[Count - 1]) <= tol;
         public int SegmentCount => Math.Max(0, Count - 1);
         public double Length { get { double l = 0; for (int i = 1; i < Count; i++) l += this[i - 1].DistanceTo(this[i]); return l; } }
         public Point3d First => this[0];
@@ -677,7 +658,6 @@ namespace Rhino.Geometry
             }
             return removed;
         }
-        public PolylineCurve ToPolylineCurve() => new PolylineCurve(this);
         public NurbsCurve ToNurbsCurve() => new PolylineCurve(this).ToNurbsCurve();
     }
 }

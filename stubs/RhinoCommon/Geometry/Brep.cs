@@ -133,8 +133,6 @@ namespace Rhino.Geometry
         public BrepTrimList Trims => new BrepTrimList(Topo.Trims);
         public BrepVertexList Vertices => new BrepVertexList(Topo.Vertices);
         public bool IsSolid => F.Count > 0 && Topo.Edges.All(e => e.Valence == EdgeAdjacency.Interior);
-        public bool IsManifold => Topo.Edges.All(e => e.Valence != EdgeAdjacency.NonManifold);
-        public bool IsSurface => F.Count == 1;
         public override bool IsValid => F.Count > 0;
 
         public Curve[] DuplicateNakedEdgeCurves(bool nakedOuter, bool nakedInner) =>
@@ -169,7 +167,6 @@ namespace Rhino.Geometry
             foreach (var f in ((Brep)other.Duplicate()).F) { f.Owner = this; F.Add(f); }
             Tol = Math.Max(Tol, other.Tol); Changed();
         }
-        public double GetArea() => F.Sum(f => f.AreaCentroid(out _));
         /// <summary>Area and area centroid of all faces (for AreaMassProperties).</summary>
         internal double AreaCentroid(out Point3d centroid)
         {
@@ -281,7 +278,6 @@ namespace Rhino.Geometry
         public BrepFace Face { get; internal set; }
         public int TrimIndex { get; internal set; }
         public Brep Brep => Face?.Owner;
-        public bool IsReversed() => Reversed;
         public int EdgeIndex => Edge?.EdgeIndex ?? -1;
         public int FaceIndex => Face?.Idx ?? -1;
     }
@@ -297,8 +293,6 @@ namespace Rhino.Geometry
         public BrepVertex EndVertex { get; internal set; }
         public EdgeAdjacency Valence => Trims.Count == 0 ? EdgeAdjacency.None : Trims.Count == 1 ? EdgeAdjacency.Naked : Trims.Count == 2 ? EdgeAdjacency.Interior : EdgeAdjacency.NonManifold;
         public int[] AdjacentFaces() => Trims.Select(t => t.Face.Idx).Distinct().ToArray();
-        public int[] TrimIndices() => Trims.Select(t => t.TrimIndex).ToArray();
-        public Curve EdgeCurve => C;
         internal override Polyline Sample() => C.Sample();
         internal override List<double> Breaks() => C.Breaks();
         public override Interval Domain { get => C.Domain; set { } }
@@ -361,7 +355,6 @@ namespace Rhino.Geometry
             b.AddFace((Surface)Srf.Duplicate(), Lp.Select(l => l.Select(c => c.DuplicateCurve()).ToList()).ToList(), Rev);
             return b;
         }
-        public Surface DuplicateSurface() => (Surface)Srf.Duplicate();
         bool Planar(out Plane pl) => Srf.TryGetPlane(out pl, 1e-6) && Lp.Count > 0;
 
         /// <summary>Inside the loops for a planar face; inside the surface's domain for a curved one.</summary>
@@ -415,7 +408,6 @@ namespace Rhino.Geometry
             }
             Srf.ClosestPoint(q, out u, out v); return q;
         }
-        internal double AreaCentroidFace(out Point3d centroid) => AreaCentroid(out centroid);
         internal override double AreaCentroid(out Point3d centroid)
         {
             if (!Planar(out Plane pl)) return Srf.AreaCentroid(out centroid);
@@ -517,7 +509,6 @@ namespace Rhino.Geometry.Collections
     {
         internal BrepFaceList(IList<BrepFace> l) : base(l) { }
         public bool ShrinkFaces() => true;
-        public Brep ExtractFace(int index) { var b = this[index].DuplicateFace(false); var o = this[index].Owner; o.F.RemoveAt(index); o.Changed(); return b; }
         public void RemoveAt(int index) { var o = this[index].Owner; o.F.RemoveAt(index); o.Changed(); }
         public void Flip(bool onlyReversedFaces) { foreach (var f in this) if (!onlyReversedFaces || f.Rev) f.Rev = !f.Rev; if (Count > 0) this[0].Owner.Changed(); }
     }

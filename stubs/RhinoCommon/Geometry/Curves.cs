@@ -110,7 +110,6 @@ namespace Rhino.Geometry
             var pl = Sample(); t = Domain.ParameterAt(pl.ClosestParameter(p) / Math.Max(1, pl.SegmentCount)); return true;
         }
         public virtual bool IsClosed => PointAtStart.DistanceTo(PointAtEnd) <= RhinoMath.ZeroTolerance && GetLength() > 0;
-        public bool IsPeriodic => false;
         public virtual bool IsLinear() => IsLinear(RhinoMath.ZeroTolerance);
         public virtual bool IsLinear(double tol)
         {
@@ -191,13 +190,6 @@ namespace Rhino.Geometry
                 if (i == count && IsClosed) break;
                 NormalizedLengthParameter((double)i / count, out double t); r.Add(t);
             }
-            return r.ToArray();
-        }
-        public double[] DivideByLength(double segLength, bool includeEnds)
-        {
-            double L = GetLength(); if (segLength <= 0 || segLength > L) return null;
-            var r = new List<double>();
-            for (double s = includeEnds ? 0 : segLength; s <= L + 1e-9; s += segLength) { LengthParameter(Math.Min(s, L), out double t); r.Add(t); }
             return r.ToArray();
         }
         public CurveOrientation ClosedCurveOrientation() => ClosedCurveOrientation(Vector3d.ZAxis);
@@ -326,8 +318,6 @@ namespace Rhino.Geometry
         public ArcCurve(ArcCurve other) : this(other._arc) { }
         public Arc Arc => _arc;
         public double Radius => _arc.Radius;
-        public double AngleRadians => _arc.Angle;
-        public bool IsCompleteCircle => _arc.IsCircle;
         internal override Polyline Sample()
         {
             int n = Math.Max(8, (int)Math.Ceiling(_arc.Angle / (Math.PI / 90)));

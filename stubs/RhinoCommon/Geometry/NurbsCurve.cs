@@ -45,7 +45,6 @@ namespace Rhino.Geometry
 
         public override int Degree => _deg;
         public int Order => _deg + 1;
-        public bool IsRational => _w.Any(x => Math.Abs(x - 1) > 1e-12);
         public NurbsCurvePointList Points => new NurbsCurvePointList(this);
         public NurbsCurveKnotList Knots => new NurbsCurveKnotList(_k);
         internal List<Point3d> CV => _cv;

@@ -203,9 +203,6 @@ namespace Rhino.Geometry
         }
         public Point3d PathStart => Profile.PointAtStart;
         public Point3d PathEnd => Profile.PointAtStart + Path;
-        public Vector3d PathTangent { get { var t = Path; t.Unitize(); return t; } }
-        public bool IsCappedAtBottom => Capped;
-        public bool IsCappedAtTop => Capped;
         Vector3d Dir { get { var t = Path; t.Unitize(); return t; } }
         public override Interval Domain(int direction) => direction == 0 ? Profile.Domain : new Interval(0, Path.Length);
         public override Point3d PointAt(double u, double v) => Profile.PointAt(u) + Dir * v;

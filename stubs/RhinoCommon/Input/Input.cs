@@ -50,14 +50,6 @@ namespace Rhino.Input
             if (r == GetResult.Number) value = g.Number();
             return ToResult(r);
         }
-        public static Commands.Result GetBool(string prompt, bool acceptNothing, string offPrompt, string onPrompt, ref bool value)
-        {
-            var g = new Custom.GetOption(); g.SetCommandPrompt(prompt); g.AcceptNothing(acceptNothing);
-            int off = g.AddOption(offPrompt), on = g.AddOption(onPrompt);
-            var r = g.Get();
-            if (r == GetResult.Option) value = g.Option().Index == on;
-            return ToResult(r);
-        }
         public static Commands.Result GetPoint(string prompt, bool acceptNothing, out Point3d point)
         {
             var g = new Custom.GetPoint(); g.SetCommandPrompt(prompt); g.AcceptNothing(acceptNothing);
@@ -145,20 +137,14 @@ namespace Rhino.Input.Custom
     {
         protected string Prompt = "";
         protected string DefaultText;
-        protected bool AcceptNothingFlag, AcceptNumberFlag, AcceptStringFlag, AcceptPointFlag;
+        protected bool AcceptNothingFlag, AcceptStringFlag;
         readonly List<CommandLineOption> _options = new List<CommandLineOption>();
         CommandLineOption _option;
         protected double NumberValue; protected string StringValue; protected Point3d PointValue = Point3d.Unset;
         public void Dispose() { }
         public void SetCommandPrompt(string prompt) { Prompt = prompt ?? ""; }
-        public void SetCommandPromptDefault(string text) { DefaultText = text; }
         public void AcceptNothing(bool enable) { AcceptNothingFlag = enable; }
-        public void AcceptNumber(bool enable, bool acceptZero) { AcceptNumberFlag = enable; }
         public void AcceptString(bool enable) { AcceptStringFlag = enable; }
-        public void AcceptPoint(bool enable) { AcceptPointFlag = enable; }
-        public void AcceptUndo(bool enable) { }
-        public void AcceptEnterWhenDone(bool enable) { AcceptNothingFlag = enable; }
-        public void EnableTransparentCommands(bool enable) { }
         public object Tag { get; set; }
         public void ClearCommandOptions() => _options.Clear();
         public int OptionIndex() => _option?.Index ?? -1;
@@ -168,7 +154,6 @@ namespace Rhino.Input.Custom
         public double Number() => NumberValue;
         public string StringResult() => StringValue;
         public Point3d Point() => PointValue;
-        public bool GotDefault() => LastResult == GetResult.Nothing;
         public Commands.Result CommandResult() => LastResult == GetResult.Cancel ? Commands.Result.Cancel : LastResult == GetResult.Nothing ? Commands.Result.Nothing : Commands.Result.Success;
 
         static string OptName(string n) => new string((n ?? "").Where(c => !char.IsWhiteSpace(c)).ToArray());
@@ -294,7 +279,6 @@ namespace Rhino.Input.Custom
             {
                 var w = Ask(); var c = Common(w);
                 if (c != null) return c.Value;
-                if (AcceptNumberFlag && ParseNumber(w, out double d)) { NumberValue = d; return LastResult = GetResult.Number; }
                 if (AcceptStringFlag) { StringValue = w; return LastResult = GetResult.String; }
                 RhinoApp.WriteLine("Unknown option: " + w);
             }
@@ -374,7 +358,6 @@ namespace Rhino.Input.Custom
             return new System.Drawing.Point((int)Math.Round(c.X), (int)Math.Round(c.Y));
         }
         public Display.RhinoView View() => RhinoDoc.ActiveDoc?.Views.ActiveView;
-        public void EnableDrawLineFromPoint(bool enable) { }
         public void PermitObjectSnap(bool permit) { }
         public GetResult Get() => Get(false);
         public GetResult Get(bool onMouseUp)
@@ -391,7 +374,6 @@ namespace Rhino.Input.Custom
                     OnDynamicDraw(new GetPointDrawEventArgs(p));
                     return LastResult = GetResult.Point;
                 }
-                if (AcceptNumberFlag && ParseNumber(w, out double d)) { NumberValue = d; return LastResult = GetResult.Number; }
                 if (AcceptStringFlag) { StringValue = w; return LastResult = GetResult.String; }
                 RhinoApp.WriteLine("Point required (x,y or x,y,z).");
             }
@@ -408,14 +390,9 @@ namespace Rhino.Input.Custom
         public bool GroupSelect { get; set; }
         public bool SubObjectSelect { get; set; } = true;
         public bool DeselectAllBeforePostSelect { get; set; } = true;
-        public bool OneByOnePostSelect { get; set; }
-        public bool ReferenceObjectSelect { get; set; } = true;
         public bool AlreadySelectedObjectSelect { get; set; }
         public bool ObjectsWerePreselected { get; private set; }
         public void EnablePreSelect(bool enable, bool ignoreUnacceptablePreselectedObjects) { _preselect = enable; }
-        public void EnablePostSelect(bool enable) { }
-        public void EnableHighlight(bool enable) { }
-        public void EnableSelPrevious(bool enable) { }
         public void EnableClearObjectsOnEntry(bool enable) { }
         public void EnableUnselectObjectsOnExit(bool enable) { }
         public void DisablePreSelect() { _preselect = false; }
@@ -488,7 +465,6 @@ namespace Rhino.Input.Custom
                     }
                     if (!ok)
                     {
-                        if (AcceptNumberFlag && ParseNumber(w, out double d)) { NumberValue = d; return LastResult = GetResult.Number; }
                         if (AcceptStringFlag) { StringValue = w; return LastResult = GetResult.String; }
                         RhinoApp.WriteLine("Object numbers, all, or Enter.");
                         continue;

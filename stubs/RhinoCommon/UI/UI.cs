@@ -208,7 +208,6 @@ namespace Rhino.ApplicationSettings
         public static int Count => s_aliases.Count;
         public static string[] GetNames() => s_aliases.Keys.ToArray();
         public static string GetMacro(string alias) => s_aliases.TryGetValue(alias ?? "", out var m) ? m : null;
-        public static bool IsAlias(string alias) => s_aliases.ContainsKey(alias ?? "");
         public static bool Add(string alias, string macro)
         {
             if (string.IsNullOrWhiteSpace(alias) || s_aliases.ContainsKey(alias)) return false;
@@ -230,9 +229,6 @@ namespace Rhino.Runtime
     public static class HostUtils
     {
         public static bool RunningInDarkMode => false;
-        public static bool RunningOnWindows => false;
-        public static bool RunningOnOSX => false;
-        public static bool RunningInRhino => true;
     }
 }
 
