@@ -12,26 +12,26 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Rhino.Geometry;
+using Acute.Cmd._AcuteRemnant;
 
 namespace Acute.Cmd.SuperNesting
 {
     public static class SheetKeyhole
     {
-        struct P2 { public double X, Y; public P2(double x, double y) { X = x; Y = y; } }
-
         public static double[] KeyholeMerge(double[] outer, List<double[]> holes, double gap, out int failedHoles, out int mergedHoles)
         {
             failedHoles = 0; mergedHoles = 0;
             var ring = ToPoints(outer);
             if (ring.Count < 3) return outer;
-            if (Area(ring) < 0) ring.Reverse();                 // 外环逆时针
+            if (RemnantCore.SignedArea(ring) < 0) ring.Reverse();   // 外环逆时针
 
-            var rest = new List<List<P2>>();
+            var rest = new List<List<Point2d>>();
             foreach (var h in holes ?? new List<double[]>())
             {
                 var hp = ToPoints(h);
-                if (hp.Count < 3 || Math.Abs(Area(hp)) < 1e-12) { failedHoles++; continue; }
-                if (Area(hp) > 0) hp.Reverse();                  // 孔顺时针
+                if (hp.Count < 3 || Math.Abs(RemnantCore.SignedArea(hp)) < 1e-12) { failedHoles++; continue; }
+                if (RemnantCore.SignedArea(hp) > 0) hp.Reverse();   // 孔顺时针
                 rest.Add(hp);
             }
             // Right-most holes first, so each bridge tends to run to the right towards the outer
@@ -52,7 +52,7 @@ namespace Acute.Cmd.SuperNesting
                 {
                     for (int pi = 0; pi < ring.Count; pi++)
                     {
-                        double d = Dist(hole[m], ring[pi]);
+                        double d = hole[m].DistanceTo(ring[pi]);
                         if (d >= bestD || d < 1e-9) continue;
                         if (!Clear(ring, pi, hole, m, rest)) continue;
                         best = pi; bestM = m; bestD = d;
@@ -74,13 +74,13 @@ namespace Acute.Cmd.SuperNesting
         /// ..., prev, Pa, Mb, h1, ..., hk, Ma, Pb, next, ... where Pa/Pb sit on the ring edges
         /// beside P and Mb/Ma on the hole edges beside M.
         /// </summary>
-        static List<P2> Join(List<P2> ring, int pi, List<P2> hole, int mi, double gap)
+        static List<Point2d> Join(List<Point2d> ring, int pi, List<Point2d> hole, int mi, double gap)
         {
             int n = ring.Count, k = hole.Count;
-            P2 p = ring[pi], prev = ring[(pi - 1 + n) % n], next = ring[(pi + 1) % n];
-            P2 m = hole[mi], h1 = hole[(mi + 1) % k], hk = hole[(mi - 1 + k) % k];
+            Point2d p = ring[pi], prev = ring[(pi - 1 + n) % n], next = ring[(pi + 1) % n];
+            Point2d m = hole[mi], h1 = hole[(mi + 1) % k], hk = hole[(mi - 1 + k) % k];
             double half = Math.Max(gap, 0) * 0.5;
-            var res = new List<P2>(n + k + 4);
+            var res = new List<Point2d>(n + k + 4);
             for (int i = 0; i < pi; i++) res.Add(ring[i]);
             res.Add(Toward(p, prev, half));
             res.Add(Toward(m, h1, half));
@@ -92,21 +92,21 @@ namespace Acute.Cmd.SuperNesting
         }
 
         /// <summary>A point moved from a toward b by d, never past a quarter of the edge.</summary>
-        static P2 Toward(P2 a, P2 b, double d)
+        static Point2d Toward(Point2d a, Point2d b, double d)
         {
-            double len = Dist(a, b);
+            double len = a.DistanceTo(b);
             if (len < 1e-12 || d <= 0) return a;
             double s = Math.Min(d, len * 0.25) / len;
-            return new P2(a.X + (b.X - a.X) * s, a.Y + (b.Y - a.Y) * s);
+            return new Point2d(a.X + (b.X - a.X) * s, a.Y + (b.Y - a.Y) * s);
         }
 
         /// <summary>
         /// The bridge from hole vertex m to ring vertex pi crosses no ring edge, no edge of this or
         /// any other waiting hole, and runs through the sheet's material.
         /// </summary>
-        static bool Clear(List<P2> ring, int pi, List<P2> hole, int m, List<List<P2>> rest)
+        static bool Clear(List<Point2d> ring, int pi, List<Point2d> hole, int m, List<List<Point2d>> rest)
         {
-            P2 a = hole[m], b = ring[pi];
+            Point2d a = hole[m], b = ring[pi];
             int n = ring.Count;
             for (int i = 0; i < n; i++)
             {
@@ -124,14 +124,14 @@ namespace Acute.Cmd.SuperNesting
             foreach (var h in rest)
                 for (int i = 0; i < h.Count; i++)
                     if (Touches(a, b, h[i], h[(i + 1) % h.Count])) return false;
-            var mid = new P2((a.X + b.X) * 0.5, (a.Y + b.Y) * 0.5);
+            var mid = new Point2d((a.X + b.X) * 0.5, (a.Y + b.Y) * 0.5);
             if (!Inside(ring, mid) || Inside(hole, mid)) return false;
             foreach (var h in rest) if (Inside(h, mid)) return false;
             return true;
         }
 
         /// <summary>Segments ab and cd cross or touch.</summary>
-        static bool Touches(P2 a, P2 b, P2 c, P2 d)
+        static bool Touches(Point2d a, Point2d b, Point2d c, Point2d d)
         {
             double d1 = Cross(c, d, a), d2 = Cross(c, d, b), d3 = Cross(a, b, c), d4 = Cross(a, b, d);
             const double e = 1e-12;
@@ -140,13 +140,13 @@ namespace Acute.Cmd.SuperNesting
                 || (Math.Abs(d3) <= e && On(a, b, c)) || (Math.Abs(d4) <= e && On(a, b, d));
         }
 
-        static double Cross(P2 o, P2 a, P2 b) => (a.X - o.X) * (b.Y - o.Y) - (a.Y - o.Y) * (b.X - o.X);
+        static double Cross(Point2d o, Point2d a, Point2d b) => (a.X - o.X) * (b.Y - o.Y) - (a.Y - o.Y) * (b.X - o.X);
 
-        static bool On(P2 a, P2 b, P2 p) =>
+        static bool On(Point2d a, Point2d b, Point2d p) =>
             p.X >= Math.Min(a.X, b.X) - 1e-12 && p.X <= Math.Max(a.X, b.X) + 1e-12 &&
             p.Y >= Math.Min(a.Y, b.Y) - 1e-12 && p.Y <= Math.Max(a.Y, b.Y) + 1e-12;
 
-        static bool Inside(List<P2> poly, P2 p)
+        static bool Inside(List<Point2d> poly, Point2d p)
         {
             bool c = false;
             for (int i = 0, j = poly.Count - 1; i < poly.Count; j = i++)
@@ -156,21 +156,12 @@ namespace Acute.Cmd.SuperNesting
             return c;
         }
 
-        static double Area(List<P2> poly)
+        static List<Point2d> ToPoints(double[] flat)
         {
-            double s = 0;
-            for (int i = 0, j = poly.Count - 1; i < poly.Count; j = i++) s += poly[j].X * poly[i].Y - poly[i].X * poly[j].Y;
-            return s * 0.5;
-        }
-
-        static double Dist(P2 a, P2 b) => Math.Sqrt((a.X - b.X) * (a.X - b.X) + (a.Y - b.Y) * (a.Y - b.Y));
-
-        static List<P2> ToPoints(double[] flat)
-        {
-            var pts = new List<P2>();
+            var pts = new List<Point2d>();
             if (flat == null) return pts;
-            for (int i = 0; i + 1 < flat.Length; i += 2) pts.Add(new P2(flat[i], flat[i + 1]));
-            if (pts.Count > 1 && Dist(pts[0], pts[pts.Count - 1]) < 1e-9) pts.RemoveAt(pts.Count - 1);
+            for (int i = 0; i + 1 < flat.Length; i += 2) pts.Add(new Point2d(flat[i], flat[i + 1]));
+            if (pts.Count > 1 && pts[0].DistanceTo(pts[pts.Count - 1]) < 1e-9) pts.RemoveAt(pts.Count - 1);
             return pts;
         }
     }

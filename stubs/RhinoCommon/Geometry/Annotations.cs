@@ -184,7 +184,6 @@ namespace Rhino.Geometry
             d.LengthResolution = LengthResolution; d.AngleResolution = AngleResolution; d.DefPoints = DefPoints;
         }
         internal static Point2d In(Plane p, Point3d q) { p.ClosestParameter(q, out double u, out double v); return new Point2d(u, v); }
-        internal static double Dist(Point2d a, Point2d b) => Math.Sqrt((a.X - b.X) * (a.X - b.X) + (a.Y - b.Y) * (a.Y - b.Y));
     }
 
     public class LinearDimension : Dimension
@@ -235,7 +234,7 @@ namespace Rhino.Geometry
         public Point2d DefPoint2 { get; set; }
         public Point2d DimlinePoint { get; set; }
         public override AnnotationType AnnotationType => AnnotationType.Angular;
-        public double Radius => Dist(CenterPoint, DimlinePoint);
+        public double Radius => CenterPoint.DistanceTo(DimlinePoint);
         /// <summary>The angle between the two definition rays, in degrees.</summary>
         public override double NumericValue
         {
@@ -263,7 +262,7 @@ namespace Rhino.Geometry
         /// <summary>Diameter or Radius.</summary>
         public bool IsDiameterDimension { get; set; }
         public override AnnotationType AnnotationType => IsDiameterDimension ? AnnotationType.Diameter : AnnotationType.Radius;
-        public override double NumericValue => Dist(CenterPoint, RadiusPoint) * (IsDiameterDimension ? 2 : 1);
+        public override double NumericValue => CenterPoint.DistanceTo(RadiusPoint) * (IsDiameterDimension ? 2 : 1);
         internal override Point2d[] DefPoints
         {
             get => new[] { CenterPoint, RadiusPoint, DimlinePoint };
