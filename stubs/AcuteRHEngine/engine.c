@@ -19,10 +19,6 @@
 
 /* ---------- panels: the values a modeless window was opened with ---------- */
 
-enum { P_XYZ, P_UNROLL, P_THICK, P_JOINT, P_ARRANGE, P_SGROUP, P_GHEIGHT, P_CONNECT, P_CORNER,
-       P_CURVE, P_LPUNCH, P_OBJT, P_PARTINFO, P_SHARE, P_SMARK, P_SUNFOLD, P_SPUNCH, P_BDIM,
-       P_REBUILD, P_COUNT, P_NONE = -1 };
-
 #define SZ_XYZ      64    /* BatchSetXYZ ResizeXyzNative.ResizeXyzIO */
 #define SZ_UNROLL   848   /* SmartUnrollLayout(T) UnrollIO */
 #define SZ_JOINT    1568  /* JointMaker JointNative.JointSplitIO */
@@ -44,7 +40,7 @@ enum { P_XYZ, P_UNROLL, P_THICK, P_JOINT, P_ARRANGE, P_SGROUP, P_GHEIGHT, P_CONN
 
 static struct { unsigned char *data; size_t size; } s_panel[P_COUNT];
 
-static int open_panel(int p, const void *io, size_t size)
+int open_panel(int p, const void *io, size_t size)
 {
     free(s_panel[p].data);
     s_panel[p].data = NULL;
@@ -56,9 +52,7 @@ static int open_panel(int p, const void *io, size_t size)
     return 0;   /* 0 = opened */
 }
 
-/* A poll: the panel's values go back into io, the next code into *code (returns 1), or -1 when the
- * list is used up (the window was closed). */
-static int poll_panel(int p, void *io, size_t size, int *code)
+int poll_panel(int p, void *io, size_t size, int *code)
 {
     if (p != P_NONE && io && s_panel[p].data)
         memcpy(io, s_panel[p].data, size < s_panel[p].size ? size : s_panel[p].size);

@@ -7,8 +7,6 @@
  */
 #include "stub.h"
 
-#include <string.h>
-
 /* Mirror of SelectSame SelectSameNative.SelectSameIO (LayoutKind.Sequential, natural alignment). */
 typedef struct {
     double tol;
@@ -18,21 +16,6 @@ typedef struct {
     int cMirror, cSizeAnyDir;
 } SelectSameIO;
 
-static SelectSameIO s_io;
-static int s_open;
+EXPORT int ShowSelectSamePanel(const SelectSameIO *io) { return open_panel(P_SELSAME, io, sizeof(SelectSameIO)); }
 
-EXPORT int ShowSelectSamePanel(const SelectSameIO *io)
-{
-    if (io) s_io = *io; else memset(&s_io, 0, sizeof s_io);
-    s_open = 1;
-    return 0;
-}
-
-EXPORT int SelectSamePanelPoll(SelectSameIO *io, int *action)
-{
-    if (io && s_open) *io = s_io;
-    int c;
-    if (!next_action(&c)) { s_open = 0; return -1; }
-    if (action) *action = c;
-    return 1;
-}
+EXPORT int SelectSamePanelPoll(SelectSameIO *io, int *action) { return poll_panel(P_SELSAME, io, sizeof(SelectSameIO), action); }

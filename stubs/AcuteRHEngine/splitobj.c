@@ -16,28 +16,17 @@
 
 #define SZ_SPLITOBJ 1536   /* SplitObject SplitObjNative.SplitObjIO */
 
-static unsigned char *s_io;   /* settings block the panel was opened with */
 static char *s_data;          /* preview data file (UTF-8 path) */
 
 EXPORT int ShowSplitObjectPanel(void *io, const u16 *layers, const u16 *fonts, const u16 *dataPath)
 {
     (void)layers; (void)fonts;
-    free(s_io);
-    s_io = NULL;
-    if (io && (s_io = malloc(SZ_SPLITOBJ))) memcpy(s_io, io, SZ_SPLITOBJ);
     free(s_data);
     s_data = u16_to_utf8(dataPath);
-    return 0;   /* 0 = opened */
+    return open_panel(P_SPLITOBJ, io, SZ_SPLITOBJ);
 }
 
-EXPORT int SplitObjectPanelPoll(void *io, int *action)
-{
-    if (io && s_io) memcpy(io, s_io, SZ_SPLITOBJ);
-    int c;
-    if (!next_action(&c)) return -1;
-    if (action) *action = c;
-    return 1;
-}
+EXPORT int SplitObjectPanelPoll(void *io, int *action) { return poll_panel(P_SPLITOBJ, io, SZ_SPLITOBJ, action); }
 
 EXPORT void SplitObjectPanelStatus(const u16 *text, int isError) { (void)text; (void)isError; }
 

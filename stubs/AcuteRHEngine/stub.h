@@ -1,7 +1,7 @@
 /*
  * Stand-in for the native engine AcuteRHEngine.dll and the kernel32/user32 calls of the plug-in:
  * shared declarations of the helpers (UTF-16 text, the scripted action list, remembered panel
- * values) used by engine.c and win32.c.
+ * values) used by engine.c, win32.c and the panel files.
  */
 #ifndef ACUTE_STUB_H
 #define ACUTE_STUB_H
@@ -31,5 +31,15 @@ u16 *u16dup(const u16 *s, size_t len);
 int put_text(u16 *dst, int cap, const u16 *src, size_t len);
 /* ACUTE_ENGINE_TEXT as malloc'd UTF-16, or NULL when it is unset. */
 u16 *env_text(size_t *len);
+
+/* Modeless panels, each keeping the settings block it was opened with. */
+enum { P_XYZ, P_UNROLL, P_THICK, P_JOINT, P_ARRANGE, P_SGROUP, P_GHEIGHT, P_CONNECT, P_CORNER,
+       P_CURVE, P_LPUNCH, P_OBJT, P_PARTINFO, P_SHARE, P_SMARK, P_SUNFOLD, P_SPUNCH, P_BDIM,
+       P_REBUILD, P_SPLITOBJ, P_SELSAME, P_COUNT, P_NONE = -1 };
+/* Opening keeps a copy of size bytes of io and returns 0 (opened). */
+int open_panel(int p, const void *io, size_t size);
+/* A poll: the panel's values go back into io, the next code into *code (returns 1), or -1 when the
+ * list is used up (the window was closed). */
+int poll_panel(int p, void *io, size_t size, int *code);
 
 #endif
