@@ -52,6 +52,7 @@ namespace Rhino
         /// <summary>Makes a new empty document (units mm, absolute tolerance 0.001) and makes it active.</summary>
         public static RhinoDoc Create(string modelTemplateFileName)
         {
+            UI.EtoHeadless.Start();
             var d = new RhinoDoc();
             ActiveDoc = d;
             NewDocument?.Invoke(null, new DocumentEventArgs(d));
