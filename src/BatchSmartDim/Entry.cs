@@ -328,7 +328,7 @@ namespace Acute.Cmd.BatchSmartDim
                                 // The text point sits left of the box in X, halfway along the Y
                                 // span.
                                 var textPt = new Point3d(min.X - pad, (min.Y + ptYMax.Y) / 2.0, min.Z);
-                                var dimY = LinearDimension.Create(AnnotationType.Rotated, doc.DimStyles.Current, Plane.WorldXY, Vector3d.XAxis, min, ptYMax, textPt, 0.0);
+                                var dimY = LinearDimension.Create(AnnotationType.Rotated, doc.DimStyles.Current, Plane.WorldXY, Vector3d.YAxis, min, ptYMax, textPt, 0.0);
                                 if (dimY != null) 
                                 {
                                     dimY.DimensionScale = globalScale;
@@ -347,7 +347,7 @@ namespace Acute.Cmd.BatchSmartDim
                                 var textPt = new Point3d(min.X - pad, min.Y, (min.Z + ptZMax.Z) / 2.0);
                                 // The Z dimension uses the world ZX plane because its measured
                                 // direction, Z, lies in that plane and not in the XY plane.
-                                var dimZ = LinearDimension.Create(AnnotationType.Rotated, doc.DimStyles.Current, Plane.WorldZX, Vector3d.XAxis, min, ptZMax, textPt, 0.0);
+                                var dimZ = LinearDimension.Create(AnnotationType.Rotated, doc.DimStyles.Current, Plane.WorldZX, Vector3d.ZAxis, min, ptZMax, textPt, 0.0);
                                 if (dimZ != null) 
                                 {
                                     dimZ.DimensionScale = globalScale;

@@ -220,10 +220,10 @@ namespace Acute.Cmd.FastGroupByXGap
                             // entry in textOfGroup.
                             if (height <= 2.3283064365386963e-10) continue;
 
-                            // The height and the allowance are floored separately before adding.
+                            // The height, in millimetres, and the allowance are floored separately before adding.
                             // For example, a height of 123.9 with an allowance of 20.5 gives the
                             // label 123+20=143, and 143 is added to total.
-                            int heightInt = (int)Math.Floor(height);
+                            int heightInt = (int)Math.Floor(height * RhinoMath.UnitScale(doc.ModelUnitSystem, UnitSystem.Millimeters));
                             int addInt = (int)Math.Floor(settings.AddHeight);
                             int calc = heightInt + addInt;
                             total += calc;
@@ -563,7 +563,7 @@ namespace Acute.Cmd.FastGroupByXGap
                             var oldBox = obj.Geometry.GetBoundingBox(false);
                             // The copy is centred on the row in X, and its box bottom is placed dy
                             // above the row's top.
-                            double dy = Math.Max(settings.TextHeight * 3.0, (newLayout.Max.Y - newLayout.Min.Y) * 0.08) * scale;
+                            double dy = Math.Max(settings.TextHeight * 3.0, (newLayout.Max.Y - newLayout.Min.Y) * 0.08);
                             var move = Transform.Translation(new Vector3d(
                                 (newLayout.Min.X + newLayout.Max.X) * 0.5 - (oldBox.Min.X + oldBox.Max.X) * 0.5,
                                 newLayout.Max.Y + dy - oldBox.Min.Y,

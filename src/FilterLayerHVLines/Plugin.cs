@@ -178,7 +178,7 @@ namespace Acute.Cmd.FilterLayerHVLines
         straightCount++;
         bool isH = Math.Abs(dir.Y) <= sinTol;
         bool isV = Math.Abs(dir.X) <= sinTol;
-        if ((directionMode == "横向+竖向" || (directionMode == "横向" && isH) || (directionMode == "竖向" && isV)))
+        if (((directionMode == "横向+竖向" && (isH || isV)) || (directionMode == "横向" && isH) || (directionMode == "竖向" && isV)))
           matched.Add(rhObj.Id);
       }
       doc.Objects.UnselectAll();

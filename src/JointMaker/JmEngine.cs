@@ -1236,7 +1236,7 @@ namespace Acute.Cmd.JointMaker
                 for (double u = sp; u < len - tw * 1.5; u += sp) seg.Add(new[] { t0 + u, t0 + u + tw });
                 // A middle tab is dropped if it ends within tw + 10 of the span end, so it does
                 // not crowd the end tab.
-                if (seg.Count > 0 && seg[seg.Count - 1][1] > t1 - tw - 10) seg.RemoveAt(seg.Count - 1);
+                if (seg.Count > 1 && seg[seg.Count - 1][1] > t1 - tw - 10) seg.RemoveAt(seg.Count - 1);
                 seg.Add(new[] { t1 - tw, t1 + h1 });
                 tabs.AddRange(seg);
             }

@@ -361,9 +361,9 @@ namespace Acute.Cmd.SmartMark
             AddArrow(curves, lineP1, -axis, side, arrowLength, arrowWidth);
             AddArrow(curves, lineP2, axis, side, arrowLength, arrowWidth);
 
-            // The text x-axis follows the measured direction and its y-axis the side vector, so
-            // the value reads along the line.
-            Plane textPlane = BuildTextPlane(textPlacement, axis, side);
+            // The text x-axis follows the measured direction and its y-axis the side before it was
+            // turned toward the text, so the value reads along the line and faces the plane normal.
+            Plane textPlane = BuildTextPlane(textPlacement, axis, BuildMarkSide(markPlane, axis));
             var text = new TextEntity();
             text.Plane = textPlane;
             // Example: a distance of 10 with 0 decimals and millimetre units shows as "10 mm".

@@ -264,7 +264,7 @@ namespace Acute.Cmd.SmartUnrollLayoutT
 
                 // Families are always assigned, but FamilyIndex only changes the label text when
                 // FamilyPrefix is on.
-                int familyCount = AssignFamilies(sources, settings.FamilyPlane, doc.ModelAbsoluteTolerance);
+                int familyCount = AssignFamilies(sources, settings.FamilyPlane, settings.FamilyGap);
                 if (settings.FamilyPrefix)
                 {
                     WriteLog($"分族(参照面={PlaneName(settings.FamilyPlane)}): 共 {familyCount} 族 —— " +
@@ -1808,16 +1808,16 @@ namespace Acute.Cmd.SmartUnrollLayoutT
         /// <summary>
         /// 按参照面方向的坐标区间把零件分族: 区间相连(含容差)的归为同一族。
         /// </summary>
-        internal static int AssignFamilies(List<SourcePart> parts, int familyPlane, double tol)
+        internal static int AssignFamilies(List<SourcePart> parts, int familyPlane, double familyGap)
         {
             // Groups parts whose extents along one axis touch or overlap: familyPlane 0 uses Z, 1
             // uses X, and anything else Y. Sorted by lower bound, ranges within gap of the running
             // band merge into it. Family numbers follow each band's first appearance in the parts
-            // list, so the first part is always family 0. With tol 0.01 (gap 0.1), Z ranges 0–10,
+            // list, so the first part is always family 0. With familyGap 0.1, Z ranges 0–10,
             // 10.05–20 and 30–40 form two bands.
             if (parts == null || parts.Count == 0) return 0;
 
-            double gap = Math.Max(tol * 10, 1e-6);
+            double gap = Math.Max(familyGap, 1e-6);
             int n = parts.Count;
             double[] lo = new double[n];
             double[] hi = new double[n];

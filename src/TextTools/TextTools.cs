@@ -275,6 +275,7 @@ namespace Acute.Cmd.TextTools
                             {
                                 // 一行字 = 一个组
                                 var gi = doc.Groups.Add("文字_" + cur);
+                                if (gi < 0) gi = doc.Groups.Add();  // 同名组已有：另开一个无名组
                                 if (gi >= 0) doc.Groups.AddToGroup(gi, made);
                             }
                             doc.Objects.Delete(id, true);  // 转完删掉原文本
@@ -389,6 +390,7 @@ namespace Acute.Cmd.TextTools
             if (made.Count > 1)
             {
                 int gi = doc.Groups.Add("文字_" + groupTag);
+                if (gi < 0) gi = doc.Groups.Add();
                 if (gi >= 0) doc.Groups.AddToGroup(gi, made);
             }
             doc.Objects.Delete(textId, true);
