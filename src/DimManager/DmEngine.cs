@@ -1048,7 +1048,7 @@ namespace Acute.Cmd.DimManager
                                 a.LayerIndex = li;
                                 if (doc.Objects.ModifyAttributes(o, a, true)) done++;
                             }
-                        r.Message = string.Format("{0}标注 {1} 条移到了图层「{2}」。", what, n, doc.Layers[li].FullPath);
+                        r.Message = string.Format("{0}标注 {1} 条移到了图层「{2}」。", what, done, doc.Layers[li].FullPath);
                         break;
                     }
                     case 19:    // 改用样式

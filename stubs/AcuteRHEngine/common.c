@@ -1,19 +1,23 @@
 /*
  * Stand-in for the native engine AcuteRHEngine.dll: the shared helpers. The scripted answers of
  * dialogs and polls come from the comma-separated list in ACUTE_ENGINE_ACTIONS, read again on every
- * call; UTF-16 <-> UTF-8 conversion for the CharSet.Unicode strings.
+ * call; UTF-16 <-> UTF-8 conversion for the CharSet.Unicode strings; panel settings set from
+ * ACUTE_ENGINE_TEXT; status texts printed on the host's command line (standard output).
  */
 #define _GNU_SOURCE
 #include "stub.h"
 
 #include <ctype.h>
+#include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
 
 static char *s_seen;   /* the value of ACUTE_ENGINE_ACTIONS the list position belongs to */
 static int s_pos;      /* how many codes of it have been taken */
 
-int next_action(int *code)
+/* The next item of the list (past its leading blanks; blank items are skipped), or NULL when the
+ * list is used up. */
+static const char *peek_item(void)
 {
     const char *v = getenv("ACUTE_ENGINE_ACTIONS");
     if (!v) v = "";
@@ -22,24 +26,85 @@ int next_action(int *code)
         s_seen = strdup(v);
         s_pos = 0;
     }
-    /* Walk to the s_pos-th non-blank item; blank items are skipped. */
     int i = 0;
     for (const char *p = s_seen; *p;) {
         const char *e = strchr(p, ',');
         if (!e) e = p + strlen(p);
         const char *q = p;
         while (q < e && isspace((unsigned char)*q)) q++;
-        if (q < e) {
-            if (i == s_pos) {
-                *code = (int)strtol(q, NULL, 10);
-                s_pos++;
-                return 1;
-            }
-            i++;
-        }
+        if (q < e && i++ == s_pos) return q;
         p = *e ? e + 1 : e;
     }
-    return 0;
+    return NULL;
+}
+
+int next_action(int *code)
+{
+    const char *q = peek_item();
+    if (!q) return 0;
+    s_pos++;
+    if (*q == 'x') return 0;
+    *code = (int)strtol(q, NULL, 10);
+    return 1;
+}
+
+int next_nudge(int *axis)
+{
+    const char *q = peek_item();
+    if (!q || *q != 'n') return 0;
+    s_pos++;
+    *axis = (int)strtol(q + 1, NULL, 10);
+    return 1;
+}
+
+void print_status(const u16 *text, const u16 *more)
+{
+    char *a = u16_to_utf8(text), *b = u16_to_utf8(more);
+    if (a && *a) {
+        fputs(a, stdout);
+        if (b && *b) printf(" %s", b);
+        putchar('\n');
+        fflush(stdout);
+    }
+    free(a);
+    free(b);
+}
+
+void apply_text(void *block, const Field *fields)
+{
+    const char *v = getenv("ACUTE_ENGINE_TEXT");
+    if (!v || !block) return;
+    char *s = strdup(v);
+    if (!s) return;
+    for (char *p = s; *p;) {
+        /* one "name=value" pair: \t \n \; \\ in the value stand for tab, newline, ';' and '\' */
+        char *name = p, *eq = NULL, *o = p;
+        for (; *p && *p != ';'; p++) {
+            if (!eq && *p == '=') { *o++ = 0; eq = o; continue; }
+            if (eq && *p == '\\' && p[1] && strchr("tn;\\", p[1])) {
+                p++;
+                *o++ = *p == 't' ? '\t' : *p == 'n' ? '\n' : *p;
+                continue;
+            }
+            *o++ = *p;
+        }
+        if (*p) p++;
+        *o = 0;
+        const char *val = eq;
+        while (isspace((unsigned char)*name)) name++;
+        for (const Field *f = fields; val && f->name; f++) {
+            if (strcmp(f->name, name) != 0) continue;
+            unsigned char *at = (unsigned char *)block + f->off;
+            if (f->type == 'i') { int n = (int)strtol(val, NULL, 10); memcpy(at, &n, sizeof n); }
+            else if (f->type == 'd') { double d = strtod(val, NULL); memcpy(at, &d, sizeof d); }
+            else {
+                size_t cap = f->size / sizeof(u16);
+                long k = utf8_to_u16((const unsigned char *)val, strlen(val), (u16 *)at, cap - 1, 0);
+                ((u16 *)at)[(size_t)k < cap - 1 ? (size_t)k : cap - 1] = 0;
+            }
+        }
+    }
+    free(s);
 }
 
 size_t u16len(const u16 *s)

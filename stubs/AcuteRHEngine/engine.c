@@ -2,12 +2,20 @@
  * Stand-in for the native engine AcuteRHEngine.dll (dialogs, panels and licence calls of the
  * plug-in). No windows: the licence always refuses, VIP is never enabled, and every dialog or poll
  * takes its answer from the list in ACUTE_ENGINE_ACTIONS (see common.c).
- *  - A modal dialog returns the next code, or its caller's OK/run code when the list is used up.
- *    Its settings block comes back as the caller filled it.
+ *  - A modal dialog returns the next code, or its caller's OK/run code when the list is used up
+ *    (or at an x). Its settings block comes back as the caller filled it.
  *  - A modeless dialog or panel opens (0) and keeps a copy of the settings block it was opened
  *    with. Each poll copies those values back into the caller's (blank) block, takes the next code
- *    as the button/outcome and returns 1; when the list is used up it reports the window closed
- *    (-1). Setters that push values into a panel update the kept copy; the rest do nothing.
+ *    as the button/outcome and returns 1; when the list is used up, or the code taken is x, it
+ *    reports the window closed (-1); the codes after an x serve the next window opened. Setters
+ *    that push values into a panel update the kept copy; status setters print their text on the
+ *    command line (stdout); the rest do nothing.
+ *  - The layer manager, dimension manager, batch print and auto frame panels are opened with lists
+ *    only, so each keeps a block of its own: the defaults below, as the window starts, with the
+ *    fields named in ACUTE_ENGINE_TEXT set on every poll (name=value pairs separated by ';', named
+ *    as the C# struct's fields, e.g. "name=Parts;setCurrent=1", "outMode=1;pdfPath=/tmp/out").
+ *  - The XYZ panel's nudge buttons: a code nA (A = axis 0, 1 or 2) is a nudge on that axis, taken
+ *    by ResizeXyzDialogTakeNudge before the poll; other codes are left to the poll.
  *  - A dialog that hands back text hands back the values it was given, or ACUTE_ENGINE_TEXT.
  * Sizes below are Marshal.SizeOf of the C# structs named beside them (all strings are ByValTStr).
  */
@@ -209,16 +217,121 @@ EXPORT int ShowNestReviewDialog2(AcReviewIo *io)
     return dialog(1);
 }
 
+/* ---------- panels opened with lists only: their own settings blocks ---------- */
+
+/* Mirrors of the C# structs (LayoutKind.Sequential, CharSet.Unicode: ByValTStr = inline UTF-16),
+ * natural alignment as Marshal.SizeOf gives. */
+typedef struct {            /* LayerManager LayerManNative.LayerManIO */
+    int color, setCurrent, moveSel, reserved1;
+    u16 name[256], target[256], linetype[64], rows[4096];
+    int reserved2, reserved3;
+} LayerManIO;
+typedef struct {            /* DimManager DimManNative.DimManIO */
+    double scale, factor, textH;
+    int scope, tDim, tLeader, tText, tDot, syncStyle, decimals, reserved;
+    u16 prefix[32], suffix[32], layer[256], style[128];
+    int tMark, reserved2;
+} DimManIO;
+typedef struct {            /* BatchPrint BatchPrintNative.BatchPrintIO */
+    int outMode, frameMode, scope, orderMode, reverseOrder, paperKind, orientation, scaleMode,
+        colorMode, rasterMode, dpi, copies, usePrintWidth, drawGrid, drawBg, openAfterPdf,
+        overwritePdf, appendManual, selectedRow, reserved1;
+    double customW, customH, fixedScale, marginMm, minFrameSize;
+    u16 filterText[256], printerName[256], pdfPath[512], rowOrder[4096];
+} BatchPrintIO;
+typedef struct {            /* AutoFrame AutoFrameNative.AutoFrameIO */
+    int paperKind, orientMode, scaleMode, placeMode, copySource, frameStyle, maxCols, adjustText,
+        selectedRow, reserved1;
+    double paperTextH, gapRatio;
+    u16 docTitle[128], rowOrder[4096];
+} AutoFrameIO;
+
+#define FI(T, f) FIELD(T, f, 'i')
+#define FD(T, f) FIELD(T, f, 'd')
+#define FS(T, f) FIELD(T, f, 's')
+static const Field s_lmFields[] = {
+    FI(LayerManIO, color), FI(LayerManIO, setCurrent), FI(LayerManIO, moveSel), FS(LayerManIO, name),
+    FS(LayerManIO, target), FS(LayerManIO, linetype), FS(LayerManIO, rows), {0}
+};
+static const Field s_dmFields[] = {
+    FD(DimManIO, scale), FD(DimManIO, factor), FD(DimManIO, textH), FI(DimManIO, scope), FI(DimManIO, tDim),
+    FI(DimManIO, tLeader), FI(DimManIO, tText), FI(DimManIO, tDot), FI(DimManIO, syncStyle),
+    FI(DimManIO, decimals), FS(DimManIO, prefix), FS(DimManIO, suffix), FS(DimManIO, layer),
+    FS(DimManIO, style), FI(DimManIO, tMark), {0}
+};
+static const Field s_bpFields[] = {
+    FI(BatchPrintIO, outMode), FI(BatchPrintIO, frameMode), FI(BatchPrintIO, scope), FI(BatchPrintIO, orderMode),
+    FI(BatchPrintIO, reverseOrder), FI(BatchPrintIO, paperKind), FI(BatchPrintIO, orientation),
+    FI(BatchPrintIO, scaleMode), FI(BatchPrintIO, colorMode), FI(BatchPrintIO, rasterMode), FI(BatchPrintIO, dpi),
+    FI(BatchPrintIO, copies), FI(BatchPrintIO, usePrintWidth), FI(BatchPrintIO, drawGrid), FI(BatchPrintIO, drawBg),
+    FI(BatchPrintIO, openAfterPdf), FI(BatchPrintIO, overwritePdf), FI(BatchPrintIO, appendManual),
+    FI(BatchPrintIO, selectedRow), FD(BatchPrintIO, customW), FD(BatchPrintIO, customH),
+    FD(BatchPrintIO, fixedScale), FD(BatchPrintIO, marginMm), FD(BatchPrintIO, minFrameSize),
+    FS(BatchPrintIO, filterText), FS(BatchPrintIO, printerName), FS(BatchPrintIO, pdfPath),
+    FS(BatchPrintIO, rowOrder), {0}
+};
+static const Field s_afFields[] = {
+    FI(AutoFrameIO, paperKind), FI(AutoFrameIO, orientMode), FI(AutoFrameIO, scaleMode), FI(AutoFrameIO, placeMode),
+    FI(AutoFrameIO, copySource), FI(AutoFrameIO, frameStyle), FI(AutoFrameIO, maxCols), FI(AutoFrameIO, adjustText),
+    FI(AutoFrameIO, selectedRow), FD(AutoFrameIO, paperTextH), FD(AutoFrameIO, gapRatio),
+    FS(AutoFrameIO, docTitle), FS(AutoFrameIO, rowOrder), {0}
+};
+
+#define PUT(dst, src) put_text(dst, (int)(sizeof dst / sizeof(u16)), src, u16len(src))
+
+/* Defaults, as each window starts: the layer manager empty; the dimension manager with every
+ * annotation type ticked, scope all, scale and factor 1; batch print on the first choice of each
+ * list (merged PDF, automatic frames, whole drawing, A3, ...), 300 dpi, 1 copy, frames of 50 and
+ * up, no row selected, and the printer and PDF path it was opened with; auto frame as the
+ * caller's own defaults (A3, automatic orientation, frame scaled, texts adjusted at 3.5, gap
+ * 0.12), no row selected, and the title it was opened with. */
+static int open_lm(void) { LayerManIO b = {0}; return open_panel(P_LAYERMAN, &b, sizeof b); }
+static int open_dm(void)
+{
+    DimManIO b = {0};
+    b.scale = b.factor = 1;
+    b.tDim = b.tLeader = b.tText = b.tDot = b.tMark = 1;
+    return open_panel(P_DIMMAN, &b, sizeof b);
+}
+static int open_bp(const u16 *printer, const u16 *pdf)
+{
+    BatchPrintIO b = {0};
+    b.dpi = 300;
+    b.copies = 1;
+    b.minFrameSize = 50;
+    b.selectedRow = -1;
+    PUT(b.printerName, printer);
+    PUT(b.pdfPath, pdf);
+    return open_panel(P_BPRINT, &b, sizeof b);
+}
+static int open_af(const u16 *title)
+{
+    AutoFrameIO b = {0};
+    b.adjustText = 1;
+    b.paperTextH = 3.5;
+    b.gapRatio = 0.12;
+    b.selectedRow = -1;
+    PUT(b.docTitle, title);
+    return open_panel(P_AFRAME, &b, sizeof b);
+}
+
+/* A poll of such a panel: the fields named in ACUTE_ENGINE_TEXT are set first. */
+static int poll_own(int p, const Field *f, void *io, int *code)
+{
+    apply_text(s_panel[p].data, f);
+    return poll_panel(p, io, s_panel[p].size, code);
+}
+
 /* ---------- modeless dialogs and panels: open (0) ---------- */
 
-EXPORT int ShowAutoFramePanel(const u16 *title, const u16 *groups) { (void)title; (void)groups; return 0; }
+EXPORT int ShowAutoFramePanel(const u16 *title, const u16 *groups) { (void)groups; return open_af(title); }
 EXPORT int ShowBatchArrangePanel(void *io) { return open_panel(P_ARRANGE, io, SZ_ARRANGE); }
 EXPORT int ShowBatchDimPanel(void *io, const u16 *layers) { (void)layers; return open_panel(P_BDIM, io, SZ_BDIM); }
-EXPORT int ShowBatchPrintPanel(const u16 *printers, const u16 *def, const u16 *pdf, const u16 *frames) { (void)printers; (void)def; (void)pdf; (void)frames; return 0; }
+EXPORT int ShowBatchPrintPanel(const u16 *printers, const u16 *def, const u16 *pdf, const u16 *frames) { (void)printers; (void)frames; return open_bp(def, pdf); }
 EXPORT int ShowConnectDialogModeless(void *io, const u16 *layers) { (void)layers; return open_panel(P_CONNECT, io, SZ_CONNECT); }
 EXPORT int ShowCornerSplitDialogModeless(void *io, const u16 *layers, const u16 *fonts) { (void)layers; (void)fonts; return open_panel(P_CORNER, io, SZ_CORNER); }
 EXPORT int ShowCurveEditPanel(void *io) { return open_panel(P_CURVE, io, SZ_CURVE); }
-EXPORT int ShowDimManagerPanel(const u16 *layers, const u16 *styles) { (void)layers; (void)styles; return 0; }
+EXPORT int ShowDimManagerPanel(const u16 *layers, const u16 *styles) { (void)layers; (void)styles; return open_dm(); }
 EXPORT int ShowGroupHeightDialogModeless(void *io) { return open_panel(P_GHEIGHT, io, SZ_GHEIGHT); }
 EXPORT int ShowJointSplitDialogModeless(void *io, const u16 *layers, const u16 *fonts) { (void)layers; (void)fonts; return open_panel(P_JOINT, io, SZ_JOINT); }
 EXPORT int ShowLinePunchDialogModeless(void *io) { return open_panel(P_LPUNCH, io, SZ_LPUNCH); }
@@ -244,7 +357,7 @@ EXPORT int ShowRebuildDialogModeless(void *profiles, int n)
 /* Layer manager: keeps the quick-layer text it was given, for GetQuick. */
 static u16 *s_quick;
 static void keep_quick(const u16 *q) { free(s_quick); s_quick = u16dup(q, u16len(q)); }
-EXPORT int ShowLayerManagerPanel(const u16 *layers, const u16 *linetypes, const u16 *quick) { (void)layers; (void)linetypes; keep_quick(quick); return 0; }
+EXPORT int ShowLayerManagerPanel(const u16 *layers, const u16 *linetypes, const u16 *quick) { (void)layers; (void)linetypes; keep_quick(quick); return open_lm(); }
 EXPORT void LayerManagerPanelSetQuick(const u16 *quick, const u16 *info) { (void)info; keep_quick(quick); }
 
 /* Needed length in characters; when it does not fit in cap (terminator included) it reports
@@ -262,17 +375,17 @@ EXPORT int LayerManagerPanelGetQuick(u16 *buf, int cap)
 
 /* ---------- polls: 1 + code, or -1 = window closed ---------- */
 
-EXPORT int AutoFramePanelPoll(void *io, int *action) { return poll_panel(P_NONE, io, 0, action); }
+EXPORT int AutoFramePanelPoll(void *io, int *action) { return poll_own(P_AFRAME, s_afFields, io, action); }
 EXPORT int BatchArrangePanelPoll(void *io, int *action) { return poll_panel(P_ARRANGE, io, SZ_ARRANGE, action); }
 EXPORT int BatchDimPanelPoll(void *io, int *action) { return poll_panel(P_BDIM, io, SZ_BDIM, action); }
-EXPORT int BatchPrintPanelPoll(void *io, int *action) { return poll_panel(P_NONE, io, 0, action); }
+EXPORT int BatchPrintPanelPoll(void *io, int *action) { return poll_own(P_BPRINT, s_bpFields, io, action); }
 EXPORT int ConnectDialogPoll(void *io, int *outcome) { return poll_panel(P_CONNECT, io, SZ_CONNECT, outcome); }
 EXPORT int CornerSplitDialogPoll(void *io, int *outcome) { return poll_panel(P_CORNER, io, SZ_CORNER, outcome); }
 EXPORT int CurveEditPanelPoll(void *io, int *action) { return poll_panel(P_CURVE, io, SZ_CURVE, action); }
-EXPORT int DimManagerPanelPoll(void *io, int *action) { return poll_panel(P_NONE, io, 0, action); }
+EXPORT int DimManagerPanelPoll(void *io, int *action) { return poll_own(P_DIMMAN, s_dmFields, io, action); }
 EXPORT int GroupHeightDialogPoll(void *io, int *outcome) { return poll_panel(P_GHEIGHT, io, SZ_GHEIGHT, outcome); }
 EXPORT int JointSplitDialogPoll(void *io, int *outcome) { return poll_panel(P_JOINT, io, SZ_JOINT, outcome); }
-EXPORT int LayerManagerPanelPoll(void *io, int *action) { return poll_panel(P_NONE, io, 0, action); }
+EXPORT int LayerManagerPanelPoll(void *io, int *action) { return poll_own(P_LAYERMAN, s_lmFields, io, action); }
 EXPORT int LinePunchDialogPoll(void *io, int *outcome) { return poll_panel(P_LPUNCH, io, SZ_LPUNCH, outcome); }
 EXPORT int ObjectToolsPanelPoll(void *io, int *action) { return poll_panel(P_OBJT, io, SZ_OBJT, action); }
 EXPORT int PartInfoDialogPoll(void *io, int *outcome) { return poll_panel(P_PARTINFO, io, SZ_PARTINFO, outcome); }
@@ -286,8 +399,16 @@ EXPORT int SurfacePunchDialogPoll(void *io, int *outcome) { return poll_panel(P_
 EXPORT int ThicknessDialogPoll(void *io, int *outcome) { return poll_panel(P_THICK, io, SZ_UNROLL, outcome); }
 EXPORT int UnrollLayoutDialogPoll(void *io, int *outcome) { return poll_panel(P_UNROLL, io, SZ_UNROLL, outcome); }
 
-/* The nudge buttons are a side channel of the XYZ panel: no nudge is ever pending (0). */
-EXPORT int ResizeXyzDialogTakeNudge(void *io, int *axis) { (void)io; (void)axis; return 0; }
+/* The nudge buttons are a side channel of the XYZ panel: a code nA is a nudge on axis A (1, with
+ * the panel's values); any other code is left to the poll (0 = no nudge). */
+EXPORT int ResizeXyzDialogTakeNudge(void *io, int *axis)
+{
+    int a;
+    if (!next_nudge(&a)) return 0;
+    if (io && s_panel[P_XYZ].data) memcpy(io, s_panel[P_XYZ].data, SZ_XYZ);
+    if (axis) *axis = a;
+    return 1;
+}
 
 /* Rebuild: the profiles it was opened with, their count, row 0 selected, the code as outcome. */
 EXPORT int RebuildDialogPoll(void *profiles, int cap, int *outCount, int *outSelected, int *outcome)
@@ -316,19 +437,23 @@ EXPORT void SheetUnfoldPanelSetStart(int startNo)
 EXPORT void SheetMarkPanelClose(void) { open_panel(P_SMARK, NULL, 0); }
 
 EXPORT void AutoFramePanelSetGroups(const u16 *groups) { (void)groups; }
-EXPORT void AutoFramePanelStatus(const u16 *text, int isError) { (void)text; (void)isError; }
+EXPORT void AutoFramePanelStatus(const u16 *text, int isError) { (void)isError; print_status(text, NULL); }
 EXPORT void BatchDimPanelSetLayer(const u16 *layer) { (void)layer; }
-EXPORT void BatchPrintPanelSetFilter(int mode, const u16 *filter) { (void)mode; (void)filter; }
+EXPORT void BatchPrintPanelSetFilter(int mode, const u16 *filter)
+{
+    BatchPrintIO *b = (BatchPrintIO *)s_panel[P_BPRINT].data;
+    if (b) { b->frameMode = mode; PUT(b->filterText, filter); }
+}
 EXPORT void BatchPrintPanelSetFrames(const u16 *frames) { (void)frames; }
-EXPORT void BatchPrintPanelStatus(const u16 *text, int isError) { (void)text; (void)isError; }
-EXPORT void DimManagerPanelStatus(const u16 *text, int isError) { (void)text; (void)isError; }
+EXPORT void BatchPrintPanelStatus(const u16 *text, int isError) { (void)isError; print_status(text, NULL); }
+EXPORT void DimManagerPanelStatus(const u16 *text, int isError) { (void)isError; print_status(text, NULL); }
 EXPORT void LayerManagerPanelSetLayers(const u16 *data) { (void)data; }
-EXPORT void LayerManagerPanelStatus(const u16 *text, int isError) { (void)text; (void)isError; }
+EXPORT void LayerManagerPanelStatus(const u16 *text, int isError) { (void)isError; print_status(text, NULL); }
 EXPORT int ObjectToolsPanelSetInfo(const u16 *text) { (void)text; return 0; }
 EXPORT void ShareModelPanelAddHistory(const u16 *name, const u16 *url, const u16 *created, const u16 *expires) { (void)name; (void)url; (void)created; (void)expires; }
 EXPORT void ShareModelPanelSetHistory(const u16 *tsv) { (void)tsv; }
 EXPORT void ShareModelPanelSetSelection(int count) { (void)count; }
-EXPORT void ShareModelPanelSetStatus(int state, const u16 *msg, const u16 *url) { (void)state; (void)msg; (void)url; }
+EXPORT void ShareModelPanelSetStatus(int state, const u16 *msg, const u16 *url) { (void)state; print_status(msg, url); }
 EXPORT void SheetMarkPanelSetCount(int count) { (void)count; }
 EXPORT void SheetUnfoldPanelSetLayers(const u16 *layers) { (void)layers; }
 EXPORT void SheetUnfoldPanelSetPresets(const u16 *names, const u16 *current) { (void)names; (void)current; }

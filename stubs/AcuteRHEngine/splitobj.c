@@ -3,7 +3,8 @@
  * left, settings on the right). No window: it opens (0) and keeps the settings block and the
  * preview data file's path it was opened with; each poll copies those values back, takes the next
  * code of ACUTE_ENGINE_ACTIONS as the button pressed (1 pick, 2 auto split, 3 apply) and returns
- * 1, or reports the window closed (-1) when the list is used up. The status line is not shown.
+ * 1, or reports the window closed (-1) when the list is used up. The status line is printed on
+ * the command line.
  * The cut set it hands back is ACUTE_ENGINE_TEXT when set, else the plan it was given: the cuts
  * and free segments of the preview data file, as "strip:aR,aT,bR,bT|...;F:x1,y1,x2,y2|...".
  * The VIP state call is engine.c's.
@@ -28,7 +29,7 @@ EXPORT int ShowSplitObjectPanel(void *io, const u16 *layers, const u16 *fonts, c
 
 EXPORT int SplitObjectPanelPoll(void *io, int *action) { return poll_panel(P_SPLITOBJ, io, SZ_SPLITOBJ, action); }
 
-EXPORT void SplitObjectPanelStatus(const u16 *text, int isError) { (void)text; (void)isError; }
+EXPORT void SplitObjectPanelStatus(const u16 *text, int isError) { (void)isError; print_status(text, NULL); }
 
 /* ---------- the preview's cut set ---------- */
 
