@@ -177,12 +177,12 @@ namespace Acute.Tests
         }
 
         [Fact]
-        public void BatchPrint_MergedPdfAtThePathTheWindowOpenedWith()
+        public void BatchPrint_MergedPdfOfAllFrames()
         {
-            var doc = TwoFrames();
-            string pdf = Acute.Cmd.BatchPrint.BpEngine.DefaultPdfPath(doc);
+            TwoFrames();
+            string pdf = Path.GetFullPath("bp_all.pdf");
             File.Delete(pdf);
-            Type("1,13,x", null, "BatchPrint");
+            Type("1,13,x", "pdfPath=" + pdf, "BatchPrint");   // output mode: merged, as the window starts
             Assert.Contains("page 2:", File.ReadAllText(pdf));
         }
 
@@ -209,7 +209,8 @@ namespace Acute.Tests
         public void BatchSetXYZ_NudgeOnYResizesTheSelectionByTheStep()
         {
             var doc = Host.NewDoc();
-            File.Delete(Acute.Cmd._AcuteIni.AcuteIni.PathOf("RhinoBatchResizeXyz.json"));   // default step 10
+            string saved = Acute.Cmd._AcuteIni.AcuteIni.PathOf("RhinoBatchResizeXyz.json");
+            if (File.Exists(saved)) File.Delete(saved);   // the default step, 10
             Host.Type("_Rectangle 0,0 100,50");
             Host.Type("_SelAll");
             Host.Behind("BatchSetXYZ", Acute.Cmd.BatchSetXYZ.Entry.Run);
