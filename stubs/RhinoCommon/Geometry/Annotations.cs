@@ -37,7 +37,13 @@ namespace Rhino.Geometry
         internal string _text = "";
         public Plane Plane { get; set; } = Plane.WorldXY;
         public Guid DimensionStyleId { get; set; }
-        public double TextHeight { get; set; } = 3.5;
+        /// <summary>The height of the style in effect; setting it sets this annotation's own override of its parent style.</summary>
+        public double TextHeight
+        {
+            get => _override?.TextHeight ?? Parent()?.TextHeight ?? 3.5;
+            set { if (_override == null) _override = (Parent() ?? new DimensionStyle()).Duplicate(); _override.TextHeight = value; }
+        }
+        DimensionStyle Parent() { var st = RhinoDoc.ActiveDoc?.DimStyles; return st?.FindId(DimensionStyleId) ?? st?.Current; }
         public double DimensionScale { get; set; } = 1.0;
         public virtual string PlainText { get => _text; set => _text = value ?? ""; }
         public string RichText { get => PlainText; set => _text = value ?? ""; }
@@ -54,24 +60,23 @@ namespace Rhino.Geometry
         public bool SetOverrideDimStyle(DimensionStyle style)
         {
             _override = style?.Duplicate();
-            if (_override != null) { TextHeight = _override.TextHeight; TextHorizontalAlignment = _override.TextHorizontalAlignment; TextVerticalAlignment = _override.TextVerticalAlignment; TextOrientation = _override.TextOrientation; }
+            if (_override != null) { TextHorizontalAlignment = _override.TextHorizontalAlignment; TextVerticalAlignment = _override.TextVerticalAlignment; TextOrientation = _override.TextOrientation; }
             return true;
         }
         public bool ClearPropertyOverrides() { _override = null; return true; }
-        /// <summary>The override when there is one, else the given parent style.</summary>
+        /// <summary>The override (this annotation's whole style) when there is one, else the given parent style.</summary>
         public DimensionStyle GetDimensionStyle(DimensionStyle parent) => _override?.Duplicate() ?? parent?.Duplicate();
         /// <summary>The style in effect: the override, else the active document's style of DimensionStyleId, else its current style.</summary>
         public DimensionStyle DimensionStyle
         {
             get
             {
-                var styles = RhinoDoc.ActiveDoc?.DimStyles;
-                return GetDimensionStyle(styles?.FindId(DimensionStyleId) ?? styles?.Current);
+                return GetDimensionStyle(Parent());
             }
         }
         protected void CopyTo(AnnotationBase a)
         {
-            a.Plane = Plane; a.DimensionStyleId = DimensionStyleId; a.TextHeight = TextHeight; a.DimensionScale = DimensionScale;
+            a.Plane = Plane; a.DimensionStyleId = DimensionStyleId; a.DimensionScale = DimensionScale;
             a._text = _text; a.TextFormula = TextFormula; a.Font = Font; a.TextHorizontalAlignment = TextHorizontalAlignment;
             a.TextVerticalAlignment = TextVerticalAlignment; a.TextOrientation = TextOrientation; a.TextRotationRadians = TextRotationRadians;
             a.MaskEnabled = MaskEnabled; a._override = _override?.Duplicate();
@@ -98,7 +103,7 @@ namespace Rhino.Geometry
         public static TextEntity Create(string text, Plane plane, DimensionStyle style, bool wrapped, double rectWidth, double rotationRadians)
         {
             var t = new TextEntity { PlainText = text, Plane = plane };
-            if (style != null) { t.DimensionStyleId = style.Id; t.TextHeight = style.TextHeight; t.Font = style.Font; }
+            if (style != null) { t.DimensionStyleId = style.Id; if (t.TextHeight != style.TextHeight) t.TextHeight = style.TextHeight; t.Font = style.Font; }
             return t;
         }
         string[] Lines() => (PlainText ?? "").Replace("\r", "").Split('\n');
@@ -212,7 +217,7 @@ namespace Rhino.Geometry
             var d = new LinearDimension { Aligned = type == AnnotationType.Aligned, Plane = new Plane(plane.ClosestPoint(p1), h, Vector3d.CrossProduct(plane.ZAxis, h)) };
             d.ExtensionLine1End = In(d.Plane, p1); d.ExtensionLine2End = In(d.Plane, p2); d.DimensionLinePoint = In(d.Plane, line);
             d.TextPosition = new Point2d((d.ExtensionLine1End.X + d.ExtensionLine2End.X) / 2, d.DimensionLinePoint.Y);
-            if (style != null) { d.DimensionStyleId = style.Id; d.TextHeight = style.TextHeight; d.LengthFactor = style.LengthFactor; d.LengthResolution = style.LengthResolution; d.Font = style.Font; }
+            if (style != null) { d.DimensionStyleId = style.Id; if (d.TextHeight != style.TextHeight) d.TextHeight = style.TextHeight; d.LengthFactor = style.LengthFactor; d.LengthResolution = style.LengthResolution; d.Font = style.Font; }
             return d;
         }
         /// <summary>World points: extension line ends, arrowhead ends, dimension line point, text point.</summary>

@@ -495,7 +495,8 @@ namespace Rhino.Geometry
         }
         public Point3d ClosestPoint(Point3d p) { ClosestParameter(p, out double t); return PointAt(t); }
         public BoundingBox BoundingBox => new ArcCurve(this).GetBoundingBox(true);
-        public bool Transform(Transform x) { double s = x.ScaleFactor; Plane.Transform(x); Radius *= s; return true; }
+        /// <summary>The plane's axes carried by the transform; the radius by their mean stretch (exact when the transform is a similarity in the plane: a planar projection keeps the in-plane radius).</summary>
+        public bool Transform(Transform x) => Arc.Map(ref Plane, ref Radius, x);
         public NurbsCurve ToNurbsCurve() => new ArcCurve(this).ToNurbsCurve();
         /// <summary>Least-squares circle: best plane of the points, then the algebraic (Kåsa) circle fit in it.</summary>
         public static bool TryFitCircleToPoints(IEnumerable<Point3d> points, out Circle circle)
@@ -589,7 +590,19 @@ namespace Rhino.Geometry
         }
         public Point3d ClosestPoint(Point3d p) => PointAt(ClosestParameter(p));
         public BoundingBox BoundingBox() => new ArcCurve(this).GetBoundingBox(true);
-        public bool Transform(Transform x) { double s = x.ScaleFactor; Plane.Transform(x); Radius *= s; return true; }
+        public bool Transform(Transform x) => Map(ref Plane, ref Radius, x);
+        internal static bool Map(ref Plane pl, ref double radius, Transform x)
+        {
+            var u = x * pl.XAxis; var v = x * pl.YAxis; double a = u.Length, b = v.Length;
+            if (a < 1e-12 || b < 1e-12) return false;
+            pl = new Plane(x * pl.Origin, u, v); radius *= (a + b) / 2; return true;
+        }
+        /// <summary>Whether the transform is a similarity in the arc's plane (the arc stays an arc).</summary>
+        internal bool IsSimilarIn(Transform x)
+        {
+            var u = x * Plane.XAxis; var v = x * Plane.YAxis; double a = u.Length, b = v.Length;
+            return a > 1e-12 && Math.Abs(a - b) <= 1e-9 * a && Math.Abs(u * v) <= 1e-9 * a * b && x.M30 == 0 && x.M31 == 0 && x.M32 == 0;
+        }
         public void Reverse() { Plane = new Plane(Plane.Origin, Plane.XAxis, -Plane.YAxis); AngleDomain = new Interval(-AngleDomain.T1, -AngleDomain.T0); }
         public NurbsCurve ToNurbsCurve() => new ArcCurve(this).ToNurbsCurve();
     }

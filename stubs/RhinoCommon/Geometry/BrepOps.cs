@@ -1,13 +1,13 @@
 /*
  * Stand-in for the host API's Brep construction and editing (Rhino.Geometry.Brep statics and
  * methods, Unroller). Real: planar Breps from closed planar curves (nested curves become holes),
- * joining faces along coincident edges, capping planar holes, removing holes, converting
- * extrusions and surfaces, unrolling planar faces (hinged about their shared edges into world XY).
- * splitting planar faces by planar cutter faces, trimming by a plane. Plainest results, as no served package does them:
- * solid booleans return no pieces, curved faces are not cut, merging
- * coplanar faces changes nothing, a straight loft is ruled between the curves in order, a pipe is a
- * straight tube around each span of the rail's sampled polyline, and curved faces unroll flat by
- * their best-fit plane.
+ * joining faces along coincident edges, capping planar holes, removing holes, merging coplanar
+ * faces, converting extrusions and surfaces, unrolling planar faces (hinged about their shared
+ * edges into world XY), splitting planar faces by planar cutter faces, trimming by a plane, and
+ * the boolean difference of prisms passing right through planar-faced solids. Plainest results,
+ * as no served package does them: other solid booleans return no pieces, curved faces are not
+ * cut, a straight loft is ruled between the curves in order, a pipe is faceted (16 sides) along
+ * the rail's sampled polyline, and curved faces unroll flat by their best-fit plane.
  */
 using System;
 using System.Collections.Generic;
@@ -122,9 +122,45 @@ namespace Rhino.Geometry
         {
             var r = DuplicateBrep(); foreach (var f in r.F) f.Lp.RemoveRange(1, f.Lp.Count - 1); r.Changed(); return r;
         }
-        /// <summary>Merging coplanar faces is not done by the stand-in: the Brep stays as it is.</summary>
-        public bool MergeCoplanarFaces(double tolerance) => false;
-        public bool MergeCoplanarFaces(double tolerance, double angleTolerance) => false;
+        public bool MergeCoplanarFaces(double tolerance) => MergeCoplanarFaces(tolerance, RhinoMath.ToRadians(1));
+        /// <summary>
+        /// Planar faces joined along edges, in one plane and facing the same way, become one face: their loop edges less
+        /// the ones they share, joined into loops (the largest outer, the others holes). False when nothing merges.
+        /// </summary>
+        public bool MergeCoplanarFaces(double tolerance, double angleTolerance)
+        {
+            double tol = Math.Max(tolerance, 1e-6);
+            var pl = new Plane[F.Count]; var nrm = new Vector3d[F.Count]; var flat = new bool[F.Count];
+            for (int i = 0; i < F.Count; i++)
+            {
+                var f = F[i]; flat[i] = f.TryGetPlane(out pl[i], tol);
+                nrm[i] = f.NormalAt(f.Domain(0).Mid, f.Domain(1).Mid); if (f.Rev) nrm[i] = -nrm[i];
+            }
+            var comp = Enumerable.Range(0, F.Count).ToArray();
+            Func<int, int> root = null; root = i => comp[i] == i ? i : (comp[i] = root(comp[i]));
+            var shared = new HashSet<BrepEdge>();
+            foreach (var e in Topo.Edges)
+            {
+                var fs = e.AdjacentFaces(); if (fs.Length != 2) continue;
+                int a = fs[0], b = fs[1];
+                if (!flat[a] || !flat[b] || Vector3d.VectorAngle(nrm[a], nrm[b]) > Math.Max(angleTolerance, 1e-9) || Math.Abs(pl[a].DistanceTo(pl[b].Origin)) > tol) continue;
+                shared.Add(e); comp[root(b)] = root(a);
+            }
+            if (shared.Count == 0) return false;
+            var res = new List<BrepFace>(); bool any = false;
+            foreach (var g in F.GroupBy(f => root(f.Idx)).ToList())
+            {
+                Brep[] m = null;
+                if (g.Count() > 1)
+                {
+                    var edges = Topo.Trims.Where(t => root(t.Face.Idx) == g.Key).Select(t => t.Edge).Distinct().Where(e => !shared.Contains(e));
+                    m = CreatePlanarBreps(Curve.JoinCurves(edges.Select(e => e.DuplicateCurve()), tol), tol);
+                }
+                if (m == null || m.Length != 1 || m[0].F.Count != 1) { res.AddRange(g); continue; }
+                var nf = m[0].F[0]; nf.Rev = nf.NormalAt(0, 0) * nrm[g.Key] < 0; res.Add(nf); any = true;
+            }
+            F.Clear(); F.AddRange(res); Changed(); return any;
+        }
         public Brep[] Split(Brep cutter, double intersectionTolerance) => Split(new[] { cutter }, intersectionTolerance);
         /// <summary>
         /// Split by planar cutter faces: each planar face is cut along its plane's lines with the cutter faces (kept
@@ -183,9 +219,62 @@ namespace Rhino.Geometry
             if (pieces.Length == 0) pieces = new[] { DuplicateBrep() };
             return pieces.Where(b => cutter.DistanceTo(b.GetBoundingBox(true).Center) < 0).ToArray();
         }
-        /// <summary>Solid booleans are not done by the stand-in: no result.</summary>
-        public static Brep[] CreateBooleanDifference(IEnumerable<Brep> firstSet, IEnumerable<Brep> secondSet, double tolerance) => new Brep[0];
-        public static Brep[] CreateBooleanDifference(Brep firstBrep, Brep secondBrep, double tolerance) => new Brep[0];
+        /// <summary>
+        /// Through-cuts only: every cutter must be a prism (a closed planar profile extruded, as Extrusion.ToBrep gives)
+        /// passing right through each planar-faced solid. The faces it crosses get its profile as a hole, its side
+        /// walls between entry and exit are added, and each result is one closed solid. Any other case: no result.
+        /// </summary>
+        public static Brep[] CreateBooleanDifference(IEnumerable<Brep> firstSet, IEnumerable<Brep> secondSet, double tolerance)
+        {
+            var cutters = (secondSet ?? Enumerable.Empty<Brep>()).Where(c => c != null).ToList(); var res = new List<Brep>();
+            foreach (var t in (firstSet ?? Enumerable.Empty<Brep>()).Where(t => t != null))
+            {
+                var r = t.DuplicateBrep();
+                if (cutters.Count == 0 || !r.IsSolid || cutters.Any(c => !r.CutThrough(c, Math.Max(tolerance, 1e-6)))) return new Brep[0];
+                res.Add(r);
+            }
+            return res.ToArray();
+        }
+        public static Brep[] CreateBooleanDifference(Brep firstBrep, Brep secondBrep, double tolerance) => CreateBooleanDifference(new[] { firstBrep }, new[] { secondBrep }, tolerance);
+        bool CutThrough(Brep cutter, double tol)
+        {
+            var sides = cutter.F.Select(f => f.Srf as Extrusion).ToList();
+            if (sides.Count(x => x != null) + 2 != cutter.F.Count || sides.All(x => x == null)) return false;
+            var path = sides.First(x => x != null).Path; var dir = path; dir.Unitize();
+            if (sides.Any(x => x != null && !(x.Path - path).IsTiny(1e-9 * path.Length))) return false;
+            var prof = Curve.JoinCurves(sides.Where(x => x != null).Select(x => x.Profile), tol);
+            if (prof.Length != 1 || !prof[0].IsClosed) return false;
+            if (prof[0].ClosedCurveOrientation(dir) == CurveOrientation.Clockwise) prof[0].Reverse();
+            var segs = Segments(prof[0]); var p0 = prof[0].PointAtStart;
+            var hits = new List<Tuple<BrepFace, Plane, List<Curve>, double>>();
+            foreach (var f in F.ToList())
+            {
+                if (!f.TryGetPlane(out Plane pl, tol)) return false;
+                double dn = dir * pl.ZAxis; if (Math.Abs(dn) < 1e-9) continue;
+                var x = Geometry.Transform.Identity; double[] d = { dir.X, dir.Y, dir.Z }, nn = { pl.ZAxis.X, pl.ZAxis.Y, pl.ZAxis.Z };
+                for (int i = 0; i < 3; i++) { for (int j = 0; j < 3; j++) x[i, j] -= d[i] * nn[j] / dn; x[i, 3] = d[i] * ((Vector3d)pl.Origin * pl.ZAxis) / dn; }
+                var on = segs.Select(c => { var q = c.DuplicateCurve(); q.Transform(x); return q; }).ToList();
+                int inside = on.SelectMany(c => c.Sample()).Count(q => f.Relation(q, pl) == PointFaceRelation.Interior), all = on.Sum(c => c.Sample().Count);
+                if (inside == 0 && on.All(c => c.Sample().All(q => f.Relation(q, pl) == PointFaceRelation.Exterior))) continue;
+                if (inside < all) return false; // the profile runs over the face's edge: not a clean through-cut
+                hits.Add(Tuple.Create(f, pl, on, (on[0].PointAtStart - p0) * dir));
+            }
+            hits = hits.OrderBy(h => h.Item4).ToList();
+            if (hits.Count == 0 || hits.Count % 2 != 0 || hits[0].Item4 <= tol || hits[hits.Count - 1].Item4 >= path.Length - tol) return false;
+            foreach (var h in hits) { h.Item1.Lp.Add(Orient(h.Item3, h.Item2.ZAxis, CurveOrientation.Clockwise)); h.Item1.Reset(); }
+            for (int i = 0; i < hits.Count; i += 2)
+                for (int k = 0; k < segs.Count; k++)
+                {
+                    Curve a = hits[i].Item3[k], b = hits[i + 1].Item3[k]; var v = b.PointAtStart - a.PointAtStart;
+                    bool shift = (b.PointAtEnd - a.PointAtEnd - v).IsTiny(tol) && (b.PointAt(b.Domain.Mid) - a.PointAt(a.Domain.Mid) - v).IsTiny(tol);
+                    var back = b.DuplicateCurve(); back.Reverse();
+                    var f = AddFace(shift ? new Extrusion(a.DuplicateCurve(), v, false) : (Surface)new NurbsSurface(a.DuplicateCurve(), b.DuplicateCurve()),
+                        new List<List<Curve>> { new List<Curve> { a.DuplicateCurve(), new LineCurve(a.PointAtEnd, b.PointAtEnd), back, new LineCurve(b.PointAtStart, a.PointAtStart) } }, false);
+                    double um = f.Domain(0).Mid, vm = f.Domain(1).Mid;
+                    f.Rev = f.NormalAt(um, vm) * Vector3d.CrossProduct(dir, segs[k].TangentAt(segs[k].Domain.Mid)) < 0; // facing into the hole
+                }
+            Changed(); return IsSolid;
+        }
         public static Brep[] CreateBooleanUnion(IEnumerable<Brep> breps, double tolerance) => new Brep[0];
         public static Brep[] CreateBooleanIntersection(IEnumerable<Brep> firstSet, IEnumerable<Brep> secondSet, double tolerance) => new Brep[0];
 
@@ -223,18 +312,32 @@ namespace Rhino.Geometry
             return b.F.Count == 0 ? null : new[] { b };
         }
 
-        /// <summary>A straight tube of the given radius around each span of the rail, flat-capped when asked.</summary>
+        /// <summary>
+        /// One faceted pipe (16 sides) along the whole rail: the rail's sampled polyline, less vertices where it turns by
+        /// only a few degrees, with mitred sections at the vertices; flat-capped (a closed solid) when asked.
+        /// </summary>
         public static Brep[] CreatePipe(Curve rail, double radius, bool localBlending, PipeCapMode cap, bool fitRail, double absoluteTolerance, double angleToleranceRadians)
         {
             if (rail == null || radius <= 0) return null;
-            var pl = rail.Sample(); var r = new List<Brep>();
-            for (int i = 0; i + 1 < pl.Count; i++)
+            var all = new List<Point3d>(); var pts = new List<Point3d>();
+            foreach (var p in rail.Sample()) if (all.Count == 0 || p.DistanceTo(all[all.Count - 1]) > 1e-9) all.Add(p);
+            for (int i = 0; i < all.Count; i++) // a vertex is kept where the rail has turned by over 7.5 degrees since the last one kept
+                if (i == 0 || i == all.Count - 1 || Vector3d.VectorAngle(all[i] - pts[pts.Count - 1], all[i + 1] - all[i]) > RhinoMath.ToRadians(7.5)) pts.Add(all[i]);
+            int n = pts.Count, sides = 16; if (n < 2) return null;
+            Func<int, Vector3d> dir = i => { var d = pts[i + 1] - pts[i]; d.Unitize(); return d; };
+            var pl = new Plane(pts[0], dir(0));
+            var sec = new List<Point3d[]> { Enumerable.Range(0, sides).Select(k => pl.PointAt(radius * Math.Cos(2 * Math.PI * k / sides), radius * Math.Sin(2 * Math.PI * k / sides))).ToArray() };
+            for (int i = 1; i < n; i++)
             {
-                var v = pl[i + 1] - pl[i]; if (v.IsTiny(1e-12)) continue;
-                var circle = new ArcCurve(new Circle(new Plane(pl[i], v), radius));
-                r.Add(FromExtrusion(circle, v, cap != PipeCapMode.None));
+                var d = dir(i - 1); var m = i < n - 1 ? d + dir(i) : d; // the mitre plane's normal
+                sec.Add(sec[i - 1].Select(p => p + d * (((pts[i] - p) * m) / (d * m))).ToArray());
             }
-            return r.Count == 0 ? null : r.ToArray();
+            var b = new Brep { Tol = Math.Max(absoluteTolerance, 1e-6) };
+            for (int i = 0; i + 1 < n; i++)
+                for (int k = 0; k < sides; k++)
+                    b.AddPolygon(new List<Point3d> { sec[i][k], sec[i][(k + 1) % sides], sec[i + 1][(k + 1) % sides], sec[i + 1][k] });
+            if (cap != PipeCapMode.None) { b.AddPolygon(sec[0].Reverse().ToList()); b.AddPolygon(sec[n - 1].ToList()); }
+            return new[] { b };
         }
     }
 
@@ -327,7 +430,7 @@ namespace Rhino.Geometry
 
 namespace Rhino.Geometry
 {
-    /// <summary>Volume of a closed Brep of planar faces: a third of the sum over faces of area times centroid·outward normal.</summary>
+    /// <summary>Volume of a closed Brep of planar faces and whole extruded walls: a third of the sum over faces of area times centroid·outward normal.</summary>
     public class VolumeMassProperties
     {
         public double Volume { get; private set; }
@@ -337,6 +440,12 @@ namespace Rhino.Geometry
             double v = 0;
             foreach (var f in brep.Faces)
             {
+                if (f.Srf is Extrusion e && !f.TryGetPlane(out _, 1e-6)) // a whole curved side wall: its profile's polyline swept along the path
+                {
+                    var q = e.Profile.Sample(); double s = 0;
+                    for (int i = 0; i + 1 < q.Count; i++) s += (Vector3d)(q[i] + (q[i + 1] - q[i]) * 0.5) * Vector3d.CrossProduct(q[i + 1] - q[i], e.Path);
+                    v += (f.Rev ? -s : s) / 3; continue;
+                }
                 double a = f.AreaCentroid(out Point3d c);
                 if (a <= 0 || !f.ClosestPoint(c, out double u, out double w)) continue;
                 var n = f.NormalAt(u, w); if (f.OrientationIsReversed) n = -n; n.Unitize();

@@ -22,7 +22,7 @@ namespace Rhino.Geometry
             switch (c)
             {
                 case LineCurve l: return new LineCurve(new Line(l.PointAt(t0), l.PointAt(t1)), t0, t1);
-                case ArcCurve a:
+                case ArcCurve a when a.Plain:
                     {
                         var arc = a.Arc; var ad = arc.AngleDomain;
                         var iv = new Interval(ad.ParameterAt(a.Domain.NormalizedParameterAt(t0)), ad.ParameterAt(a.Domain.NormalizedParameterAt(t1)));
@@ -60,7 +60,7 @@ namespace Rhino.Geometry
         {
             if (t0 < t1) return SubCurve(this, Math.Max(t0, Domain.T0), Math.Min(t1, Domain.T1));
             if (!IsClosed || t0 == t1) return null;
-            if (this is ArcCurve ac) // a circle's piece across its seam is still one arc
+            if (this is ArcCurve ac && ac.Plain) // a circle's piece across its seam is still one arc
             {
                 var ad = ac.Arc.AngleDomain; double a0 = ad.ParameterAt(Domain.NormalizedParameterAt(t0)), a1 = ad.ParameterAt(Domain.NormalizedParameterAt(t1)) + 2 * Math.PI;
                 return new ArcCurve(new Arc(new Circle(ac.Arc.Plane, ac.Radius), new Interval(a0, a1)));
@@ -97,7 +97,7 @@ namespace Rhino.Geometry
         {
             if (IsClosed || length <= 0 || side == CurveEnd.None) return null;
             bool s = side == CurveEnd.Start || side == CurveEnd.Both, e = side == CurveEnd.End || side == CurveEnd.Both;
-            if (this is ArcCurve ac && style != CurveExtensionStyle.Line)
+            if (this is ArcCurve ac && ac.Plain && style != CurveExtensionStyle.Line)
             {
                 var arc = ac.Arc; double da = length / arc.Radius;
                 double a0 = arc.AngleDomain.T0 - (s ? da : 0), a1 = arc.AngleDomain.T1 + (e ? da : 0);
@@ -137,7 +137,7 @@ namespace Rhino.Geometry
             foreach (var t in targets)
                 foreach (var ev in Intersect.Intersection.CurveCurve(piece, t, 1e-6, 1e-6))
                 {
-                    double len = piece is ArcCurve pa ? pa.Radius * pa.Arc.Angle * pa.Domain.NormalizedParameterAt(ev.ParameterA) : piece.PointAtStart.DistanceTo(ev.PointA);
+                    double len = piece is ArcCurve pa && pa.Plain ? pa.Radius * pa.Arc.Angle * pa.Domain.NormalizedParameterAt(ev.ParameterA) : piece.PointAtStart.DistanceTo(ev.PointA);
                     if (piece is PolyCurve) len = piece.GetLength(new Interval(piece.Domain.T0, ev.ParameterA));
                     if (len > 1e-9 && len < best) best = len;
                 }
@@ -194,7 +194,7 @@ namespace Rhino.Geometry
         public Curve[] Offset(Plane plane, double distance, double tolerance, CurveOffsetCornerStyle cornerStyle)
         {
             if (distance == 0) return new[] { DuplicateCurve() };
-            if (this is ArcCurve a)
+            if (this is ArcCurve a && a.Plain)
             {
                 var arc = a.Arc; bool ccw = arc.Plane.ZAxis * plane.ZAxis > 0; double r = arc.Radius + (ccw ? distance : -distance);
                 if (r <= tolerance) return null;

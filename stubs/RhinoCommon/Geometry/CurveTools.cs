@@ -96,7 +96,7 @@ namespace Rhino.Geometry
             var d = Domain; if (t <= d.T0 || t >= d.T1) return true;
             switch (this)
             {
-                case ArcCurve ac:
+                case ArcCurve ac when ac.Plain:
                     {
                         var arc = ac.Arc; double a = arc.AngleDomain.ParameterAt(d.NormalizedParameterAt(t));
                         ac.SetArc(new Arc(new Circle(arc.Plane, arc.Radius), new Interval(a, a + 2 * Math.PI))); return true;
@@ -217,7 +217,7 @@ namespace Rhino.Geometry
                     if (a is LineCurve la && b is LineCurve lb && Vector3d.VectorAngle(la.Line.Direction, lb.Line.Direction) <= Math.Max(angleToleranceRadians, 1e-9)
                         && new Line(la.Line.From, lb.Line.To).DistanceTo(la.Line.To, false) <= tol)
                         m = new LineCurve(la.Line.From, lb.Line.To);
-                    else if (a is ArcCurve aa && b is ArcCurve ab && aa.Arc.Center.DistanceTo(ab.Arc.Center) <= tol && Math.Abs(aa.Radius - ab.Radius) <= tol
+                    else if (a is ArcCurve aa && b is ArcCurve ab && aa.Plain && ab.Plain && aa.Arc.Center.DistanceTo(ab.Arc.Center) <= tol && Math.Abs(aa.Radius - ab.Radius) <= tol
                         && aa.Arc.Plane.ZAxis * ab.Arc.Plane.ZAxis > 0 && aa.Arc.Angle + ab.Arc.Angle < 2 * Math.PI - 1e-9)
                         m = new ArcCurve(new Arc(aa.PointAtStart, aa.PointAtEnd, ab.PointAtEnd));
                     if (m == null) continue;

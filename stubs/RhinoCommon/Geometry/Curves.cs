@@ -310,39 +310,60 @@ namespace Rhino.Geometry
         public override Curve[] DuplicateSegments() => _pl.GetSegments().Select(s => (Curve)new LineCurve(s)).ToArray();
     }
 
+    /// <summary>
+    /// An arc or circle. A transform that is not a similarity in the arc's plane (a non-uniform scale, a shear, a
+    /// slanted projection) turns it into its NURBS form, as the host does: from then on it is that curve (an ellipse).
+    /// </summary>
     public class ArcCurve : Curve
     {
         Arc _arc;
+        NurbsCurve _n;
         public ArcCurve(Arc a) { _arc = a; Domain = a.AngleDomain; }
         public ArcCurve(Circle c) : this(new Arc(c, 2 * Math.PI)) { }
         public ArcCurve(ArcCurve other) : this(other._arc) { }
         public Arc Arc => _arc;
         public double Radius => _arc.Radius;
+        /// <summary>Still an exact arc (not turned into its NURBS form).</summary>
+        internal bool Plain => _n == null;
+        public override Interval Domain { get => base.Domain; set { base.Domain = value; if (_n != null) _n.Domain = value; } }
         internal override Polyline Sample()
         {
+            if (_n != null) return _n.Sample();
             int n = Math.Max(8, (int)Math.Ceiling(_arc.Angle / (Math.PI / 90)));
             var pl = new Polyline(n + 1);
             for (int i = 0; i <= n; i++) pl.Add(_arc.PointAt(_arc.AngleDomain.ParameterAt((double)i / n)));
             return pl;
         }
-        public override Point3d PointAt(double t) => _arc.PointAt(_arc.AngleDomain.ParameterAt(Domain.NormalizedParameterAt(t)));
-        public override Vector3d TangentAt(double t) => _arc.TangentAt(_arc.AngleDomain.ParameterAt(Domain.NormalizedParameterAt(t)));
-        public override double GetLength() => _arc.Length;
-        public override bool ClosestPoint(Point3d p, out double t) { t = Domain.ParameterAt(_arc.AngleDomain.NormalizedParameterAt(_arc.ClosestParameter(p))); return true; }
-        public override bool IsClosed => _arc.IsCircle;
-        public override bool IsArc() => true;
-        public override bool IsCircle() => _arc.IsCircle;
-        public override bool IsLinear(double tol) => false;
-        public override bool TryGetArc(out Arc arc, double tol) { arc = _arc; return true; }
-        public override bool TryGetCircle(out Circle c, double tol) { c = new Circle(_arc.Plane, _arc.Radius); return _arc.IsCircle; }
-        public override bool TryGetPlane(out Plane plane, double tol) { plane = _arc.Plane; return true; }
-        public override bool Transform(Transform x) { _arc.Transform(x); return true; }
-        protected override GeometryBase DuplicateCore() => new ArcCurve(_arc) { Domain = Domain };
-        public override bool Reverse() { _arc.Reverse(); Domain = new Interval(-Domain.T1, -Domain.T0); return true; }
+        public override Point3d PointAt(double t) => _n?.PointAt(t) ?? _arc.PointAt(_arc.AngleDomain.ParameterAt(Domain.NormalizedParameterAt(t)));
+        public override Vector3d TangentAt(double t) => _n?.TangentAt(t) ?? _arc.TangentAt(_arc.AngleDomain.ParameterAt(Domain.NormalizedParameterAt(t)));
+        public override double GetLength() => _n?.GetLength() ?? _arc.Length;
+        protected override double LengthAt(double t) => _n != null ? _n.GetLength(new Interval(Domain.T0, t)) : base.LengthAt(t);
+        public override bool LengthParameter(double length, out double t) => _n != null ? _n.LengthParameter(length, out t) : base.LengthParameter(length, out t);
+        public override bool ClosestPoint(Point3d p, out double t)
+        {
+            if (_n != null) return _n.ClosestPoint(p, out t);
+            t = Domain.ParameterAt(_arc.AngleDomain.NormalizedParameterAt(_arc.ClosestParameter(p))); return true;
+        }
+        public override bool IsClosed => _n?.IsClosed ?? _arc.IsCircle;
+        public override bool IsArc() => _n?.IsArc() ?? true;
+        public override bool IsCircle() => _n?.IsCircle() ?? _arc.IsCircle;
+        public override bool IsLinear(double tol) => _n?.IsLinear(tol) ?? false;
+        public override bool TryGetArc(out Arc arc, double tol) { if (_n != null) return _n.TryGetArc(out arc, tol); arc = _arc; return true; }
+        public override bool TryGetCircle(out Circle c, double tol) { if (_n != null) return _n.TryGetCircle(out c, tol); c = new Circle(_arc.Plane, _arc.Radius); return _arc.IsCircle; }
+        public override bool TryGetPlane(out Plane plane, double tol) { if (_n != null) return _n.TryGetPlane(out plane, tol); plane = _arc.Plane; return true; }
+        public override bool Transform(Transform x)
+        {
+            if (_n == null && _arc.IsSimilarIn(x)) return _arc.Transform(x);
+            if (_n == null) _n = ToNurbsCurve();
+            return _n.Transform(x);
+        }
+        protected override GeometryBase DuplicateCore() => new ArcCurve(_arc) { _n = (NurbsCurve)_n?.Duplicate(), Domain = Domain };
+        public override bool Reverse() { _arc.Reverse(); _n?.Reverse(); base.Domain = new Interval(-Domain.T1, -Domain.T0); return true; }
         public override BoundingBox GetBoundingBox(bool accurate) => new BoundingBox(Sample());
-        public override NurbsCurve ToNurbsCurve() => NurbsCurve.FromArc(_arc, Domain);
+        public override NurbsCurve ToNurbsCurve() => (NurbsCurve)_n?.Duplicate() ?? NurbsCurve.FromArc(_arc, Domain);
+        public override int Degree => _n?.Degree ?? 1;
         internal void SetArc(Arc a) { _arc = a; }
-        internal override List<double> Breaks() => new List<double>();
+        internal override List<double> Breaks() => _n?.Breaks() ?? new List<double>();
     }
 
     public class PolyCurve : Curve

@@ -447,7 +447,7 @@ namespace Rhino.Input.Custom
             while (true)
             {
                 var w = Ask();
-                if (w != null && w.Length == 0 && pre.Count >= Math.Max(1, minimumNumber)) { Take(pre, maximumNumber); return LastResult = GetResult.Object; }
+                if (_preselect && w != null && w.Length == 0 && pre.Count >= Math.Max(1, minimumNumber)) { Take(pre, maximumNumber); return LastResult = GetResult.Object; }
                 var c = Common(w);
                 if (c == GetResult.Nothing && !AcceptNothingFlag) return LastResult = GetResult.Cancel;
                 if (c != null) return c.Value;

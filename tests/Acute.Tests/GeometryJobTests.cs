@@ -1,0 +1,115 @@
+/*
+ * Jobs that rest on the host's geometry (issue 10): arcs under non-uniform scales, annotation text
+ * height overrides, coplanar faces, pipes, through-cuts and prompts that refuse preselection.
+ */
+using System;
+using System.Linq;
+using Rhino;
+using Rhino.Geometry;
+using Xunit;
+using Xunit.Abstractions;
+
+namespace Acute.Tests
+{
+    public class GeometryJobTests
+    {
+        readonly ITestOutputHelper _out;
+        public GeometryJobTests(ITestOutputHelper o) { _out = o; }
+
+        string Run(string name, Action entry, params string[] answers)
+        {
+            Host.Behind(name, entry);
+            var o = Host.Type(name, answers); _out.WriteLine(o); return o;
+        }
+        static T[] All<T>(RhinoDoc d) => d.Objects.Select(o => o.Geometry).OfType<T>().ToArray();
+
+        [Fact]
+        public void BatchSetXYZ_CircleBecomesAnEllipse()
+        {
+            var doc = Host.NewDoc();
+            new Acute.Cmd.BatchSetXYZ.BatchResizeXyzSettings().Save(); // X only, 100, about the centre
+            Host.Type("_Circle 0,0 5"); Host.Type("_SelAll");
+            Environment.SetEnvironmentVariable("ACUTE_ENGINE_ACTIONS", "0");
+            Run("BatchSetXYZ", Acute.Cmd.BatchSetXYZ.Entry.Run);
+            var c = All<Curve>(doc).Single(); var bb = c.GetBoundingBox(true);
+            Assert.Equal(100, bb.Max.X - bb.Min.X, 3);
+            Assert.Equal(10, bb.Max.Y - bb.Min.Y, 3);
+            Assert.False(c.IsCircle());
+        }
+
+        [Fact]
+        public void QuickOps_WHResizesACircleToAnEllipse()
+        {
+            var doc = Host.NewDoc();
+            Host.Type("_Circle 0,0 5");
+            Run("QuickOps", Acute.Cmd.QuickOps.Entry.Run, "WH40*10", "" + doc.Objects.First().RuntimeSerialNumber, "", "!");
+            var bb = All<Curve>(doc).Single().GetBoundingBox(true);
+            Assert.Equal(40, bb.Max.X - bb.Min.X, 3);
+            Assert.Equal(10, bb.Max.Y - bb.Min.Y, 3);
+        }
+
+        [Theory]
+        [InlineData("方式=设为", 7, 7, 7)]
+        [InlineData("方式=乘以", 10, 20, 7)]
+        public void DimScaleSel_SetsOrMultipliesEachTextsScale(string mode, double a, double b, double c)
+        {
+            var doc = Host.NewDoc();
+            Host.Type("_Text 0,0 5 A"); Host.Type("_Text 0,20 10 B"); Host.Type("_Text 0,50 3.5 C"); Host.Type("_SelAll");
+            Run("DimScaleSel", Acute.Cmd.DimScaleSel.Entry.Run, mode, "2");
+            Assert.Equal(new[] { a, b, c }, All<TextEntity>(doc).Select(t => Math.Round(t.TextHeight, 6)));
+        }
+
+        [Fact]
+        public void RemnantCreate_LeavesAStraySelectedLineOut()
+        {
+            var doc = Host.NewDoc();
+            Host.Type("_Line 10,10 200,10"); Host.Type("_SelAll");
+            var o = Run("RemnantCreate", Acute.Cmd.RemnantCreate.Entry.Run, "", "0,0", "", "!");
+            Assert.Contains("零件 0 个", o);
+        }
+        [Fact]
+        public void QuickFlange_AutoModeCutsTheRingItsFaceModeMade()
+        {
+            var doc = Host.NewDoc();
+            var rect = new PolylineCurve(new[] { new Point3d(0, 0, 0), new Point3d(100, 0, 0), new Point3d(100, 60, 0), new Point3d(0, 60, 0), new Point3d(0, 0, 0) });
+            doc.Objects.AddBrep(Brep.CreatePlanarBreps(rect, 0.001)[0]);
+            Host.Behind("QuickFlange", Acute.Cmd.QuickFlange.Entry.Run);
+            Environment.SetEnvironmentVariable("ACUTE_ENGINE_ACTIONS", "1"); // the panel's face mode
+            _out.WriteLine(Host.Type("QuickFlange", "" + doc.Objects.First().RuntimeSerialNumber, ""));
+            var ring = doc.Objects.Single();
+            Assert.Equal(4, ((Brep)ring.Geometry).Faces.Count);
+            Environment.SetEnvironmentVariable("ACUTE_ENGINE_ACTIONS", "3"); // auto mode
+            var o = Host.Type("QuickFlange", "" + ring.RuntimeSerialNumber, ""); _out.WriteLine(o);
+            Assert.Contains("快速折边：1 件已切成 4 条折边", o);
+        }
+
+        [Fact]
+        public void EmbedAnchor_LShapedRodReachesItsHook()
+        {
+            var doc = Host.NewDoc();
+            Host.Type("_Circle 0,0 10");
+            Run("EmbedAnchor", Acute.Cmd.EmbedAnchor.Entry.Run, "1", "形状=L形", "");
+            var rod = All<Brep>(doc).Single();
+            var p = new Acute.Cmd.EmbedAnchor.EaParams(); Acute.Cmd.EmbedAnchor.EaConfig.Load(p); p.D = Acute.Cmd.EmbedAnchor.EmbedAnchor.AutoBarDia(20);
+            var path = Acute.Cmd.EmbedAnchor.EmbedAnchor.Build(new[] { new Circle(Point3d.Origin, 10) }, p, 0.001, 0.01, false)[0].Path;
+            Assert.True(rod.IsSolid);
+            Assert.True(rod.GetBoundingBox(true).Contains(path.PointAtEnd), "the rod stops short of its hook's end");
+        }
+
+        [Fact]
+        public void KeyholeCutSimple_CutsThroughASolidBox()
+        {
+            var doc = Host.NewDoc();
+            Host.Type("_Box 0,0 100,100 10");
+            doc.Objects.AddPoint(new Point3d(50, 50, 10));
+            var o = Run("KeyholeCutSimple", Acute.Cmd.KeyholeCutSimple.Entry.Run, "1", "2", "");
+            var b = All<Brep>(doc).Single();
+            Assert.True(b.IsSolid);
+            var holed = b.Faces.Where(f => f.Loops.Count == 2).ToList(); // the top and the bottom
+            Assert.Equal(2, holed.Count);
+            double hole = AreaMassProperties.Compute(holed[0].Loops.Single(l => l.LoopType == BrepLoopType.Inner).To3dCurve()).Area;
+            Assert.True(hole > 50, o);
+            Assert.Equal(100 * 100 * 10 - hole * 10, VolumeMassProperties.Compute(b).Volume, 0);
+        }
+    }
+}
