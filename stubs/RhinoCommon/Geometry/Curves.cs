@@ -320,7 +320,7 @@ namespace Rhino.Geometry
         NurbsCurve _n;
         public ArcCurve(Arc a) { _arc = a; Domain = a.AngleDomain; }
         public ArcCurve(Circle c) : this(new Arc(c, 2 * Math.PI)) { }
-        public ArcCurve(ArcCurve other) : this(other._arc) { }
+        public ArcCurve(ArcCurve other) : this(other._arc) { _n = (NurbsCurve)other._n?.Duplicate(); Domain = other.Domain; }
         public Arc Arc => _arc;
         public double Radius => _arc.Radius;
         /// <summary>Still an exact arc (not turned into its NURBS form).</summary>
