@@ -332,14 +332,3 @@ EXPORT void ShareModelPanelSetStatus(int state, const u16 *msg, const u16 *url) 
 EXPORT void SheetMarkPanelSetCount(int count) { (void)count; }
 EXPORT void SheetUnfoldPanelSetLayers(const u16 *layers) { (void)layers; }
 EXPORT void SheetUnfoldPanelSetPresets(const u16 *names, const u16 *current) { (void)names; (void)current; }
-
-/* ---------- toolbox: no child windows to embed; the toolbox and quick search "open" (non-zero) ---------- */
-
-typedef void (*ClickFn)(void *ctx, const void *cmd);
-EXPORT void *AcuteEmbedToolboxPanel(void *parent, const unsigned char *spec, ClickFn onClick, void *ctx) { (void)parent; (void)spec; (void)onClick; (void)ctx; return NULL; }
-EXPORT void *AcuteToolboxAttach(void *parent, const unsigned char *spec, ClickFn onClick, void *ctx) { (void)parent; (void)spec; (void)onClick; (void)ctx; return NULL; }
-EXPORT void AcuteToolboxDetach(void) {}
-EXPORT void AcuteDestroyToolboxPanel(void) {}
-EXPORT int AcuteToolboxReload(const unsigned char *spec) { (void)spec; return 1; }
-EXPORT int AcuteRunToolboxWindow(const unsigned char *spec, ClickFn onClick, void *ctx, void *owner) { (void)spec; (void)onClick; (void)ctx; (void)owner; return 1; }
-EXPORT int AcuteRunQuickSearch(const unsigned char *spec, ClickFn onClick, void *ctx, void *owner) { (void)spec; (void)onClick; (void)ctx; (void)owner; return 1; }

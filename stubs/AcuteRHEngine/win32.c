@@ -2,7 +2,10 @@
  * Stand-in for the few Windows API calls of the plug-in (kernel32.dll, user32.dll), bound here by
  * Mono's dllmap. LoadLibraryW really loads by path (dlopen), GetPrivateProfileStringW really reads
  * the INI file, MultiByteToWideChar really converts (UTF-8 directly, other code pages with iconv).
- * There are no windows or menus: every window and menu call answers failure (0/NULL/FALSE).
+ * Popup menus are real: CreatePopupMenu gives a handle, AppendMenuW records items, sub-menus and
+ * separators, and TrackPopupMenuEx prints the items with their ids and returns the id the user
+ * picks, the next code of ACUTE_ENGINE_ACTIONS (0 = dismissed when the list is used up).
+ * There are no windows: every window call answers failure (0/NULL/FALSE).
  */
 #define _GNU_SOURCE
 #include "stub.h"
@@ -182,15 +185,81 @@ EXPORT int MultiByteToWideChar(uint32_t cp, uint32_t flags, const char *mb, int 
     return r;
 }
 
-/* ---------- user32: no windows, no menus ---------- */
+/* ---------- user32: popup menus ---------- */
+
+#define MF_POPUP 0x0010
+#define MF_SEPARATOR 0x0800
+#define TPM_RETURNCMD 0x0100
+
+typedef struct Menu Menu;
+typedef struct { uint32_t flags; uintptr_t id; char *text; } MenuItem;   /* id: a Menu* for MF_POPUP */
+struct Menu { MenuItem *items; int n, cap; };
+
+EXPORT void *CreatePopupMenu(void) { return calloc(1, sizeof(Menu)); }
+
+EXPORT int AppendMenuW(void *menu, uint32_t flags, uintptr_t id, const u16 *text)
+{
+    Menu *m = menu;
+    if (!m) return 0;
+    if (m->n == m->cap) {
+        MenuItem *t = realloc(m->items, (size_t)(m->cap = m->cap ? 2 * m->cap : 16) * sizeof *t);
+        if (!t) return 0;
+        m->items = t;
+    }
+    m->items[m->n++] = (MenuItem){ flags, id, u16_to_utf8(text) };
+    return 1;
+}
+
+/* A menu and the sub-menus appended to it. */
+EXPORT int DestroyMenu(void *menu)
+{
+    Menu *m = menu;
+    if (!m) return 0;
+    for (int i = 0; i < m->n; i++) {
+        if (m->items[i].flags & MF_POPUP) DestroyMenu((void *)m->items[i].id);
+        free(m->items[i].text);
+    }
+    free(m->items);
+    free(m);
+    return 1;
+}
+
+/* One line per item, as the menu shows it: "&&" as "&", the tab's accelerator text after spaces. */
+static void print_menu(const Menu *m, int depth)
+{
+    for (int i = 0; i < m->n; i++) {
+        const MenuItem *it = &m->items[i];
+        printf("%*s", 2 * depth + 2, "");
+        if (it->flags & MF_SEPARATOR) { printf("----\n"); continue; }
+        if (!(it->flags & MF_POPUP)) printf("%3lu  ", (unsigned long)it->id);
+        for (const char *c = it->text ? it->text : ""; *c; c++) {
+            if (*c == '\t') { printf("    "); continue; }
+            if (*c == '&' && !*++c) break;   /* "&x" marks a mnemonic, "&&" is one "&" */
+            putchar(*c);
+        }
+        printf(it->flags & MF_POPUP ? " >\n" : "\n");
+        if (it->flags & MF_POPUP) print_menu((const Menu *)it->id, depth + 1);
+    }
+}
+
+EXPORT int TrackPopupMenuEx(void *menu, uint32_t flags, int x, int y, void *hwnd, void *tpm)
+{
+    (void)x; (void)y; (void)hwnd; (void)tpm;
+    if (!menu) return 0;
+    print_menu(menu, 0);
+    int id;
+    if (!next_action(&id)) id = 0;
+    printf("  > %d\n", id);
+    fflush(stdout);
+    return flags & TPM_RETURNCMD ? id : id != 0;
+}
+
+/* ---------- user32: no windows ---------- */
 
 typedef struct { int left, top, right, bottom; } RECT;
 typedef struct { int x, y; } POINT;
 
 EXPORT int AllowSetForegroundWindow(uint32_t pid) { (void)pid; return 0; }
-EXPORT int AppendMenuW(void *menu, uint32_t flags, uintptr_t id, const u16 *text) { (void)menu; (void)flags; (void)id; (void)text; return 0; }
-EXPORT void *CreatePopupMenu(void) { return NULL; }
-EXPORT int DestroyMenu(void *menu) { (void)menu; return 0; }
 EXPORT int EnableWindow(void *hwnd, int enable) { (void)hwnd; (void)enable; return 0; }
 EXPORT int GetClassNameW(void *hwnd, u16 *buf, int n) { (void)hwnd; if (buf && n > 0) buf[0] = 0; return 0; }
 EXPORT int GetClassName(void *hwnd, u16 *buf, int n) { return GetClassNameW(hwnd, buf, n); }
@@ -206,4 +275,3 @@ EXPORT int MoveWindow(void *hwnd, int x, int y, int w, int h, int repaint) { (vo
 EXPORT int PostMessageW(void *hwnd, uint32_t msg, void *w, void *l) { (void)hwnd; (void)msg; (void)w; (void)l; return 0; }
 EXPORT int SetForegroundWindow(void *hwnd) { (void)hwnd; return 0; }
 EXPORT int ShowScrollBar(void *hwnd, int bar, int show) { (void)hwnd; (void)bar; (void)show; return 0; }
-EXPORT int TrackPopupMenuEx(void *menu, uint32_t flags, int x, int y, void *hwnd, void *tpm) { (void)menu; (void)flags; (void)x; (void)y; (void)hwnd; (void)tpm; return 0; }

@@ -122,8 +122,8 @@ namespace Acute.Tests
         {
             var doc = Host.NewDoc();
             PlugInOnce.Load();
-            // The stand-in has no windows: CreatePopupMenu answers NULL, so no menu opens and nothing runs.
-            Assert.Equal(Result.Failure, PlugInOnce.Exec("AcuteMenu", out var output, ""));
+            // No id picked (ACUTE_ENGINE_ACTIONS empty): the menu is dismissed and nothing runs.
+            Assert.Equal(Result.Success, PlugInOnce.Exec("AcuteMenu", out var output, ""));
             Assert.Contains("(" + string.Join("/", AcuteToolboxTable.Menus.Select(m => m.Key)) + "，回车=全部)", output);
             Assert.Empty(doc.Objects);
         }

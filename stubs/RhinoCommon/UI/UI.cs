@@ -1,7 +1,8 @@
 /*
  * Stand-in for the host API's UI services (Rhino.UI, Rhino.ApplicationSettings, Rhino.Runtime
- * host queries): messages print to the command line, panels are registered and opened by type,
- * toolbar files are read as files, command aliases live in memory, colours are the light theme.
+ * host queries): messages print to the command line, panels are registered and opened by type
+ * (their controls made on the virtual display), toolbar files are read as files, command aliases
+ * live in memory, colours are the light theme.
  * Dialogs that ask (layer, colour, file name) print their title and read the answer from the
  * command line (Rhino.Runtime.HostCommandLine): Enter keeps the default, "!" cancels. The host
  * has no main window, so RhinoEtoApp.MainWindow is null (Eto dialogs show without an owner).
@@ -115,19 +116,56 @@ namespace Rhino.UI
     }
 
     /// <summary>
-    /// Registered panels by type. The stand-in has no screen to dock a panel on, so opening one
-    /// only marks it visible; its control is never created.
+    /// Registered panels by type. Opening one creates its control as the host does (constructs the
+    /// type and creates its window handle, on the virtual display); closing disposes it. The
+    /// host's .NET has WPF, which Mono lacks: for panels whose code names WPF, the scroll viewer
+    /// types are made at run time with only the members they set (their WPF code is not run).
     /// </summary>
     public static class Panels
     {
         static readonly Dictionary<Guid, Type> s_types = new Dictionary<Guid, Type>();
-        static readonly HashSet<Guid> s_open = new HashSet<Guid>();
+        static readonly Dictionary<Guid, System.Windows.Forms.Control> s_open = new Dictionary<Guid, System.Windows.Forms.Control>();
+        static Panels() { AppDomain.CurrentDomain.AssemblyResolve += Wpf; }
         public static Size IconSizeInPixels => new Size(32, 32);
         public static void RegisterPanel(PlugIns.PlugIn plugin, Type panelType, string caption, Icon icon) => s_types[panelType.GUID] = panelType;
         public static bool IsPanelRegistered(Guid id) => s_types.ContainsKey(id);
-        public static bool IsPanelVisible(Guid id) => s_open.Contains(id);
-        public static void OpenPanel(Guid id) { if (s_types.ContainsKey(id)) s_open.Add(id); }
-        public static void ClosePanel(Guid id) => s_open.Remove(id);
+        public static bool IsPanelVisible(Guid id) => s_open.ContainsKey(id);
+        public static void OpenPanel(Guid id)
+        {
+            if (!s_types.TryGetValue(id, out var t) || s_open.ContainsKey(id)) return;
+            var c = (System.Windows.Forms.Control)Activator.CreateInstance(t);
+            s_open[id] = c;
+            c.CreateControl();
+        }
+        public static void ClosePanel(Guid id)
+        {
+            if (s_open.TryGetValue(id, out var c)) { s_open.Remove(id); c.Dispose(); }
+        }
+
+        static System.Reflection.Assembly s_wpf;
+        /// <summary>PresentationFramework: the ScrollBarVisibility enum and a ScrollViewer with its two scroll bar properties.</summary>
+        static System.Reflection.Assembly Wpf(object sender, ResolveEventArgs e)
+        {
+            if (!e.Name.StartsWith("PresentationFramework,", StringComparison.Ordinal)) return null;
+            if (s_wpf != null) return s_wpf;
+            var ab = AppDomain.CurrentDomain.DefineDynamicAssembly(new System.Reflection.AssemblyName("PresentationFramework"), System.Reflection.Emit.AssemblyBuilderAccess.Run);
+            var mb = ab.DefineDynamicModule("PresentationFramework");
+            var vis = mb.DefineEnum("System.Windows.Controls.ScrollBarVisibility", System.Reflection.TypeAttributes.Public, typeof(int)).CreateType();
+            var tb = mb.DefineType("System.Windows.Controls.ScrollViewer", System.Reflection.TypeAttributes.Public);
+            const System.Reflection.MethodAttributes acc = System.Reflection.MethodAttributes.Public | System.Reflection.MethodAttributes.SpecialName | System.Reflection.MethodAttributes.HideBySig;
+            foreach (var n in new[] { "VerticalScrollBarVisibility", "HorizontalScrollBarVisibility" })
+            {
+                var f = tb.DefineField("_" + n, vis, System.Reflection.FieldAttributes.Private);
+                var get = tb.DefineMethod("get_" + n, acc, vis, Type.EmptyTypes);
+                var il = get.GetILGenerator(); il.Emit(System.Reflection.Emit.OpCodes.Ldarg_0); il.Emit(System.Reflection.Emit.OpCodes.Ldfld, f); il.Emit(System.Reflection.Emit.OpCodes.Ret);
+                var set = tb.DefineMethod("set_" + n, acc, null, new[] { vis });
+                il = set.GetILGenerator(); il.Emit(System.Reflection.Emit.OpCodes.Ldarg_0); il.Emit(System.Reflection.Emit.OpCodes.Ldarg_1); il.Emit(System.Reflection.Emit.OpCodes.Stfld, f); il.Emit(System.Reflection.Emit.OpCodes.Ret);
+                var p = tb.DefineProperty(n, System.Reflection.PropertyAttributes.None, vis, null);
+                p.SetGetMethod(get); p.SetSetMethod(set);
+            }
+            tb.CreateType();
+            return s_wpf = ab;
+        }
     }
 
     public class ToolbarGroup
