@@ -118,8 +118,9 @@ namespace Rhino.UI
     /// <summary>
     /// Registered panels by type. Opening one creates its control as the host does (constructs the
     /// type and creates its window handle, on the virtual display); closing disposes it. The
-    /// host's .NET has WPF, which Mono lacks: for panels whose code names WPF, the scroll viewer
-    /// types are made at run time with only the members they set (their WPF code is not run).
+    /// host's .NET has WPF, which Mono lacks: for the toolbox panel, whose fields name WPF's scroll
+    /// viewer, those types are made at run time with only the members its teardown calls (its WPF
+    /// code is not run).
     /// </summary>
     public static class Panels
     {
@@ -143,7 +144,7 @@ namespace Rhino.UI
         }
 
         static System.Reflection.Assembly s_wpf;
-        /// <summary>PresentationFramework: the ScrollBarVisibility enum and a ScrollViewer with its two scroll bar properties.</summary>
+        /// <summary>PresentationFramework: the ScrollBarVisibility enum and a ScrollViewer whose two scroll bar setters do nothing.</summary>
         static System.Reflection.Assembly Wpf(object sender, ResolveEventArgs e)
         {
             if (!e.Name.StartsWith("PresentationFramework,", StringComparison.Ordinal)) return null;
@@ -152,17 +153,9 @@ namespace Rhino.UI
             var mb = ab.DefineDynamicModule("PresentationFramework");
             var vis = mb.DefineEnum("System.Windows.Controls.ScrollBarVisibility", System.Reflection.TypeAttributes.Public, typeof(int)).CreateType();
             var tb = mb.DefineType("System.Windows.Controls.ScrollViewer", System.Reflection.TypeAttributes.Public);
-            const System.Reflection.MethodAttributes acc = System.Reflection.MethodAttributes.Public | System.Reflection.MethodAttributes.SpecialName | System.Reflection.MethodAttributes.HideBySig;
-            foreach (var n in new[] { "VerticalScrollBarVisibility", "HorizontalScrollBarVisibility" })
-            {
-                var f = tb.DefineField("_" + n, vis, System.Reflection.FieldAttributes.Private);
-                var get = tb.DefineMethod("get_" + n, acc, vis, Type.EmptyTypes);
-                var il = get.GetILGenerator(); il.Emit(System.Reflection.Emit.OpCodes.Ldarg_0); il.Emit(System.Reflection.Emit.OpCodes.Ldfld, f); il.Emit(System.Reflection.Emit.OpCodes.Ret);
-                var set = tb.DefineMethod("set_" + n, acc, null, new[] { vis });
-                il = set.GetILGenerator(); il.Emit(System.Reflection.Emit.OpCodes.Ldarg_0); il.Emit(System.Reflection.Emit.OpCodes.Ldarg_1); il.Emit(System.Reflection.Emit.OpCodes.Stfld, f); il.Emit(System.Reflection.Emit.OpCodes.Ret);
-                var p = tb.DefineProperty(n, System.Reflection.PropertyAttributes.None, vis, null);
-                p.SetGetMethod(get); p.SetSetMethod(set);
-            }
+            foreach (var n in new[] { "set_VerticalScrollBarVisibility", "set_HorizontalScrollBarVisibility" })
+                tb.DefineMethod(n, System.Reflection.MethodAttributes.Public | System.Reflection.MethodAttributes.SpecialName, null, new[] { vis })
+                  .GetILGenerator().Emit(System.Reflection.Emit.OpCodes.Ret);
             tb.CreateType();
             return s_wpf = ab;
         }
