@@ -11,4 +11,9 @@ export MONO_IOMAP=all
 # The tests run in build/run, as the start does.
 "$root/stubs/Rhino/workdir.sh" "$root/build/run"
 dotnet build "$root/Acute.slnx" -v q -nologo
-dotnet test "$root/Acute.slnx" --no-build -nologo -v q "$@"
+# The tests' home is build/run/home, as the start's (NuGet and the SDK keep theirs); WinForms needs
+# a display: a virtual one when there is none.
+export NUGET_PACKAGES="${NUGET_PACKAGES:-$HOME/.nuget/packages}" DOTNET_CLI_HOME="${DOTNET_CLI_HOME:-$HOME}"
+export HOME="$root/build/run/home"
+x=(); [ -n "${DISPLAY:-}" ] || x=(xvfb-run -a)
+"${x[@]}" dotnet test "$root/Acute.slnx" --no-build -nologo -v q "$@"

@@ -13,6 +13,10 @@ fi
 export ACUTERH_DIR="$root/build/engine"
 export LD_LIBRARY_PATH="$ACUTERH_DIR${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
 export MONO_IOMAP=all
-# The code's Windows folders (C:\Acute\...) resolve under the working folder, build/run.
+# The code's Windows folders (C:\Acute\...) resolve under the working folder, build/run, and so
+# does the user's home (its Desktop, Mono's registry).
 "$root/stubs/Rhino/workdir.sh" "$root/build/run" && cd "$root/build/run"
+export HOME="$root/build/run/home"
+# WinForms (the clipboard) needs a display: a virtual one when there is none.
+if [ -z "$DISPLAY" ]; then exec xvfb-run -a mono "$host" "$plugin"; fi
 exec mono "$host" "$plugin"

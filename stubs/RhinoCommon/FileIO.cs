@@ -3,7 +3,10 @@
  * (Rhino.Collections.ArchivableDictionary). Write options keep what the caller sets; the document
  * writes the file (RhinoDoc). The stand-in cannot render, so FilePdf writes no PDF: its file is
  * plain text that says so on its first line and lists, page by page, the capture settings and
- * the document's objects inside each page's window (as _List shows them).
+ * the document's objects inside each page's window (as _List shows them). DxfR12 writes what the
+ * host's _-Export writes for a .dxf name: the curves as DXF R12 entities (LINE, ARC, CIRCLE in
+ * planes parallel to XY, POLYLINE/VERTEX for polylines and, sampled, for every other curve) on
+ * their layers' names, with the extents in the header; other objects are left out.
  */
 using System;
 using System.Collections.Generic;
@@ -84,6 +87,51 @@ namespace Rhino.FileIO
                 }
             }
             File.WriteAllText(filename, sb.ToString(), new UTF8Encoding(false));
+        }
+    }
+}
+
+namespace Rhino.FileIO
+{
+    internal static class DxfR12
+    {
+        public static bool Write(string path, IEnumerable<DocObjects.RhinoObject> objs, RhinoDoc doc)
+        {
+            var e = new StringBuilder(); var box = BoundingBox.Empty;
+            void G(int code, object v) => e.Append(code).Append('\n').Append(v is double x ? x.ToString("R", CultureInfo.InvariantCulture) : v).Append('\n');
+            void P(int code, Point3d p) { G(code, p.X); G(code + 10, p.Y); G(code + 20, p.Z); }
+            double Deg(Vector3d v) { double a = Math.Atan2(v.Y, v.X) * 180 / Math.PI; return a < 0 ? a + 360 : a; }
+            foreach (var o in objs)
+            {
+                if (!(o.Geometry is Curve c)) continue;
+                box.Union(c.GetBoundingBox(true));
+                string layer = doc.Layers.FindIndex(o.Attributes.LayerIndex)?.Name ?? "0";
+                double nz = c is ArcCurve ac ? ac.Arc.Plane.ZAxis.Z : 0;
+                if (c is LineCurve) { G(0, "LINE"); G(8, layer); P(10, c.PointAtStart); P(11, c.PointAtEnd); }
+                else if (Math.Abs(Math.Abs(nz) - 1) < 1e-9)
+                {
+                    var a = ((ArcCurve)c).Arc;
+                    G(0, a.IsCircle ? "CIRCLE" : "ARC"); G(8, layer); P(10, a.Center); G(40, a.Radius);
+                    if (a.IsCircle) continue;
+                    var s = Deg(c.PointAtStart - a.Center); var t = Deg(c.PointAtEnd - a.Center);
+                    G(50, nz > 0 ? s : t); G(51, nz > 0 ? t : s);
+                }
+                else
+                {
+                    var pts = c.Sample().ToList();
+                    if (c.IsClosed && pts.Count > 2) pts.RemoveAt(pts.Count - 1);
+                    bool flat = pts.All(q => Math.Abs(q.Z - pts[0].Z) < 1e-9);
+                    G(0, "POLYLINE"); G(8, layer); G(66, 1); G(70, (c.IsClosed ? 1 : 0) | (flat ? 0 : 8)); P(10, new Point3d(0, 0, flat ? pts[0].Z : 0));
+                    foreach (var q in pts) { G(0, "VERTEX"); G(8, layer); P(10, q); G(70, flat ? 0 : 32); }
+                    G(0, "SEQEND"); G(8, layer);
+                }
+            }
+            if (!box.IsValid) box = new BoundingBox(Point3d.Origin, Point3d.Origin);
+            var h = e; e = new StringBuilder();
+            G(0, "SECTION"); G(2, "HEADER"); G(9, "$ACADVER"); G(1, "AC1009"); G(9, "$EXTMIN"); P(10, box.Min); G(9, "$EXTMAX"); P(10, box.Max);
+            G(0, "ENDSEC"); G(0, "SECTION"); G(2, "ENTITIES"); e.Append(h); G(0, "ENDSEC"); G(0, "EOF");
+            try { File.WriteAllText(path, e.ToString(), new UTF8Encoding(false)); return true; }
+            catch (Exception) { return false; }
         }
     }
 }

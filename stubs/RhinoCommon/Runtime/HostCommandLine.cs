@@ -2,13 +2,16 @@
  * Stand-in for the host program's command line (no RhinoCommon counterpart): loads plug-ins,
  * registers their commands, and runs lines read from standard input. A line holds a command name
  * or alias (with "_" and "-" prefixes; "-" runs it scripted) and the words that answer its prompts;
- * further prompts read further lines. Also holds the host's own commands that make input and list
- * the document (_Line, _Polyline, _Rectangle, _Circle, _Arc, _Text, _Box, _Layer, _SelAll,
- * _SelNone, _List, _Exit).
+ * further prompts read further lines; inside a RunScript script "_Enter" is Enter and "_Pause" takes
+ * the user's next word. Also holds the host's own commands that make input and list the document
+ * (_Line, _Polyline, _Rectangle, _Circle, _Arc, _Text, _Box, _Layer, _SelAll, _SelNone, _List,
+ * _Exit), those the plug-in scripts (_-Explode, _-Export, _-Dim) and _-SaveAs; and keeps the
+ * command aliases in a file of the working folder from one start to the next.
  */
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text;
@@ -39,6 +42,7 @@ namespace Rhino.Runtime
             s_host["Layer"] = HostLayer; s_host["SelAll"] = d => { foreach (var o in d.Objects) o.Select(true); return Result.Success; };
             s_host["SelNone"] = d => { d.Objects.UnselectAll(); return Result.Success; };
             s_host["List"] = HostList; s_host["Exit"] = d => { ExitRequested = true; return Result.Success; };
+            s_host["Explode"] = HostExplode; s_host["Export"] = HostExport; s_host["Dim"] = HostDim; s_host["SaveAs"] = HostSaveAs;
         }
 
         /// <summary>Splits a line into words: spaces separate, double quotes group, two spaces leave an empty word (Enter).</summary>
@@ -58,11 +62,22 @@ namespace Rhino.Runtime
             return r;
         }
 
-        /// <summary>The next answer word: from the running script or line, else a new line of standard input; null at its end.</summary>
+        /// <summary>The next answer word: from the running script (its _Enter is Enter, its _Pause the user's word) or line, else a new line of standard input; null at its end.</summary>
         public static string NextWord()
         {
-            for (int i = s_frames.Count - 1; i >= 0; i--)
-                if (s_frames[i].Count > 0) return s_frames[i].Dequeue();
+            for (int i = s_frames.Count - 1; i > 0; i--)
+                if (s_frames[i].Count > 0)
+                {
+                    var w = s_frames[i].Dequeue();
+                    return Is(w, "_Enter") ? "" : Is(w, "_Pause") ? UserWord() : w;
+                }
+            return UserWord();
+        }
+        static bool Is(string w, string name) => string.Equals(w, name, StringComparison.OrdinalIgnoreCase);
+        /// <summary>The next word of the typed line, else of a new line of standard input.</summary>
+        static string UserWord()
+        {
+            if (s_frames[0].Count > 0) return s_frames[0].Dequeue();
             var line = Console.In.ReadLine();
             if (line == null) return null;
             foreach (var w in Tokenize(line)) s_frames[0].Enqueue(w);
@@ -107,6 +122,22 @@ namespace Rhino.Runtime
 
         public static void Shutdown() { foreach (var p in PlugIns) p.Shutdown(); }
 
+        /// <summary>Where the host keeps the command aliases between starts: a file in the working folder.</summary>
+        public const string AliasFile = "command-aliases.txt";
+        /// <summary>Reads the kept aliases (one "alias TAB macro" a line), as the host does when it starts.</summary>
+        public static void LoadAliases()
+        {
+            if (!File.Exists(AliasFile)) return;
+            foreach (var l in File.ReadAllLines(AliasFile))
+            {
+                int t = l.IndexOf('\t');
+                if (t > 0) { ApplicationSettings.CommandAliasList.Delete(l.Substring(0, t)); ApplicationSettings.CommandAliasList.Add(l.Substring(0, t), l.Substring(t + 1)); }
+            }
+        }
+        /// <summary>Keeps the aliases for the next start, as the host does when it closes.</summary>
+        public static void SaveAliases() =>
+            File.WriteAllLines(AliasFile, ApplicationSettings.CommandAliasList.ToDictionary().Select(kv => kv.Key + "\t" + kv.Value.Replace("\r", "").Replace('\n', ' ')));
+
         /// <summary>Raises Idle a bounded number of times.</summary>
         public static void Tick(int n = IdleTicks) { for (int i = 0; i < n && RhinoApp.HasIdleHandlers; i++) RhinoApp.RaiseIdle(); }
 
@@ -138,7 +169,7 @@ namespace Rhino.Runtime
                 while (q.Count > 0)
                 {
                     var name = q.Dequeue();
-                    if (name.Length == 0 || name == "!") continue;
+                    if (name.Length == 0 || name == "!" || Is(name, "_Enter")) continue;
                     if (echo) RhinoApp.WriteLine("Command: " + name);
                     var r = RunNamed(name);
                     if (r == Result.UnknownCommand || r == Result.Failure) ok = false;
@@ -246,6 +277,75 @@ namespace Rhino.Runtime
             if (g.Get() != GetResult.String) return Result.Cancel;
             int i = d.Layers.AddPath(g.StringResult(), System.Drawing.Color.Black);
             return i >= 0 && d.Layers.SetCurrentLayerIndex(i, true) ? Result.Success : Result.Failure;
+        }
+
+        /// <summary>_-Explode: each selected text becomes its outline curves, polycurve or polyline its segments, polysurface its faces; the pieces replace it with its attributes and are selected.</summary>
+        static Result HostExplode(RhinoDoc d)
+        {
+            var objs = d.Objects.GetSelectedObjects(false, false).ToList();
+            if (objs.Count == 0)
+            {
+                var g = new GetObject(); g.SetCommandPrompt("Select objects to explode");
+                if (g.GetMultiple(1, 0) != GetResult.Object) return Result.Cancel;
+                objs = g.Objects().Select(r => r.Object()).ToList();
+            }
+            int n = 0;
+            foreach (var o in objs)
+            {
+                var g = o.Geometry;
+                var pieces = g is TextEntity t ? t.Explode() : g is PolyCurve pc ? pc.Explode()
+                    : g is PolylineCurve pl && pl.PointCount > 2 ? pl.DuplicateSegments()
+                    : g is Brep b && b.Faces.Count > 1 ? b.Faces.Select(f => (GeometryBase)f.DuplicateFace(false)).ToArray() : null;
+                if (pieces == null || pieces.Length == 0) continue;
+                foreach (var p in pieces) d.Objects.Select(d.Objects.Add(p, o.Attributes), true);
+                d.Objects.Delete(o, true); n++;
+            }
+            RhinoApp.WriteLine(n + " object(s) exploded.");
+            return Result.Success;
+        }
+
+        /// <summary>_-Export PATH [Scheme NAME] Enter: the selected objects, as DXF R12 for a .dxf name, else in the stand-in's text form.</summary>
+        static Result HostExport(RhinoDoc d)
+        {
+            var g = new GetString(); g.SetCommandPrompt("Name of the file to export");
+            if (g.Get() != GetResult.String) return Result.Cancel;
+            string path = g.StringResult();
+            while (true)
+            {
+                var o = new GetString(); o.SetCommandPrompt("Export options (Scheme)"); o.AcceptNothing(true);
+                var r = o.Get();
+                if (r == GetResult.Nothing) break;
+                if (r != GetResult.String) return Result.Cancel;
+                if (!Is(o.StringResult().TrimStart('_'), "Scheme")) { RhinoApp.WriteLine("Unknown option: " + o.StringResult()); continue; }
+                var s = new GetString(); s.SetCommandPrompt("Scheme");
+                if (s.Get() != GetResult.String) return Result.Cancel;
+            }
+            var objs = d.Objects.GetSelectedObjects(false, false).ToList();
+            if (objs.Count == 0) { RhinoApp.WriteLine("No objects selected: nothing exported."); return Result.Failure; }
+            bool ok = Is(Path.GetExtension(path), ".dxf") ? FileIO.DxfR12.Write(path, objs, d) : d.ExportSelected(path, null);
+            RhinoApp.WriteLine(ok ? "Exported " + objs.Count + " object(s) to " + path : "Could not write " + path);
+            return ok ? Result.Success : Result.Failure;
+        }
+
+        /// <summary>_-Dim: a linear dimension between two points, horizontal or vertical by their larger spread, its line through the third.</summary>
+        static Result HostDim(RhinoDoc d)
+        {
+            if (!GetPt("First dimension point", out var a) || !GetPt("Second dimension point", out var b) || !GetPt("Dimension location", out var c)) return Result.Cancel;
+            var h = Math.Abs(b.Y - a.Y) > Math.Abs(b.X - a.X) ? Vector3d.YAxis : Vector3d.XAxis;
+            var dim = LinearDimension.Create(AnnotationType.Rotated, d.DimStyles.Current, new Plane(a, Vector3d.ZAxis), h, a, b, c, 0);
+            return dim == null ? Result.Failure : Added(d.Objects.AddLinearDimension(dim));
+        }
+
+        /// <summary>_-SaveAs PATH: writes the model file (the stand-in's text form) and gives the document that path and name.</summary>
+        static Result HostSaveAs(RhinoDoc d)
+        {
+            var g = new GetString(); g.SetCommandPrompt("File to save");
+            if (g.Get() != GetResult.String) return Result.Cancel;
+            var path = Path.GetFullPath(Path.HasExtension(g.StringResult()) ? g.StringResult() : g.StringResult() + ".3dm");
+            if (!d.WriteFile(path, null)) { RhinoApp.WriteLine("Could not write " + path); return Result.Failure; }
+            d.Path = path; d.Modified = false;
+            RhinoApp.WriteLine("Saved " + path);
+            return Result.Success;
         }
 
         /// <summary>One line per object: number, type, layer, group, box, length or area, text.</summary>
