@@ -171,5 +171,23 @@ namespace Acute.Tests
             }
             finally { if (kept != null) File.WriteAllBytes(aliases, kept); else File.Delete(aliases); }
         }
+
+        /// <summary>A box unrolled and laid out through the panel's run (code 0): its label is a closed curve on the mark layer, no text left.</summary>
+        /// <remarks>The engine starts its list again only for a new value, so each test gives its own spelling of the code.</remarks>
+        void UnrolledLabelIsACurve(string name, Action entry, string actions)
+        {
+            var doc = Host.NewDoc();
+            Host.Type("_Box 0,0 100,50 30");
+            Environment.SetEnvironmentVariable("ACUTE_ENGINE_ACTIONS", actions);
+            Run(name, entry, "all");
+            Assert.Empty(doc.Objects.Select(o => o.Geometry).OfType<TextEntity>());
+            Assert.Contains(doc.Objects, o => o.Geometry is Curve c && c.IsClosed && doc.Layers.FindIndex(o.Attributes.LayerIndex).Name == "打标图层");
+        }
+
+        [Fact]
+        public void SmartUnrollLayout_LabelsEndAsCurves() => UnrolledLabelIsACurve("SmartUnrollLayout", Acute.Cmd.SmartUnrollLayout.Entry.Run, "0 ");
+
+        [Fact]
+        public void SmartUnrollLayoutT_LabelsEndAsCurves() => UnrolledLabelIsACurve("SmartUnrollLayoutT", Acute.Cmd.SmartUnrollLayoutT.Entry.Run, " 0");
     }
 }
