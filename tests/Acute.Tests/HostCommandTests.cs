@@ -189,5 +189,34 @@ namespace Acute.Tests
 
         [Fact]
         public void SmartUnrollLayoutT_LabelsEndAsCurves() => UnrolledLabelIsACurve("SmartUnrollLayoutT", Acute.Cmd.SmartUnrollLayoutT.Entry.Run, " 0");
+
+        [Fact]
+        public void SheetMetalUnfold_MarksEndAsCurvesAndSortFilesWriteADxfPerPart()
+        {
+            var doc = Host.NewDoc();
+            // An open box: the box without its top face.
+            var box = Brep.CreateFromBox(new BoundingBox(0, 0, 0, 100, 50, 30));
+            box.Faces.RemoveAt(box.Faces.Select((f, i) => (f, i)).Single(x => x.f.GetBoundingBox(true).Min.Z > 29).i);
+            doc.Objects.AddBrep(box);
+            var dir = Folder("sheet");
+            Host.Type("_-SaveAs \"" + Path.Combine(dir, "box") + "\"");
+            var cfg = Acute.Cmd._AcuteIni.AcuteIni.PathOf("RhinoSheetMetalUnfold.txt");
+            var kept = File.Exists(cfg) ? File.ReadAllBytes(cfg) : null;
+            try
+            {
+                File.WriteAllText(cfg, "sortFiles=1\nsortSplitBend=1\n");
+                Environment.SetEnvironmentVariable("ACUTE_ENGINE_ACTIONS", "1 ");
+                Run("SheetMetalUnfold", Acute.Cmd.SheetMetalUnfold.Entry.Run, "all", "0,0");
+            }
+            finally { if (kept != null) File.WriteAllBytes(cfg, kept); else File.Delete(cfg); }
+            int mark = doc.Layers.FindByFullPath("打标图层", -1);
+            Assert.Empty(doc.Objects.Where(o => o.Attributes.LayerIndex == mark && !(o.Geometry is Curve c && c.IsClosed)));
+            Assert.Single(doc.Objects.Where(o => o.Attributes.LayerIndex == mark && o.Attributes.GetUserString("AcutePartMark") == "1"));
+            // The 110 x 160 flat pattern and its mark, both polylines, in the bent parts' folder.
+            var dxf = new Dxf(Directory.GetFiles(dir, "*.dxf", SearchOption.AllDirectories).Single(f => Path.GetFileName(Path.GetDirectoryName(f)) == "折弯件"));
+            Assert.Equal(2, dxf.Names.Count(n => n == "POLYLINE"));
+            Assert.Equal(110, dxf.Max.X - dxf.Min.X, 6);
+            Assert.Equal(160, dxf.Max.Y - dxf.Min.Y, 6);
+        }
     }
 }
