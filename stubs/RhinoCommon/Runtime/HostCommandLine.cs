@@ -129,10 +129,7 @@ namespace Rhino.Runtime
         {
             if (!File.Exists(AliasFile)) return;
             foreach (var l in File.ReadAllLines(AliasFile))
-            {
-                int t = l.IndexOf('\t');
-                if (t > 0) { ApplicationSettings.CommandAliasList.Delete(l.Substring(0, t)); ApplicationSettings.CommandAliasList.Add(l.Substring(0, t), l.Substring(t + 1)); }
-            }
+                if (l.IndexOf('\t') > 0) ApplicationSettings.CommandAliasList.Add(l.Substring(0, l.IndexOf('\t')), l.Substring(l.IndexOf('\t') + 1));
         }
         /// <summary>Keeps the aliases for the next start, as the host does when it closes.</summary>
         public static void SaveAliases() =>
