@@ -5,6 +5,7 @@ set -euo pipefail
 root="$(cd "$(dirname "$0")" && pwd)"
 make -s -C "$root/stubs/AcuteRHEngine"
 make -s -C "$root/stubs/AcuteExe"
+make -s -C "$root/stubs/NestUI"
 export ACUTERH_DIR="$root/build/engine"
 export LD_LIBRARY_PATH="$ACUTERH_DIR${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
 export MONO_IOMAP=all

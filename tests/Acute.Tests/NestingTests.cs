@@ -1,0 +1,77 @@
+using System;
+using System.IO;
+using System.Linq;
+using Rhino;
+using Rhino.DocObjects;
+using Rhino.Geometry;
+using Xunit;
+using Xunit.Abstractions;
+
+namespace Acute.Tests
+{
+    public class NestingTests
+    {
+        readonly ITestOutputHelper _out;
+        public NestingTests(ITestOutputHelper o) { _out = o; }
+
+        /// <summary>An empty document, no saved layer roles, the nesting panel's settings given.</summary>
+        static RhinoDoc Start(string nestSettings)
+        {
+            var doc = Host.NewDoc();
+            Environment.SetEnvironmentVariable("ACUTE_NEST_SETTINGS", nestSettings);
+            foreach (var f in new[] { Acute.Cmd._AcuteIni.AcuteIni.PathOf("layer_roles.ini"), Acute.Cmd._AcuteIni.AcuteIni.PathOf("layer_roles.txt", null, "acute_rhino") })
+                if (File.Exists(f)) File.Delete(f);
+            return doc;
+        }
+
+        static int[] Groups(RhinoObject o) => o.Attributes.GetGroupList() ?? new int[0];
+        static RhinoObject Curve(RhinoDoc doc, double length) => doc.Objects.Single(o => o.Geometry is Curve c && Math.Abs(c.GetLength() - length) < 0.01);
+        static BoundingBox Box(RhinoObject o) => o.Geometry.GetBoundingBox(true);
+
+        /// <summary>A 200 × 100 plate with a hole, a 100 × 80 part with a quantity label in it, a 60 × 60 part; all selected.</summary>
+        static void DrawThreeParts()
+        {
+            Host.Type("_Rectangle 0,0 200,100"); Host.Type("_Circle 50,50 20");
+            Host.Type("_Rectangle 300,0 400,80"); Host.Type("_Text 320,30 5", "数量：2");
+            Host.Type("_Rectangle 500,0 560,60");
+            Host.Type("_SelAll");
+        }
+
+        /// <summary>The parts moved onto the one 1000 × 500 frame drawn, each grouped with its hole or label, the legend under it.</summary>
+        static void AssertNested(RhinoDoc doc, string output)
+        {
+            Assert.Contains("共 1 个件识别到数量", output);
+            Assert.Contains("锐角智排完成：排入 3 件（3 种），用板 1 张。", output);
+            var frame = Box(Curve(doc, 3000));
+            Assert.Equal((1000.0, 500.0), (frame.Max.X - frame.Min.X, frame.Max.Y - frame.Min.Y));
+            var plate = Curve(doc, 600); var hole = Curve(doc, 2 * Math.PI * 20); var labelled = Curve(doc, 360);
+            var label = doc.Objects.Single(o => o.Geometry is TextEntity t && t.PlainText == "数量：2");
+            foreach (var part in new[] { plate, hole, labelled, label, Curve(doc, 240) })
+                Assert.True(frame.Contains(Box(part)), output);
+            Assert.Single(Groups(plate).Intersect(Groups(hole)));
+            Assert.Single(Groups(labelled).Intersect(Groups(label)));
+            Assert.True(Box(plate).Contains(Box(hole)));
+            Assert.Contains(doc.Objects, o => o.Geometry is TextEntity t && t.PlainText == "1000mm × 120mm × 1块" && Box(o).Max.Y <= frame.Min.Y);
+        }
+
+        [Fact]
+        public void SuperNesting_PartsLandOnTheSheetFrame()
+        {
+            var doc = Start("sheet=1000x500");
+            DrawThreeParts();
+            Host.Behind("SuperNesting", Acute.Cmd.SuperNesting.Entry.Run);
+            var output = Host.Type("SuperNesting"); _out.WriteLine(output);
+            AssertNested(doc, output);
+        }
+
+        [Fact]
+        public void SuperNestingG_PartsLandOnTheSheetFrame()
+        {
+            var doc = Start("sheet=1000x500");
+            DrawThreeParts();
+            Host.Behind("SuperNestingG", Acute.Cmd.SuperNestingG.Entry.Run);
+            var output = Host.Type("SuperNestingG"); _out.WriteLine(output);
+            AssertNested(doc, output);
+        }
+    }
+}
