@@ -489,7 +489,7 @@ namespace Acute.Cmd.SuperNesting
                     string layerTsv = string.Join("\t", layers.Select(l => l.name));
                     var layerCut = new int[layers.Count];
                     for (int li = 0; li < layers.Count; li++)
-                        layerCut[li] = savedRoles.TryGetValue(layers[li].name, out int rr) ? Math.Min(1, rr) : 0;
+                        layerCut[li] = savedRoles.TryGetValue(layers[li].name, out int rr) ? rr : 0;
 
                     // Batch data is computed only when appended batches exist. Otherwise every
                     // open curve is batch 0 and the arrays are sent as null.
@@ -1221,7 +1221,7 @@ namespace Acute.Cmd.SuperNesting
                 // moves them.
                 if (copies.Count > 1)
                 {
-                    int gidx = doc.Groups.Add(string.Format("排版件_{0:D2}_板{1}", pl.shapeIndex, sheet + 1));
+                    int gidx = doc.Groups.Add(string.Format("排版件_{0:D2}_板{1}_{2}", pl.shapeIndex, sheet + 1, doc.Groups.Count + 1));
                     if (gidx >= 0) doc.Groups.AddToGroup(gidx, copies);
                 }
                 if (anyMoved)

@@ -73,5 +73,57 @@ namespace Acute.Tests
             var output = Host.Type("SuperNestingG"); _out.WriteLine(output);
             AssertNested(doc, output);
         }
+
+        [Fact]
+        public void SuperNesting_ShapedSheetsKeepPartsOffTheirHoles()
+        {
+            var doc = Start("ask=sheets");
+            DrawThreeParts();
+            int before = doc.Objects.Count();
+            Host.Type("_Rectangle 0,-1000 400,-700"); Host.Type("_Rectangle 150,-900 250,-800");   // sheet with a square hole
+            Host.Type("_Rectangle 500,-1000 900,-700"); Host.Type("_Circle 700,-850 50");          // sheet with a round hole
+            var sheets = doc.Objects.Skip(before).Select(o => "" + o.RuntimeSerialNumber).ToArray();
+            Host.Behind("SuperNesting", Acute.Cmd.SuperNesting.Entry.Run);
+            var output = Host.Type("SuperNesting", string.Join(",", sheets), ""); _out.WriteLine(output);
+            Assert.Contains("已获取 2 块异形板材", output);
+            // The frames drawn for the sheets lie above the originals; the square hole's is the one 100 × 100 among them.
+            var drawn = doc.Objects.Where(o => o.Geometry is Curve && Box(o).Min.Y > -700).ToList();
+            var squareHole = Box(drawn.Single(o => Math.Abs(((Curve)o.Geometry).GetLength() - 400) < 0.01 && Box(o).Max.X - Box(o).Min.X == 100));
+            var squareSheet = drawn.Select(Box).First(b => b.Max.X - b.Min.X == 400 && b.Contains(squareHole));
+            var parts = new[] { 600, 360, 240 }.Select(l => Box(Curve(doc, l))).ToList();
+            Assert.Contains(parts, b => squareSheet.Contains(b));
+            Assert.All(parts, b => Assert.False(b.Min.X < squareHole.Max.X && squareHole.Min.X < b.Max.X && b.Min.Y < squareHole.Max.Y && squareHole.Min.Y < b.Max.Y, output));
+        }
+
+        // ---- slips ----
+
+        [Fact]
+        public void SuperNesting_DeleteRoleSurvivesTheReviewPage()
+        {
+            var doc = Start("sheet=1000x500");
+            string ini = Acute.Cmd._AcuteIni.AcuteIni.PathOf("layer_roles.ini");
+            Directory.CreateDirectory(Path.GetDirectoryName(ini));
+            File.WriteAllText(ini, "[LayerRoles]\nMarks=2\n");
+            Host.Type("_Rectangle 0,0 200,100"); Host.Type("_Layer Marks"); Host.Type("_Line 20,20 80,20"); Host.Type("_SelAll");
+            Host.Behind("SuperNesting", Acute.Cmd.SuperNesting.Entry.Run);
+            var output = Host.Type("SuperNesting"); _out.WriteLine(output);
+            Assert.Contains("Marks=2", File.ReadAllLines(ini));
+            Assert.DoesNotContain(doc.Objects, o => o.Geometry is Curve c && c.GetLength() == 60);   // deleted with its part, not carried along
+            Assert.Single(doc.Objects, o => o.Geometry is Curve c && c.GetLength() == 600);
+        }
+
+        [Fact]
+        public void SuperNesting_TwoCopiesOnOneSheetAreGroupedEach()
+        {
+            var doc = Start("sheet=1000x500;sets=2");
+            Host.Type("_Rectangle 0,0 200,100"); Host.Type("_Circle 50,50 20"); Host.Type("_SelAll");
+            Host.Behind("SuperNesting", Acute.Cmd.SuperNesting.Entry.Run);
+            var output = Host.Type("SuperNesting"); _out.WriteLine(output);
+            Assert.Contains("排入 2 件（1 种），用板 1 张", output);
+            var plates = doc.Objects.Where(o => o.Geometry is Curve c && Math.Abs(c.GetLength() - 600) < 0.01).ToList();
+            var holes = doc.Objects.Where(o => o.Geometry is ArcCurve).ToList();
+            Assert.Equal(2, plates.Count);
+            Assert.All(plates, p => Assert.Single(holes, h => Groups(h).Intersect(Groups(p)).Any() && Box(p).Contains(Box(h))));
+        }
     }
 }
