@@ -28,7 +28,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Text;
 
 static class AcuteNestUI
 {
@@ -81,7 +80,8 @@ static class AcuteNestUI
             rolesCap = r.ReadInt32();
             if (r.BaseStream.Position < r.BaseStream.Length) qty = Ints(r);   // then rotation, batch, sequence: not used
         }
-        string ask = Set.TryGetValue("ask", out ask) ? ask : "";
+        string ask;
+        Set.TryGetValue("ask", out ask);
         bool acquire = ask == "sheets" && polyCounts.Length == 0;
         var sheets = new List<Sheet>();
         if (!acquire && ask != "cancel")
@@ -124,8 +124,6 @@ static class AcuteNestUI
             w.Write(0);                                    // no parts used as sheets
             w.Write(sheets.Count); foreach (var s in sheets) w.Write(s.Src);
         }
-        Console.Error.WriteLine(string.Format("AcuteNestUI (stand-in): {0} placements on {1} sheet layouts{2}.",
-            sheets.Sum(s => s.Places.Count), sheets.Count, acquire ? ", asked for sheets" : ""));
         return 0;
     }
 

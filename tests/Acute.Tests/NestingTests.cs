@@ -87,6 +87,7 @@ namespace Acute.Tests
             var output = Host.Type("SuperNesting", string.Join(",", sheets), ""); _out.WriteLine(output);
             Assert.Contains("已获取 2 块异形板材", output);
             // The frames drawn for the sheets lie above the originals; the square hole's is the one 100 × 100 among them.
+            // Only the square hole is asserted on: the host stand-in's planar projection loses the circle's radius for now.
             var drawn = doc.Objects.Where(o => o.Geometry is Curve && Box(o).Min.Y > -700).ToList();
             var squareHole = Box(drawn.Single(o => Math.Abs(((Curve)o.Geometry).GetLength() - 400) < 0.01 && Box(o).Max.X - Box(o).Min.X == 100));
             var squareSheet = drawn.Select(Box).First(b => b.Max.X - b.Min.X == 400 && b.Contains(squareHole));
