@@ -33,6 +33,9 @@ namespace Acute.Tests
             Environment.SetEnvironmentVariable("ACUTERH_DIR", Path.Combine(Root, "build", "engine"));
             Environment.SetEnvironmentVariable("ACUTE_ENGINE_ACTIONS", null);
             Environment.SetEnvironmentVariable("ACUTE_ENGINE_TEXT", null);
+            // One engine call sees the emptied list, so a test's list starts afresh even when it
+            // equals the last test's (the engine restarts its list only on a changed value).
+            Acute.Cmd.TextTools.TextToolsNative.ShowTextToolsHub();
             var doc = RhinoDoc.ActiveDoc ?? RhinoDoc.Create(null);
             doc.Clear();
             HostCommandLine.DiscardPending();

@@ -83,17 +83,21 @@ namespace Acute.Tests
             Host.Type("_Rectangle 0,-1000 400,-700"); Host.Type("_Rectangle 150,-900 250,-800");   // sheet with a square hole
             Host.Type("_Rectangle 500,-1000 900,-700"); Host.Type("_Circle 700,-850 50");          // sheet with a round hole
             var sheets = doc.Objects.Skip(before).Select(o => "" + o.RuntimeSerialNumber).ToArray();
+            int drawnFrom = doc.Objects.Count();
             Host.Behind("SuperNesting", Acute.Cmd.SuperNesting.Entry.Run);
             var output = Host.Type("SuperNesting", string.Join(",", sheets), ""); _out.WriteLine(output);
             Assert.Contains("已获取 2 块异形板材", output);
-            // The frames drawn for the sheets lie above the originals; the square hole's is the one 100 × 100 among them.
-            // Only the square hole is asserted on: the host stand-in's planar projection loses the circle's radius for now.
-            var drawn = doc.Objects.Where(o => o.Geometry is Curve && Box(o).Min.Y > -700).ToList();
+            Assert.Contains("2 个孔已扣掉", output);
+            // The sheets are drawn again, each hole with them; the parts lie inside a sheet and off both holes.
+            var drawn = doc.Objects.Skip(drawnFrom).Where(o => o.Geometry is Curve).ToList();
             var squareHole = Box(drawn.Single(o => Math.Abs(((Curve)o.Geometry).GetLength() - 400) < 0.01 && Box(o).Max.X - Box(o).Min.X == 100));
-            var squareSheet = drawn.Select(Box).First(b => b.Max.X - b.Min.X == 400 && b.Contains(squareHole));
+            var roundHole = Box(drawn.Single(o => o.Geometry is ArcCurve a && Math.Abs(a.Radius - 50) < 1e-6));
+            var sheetBoxes = drawn.Select(Box).Where(b => b.Max.X - b.Min.X == 400 && b.Max.Y - b.Min.Y == 300).ToList();
+            Assert.Contains(sheetBoxes, b => b.Contains(squareHole));
             var parts = new[] { 600, 360, 240 }.Select(l => Box(Curve(doc, l))).ToList();
-            Assert.Contains(parts, b => squareSheet.Contains(b));
-            Assert.All(parts, b => Assert.False(b.Min.X < squareHole.Max.X && squareHole.Min.X < b.Max.X && b.Min.Y < squareHole.Max.Y && squareHole.Min.Y < b.Max.Y, output));
+            Assert.Contains(parts, b => sheetBoxes.Any(s => s.Contains(b)));
+            foreach (var hole in new[] { squareHole, roundHole })
+                Assert.All(parts, b => Assert.False(b.Min.X < hole.Max.X && hole.Min.X < b.Max.X && b.Min.Y < hole.Max.Y && hole.Min.Y < b.Max.Y, output));
         }
 
         // ---- slips ----
