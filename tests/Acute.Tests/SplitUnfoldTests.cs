@@ -1,0 +1,187 @@
+using System;
+using System.IO;
+using System.Linq;
+using Rhino;
+using Rhino.Geometry;
+using Xunit;
+using Xunit.Abstractions;
+
+namespace Acute.Tests
+{
+    public class SplitUnfoldTests
+    {
+        readonly ITestOutputHelper _out;
+        public SplitUnfoldTests(ITestOutputHelper o) { _out = o; }
+
+        static Curve[] Curves(RhinoDoc d) => d.Objects.Select(o => o.Geometry).OfType<Curve>().ToArray();
+        static string[] Texts(RhinoDoc d) => d.Objects.Select(o => o.Geometry).OfType<TextEntity>().Select(t => t.PlainText).ToArray();
+        class PointTol : System.Collections.Generic.IEqualityComparer<Point3d>
+        {
+            public bool Equals(Point3d a, Point3d b) => a.DistanceTo(b) < 1e-6;
+            public int GetHashCode(Point3d p) => 0;
+        }
+        static double W(GeometryBase g) { var b = g.GetBoundingBox(true); return b.Max.X - b.Min.X; }
+
+        static int s_runs;
+        /// <summary>Runs a tool behind the gate with the panel codes and command-line answers; the
+        /// codes get a fresh run of leading commas, so the engine starts the list again.</summary>
+        string Run(string name, Action entry, string actions, params string[] answers)
+        {
+            Environment.SetEnvironmentVariable("ACUTE_ENGINE_ACTIONS", actions == null ? null : new string(',', ++s_runs % 50) + actions);
+            Host.Behind(name, entry);
+            var o = Host.Type(name, answers); _out.WriteLine(o);
+            return o;
+        }
+
+        /// <summary>Writes a tool's remembered settings file, as the panel would have left it.</summary>
+        static void Settings(string file, params string[] lines) => File.WriteAllLines(Acute.Cmd._AcuteIni.AcuteIni.PathOf(file), lines);
+        static void Fresh(string file) => File.Delete(Acute.Cmd._AcuteIni.AcuteIni.PathOf(file));
+
+        [Fact]
+        public void SplitObject_LongRectangleCutIntoSheetSizedPieces()
+        {
+            var doc = Host.NewDoc();
+            Settings("RhinoSplitObject.txt");
+            Host.Type("_Rectangle 0,0 5000,1000");
+            var o = Run("SplitObject", Acute.Cmd.SplitObject.Entry.Run, "1,3", "1", "");
+            var c = Curves(doc).Where(x => x.IsClosed).ToArray();
+            Assert.Equal(3, c.Length);
+            Assert.All(c, x => Assert.Equal(5000 / 3.0, W(x), 2));
+            Assert.Equal(4, Texts(doc).Length);   // each cut labelled on both sides
+            Assert.Contains("已分割：2 刀，切出 3 块", o);
+        }
+
+        [Fact]
+        public void SplitObject_CountModeSquareTenonsAndOpenLineRefused()
+        {
+            var doc = Host.NewDoc();
+            Settings("RhinoSplitObject.txt", "splitMode=1", "splitCount=3", "tenon=1", "tenonStyle=1", "number=0");
+            Host.Type("_Line 0,-100 600,-100");
+            var o = Run("SplitObject", Acute.Cmd.SplitObject.Entry.Run, "1", "1");
+            Assert.Contains("选中的线里没有闭合轮廓", o);
+            Host.Type("_SelNone"); Host.Type("_Rectangle 0,0 3000,600"); Host.Type("_SelNone");
+            o = Run("SplitObject", Acute.Cmd.SplitObject.Entry.Run, "1,3", "2");
+            var w = Curves(doc).Where(x => x.IsClosed).Select(W).ToArray();
+            Assert.Equal(3, w.Length);
+            Assert.Equal(new[] { 1000.0, 1025, 1025 }, w.Select(x => Math.Round(x, 3)).OrderBy(x => x));   // square tenons alternate
+        }
+
+        [Fact]
+        public void San_TriangleTeethCutTwoRectangles()
+        {
+            var doc = Host.NewDoc();
+            Fresh("RhinoJointSplitConfig.txt");
+            Host.Type("_Rectangle 0,0 1000,200"); Host.Type("_Rectangle 0,300 1000,500");
+            var o = Run("san", Acute.Cmd.san.Entry.Run, "0", "1,2", "500,-50", "500,550", "800,100");
+            var c = Curves(doc).Where(x => x.IsClosed).OrderBy(x => x.GetBoundingBox(true).Min.Y).ThenBy(x => x.GetBoundingBox(true).Min.X).ToArray();
+            Assert.Equal(4, c.Length);
+            Assert.Equal(c[0].GetLength(), c[1].GetLength(), 6); Assert.Equal(c[2].GetLength(), c[3].GetLength(), 6);
+            Assert.True(W(c[0]) + W(c[1]) > 1000 + 1, "teeth cross the cut line");
+        }
+
+        [Fact]
+        public void CornerSplit_DoubleFrameGivesFourMitredStrips()
+        {
+            var doc = Host.NewDoc();
+            Fresh("RhinoCornerSplitConfig.txt");
+            Host.Type("_Rectangle 0,0 1000,600"); Host.Type("_Rectangle 50,50 950,550");
+            var o = Run("CornerSplit", Acute.Cmd.CornerSplit.Entry.Run, "0", "1,2", "");
+            var areas = Curves(doc).Where(x => x.IsClosed).Select(x => Math.Round(AreaMassProperties.Compute(x).Area, 3)).OrderBy(a => a);
+            Assert.Equal(new[] { 27500.0, 27500, 47500, 47500 }, areas);   // mitred: trapezoids
+            Assert.All(Texts(doc).GroupBy(t => t), g => Assert.Equal(2, g.Count()));   // each corner labelled on both strips
+            Assert.Equal(4, Texts(doc).Distinct().Count());
+        }
+
+        [Fact]
+        public void RemnantCreate_FrameWithPartsGivesOneStoredPiece()
+        {
+            var doc = Host.NewDoc();
+            Fresh("RhinoRemnant.txt"); Fresh("RhinoRemnantLib.txt");
+            Host.Type("_Rectangle 0,0 3000,1500"); Host.Type("_Rectangle 0,0 1000,1500"); Host.Type("_Rectangle 1000,0 2000,700");
+            var o = Run("RemnantCreate", Acute.Cmd.RemnantCreate.Entry.Run, null, "缩进=0", "1", "");
+            var piece = Curves(doc).Skip(3).First(x => x.IsClosed);
+            Assert.Equal(3000 * 1500 - 1000 * 1500 - 1000 * 700, AreaMassProperties.Compute(piece).Area, 3);
+            Assert.Equal("YL0001", doc.Objects.First(x => x.Geometry == piece || x.Attributes.LayerIndex == doc.Layers.FindByFullPath("余料", -1)).Attributes.Name);
+            Assert.NotEmpty(doc.Objects.Where(x => x.Attributes.LayerIndex == doc.Layers.FindByFullPath("余料打标", -1)));
+            o = Run("RemnantCreate", Acute.Cmd.RemnantCreate.Entry.Run, null, "500*400", "5000,0", "", "");
+            Assert.Contains(doc.Objects, x => x.Attributes.Name == "YL0002");
+            var lib = File.ReadAllText(Acute.Cmd._AcuteIni.AcuteIni.PathOf("RhinoRemnantLib.txt"));
+            Assert.Contains("YL0001", lib); Assert.Contains("YL0002", lib);
+        }
+
+        [Fact]
+        public void BoxGenerate_EightGroupedStripsAndTooThinBottomRefused()
+        {
+            var doc = Host.NewDoc();
+            var o = Run("BoxGenerate", Acute.Cmd.BoxGenerate.Entry.Run, "2", "600", "800", "20", "30");
+            Assert.Contains("底厚至少 30", o);
+            Assert.Empty(doc.Objects);
+            o = Run("BoxGenerate", Acute.Cmd.BoxGenerate.Entry.Run, "2", "600", "800", "40", "30", "");
+            Assert.Equal(8, doc.Objects.SelectMany(x => x.Attributes.GetGroupList() ?? new int[0]).Distinct().Count());
+        }
+
+        [Fact]
+        public void DualSectionUnfold_TwoUSectionsGiveFlatWithFourBends()
+        {
+            var doc = Host.NewDoc();
+            Fresh("RhinoDualSectionUnfold.txt");
+            Host.Type("_Polyline 0,20 0,0 100,0 100,20 "); Host.Type("_Polyline 30,-30 50,-30 50,30 30,30 ");
+            var o = Run("DualSectionUnfold", Acute.Cmd.DualSectionUnfold.Entry.Run, null, "1,2", "");
+            Assert.Contains("展开料 140 × 100，底板 100 × 60，折弯 4 道", o);
+            Assert.Equal(4, Curves(doc).Skip(2).Count(x => x.IsLinear()));
+            Assert.Contains(Texts(doc), t => t.Contains("展开：140 × 100（折弯 4 道）"));
+        }
+
+        [Fact]
+        public void SmartUnfoldFromLargest_BoxNetPlacedAtPoint()
+        {
+            var doc = Host.NewDoc();
+            Fresh("RhinoSmartUnrollConfig.txt");
+            Host.Type("_Box 0,0 100,50 30");
+            var o = Run("SmartUnfoldFromLargest", Acute.Cmd.SmartUnfoldFromLargest.Entry.Run, null, "1", "500,0");
+            var outline = doc.Objects.Single(x => x.Attributes.LayerIndex == doc.Layers.FindByFullPath("0", -1)).Geometry.GetBoundingBox(true);
+            Assert.Equal(new Point3d(500, 0, 0), outline.Min, new PointTol()); Assert.Equal(new Point3d(610, 260, 0), outline.Max, new PointTol());
+            int bend = doc.Layers.FindByFullPath("临时切割", -1);
+            Assert.Equal(2 * 100 + 3 * 50, doc.Objects.Where(x => x.Attributes.LayerIndex == bend).Sum(x => ((Curve)x.Geometry).GetLength()), 6);
+        }
+    
+        static GeometryBase[] OnLayer(RhinoDoc d, string layer)
+        {
+            int i = d.Layers.FindByFullPath(layer, -1);
+            return d.Objects.Where(o => o.Attributes.LayerIndex == i).Select(o => o.Geometry).ToArray();
+        }
+        static string[] TextsOn(RhinoDoc d, string layer) => OnLayer(d, layer).OfType<TextEntity>().Select(t => t.PlainText).ToArray();
+
+        [Fact]
+        public void SheetMetalUnfold_BoxFlatWithBendLinesAndNotes()
+        {
+            var doc = Host.NewDoc();
+            Fresh("RhinoSheetMetalUnfold.txt");
+            Host.Type("_Box 0,0 100,50 30");
+            var o = Run("SheetMetalUnfold", Acute.Cmd.SheetMetalUnfold.Entry.Run, "1", "1", "500,0", "", "");
+            Assert.Contains("选中的有 1 个是封闭实体", o);   // a closed solid is unfolded, with a warning
+            var flat = OnLayer(doc, "0").OfType<Curve>().Single().GetBoundingBox(true);
+            Assert.Equal((110.0, 260.0), (Math.Round(flat.Max.X - flat.Min.X, 6), Math.Round(flat.Max.Y - flat.Min.Y, 6)));
+            Assert.Equal(5, OnLayer(doc, "折弯线-下折").OfType<Curve>().Count());
+            Assert.Equal(new[] { "A1" }, TextsOn(doc, "打标图层"));
+            Assert.Contains("编号：A1", TextsOn(doc, "图纸说明")); Assert.Contains("数量：1", TextsOn(doc, "图纸说明"));
+            Assert.Equal(new Point3d(500, 0, 0), OnLayer(doc, "图框").OfType<Curve>().Select(c => c.GetBoundingBox(true).Min).OrderBy(p => p.X).First(), new PointTol());
+        }
+
+        [Fact]
+        public void SmartUnrollLayout_FlatsInARowLabelledByFamily()
+        {
+            var doc = Host.NewDoc();
+            Fresh("RhinoSmartUnrollLayoutSettings.txt");
+            Host.Type("_Box 0,0 100,50 30"); Host.Type("_Box 200,0 300,50 30"); Host.Type("_Box 0,3000 100,3080 30");
+            var o = Run("SmartUnrollLayout", Acute.Cmd.SmartUnrollLayout.Entry.Run, "0", "all", "", "");
+            Assert.Contains("分出 2 个族", o);
+            var flats = OnLayer(doc, "0").Select(g => g.GetBoundingBox(true)).OrderBy(b => b.Min.X).ToArray();
+            Assert.Equal(3, flats.Length);
+            Assert.All(flats, b => Assert.Equal(0, b.Min.Y, 6));
+            Assert.True(flats[0].Max.X < flats[1].Min.X && flats[1].Max.X < flats[2].Min.X, "in a row, apart");
+            // the upper part is family A, the two lower ones family B, each numbered from 01
+            Assert.Equal(new[] { "A-01", "B-01", "B-02" }, TextsOn(doc, "打标图层").OrderBy(t => t));
+        }
+    }
+}
