@@ -1,0 +1,56 @@
+using System;
+using System.IO;
+using System.Linq;
+using Rhino;
+using Rhino.Geometry;
+using Xunit;
+using Xunit.Abstractions;
+
+namespace Acute.Tests
+{
+    public class OutputTests
+    {
+        readonly ITestOutputHelper _out;
+        public OutputTests(ITestOutputHelper o) { _out = o; }
+
+        static int s_runs;
+        /// <summary>Runs a tool behind the gate with the panel codes and command-line answers; the
+        /// codes get a fresh run of leading commas, so the engine starts the list again.</summary>
+        string Run(string name, Action entry, string actions, params string[] answers)
+        {
+            Environment.SetEnvironmentVariable("ACUTE_ENGINE_ACTIONS", actions == null ? null : new string(',', ++s_runs % 50) + actions);
+            Host.Behind(name, entry);
+            var o = Host.Type(name, answers); _out.WriteLine(o);
+            return o;
+        }
+        static Curve[] Curves(RhinoDoc d) => d.Objects.Select(o => o.Geometry).OfType<Curve>().ToArray();
+        class PointTol : System.Collections.Generic.IEqualityComparer<Point3d>
+        {
+            public bool Equals(Point3d a, Point3d b) => a.DistanceTo(b) < 1e-6;
+            public int GetHashCode(Point3d p) => 0;
+        }
+
+        [Fact]
+        public void ObjectTools_FramesShapeCentredWeldAndDelete()
+        {
+            var doc = Host.NewDoc();
+            File.WriteAllLines(Acute.Cmd._AcuteIni.AcuteIni.PathOf("RhinoObjectToolsConfig.txt"), new[] { "5" });
+            Host.Type("_Rectangle 0,0 100,50"); Host.Type("_Rectangle 200,0 300,50"); Host.Type("_Circle 500,0 30"); Host.Type("_SelNone");
+            var ids = doc.Objects.Select(x => x.Id).ToArray();
+            doc.Objects.Select(ids[0]); doc.Objects.Select(ids[1]);
+            var o = Run("ObjectTools", Acute.Cmd.ObjectTools.Entry.Run, "1");
+            Assert.Equal(new[] { 340.0, 340 }, Curves(doc).Skip(3).Select(c => Math.Round(c.GetLength(), 6)));   // frames 5 outside
+            o = Run("ObjectTools", Acute.Cmd.ObjectTools.Entry.Run, "2");
+            Assert.Equal(3, doc.Objects.Count());
+            Host.Type("_SelNone"); doc.Objects.Select(ids[2]);
+            o = Run("ObjectTools", Acute.Cmd.ObjectTools.Entry.Run, "3");
+            Host.Type("_SelNone"); doc.Objects.Select(ids[0]);
+            o = Run("ObjectTools", Acute.Cmd.ObjectTools.Entry.Run, "4");
+            Assert.Equal(new Point3d(50, 25, 0), ((ArcCurve)Curves(doc).Last()).Arc.Center, new PointTol());   // centred on the target
+            o = Run("ObjectTools", Acute.Cmd.ObjectTools.Entry.Run, "7");
+            Assert.Equal(3, doc.Objects.Count());
+            var welded = doc.Objects.FindId(ids[0]).Geometry.GetBoundingBox(true);
+            Assert.Equal(new Point3d(0, -5, 0), welded.Min, new PointTol()); Assert.Equal(new Point3d(100, 55, 0), welded.Max, new PointTol());
+        }
+    }
+}
