@@ -237,5 +237,65 @@ namespace Acute.Tests
             var c = Curves(doc).Single();
             Assert.Equal(new Point3d(0, 0, 0), c.PointAtStart, new PointTol()); Assert.Equal(new Point3d(200, 0, 0), c.PointAtEnd, new PointTol());
         }
+    
+        // ---- rules ----
+
+        [Fact]
+        public void LinePunch_PlanByPitchEndFitLoopAndLimits()
+        {
+            Func<bool, double, int, int, Acute.Cmd.LinePunch.LinePunchEngine.Opt> O = (byCount, pitch, fit, margin) =>
+                new Acute.Cmd.LinePunch.LinePunchEngine.Opt { ByCount = byCount, Pitch = pitch, Count = 5, EndFit = fit, EndMargin = margin };
+            Func<Acute.Cmd.LinePunch.LinePunchEngine.Opt, double, bool, double[]> S = (o, len, closed) =>
+                Acute.Cmd.LinePunch.LinePunchEngine.MakePlan(o, len, closed).S.Select(x => Math.Round(x, 6)).ToArray();
+            Assert.Equal(new[] { 10.0, 30, 50, 70, 90 }, S(O(true, 0, 0, 10), 100, false));
+            Assert.Equal(new[] { 0.0, 20, 40, 60, 80 }, S(O(true, 0, 0, 0), 100, true));           // a loop: the last does not meet the first
+            Assert.Equal(new[] { 10.0, 36.666667, 63.333333, 90 }, S(O(false, 30, 0, 10), 100, false));   // nearest count, spread
+            Assert.Equal(new[] { 10.0, 40, 70 }, S(O(false, 30, 1, 10), 100, false));              // exact pitch, rest left
+            Assert.Equal(new[] { 10.0, 40, 70, 90 }, S(O(false, 30, 2, 10), 100, false));          // exact pitch, one more at the end
+            Assert.Equal("两端留边太大，这条线上放不下孔", Acute.Cmd.LinePunch.LinePunchEngine.MakePlan(O(true, 0, 0, 60), 100, false).Err);
+            Assert.StartsWith("孔数超过", Acute.Cmd.LinePunch.LinePunchEngine.MakePlan(O(false, 0.001, 1, 0), 100, false).Err);
+        }
+
+        [Fact]
+        public void SurfacePunch_StaggeredRowsSitBetweenColumns()
+        {
+            var doc = Host.NewDoc();
+            File.WriteAllLines(Acute.Cmd._AcuteIni.AcuteIni.PathOf("RhinoSurfacePunchConfig.txt"), new[] { "0", "8", "20", "0", "0", "0", "20", "20", "5", "5", "1", "10" });
+            Plate(doc, 0, 0, 100, 60);
+            var o = Run("SurfacePunch", Acute.Cmd.SurfacePunch.Entry.Run, "0", "1", "");
+            var want = new[] { 20, 40, 60, 80 }.Select(x => new Point3d(x, 20, 0)).Concat(new[] { 30, 50, 70 }.Select(x => new Point3d(x, 40, 0)));
+            Assert.Equal(want.OrderBy(p => p.X).ThenBy(p => p.Y), Holes(Breps(doc).Single()), new PointTol());
+        }
+
+        [Fact]
+        public void CurveEdit_UnifyKeepsTheCentreOrTheEnd()
+        {
+            var doc = Host.NewDoc();
+            File.WriteAllLines(Acute.Cmd._AcuteIni.AcuteIni.PathOf("RhinoCurveEditConfig.txt"), new[] { "80", "1" });
+            Host.Type("_Line 0,0 100,0"); Host.Type("_SelNone");
+            Run("CurveEdit", Acute.Cmd.CurveEdit.Entry.Run, "1", "1");
+            Assert.Equal(new[] { 10.0, 90 }, new[] { Curves(doc)[0].PointAtStart.X, Curves(doc)[0].PointAtEnd.X }.Select(x => Math.Round(x, 6)));
+            File.WriteAllLines(Acute.Cmd._AcuteIni.AcuteIni.PathOf("RhinoCurveEditConfig.txt"), new[] { "50", "2" });
+            Host.Type("_SelNone");
+            Run("CurveEdit", Acute.Cmd.CurveEdit.Entry.Run, "1", "1");
+            Assert.Equal(new[] { 40.0, 90 }, new[] { Curves(doc)[0].PointAtStart.X, Curves(doc)[0].PointAtEnd.X }.Select(x => Math.Round(x, 6)));
+        }
+
+        [Fact]
+        public void BendFlange_HeightBaseAddsOrTakesOffThePlate()
+        {
+            var doc = Host.NewDoc();
+            var cfg = Acute.Cmd._AcuteIni.AcuteIni.FromUserProfile(".acute_bendflange.txt");
+            File.WriteAllLines(cfg, new[] { "height=20", "heightBase=1", "thickness=2" });
+            Host.Type("_Rectangle 0,0 100,50"); Host.Type("_SelNone");
+            var o = Run("BendFlange", Acute.Cmd.BendFlange.Entry.Run, null, "1", "");
+            Assert.All(Breps(doc), b => Assert.Equal(22, b.GetBoundingBox(true).Max.Z - b.GetBoundingBox(true).Min.Z, 6));   // inner height 20 + plate
+            File.WriteAllLines(cfg, new[] { "height=1", "heightBase=2", "thickness=2" });
+            Host.Type("_Rectangle 0,100 100,150"); Host.Type("_SelNone");
+            int n = doc.Objects.Count();
+            o = Run("BendFlange", Acute.Cmd.BendFlange.Entry.Run, null, "" + doc.Objects.Last().RuntimeSerialNumber, "");
+            Assert.Contains("折不出东西", o);
+            Assert.Equal(n, doc.Objects.Count());
+        }
     }
 }

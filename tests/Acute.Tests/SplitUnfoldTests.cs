@@ -183,5 +183,67 @@ namespace Acute.Tests
             // the upper part is family A, the two lower ones family B, each numbered from 01
             Assert.Equal(new[] { "A-01", "B-01", "B-02" }, TextsOn(doc, "打标图层").OrderBy(t => t));
         }
+    
+        // ---- rules ----
+
+        [Fact]
+        public void SplitObject_SplitLayerByPathOrNameAnyCaseAndMissingOneIsMarked()
+        {
+            var doc = Host.NewDoc();
+            Host.Type("_Layer Parts::Cut");
+            int cut = doc.Layers.FindByFullPath("Parts::Cut", -1);
+            Assert.Equal(-1, Acute.Cmd.SplitObject.SoEngine.SplitLayerIndex(doc, " "));      // none named: any layer
+            Assert.Equal(cut, Acute.Cmd.SplitObject.SoEngine.SplitLayerIndex(doc, "Parts::Cut"));
+            Assert.Equal(cut, Acute.Cmd.SplitObject.SoEngine.SplitLayerIndex(doc, "cut"));
+            Assert.Equal(-2, Acute.Cmd.SplitObject.SoEngine.SplitLayerIndex(doc, "Nope"));  // named but missing: the pick stops
+        }
+
+        [Fact]
+        public void Remnant_SizeTextAndNarrowOrInsetPieces()
+        {
+            double w, h;
+            Assert.True(Acute.Cmd._AcuteRemnant.RemnantCore.ParseSize(" 2440x1220 ", out w, out h));
+            Assert.Equal((2440.0, 1220.0), (w, h));
+            Assert.True(Acute.Cmd._AcuteRemnant.RemnantCore.ParseSize("1.5×2", out w, out h));
+            Assert.False(Acute.Cmd._AcuteRemnant.RemnantCore.ParseSize("3000", out w, out h));
+            Assert.False(Acute.Cmd._AcuteRemnant.RemnantCore.ParseSize("3000*0", out w, out h));
+            var board = new Acute.Cmd._AcuteRemnant.RemRect(0, 0, 1000, 500);
+            Func<double, double, Acute.Cmd._AcuteRemnant.RemnantOpt> opt = (inset, min) => new Acute.Cmd._AcuteRemnant.RemnantOpt { Inset = inset, MinWidth = min };
+            var part = new[] { new Acute.Cmd._AcuteRemnant.RemRect(0, 0, 600, 500) };
+            Func<double, double, double[]> box = (inset, min) => Acute.Cmd._AcuteRemnant.RemnantCore.Compute(board, part, opt(inset, min))
+                .SelectMany(x => new[] { x.Box.X0, x.Box.Y0, x.Box.X1, x.Box.Y1 }).Select(v => Math.Round(v, 6)).ToArray();
+            Assert.Equal(new[] { 600.0, 0, 1000, 500 }, box(0, 100));
+            Assert.Equal(new[] { 610.0, 10, 990, 490 }, box(10, 100));   // inset from the part and the sheet's edges
+            Assert.Empty(box(0, 500));                                   // narrower than the minimum width
+        }
+
+        [Fact]
+        public void BoxGenerate_LimitsAreCheckedBottomLidWidthLength()
+        {
+            Assert.Null(Acute.Cmd.BoxGenerate.BoxFlat.Check(700, 500, 30, 25));
+            Assert.StartsWith("底厚至少", Acute.Cmd.BoxGenerate.BoxFlat.Check(100, 100, 2001, 0));
+            Assert.StartsWith("盖厚至少 25", Acute.Cmd.BoxGenerate.BoxFlat.Check(100, 100, 30, 24));
+            Assert.Equal("宽至少 500", Acute.Cmd.BoxGenerate.BoxFlat.Check(100, 499, 30, 25));
+            Assert.Equal("长至少 700", Acute.Cmd.BoxGenerate.BoxFlat.Check(20001, 500, 30, 25));
+        }
+
+        [Fact]
+        public void SmartUnrollLayout_FamilyLettersRunPastZ()
+        {
+            Assert.Equal("A-01", Acute.Cmd.SmartUnrollLayout.Entry.FamilyCounterId(-1, 1));
+            Assert.Equal("Z-100", Acute.Cmd.SmartUnrollLayout.Entry.FamilyCounterId(25, 100));
+            Assert.Equal("AA-02", Acute.Cmd.SmartUnrollLayout.Entry.FamilyCounterId(26, 2));
+            Assert.Equal("BA-01", Acute.Cmd.SmartUnrollLayout.Entry.FamilyCounterId(52, 1));
+        }
+
+        [Fact]
+        public void DualSectionUnfold_DeductionTakenOffAtEveryBend()
+        {
+            var doc = Host.NewDoc();
+            Settings("RhinoDualSectionUnfold.txt", "deductOn=1", "deductVal=2");
+            Host.Type("_Polyline 0,20 0,0 100,0 100,20 "); Host.Type("_Polyline 30,-30 50,-30 50,30 30,30 ");
+            var o = Run("DualSectionUnfold", Acute.Cmd.DualSectionUnfold.Entry.Run, null, "1,2", "");
+            Assert.Contains("展开料 136 × 96", o); Assert.Contains("(每折扣除 2)", o);
+        }
     }
 }
