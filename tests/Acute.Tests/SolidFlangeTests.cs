@@ -133,7 +133,7 @@ namespace Acute.Tests
         public void QuickFlange_EdgeModeOnAnLAndFaceModeRing()
         {
             var doc = Host.NewDoc();
-            Fresh("RhinoQuickFlange.txt");
+            Fresh("RhinoQuickFlangeConfig.txt");
             Host.Type("_Polyline 0,0 100,0 100,60 ");
             var o = Run("QuickFlange", Acute.Cmd.QuickFlange.Entry.Run, "2", "1", "15");
             var edge = Breps(doc).Single();
@@ -296,6 +296,77 @@ namespace Acute.Tests
             o = Run("BendFlange", Acute.Cmd.BendFlange.Entry.Run, null, "" + doc.Objects.Last().RuntimeSerialNumber, "");
             Assert.Contains("折不出东西", o);
             Assert.Equal(n, doc.Objects.Count());
+        }
+    
+        [Fact]
+        public void AutoRebuild_CurveWithNoFewerNodesIsLeftAlone()
+        {
+            var doc = Host.NewDoc();
+            Fresh("RhinoAutoRebuild.txt");
+            Host.Type("_Line 0,0 30,0"); var id = doc.Objects.Single().Id;
+            var o = Run("AutoRebuild", Acute.Cmd.AutoRebuild.Entry.Run, null, "1", "");
+            Assert.Contains("1 条线里改了 0 条", o);
+            Assert.Equal(id, doc.Objects.Single().Id);
+        }
+
+        [Fact]
+        public void Chongjianquxian_OneCurveRebuiltWithPointsRaisedAboveDegree()
+        {
+            var doc = Host.NewDoc();
+            File.WriteAllLines(Acute.Cmd._AcuteIni.AcuteIni.PathOf("Rhino8_AutoJoinRebuildSettings_Profile7.txt"), new[] { "2", "3", "2", "True" });
+            Host.Type("_Polyline 0,0 10,0 20,5 30,0 "); Host.Type("_SelNone");
+            var o = Run("chongjianquxian", Acute.Cmd.chongjianquxian.Entry.Run, null, "7", "1", "");
+            Assert.Contains("已自动调整重建点数为: 4", o);
+            var c = (NurbsCurve)Curves(doc).Single();   // the original is deleted
+            Assert.Equal((3, 4), (c.Degree, c.Points.Count));
+        }
+
+        [Fact]
+        public void SolidCheck_SelectOptionSelectsTheOpenOnes()
+        {
+            var doc = Host.NewDoc();
+            Host.Type("_Box 0,0 100,50 30"); Plate(doc, 200, 0, 300, 50);
+            try
+            {
+                Run("SolidCheck", Acute.Cmd.SolidCheck.Entry.Run, null, "选中=1", "");
+                var sel = doc.Objects.GetSelectedObjects(false, false).Single();
+                Assert.False(((Brep)sel.Geometry).IsSolid);
+            }
+            finally { Host.Type("_SelNone"); Assert.DoesNotContain("已选中", Run("SolidCheck", Acute.Cmd.SolidCheck.Entry.Run, null, "选中=不变", "")); }
+        }
+
+        [Fact]
+        public void PointPunch_UndoTakesBackTheLastHole()
+        {
+            var doc = Host.NewDoc();
+            Fresh("RhinoPointPunchConfig.txt");
+            Plate(doc, 0, 0, 100, 60);
+            var o = Run("PointPunch", Acute.Cmd.PointPunch.Entry.Run, "0", "1", "30,30", "70,30", "撤销", "");
+            Assert.Equal(new[] { new Point3d(30, 30, 0) }, Holes(Breps(doc).Single()), new PointTol());
+        }
+
+        [Fact]
+        public void EarTab_UndoTakesBackTheLastEar()
+        {
+            var doc = Host.NewDoc();
+            Fresh("RhinoEarTabConfig.txt");
+            Plate(doc, 0, 0, 200, 100); Host.Type("_SelNone");
+            var o = Run("EarTab", Acute.Cmd.EarTab.Entry.Run, "0", "1", "100,1", "1,50", "Undo", "");
+            var b = Breps(doc).Single().GetBoundingBox(true);
+            Assert.Equal(0, b.Min.X, 6); Assert.True(b.Min.Y < -1);   // the left ear is gone, the bottom one stays
+        }
+
+        [Fact]
+        public void QuickFlange_LongWrapRunsTheLongSideThrough()
+        {
+            var doc = Host.NewDoc();
+            Fresh("RhinoQuickFlangeConfig.txt");
+            Host.Type("_Polyline 0,0 100,0 100,60 ");
+            var o = Run("QuickFlange", Acute.Cmd.QuickFlange.Entry.Run, "2", "1", "LongWrap", "15");
+            var b = Breps(doc).Select(x => x.GetBoundingBox(true)).OrderBy(x => x.Min.Y).ToArray();
+            Assert.Equal(2, b.Length);
+            Assert.Equal((0.0, 100.0), (b[0].Min.X, b[0].Max.X));   // the long side keeps its full length
+            Assert.Equal((15.0, 60.0), (b[1].Min.Y, b[1].Max.Y));   // the short one starts at its edge
         }
     }
 }

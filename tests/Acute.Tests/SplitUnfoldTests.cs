@@ -245,5 +245,17 @@ namespace Acute.Tests
             var o = Run("DualSectionUnfold", Acute.Cmd.DualSectionUnfold.Entry.Run, null, "1,2", "");
             Assert.Contains("展开料 136 × 96", o); Assert.Contains("(每折扣除 2)", o);
         }
+    
+        [Fact]
+        public void CornerSplit_SingleOutlineCutBetweenTwoPickedCorners()
+        {
+            var doc = Host.NewDoc();
+            Fresh("RhinoCornerSplitConfig.txt");
+            Host.Type("_Polyline 0,0 100,0 100,100 50,100 50,50 0,50 0,0 ");
+            var o = Run("CornerSplit", Acute.Cmd.CornerSplit.Entry.Run, "0", "1", "50,50", "100,0", "");
+            var c = Curves(doc);
+            Assert.Equal(2, c.Length);
+            Assert.All(c, x => { Assert.True(x.IsClosed); Assert.Equal(3750, AreaMassProperties.Compute(x).Area, 3); });
+        }
     }
 }
