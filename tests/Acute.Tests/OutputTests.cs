@@ -52,5 +52,23 @@ namespace Acute.Tests
             var welded = doc.Objects.FindId(ids[0]).Geometry.GetBoundingBox(true);
             Assert.Equal(new Point3d(0, -5, 0), welded.Min, new PointTol()); Assert.Equal(new Point3d(100, 55, 0), welded.Max, new PointTol());
         }
+    
+        [Fact]
+        public void ObjectTools_StepMovesPlacedCopiesAndDeleteTakesOnlyThem()
+        {
+            var doc = Host.NewDoc();
+            File.WriteAllLines(Acute.Cmd._AcuteIni.AcuteIni.PathOf("RhinoObjectToolsConfig.txt"), new[] { "0", "0", "4", "0", "0", "0", "0", "100", "0", "2" });
+            Host.Type("_Rectangle 0,0 100,50"); Host.Type("_Circle 500,0 10"); Host.Type("_SelNone");
+            var ids = doc.Objects.Select(x => x.Id).ToArray();
+            doc.Objects.Select(ids[1]);
+            Run("ObjectTools", Acute.Cmd.ObjectTools.Entry.Run, "3");
+            Host.Type("_SelNone"); doc.Objects.Select(ids[0]);
+            Run("ObjectTools", Acute.Cmd.ObjectTools.Entry.Run, "4");
+            Host.Type("_SelNone");
+            Run("ObjectTools", Acute.Cmd.ObjectTools.Entry.Run, "11,11,9");   // right, right, up by the step of 2
+            Assert.Equal(new Point3d(54, 27, 0), ((ArcCurve)Curves(doc).Last()).Arc.Center, new PointTol());
+            Run("ObjectTools", Acute.Cmd.ObjectTools.Entry.Run, "6");
+            Assert.Equal(ids, doc.Objects.Select(x => x.Id));   // only the placed copy is deleted
+        }
     }
 }

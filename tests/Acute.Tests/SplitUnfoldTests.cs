@@ -257,5 +257,65 @@ namespace Acute.Tests
             Assert.Equal(2, c.Length);
             Assert.All(c, x => { Assert.True(x.IsClosed); Assert.Equal(3750, AreaMassProperties.Compute(x).Area, 3); });
         }
+    
+        [Fact]
+        public void SmartUnrollLayout_WithoutFamiliesPrefixAndStartNumberAndSpacing()
+        {
+            var doc = Host.NewDoc();
+            Settings("RhinoSmartUnrollLayoutSettings.txt", "20", "5", "P", "", "", "SLF-RHN Architect", "", "", "", "0", "开槽图层", "打标图层", "注释点", "", "", "", "0", "", "0", "2", "500", "v2");
+            Host.Type("_Box 0,0 100,50 30"); Host.Type("_Box 0,3000 100,3080 30");
+            var o = Run("SmartUnrollLayout", Acute.Cmd.SmartUnrollLayout.Entry.Run, "0", "all", "", "");
+            Assert.Equal(new[] { "P5", "P6" }, TextsOn(doc, "打标图层").OrderBy(t => t));
+            var b = OnLayer(doc, "0").Select(g => g.GetBoundingBox(true)).OrderBy(x => x.Min.X).ToArray();
+            Assert.Equal(20, b[1].Min.X - b[0].Max.X, 6);
+        }
+
+        [Fact]
+        public void SmartUnfoldFromLargest_EscAtPlacementAddsNothing()
+        {
+            var doc = Host.NewDoc();
+            Fresh("RhinoSmartUnrollConfig.txt");
+            Host.Type("_Box 0,0 100,50 30");
+            var o = Run("SmartUnfoldFromLargest", Acute.Cmd.SmartUnfoldFromLargest.Entry.Run, null, "1", "!");
+            Assert.Contains("已取消放置，该件未展开。", o);
+            Assert.Single(doc.Objects);
+        }
+
+        [Fact]
+        public void BoxGenerate_SaveButtonOnlyKeepsTheValues()
+        {
+            var doc = Host.NewDoc();
+            var cfg = Acute.Cmd._AcuteIni.AcuteIni.PathOf("RhinoBoxGenerate.txt");
+            File.WriteAllText(cfg, "700,500,30,25,99");
+            var o = Run("BoxGenerate", Acute.Cmd.BoxGenerate.Entry.Run, "1");
+            Assert.Empty(doc.Objects);
+            Assert.Equal("700 500 30 25", File.ReadAllText(cfg));
+        }
+
+        [Fact]
+        public void SplitObject_SplitLayerEnterTakesItAndInnerObjectsFollow()
+        {
+            var doc = Host.NewDoc();
+            Settings("RhinoSplitObject.txt", "splitLayer=Cut");
+            Host.Type("_Layer Cut"); Host.Type("_Rectangle 0,0 5000,1000");
+            Host.Type("_Layer Other"); Host.Type("_Rectangle 0,2000 5000,3000"); Host.Type("_Circle 500,500 100"); Host.Type("_SelNone");
+            var o = Run("SplitObject", Acute.Cmd.SplitObject.Entry.Run, "1,3", "");
+            Assert.Contains("1 个里面的对象跟着块走", o);
+            int cut = doc.Layers.FindByFullPath("Cut", -1);
+            Assert.Equal(3, doc.Objects.Count(x => x.Attributes.LayerIndex == cut && x.Geometry is Curve));
+            Assert.Contains(Curves(doc), c => c.GetBoundingBox(true).Min.DistanceTo(new Point3d(0, 2000, 0)) < 1e-6 && W(c) == 5000);   // other layer: not cut
+        }
+
+        [Fact]
+        public void RemnantCreate_AbortKeepsNothing()
+        {
+            var doc = Host.NewDoc();
+            Fresh("RhinoRemnant.txt"); Fresh("RhinoRemnantLib.txt");
+            Host.Type("_Rectangle 0,0 3000,1500"); Host.Type("_Rectangle 0,0 1000,1500");
+            var o = Run("RemnantCreate", Acute.Cmd.RemnantCreate.Entry.Run, null, "1", "放弃");
+            Assert.Contains("放弃了, 什么都没留", o);
+            Assert.Equal(2, doc.Objects.Count());
+            Assert.False(File.Exists(Acute.Cmd._AcuteIni.AcuteIni.PathOf("RhinoRemnantLib.txt")));
+        }
     }
 }
