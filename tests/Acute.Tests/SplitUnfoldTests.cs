@@ -317,5 +317,39 @@ namespace Acute.Tests
             Assert.Equal(2, doc.Objects.Count());
             Assert.False(File.Exists(Acute.Cmd._AcuteIni.AcuteIni.PathOf("RhinoRemnantLib.txt")));
         }
+    
+        [Fact]
+        public void SheetMetalUnfold_PresetSavedOverwrittenLoadedAndDeleted()
+        {
+            var doc = Host.NewDoc();
+            var file = Path.Combine(Acute.Cmd._AcuteIni.AcuteIni.FolderOf("AcuteSheetPresets"), "Thin.txt");
+            File.Delete(file);
+            Settings("RhinoSheetMetalUnfold.txt", "presetName=Thin");
+            var o = Run("SheetMetalUnfold", Acute.Cmd.SheetMetalUnfold.Entry.Run, "6,6,8,7");
+            foreach (var m in new[] { "已保存「Thin」", "已覆盖「Thin」", "已套用「Thin」", "已删除「Thin」" }) Assert.Contains(m, o);
+            Assert.False(File.Exists(file));
+        }
+
+        [Fact]
+        public void SheetMetalUnfold_SamePartsMergedIntoOneFlatOfTwo()
+        {
+            var doc = Host.NewDoc();
+            Settings("RhinoSheetMetalUnfold.txt", "mergeSame=1");
+            Host.Type("_Box 0,0 100,50 30"); Host.Type("_Box 300,0 400,50 30");
+            var o = Run("SheetMetalUnfold", Acute.Cmd.SheetMetalUnfold.Entry.Run, "1", "1,2", "500,0", "", "");
+            Assert.Single(OnLayer(doc, "0"));
+            Assert.Contains("数量：2", TextsOn(doc, "图纸说明"));
+        }
+
+        [Fact]
+        public void SheetMetalUnfold_SpreadGivesOnlyCutLinesAndMarks()
+        {
+            var doc = Host.NewDoc();
+            Fresh("RhinoSheetMetalUnfold.txt");
+            Host.Type("_Box 0,0 100,50 30");
+            var o = Run("SheetMetalUnfold", Acute.Cmd.SheetMetalUnfold.Entry.Run, "5", "1", "500,0", "", "");
+            var layers = doc.Objects.Skip(1).Select(x => doc.Layers[x.Attributes.LayerIndex].FullPath).Distinct().OrderBy(n => n);
+            Assert.Equal(new[] { "0", "打标图层", "折弯线-下折", "注释点" }.OrderBy(n => n), layers);   // no dimensions, notes or frame
+        }
     }
 }
