@@ -351,5 +351,19 @@ namespace Acute.Tests
             var layers = doc.Objects.Skip(1).Select(x => doc.Layers[x.Attributes.LayerIndex].FullPath).Distinct().OrderBy(n => n);
             Assert.Equal(new[] { "0", "打标图层", "折弯线-下折", "注释点" }.OrderBy(n => n), layers);   // no dimensions, notes or frame
         }
+    
+        [Fact]
+        public void SheetMetalUnfold_BatchMarksAreKeptByTheUnfold()
+        {
+            var doc = Host.NewDoc();
+            Fresh("RhinoSheetMetalUnfold.txt");
+            Host.Type("_Box 0,0 100,50 30"); Host.Type("_Box 300,0 400,50 30"); Host.Type("_Box 0,300 100,350 30");
+            // the main panel opens the marking panel (3), which selects the parts (1) and bakes (5)
+            var o = Run("SheetMetalUnfold", Acute.Cmd.SheetMetalUnfold.Entry.Run, "3,1,5", "all");
+            Assert.Contains("批量打标：已给 3 个零件打上编号。", o);
+            Assert.Equal(new[] { "A1", "A2", "A3" }, TextsOn(doc, "打标图层").OrderBy(t => t));
+            o = Run("SheetMetalUnfold", Acute.Cmd.SheetMetalUnfold.Entry.Run, "1", "1,2,3", "2000,0", "", "");
+            Assert.Equal(new[] { "编号：A1", "编号：A2", "编号：A3" }, TextsOn(doc, "图纸说明").Where(t => t.StartsWith("编号")).OrderBy(t => t));
+        }
     }
 }
