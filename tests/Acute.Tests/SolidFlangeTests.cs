@@ -368,5 +368,31 @@ namespace Acute.Tests
             Assert.Equal((0.0, 100.0), (b[0].Min.X, b[0].Max.X));   // the long side keeps its full length
             Assert.Equal((15.0, 60.0), (b[1].Min.Y, b[1].Max.Y));   // the short one starts at its edge
         }
+    
+        [Fact]
+        public void PointPunch_LinesModeHolesAtEndsOnTheFace()
+        {
+            var doc = Host.NewDoc();
+            File.WriteAllLines(Acute.Cmd._AcuteIni.AcuteIni.PathOf("RhinoPointPunchConfig.txt"), new[] { "0", "8", "20", "0", "0", "0", "1", "0", "1", "1", "1", "1" });
+            Plate(doc, 0, 0, 100, 60); Host.Type("_Line 20,30 80,30"); Host.Type("_Line 50,50 50,90"); Host.Type("_SelNone");
+            var o = Run("PointPunch", Acute.Cmd.PointPunch.Entry.Run, "0", "1", "2,3", "");
+            Assert.Contains("选线开孔：2 条线可用，共 3 个孔。", o);   // the end off the face gets none
+            var want = new[] { new Point3d(20, 30, 0), new Point3d(50, 50, 0), new Point3d(80, 30, 0) };
+            Assert.Equal(want, Holes(Breps(doc).Single()), new PointTol());
+        }
+
+        [Fact]
+        public void QuickFlange_AutoCutsAHollowFrameIntoFourStrips()
+        {
+            var doc = Host.NewDoc();
+            Fresh("RhinoQuickFlangeConfig.txt");
+            Func<double, double, double, double, Curve> R = (x0, y0, x1, y1) => new PolylineCurve(new Polyline(new[] { new Point3d(x0, y0, 0), new Point3d(x1, y0, 0), new Point3d(x1, y1, 0), new Point3d(x0, y1, 0), new Point3d(x0, y0, 0) }));
+            doc.Objects.AddBrep(Brep.CreatePlanarBreps(new[] { R(0, 0, 100, 60), R(10, 10, 90, 50) }, 0.001)[0]);
+            var o = Run("QuickFlange", Acute.Cmd.QuickFlange.Entry.Run, "3", "1", "");
+            Assert.Contains("快速折边：1 件已切成 4 条折边。", o);
+            var b = Breps(doc).Single();
+            Assert.Equal(4, b.Faces.Count);
+            Assert.Equal(100 * 60 - 80 * 40, AreaMassProperties.Compute(b).Area, 3);
+        }
     }
 }

@@ -365,5 +365,16 @@ namespace Acute.Tests
             o = Run("SheetMetalUnfold", Acute.Cmd.SheetMetalUnfold.Entry.Run, "1", "1,2,3", "2000,0", "", "");
             Assert.Equal(new[] { "编号：A1", "编号：A2", "编号：A3" }, TextsOn(doc, "图纸说明").Where(t => t.StartsWith("编号")).OrderBy(t => t));
         }
+    
+        [Fact]
+        public void DualSectionUnfold_SectionsNotCrossingTakeTheirLongestLines()
+        {
+            var doc = Host.NewDoc();
+            Fresh("RhinoDualSectionUnfold.txt");
+            Host.Type("_Polyline 0,20 0,0 100,0 100,20 "); Host.Type("_Polyline 330,-30 350,-30 350,30 330,30 ");
+            var o = Run("DualSectionUnfold", Acute.Cmd.DualSectionUnfold.Entry.Run, null, "1,2", "");
+            Assert.Contains("两条线没有交叉，各取最长的直线段当底板", o);
+            Assert.Contains("展开料 140 × 100", o);
+        }
     }
 }
