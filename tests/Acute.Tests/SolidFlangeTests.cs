@@ -394,5 +394,16 @@ namespace Acute.Tests
             Assert.Equal(4, b.Faces.Count);
             Assert.Equal(100 * 60 - 80 * 40, AreaMassProperties.Compute(b).Area, 3);
         }
+    
+        [Fact]
+        public void SurfacePunch_AlongAGuideAtItsOffsetAndPitch()
+        {
+            var doc = Host.NewDoc();
+            // along the curve on; offset 15 from it, 20 kept clear at each end, pitch 40
+            File.WriteAllLines(Acute.Cmd._AcuteIni.AcuteIni.PathOf("RhinoSurfacePunchConfig.txt"), new[] { "0", "8", "20", "0", "1", "0", "20", "20", "5", "5", "0", "10", "15", "20", "40", "6" });
+            Plate(doc, 0, 0, 200, 60); Host.Type("_Line 0,0 200,0"); Host.Type("_SelNone");
+            var o = Run("SurfacePunch", Acute.Cmd.SurfacePunch.Entry.Run, "0", "1", "2");
+            Assert.Equal(new[] { 40, 80, 120, 160 }.Select(x => new Point3d(x, 15, 0)), Holes(Breps(doc).Single()), new PointTol());
+        }
     }
 }
