@@ -13,16 +13,7 @@ namespace Acute.Tests
         readonly ITestOutputHelper _out;
         public OutputTests(ITestOutputHelper o) { _out = o; }
 
-        static int s_runs;
-        /// <summary>Runs a tool behind the gate with the panel codes and command-line answers; the
-        /// codes get a fresh run of leading commas, so the engine starts the list again.</summary>
-        string Run(string name, Action entry, string actions, params string[] answers)
-        {
-            Environment.SetEnvironmentVariable("ACUTE_ENGINE_ACTIONS", actions == null ? null : new string(',', ++s_runs % 50) + actions);
-            Host.Behind(name, entry);
-            var o = Host.Type(name, answers); _out.WriteLine(o);
-            return o;
-        }
+        string Run(string name, Action entry, string actions, params string[] answers) => ToolRun.Run(_out, name, entry, actions, answers);
         static Curve[] Curves(RhinoDoc d) => d.Objects.Select(o => o.Geometry).OfType<Curve>().ToArray();
         class PointTol : System.Collections.Generic.IEqualityComparer<Point3d>
         {
@@ -34,7 +25,7 @@ namespace Acute.Tests
         public void ObjectTools_FramesShapeCentredWeldAndDelete()
         {
             var doc = Host.NewDoc();
-            File.WriteAllLines(Acute.Cmd._AcuteIni.AcuteIni.PathOf("RhinoObjectToolsConfig.txt"), new[] { "5" });
+            ToolRun.Settings("RhinoObjectToolsConfig.txt", "5");
             Host.Type("_Rectangle 0,0 100,50"); Host.Type("_Rectangle 200,0 300,50"); Host.Type("_Circle 500,0 30"); Host.Type("_SelNone");
             var ids = doc.Objects.Select(x => x.Id).ToArray();
             doc.Objects.Select(ids[0]); doc.Objects.Select(ids[1]);
@@ -57,7 +48,7 @@ namespace Acute.Tests
         public void ObjectTools_StepMovesPlacedCopiesAndDeleteTakesOnlyThem()
         {
             var doc = Host.NewDoc();
-            File.WriteAllLines(Acute.Cmd._AcuteIni.AcuteIni.PathOf("RhinoObjectToolsConfig.txt"), new[] { "0", "0", "4", "0", "0", "0", "0", "100", "0", "2" });
+            ToolRun.Settings("RhinoObjectToolsConfig.txt", "0", "0", "4", "0", "0", "0", "0", "100", "0", "2");
             Host.Type("_Rectangle 0,0 100,50"); Host.Type("_Circle 500,0 10"); Host.Type("_SelNone");
             var ids = doc.Objects.Select(x => x.Id).ToArray();
             doc.Objects.Select(ids[1]);

@@ -13,17 +13,8 @@ namespace Acute.Tests
         readonly ITestOutputHelper _out;
         public SolidFlangeTests(ITestOutputHelper o) { _out = o; }
 
-        static int s_runs;
-        /// <summary>Runs a tool behind the gate with the panel codes and command-line answers; the
-        /// codes get a fresh run of leading commas, so the engine starts the list again.</summary>
-        string Run(string name, Action entry, string actions, params string[] answers)
-        {
-            Environment.SetEnvironmentVariable("ACUTE_ENGINE_ACTIONS", actions == null ? null : new string(',', ++s_runs % 50) + actions);
-            Host.Behind(name, entry);
-            var o = Host.Type(name, answers); _out.WriteLine(o);
-            return o;
-        }
-        static void Fresh(string file) => File.Delete(Acute.Cmd._AcuteIni.AcuteIni.PathOf(file));
+        string Run(string name, Action entry, string actions, params string[] answers) => ToolRun.Run(_out, name, entry, actions, answers);
+        static void Fresh(string file) => ToolRun.Fresh(file);
 
         /// <summary>A flat plate (one planar face): the host's command line draws no surfaces.</summary>
         static void Plate(RhinoDoc doc, double x0, double y0, double x1, double y1)
@@ -201,7 +192,7 @@ namespace Acute.Tests
         public void CurveEdit_UnifyExtendAndSplitAtNodes()
         {
             var doc = Host.NewDoc();
-            File.WriteAllLines(Acute.Cmd._AcuteIni.AcuteIni.PathOf("RhinoCurveEditConfig.txt"), new[] { "80", "0", "10", "True", "True" });
+            ToolRun.Settings("RhinoCurveEditConfig.txt", "80", "0", "10", "True", "True");
             Host.Type("_Line 0,0 100,0"); Host.Type("_Line 0,20 50,20"); Host.Type("_Polyline 0,100 50,100 50,150 "); Host.Type("_SelNone");
             // unify to 80 from the start, extend every end by 10; split finds the lines still selected single
             var o = Run("CurveEdit", Acute.Cmd.CurveEdit.Entry.Run, "1,2,3", "1,2");
@@ -260,7 +251,7 @@ namespace Acute.Tests
         public void SurfacePunch_StaggeredRowsSitBetweenColumns()
         {
             var doc = Host.NewDoc();
-            File.WriteAllLines(Acute.Cmd._AcuteIni.AcuteIni.PathOf("RhinoSurfacePunchConfig.txt"), new[] { "0", "8", "20", "0", "0", "0", "20", "20", "5", "5", "1", "10" });
+            ToolRun.Settings("RhinoSurfacePunchConfig.txt", "0", "8", "20", "0", "0", "0", "20", "20", "5", "5", "1", "10");
             Plate(doc, 0, 0, 100, 60);
             var o = Run("SurfacePunch", Acute.Cmd.SurfacePunch.Entry.Run, "0", "1", "");
             var want = new[] { 20, 40, 60, 80 }.Select(x => new Point3d(x, 20, 0)).Concat(new[] { 30, 50, 70 }.Select(x => new Point3d(x, 40, 0)));
@@ -271,11 +262,11 @@ namespace Acute.Tests
         public void CurveEdit_UnifyKeepsTheCentreOrTheEnd()
         {
             var doc = Host.NewDoc();
-            File.WriteAllLines(Acute.Cmd._AcuteIni.AcuteIni.PathOf("RhinoCurveEditConfig.txt"), new[] { "80", "1" });
+            ToolRun.Settings("RhinoCurveEditConfig.txt", "80", "1");
             Host.Type("_Line 0,0 100,0"); Host.Type("_SelNone");
             Run("CurveEdit", Acute.Cmd.CurveEdit.Entry.Run, "1", "1");
             Assert.Equal(new[] { 10.0, 90 }, new[] { Curves(doc)[0].PointAtStart.X, Curves(doc)[0].PointAtEnd.X }.Select(x => Math.Round(x, 6)));
-            File.WriteAllLines(Acute.Cmd._AcuteIni.AcuteIni.PathOf("RhinoCurveEditConfig.txt"), new[] { "50", "2" });
+            ToolRun.Settings("RhinoCurveEditConfig.txt", "50", "2");
             Host.Type("_SelNone");
             Run("CurveEdit", Acute.Cmd.CurveEdit.Entry.Run, "1", "1");
             Assert.Equal(new[] { 40.0, 90 }, new[] { Curves(doc)[0].PointAtStart.X, Curves(doc)[0].PointAtEnd.X }.Select(x => Math.Round(x, 6)));
@@ -313,7 +304,7 @@ namespace Acute.Tests
         public void Chongjianquxian_OneCurveRebuiltWithPointsRaisedAboveDegree()
         {
             var doc = Host.NewDoc();
-            File.WriteAllLines(Acute.Cmd._AcuteIni.AcuteIni.PathOf("Rhino8_AutoJoinRebuildSettings_Profile7.txt"), new[] { "2", "3", "2", "True" });
+            ToolRun.Settings("Rhino8_AutoJoinRebuildSettings_Profile7.txt", "2", "3", "2", "True");
             Host.Type("_Polyline 0,0 10,0 20,5 30,0 "); Host.Type("_SelNone");
             var o = Run("chongjianquxian", Acute.Cmd.chongjianquxian.Entry.Run, null, "7", "1", "");
             Assert.Contains("已自动调整重建点数为: 4", o);
@@ -373,7 +364,7 @@ namespace Acute.Tests
         public void PointPunch_LinesModeHolesAtEndsOnTheFace()
         {
             var doc = Host.NewDoc();
-            File.WriteAllLines(Acute.Cmd._AcuteIni.AcuteIni.PathOf("RhinoPointPunchConfig.txt"), new[] { "0", "8", "20", "0", "0", "0", "1", "0", "1", "1", "1", "1" });
+            ToolRun.Settings("RhinoPointPunchConfig.txt", "0", "8", "20", "0", "0", "0", "1", "0", "1", "1", "1", "1");
             Plate(doc, 0, 0, 100, 60); Host.Type("_Line 20,30 80,30"); Host.Type("_Line 50,50 50,90"); Host.Type("_SelNone");
             var o = Run("PointPunch", Acute.Cmd.PointPunch.Entry.Run, "0", "1", "2,3", "");
             Assert.Contains("选线开孔：2 条线可用，共 3 个孔。", o);   // the end off the face gets none
@@ -400,7 +391,7 @@ namespace Acute.Tests
         {
             var doc = Host.NewDoc();
             // along the curve on; offset 15 from it, 20 kept clear at each end, pitch 40
-            File.WriteAllLines(Acute.Cmd._AcuteIni.AcuteIni.PathOf("RhinoSurfacePunchConfig.txt"), new[] { "0", "8", "20", "0", "1", "0", "20", "20", "5", "5", "0", "10", "15", "20", "40", "6" });
+            ToolRun.Settings("RhinoSurfacePunchConfig.txt", "0", "8", "20", "0", "1", "0", "20", "20", "5", "5", "0", "10", "15", "20", "40", "6");
             Plate(doc, 0, 0, 200, 60); Host.Type("_Line 0,0 200,0"); Host.Type("_SelNone");
             var o = Run("SurfacePunch", Acute.Cmd.SurfacePunch.Entry.Run, "0", "1", "2");
             Assert.Equal(new[] { 40, 80, 120, 160 }.Select(x => new Point3d(x, 15, 0)), Holes(Breps(doc).Single()), new PointTol());

@@ -22,20 +22,11 @@ namespace Acute.Tests
         }
         static double W(GeometryBase g) { var b = g.GetBoundingBox(true); return b.Max.X - b.Min.X; }
 
-        static int s_runs;
-        /// <summary>Runs a tool behind the gate with the panel codes and command-line answers; the
-        /// codes get a fresh run of leading commas, so the engine starts the list again.</summary>
-        string Run(string name, Action entry, string actions, params string[] answers)
-        {
-            Environment.SetEnvironmentVariable("ACUTE_ENGINE_ACTIONS", actions == null ? null : new string(',', ++s_runs % 50) + actions);
-            Host.Behind(name, entry);
-            var o = Host.Type(name, answers); _out.WriteLine(o);
-            return o;
-        }
+        string Run(string name, Action entry, string actions, params string[] answers) => ToolRun.Run(_out, name, entry, actions, answers);
 
         /// <summary>Writes a tool's remembered settings file, as the panel would have left it.</summary>
-        static void Settings(string file, params string[] lines) => File.WriteAllLines(Acute.Cmd._AcuteIni.AcuteIni.PathOf(file), lines);
-        static void Fresh(string file) => File.Delete(Acute.Cmd._AcuteIni.AcuteIni.PathOf(file));
+        static void Settings(string file, params string[] lines) => ToolRun.Settings(file, lines);
+        static void Fresh(string file) => ToolRun.Fresh(file);
 
         [Fact]
         public void SplitObject_LongRectangleCutIntoSheetSizedPieces()
@@ -376,5 +367,25 @@ namespace Acute.Tests
             Assert.Contains("两条线没有交叉，各取最长的直线段当底板", o);
             Assert.Contains("展开料 140 × 100", o);
         }
+    }
+
+    /// <summary>Shared by the split/unfold, solid/flange and output tests.</summary>
+    static class ToolRun
+    {
+        static int s_runs;
+
+        /// <summary>Runs a tool behind the gate with the engine codes and command-line answers. Each
+        /// run's codes get one more leading blank item, so the engine always starts the list again.</summary>
+        public static string Run(ITestOutputHelper log, string name, Action entry, string actions, params string[] answers)
+        {
+            Environment.SetEnvironmentVariable("ACUTE_ENGINE_ACTIONS", actions == null ? null : new string(',', ++s_runs) + actions);
+            Host.Behind(name, entry);
+            var o = Host.Type(name, answers); log.WriteLine(o);
+            return o;
+        }
+
+        /// <summary>Writes a tool's remembered settings file, as the panel would have left it.</summary>
+        public static void Settings(string file, params string[] lines) => File.WriteAllLines(Acute.Cmd._AcuteIni.AcuteIni.PathOf(file), lines);
+        public static void Fresh(string file) => File.Delete(Acute.Cmd._AcuteIni.AcuteIni.PathOf(file));
     }
 }
