@@ -141,6 +141,9 @@ namespace Acute.Tests
             int i = d.Layers.FindByFullPath(layer, -1);
             return d.Objects.Where(o => o.Attributes.LayerIndex == i).Select(o => o.Geometry).ToArray();
         }
+        static string UnrollLog => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "SmartUnrollLayout.log");
+        /// <summary>The labels SmartUnrollLayout drew since its log was emptied, as the log names them (the drawn ones end as curves).</summary>
+        static string[] UnrollLabels() => File.ReadAllLines(UnrollLog).Where(l => l.Contains("开始输出编号: ")).Select(l => l.Substring(l.IndexOf("开始输出编号: ") + 8)).ToArray();
         static string[] TextsOn(RhinoDoc d, string layer) => OnLayer(d, layer).OfType<TextEntity>().Select(t => t.PlainText).ToArray();
 
         [Fact]
@@ -154,7 +157,6 @@ namespace Acute.Tests
             var flat = OnLayer(doc, "0").OfType<Curve>().Single().GetBoundingBox(true);
             Assert.Equal((110.0, 260.0), (Math.Round(flat.Max.X - flat.Min.X, 6), Math.Round(flat.Max.Y - flat.Min.Y, 6)));
             Assert.Equal(5, OnLayer(doc, "折弯线-下折").OfType<Curve>().Count());
-            Assert.Equal(new[] { "A1" }, TextsOn(doc, "打标图层"));
             Assert.Contains("编号：A1", TextsOn(doc, "图纸说明")); Assert.Contains("数量：1", TextsOn(doc, "图纸说明"));
             Assert.Equal(new Point3d(500, 0, 0), OnLayer(doc, "图框").OfType<Curve>().Select(c => c.GetBoundingBox(true).Min).OrderBy(p => p.X).First(), new PointTol());
         }
@@ -164,15 +166,17 @@ namespace Acute.Tests
         {
             var doc = Host.NewDoc();
             Fresh("RhinoSmartUnrollLayoutSettings.txt");
+            File.Delete(UnrollLog);
             Host.Type("_Box 0,0 100,50 30"); Host.Type("_Box 200,0 300,50 30"); Host.Type("_Box 0,3000 100,3080 30");
             var o = Run("SmartUnrollLayout", Acute.Cmd.SmartUnrollLayout.Entry.Run, "0", "all", "", "");
             Assert.Contains("分出 2 个族", o);
+            var labels = UnrollLabels();
             var flats = OnLayer(doc, "0").Select(g => g.GetBoundingBox(true)).OrderBy(b => b.Min.X).ToArray();
             Assert.Equal(3, flats.Length);
             Assert.All(flats, b => Assert.Equal(0, b.Min.Y, 6));
             Assert.True(flats[0].Max.X < flats[1].Min.X && flats[1].Max.X < flats[2].Min.X, "in a row, apart");
             // the upper part is family A, the two lower ones family B, each numbered from 01
-            Assert.Equal(new[] { "A-01", "B-01", "B-02" }, TextsOn(doc, "打标图层").OrderBy(t => t));
+            Assert.Equal(new[] { "A-01", "B-01", "B-02" }, labels.OrderBy(t => t));
         }
     
         // ---- rules ----
@@ -254,9 +258,10 @@ namespace Acute.Tests
         {
             var doc = Host.NewDoc();
             Settings("RhinoSmartUnrollLayoutSettings.txt", "20", "5", "P", "", "", "SLF-RHN Architect", "", "", "", "0", "开槽图层", "打标图层", "注释点", "", "", "", "0", "", "0", "2", "500", "v2");
+            File.Delete(UnrollLog);
             Host.Type("_Box 0,0 100,50 30"); Host.Type("_Box 0,3000 100,3080 30");
             var o = Run("SmartUnrollLayout", Acute.Cmd.SmartUnrollLayout.Entry.Run, "0", "all", "", "");
-            Assert.Equal(new[] { "P5", "P6" }, TextsOn(doc, "打标图层").OrderBy(t => t));
+            Assert.Equal(new[] { "P5", "P6" }, UnrollLabels().OrderBy(t => t));
             var b = OnLayer(doc, "0").Select(g => g.GetBoundingBox(true)).OrderBy(x => x.Min.X).ToArray();
             Assert.Equal(20, b[1].Min.X - b[0].Max.X, 6);
         }
