@@ -15,4 +15,10 @@ export LD_LIBRARY_PATH="$ACUTERH_DIR${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
 export MONO_IOMAP=all
 # The code's Windows folders (C:\Acute\...) resolve under the working folder, build/run.
 "$root/stubs/Rhino/workdir.sh" "$root/build/run" && cd "$root/build/run"
+# --share PORT: the share service stand-in runs beside the host on 127.0.0.1:PORT (uploads under
+# build/run/shares) and ends with it; ShareModel is pointed at it.
+if [ "$1" = "--share" ]; then
+  export ACUTE_SHARE_API="http://127.0.0.1:$2/api"
+  mono "$root/build/ShareServer/bin/Debug/net48/ShareServer.exe" "$2" "$root/build/run/shares" --owner $$ >&2 &
+fi
 exec mono "$host" "$plugin"
