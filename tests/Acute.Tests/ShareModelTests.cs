@@ -97,7 +97,7 @@ namespace Acute.Tests
                     }
                 }
                 finally { Environment.SetEnvironmentVariable("ACUTE_ENGINE_ACTIONS", ""); Host.Type(""); File.Delete(config); }
-                Assert.StartsWith(svc.Base + "/s/", h.url);
+                Assert.StartsWith(svc.Base + "/s/", h?.url);
             }
             string dir = Path.Combine(store, h.url.Substring(h.url.LastIndexOf('/') + 1));
             using (var share = JsonDocument.Parse(File.ReadAllText(Path.Combine(dir, "share.json"))))
