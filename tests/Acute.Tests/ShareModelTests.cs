@@ -68,7 +68,7 @@ namespace Acute.Tests
             Host.Type("ShareModel");
         }
 
-        /// <summary>The job the upload left once the panel closed right after Generate; what the panel's status line gets.</summary>
+        /// <summary>The job the upload left once the panel closed right after Generate; its text is what the panel's status line gets.</summary>
         static ShareOps.Job Finished()
         {
             for (int i = 0; i < 200; i++) { var j = ShareOps.TakeFinished(); if (j != null) return j; Thread.Sleep(50); }
@@ -118,9 +118,9 @@ namespace Acute.Tests
         }
 
         [Fact]
-        public void ShareModel_ShowsTheServiceErrorOrThatNoServiceAnswers()
+        public void ShareModel_ShowsTheServiceErrorAndStoresNothing()
         {
-            // The panel's status line gets the job's error; the engine stand-in shows nothing of it here.
+            // The job's error is the panel's status line (no service at all: EnginePanelTests).
             string store = NewFolder();
             using (new Service(store, "--max-bytes", "10"))
             {
@@ -131,10 +131,6 @@ namespace Acute.Tests
             }
             Assert.Empty(Directory.GetDirectories(store));
             Directory.Delete(store, true);
-
-            Environment.SetEnvironmentVariable("ACUTE_SHARE_API", "http://127.0.0.1:" + FreePort() + "/api");
-            try { Share("2"); Assert.StartsWith("上传失败：连不上分享服务，请检查网络。", Finished().Error); }
-            finally { Environment.SetEnvironmentVariable("ACUTE_SHARE_API", null); }
         }
     }
 }
