@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using Acute.Cmd._AcuteIni;
 using Rhino;
 using Rhino.Geometry;
 using Xunit;
@@ -76,11 +77,64 @@ namespace Acute.Tests
         public void FilterSelectedCurvesByLength_Keeps100WithinTolerance()
         {
             var doc = Host.NewDoc();
-            System.IO.File.WriteAllLines(Acute.Cmd._AcuteIni.AcuteIni.FromUserProfile(".rhino_filter_selected_curves_by_length.txt"), new[] { "100", "0.01" });
+            System.IO.File.WriteAllLines(Home(".rhino_filter_selected_curves_by_length.txt"), new[] { "100", "0.01" });
             Host.Type("_Line 0,10 100,10"); Host.Type("_Line 0,20 100.005,20"); Host.Type("_Circle 0,0 " + (50 / Math.PI).ToString("R"));
             Host.Type("_Line 0,30 100.02,30"); Host.Type("_Line 0,40 50,40");
             Run("FilterSelectedCurvesByLength", Acute.Cmd.FilterSelectedCurvesByLength.Entry.Run, "all", "");
             Assert.Equal(new[] { 100.0, 100, 100.005 }, SelectedLengths(doc));
+        }
+    
+        /// <summary>Forgets a tool's saved settings, so its defaults apply.</summary>
+        static void Fresh(string path) => System.IO.File.Delete(path);
+        static string Home(string file) => AcuteIni.FromUserProfile(file);
+        static string LayerOf(RhinoDoc d, Rhino.DocObjects.RhinoObject o) => d.Layers.FindIndex(o.Attributes.LayerIndex).FullPath;
+        /// <summary>The lengths of the curves whose layer path ends with the name.</summary>
+        static double[] LengthsOn(RhinoDoc d, string layerEnd) => d.Objects.Where(o => LayerOf(d, o).EndsWith(layerEnd))
+            .Select(o => Math.Round(((Curve)o.Geometry).GetLength(), 3)).OrderBy(x => x).ToArray();
+
+        [Fact]
+        public void FindCoincidentLinesToLayer_DuplicatesMoveTheRestStay()
+        {
+            var doc = Host.NewDoc();
+            Fresh(Home(".rhino_find_coincident_lines_settings.txt"));
+            Host.Type("_Line 0,0 100,0"); Host.Type("_Line 100,0 0,0"); Host.Type("_Line 0,0 100,0"); Host.Type("_Line 0,0 60,0"); Host.Type("_Line 0,10 40,10");
+            Run("FindCoincidentLinesToLayer", Acute.Cmd.FindCoincidentLinesToLayer.Entry.Run, "all", "");
+            Assert.Equal(new[] { 100.0, 100, 100 }, LengthsOn(doc, "重合线"));
+            Assert.Equal(5, doc.Objects.Count());
+        }
+
+        [Fact]
+        public void FindShortOverlappingLines_CoveredShortLinesMove()
+        {
+            var doc = Host.NewDoc();
+            Fresh(Home(".rhino_find_short_overlapping_lines_settings.txt"));
+            Host.Type("_Line 0,0 100,0"); Host.Type("_Line 20,0 50,0"); Host.Type("_Line 90,0 120,0"); Host.Type("_Line 0,10 30,10");
+            Run("FindShortOverlappingLines", Acute.Cmd.FindShortOverlappingLines.Entry.Run, "all", "");
+            Assert.Equal(new[] { 30.0 }, LengthsOn(doc, "短重叠线"));
+            Assert.Equal(4, doc.Objects.Count());
+        }
+    
+        [Fact]
+        public void InnerHoleLayer_HolesUnderTheSizeMoveOutlineAndBigHoleStay()
+        {
+            var doc = Host.NewDoc();
+            Fresh(AcuteIni.PathOf("RhinoInnerHoleLayer.txt"));
+            Host.Type("_Rectangle 0,0 200,100"); Host.Type("_Rectangle 10,10 30,30"); Host.Type("_Rectangle 50,10 110,70"); Host.Type("_Circle 150,50 5");
+            var o = Run("InnerHoleLayer", Acute.Cmd.InnerHoleLayer.Entry.Run, "all", "40*-1", "40*40");
+            Assert.Contains("尺寸看不懂", o);
+            Assert.Equal(new[] { Math.Round(10 * Math.PI, 3), 80 }, LengthsOn(doc, "内孔"));
+            Assert.Equal(4, doc.Objects.Count());
+        }
+
+        [Fact]
+        public void ConnectClosest_FourLinesWithGapsJoinIntoOneClosedCurve()
+        {
+            var doc = Host.NewDoc();
+            Fresh(AcuteIni.PathOf("RhinoConnectClosestConfig.txt"));
+            Host.Type("_Line 0,0 99,0"); Host.Type("_Line 100,1 100,49"); Host.Type("_Line 99,50 1,50"); Host.Type("_Line 0,49 0,1");
+            Environment.SetEnvironmentVariable("ACUTE_ENGINE_ACTIONS", "0");
+            Run("ConnectClosest", Acute.Cmd.ConnectClosest.Entry.Run, "all", "");
+            Assert.True(Curves(doc).Single().IsClosed);
         }
     }
 }
