@@ -44,5 +44,81 @@ namespace Acute.Tests
             Assert.Equal(text, t.PlainText.Split(' ')[0]);   // then the unit
             Assert.Equal(Vector3d.ZAxis, t.Plane.ZAxis);
         }
+    
+        static string[] Labels(RhinoDoc d) => d.Objects.Select(o => o.Geometry).OfType<TextEntity>()
+            .Select(t => t.PlainText.Split('\n')[0] + "@" + Math.Round(t.Plane.Origin.X, 3)).OrderBy(x => x).ToArray();
+
+        [Fact]
+        public void PartInfo_NumbersEachPartAndASecondRunReplaces()
+        {
+            var doc = Host.NewDoc();
+            System.IO.File.Delete(AcuteIni.PathOf("RhinoPartInfoConfig.txt"));
+            Host.Type("_Rectangle 0,0 100,50"); Host.Type("_Rectangle 200,0 300,50");
+            Environment.SetEnvironmentVariable("ACUTE_ENGINE_ACTIONS", "0");
+            Run("PartInfo", Acute.Cmd.PartInfo.Entry.Run, "1,2", "");
+            Assert.Equal(new[] { "编号：1@50", "编号：2@250" }, Labels(doc));   // under each part, by rows
+            Environment.SetEnvironmentVariable("ACUTE_ENGINE_ACTIONS", "0,");
+            Host.Type("_SelNone");
+            Run("PartInfo", Acute.Cmd.PartInfo.Entry.Run, "1,2", "");
+            Assert.Equal(new[] { "编号：3@50", "编号：4@250" }, Labels(doc));   // the numbers go on; the old labels are gone
+        }
+    
+        static Curve[] On(RhinoDoc d, string layer) => d.Objects.Where(o => d.Layers.FindIndex(o.Attributes.LayerIndex).FullPath == layer)
+            .Select(o => o.Geometry).OfType<Curve>().ToArray();
+        static string P(Point3d p) => FormattableString.Invariant($"{Math.Round(p.X, 6)},{Math.Round(p.Y, 6)}");
+
+        [Fact]
+        public void Yuanhuhuaxian_RoundedRectangleGetsLinesFromArcEndsToCentres()
+        {
+            var doc = Host.NewDoc();
+            System.IO.File.Delete(AcuteIni.FromUserProfile(".rhino_arc_helper_settings.txt"));
+            Host.Type("_Line 10,0 90,0"); Host.Type("_Line 100,10 100,40"); Host.Type("_Line 90,50 10,50"); Host.Type("_Line 0,40 0,10");
+            Host.Type("_Arc 90,10 90,0 100,10"); Host.Type("_Arc 90,40 100,40 90,50"); Host.Type("_Arc 10,40 10,50 0,40"); Host.Type("_Arc 10,10 0,10 10,0");
+            Run("yuanhuhuaxian", Acute.Cmd.yuanhuhuaxian.Entry.Run);
+            var lines = On(doc, "10mm_Lines");
+            Assert.Equal(8, lines.Length);
+            Assert.All(lines, c => Assert.Equal(10, c.GetLength(), 6));
+            Assert.Equal(new[] { "10,10", "10,40", "90,10", "90,40" }, lines.Select(c => P(c.PointAtEnd)).Distinct().OrderBy(x => x));
+        }
+    
+        [Fact]
+        public void Zehwanxiandabiao_BendLinesGetEndMarksShortAndOtherLayersStay()
+        {
+            var doc = Host.NewDoc();
+            // the bend layer as saved from the dialog: offset 0, marks 3, lines from 10, originals deleted
+            System.IO.File.WriteAllLines(AcuteIni.FromUserProfile(".rhino_eeg_001_settings.txt"), new[] { "折弯", "0", "3", "10", "False", "", "True" });
+            Host.Type("_Layer 折弯"); Host.Type("_Line 0,0 100,0"); Host.Type("_Line 0,10 5,10");
+            Host.Type("_Layer Default"); Host.Type("_Line 0,20 100,20");
+            var o = Run("zehwanxiandabiao", Acute.Cmd.zehwanxiandabiao.Entry.Run, "all");
+            Assert.Contains("忽略了 1 条过短线段", o);
+            Assert.Equal(new[] { "0,0-3,0", "0,10-5,10", "97,0-100,0" }, On(doc, "折弯").Select(c => P(c.PointAtStart) + "-" + P(c.PointAtEnd)).OrderBy(x => x));
+            Assert.Single(On(doc, "Default"));
+        }
+    
+        [Fact]
+        public void BetweenLinesDashedFill_TwoStaggeredDashRowsBetweenTheLines()
+        {
+            var doc = Host.NewDoc();
+            System.IO.File.Delete(AcuteIni.PathOf("RhinoBetweenLinesDashedFillSettings.txt", null, null));
+            Host.Type("_Line 0,0 30,0"); Host.Type("_Line 30,5 0,5");
+            Run("BetweenLinesDashedFill", Acute.Cmd.BetweenLinesDashedFill.Entry.Run, "1,2", "");
+            // dash 10, gap 5; the first row starts half a period on, so its dashes face the other's gaps
+            Assert.Equal(new[] { "0,2-2.5,2", "7.5,2-17.5,2", "22.5,2-30,2", "0,4-10,4", "15,4-25,4" },
+                On(doc, "Default").Skip(2).Select(c => P(c.PointAtStart) + "-" + P(c.PointAtEnd)));
+        }
+    
+        [Fact]
+        public void Xianshixuxin_SurfacesAndColouredObjectsFollowTheLayerOnce()
+        {
+            var doc = Host.NewDoc();
+            PlugInOnce.Load();
+            Host.Type("_Box 0,0 10,10 5"); Host.Type("_Rectangle 20,0 30,10"); Host.Type("_Line 40,0 50,0");
+            Host.Type("AcuteColor 255,0,0 2");
+            Assert.Contains("已更新 2 个对象", Run("xianshixuxin", Acute.Cmd.xianshixuxin.Entry.Run));
+            var a = doc.Objects.Select(o => o.Attributes).ToArray();
+            Assert.Equal(-1, a[0].WireDensity);
+            Assert.All(a, x => Assert.Equal(Rhino.DocObjects.ObjectColorSource.ColorFromLayer, x.ColorSource));
+            Assert.Contains("无需更新", Run("xianshixuxin", Acute.Cmd.xianshixuxin.Entry.Run));
+        }
     }
 }
