@@ -54,10 +54,10 @@ namespace Acute.Tests
             var doc = Host.NewDoc();
             System.IO.File.Delete(AcuteIni.PathOf("RhinoPartInfoConfig.txt"));
             Host.Type("_Rectangle 0,0 100,50"); Host.Type("_Rectangle 200,0 300,50");
-            Environment.SetEnvironmentVariable("ACUTE_ENGINE_ACTIONS", "0");
+            Engine.Actions("0");
             Run("PartInfo", Acute.Cmd.PartInfo.Entry.Run, "1,2", "");
             Assert.Equal(new[] { "编号：1@50", "编号：2@250" }, Labels(doc));   // under each part, by rows
-            Environment.SetEnvironmentVariable("ACUTE_ENGINE_ACTIONS", "0,");
+            Engine.Actions("0");
             Host.Type("_SelNone");
             Run("PartInfo", Acute.Cmd.PartInfo.Entry.Run, "1,2", "");
             Assert.Equal(new[] { "编号：3@50", "编号：4@250" }, Labels(doc));   // the numbers go on; the old labels are gone

@@ -8,6 +8,17 @@ using Xunit.Abstractions;
 
 namespace Acute.Tests
 {
+    /// <summary>Shared by the edit, annotate and parts tests.</summary>
+    static class Engine
+    {
+        static int s_n;
+        /// <summary>
+        /// The engine stand-in's codes for dialogs and polls. The engine starts its list again only
+        /// when it sees a new value, so each call makes one (blank items are skipped).
+        /// </summary>
+        public static void Actions(string codes) => Environment.SetEnvironmentVariable("ACUTE_ENGINE_ACTIONS", codes + "," + new string(' ', ++s_n));
+    }
+
     /// <summary>The edit group: quick edits, spacing, arranging, selections and layer moves.</summary>
     public class EditTests
     {
@@ -52,7 +63,7 @@ namespace Acute.Tests
         {
             var doc = Host.NewDoc();
             Host.Type("_Rectangle 0,0 20,10"); Host.Type("_Rectangle 100,0 110,10"); Host.Type("_Rectangle 200,5 230,10");
-            Environment.SetEnvironmentVariable("ACUTE_ENGINE_ACTIONS", "1");
+            Engine.Actions("1");
             Run("SmartArrange", Acute.Cmd.SmartArrange.Entry.Run, "all", "");
             Assert.Equal(new[] { (0.0, 20.0), (30.0, 40.0), (50.0, 80.0) }, Curves(doc).Select(c => Span(c)).OrderBy(s => s.Item1));
         }
@@ -64,7 +75,7 @@ namespace Acute.Tests
             Host.Type("_Rectangle 0,0 20,10"); Host.Type("_Rectangle 100,0 120,10"); Host.Type("_Rectangle 200,0 210,20");
             Host.Type("_Layer B"); Host.Type("_Rectangle 300,0 320,10"); Host.Type("_Circle 400,0 10"); Host.Type("_Rectangle 500,0 530,10");
             Host.Type("_SelNone");
-            Environment.SetEnvironmentVariable("ACUTE_ENGINE_ACTIONS", "2");
+            Engine.Actions("2");
             Run("SelectSame", Acute.Cmd.SelectSame.Entry.Run, "1", "");
             var sel = doc.Objects.Where(o => o.IsSelected(false)).Select(o => Math.Round(o.Geometry.GetBoundingBox(true).Min.X)).OrderBy(x => x);
             Assert.Equal(new[] { 0.0, 100, 200, 300 }, sel);
@@ -132,7 +143,7 @@ namespace Acute.Tests
             var doc = Host.NewDoc();
             Fresh(AcuteIni.PathOf("RhinoConnectClosestConfig.txt"));
             Host.Type("_Line 0,0 99,0"); Host.Type("_Line 100,1 100,49"); Host.Type("_Line 99,50 1,50"); Host.Type("_Line 0,49 0,1");
-            Environment.SetEnvironmentVariable("ACUTE_ENGINE_ACTIONS", "0");
+            Engine.Actions("0");
             Run("ConnectClosest", Acute.Cmd.ConnectClosest.Entry.Run, "all", "");
             Assert.True(Curves(doc).Single().IsClosed);
         }
