@@ -102,5 +102,55 @@ namespace Acute.Tests
             var txt = System.IO.File.ReadAllText(System.IO.Path.Combine(dir, "parts_高度统计.txt"));
             Assert.Contains("第 1 组\t300+20=320", txt); Assert.Contains("总数=660  成本=0", txt);
         }
+    
+        [Fact]
+        public void PartSizeList_TitleAndRowsTurnedCopiesCountedTogether()
+        {
+            var doc = Host.NewDoc();
+            Host.Type("_Rectangle 0,0 700,121"); Host.Type("_Rectangle 800,0 921,700"); Host.Type("_Rectangle 0,200 800,500");
+            Run("PartSizeList", Acute.Cmd.PartSizeList.Entry.Run, "all", "清单", "0,-100");
+            Assert.Equal("清单\r\n800X300  1件\r\n700X121  2件", Texts(doc).Single());
+        }
+    
+        [Fact]
+        public void Mianjitongji_SumsTheAreasOfTwoBoxesInSquareMetres()
+        {
+            Host.NewDoc();
+            Host.Type("_Box 0,0 1000,500 10"); Host.Type("_Box 2000,0 2100,100 100");
+            var o = Run("mianjitongji", Acute.Cmd.mianjitongji.Entry.Run, "all", "");
+            Assert.Contains("总面积为: 1.0900 平方米", o);   // 2 × (500000 + 10000 + 5000) + 6 × 10000 mm²
+        }
+    
+        [Fact]
+        public void PinTu_CutLinesInsideTheRectangleGroupedAndAnOpenOutlineRefused()
+        {
+            var doc = Host.NewDoc();
+            Host.Type("_Rectangle 0,0 400,300"); Host.Type("_Line 0,400 100,400");
+            Assert.Contains("拼图外框必须是闭合曲线", Run("PinTu", Acute.Cmd.PinTu.Entry.Run, "2"));
+            Host.Type("_SelNone");
+            Run("PinTu", Acute.Cmd.PinTu.Entry.Run, "1", "20", "");
+            var added = doc.Objects.Skip(2).ToArray();
+            Assert.True(added.Length > 10, "" + added.Length);
+            var frame = new BoundingBox(-0.01, -0.01, -0.01, 400.01, 300.01, 0.01);
+            Assert.All(added.Select(o => o.Geometry.GetBoundingBox(true)), b => Assert.True(frame.Contains(b.Min) && frame.Contains(b.Max)));
+            Assert.Single(added.Select(o => o.Attributes.GetGroupList().Single()).Distinct());
+        }
+    
+        [Fact]
+        public void TubeNesting_LengthsPackedIntoBarsWithTheCutWidth()
+        {
+            var doc = Host.NewDoc();
+            System.IO.File.WriteAllLines(AcuteIni.PathOf("RhinoTubeNesting.txt"), new[] { "1000", "5", "0" });   // stock 1000, cut 5
+            Host.Type("_Line 0,0 700,0"); Host.Type("_Line 0,10 600,10"); Host.Type("_Line 0,20 400,20"); Host.Type("_Line 0,30 395,30"); Host.Type("_Line 0,40 1200,40");
+            var o = Run("TubeNesting", Acute.Cmd.TubeNesting.Entry.Run, "all", "");
+            Assert.Contains("用料 3 根", o);
+            Assert.Contains("方案1 ×1: 600 + 395  余料 0", o);   // 600 + 5 + 395 fills a bar
+            Assert.Contains("没排: 1200", o);
+            double[] Widths(string layer) => doc.Objects.Where(x => doc.Layers.FindIndex(x.Attributes.LayerIndex).FullPath == "方通排版::" + layer && x.Geometry is Curve)
+                .Select(x => { var b = x.Geometry.GetBoundingBox(true); return Math.Round(b.Max.X - b.Min.X, 3); }).OrderBy(w => w).ToArray();
+            Assert.Equal(new[] { 1000.0, 1000, 1000 }, Widths("原料"));
+            Assert.Equal(new[] { 395.0, 400, 600, 700 }, Widths("零件"));
+            Assert.Equal(new[] { 300.0, 600 }, Widths("余料"));
+        }
     }
 }
