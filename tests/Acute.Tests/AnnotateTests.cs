@@ -120,5 +120,16 @@ namespace Acute.Tests
             Assert.All(a, x => Assert.Equal(Rhino.DocObjects.ObjectColorSource.ColorFromLayer, x.ColorSource));
             Assert.Contains("无需更新", Run("xianshixuxin", Acute.Cmd.xianshixuxin.Entry.Run));
         }
+    
+        [Fact]
+        public void PartInfo_NumbersGoOnKeepingWidthAndLetters()
+        {
+            string Inc(string s, long d) => Acute.Cmd.PartInfo.PartInfoEngine.Increment(s, d);
+            Assert.Equal("J1-5", Inc("J1-1", 4));   // the last run of digits
+            Assert.Equal("J012", Inc("J007", 5));
+            Assert.Equal("100", Inc("99", 1));
+            Assert.Equal("0", Inc("3", -5));
+            Assert.Equal("无", Inc("无", 2));
+        }
     }
 }

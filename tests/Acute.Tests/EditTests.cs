@@ -48,6 +48,41 @@ namespace Acute.Tests
         }
 
         [Fact]
+        public void QuickOps_DiameterThenSizeAndMoveOfARectangle()
+        {
+            var doc = Host.NewDoc();
+            Host.Type("_Circle 0,0 10"); Host.Type("_Rectangle 100,0 200,50");
+            Run("QuickOps", Acute.Cmd.QuickOps.Entry.Run, "D40", "1", "");
+            Host.Type("_SelNone");
+            Run("QuickOps", Acute.Cmd.QuickOps.Entry.Run, "WH300*200", "2", "M50", "150,500", "");
+            var c = Curves(doc);
+            Assert.Equal(40 * Math.PI, c[0].GetLength(), 6);
+            // 300 × 200 about the centre 150,25, then 50 toward the picked side (+Y)
+            Assert.Equal(((0.0, 300.0), (-25.0, 175.0)), (Span(c[1]), Span(c[1], false)));
+        }
+
+        [Fact]
+        public void QuickOps_TypedEntriesAreParsedAndChecked()
+        {
+            var k = Acute.Cmd.QuickOps.QuickOpsCore.DefaultLetters();
+            string Say(string typed)
+            {
+                var op = Acute.Cmd.QuickOps.QuickOpsCore.Parse(typed, k, out var v1, out var v2);
+                return op + ":" + (Acute.Cmd.QuickOps.QuickOpsCore.Check(op, v1, v2) ?? v1 + "/" + v2);
+            }
+            Assert.Equal("Extend:-10/NaN", Say("e-10"));                      // letters in any case; negative lengthening shortens
+            Assert.Equal("GapX:0/NaN", Say("GX0"));                           // the gap letter followed by X; 0 = touching
+            Assert.Equal("Offset:250/3", Say("Q250x3"));
+            Assert.Equal("Size:改宽高要两个数, 用 * 隔开", Say("WH300"));
+            Assert.Equal("Length:长度只要一个数", Say("L250*3"));
+            Assert.Equal("Divide:等分要 2 以上的整数", Say("N2.5"));
+            Assert.Equal("Rotate:数值不能是 0", Say("T0"));
+            var axes = Acute.Cmd.QuickOps.QuickOpsCore.ParseAxes("X2000Y1000Z200", k);
+            Assert.Equal(new[] { 2000.0, 1000, 200 }, new[] { axes[0], axes[1], axes[2] });
+            Assert.Null(Acute.Cmd.QuickOps.QuickOpsCore.ParseAxes("X10X20", k));   // one axis twice is no chain
+        }
+
+        [Fact]
         public void GapDistribute_ThreePiecesGap5AlongX()
         {
             var doc = Host.NewDoc();
@@ -115,6 +150,17 @@ namespace Acute.Tests
         }
 
         [Fact]
+        public void FindCoincidentLinesToLayer_ExtraOnlyLeavesOneOfEachSet()
+        {
+            var doc = Host.NewDoc();
+            System.IO.File.WriteAllLines(Home(".rhino_find_coincident_lines_settings.txt"), new[] { "重合线", "0.001", "1" });   // move mode 1: the extras only
+            Host.Type("_Line 0,0 100,0"); Host.Type("_Line 100,0 0,0"); Host.Type("_Line 0,0 100,0"); Host.Type("_Line 0,10 40,10"); Host.Type("_Line 0,10 40,10");
+            Run("FindCoincidentLinesToLayer", Acute.Cmd.FindCoincidentLinesToLayer.Entry.Run, "all", "");
+            Assert.Equal(new[] { 40.0, 100, 100 }, LengthsOn(doc, "重合线"));
+            Assert.Equal(new[] { 40.0, 100 }, LengthsOn(doc, "Default"));
+        }
+
+        [Fact]
         public void FindShortOverlappingLines_CoveredShortLinesMove()
         {
             var doc = Host.NewDoc();
@@ -135,6 +181,20 @@ namespace Acute.Tests
             Assert.Contains("尺寸看不懂", o);
             Assert.Equal(new[] { Math.Round(10 * Math.PI, 3), 80 }, LengthsOn(doc, "内孔"));
             Assert.Equal(4, doc.Objects.Count());
+        }
+
+        [Fact]
+        public void InnerHoleLayer_TurnedLooseAndExactHolesFitALargerOneStays()
+        {
+            var doc = Host.NewDoc();
+            Fresh(AcuteIni.PathOf("RhinoInnerHoleLayer.txt"));
+            Host.Type("_Rectangle 0,0 500,400");
+            Host.Type("_Rectangle 10,10 50,160");                                    // 40 × 150, upright
+            Host.Type("_Line 200,10 260,10"); Host.Type("_Line 260,10 260,70"); Host.Type("_Line 260,70 200,70"); Host.Type("_Line 200,70 200,10");   // loose lines
+            Host.Type("_Rectangle 300,10 400,170");                                  // exactly 100 × 160
+            Host.Type("_Rectangle 100,200 201,301");                                 // 101 × 101: too wide either way
+            Run("InnerHoleLayer", Acute.Cmd.InnerHoleLayer.Entry.Run, "all", "160*100");
+            Assert.Equal(new[] { 60.0, 60, 60, 60, 380, 520 }, LengthsOn(doc, "内孔"));
         }
 
         [Fact]

@@ -152,5 +152,16 @@ namespace Acute.Tests
             Assert.Equal(new[] { 395.0, 400, 600, 700 }, Widths("零件"));
             Assert.Equal(new[] { 300.0, 600 }, Widths("余料"));
         }
+    
+        [Fact]
+        public void TubeNesting_TailLimitShortensTheBarAndAlikeBarsMakeOnePattern()
+        {
+            Host.NewDoc();
+            System.IO.File.WriteAllLines(AcuteIni.PathOf("RhinoTubeNesting.txt"), new[] { "1000", "5", "100" });   // 900 usable
+            Host.Type("_Line 0,0 500,0"); Host.Type("_Line 0,10 495,10"); Host.Type("_Line 0,20 500,20"); Host.Type("_Line 0,30 495,30");
+            var o = Run("TubeNesting", Acute.Cmd.TubeNesting.Entry.Run, "all", "");
+            Assert.Contains("用料 4 根", o);   // 500 + 5 + 495 would fill 1000, not 900
+            Assert.Contains("方案1 ×2: 500", o); Assert.Contains("方案2 ×2: 495", o);
+        }
     }
 }
