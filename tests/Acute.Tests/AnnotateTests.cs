@@ -33,6 +33,18 @@ namespace Acute.Tests
             Assert.Equal(2, doc.Objects.Count());
         }
 
+        [Fact]
+        public void DeleteSelectedAnnotations_PickedMarkTextTakesTheWholeMark()
+        {
+            var doc = Host.NewDoc();
+            Host.Type("_Line 0,40 10,40");
+            Run("SmartMarkOrtho", Acute.Cmd.SmartMarkOrtho.Entry.Run, "0,0", "100,0", "50,-10", "!");
+            var text = doc.Objects.Single(o => o.Geometry is TextEntity);
+            Host.Type("_SelNone");
+            Run("DeleteSelectedAnnotations", Acute.Cmd.DeleteSelectedAnnotations.Entry.Run, "" + text.RuntimeSerialNumber, "");
+            Assert.Single(doc.Objects);   // lines and arrows of the mark go with its text
+        }
+
         [Theory]
         [InlineData(null, "100")]
         [InlineData("Aligned", "104")]
@@ -47,6 +59,14 @@ namespace Acute.Tests
     
         static string[] Labels(RhinoDoc d) => d.Objects.Select(o => o.Geometry).OfType<TextEntity>()
             .Select(t => t.PlainText.Split('\n')[0] + "@" + Math.Round(t.Plane.Origin.X, 3)).OrderBy(x => x).ToArray();
+
+        [Fact]
+        public void SmartMarkOrtho_SteepSpanMarksItsHeight()
+        {
+            var doc = Host.NewDoc();
+            Run("SmartMarkOrtho", Acute.Cmd.SmartMarkOrtho.Entry.Run, "0,0", "30,100", "-10,50", "!");
+            Assert.Equal("100", Texts(doc).Single().Split(' ')[0]);
+        }
 
         [Fact]
         public void PartInfo_NumbersEachPartAndASecondRunReplaces()

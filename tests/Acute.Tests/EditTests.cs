@@ -120,6 +120,19 @@ namespace Acute.Tests
             d.Objects.Where(o => o.IsSelected(false)).Select(o => Math.Round(((Curve)o.Geometry).GetLength(), 3)).OrderBy(x => x).ToArray();
 
         [Fact]
+        public void SelectSame_TickedLayerLeavesTheOtherLayersCopyOut()
+        {
+            var doc = Host.NewDoc();
+            // tolerance, then scope, %, group, append, shape, size, length, area, radius, closed, layer, … , any direction
+            System.IO.File.WriteAllLines(AcuteIni.PathOf("RhinoSelectSame.txt"), "0.1 0 0 0 0 1 0 0 0 0 0 1 0 0 0 0 0 0 0 0 0 1".Split(' '));
+            Host.Type("_Rectangle 0,0 20,10"); Host.Type("_Rectangle 200,0 210,20"); Host.Type("_Layer B"); Host.Type("_Rectangle 300,0 320,10");
+            Host.Type("_SelNone");
+            Engine.Actions("1");
+            Run("SelectSame", Acute.Cmd.SelectSame.Entry.Run, "1", "");
+            Assert.Equal(new[] { 0.0, 200 }, doc.Objects.Where(o => o.IsSelected(false)).Select(o => o.Geometry.GetBoundingBox(true).Min.X));
+        }
+
+        [Fact]
         public void FilterSelectedCurvesByLength_Keeps100WithinTolerance()
         {
             var doc = Host.NewDoc();
@@ -206,6 +219,17 @@ namespace Acute.Tests
             Engine.Actions("0");
             Run("ConnectClosest", Acute.Cmd.ConnectClosest.Entry.Run, "all", "");
             Assert.True(Curves(doc).Single().IsClosed);
+        }
+
+        [Fact]
+        public void ConnectClosest_EndsFartherThanTheLimitStayOpen()
+        {
+            var doc = Host.NewDoc();
+            Fresh(AcuteIni.PathOf("RhinoConnectClosestConfig.txt"));   // limit 50
+            Host.Type("_Line 0,0 10,0"); Host.Type("_Line 12,0 100,0"); Host.Type("_Line 160,0 170,0");
+            Engine.Actions("0");
+            Assert.Contains("4 个端点没找到 50mm 内的配对", Run("ConnectClosest", Acute.Cmd.ConnectClosest.Entry.Run, "all", ""));
+            Assert.Equal(new[] { 10.0, 100 }, Curves(doc).Select(c => Math.Round(c.GetLength(), 6)).OrderBy(x => x));
         }
     }
 }

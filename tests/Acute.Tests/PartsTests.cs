@@ -104,6 +104,21 @@ namespace Acute.Tests
         }
     
         [Fact]
+        public void FastGroupByXGap_DeleteTakesTheLabelsAway()
+        {
+            var doc = Host.NewDoc();
+            System.IO.File.Delete(AcuteIni.FromUserProfile(".rhino_fast_group_by_x_gap_settings.txt"));
+            Host.Type("_Rectangle 0,0 50,100"); Host.Type("_Text 0,-50 5 note");
+            SavedIn(doc, "acute-xgap");
+            Engine.Actions("0");
+            Run("FastGroupByXGap", Acute.Cmd.FastGroupByXGap.Entry.Run, "1");
+            Assert.Equal(5, Texts(doc).Length);   // the note, the label, the total and their copies
+            Engine.Actions("2");
+            Run("FastGroupByXGap", Acute.Cmd.FastGroupByXGap.Entry.Run);
+            Assert.Equal(new[] { "note" }, Texts(doc));
+        }
+
+        [Fact]
         public void PartSizeList_TitleAndRowsTurnedCopiesCountedTogether()
         {
             var doc = Host.NewDoc();
@@ -112,6 +127,16 @@ namespace Acute.Tests
             Assert.Equal("清单\r\n800X300  1件\r\n700X121  2件", Texts(doc).Single());
         }
     
+        [Fact]
+        public void PartSizeList_LooseLinesJoinIntoAPart()
+        {
+            var doc = Host.NewDoc();
+            Host.Type("_Rectangle 0,0 300,100");
+            Host.Type("_Line 400,0 700,0"); Host.Type("_Line 700,0 700,100"); Host.Type("_Line 700,100 400,100"); Host.Type("_Line 400,100 400,0");
+            Run("PartSizeList", Acute.Cmd.PartSizeList.Entry.Run, "all", "", "0,-100");
+            Assert.Equal("300X100  2件", Texts(doc).Single());
+        }
+
         [Fact]
         public void Mianjitongji_SumsTheAreasOfTwoBoxesInSquareMetres()
         {
