@@ -102,6 +102,17 @@ namespace Acute.Tests
         }
     
         [Fact]
+        public void Yuanhuhuaxian_ConcaveCornerLinesPointIntoThePart()
+        {
+            var doc = Host.NewDoc();
+            System.IO.File.Delete(AcuteIni.FromUserProfile(".rhino_arc_helper_settings.txt"));
+            Host.Type("_Polyline 50,50 50,100 0,100 0,0 100,0 100,40 60,40 ");   // an L whose inner corner is rounded r10
+            Host.Type("_Arc 60,50 50,50 60,40");
+            Run("yuanhuhuaxian", Acute.Cmd.yuanhuhuaxian.Entry.Run);
+            Assert.Equal(new[] { "40,50", "60,30" }, On(doc, "10mm_Lines").Select(c => P(c.PointAtEnd)).OrderBy(x => x));   // away from the centre 60,50
+        }
+
+        [Fact]
         public void Zehwanxiandabiao_BendLinesGetEndMarksShortAndOtherLayersStay()
         {
             var doc = Host.NewDoc();
@@ -141,6 +152,18 @@ namespace Acute.Tests
             Assert.Contains("无需更新", Run("xianshixuxin", Acute.Cmd.xianshixuxin.Entry.Run));
         }
     
+        [Fact]
+        public void PartInfo_PartsAreNumberedRowByRowFromTheTop()
+        {
+            var doc = Host.NewDoc();
+            System.IO.File.Delete(AcuteIni.PathOf("RhinoPartInfoConfig.txt"));
+            Host.Type("_Rectangle 0,0 100,50"); Host.Type("_Rectangle 200,0 300,50"); Host.Type("_Rectangle 200,200 300,250"); Host.Type("_Rectangle 0,200 100,250");
+            Engine.Actions("0");
+            Run("PartInfo", Acute.Cmd.PartInfo.Entry.Run, "1,2,3,4", "");
+            var byPlace = doc.Objects.Select(o => o.Geometry).OfType<TextEntity>().OrderBy(t => -Math.Round(t.Plane.Origin.Y)).ThenBy(t => t.Plane.Origin.X);
+            Assert.Equal(new[] { "编号：1", "编号：2", "编号：3", "编号：4" }, byPlace.Select(t => t.PlainText.Split('\n')[0]));
+        }
+
         [Fact]
         public void PartInfo_NumbersGoOnKeepingWidthAndLetters()
         {

@@ -83,6 +83,23 @@ namespace Acute.Tests
         }
 
         [Fact]
+        public void QuickOps_ALetterMovedTakesEffectAtOnceAndClashesAreRefused()
+        {
+            var doc = Host.NewDoc();
+            var saved = AcuteIni.PathOf("RhinoQuickOps.txt");
+            try
+            {
+                Fresh(saved);
+                Host.Type("_Line 0,0 100,0");
+                var o = Run("QuickOps", Acute.Cmd.QuickOps.Entry.Run, "字母设置", "L=E", "L=F", "", "F150", "1", "");
+                Assert.Contains("字母「E」用了两次", o);
+                Assert.Equal(150, Curves(doc).Single().GetLength(), 6);
+                Assert.Contains("认不出「L20」", Run("QuickOps", Acute.Cmd.QuickOps.Entry.Run, "L20", ""));   // kept for the next run
+            }
+            finally { Fresh(saved); }
+        }
+
+        [Fact]
         public void GapDistribute_ThreePiecesGap5AlongX()
         {
             var doc = Host.NewDoc();
@@ -184,6 +201,16 @@ namespace Acute.Tests
             Assert.Equal(4, doc.Objects.Count());
         }
     
+        [Fact]
+        public void FindShortOverlappingLines_EqualAndSlantedLinesStay()
+        {
+            var doc = Host.NewDoc();
+            Fresh(Home(".rhino_find_short_overlapping_lines_settings.txt"));
+            Host.Type("_Line 0,0 100,0"); Host.Type("_Line 0,0 100,0"); Host.Type("_Line 10,0 60,1"); Host.Type("_Line 20,0 60,0");
+            Run("FindShortOverlappingLines", Acute.Cmd.FindShortOverlappingLines.Entry.Run, "all", "");
+            Assert.Equal(new[] { 40.0 }, LengthsOn(doc, "短重叠线"));
+        }
+
         [Fact]
         public void InnerHoleLayer_HolesUnderTheSizeMoveOutlineAndBigHoleStay()
         {

@@ -52,6 +52,15 @@ namespace Acute.Tests
         }
 
         [Fact]
+        public void SmartGroup_TheLargerFrameTakesANestedFrameWithItsParts()
+        {
+            var doc = Host.NewDoc();
+            Host.Type("_Rectangle 0,0 300,300"); Host.Type("_Rectangle 50,50 150,150"); Host.Type("_Circle 100,100 10"); Host.Type("_Line 200,200 250,250");
+            Run("SmartGroup", Acute.Cmd.SmartGroup.Entry.Run, "all");
+            Assert.Equal("AAAA", Groups(doc));
+        }
+
+        [Fact]
         public void SmartGroupCurves_EachFrameGroupsWhatLiesInside()
         {
             var doc = FramesScene();
