@@ -19,6 +19,12 @@ namespace Acute.Tests
             Host.Behind(name, entry);
             var o = Host.Type(name, answers); _out.WriteLine(o); return o;
         }
+        /// <summary>SmartMarkOrtho with its default settings (the mark text is the length, then the unit).</summary>
+        string MarkOrtho(params string[] answers)
+        {
+            System.IO.File.Delete(AcuteIni.PathOf("RhinoSmartMarkOrthoSettings.txt", null, null));
+            return Run("SmartMarkOrtho", Acute.Cmd.SmartMarkOrtho.Entry.Run, answers);
+        }
         static string[] Texts(RhinoDoc d) => d.Objects.Select(o => o.Geometry).OfType<TextEntity>().Select(t => t.PlainText).ToArray();
 
         [Fact]
@@ -38,7 +44,7 @@ namespace Acute.Tests
         {
             var doc = Host.NewDoc();
             Host.Type("_Line 0,40 10,40");
-            Run("SmartMarkOrtho", Acute.Cmd.SmartMarkOrtho.Entry.Run, "0,0", "100,0", "50,-10", "!");
+            MarkOrtho("0,0", "100,0", "50,-10", "!");
             var text = doc.Objects.Single(o => o.Geometry is TextEntity);
             Host.Type("_SelNone");
             Run("DeleteSelectedAnnotations", Acute.Cmd.DeleteSelectedAnnotations.Entry.Run, "" + text.RuntimeSerialNumber, "");
@@ -51,7 +57,7 @@ namespace Acute.Tests
         public void SmartMarkOrtho_OrthoAndAlignedLengths(string mode, string text)
         {
             var doc = Host.NewDoc();
-            Run("SmartMarkOrtho", Acute.Cmd.SmartMarkOrtho.Entry.Run, new[] { mode, "0,0", "100,30", "50,-10", "!" }.Where(a => a != null).ToArray());
+            MarkOrtho(new[] { mode, "0,0", "100,30", "50,-10", "!" }.Where(a => a != null).ToArray());
             var t = doc.Objects.Select(o => o.Geometry).OfType<TextEntity>().Single();
             Assert.Equal(text, t.PlainText.Split(' ')[0]);   // then the unit
             Assert.Equal(Vector3d.ZAxis, t.Plane.ZAxis);
@@ -64,7 +70,7 @@ namespace Acute.Tests
         public void SmartMarkOrtho_SteepSpanMarksItsHeight()
         {
             var doc = Host.NewDoc();
-            Run("SmartMarkOrtho", Acute.Cmd.SmartMarkOrtho.Entry.Run, "0,0", "30,100", "-10,50", "!");
+            MarkOrtho("0,0", "30,100", "-10,50", "!");
             Assert.Equal("100", Texts(doc).Single().Split(' ')[0]);
         }
 

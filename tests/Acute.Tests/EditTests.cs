@@ -114,6 +114,7 @@ namespace Acute.Tests
         public void SmartArrange_PanelArrangesAlongXWithSpacing10()
         {
             var doc = Host.NewDoc();
+            Fresh(Acute.Cmd.SmartArrange.BatchArrangeOps.ConfigPath);   // spacing 10
             Host.Type("_Rectangle 0,0 20,10"); Host.Type("_Rectangle 100,0 110,10"); Host.Type("_Rectangle 200,5 230,10");
             Engine.Actions("1");
             Run("SmartArrange", Acute.Cmd.SmartArrange.Entry.Run, "all", "");
@@ -127,6 +128,7 @@ namespace Acute.Tests
             Host.Type("_Rectangle 0,0 20,10"); Host.Type("_Rectangle 100,0 120,10"); Host.Type("_Rectangle 200,0 210,20");
             Host.Type("_Layer B"); Host.Type("_Rectangle 300,0 320,10"); Host.Type("_Circle 400,0 10"); Host.Type("_Rectangle 500,0 530,10");
             Host.Type("_SelNone");
+            Fresh(AcuteIni.PathOf("RhinoSelectSame.txt"));
             Engine.Actions("2");
             Run("SelectSame", Acute.Cmd.SelectSame.Entry.Run, "1", "");
             var sel = doc.Objects.Where(o => o.IsSelected(false)).Select(o => Math.Round(o.Geometry.GetBoundingBox(true).Min.X)).OrderBy(x => x);
