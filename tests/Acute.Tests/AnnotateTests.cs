@@ -62,7 +62,7 @@ namespace Acute.Tests
             Assert.Equal(text, t.PlainText.Split(' ')[0]);   // then the unit
             Assert.Equal(Vector3d.ZAxis, t.Plane.ZAxis);
         }
-    
+
         static string[] Labels(RhinoDoc d) => d.Objects.Select(o => o.Geometry).OfType<TextEntity>()
             .Select(t => t.PlainText.Split('\n')[0] + "@" + Math.Round(t.Plane.Origin.X, 3)).OrderBy(x => x).ToArray();
 
@@ -88,7 +88,7 @@ namespace Acute.Tests
             Run("PartInfo", Acute.Cmd.PartInfo.Entry.Run, "1,2", "");
             Assert.Equal(new[] { "编号：3@50", "编号：4@250" }, Labels(doc));   // the numbers go on; the old labels are gone
         }
-    
+
         static Curve[] On(RhinoDoc d, string layer) => d.Objects.Where(o => d.Layers.FindIndex(o.Attributes.LayerIndex).FullPath == layer)
             .Select(o => o.Geometry).OfType<Curve>().ToArray();
         static string P(Point3d p) => FormattableString.Invariant($"{Math.Round(p.X, 6)},{Math.Round(p.Y, 6)}");
@@ -106,7 +106,7 @@ namespace Acute.Tests
             Assert.All(lines, c => Assert.Equal(10, c.GetLength(), 6));
             Assert.Equal(new[] { "10,10", "10,40", "90,10", "90,40" }, lines.Select(c => P(c.PointAtEnd)).Distinct().OrderBy(x => x));
         }
-    
+
         [Fact]
         public void Yuanhuhuaxian_ConcaveCornerLinesPointIntoThePart()
         {
@@ -131,7 +131,7 @@ namespace Acute.Tests
             Assert.Equal(new[] { "0,0-3,0", "0,10-5,10", "97,0-100,0" }, On(doc, "折弯").Select(c => P(c.PointAtStart) + "-" + P(c.PointAtEnd)).OrderBy(x => x));
             Assert.Single(On(doc, "Default"));
         }
-    
+
         [Fact]
         public void BetweenLinesDashedFill_TwoStaggeredDashRowsBetweenTheLines()
         {
@@ -143,7 +143,7 @@ namespace Acute.Tests
             Assert.Equal(new[] { "0,2-2.5,2", "7.5,2-17.5,2", "22.5,2-30,2", "0,4-10,4", "15,4-25,4" },
                 On(doc, "Default").Skip(2).Select(c => P(c.PointAtStart) + "-" + P(c.PointAtEnd)));
         }
-    
+
         [Fact]
         public void Xianshixuxin_SurfacesAndColouredObjectsFollowTheLayerOnce()
         {
@@ -157,7 +157,7 @@ namespace Acute.Tests
             Assert.All(a, x => Assert.Equal(Rhino.DocObjects.ObjectColorSource.ColorFromLayer, x.ColorSource));
             Assert.Contains("无需更新", Run("xianshixuxin", Acute.Cmd.xianshixuxin.Entry.Run));
         }
-    
+
         [Fact]
         public void PartInfo_PartsAreNumberedRowByRowFromTheTop()
         {

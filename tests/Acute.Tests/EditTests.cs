@@ -36,6 +36,15 @@ namespace Acute.Tests
             var b = g.GetBoundingBox(true);
             return x ? (Math.Round(b.Min.X, 6), Math.Round(b.Max.X, 6)) : (Math.Round(b.Min.Y, 6), Math.Round(b.Max.Y, 6));
         }
+        static double[] SelectedLengths(RhinoDoc d) =>
+            d.Objects.Where(o => o.IsSelected(false)).Select(o => Math.Round(((Curve)o.Geometry).GetLength(), 3)).OrderBy(x => x).ToArray();
+        /// <summary>Forgets a tool's saved settings, so its defaults apply.</summary>
+        static void Fresh(string path) => System.IO.File.Delete(path);
+        static string Home(string file) => AcuteIni.FromUserProfile(file);
+        static string LayerOf(RhinoDoc d, Rhino.DocObjects.RhinoObject o) => d.Layers.FindIndex(o.Attributes.LayerIndex).FullPath;
+        /// <summary>The lengths of the curves whose layer path ends with the name.</summary>
+        static double[] LengthsOn(RhinoDoc d, string layerEnd) => d.Objects.Where(o => LayerOf(d, o).EndsWith(layerEnd))
+            .Select(o => Math.Round(((Curve)o.Geometry).GetLength(), 3)).OrderBy(x => x).ToArray();
 
         [Fact]
         public void QuickOps_LengthThenExtendAndZeroRefused()
@@ -120,7 +129,7 @@ namespace Acute.Tests
             Run("SmartArrange", Acute.Cmd.SmartArrange.Entry.Run, "all", "");
             Assert.Equal(new[] { (0.0, 20.0), (30.0, 40.0), (50.0, 80.0) }, Curves(doc).Select(c => Span(c)).OrderBy(s => s.Item1));
         }
-    
+
         [Fact]
         public void SelectSame_QuickFindsTurnedAndOtherLayerCopiesNotACircle()
         {
@@ -134,9 +143,6 @@ namespace Acute.Tests
             var sel = doc.Objects.Where(o => o.IsSelected(false)).Select(o => Math.Round(o.Geometry.GetBoundingBox(true).Min.X)).OrderBy(x => x);
             Assert.Equal(new[] { 0.0, 100, 200, 300 }, sel);
         }
-    
-        static double[] SelectedLengths(RhinoDoc d) =>
-            d.Objects.Where(o => o.IsSelected(false)).Select(o => Math.Round(((Curve)o.Geometry).GetLength(), 3)).OrderBy(x => x).ToArray();
 
         [Fact]
         public void SelectSame_TickedLayerLeavesTheOtherLayersCopyOut()
@@ -161,14 +167,6 @@ namespace Acute.Tests
             Run("FilterSelectedCurvesByLength", Acute.Cmd.FilterSelectedCurvesByLength.Entry.Run, "all", "");
             Assert.Equal(new[] { 100.0, 100, 100.005 }, SelectedLengths(doc));
         }
-    
-        /// <summary>Forgets a tool's saved settings, so its defaults apply.</summary>
-        static void Fresh(string path) => System.IO.File.Delete(path);
-        static string Home(string file) => AcuteIni.FromUserProfile(file);
-        static string LayerOf(RhinoDoc d, Rhino.DocObjects.RhinoObject o) => d.Layers.FindIndex(o.Attributes.LayerIndex).FullPath;
-        /// <summary>The lengths of the curves whose layer path ends with the name.</summary>
-        static double[] LengthsOn(RhinoDoc d, string layerEnd) => d.Objects.Where(o => LayerOf(d, o).EndsWith(layerEnd))
-            .Select(o => Math.Round(((Curve)o.Geometry).GetLength(), 3)).OrderBy(x => x).ToArray();
 
         [Fact]
         public void FindCoincidentLinesToLayer_DuplicatesMoveTheRestStay()
@@ -202,7 +200,7 @@ namespace Acute.Tests
             Assert.Equal(new[] { 30.0 }, LengthsOn(doc, "短重叠线"));
             Assert.Equal(4, doc.Objects.Count());
         }
-    
+
         [Fact]
         public void FindShortOverlappingLines_EqualAndSlantedLinesStay()
         {

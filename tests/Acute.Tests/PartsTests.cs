@@ -21,6 +21,16 @@ namespace Acute.Tests
             var o = Host.Type(name, answers); _out.WriteLine(o); return o;
         }
 
+        static string[] Texts(RhinoDoc d) => d.Objects.Select(o => o.Geometry).OfType<TextEntity>().Select(t => t.PlainText).ToArray();
+        /// <summary>An empty folder in the temp folder, which the model's file is given to (as a save would).</summary>
+        static string SavedIn(RhinoDoc d, string dir)
+        {
+            dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), dir);
+            if (System.IO.Directory.Exists(dir)) System.IO.Directory.Delete(dir, true);
+            System.IO.Directory.CreateDirectory(dir);
+            d.Path = System.IO.Path.Combine(dir, "parts.3dm");
+            return dir;
+        }
         /// <summary>Two frames on layer 裁剪线 with parts inside; a line crossing the first frame and a stray circle.</summary>
         static RhinoDoc FramesScene()
         {
@@ -82,17 +92,6 @@ namespace Acute.Tests
             // a closed curve on another layer is no frame here
             Assert.Contains("「裁剪线」图层上没有可用作外框的闭合曲线", Run("SmartGroupByLayer", Acute.Cmd.SmartGroupByLayer.Entry.Run, "all"));
         }
-    
-        static string[] Texts(RhinoDoc d) => d.Objects.Select(o => o.Geometry).OfType<TextEntity>().Select(t => t.PlainText).ToArray();
-        /// <summary>An empty folder in the temp folder, which the model's file is given to (as a save would).</summary>
-        static string SavedIn(RhinoDoc d, string dir)
-        {
-            dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), dir);
-            if (System.IO.Directory.Exists(dir)) System.IO.Directory.Delete(dir, true);
-            System.IO.Directory.CreateDirectory(dir);
-            d.Path = System.IO.Path.Combine(dir, "parts.3dm");
-            return dir;
-        }
 
         [Fact]
         public void FastGroupByXGap_ThreeClustersLabelledCopiedAndWritten()
@@ -111,7 +110,7 @@ namespace Acute.Tests
             var txt = System.IO.File.ReadAllText(System.IO.Path.Combine(dir, "parts_高度统计.txt"));
             Assert.Contains("第 1 组\t300+20=320", txt); Assert.Contains("总数=660  成本=0", txt);
         }
-    
+
         [Fact]
         public void FastGroupByXGap_DeleteTakesTheLabelsAway()
         {
@@ -135,7 +134,7 @@ namespace Acute.Tests
             Run("PartSizeList", Acute.Cmd.PartSizeList.Entry.Run, "all", "清单", "0,-100");
             Assert.Equal("清单\r\n800X300  1件\r\n700X121  2件", Texts(doc).Single());
         }
-    
+
         [Fact]
         public void PartSizeList_LooseLinesJoinIntoAPart()
         {
@@ -154,7 +153,7 @@ namespace Acute.Tests
             var o = Run("mianjitongji", Acute.Cmd.mianjitongji.Entry.Run, "all", "");
             Assert.Contains("总面积为: 1.0900 平方米", o);   // 2 × (500000 + 10000 + 5000) + 6 × 10000 mm²
         }
-    
+
         [Fact]
         public void PinTu_CutLinesInsideTheRectangleGroupedAndAnOpenOutlineRefused()
         {
@@ -169,7 +168,7 @@ namespace Acute.Tests
             Assert.All(added.Select(o => o.Geometry.GetBoundingBox(true)), b => Assert.True(frame.Contains(b.Min) && frame.Contains(b.Max)));
             Assert.Single(added.Select(o => o.Attributes.GetGroupList().Single()).Distinct());
         }
-    
+
         [Fact]
         public void TubeNesting_LengthsPackedIntoBarsWithTheCutWidth()
         {
@@ -186,7 +185,7 @@ namespace Acute.Tests
             Assert.Equal(new[] { 395.0, 400, 600, 700 }, Widths("零件"));
             Assert.Equal(new[] { 300.0, 600 }, Widths("余料"));
         }
-    
+
         [Fact]
         public void TubeNesting_TailLimitShortensTheBarAndAlikeBarsMakeOnePattern()
         {
