@@ -133,6 +133,18 @@ namespace Acute.Tests
         }
 
         [Fact]
+        public void Zehwanxiandabiao_OffsetMarksGoToTheOutputLayer()
+        {
+            var doc = Host.NewDoc();
+            // offset 2, marks 3, lines from 10, output layer MARK, originals kept
+            System.IO.File.WriteAllLines(AcuteIni.FromUserProfile(".rhino_eeg_001_settings.txt"), new[] { "折弯", "2", "3", "10", "True", "MARK", "False" });
+            Host.Type("_Layer 折弯"); Host.Type("_Line 0,0 100,0");
+            Run("zehwanxiandabiao", Acute.Cmd.zehwanxiandabiao.Entry.Run, "all");
+            Assert.Equal(new[] { "2,0-5,0", "95,0-98,0" }, On(doc, "MARK").Select(c => P(c.PointAtStart) + "-" + P(c.PointAtEnd)).OrderBy(x => x));
+            Assert.Single(On(doc, "折弯"));
+        }
+
+        [Fact]
         public void BetweenLinesDashedFill_TwoStaggeredDashRowsBetweenTheLines()
         {
             var doc = Host.NewDoc();

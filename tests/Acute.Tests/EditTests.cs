@@ -120,6 +120,15 @@ namespace Acute.Tests
         }
 
         [Fact]
+        public void GapDistribute_AlongYFromTheLowest()
+        {
+            var doc = Host.NewDoc();
+            Host.Type("_Rectangle 0,100 10,120"); Host.Type("_Rectangle 50,0 60,10"); Host.Type("_Rectangle 0,300 10,310");
+            Run("GapDistribute", Acute.Cmd.GapDistribute.Entry.Run, "Y", "5", "all", "");
+            Assert.Equal(new[] { (0.0, 10.0), (15.0, 35.0), (40.0, 50.0) }, Curves(doc).Select(c => Span(c, false)).OrderBy(s => s.Item1));
+        }
+
+        [Fact]
         public void SmartArrange_PanelArrangesAlongXWithSpacing10()
         {
             var doc = Host.NewDoc();
