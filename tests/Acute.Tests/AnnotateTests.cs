@@ -80,10 +80,10 @@ namespace Acute.Tests
             var doc = Host.NewDoc();
             System.IO.File.Delete(AcuteIni.PathOf("RhinoPartInfoConfig.txt"));
             Host.Type("_Rectangle 0,0 100,50"); Host.Type("_Rectangle 200,0 300,50");
-            Engine.Actions("0");
+            Host.Actions("0");
             Run("PartInfo", Acute.Cmd.PartInfo.Entry.Run, "1,2", "");
             Assert.Equal(new[] { "编号：1@50", "编号：2@250" }, Labels(doc));   // under each part, by rows
-            Engine.Actions("0");
+            Host.Actions("0");
             Host.Type("_SelNone");
             Run("PartInfo", Acute.Cmd.PartInfo.Entry.Run, "1,2", "");
             Assert.Equal(new[] { "编号：3@50", "编号：4@250" }, Labels(doc));   // the numbers go on; the old labels are gone
@@ -176,7 +176,7 @@ namespace Acute.Tests
             var doc = Host.NewDoc();
             System.IO.File.Delete(AcuteIni.PathOf("RhinoPartInfoConfig.txt"));
             Host.Type("_Rectangle 0,0 100,50"); Host.Type("_Rectangle 200,0 300,50"); Host.Type("_Rectangle 200,200 300,250"); Host.Type("_Rectangle 0,200 100,250");
-            Engine.Actions("0");
+            Host.Actions("0");
             Run("PartInfo", Acute.Cmd.PartInfo.Entry.Run, "1,2,3,4", "");
             var byPlace = doc.Objects.Select(o => o.Geometry).OfType<TextEntity>().OrderBy(t => -Math.Round(t.Plane.Origin.Y)).ThenBy(t => t.Plane.Origin.X);
             Assert.Equal(new[] { "编号：1", "编号：2", "编号：3", "编号：4" }, byPlace.Select(t => t.PlainText.Split('\n')[0]));

@@ -18,7 +18,7 @@ namespace Acute.Tests
             var (first, second) = (doc.Objects.First(), doc.Objects.Last());
             Host.Behind("AutoFrame", Acute.Cmd.AutoFrame.Entry.Run);
             // Panel: add groups (1), then generate (10); the defaults are A3, automatic orientation, frame scaled.
-            Environment.SetEnvironmentVariable("ACUTE_ENGINE_ACTIONS", "1,10");
+            Host.Actions("1,10");
             var output = Host.Type("AutoFrame", "" + first.RuntimeSerialNumber, "" + second.RuntimeSerialNumber, "", "");
             int frameLayer = doc.Layers.FindByFullPath("图框", -1);
             Assert.True(frameLayer >= 0, output);

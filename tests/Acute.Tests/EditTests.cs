@@ -9,16 +9,6 @@ using Xunit.Abstractions;
 namespace Acute.Tests
 {
     /// <summary>Shared by the edit, annotate and parts tests.</summary>
-    static class Engine
-    {
-        static int s_n;
-        /// <summary>
-        /// The engine stand-in's codes for dialogs and polls. The engine starts its list again only
-        /// when it sees a new value, so each call makes one (blank items are skipped).
-        /// </summary>
-        public static void Actions(string codes) => Environment.SetEnvironmentVariable("ACUTE_ENGINE_ACTIONS", codes + "," + new string(' ', ++s_n));
-    }
-
     /// <summary>The edit group: quick edits, spacing, arranging, selections and layer moves.</summary>
     public class EditTests
     {
@@ -134,7 +124,7 @@ namespace Acute.Tests
             var doc = Host.NewDoc();
             Fresh(Acute.Cmd.SmartArrange.BatchArrangeOps.ConfigPath);   // spacing 10
             Host.Type("_Rectangle 0,0 20,10"); Host.Type("_Rectangle 100,0 110,10"); Host.Type("_Rectangle 200,5 230,10");
-            Engine.Actions("1");
+            Host.Actions("1");
             Run("SmartArrange", Acute.Cmd.SmartArrange.Entry.Run, "all", "");
             Assert.Equal(new[] { (0.0, 20.0), (30.0, 40.0), (50.0, 80.0) }, Curves(doc).Select(c => Span(c)).OrderBy(s => s.Item1));
         }
@@ -147,7 +137,7 @@ namespace Acute.Tests
             Host.Type("_Layer B"); Host.Type("_Rectangle 300,0 320,10"); Host.Type("_Circle 400,0 10"); Host.Type("_Rectangle 500,0 530,10");
             Host.Type("_SelNone");
             Fresh(AcuteIni.PathOf("RhinoSelectSame.txt"));
-            Engine.Actions("2");
+            Host.Actions("2");
             Run("SelectSame", Acute.Cmd.SelectSame.Entry.Run, "1", "");
             var sel = doc.Objects.Where(o => o.IsSelected(false)).Select(o => Math.Round(o.Geometry.GetBoundingBox(true).Min.X)).OrderBy(x => x);
             Assert.Equal(new[] { 0.0, 100, 200, 300 }, sel);
@@ -161,7 +151,7 @@ namespace Acute.Tests
             System.IO.File.WriteAllLines(AcuteIni.PathOf("RhinoSelectSame.txt"), "0.1 0 0 0 0 1 0 0 0 0 0 1 0 0 0 0 0 0 0 0 0 1".Split(' '));
             Host.Type("_Rectangle 0,0 20,10"); Host.Type("_Rectangle 200,0 210,20"); Host.Type("_Layer B"); Host.Type("_Rectangle 300,0 320,10");
             Host.Type("_SelNone");
-            Engine.Actions("1");
+            Host.Actions("1");
             Run("SelectSame", Acute.Cmd.SelectSame.Entry.Run, "1", "");
             Assert.Equal(new[] { 0.0, 200 }, doc.Objects.Where(o => o.IsSelected(false)).Select(o => o.Geometry.GetBoundingBox(true).Min.X));
         }
@@ -252,7 +242,7 @@ namespace Acute.Tests
             var doc = Host.NewDoc();
             Fresh(AcuteIni.PathOf("RhinoConnectClosestConfig.txt"));
             Host.Type("_Line 0,0 99,0"); Host.Type("_Line 100,1 100,49"); Host.Type("_Line 99,50 1,50"); Host.Type("_Line 0,49 0,1");
-            Engine.Actions("0");
+            Host.Actions("0");
             Run("ConnectClosest", Acute.Cmd.ConnectClosest.Entry.Run, "all", "");
             Assert.True(Curves(doc).Single().IsClosed);
         }
@@ -263,7 +253,7 @@ namespace Acute.Tests
             var doc = Host.NewDoc();
             Fresh(AcuteIni.PathOf("RhinoConnectClosestConfig.txt"));   // limit 50
             Host.Type("_Line 0,0 10,0"); Host.Type("_Line 12,0 100,0"); Host.Type("_Line 160,0 170,0");
-            Engine.Actions("0");
+            Host.Actions("0");
             Assert.Contains("4 个端点没找到 50mm 内的配对", Run("ConnectClosest", Acute.Cmd.ConnectClosest.Entry.Run, "all", ""));
             Assert.Equal(new[] { 10.0, 100 }, Curves(doc).Select(c => Math.Round(c.GetLength(), 6)).OrderBy(x => x));
         }

@@ -28,7 +28,8 @@ namespace Acute.Tests
 
         /// <summary>
         /// Sets the panel's codes and settings text, types the line as Host.Type does and returns
-        /// what was printed: the host's output, then the engine's lines (file descriptor 1).
+        /// what was printed: the host's output, then the engine's lines (file descriptor 1). The
+        /// same codes again go on with their list, as for a window opened again.
         /// </summary>
         static string Type(string actions, string text, string line, params string[] more)
         {

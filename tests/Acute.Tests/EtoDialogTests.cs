@@ -99,7 +99,7 @@ namespace Acute.Tests
             var doc = Host.NewDoc();
             Host.Type("_Line 0,0 0,100"); Host.Type("_Line 500,0 500,300");
             Clip = "";
-            Environment.SetEnvironmentVariable("ACUTE_ENGINE_ACTIONS", "0");
+            Host.Actions("0");
             Run("FastGroupByXGap", Acute.Cmd.FastGroupByXGap.Entry.Run, "1,2");
             var labels = doc.Objects.Select(x => x.Geometry).OfType<TextEntity>().Select(t => t.PlainText).Distinct().ToArray();
             Assert.Equal(3, labels.Length);

@@ -29,7 +29,7 @@ namespace Acute.Tests
             var doc = Host.NewDoc();
             new Acute.Cmd.BatchSetXYZ.BatchResizeXyzSettings().Save(); // X only, 100, about the centre
             Host.Type("_Circle 0,0 5"); Host.Type("_SelAll");
-            Environment.SetEnvironmentVariable("ACUTE_ENGINE_ACTIONS", "0");
+            Host.Actions("0");
             Run("BatchSetXYZ", Acute.Cmd.BatchSetXYZ.Entry.Run);
             var c = All<Curve>(doc).Single(); var bb = c.GetBoundingBox(true);
             Assert.Equal(100, bb.Max.X - bb.Min.X, 3);
@@ -74,11 +74,11 @@ namespace Acute.Tests
             var rect = new PolylineCurve(new[] { new Point3d(0, 0, 0), new Point3d(100, 0, 0), new Point3d(100, 60, 0), new Point3d(0, 60, 0), new Point3d(0, 0, 0) });
             doc.Objects.AddBrep(Brep.CreatePlanarBreps(rect, 0.001)[0]);
             Host.Behind("QuickFlange", Acute.Cmd.QuickFlange.Entry.Run);
-            Environment.SetEnvironmentVariable("ACUTE_ENGINE_ACTIONS", "1"); // the panel's face mode
+            Host.Actions("1"); // the panel's face mode
             _out.WriteLine(Host.Type("QuickFlange", "" + doc.Objects.First().RuntimeSerialNumber, ""));
             var ring = doc.Objects.Single();
             Assert.Equal(4, ((Brep)ring.Geometry).Faces.Count);
-            Environment.SetEnvironmentVariable("ACUTE_ENGINE_ACTIONS", "3"); // auto mode
+            Host.Actions("3"); // auto mode
             var o = Host.Type("QuickFlange", "" + ring.RuntimeSerialNumber, ""); _out.WriteLine(o);
             Assert.Contains("快速折边：1 件已切成 4 条折边", o);
         }

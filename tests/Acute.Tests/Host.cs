@@ -31,15 +31,24 @@ namespace Acute.Tests
         public static RhinoDoc NewDoc()
         {
             Environment.SetEnvironmentVariable("ACUTERH_DIR", Path.Combine(Root, "build", "engine"));
-            Environment.SetEnvironmentVariable("ACUTE_ENGINE_ACTIONS", null);
+            Actions(null);
             Environment.SetEnvironmentVariable("ACUTE_ENGINE_TEXT", null);
-            // One engine call sees the emptied list, so a test's list starts afresh even when it
-            // equals the last test's (the engine restarts its list only on a changed value).
-            Acute.Cmd.TextTools.TextToolsNative.ShowTextToolsHub();
             var doc = RhinoDoc.ActiveDoc ?? RhinoDoc.Create(null);
             doc.Clear();
             HostCommandLine.DiscardPending();
             return doc;
+        }
+
+        /// <summary>
+        /// Sets the engine stand-in's codes for dialogs and polls (ACUTE_ENGINE_ACTIONS). The engine
+        /// starts its list again only on a changed value, so one engine call first sees the list
+        /// emptied: the codes start afresh even when they equal the last ones.
+        /// </summary>
+        public static void Actions(string codes)
+        {
+            Environment.SetEnvironmentVariable("ACUTE_ENGINE_ACTIONS", null);
+            Acute.Cmd.TextTools.TextToolsNative.ShowTextToolsHub();
+            Environment.SetEnvironmentVariable("ACUTE_ENGINE_ACTIONS", codes);
         }
 
         /// <summary>Runs the action with the given command-line lines as input; returns what it printed.</summary>

@@ -172,23 +172,17 @@ namespace Acute.Tests
             finally { if (kept != null) File.WriteAllBytes(aliases, kept); else File.Delete(aliases); }
         }
 
-        /// <summary>A box unrolled and laid out through the panel's run (code 0): its label is a closed curve on the mark layer, no text left.</summary>
-        /// <remarks>The engine starts its list again only for a new value, so each test gives its own spelling of the code.</remarks>
-        void UnrolledLabelIsACurve(string name, Action entry, string actions)
+        /// <summary>A box unrolled and laid out through the panel's run (code 0): its label is a closed curve on the mark layer, no text left (SmartUnrollLayout's: SplitUnfoldTests).</summary>
+        [Fact]
+        public void SmartUnrollLayoutT_LabelsEndAsCurves()
         {
             var doc = Host.NewDoc();
             Host.Type("_Box 0,0 100,50 30");
-            Environment.SetEnvironmentVariable("ACUTE_ENGINE_ACTIONS", actions);
-            Run(name, entry, "all");
+            Host.Actions("0");
+            Run("SmartUnrollLayoutT", Acute.Cmd.SmartUnrollLayoutT.Entry.Run, "all");
             Assert.Empty(doc.Objects.Select(o => o.Geometry).OfType<TextEntity>());
             Assert.Contains(doc.Objects, o => o.Geometry is Curve c && c.IsClosed && doc.Layers.FindIndex(o.Attributes.LayerIndex).Name == "打标图层");
         }
-
-        [Fact]
-        public void SmartUnrollLayout_LabelsEndAsCurves() => UnrolledLabelIsACurve("SmartUnrollLayout", Acute.Cmd.SmartUnrollLayout.Entry.Run, "0 ");
-
-        [Fact]
-        public void SmartUnrollLayoutT_LabelsEndAsCurves() => UnrolledLabelIsACurve("SmartUnrollLayoutT", Acute.Cmd.SmartUnrollLayoutT.Entry.Run, " 0");
 
         [Fact]
         public void SheetMetalUnfold_MarksEndAsCurvesAndSortFilesWriteADxfPerPart()
@@ -205,7 +199,7 @@ namespace Acute.Tests
             try
             {
                 File.WriteAllText(cfg, "sortFiles=1\nsortSplitBend=1\n");
-                Environment.SetEnvironmentVariable("ACUTE_ENGINE_ACTIONS", "1 ");
+                Host.Actions("1");
                 Run("SheetMetalUnfold", Acute.Cmd.SheetMetalUnfold.Entry.Run, "all", "0,0");
             }
             finally { if (kept != null) File.WriteAllBytes(cfg, kept); else File.Delete(cfg); }

@@ -14,7 +14,7 @@ namespace Acute.Tests
     {
         static void Engine(string actions, string text)
         {
-            Environment.SetEnvironmentVariable("ACUTE_ENGINE_ACTIONS", actions);
+            Host.Actions(actions);
             Environment.SetEnvironmentVariable("ACUTE_ENGINE_TEXT", text);
         }
 

@@ -83,12 +83,12 @@ namespace Acute.Tests
         {
             var doc = FramesScene();
             System.IO.File.Delete(AcuteIni.PathOf("RhinoSmartGroupConfig.txt", null, null));
-            Engine.Actions("0");
+            Host.Actions("0");
             Run("SmartGroupByLayer", Acute.Cmd.SmartGroupByLayer.Entry.Run, "all");
             Assert.Equal("ABAAB--", Groups(doc));
             Host.NewDoc();
             Host.Type("_Layer 裁剪线"); Host.Type("_Layer Default"); Host.Type("_Circle 0,0 50"); Host.Type("_Line 0,0 10,0");
-            Engine.Actions("0");
+            Host.Actions("0");
             // a closed curve on another layer is no frame here
             Assert.Contains("「裁剪线」图层上没有可用作外框的闭合曲线", Run("SmartGroupByLayer", Acute.Cmd.SmartGroupByLayer.Entry.Run, "all"));
         }
@@ -100,7 +100,7 @@ namespace Acute.Tests
             System.IO.File.Delete(AcuteIni.FromUserProfile(".rhino_fast_group_by_x_gap_settings.txt"));
             Host.Type("_Rectangle 0,0 50,100"); Host.Type("_Rectangle 500,0 550,200"); Host.Type("_Line 600,0 600,50"); Host.Type("_Rectangle 1000,0 1100,300");
             var dir = SavedIn(doc, "acute-xgap");
-            Engine.Actions("0");
+            Host.Actions("0");
             Run("FastGroupByXGap", Acute.Cmd.FastGroupByXGap.Entry.Run, "all");
             Assert.Equal(new[] { "100+20=120", "200+20=220", "300+20=320", "总数=660  成本=0" }, Texts(doc).Take(4));   // the line 50 off joins the second
             // copies 6000 down in a row, highest first
@@ -118,10 +118,10 @@ namespace Acute.Tests
             System.IO.File.Delete(AcuteIni.FromUserProfile(".rhino_fast_group_by_x_gap_settings.txt"));
             Host.Type("_Rectangle 0,0 50,100"); Host.Type("_Text 0,-50 5 note");
             SavedIn(doc, "acute-xgap");
-            Engine.Actions("0");
+            Host.Actions("0");
             Run("FastGroupByXGap", Acute.Cmd.FastGroupByXGap.Entry.Run, "1");
             Assert.Equal(5, Texts(doc).Length);   // the note, the label, the total and their copies
-            Engine.Actions("2");
+            Host.Actions("2");
             Run("FastGroupByXGap", Acute.Cmd.FastGroupByXGap.Entry.Run);
             Assert.Equal(new[] { "note" }, Texts(doc));
         }

@@ -20,8 +20,6 @@ namespace Acute.Tests
 {
     public class ShareModelTests
     {
-        static int s_runs;
-
         /// <summary>A 127.0.0.1 port nothing listens on.</summary>
         static int FreePort()
         {
@@ -53,9 +51,7 @@ namespace Acute.Tests
         static string NewFolder() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "AcuteShareTest_" + Guid.NewGuid().ToString("N"))).FullName;
 
         /// <summary>
-        /// Draws two rectangles, selects the first and runs ShareModel with the panel's codes. Each
-        /// value set is new (blank items, which the engine skips, tell them apart), so the engine
-        /// starts its list again.
+        /// Draws two rectangles, selects the first and runs ShareModel with the panel's codes.
         /// </summary>
         static void Share(string codes)
         {
@@ -64,7 +60,7 @@ namespace Acute.Tests
             Host.Type("_Rectangle 20,0 30,10");
             doc.Objects.First().Select(true);
             Host.Behind("ShareModel", Acute.Cmd.ShareModel.Entry.Run);
-            Environment.SetEnvironmentVariable("ACUTE_ENGINE_ACTIONS", codes + new string(',', ++s_runs));
+            Host.Actions(codes);
             Host.Type("ShareModel");
         }
 
@@ -96,7 +92,7 @@ namespace Acute.Tests
                         Host.Type("");
                     }
                 }
-                finally { Environment.SetEnvironmentVariable("ACUTE_ENGINE_ACTIONS", ""); Host.Type(""); File.Delete(config); }
+                finally { Host.Actions(""); Host.Type(""); File.Delete(config); }
                 Assert.StartsWith(svc.Base + "/s/", h?.url);
             }
             string dir = Path.Combine(store, h.url.Substring(h.url.LastIndexOf('/') + 1));

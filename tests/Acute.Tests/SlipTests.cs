@@ -41,7 +41,7 @@ namespace Acute.Tests
         {
             var doc = Host.NewDoc();
             Host.Type("_Box 0,0 100,50 30");
-            Environment.SetEnvironmentVariable("ACUTE_ENGINE_ACTIONS", "1");
+            Host.Actions("1");
             var o = Run("BatchSmartDim", Acute.Cmd.BatchSmartDim.Entry.Run, "1", ""); _out.WriteLine(o);
             var dims = doc.Objects.Select(x => x.Geometry).OfType<LinearDimension>().Select(d => Math.Round(d.NumericValue, 6)).OrderBy(v => v);
             Assert.Equal(new[] { 30.0, 50.0, 100.0 }, dims);
@@ -77,7 +77,7 @@ namespace Acute.Tests
         {
             var doc = Host.NewDoc();
             Host.Type("_Box 0,0 100,50 30"); Host.Type("_Box 0,100 100,150 30");
-            Environment.SetEnvironmentVariable("ACUTE_ENGINE_ACTIONS", "0");
+            Host.Actions("0");
             var o = Run("SmartUnrollLayoutT", Acute.Cmd.SmartUnrollLayoutT.Entry.Run, "1,2", "", "", "", ""); _out.WriteLine(o);
             Assert.Contains("分出 1 个族", o);
         }
@@ -90,7 +90,7 @@ namespace Acute.Tests
             try
             {
                 Host.Type("_Rectangle 0,0 0.5,1");
-                Environment.SetEnvironmentVariable("ACUTE_ENGINE_ACTIONS", "0");
+                Host.Actions("0");
                 var o = Run("FastGroupByXGap", Acute.Cmd.FastGroupByXGap.Entry.Run, "1", ""); _out.WriteLine(o);
                 var texts = doc.Objects.Where(x => x.Geometry is TextEntity).ToArray();
                 Assert.Contains(texts, t => ((TextEntity)t.Geometry).PlainText == "1000+20=1020");

@@ -177,6 +177,9 @@ namespace Acute.Tests
             Assert.True(flats[0].Max.X < flats[1].Min.X && flats[1].Max.X < flats[2].Min.X, "in a row, apart");
             // the upper part is family A, the two lower ones family B, each numbered from 01
             Assert.Equal(new[] { "A-01", "B-01", "B-02" }, labels.OrderBy(t => t));
+            // the labels end as closed curves on the mark layer
+            Assert.Empty(Texts(doc));
+            Assert.Equal(3, OnLayer(doc, "打标图层").OfType<Curve>().Count(c => c.IsClosed));
         }
     
         // ---- rules ----
@@ -377,13 +380,10 @@ namespace Acute.Tests
     /// <summary>Shared by the split/unfold, solid/flange and output tests.</summary>
     static class ToolRun
     {
-        static int s_runs;
-
-        /// <summary>Runs a tool behind the gate with the engine codes and command-line answers. Each
-        /// run's codes get one more leading blank item, so the engine always starts the list again.</summary>
+        /// <summary>Runs a tool behind the gate with the engine codes and command-line answers.</summary>
         public static string Run(ITestOutputHelper log, string name, Action entry, string actions, params string[] answers)
         {
-            Environment.SetEnvironmentVariable("ACUTE_ENGINE_ACTIONS", actions == null ? null : new string(',', ++s_runs) + actions);
+            Host.Actions(actions);
             Host.Behind(name, entry);
             var o = Host.Type(name, answers); log.WriteLine(o);
             return o;
