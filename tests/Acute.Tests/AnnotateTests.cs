@@ -14,11 +14,7 @@ namespace Acute.Tests
         readonly ITestOutputHelper _out;
         public AnnotateTests(ITestOutputHelper o) { _out = o; }
 
-        string Run(string name, Action entry, params string[] answers)
-        {
-            Host.Behind(name, entry);
-            var o = Host.Type(name, answers); _out.WriteLine(o); return o;
-        }
+        string Run(string name, Action entry, params string[] answers) => Host.Tool(_out, name, entry, answers);
         /// <summary>SmartMarkOrtho with its default settings (the mark text is the length, then the unit).</summary>
         string MarkOrtho(params string[] answers)
         {

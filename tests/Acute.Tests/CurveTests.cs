@@ -12,11 +12,6 @@ namespace Acute.Tests
         readonly ITestOutputHelper _out;
         public CurveTests(ITestOutputHelper o) { _out = o; }
 
-        class PointTol : System.Collections.Generic.IEqualityComparer<Point3d>
-        {
-            public bool Equals(Point3d a, Point3d b) => a.DistanceTo(b) < 1e-6;
-            public int GetHashCode(Point3d p) => 0;
-        }
 
         static Curve[] Curves(RhinoDoc d) => d.Objects.Select(o => o.Geometry).OfType<Curve>().ToArray();
 
@@ -55,11 +50,7 @@ namespace Acute.Tests
             Assert.Single(doc.Objects);
         }
 
-        static string Run(string name, Action entry, params string[] answers)
-        {
-            Host.Behind(name, entry);
-            return Host.Type(name, answers);
-        }
+        static string Run(string name, Action entry, params string[] answers) => Host.Tool(null, name, entry, answers);
         static Curve[] OnLayer(RhinoDoc d, string layer)
         {
             int i = d.Layers.FindByFullPath(layer, -1);
@@ -95,7 +86,7 @@ namespace Acute.Tests
             Assert.Equal(r, arc.Radius, 6);
             Assert.All(Curves(doc).Where(c => c.IsLinear()), c => Assert.Equal(100 - r, c.GetLength(), 6));
             Assert.Equal(3, Curves(doc).Length);
-            Assert.Equal(new Point3d(5, 5, 0), arc.PointAt(arc.Domain.Mid), new PointTol());
+            Assert.Equal(new Point3d(5, 5, 0), arc.PointAt(arc.Domain.Mid), new Host.PointTol());
         }
 
         [Fact]
@@ -198,7 +189,7 @@ namespace Acute.Tests
             Host.Type("_Line 0,0 100,0"); Host.Type("_Line 0,20 100,20");
             var o = Run("MidCurveBetweenTwoCurves", Acute.Cmd.MidCurveBetweenTwoCurves.Entry.Run, "1,2", "", ""); _out.WriteLine(o);
             var m = Curves(doc).Skip(2).Single();
-            Assert.Equal(new Point3d(0, 10, 0), m.PointAtStart, new PointTol()); Assert.Equal(new Point3d(100, 10, 0), m.PointAtEnd, new PointTol());
+            Assert.Equal(new Point3d(0, 10, 0), m.PointAtStart, new Host.PointTol()); Assert.Equal(new Point3d(100, 10, 0), m.PointAtEnd, new Host.PointTol());
         }
 
         [Fact]
@@ -240,7 +231,7 @@ namespace Acute.Tests
             Host.Type("_Rectangle 200,100 300,150");
             var o = Run("xiugaikuangao", Acute.Cmd.xiugaikuangao.Entry.Run, "1", "", "10", ""); _out.WriteLine(o);
             var b = Curves(doc).Single().GetBoundingBox(true);
-            Assert.Equal(new Point3d(195, 100, 0), b.Min, new PointTol()); Assert.Equal(new Point3d(305, 150, 0), b.Max, new PointTol());
+            Assert.Equal(new Point3d(195, 100, 0), b.Min, new Host.PointTol()); Assert.Equal(new Point3d(305, 150, 0), b.Max, new Host.PointTol());
         }
 
         [Fact]
@@ -250,7 +241,7 @@ namespace Acute.Tests
             Host.Type("_Line 0,0 5,0"); Host.Type("_Line 5,0 12,0.001");
             var o = Run("bianzhi", Acute.Cmd.bianzhi.Entry.Run, "1,2", ""); _out.WriteLine(o);
             var c = Curves(doc).Single();
-            Assert.Equal(new Point3d(0, 0, 0), c.PointAtStart, new PointTol()); Assert.Equal(12, c.GetLength(), 3);
+            Assert.Equal(new Point3d(0, 0, 0), c.PointAtStart, new Host.PointTol()); Assert.Equal(12, c.GetLength(), 3);
         }
 
         [Fact]

@@ -8,18 +8,13 @@ using Xunit.Abstractions;
 
 namespace Acute.Tests
 {
-    /// <summary>Shared by the edit, annotate and parts tests.</summary>
     /// <summary>The edit group: quick edits, spacing, arranging, selections and layer moves.</summary>
     public class EditTests
     {
         readonly ITestOutputHelper _out;
         public EditTests(ITestOutputHelper o) { _out = o; }
 
-        string Run(string name, Action entry, params string[] answers)
-        {
-            Host.Behind(name, entry);
-            var o = Host.Type(name, answers); _out.WriteLine(o); return o;
-        }
+        string Run(string name, Action entry, params string[] answers) => Host.Tool(_out, name, entry, answers);
         static Curve[] Curves(RhinoDoc d) => d.Objects.Select(o => o.Geometry).OfType<Curve>().ToArray();
         static (double, double) Span(GeometryBase g, bool x = true)
         {

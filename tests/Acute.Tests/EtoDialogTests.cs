@@ -19,12 +19,7 @@ namespace Acute.Tests
         readonly ITestOutputHelper _out;
         public EtoDialogTests(ITestOutputHelper o) { _out = o; }
 
-        string Run(string name, Action entry, params string[] answers)
-        {
-            Host.Behind(name, entry);
-            var o = Host.Type(name, answers); _out.WriteLine(o);
-            return o;
-        }
+        string Run(string name, Action entry, params string[] answers) => Host.Tool(_out, name, entry, answers);
 
         static RhinoObject[] OnLayer(RhinoDoc d, string layer)
         {

@@ -16,11 +16,7 @@ namespace Acute.Tests
         readonly ITestOutputHelper _out;
         public GeometryJobTests(ITestOutputHelper o) { _out = o; }
 
-        string Run(string name, Action entry, params string[] answers)
-        {
-            Host.Behind(name, entry);
-            var o = Host.Type(name, answers); _out.WriteLine(o); return o;
-        }
+        string Run(string name, Action entry, params string[] answers) => Host.Tool(_out, name, entry, answers);
         static T[] All<T>(RhinoDoc d) => d.Objects.Select(o => o.Geometry).OfType<T>().ToArray();
 
         [Fact]

@@ -82,6 +82,20 @@ namespace Acute.Tests
             }
         }
 
+        /// <summary>Runs a tool's Entry.Run() behind the licence gate with the command-line answers; logs and returns what it printed.</summary>
+        public static string Tool(Xunit.Abstractions.ITestOutputHelper log, string name, Action entry, params string[] answers)
+        {
+            Behind(name, entry);
+            var o = Type(name, answers); log?.WriteLine(o); return o;
+        }
+
+        /// <summary>Points equal within 1e-6.</summary>
+        public sealed class PointTol : System.Collections.Generic.IEqualityComparer<Rhino.Geometry.Point3d>
+        {
+            public bool Equals(Rhino.Geometry.Point3d a, Rhino.Geometry.Point3d b) => a.DistanceTo(b) < 1e-6;
+            public int GetHashCode(Rhino.Geometry.Point3d p) => 0;
+        }
+
         /// <summary>Types one command line at the host, as the start does.</summary>
         public static string Type(string line, params string[] more) => Run(() => HostCommandLine.ExecuteLine(line), more);
     }

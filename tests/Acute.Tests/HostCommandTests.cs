@@ -17,11 +17,7 @@ namespace Acute.Tests
         readonly ITestOutputHelper _out;
         public HostCommandTests(ITestOutputHelper o) { _out = o; }
 
-        string Run(string name, Action entry, params string[] answers)
-        {
-            Host.Behind(name, entry);
-            var o = Host.Type(name, answers); _out.WriteLine(o); return o;
-        }
+        string Run(string name, Action entry, params string[] answers) => Host.Tool(_out, name, entry, answers);
 
         /// <summary>An empty folder of its own for the test's files.</summary>
         static string Folder(string name)

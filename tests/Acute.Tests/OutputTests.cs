@@ -15,11 +15,6 @@ namespace Acute.Tests
 
         string Run(string name, Action entry, string actions, params string[] answers) => ToolRun.Run(_out, name, entry, actions, answers);
         static Curve[] Curves(RhinoDoc d) => d.Objects.Select(o => o.Geometry).OfType<Curve>().ToArray();
-        class PointTol : System.Collections.Generic.IEqualityComparer<Point3d>
-        {
-            public bool Equals(Point3d a, Point3d b) => a.DistanceTo(b) < 1e-6;
-            public int GetHashCode(Point3d p) => 0;
-        }
 
         [Fact]
         public void ObjectTools_FramesShapeCentredWeldAndDelete()
@@ -37,11 +32,11 @@ namespace Acute.Tests
             o = Run("ObjectTools", Acute.Cmd.ObjectTools.Entry.Run, "3");
             Host.Type("_SelNone"); doc.Objects.Select(ids[0]);
             o = Run("ObjectTools", Acute.Cmd.ObjectTools.Entry.Run, "4");
-            Assert.Equal(new Point3d(50, 25, 0), ((ArcCurve)Curves(doc).Last()).Arc.Center, new PointTol());   // centred on the target
+            Assert.Equal(new Point3d(50, 25, 0), ((ArcCurve)Curves(doc).Last()).Arc.Center, new Host.PointTol());   // centred on the target
             o = Run("ObjectTools", Acute.Cmd.ObjectTools.Entry.Run, "7");
             Assert.Equal(3, doc.Objects.Count());
             var welded = doc.Objects.FindId(ids[0]).Geometry.GetBoundingBox(true);
-            Assert.Equal(new Point3d(0, -5, 0), welded.Min, new PointTol()); Assert.Equal(new Point3d(100, 55, 0), welded.Max, new PointTol());
+            Assert.Equal(new Point3d(0, -5, 0), welded.Min, new Host.PointTol()); Assert.Equal(new Point3d(100, 55, 0), welded.Max, new Host.PointTol());
         }
     
         [Fact]
@@ -57,7 +52,7 @@ namespace Acute.Tests
             Run("ObjectTools", Acute.Cmd.ObjectTools.Entry.Run, "4");
             Host.Type("_SelNone");
             Run("ObjectTools", Acute.Cmd.ObjectTools.Entry.Run, "11,11,9");   // right, right, up by the step of 2
-            Assert.Equal(new Point3d(54, 27, 0), ((ArcCurve)Curves(doc).Last()).Arc.Center, new PointTol());
+            Assert.Equal(new Point3d(54, 27, 0), ((ArcCurve)Curves(doc).Last()).Arc.Center, new Host.PointTol());
             Run("ObjectTools", Acute.Cmd.ObjectTools.Entry.Run, "6");
             Assert.Equal(ids, doc.Objects.Select(x => x.Id));   // only the placed copy is deleted
         }

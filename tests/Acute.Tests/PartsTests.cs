@@ -15,11 +15,7 @@ namespace Acute.Tests
         readonly ITestOutputHelper _out;
         public PartsTests(ITestOutputHelper o) { _out = o; }
 
-        string Run(string name, Action entry, params string[] answers)
-        {
-            Host.Behind(name, entry);
-            var o = Host.Type(name, answers); _out.WriteLine(o); return o;
-        }
+        string Run(string name, Action entry, params string[] answers) => Host.Tool(_out, name, entry, answers);
 
         static string[] Texts(RhinoDoc d) => d.Objects.Select(o => o.Geometry).OfType<TextEntity>().Select(t => t.PlainText).ToArray();
         /// <summary>An empty folder in the temp folder, which the model's file is given to (as a save would).</summary>

@@ -17,11 +17,7 @@ namespace Acute.Tests
         readonly ITestOutputHelper _out;
         public SlipTests(ITestOutputHelper o) { _out = o; }
 
-        static string Run(string name, Action entry, params string[] answers)
-        {
-            Host.Behind(name, entry);
-            return Host.Type(name, answers);
-        }
+        static string Run(string name, Action entry, params string[] answers) => Host.Tool(null, name, entry, answers);
 
         [Fact]
         public void FilterLayerHVLines_BothDirectionsLeaveTheSlantedLine()

@@ -25,11 +25,6 @@ namespace Acute.Tests
         static Point3d[] Holes(Brep b) => b.Loops.Where(l => l.LoopType == BrepLoopType.Inner).Select(l => l.To3dCurve().GetBoundingBox(true).Center).OrderBy(p => p.X).ThenBy(p => p.Y).ToArray();
         static Curve[] Curves(RhinoDoc d) => d.Objects.Select(o => o.Geometry).OfType<Curve>().ToArray();
         static Brep[] Breps(RhinoDoc d) => d.Objects.Select(o => o.Geometry).OfType<Brep>().ToArray();
-        class PointTol : System.Collections.Generic.IEqualityComparer<Point3d>
-        {
-            public bool Equals(Point3d a, Point3d b) => a.DistanceTo(b) < 1e-6;
-            public int GetHashCode(Point3d p) => 0;
-        }
 
         [Fact]
         public void SurfacePunch_GridOfHolesInAPlate()
@@ -40,7 +35,7 @@ namespace Acute.Tests
             var o = Run("SurfacePunch", Acute.Cmd.SurfacePunch.Entry.Run, "0", "1", "");
             // pitch 20 from a margin of 10 beyond the hole: centres 20..80 by 20..40
             var want = new[] { 20, 40, 60, 80 }.SelectMany(x => new[] { new Point3d(x, 20, 0), new Point3d(x, 40, 0) });
-            Assert.Equal(want, Holes(Breps(doc).Single()), new PointTol());
+            Assert.Equal(want, Holes(Breps(doc).Single()), new Host.PointTol());
             Assert.Contains("共 8 个孔", o);
         }
 
@@ -52,7 +47,7 @@ namespace Acute.Tests
             Plate(doc, 0, 0, 100, 60);
             var o = Run("PointPunch", Acute.Cmd.PointPunch.Entry.Run, "0", "1", "30,30", "500,500", "70,30", "");
             Assert.Contains("这个位置放不下：孔心不在这个面里面", o);
-            Assert.Equal(new[] { new Point3d(30, 30, 0), new Point3d(70, 30, 0) }, Holes(Breps(doc).Single()), new PointTol());
+            Assert.Equal(new[] { new Point3d(30, 30, 0), new Point3d(70, 30, 0) }, Holes(Breps(doc).Single()), new Host.PointTol());
         }
 
         [Fact]
@@ -226,7 +221,7 @@ namespace Acute.Tests
             var o = Run("chongjianquxian", Acute.Cmd.chongjianquxian.Entry.Run, "1", "", "1,2", "");
             Assert.True(File.Exists(Acute.Cmd._AcuteIni.AcuteIni.PathOf("Rhino8_AutoJoinRebuildSettings_Profile1.txt")));
             var c = Curves(doc).Single();
-            Assert.Equal(new Point3d(0, 0, 0), c.PointAtStart, new PointTol()); Assert.Equal(new Point3d(200, 0, 0), c.PointAtEnd, new PointTol());
+            Assert.Equal(new Point3d(0, 0, 0), c.PointAtStart, new Host.PointTol()); Assert.Equal(new Point3d(200, 0, 0), c.PointAtEnd, new Host.PointTol());
         }
     
         // ---- rules ----
@@ -255,7 +250,7 @@ namespace Acute.Tests
             Plate(doc, 0, 0, 100, 60);
             var o = Run("SurfacePunch", Acute.Cmd.SurfacePunch.Entry.Run, "0", "1", "");
             var want = new[] { 20, 40, 60, 80 }.Select(x => new Point3d(x, 20, 0)).Concat(new[] { 30, 50, 70 }.Select(x => new Point3d(x, 40, 0)));
-            Assert.Equal(want.OrderBy(p => p.X).ThenBy(p => p.Y), Holes(Breps(doc).Single()), new PointTol());
+            Assert.Equal(want.OrderBy(p => p.X).ThenBy(p => p.Y), Holes(Breps(doc).Single()), new Host.PointTol());
         }
 
         [Fact]
@@ -333,7 +328,7 @@ namespace Acute.Tests
             Fresh("RhinoPointPunchConfig.txt");
             Plate(doc, 0, 0, 100, 60);
             var o = Run("PointPunch", Acute.Cmd.PointPunch.Entry.Run, "0", "1", "30,30", "70,30", "撤销", "");
-            Assert.Equal(new[] { new Point3d(30, 30, 0) }, Holes(Breps(doc).Single()), new PointTol());
+            Assert.Equal(new[] { new Point3d(30, 30, 0) }, Holes(Breps(doc).Single()), new Host.PointTol());
         }
 
         [Fact]
@@ -369,7 +364,7 @@ namespace Acute.Tests
             var o = Run("PointPunch", Acute.Cmd.PointPunch.Entry.Run, "0", "1", "2,3", "");
             Assert.Contains("选线开孔：2 条线可用，共 3 个孔。", o);   // the end off the face gets none
             var want = new[] { new Point3d(20, 30, 0), new Point3d(50, 50, 0), new Point3d(80, 30, 0) };
-            Assert.Equal(want, Holes(Breps(doc).Single()), new PointTol());
+            Assert.Equal(want, Holes(Breps(doc).Single()), new Host.PointTol());
         }
 
         [Fact]
@@ -394,7 +389,7 @@ namespace Acute.Tests
             ToolRun.Settings("RhinoSurfacePunchConfig.txt", "0", "8", "20", "0", "1", "0", "20", "20", "5", "5", "0", "10", "15", "20", "40", "6");
             Plate(doc, 0, 0, 200, 60); Host.Type("_Line 0,0 200,0"); Host.Type("_SelNone");
             var o = Run("SurfacePunch", Acute.Cmd.SurfacePunch.Entry.Run, "0", "1", "2");
-            Assert.Equal(new[] { 40, 80, 120, 160 }.Select(x => new Point3d(x, 15, 0)), Holes(Breps(doc).Single()), new PointTol());
+            Assert.Equal(new[] { 40, 80, 120, 160 }.Select(x => new Point3d(x, 15, 0)), Holes(Breps(doc).Single()), new Host.PointTol());
         }
     }
 }

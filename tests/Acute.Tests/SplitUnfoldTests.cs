@@ -15,11 +15,6 @@ namespace Acute.Tests
 
         static Curve[] Curves(RhinoDoc d) => d.Objects.Select(o => o.Geometry).OfType<Curve>().ToArray();
         static string[] Texts(RhinoDoc d) => d.Objects.Select(o => o.Geometry).OfType<TextEntity>().Select(t => t.PlainText).ToArray();
-        class PointTol : System.Collections.Generic.IEqualityComparer<Point3d>
-        {
-            public bool Equals(Point3d a, Point3d b) => a.DistanceTo(b) < 1e-6;
-            public int GetHashCode(Point3d p) => 0;
-        }
         static double W(GeometryBase g) { var b = g.GetBoundingBox(true); return b.Max.X - b.Min.X; }
 
         string Run(string name, Action entry, string actions, params string[] answers) => ToolRun.Run(_out, name, entry, actions, answers);
@@ -131,7 +126,7 @@ namespace Acute.Tests
             Host.Type("_Box 0,0 100,50 30");
             var o = Run("SmartUnfoldFromLargest", Acute.Cmd.SmartUnfoldFromLargest.Entry.Run, null, "1", "500,0");
             var outline = doc.Objects.Single(x => x.Attributes.LayerIndex == doc.Layers.FindByFullPath("0", -1)).Geometry.GetBoundingBox(true);
-            Assert.Equal(new Point3d(500, 0, 0), outline.Min, new PointTol()); Assert.Equal(new Point3d(610, 260, 0), outline.Max, new PointTol());
+            Assert.Equal(new Point3d(500, 0, 0), outline.Min, new Host.PointTol()); Assert.Equal(new Point3d(610, 260, 0), outline.Max, new Host.PointTol());
             int bend = doc.Layers.FindByFullPath("临时切割", -1);
             Assert.Equal(2 * 100 + 3 * 50, doc.Objects.Where(x => x.Attributes.LayerIndex == bend).Sum(x => ((Curve)x.Geometry).GetLength()), 6);
         }
@@ -158,7 +153,7 @@ namespace Acute.Tests
             Assert.Equal((110.0, 260.0), (Math.Round(flat.Max.X - flat.Min.X, 6), Math.Round(flat.Max.Y - flat.Min.Y, 6)));
             Assert.Equal(5, OnLayer(doc, "折弯线-下折").OfType<Curve>().Count());
             Assert.Contains("编号：A1", TextsOn(doc, "图纸说明")); Assert.Contains("数量：1", TextsOn(doc, "图纸说明"));
-            Assert.Equal(new Point3d(500, 0, 0), OnLayer(doc, "图框").OfType<Curve>().Select(c => c.GetBoundingBox(true).Min).OrderBy(p => p.X).First(), new PointTol());
+            Assert.Equal(new Point3d(500, 0, 0), OnLayer(doc, "图框").OfType<Curve>().Select(c => c.GetBoundingBox(true).Min).OrderBy(p => p.X).First(), new Host.PointTol());
         }
 
         [Fact]
@@ -384,9 +379,7 @@ namespace Acute.Tests
         public static string Run(ITestOutputHelper log, string name, Action entry, string actions, params string[] answers)
         {
             Host.Actions(actions);
-            Host.Behind(name, entry);
-            var o = Host.Type(name, answers); log.WriteLine(o);
-            return o;
+            return Host.Tool(log, name, entry, answers);
         }
 
         /// <summary>Writes a tool's remembered settings file, as the panel would have left it.</summary>
