@@ -10,7 +10,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Runtime.InteropServices;
 using System.Threading;
 using Rhino;
 using Rhino.DocObjects;
@@ -21,11 +20,6 @@ namespace Acute.Tests
 {
     public class EnginePanelTests
     {
-        [DllImport("libc")] static extern int dup(int fd);
-        [DllImport("libc")] static extern int dup2(int fd, int to);
-        [DllImport("libc")] static extern int close(int fd);
-        [DllImport("libc")] static extern int open(string path, int flags, int mode);
-
         /// <summary>
         /// Sets the panel's codes and settings text, types the line as Host.Type does and returns
         /// what was printed: the host's output, then the engine's lines (file descriptor 1). The
@@ -35,15 +29,7 @@ namespace Acute.Tests
         {
             Environment.SetEnvironmentVariable("ACUTE_ENGINE_ACTIONS", actions);
             Environment.SetEnvironmentVariable("ACUTE_ENGINE_TEXT", text);
-            string file = Path.GetTempFileName(), output;
-            int saved = dup(1), fd = open(file, 1 | 0x200, 0);   // O_WRONLY | O_TRUNC
-            dup2(fd, 1);
-            close(fd);
-            try { output = Host.Type(line, more); }
-            finally { dup2(saved, 1); close(saved); }
-            output += File.ReadAllText(file);
-            File.Delete(file);
-            return output;
+            return Host.TypeAll(line, more);
         }
 
         static int Layer(RhinoDoc doc, string name) => doc.Layers.FindByFullPath(name, -1);

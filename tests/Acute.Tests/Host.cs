@@ -98,5 +98,27 @@ namespace Acute.Tests
 
         /// <summary>Types one command line at the host, as the start does.</summary>
         public static string Type(string line, params string[] more) => Run(() => HostCommandLine.ExecuteLine(line), more);
+
+        [System.Runtime.InteropServices.DllImport("libc")] static extern int dup(int fd);
+        [System.Runtime.InteropServices.DllImport("libc")] static extern int dup2(int fd, int to);
+        [System.Runtime.InteropServices.DllImport("libc")] static extern int close(int fd);
+        [System.Runtime.InteropServices.DllImport("libc")] static extern int open(string path, int flags, int mode);
+
+        /// <summary>
+        /// Types a line as Type does and returns all that was printed: the host's output, then the
+        /// engine's lines (its status texts), which go to the process's standard output, descriptor 1.
+        /// </summary>
+        public static string TypeAll(string line, params string[] more)
+        {
+            string file = Path.GetTempFileName(), output;
+            int saved = dup(1), fd = open(file, 1 | 0x200, 0);   // O_WRONLY | O_TRUNC
+            dup2(fd, 1);
+            close(fd);
+            try { output = Type(line, more); }
+            finally { dup2(saved, 1); close(saved); }
+            output += File.ReadAllText(file);
+            File.Delete(file);
+            return output;
+        }
     }
 }

@@ -53,7 +53,7 @@ namespace Acute.Tests
         /// <summary>
         /// Draws two rectangles, selects the first and runs ShareModel with the panel's codes.
         /// </summary>
-        static void Share(string codes)
+        static string Share(string codes)
         {
             var doc = Host.NewDoc();
             Host.Type("_Rectangle 0,0 10,10");
@@ -61,7 +61,7 @@ namespace Acute.Tests
             doc.Objects.First().Select(true);
             Host.Behind("ShareModel", Acute.Cmd.ShareModel.Entry.Run);
             Host.Actions(codes);
-            Host.Type("ShareModel");
+            return Host.TypeAll("ShareModel");
         }
 
         /// <summary>The job the upload left once the panel closed right after Generate; its text is what the panel's status line gets.</summary>
@@ -79,22 +79,25 @@ namespace Acute.Tests
             File.WriteAllBytes(logo, Enumerable.Range(0, 300).Select(i => (byte)i).ToArray());
             File.WriteAllText(config, JsonSerializer.Serialize(new { useBrand = 1, author = "Li", contact = "123", viewerTitle = "Parts", subtitle = "Sub", logoPath = logo }));
             ShareOps.ShareHist h = null;
+            string shown;
             using (var svc = new Service(store))
             {
                 try
                 {
-                    Share("2," + string.Join(",", Enumerable.Repeat("0", 4000)));
+                    shown = Share("2," + string.Join(",", Enumerable.Repeat("0", 4000)));
                     for (int i = 0; i < 100; i++)
                     {
                         h = File.Exists(history) ? JsonSerializer.Deserialize<List<ShareOps.ShareHist>>(File.ReadAllText(history)).FirstOrDefault() : null;
                         if (h != null && h.url.StartsWith(svc.Base)) break;
                         Thread.Sleep(100);
-                        Host.Type("");
+                        shown += Host.TypeAll("");
                     }
                 }
                 finally { Host.Actions(""); Host.Type(""); File.Delete(config); }
                 Assert.StartsWith(svc.Base + "/s/", h?.url);
             }
+            // The panel's status line shows the link.
+            Assert.Contains(h.url, shown);
             string dir = Path.Combine(store, h.url.Substring(h.url.LastIndexOf('/') + 1));
             using (var share = JsonDocument.Parse(File.ReadAllText(Path.Combine(dir, "share.json"))))
             {
