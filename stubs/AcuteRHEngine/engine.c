@@ -17,6 +17,8 @@
  *  - The XYZ panel's nudge buttons: a code nA (A = axis 0, 1 or 2) is a nudge on that axis, taken
  *    by ResizeXyzDialogTakeNudge before the poll; other codes are left to the poll.
  *  - A dialog that hands back text hands back the values it was given, or ACUTE_ENGINE_TEXT.
+ *  - The nesting review page hands back the per-part choices it was given; its quantity detection
+ *    tick is set by ACUTE_ENGINE_TEXT as outDetectQtyOn=1.
  * Sizes below are Marshal.SizeOf of the C# structs named beside them (all strings are ByValTStr).
  */
 #include "stub.h"
@@ -43,7 +45,7 @@
 #define SZ_SMARK    176   /* SheetMetalUnfold SheetNative.SheetMarkIO */
 #define SZ_SUNFOLD  1408  /* SheetMetalUnfold SheetNative.SheetUnfoldIO (int startNo at offset 8) */
 #define SZ_SPUNCH   152   /* SurfacePunch SurfacePunchNative.SurfacePunchIO */
-#define SZ_BDIM     524   /* BatchSmartDim BatchDimNative.BatchDimIO */
+#define SZ_BDIM     524   /* BatchSmartDim BatchDimNative.BatchDimIO (256-unit layerName at offset 12) */
 #define SZ_PROFILE  88    /* chongjianquxian RebuildNative.RebuildProfile */
 
 static struct { unsigned char *data; size_t size; } s_panel[P_COUNT];
@@ -171,7 +173,7 @@ typedef struct {
     void *partLayer, *layerNamesTsv; int nLayers; const int *layerRoleDef;
     void *openXy, *openSizes, *openLayer; int nOpen;
     int *outUse, *outQty; int partsCap; u16 *outRoles; int outRolesCap;
-    void *detectedQty, *outDetectQtyOn; int nDetectedQty;
+    const int *detectedQty; void *outDetectQtyOn; int nDetectedQty;
     void *bridgeXY; int nBridge;
     void *outAutoClose, *outAutoCloseGap, *outRecompute;
     void *partBatch; int nPartBatch; int nBatch;
@@ -203,14 +205,24 @@ EXPORT uint32_t AcuteReviewIoLayout(uint32_t *outOff, uint32_t cap)
     return (uint32_t)sizeof(AcReviewIo);
 }
 
-/* Hands back the per-part choices it was opened with (in* -> out*) and the layer roles. */
+/* The page's quantity detection tick (识别数量): off as the page opens, set by ACUTE_ENGINE_TEXT
+ * as outDetectQtyOn=1. */
+typedef struct { int outDetectQtyOn; } ReviewTicks;
+static const Field s_rvFields[] = { FIELD(ReviewTicks, outDetectQtyOn, 'i'), {0} };
+
+/* Hands back the per-part choices it was opened with (in* -> out*) and the layer roles; with the
+ * quantity tick on, a part's detected quantity (when one was found) replaces its own. */
 EXPORT int ShowNestReviewDialog2(AcReviewIo *io)
 {
     if (!io) return dialog(1);
+    ReviewTicks t = {0};
+    apply_text(&t, s_rvFields);
+    if (io->outDetectQtyOn) *(int *)io->outDetectQtyOn = t.outDetectQtyOn;
     int n = io->nIn < io->partsCap ? io->nIn : io->partsCap;
+    const int *det = t.outDetectQtyOn ? io->detectedQty : NULL;
     for (int i = 0; i < n; i++) {
         if (io->outUse && io->inUse) io->outUse[i] = io->inUse[i];
-        if (io->outQty && io->inQty) io->outQty[i] = io->inQty[i];
+        if (io->outQty && io->inQty) io->outQty[i] = det && i < io->nDetectedQty && det[i] > 0 ? det[i] : io->inQty[i];
         if (io->outRotMode && io->inRotMode) io->outRotMode[i] = io->inRotMode[i];
     }
     put_roles(io->outRoles, io->outRolesCap, io->layerRoleDef, io->nLayers);
@@ -438,7 +450,10 @@ EXPORT void SheetMarkPanelClose(void) { open_panel(P_SMARK, NULL, 0); }
 
 EXPORT void AutoFramePanelSetGroups(const u16 *groups) { (void)groups; }
 EXPORT void AutoFramePanelStatus(const u16 *text, int isError) { (void)isError; print_status(text, NULL); }
-EXPORT void BatchDimPanelSetLayer(const u16 *layer) { (void)layer; }
+EXPORT void BatchDimPanelSetLayer(const u16 *layer)
+{
+    if (s_panel[P_BDIM].data) put_text((u16 *)(s_panel[P_BDIM].data + 12), 256, layer, u16len(layer));
+}
 EXPORT void BatchPrintPanelSetFilter(int mode, const u16 *filter)
 {
     BatchPrintIO *b = (BatchPrintIO *)s_panel[P_BPRINT].data;

@@ -20,8 +20,9 @@
  *   gap=5            between parts                  sheetgap=100  between sheets in the drawing
  *   cols=3 order=0   sheet grid columns, row order  sets=1  copies of the whole list of parts
  *   copy=0 (move the originals; 1 = copy)  frame=1  legend=1  (draw sheet frames / legends)
- *   ask=             "sheets": answer "acquire sheets" while the request has no sheet polygons;
- *                    "cancel": close without applying
+ *   ask=             "sheets": answer "acquire sheets" when the request has no sheet polygons, once:
+ *                    the same request back (no sheet picked) nests on plain sheets (the request
+ *                    asked about is kept in AcuteNestUI.asked meanwhile); "cancel": close without applying
  */
 using System;
 using System.Collections.Generic;
@@ -82,7 +83,10 @@ static class AcuteNestUI
         }
         string ask;
         Set.TryGetValue("ask", out ask);
-        bool acquire = ask == "sheets" && polyCounts.Length == 0;
+        // A user asks for sheets once: when the same request comes back, it nests on plain sheets.
+        string asked = "AcuteNestUI.asked", key = Convert.ToBase64String(System.Security.Cryptography.SHA1.Create().ComputeHash(File.ReadAllBytes(reqPath)));
+        bool acquire = ask == "sheets" && polyCounts.Length == 0 && !(File.Exists(asked) && File.ReadAllText(asked) == key);
+        if (acquire) File.WriteAllText(asked, key); else File.Delete(asked);
         var sheets = new List<Sheet>();
         if (!acquire && ask != "cancel")
             sheets = Pack(xy, ringSizes, ringsPer, partLayer, roles, qty, polyXy, polyCounts);

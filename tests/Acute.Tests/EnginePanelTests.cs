@@ -53,6 +53,7 @@ namespace Acute.Tests
         public void LayerManager_RowsHiddenLockedRenamedAndDeleted()
         {
             var doc = Host.NewDoc();
+            Host.Type("_Layer A"); Host.Type("_Rectangle 0,0 10,10");
             foreach (var n in new[] { "A", "B", "C", "0" }) Host.Type("_Layer " + n);
             int a = Layer(doc, "A"), b = Layer(doc, "B"), c = Layer(doc, "C");
             Host.Behind("LayerManager", Acute.Cmd.LayerManager.Entry.Run);
@@ -64,6 +65,9 @@ namespace Acute.Tests
             Assert.Equal(c, Layer(doc, "C2"));
             Assert.True(Layer(doc, "B") < 0);
             Assert.Equal(a, Layer(doc, "A"));
+            var o = Type("6,11,x", "rows=" + a, "LayerManager");   // shown again, still locked: its rectangle can't be selected
+            Assert.Contains("选中了 0 个对象", o); Assert.Contains("选不上", o);
+            Assert.Empty(doc.Objects.GetSelectedObjects(false, false));
         }
 
         [Fact]
@@ -132,6 +136,17 @@ namespace Acute.Tests
         {
             var doc = TextsAndDims();
             Type("2,x", "tDim=0", "DimManager");
+            Assert.Empty(Texts(doc));
+            Assert.Equal(2, Dims(doc).Length);
+        }
+
+        [Fact]
+        public void DimManager_HiddenDimensionsStayOutOfSelectAllAndItsDelete()
+        {
+            var doc = TextsAndDims();
+            Type("21,x", "tText=0", "DimManager");   // hide the dimensions
+            Host.Type("_SelAll");
+            Type("2,x", "scope=1", "DimManager");    // delete the selected annotations
             Assert.Empty(Texts(doc));
             Assert.Equal(2, Dims(doc).Length);
         }

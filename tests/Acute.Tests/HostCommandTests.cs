@@ -93,6 +93,9 @@ namespace Acute.Tests
             Assert.Equal(35, dim.NumericValue, 9);
             Assert.Equal(3, dim.DimensionScale, 9);
             Assert.Contains("标注已创建", o);
+            o = Run("SmartDim", Acute.Cmd.SmartDim.Entry.Run, "!");   // cancelled at the first point: the rest of its script is dropped
+            Assert.Contains("原生标注命令未完成", o);
+            Assert.DoesNotContain("Unknown command", o);
         }
 
         /// <summary>The model saved as model.3dm in a fresh folder that already holds today's file numbered 4 of another model.</summary>

@@ -37,19 +37,21 @@ namespace Acute.Tests
             Host.Type("_SelAll");
         }
 
-        /// <summary>The parts moved onto the one 1000 × 500 frame drawn, each grouped with its hole or label, the legend under it.</summary>
-        static void AssertNested(RhinoDoc doc, string output)
+        /// <summary>The parts moved onto the one 1000 × 500 frame drawn, each grouped with its hole or label (the labelled part as many times as asked), the legend under it.</summary>
+        static void AssertNested(RhinoDoc doc, string output, int labelledCopies = 1)
         {
             Assert.Contains("共 1 个件识别到数量", output);
-            Assert.Contains("锐角智排完成：排入 3 件（3 种），用板 1 张。", output);
+            Assert.Contains("锐角智排完成：排入 " + (2 + labelledCopies) + " 件（3 种），用板 1 张。", output);
             var frame = Box(Curve(doc, 3000));
             Assert.Equal((1000.0, 500.0), (frame.Max.X - frame.Min.X, frame.Max.Y - frame.Min.Y));
-            var plate = Curve(doc, 600); var hole = Curve(doc, 2 * Math.PI * 20); var labelled = Curve(doc, 360);
-            var label = doc.Objects.Single(o => o.Geometry is TextEntity t && t.PlainText == "数量：2");
-            foreach (var part in new[] { plate, hole, labelled, label, Curve(doc, 240) })
+            var plate = Curve(doc, 600); var hole = Curve(doc, 2 * Math.PI * 20);
+            var labelled = doc.Objects.Where(o => o.Geometry is Curve c && Math.Abs(c.GetLength() - 360) < 0.01).ToArray();
+            var labels = doc.Objects.Where(o => o.Geometry is TextEntity t && t.PlainText == "数量：2").ToArray();
+            Assert.Equal(labelledCopies, labelled.Length);
+            foreach (var part in new[] { plate, hole, Curve(doc, 240) }.Concat(labelled).Concat(labels))
                 Assert.True(frame.Contains(Box(part)), output);
             Assert.Single(Groups(plate).Intersect(Groups(hole)));
-            Assert.Single(Groups(labelled).Intersect(Groups(label)));
+            Assert.All(labelled, l => Assert.Single(labels, t => Groups(l).Intersect(Groups(t)).Any()));
             Assert.True(Box(plate).Contains(Box(hole)));
             Assert.Contains(doc.Objects, o => o.Geometry is TextEntity t && t.PlainText == "1000mm × 120mm × 1块" && Box(o).Max.Y <= frame.Min.Y);
         }
@@ -57,10 +59,10 @@ namespace Acute.Tests
         [Fact]
         public void SuperNesting_PartsLandOnTheSheetFrame()
         {
-            var doc = Start("sheet=1000x500");
+            var doc = Start("sheet=1000x500;ask=sheets");
             DrawThreeParts();
             Host.Behind("SuperNesting", Acute.Cmd.SuperNesting.Entry.Run);
-            var output = Host.Type("SuperNesting"); _out.WriteLine(output);
+            var output = Host.Type("SuperNesting", ""); _out.WriteLine(output);   // no shaped sheet picked: plain sheets
             AssertNested(doc, output);
         }
 
@@ -68,10 +70,11 @@ namespace Acute.Tests
         public void SuperNestingG_PartsLandOnTheSheetFrame()
         {
             var doc = Start("sheet=1000x500");
+            Environment.SetEnvironmentVariable("ACUTE_ENGINE_TEXT", "outDetectQtyOn=1");   // the review page's quantity tick
             DrawThreeParts();
             Host.Behind("SuperNestingG", Acute.Cmd.SuperNestingG.Entry.Run);
             var output = Host.Type("SuperNestingG"); _out.WriteLine(output);
-            AssertNested(doc, output);
+            AssertNested(doc, output, 2);
         }
 
         [Fact]

@@ -33,14 +33,17 @@ namespace Acute.Tests
         }
 
         [Fact]
-        public void BatchSmartDim_EachAxisMeasuresItsOwnSpan()
+        public void BatchSmartDim_EachAxisMeasuresItsOwnSpanOnThePickedLayer()
         {
             var doc = Host.NewDoc();
-            Host.Type("_Box 0,0 100,50 30");
-            Host.Actions("1");
-            var o = Run("BatchSmartDim", Acute.Cmd.BatchSmartDim.Entry.Run, "1", ""); _out.WriteLine(o);
-            var dims = doc.Objects.Select(x => x.Geometry).OfType<LinearDimension>().Select(d => Math.Round(d.NumericValue, 6)).OrderBy(v => v);
-            Assert.Equal(new[] { 30.0, 50.0, 100.0 }, dims);
+            ToolRun.Fresh("RhinoBatchDimConfig.txt");   // no layer kept from an earlier run
+            Host.Type("_Layer Dims"); Host.Type("_Box 0,0 100,50 30"); Host.Type("_Layer Default");
+            Host.Actions("3,1");   // pick the box's layer, then measure the box (still selected by the pick)
+            var o = Run("BatchSmartDim", Acute.Cmd.BatchSmartDim.Entry.Run, "1"); _out.WriteLine(o);
+            var dims = doc.Objects.Where(x => x.Geometry is LinearDimension).ToArray();
+            Assert.Equal(new[] { 30.0, 50.0, 100.0 }, dims.Select(d => Math.Round(((LinearDimension)d.Geometry).NumericValue, 6)).OrderBy(v => v));
+            Assert.All(dims, d => Assert.Equal(doc.Layers.FindByFullPath("Dims", -1), d.Attributes.LayerIndex));
+            Assert.Equal("Dims", File.ReadAllLines(Acute.Cmd.BatchSmartDim.BatchDimOps.ConfigPath)[0]);   // kept for the next session
         }
 
         [Fact]

@@ -186,11 +186,12 @@ namespace Rhino.DocObjects
         public bool IsSelected(bool checkSubObjects) => Selected;
         internal bool Selected;
         public int Select(bool on) => Select(on, true);
-        public int Select(bool on, bool syncHighlight) { if (IsDeleted) return 0; Selected = on; return on ? 1 : 0; }
+        /// <summary>Hidden or locked objects, and objects on hidden or locked layers, are not selectable: selecting them gives 0.</summary>
+        public int Select(bool on, bool syncHighlight) { if (IsDeleted || on && !IsSelectable()) return 0; Selected = on; return on ? 1 : 0; }
         public bool IsSelectable() => IsSelectable(true, false, false, false);
         public bool IsSelectable(bool ignoreSelectionState, bool ignoreGripsState, bool ignoreLayerLocking, bool ignoreLayerVisibility)
         {
-            if (IsDeleted || Doc == null) return false;
+            if (IsDeleted || Doc == null || IsHidden || IsLocked) return false;
             var l = Doc.Layers.FindIndex(_attributes.LayerIndex);
             return l == null || ((ignoreLayerVisibility || l.IsVisible) && (ignoreLayerLocking || !l.IsLocked));
         }

@@ -159,7 +159,7 @@ namespace Rhino.DocObjects.Tables
         internal void RaiseModified(RhinoObject o) => _doc.RaiseReplace(o);
 
         public bool Select(Guid id) => Select(id, true);
-        public bool Select(Guid id, bool select) { var o = FindId(id); if (o == null) return false; o.Select(select); return true; }
+        public bool Select(Guid id, bool select) { var o = FindId(id); return o != null && (o.Select(select) == 1 || !select); }
         public bool Select(Guid id, bool select, bool syncHighlight) => Select(id, select);
         public bool Select(Guid id, bool select, bool syncHighlight, bool persistentSelect) => Select(id, select);
         public int Select(IEnumerable<Guid> ids) => ids.Count(i => Select(i, true));

@@ -3,7 +3,7 @@
  * registers their commands, and runs lines read from standard input. A line holds a command name
  * or alias (with "_" and "-" prefixes; "-" runs it scripted) and the words that answer its prompts;
  * further prompts read further lines; inside a RunScript script "_Enter" is Enter and "_Pause" takes
- * the user's next word. Also holds the host's own commands that make input and list the document
+ * the user's next word, and a cancelled command drops the rest of the script. Also holds the host's own commands that make input and list the document
  * (_Line, _Polyline, _Rectangle, _Circle, _Arc, _Text, _Box, _Layer, _SelAll, _SelNone, _List,
  * _Exit), those the plug-in scripts (_-Explode, _-Export, _-Dim) and _-SaveAs; and keeps the
  * command aliases in a file of the working folder from one start to the next.
@@ -154,7 +154,7 @@ namespace Rhino.Runtime
             return r;
         }
 
-        /// <summary>RhinoApp.RunScript: runs each command of the script in turn; false if one is unknown or fails.</summary>
+        /// <summary>RhinoApp.RunScript: runs each command of the script in turn; false if one is unknown or fails; a cancelled one drops the rest.</summary>
         public static bool RunScript(string script, bool echo)
         {
             var q = new Queue<string>();
@@ -170,6 +170,7 @@ namespace Rhino.Runtime
                     if (echo) RhinoApp.WriteLine("Command: " + name);
                     var r = RunNamed(name);
                     if (r == Result.UnknownCommand || r == Result.Failure) ok = false;
+                    if (r == Result.Cancel) { ok = false; break; }
                 }
             }
             finally { s_frames.Remove(q); }
