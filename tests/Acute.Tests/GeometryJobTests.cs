@@ -96,16 +96,17 @@ namespace Acute.Tests
         public void KeyholeCutSimple_CutsThroughASolidBox()
         {
             var doc = Host.NewDoc();
-            Host.Type("_Box 0,0 100,100 10");
-            doc.Objects.AddPoint(new Point3d(50, 50, 10));
+            Host.Type("_Box 200,0 300,50 20");
+            Host.Type("_Line 220,25,20 280,25,20"); // on the top: a keyhole at each end, the second cut past the first one's curved walls
             var o = Run("KeyholeCutSimple", Acute.Cmd.KeyholeCutSimple.Entry.Run, "1", "2", "");
             var b = All<Brep>(doc).Single();
-            Assert.True(b.IsSolid);
-            var holed = b.Faces.Where(f => f.Loops.Count == 2).ToList(); // the top and the bottom
+            Assert.True(b.IsSolid, o);
+            Assert.Single(doc.Objects); // the marking line is used up
+            var holed = b.Faces.Where(f => f.Loops.Count == 3).ToList(); // the top and the bottom
             Assert.Equal(2, holed.Count);
-            double hole = AreaMassProperties.Compute(holed[0].Loops.Single(l => l.LoopType == BrepLoopType.Inner).To3dCurve()).Area;
-            Assert.True(hole > 50, o);
-            Assert.Equal(100 * 100 * 10 - hole * 10, VolumeMassProperties.Compute(b).Volume, 0);
+            var holes = holed[0].Loops.Where(l => l.LoopType == BrepLoopType.Inner).Select(l => AreaMassProperties.Compute(l.To3dCurve()).Area).ToList();
+            Assert.True(holes.All(a => a > 50), o);
+            Assert.Equal(100 * 50 * 20 - holes.Sum() * 20, VolumeMassProperties.Compute(b).Volume, 0);
         }
     }
 }

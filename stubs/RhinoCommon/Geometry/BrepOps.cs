@@ -1,13 +1,15 @@
 /*
  * Stand-in for the host API's Brep construction and editing (Rhino.Geometry.Brep statics and
  * methods, Unroller). Real: planar Breps from closed planar curves (nested curves become holes),
- * joining faces along coincident edges, capping planar holes, removing holes, merging coplanar
- * faces, converting extrusions and surfaces, unrolling planar faces (hinged about their shared
- * edges into world XY), splitting planar faces by planar cutter faces, trimming by a plane, and
- * the boolean difference of prisms passing right through planar-faced solids. Plainest results,
- * as no served package does them: other solid booleans return no pieces, curved faces are not
- * cut, a straight loft is ruled between the curves in order, a pipe is faceted (16 sides) along
- * the rail's sampled polyline, and curved faces unroll flat by their best-fit plane.
+ * joining faces along coincident edges, capping
+ * planar holes, removing holes, merging coplanar faces, converting extrusions and surfaces,
+ * unrolling planar faces (hinged about their shared edges into world XY), splitting planar faces
+ * by planar cutter faces, trimming by a plane, and the boolean difference of prisms passing right
+ * through solids of planar faces (curved faces along the cut, earlier holes' walls, are passed
+ * by). Plainest results, as no served package does them: other solid booleans return no pieces,
+ * curved faces are not cut, a straight loft is ruled between the curves in order, a pipe is
+ * faceted (16 sides) along the rail's sampled polyline, and curved faces unroll flat by their
+ * best-fit plane.
  */
 using System;
 using System.Collections.Generic;
@@ -221,8 +223,9 @@ namespace Rhino.Geometry
         }
         /// <summary>
         /// Through-cuts only: every cutter must be a prism (a closed planar profile extruded, as Extrusion.ToBrep gives)
-        /// passing right through each planar-faced solid. The faces it crosses get its profile as a hole, its side
-        /// walls between entry and exit are added, and each result is one closed solid. Any other case: no result.
+        /// passing right through each solid of planar faces (curved faces running along the cut, the walls of earlier holes,
+        /// are passed by). The faces it crosses get its profile as a hole, its side walls between entry and exit are added,
+        /// and each result is one closed solid. Any other case: no result.
         /// </summary>
         public static Brep[] CreateBooleanDifference(IEnumerable<Brep> firstSet, IEnumerable<Brep> secondSet, double tolerance)
         {
@@ -249,7 +252,12 @@ namespace Rhino.Geometry
             var hits = new List<Tuple<BrepFace, Plane, List<Curve>, double>>();
             foreach (var f in F.ToList())
             {
-                if (!f.TryGetPlane(out Plane pl, tol)) return false;
+                if (!f.TryGetPlane(out Plane pl, tol)) // a curved face running along the cut (an earlier hole's wall) is not crossed; the faces it joins show any overlap
+                {
+                    Interval du = f.Domain(0), dv = f.Domain(1);
+                    if (Enumerable.Range(0, 25).Any(i => Math.Abs(f.NormalAt(du.ParameterAt(i % 5 / 4.0), dv.ParameterAt(i / 5 / 4.0)) * dir) > 1e-6)) return false;
+                    continue;
+                }
                 double dn = dir * pl.ZAxis; if (Math.Abs(dn) < 1e-9) continue;
                 var x = Geometry.Transform.Identity; double[] d = { dir.X, dir.Y, dir.Z }, nn = { pl.ZAxis.X, pl.ZAxis.Y, pl.ZAxis.Z };
                 for (int i = 0; i < 3; i++) { for (int j = 0; j < 3; j++) x[i, j] -= d[i] * nn[j] / dn; x[i, 3] = d[i] * ((Vector3d)pl.Origin * pl.ZAxis) / dn; }
