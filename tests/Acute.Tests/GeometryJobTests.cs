@@ -67,6 +67,7 @@ namespace Acute.Tests
         public void QuickFlange_AutoModeCutsTheRingItsFaceModeMade()
         {
             var doc = Host.NewDoc();
+            ToolRun.Fresh("RhinoQuickFlangeConfig.txt");
             var rect = new PolylineCurve(new[] { new Point3d(0, 0, 0), new Point3d(100, 0, 0), new Point3d(100, 60, 0), new Point3d(0, 60, 0), new Point3d(0, 0, 0) });
             doc.Objects.AddBrep(Brep.CreatePlanarBreps(rect, 0.001)[0]);
             Host.Behind("QuickFlange", Acute.Cmd.QuickFlange.Entry.Run);
@@ -75,8 +76,11 @@ namespace Acute.Tests
             var ring = doc.Objects.Single();
             Assert.Equal(4, ((Brep)ring.Geometry).Faces.Count);
             Host.Actions("3"); // auto mode
-            var o = Host.Type("QuickFlange", "" + ring.RuntimeSerialNumber, ""); _out.WriteLine(o);
+            Host.Type("_SelNone");
+            var o = Host.Type("QuickFlange", "" + ring.RuntimeSerialNumber, "LongWrap", ""); _out.WriteLine(o);
             Assert.Contains("快速折边：1 件已切成 4 条折边", o);
+            var b = (Brep)doc.Objects.Single().Geometry; // the four strips joined in the ring's place
+            Assert.Equal(new[] { 10.0, 10, 100, 100 }, b.Faces.Select(f => f.GetBoundingBox(true)).Select(x => Math.Round(x.Max.X - x.Min.X, 6)).OrderBy(x => x));
         }
 
         [Fact]

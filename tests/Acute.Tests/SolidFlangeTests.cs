@@ -349,7 +349,8 @@ namespace Acute.Tests
             Fresh("RhinoQuickFlangeConfig.txt");
             Host.Type("_Polyline 0,0 100,0 100,60 ");
             var o = Run("QuickFlange", Acute.Cmd.QuickFlange.Entry.Run, "2", "1", "LongWrap", "15");
-            var b = Breps(doc).Select(x => x.GetBoundingBox(true)).OrderBy(x => x.Min.Y).ToArray();
+            Assert.Single(Breps(doc));   // the short flange's end lies along the long one's edge: they join
+            var b = Breps(doc).Single().Faces.Select(x => x.GetBoundingBox(true)).OrderBy(x => x.Min.Y).ToArray();
             Assert.Equal(2, b.Length);
             Assert.Equal((0.0, 100.0), (b[0].Min.X, b[0].Max.X));   // the long side keeps its full length
             Assert.Equal((15.0, 60.0), (b[1].Min.Y, b[1].Max.Y));   // the short one starts at its edge

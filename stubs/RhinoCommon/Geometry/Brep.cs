@@ -5,7 +5,8 @@
  * The topology is rebuilt from the loops: loop segments that coincide (ends and middle, within the
  * Brep's tolerance) are one edge; an edge used by one face is naked, by two interior. Area, boxes,
  * closest points, point-on-face tests and transforms are real for such shapes. A planar face splits
- * by curves on it (holes and plugs, or the regions of the arrangement); a curved face comes back whole.
+ * by curves on it (holes and plugs, or the regions of the arrangement, their edges split where a
+ * neighbour's edge ends so they meet edge to edge); a curved face comes back whole.
  */
 using System;
 using System.Collections.Generic;
@@ -90,6 +91,22 @@ namespace Rhino.Geometry
             foreach (var s in c.DuplicateSegments())
                 if (s is PolyCurve pc) r.AddRange(Segments(pc)); else if (s.GetLength() > 1e-12) r.Add(s);
             return r;
+        }
+        /// <summary>Loop segments split where another segment ends on them within tol (a T), so faces that touch there meet edge to edge.</summary>
+        internal void SplitAtEnds(double tol)
+        {
+            var ends = F.SelectMany(f => f.Lp).SelectMany(l => l).SelectMany(c => new[] { c.PointAtStart, c.PointAtEnd }).ToList();
+            foreach (var l in F.SelectMany(f => f.Lp))
+                for (int i = 0; i < l.Count; i++)
+                {
+                    var c = l[i]; var bb = c.GetBoundingBox(true); bb.Inflate(tol); var ts = new List<double>();
+                    foreach (var p in ends)
+                        if (bb.Contains(p) && p.DistanceTo(c.PointAtStart) > tol && p.DistanceTo(c.PointAtEnd) > tol && c.ClosestPoint(p, out double t) && c.PointAt(t).DistanceTo(p) <= tol) ts.Add(t);
+                    var parts = ts.Count == 0 ? null : c.Split(ts);
+                    if (parts == null || parts.Length < 2) continue;
+                    l.RemoveAt(i); l.InsertRange(i, parts); i += parts.Length - 1;
+                }
+            Changed();
         }
 
         public static Brep CreateFromSurface(Surface surface)
@@ -448,7 +465,7 @@ namespace Rhino.Geometry
         static IEnumerable<Point3d> Dense(Curve c) { var d = c.Domain; return Enumerable.Range(0, 65).Select(i => c.PointAt(d.ParameterAt(i / 64.0))); }
         /// <summary>
         /// A planar face split by curves on it: closed curves inside the face cut a hole and give the plug as a face;
-        /// curves crossing the loops cut the face into the regions of their arrangement (sampled boundaries).
+        /// curves crossing the loops cut the face into the regions of their arrangement (sampled boundaries, meeting edge to edge).
         /// Curved faces come back whole.
         /// </summary>
         public Brep Split(IEnumerable<Curve> curves, double tolerance)
@@ -487,7 +504,7 @@ namespace Rhino.Geometry
                 var f = b.AddPlanar(srfPl, Brep.Segments(pc[0]), pc.Skip(1).Select(Brep.Segments).ToList());
                 f.Rev = Rev;
             }
-            b.Changed(); return b;
+            b.SplitAtEnds(b.Tol); return b;
         }
         /// <summary>A point just inside a closed planar curve, beside the middle of its longest span.</summary>
         static Point3d Inside(Curve c, Plane pl, double tol)

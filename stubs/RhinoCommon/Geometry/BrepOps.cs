@@ -1,7 +1,7 @@
 /*
  * Stand-in for the host API's Brep construction and editing (Rhino.Geometry.Brep statics and
  * methods, Unroller). Real: planar Breps from closed planar curves (nested curves become holes),
- * joining faces along coincident edges, capping
+ * joining faces along coincident edges (split first where another edge ends on them), capping
  * planar holes, removing holes, merging coplanar faces, converting extrusions and surfaces,
  * unrolling planar faces (hinged about their shared edges into world XY), splitting planar faces
  * by planar cutter faces, trimming by a plane, and the boolean difference of prisms passing right
@@ -68,14 +68,14 @@ namespace Rhino.Geometry
             return pl;
         }
 
-        /// <summary>Faces of all the Breps, grouped into one Brep per set connected through coincident edges.</summary>
+        /// <summary>Faces of all the Breps, grouped into one Brep per set connected through coincident edges; as in the host, edges are split first where another edge ends on them.</summary>
         public static Brep[] JoinBreps(IEnumerable<Brep> brepsToJoin, double tolerance)
         {
             if (brepsToJoin == null) return null;
             double tol = Math.Max(tolerance, 1e-6);
             var all = new Brep { Tol = tol };
             foreach (var b in brepsToJoin) if (b != null) all.Append(b);
-            all.Tol = tol; all.Changed();
+            all.Tol = tol; all.SplitAtEnds(tol);
             if (all.F.Count == 0) return new Brep[0];
             var comp = Enumerable.Range(0, all.F.Count).ToArray();
             Func<int, int> root = null; root = i => comp[i] == i ? i : (comp[i] = root(comp[i]));
