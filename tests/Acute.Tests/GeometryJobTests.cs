@@ -67,6 +67,7 @@ namespace Acute.Tests
         public void QuickFlange_AutoModeCutsTheRingItsFaceModeMade()
         {
             var doc = Host.NewDoc();
+            ToolRun.Fresh("RhinoQuickFlangeConfig.txt");
             var rect = new PolylineCurve(new[] { new Point3d(0, 0, 0), new Point3d(100, 0, 0), new Point3d(100, 60, 0), new Point3d(0, 60, 0), new Point3d(0, 0, 0) });
             doc.Objects.AddBrep(Brep.CreatePlanarBreps(rect, 0.001)[0]);
             Host.Behind("QuickFlange", Acute.Cmd.QuickFlange.Entry.Run);
@@ -75,8 +76,11 @@ namespace Acute.Tests
             var ring = doc.Objects.Single();
             Assert.Equal(4, ((Brep)ring.Geometry).Faces.Count);
             Host.Actions("3"); // auto mode
-            var o = Host.Type("QuickFlange", "" + ring.RuntimeSerialNumber, ""); _out.WriteLine(o);
+            Host.Type("_SelNone");
+            var o = Host.Type("QuickFlange", "" + ring.RuntimeSerialNumber, "LongWrap", ""); _out.WriteLine(o);
             Assert.Contains("快速折边：1 件已切成 4 条折边", o);
+            var b = (Brep)doc.Objects.Single().Geometry; // the four strips joined in the ring's place
+            Assert.Equal(new[] { 10.0, 10, 100, 100 }, b.Faces.Select(f => f.GetBoundingBox(true)).Select(x => Math.Round(x.Max.X - x.Min.X, 6)).OrderBy(x => x));
         }
 
         [Fact]
@@ -96,16 +100,17 @@ namespace Acute.Tests
         public void KeyholeCutSimple_CutsThroughASolidBox()
         {
             var doc = Host.NewDoc();
-            Host.Type("_Box 0,0 100,100 10");
-            doc.Objects.AddPoint(new Point3d(50, 50, 10));
+            Host.Type("_Box 200,0 300,50 20");
+            Host.Type("_Line 220,25,20 280,25,20"); // on the top: a keyhole at each end, the second cut past the first one's curved walls
             var o = Run("KeyholeCutSimple", Acute.Cmd.KeyholeCutSimple.Entry.Run, "1", "2", "");
             var b = All<Brep>(doc).Single();
-            Assert.True(b.IsSolid);
-            var holed = b.Faces.Where(f => f.Loops.Count == 2).ToList(); // the top and the bottom
+            Assert.True(b.IsSolid, o);
+            Assert.Single(doc.Objects); // the marking line is used up
+            var holed = b.Faces.Where(f => f.Loops.Count == 3).ToList(); // the top and the bottom
             Assert.Equal(2, holed.Count);
-            double hole = AreaMassProperties.Compute(holed[0].Loops.Single(l => l.LoopType == BrepLoopType.Inner).To3dCurve()).Area;
-            Assert.True(hole > 50, o);
-            Assert.Equal(100 * 100 * 10 - hole * 10, VolumeMassProperties.Compute(b).Volume, 0);
+            var holes = holed[0].Loops.Where(l => l.LoopType == BrepLoopType.Inner).Select(l => AreaMassProperties.Compute(l.To3dCurve()).Area).ToList();
+            Assert.True(holes.All(a => a > 50), o);
+            Assert.Equal(100 * 50 * 20 - holes.Sum() * 20, VolumeMassProperties.Compute(b).Volume, 0);
         }
     }
 }
