@@ -212,9 +212,9 @@ namespace Acute.Cmd.AcuteKeys {
                 // If the old and new keys match without regard to case, the alias list is left
                 // alone; for example, old "k" and new "K" just keep the key.
                 if (string.Equals(oldVal ?? "", newVal, StringComparison.OrdinalIgnoreCase)) { if (!string.IsNullOrEmpty(newVal)) { newAlias[cmd] = newVal; ++kept; } continue; }
-                // The old alias is deleted before the new one is set. removed counts only
-                // deletions that Rhino reports as done.
-                if (!string.IsNullOrEmpty(oldVal)) { try { if (CommandAliasList.Delete(oldVal)) ++removed; } catch { } }
+                // The old alias is deleted before the new one is set, unless an earlier row has
+                // already taken that key. removed counts only deletions that Rhino reports as done.
+                if (!string.IsNullOrEmpty(oldVal) && !newAlias.Values.Contains(oldVal, StringComparer.OrdinalIgnoreCase)) { try { if (CommandAliasList.Delete(oldVal)) ++removed; } catch { } }
                 if (!string.IsNullOrEmpty(newVal)) {
                     string macro = "_" + cmd;                       // 宏加下划线前缀
                     try {
