@@ -300,7 +300,7 @@ namespace Acute.Cmd.AutoFrame
                         // unchanged and get no stored height.
                         if (currentTH > 0.0 && currentTH <= 30.0)
                         {
-                            origTH = currentTH;
+                            origTH = Math.Abs(objTransformScale - 1.0) > 1e-9 ? currentTH / objTransformScale : currentTH;
                             var oa = o.Attributes.Duplicate();
                             oa.SetUserString(KeyOrigTextH, origTH.ToString("G17", CultureInfo.InvariantCulture));
                             // The key is stored before the height changes, so the next run takes
