@@ -61,8 +61,11 @@ namespace Acute.Cmd.BatchOffset
           var plines = crv.Offset(plane, 0.01, tol, CurveOffsetCornerStyle.Sharp);
           if (plines == null || plines.Length == 0) continue;
 
-          double origArea = AreaMassProperties.Compute(crv).Area;
-          double offArea = AreaMassProperties.Compute(plines[0]).Area;
+          var origAmp = AreaMassProperties.Compute(crv);
+          var offAmp = AreaMassProperties.Compute(plines[0]);
+          if (origAmp == null || offAmp == null) continue;
+          double origArea = origAmp.Area;
+          double offArea = offAmp.Area;
           bool expand = offArea > origArea;
 
           double dist;
