@@ -458,16 +458,22 @@ namespace Acute.Cmd.BendFlange
             tan.Unitize();
             Vector3d outDir = Vector3d.CrossProduct(tan, pl.ZAxis);
             if (!outDir.Unitize()) return false;
-            // 用外环判一次内外: 试探点落进外环 = 朝内 -> 翻转
+            // 用外环和内环判内外: 试探点落进外环且不在孔里 = 朝内 -> 翻转
             double probe = Math.Max(tol * 20, axis.GetLength() * 0.01);
             var outer = face.OuterLoop != null ? face.OuterLoop.To3dCurve() : null;
             // When the outer loop is missing or open, the unchecked cross product is kept as is.
             if (outer != null && outer.IsClosed)
             {
                 Point3d test = mid + outDir * probe;
-                // A probe that falls inside the face's outer loop means the direction points into
-                // the face, so it is reversed.
-                if (outer.Contains(test, pl, Math.Max(tol, 1e-6)) == PointContainment.Inside)
+                // A probe that falls inside the face's outer loop and outside every inner loop
+                // means the direction points into the face, so it is reversed.
+                bool inHole = face.Loops.Any(l =>
+                {
+                    if (l.LoopType != BrepLoopType.Inner) return false;
+                    var c = l.To3dCurve();
+                    return c != null && c.IsClosed && c.Contains(test, pl, Math.Max(tol, 1e-6)) == PointContainment.Inside;
+                });
+                if (outer.Contains(test, pl, Math.Max(tol, 1e-6)) == PointContainment.Inside && !inHole)
                     outDir = -outDir;
             }
             dir = outDir;
