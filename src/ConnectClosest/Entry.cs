@@ -334,7 +334,7 @@ namespace Acute.Cmd.ConnectClosest
                     // new lines. Its tolerance is the larger of weldTol and the model's absolute
                     // tolerance.
                     var chain = new List<Curve>();          // 原线及新线
-                    var chainId = new List<Guid>();         // 替换掉的是原线
+                    var chainId = new List<Guid>();         // 原线及新线的 Id，与 chain 对齐
                     for (int i = 0; i < go.ObjectCount; i++)
                     {
                         var r = go.Object(i);
@@ -343,29 +343,40 @@ namespace Acute.Cmd.ConnectClosest
                         chain.Add(crv.DuplicateCurve());
                         chainId.Add(r.ObjectId);
                     }
+                    int nOrig = chainId.Count;
                     foreach (var g in created)
                     {
                         var rhObj = doc.Objects.Find(g);
                         if (rhObj == null) continue;
                         var c = rhObj.Geometry as Curve;
-                        if (c != null) chain.Add(c.DuplicateCurve());
+                        if (c != null) { chain.Add(c.DuplicateCurve()); chainId.Add(g); }
                     }
-                    var joined = Curve.JoinCurves(chain, Math.Max(weldTol, doc.ModelAbsoluteTolerance));
-                    // The inputs are replaced only when joining lowered the curve count. The
-                    // originals and the new lines are then deleted and the joined curves are added
-                    // with attr, so created now lists the joined curves.
+                    int[] key;
+                    var joined = Curve.JoinCurves(chain, Math.Max(weldTol, doc.ModelAbsoluteTolerance), false, out key);
+                    // The inputs are replaced only when joining lowered the curve count. Curves
+                    // that joined with nothing stay as they are; each joined curve replaces its
+                    // first original (keeping its attributes) and the other inputs are deleted,
+                    // so created now lists the resulting curves.
                     if (joined != null && joined.Length > 0 && joined.Length < chain.Count)
                     {
-                        foreach (var g in chainId) doc.Objects.Delete(g, quiet: true);
-                        foreach (var g in created) doc.Objects.Delete(g, quiet: true);
-                        created.Clear();
+                        var result = new List<Guid>();
                         int closedN = 0;
-                        foreach (var c in joined)
+                        for (int j = 0; j < joined.Length; j++)
                         {
-                            var g = doc.Objects.AddCurve(c, attr);
-                            if (g != Guid.Empty) created.Add(g);
+                            var c = joined[j];
                             if (c.IsClosed) closedN++;
+                            var parts = new List<int>();
+                            for (int k = 0; k < key.Length; k++) if (key[k] == j) parts.Add(k);
+                            if (parts.Count == 1) { result.Add(chainId[parts[0]]); continue; }
+                            int first = parts.Count > 0 && parts[0] < nOrig ? parts[0] : -1;
+                            Guid g;
+                            if (first >= 0 && doc.Objects.Replace(chainId[first], c)) g = chainId[first];
+                            else { first = -1; g = doc.Objects.AddCurve(c, attr); }
+                            foreach (var k in parts) if (k != first) doc.Objects.Delete(chainId[k], quiet: true);
+                            if (g != Guid.Empty) result.Add(g);
                         }
+                        created.Clear();
+                        created.AddRange(result);
                         RhinoApp.WriteLine(string.Format("已合并成 {0} 条曲线，其中 {1} 条闭合。", joined.Length, closedN));
                     }
                     else RhinoApp.WriteLine("合并没有减少曲线条数，保持原样(原曲线和新线都在)。");
