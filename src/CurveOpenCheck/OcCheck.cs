@@ -157,13 +157,15 @@ namespace Acute.Cmd.CurveOpenCheck
             // 4) 剩下的断头：找离它最近的另一条线，近的判成 T接，其余按所属段再分
             var highlySafe = new List<int>();
             // T-check targets are the segments of each joined curve, or the whole curve when
-            // DuplicateSegments returns none.
+            // DuplicateSegments returns none; segments of the end's own joined curve are skipped.
             var segList = new List<Curve>();
-            foreach (var cj in joined)
+            var segOwner = new List<int>();
+            for (int n = 0; n < joined.Length; n++)
             {
+                var cj = joined[n];
                 var pieces = cj.DuplicateSegments();
-                if (pieces == null || pieces.Length == 0) segList.Add(cj);
-                else segList.AddRange(pieces);
+                if (pieces == null || pieces.Length == 0) { segList.Add(cj); segOwner.Add(n); }
+                else { segList.AddRange(pieces); segOwner.AddRange(Enumerable.Repeat(n, pieces.Length)); }
             }
             foreach (int idx in unmatched)
             {
@@ -171,8 +173,10 @@ namespace Acute.Cmd.CurveOpenCheck
                 if (used.Contains(idx)) continue;
                 var lp = loose[idx].Item1;
                 double best = double.MaxValue;
-                foreach (var c in segList)
+                for (int s = 0; s < segList.Count; s++)
                 {
+                    var c = segList[s];
+                    if (segOwner[s] == loose[idx].Item2) continue;
                     // 端点就在这个头上的线段不算
                     if (c.PointAtStart.DistanceTo(lp) <= tol || c.PointAtEnd.DistanceTo(lp) <= tol) continue;
                     double t;
