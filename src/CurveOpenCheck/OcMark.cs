@@ -32,8 +32,8 @@ namespace Acute.Cmd.CurveOpenCheck
             // removed.
             var en = new ObjectEnumeratorSettings { HiddenObjects = true, LockedObjects = true };
             var old = doc.Objects.GetObjectList(en)
-                .Where(IsMarker).Select(o => o.Id).ToList();
-            foreach (Guid id in old) doc.Objects.Delete(id, true);
+                .Where(IsMarker).ToList();
+            foreach (RhinoObject o in old) doc.Objects.Delete(o, true, true);
             // Returns how many markers were found, whether or not each delete succeeded.
             return old.Count;
         }

@@ -254,7 +254,7 @@ namespace Acute.Cmd.PartInfo
                             if (!willDelete.Contains(t.Id) && BelongsTo(t, u, height, gap, visibleCount, tol))
                                 willDelete.Add(t.Id);
                     foreach (Guid id in willDelete)
-                        if (doc.Objects.Delete(id, true)) removed++;
+                        if (doc.Objects.Delete(doc.Objects.FindId(id), true, true)) removed++;
                 }
 
                 DimensionStyle dimStyle = doc.DimStyles.Current;

@@ -125,8 +125,8 @@ namespace Acute.Cmd.SolidCheck
         static int ClearOld(RhinoDoc doc)
         {
             var en = new ObjectEnumeratorSettings { HiddenObjects = true, LockedObjects = true };
-            var old = doc.Objects.GetObjectList(en).Where(IsMark).Select(o => o.Id).ToList();
-            foreach (var id in old) doc.Objects.Delete(id, true);
+            var old = doc.Objects.GetObjectList(en).Where(IsMark).ToList();
+            foreach (var o in old) doc.Objects.Delete(o, true, true);
             return old.Count;
         }
 
