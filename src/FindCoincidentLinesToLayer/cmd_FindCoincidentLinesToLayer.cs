@@ -2,8 +2,8 @@
  * Finds curves in the selection that trace the same path and moves them to a target layer.
  * Entry.Run shows the native parameter dialog in a loop until it returns OK, storing each round's
  * values in CoincidentLineSettings. A result of 2 lets the user pick a layer from an object and
- * then reopens the dialog. Valid curves are bucketed by quantized length, endpoint midpoint and
- * direction, and only curves that share a bucket are compared point by point. Groups of two or
+ * then reopens the dialog. Valid curves are bucketed by quantized length and endpoint midpoint,
+ * and only curves that share a bucket are compared point by point. Groups of two or
  * more curves are moved inside one undo record with redraw off. EnsureLoaded must succeed before
  * the dialog is called.
  */
@@ -442,8 +442,8 @@ namespace Acute.Cmd.FindCoincidentLinesToLayer
 		}
 
 		/// <summary>
-		/// The key joins the quantized length, the midpoint between the endpoints and the unit
-		/// chord direction. Length and midpoint use a grid of twice the tolerance, at least 1e-6.
+		/// The key joins the quantized length and the midpoint between the endpoints. Length and
+		/// midpoint use a grid of twice the tolerance, at least 1e-6.
 		/// For example, with tolerance 0.01 the step is 0.02, so a length of 10.005 gives 500.25
 		/// and quantizes to 500.
 		/// </summary>
@@ -452,17 +452,9 @@ namespace Acute.Cmd.FindCoincidentLinesToLayer
 			var start = curve.PointAtStart;
 			var end = curve.PointAtEnd;
 			var mid = new Point3d((start.X + end.X) * 0.5, (start.Y + end.Y) * 0.5, (start.Z + end.Z) * 0.5);
-			var dir = end - start;
-			dir.Unitize();
 
 			var gridStep = Math.Max(tolerance * 2.0, 1e-6);
-			// Gives the direction a canonical sign so a curve and its reverse share a key: X
-			// becomes non-negative; if X is near zero, Y does; if both are near zero, Z does.
-			if (dir.X < 0 || (Math.Abs(dir.X) <= 2.3283064365386963e-10 && dir.Y < 0) || (Math.Abs(dir.X) <= 2.3283064365386963e-10 && Math.Abs(dir.Y) <= 2.3283064365386963e-10 && dir.Z < 0))
-				dir = -dir;
-
-			return Quantize(length, gridStep) + "|" + Quantize(mid.X, gridStep) + "," + Quantize(mid.Y, gridStep) + "," + Quantize(mid.Z, gridStep)
-				+ "|" + Quantize(dir.X, 1e-6) + "," + Quantize(dir.Y, 1e-6) + "," + Quantize(dir.Z, 1e-6);
+			return Quantize(length, gridStep) + "|" + Quantize(mid.X, gridStep) + "," + Quantize(mid.Y, gridStep) + "," + Quantize(mid.Z, gridStep);
 		}
 
 		/// <summary>
