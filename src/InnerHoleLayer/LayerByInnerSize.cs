@@ -333,9 +333,10 @@ namespace Acute.Cmd.InnerHoleLayer
                 try
                 {
                     int li = doc.Layers.FindByFullPath(cfg.Layer, -1);
-                    // A missing layer is added in red, named with the text after the last "::" of
+                    // A missing layer is added in red, together with any missing parent layers of
                     // the configured path.
-                    if (li < 0) { var ll = new Layer { Name = cfg.Layer.Contains("::") ? cfg.Layer.Substring(cfg.Layer.LastIndexOf("::", StringComparison.Ordinal) + 2) : cfg.Layer, Color = System.Drawing.Color.Red }; li = doc.Layers.Add(ll); }
+                    if (li < 0) li = doc.Layers.AddPath(cfg.Layer, System.Drawing.Color.Red);
+                    if (li < 0) failed = ids.Count;
                     if (li >= 0)
                     {
                         var layer = doc.Layers[li];
