@@ -93,7 +93,7 @@ namespace Acute.Cmd.PartSizeTable
             }
 
             // ===== 把「长X宽  N件」拆出来并合并 =====
-            var items = PartSizeTableCore.Merge(lines.SelectMany(s => PartSizeTableCore.Parse(s.Text)));
+            var items = PartSizeTableCore.Merge(PartSizeTableCore.Parse(string.Join("\n", lines.Select(s => s.Text))));
             if (items.Count == 0)
             {
                 RhinoApp.WriteLine("清单成表：选中的文字里没有「长X宽  N件」这样的行。");
