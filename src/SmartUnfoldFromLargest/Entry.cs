@@ -336,6 +336,9 @@ namespace Acute.Cmd.SmartUnfoldFromLargest
                 // neighbour's transform.
                 var visited = new Dictionary<int, Transform>();
                 visited[baseFace] = Transform.Identity;
+                // Maps each reached face to the face that starts its coplanar group.
+                var groupOf = new Dictionary<int, int>();
+                groupOf[baseFace] = baseFace;
 
                 var queue = new Queue<int>();
                 queue.Enqueue(baseFace);
@@ -359,6 +362,7 @@ namespace Acute.Cmd.SmartUnfoldFromLargest
                         if (Coplanar(currIdx, adjIdx) && !FoldedFlatOnTop(currIdx, adjIdx, edge))
                         {
                             visited[adjIdx] = visited[currIdx];
+                            groupOf[adjIdx] = groupOf[currIdx];
                             queue.Enqueue(adjIdx);
                             continue;
                         }
@@ -394,6 +398,7 @@ namespace Acute.Cmd.SmartUnfoldFromLargest
                         // original plane; composing with the current face's transform then carries
                         // it on into the base plane.
                         visited[adjIdx] = visited[currIdx] * rot;
+                        groupOf[adjIdx] = adjIdx;
                         queue.Enqueue(adjIdx);
                     }
                 }
@@ -412,6 +417,7 @@ namespace Acute.Cmd.SmartUnfoldFromLargest
                 var toWorld = Transform.PlaneToPlane(basePlane, Plane.WorldXY);
 
                 var flatFaces = new List<Brep>();
+                var groupFaces = new Dictionary<int, List<Brep>>();
                 int unfoldedCount = 0;
                 for (int i = 0; i < faceCount; i++)
                 {
@@ -419,7 +425,15 @@ namespace Acute.Cmd.SmartUnfoldFromLargest
                     unfoldedCount++;
                     var face = brep.Faces[i].DuplicateFace(false);
                     face.Transform(toWorld * visited[i]);
-                    flatFaces.Add(face);
+                    if (!groupFaces.ContainsKey(groupOf[i])) groupFaces[groupOf[i]] = new List<Brep>();
+                    groupFaces[groupOf[i]].Add(face);
+                }
+                // Faces merged as coplanar become one face, so their shared edges are not bends.
+                foreach (var g in groupFaces.Values)
+                {
+                    var gj = Brep.JoinBreps(g, tol);
+                    if (gj == null || gj.Length == 0) { flatFaces.AddRange(g); continue; }
+                    foreach (var gb in gj) { gb.MergeCoplanarFaces(tol); flatFaces.Add(gb); }
                 }
                 // Faces left out of visited are curved faces or faces not reached through shared
                 // planar edges.
