@@ -28,7 +28,7 @@ namespace Acute.Cmd.BatchSmartDim
         {
             // The current layer is the default target, kept when there is no config or its first
             // line is blank.
-            string layer = RhinoDoc.ActiveDoc.Layers.CurrentLayer.Name;
+            string layer = RhinoDoc.ActiveDoc.Layers.CurrentLayer.FullPath;
             bool doX = true;
             bool doY = true;
             bool doZ = true;

@@ -45,7 +45,7 @@ namespace Acute.Cmd.TextTools
             {
                 startText = "A-01",
                 fontName = "Microsoft YaHei",
-                layerName = doc != null && doc.Layers.CurrentLayer != null ? doc.Layers.CurrentLayer.Name : "Default",
+                layerName = doc != null && doc.Layers.CurrentLayer != null ? doc.Layers.CurrentLayer.FullPath : "Default",
                 height = 10.0,
                 color = 0u, // AARRGGBB，全透明=跟物件
                 step = 1,
@@ -97,7 +97,7 @@ namespace Acute.Cmd.TextTools
             {
                 startText = "A-01",
                 fontName = "SLF-RHN Architect",          // 图纸常用字体
-                layerName = doc != null && doc.Layers.CurrentLayer != null ? doc.Layers.CurrentLayer.Name : "Default",
+                layerName = doc != null && doc.Layers.CurrentLayer != null ? doc.Layers.CurrentLayer.FullPath : "Default",
                 height = 10.0,
                 color = 0u,
                 step = 1,
