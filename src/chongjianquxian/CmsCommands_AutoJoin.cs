@@ -214,7 +214,7 @@ namespace Acute.Cmd.chongjianquxian
                 }
             }
 
-            if (settings.DeleteOriginal)
+            if (settings.DeleteOriginal && failCount == 0)
             {
                 foreach (var id in objIds) doc.Objects.Delete(id, true);
             }

@@ -81,6 +81,7 @@ namespace Acute.Cmd.pianyi
             // 4️⃣ 使用当前视口构建平面
             Plane plane = doc.Views.ActiveView.ActiveViewport.ConstructionPlane();
 
+            bool anyFailed = false;
             foreach (Curve crv in joined)
             {
                 // 先判断曲线方向
@@ -112,11 +113,12 @@ namespace Acute.Cmd.pianyi
                 else
                 {
                     RhinoApp.WriteLine("⚠️ 某条曲线偏移失败 (可能是向内偏移距离超过了图形自身宽度)。");
+                    anyFailed = true;
                 }
             }
 
             // 6️⃣ 如需删除原曲线
-            if (deleteOriginal)
+            if (deleteOriginal && !anyFailed)
             {
                 // Deletes the picked objects, not the joined curves, which were never added to the
                 // document.
