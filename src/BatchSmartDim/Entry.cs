@@ -216,11 +216,9 @@ namespace Acute.Cmd.BatchSmartDim
             int idx = doc.Layers.FindByFullPath(name, -1);
             if (idx >= 0) return idx;
 
-            // A new layer is added at the top level with the given text as its name.
-            var layer = new Layer();
-            layer.Name = name;
-            layer.Color = Color.DodgerBlue;
-            return doc.Layers.Add(layer);
+            // A missing layer is added with the given text as its full path, parent layers
+            // included.
+            return doc.Layers.AddPath(name, Color.DodgerBlue);
         }
 
         /// <summary>让用户点选一个场景物件,返回它所在的完整图层路径。</summary>

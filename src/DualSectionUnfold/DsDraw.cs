@@ -59,7 +59,7 @@ namespace Acute.Cmd.DualSectionUnfold
             // An existing layer is reused as it is, so its color is never changed to match color.
             int i = doc.Layers.FindByFullPath(name, -1);
             if (i >= 0) return i;
-            return doc.Layers.Add(new Layer { Name = name, Color = color });
+            return doc.Layers.AddPath(name, color);
         }
 
         // 点划线：优先 DashDot，回退 Center / Dashed

@@ -727,12 +727,7 @@ namespace Acute.Cmd.FastGroupByXGap
             int i = doc.Layers.FindByFullPath(layerName, -1);
             if (i >= 0) return i;
 
-            var layer = new Layer
-            {
-                Name = layerName,
-                Color = Color.Red
-            };
-            return doc.Layers.Add(layer);
+            return doc.Layers.AddPath(layerName, Color.Red);
         }
 
         /// <summary>

@@ -374,7 +374,7 @@ namespace Acute.Cmd.SheetMetalUnfold
             // layer is added, with the given color.
             int idx = doc.Layers.FindByFullPath(name, -1);
             if (idx >= 0) { return idx; }
-            return doc.Layers.Add(new Rhino.DocObjects.Layer { Name = name, Color = color });
+            return doc.Layers.AddPath(name, color);
         }
 
         // ════════════════════════════════════════════════

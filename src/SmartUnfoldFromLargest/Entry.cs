@@ -64,8 +64,7 @@ namespace Acute.Cmd.SmartUnfoldFromLargest
                 if (string.IsNullOrWhiteSpace(name)) name = "Default";
                 var idx = doc.Layers.FindByFullPath(name, -1);
                 if (idx >= 0) return idx;
-                var layer = new Layer { Name = name, Color = color };
-                return doc.Layers.Add(layer);
+                return doc.Layers.AddPath(name, color);
             }
 
             // Returns null on any exception, on empty output, or when no output piece is valid;

@@ -204,14 +204,11 @@ namespace Acute.Cmd.zehwanxiandabiao
                 if (useOutLayer)
                 {
                     transactionLayerIndex = doc.Layers.FindByFullPath(outLayerName, -1);
-                    // A missing output layer is created in red, with outLayerName as its name.
+                    // A missing output layer is created in red, with outLayerName as its full path.
                     if (transactionLayerIndex < 0)
                     {
-                        var newLayer = new Layer();
-                        newLayer.Name = outLayerName;
-                        newLayer.Color = System.Drawing.Color.Red;
-                        var layerIndex = doc.Layers.Add(newLayer);
-                        transactionLayerIndex = layerIndex;
+                        var layerIndex = doc.Layers.AddPath(outLayerName, System.Drawing.Color.Red);
+                        transactionLayerIndex = layerIndex >= 0 ? layerIndex : doc.Layers.CurrentLayerIndex;
                     }
                 }
 
