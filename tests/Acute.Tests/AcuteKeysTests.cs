@@ -26,6 +26,11 @@ namespace Acute.Tests
             Assert.Equal("_BatchSetXYZ", CommandAliasList.GetMacro("K8"));
             Assert.True(File.Exists(Store), "second_keys.ini not written; " + output);
             Assert.Equal(new[] { "[SecondKeys]", "BatchOffset=K7", "BatchSetXYZ=K8" }, File.ReadAllLines(Store));
+            // Swapping the two keys leaves each command with the other's key.
+            Environment.SetEnvironmentVariable("ACUTE_ENGINE_TEXT", "K8\tK7");
+            Host.Run(Acute.Cmd.AcuteKeys.Entry.Run);
+            Assert.Equal("_BatchSetXYZ", CommandAliasList.GetMacro("K7"));
+            Assert.Equal("_BatchOffset", CommandAliasList.GetMacro("K8"));
         }
 
         [Fact]

@@ -97,6 +97,11 @@ namespace Acute.Tests
             var o = Run("pianyi", Acute.Cmd.pianyi.Entry.Run, "1", "5"); _out.WriteLine(o);
             var box = Curves(doc).Single(c => c.IsClosed).GetBoundingBox(true);
             Assert.Equal(new Point3d(-5, -5, 0), box.Min); Assert.Equal(new Point3d(105, 55, 0), box.Max);
+            // An offset that fails leaves the picked curve in place.
+            Host.NewDoc();
+            Host.Type("_Rectangle 0,0 100,50");
+            Run("pianyi", Acute.Cmd.pianyi.Entry.Run, "1", "-30");
+            Assert.Equal(300, Curves(doc).Single().GetLength(), 6);
         }
 
         [Fact]
@@ -117,6 +122,11 @@ namespace Acute.Tests
             Host.Type("_Polyline 0,0 100,0 100,50 0,50 0,2 ");
             var o = Run("CurveOpenCheck", Acute.Cmd.CurveOpenCheck.Entry.Run, "1", ""); _out.WriteLine(o);
             Assert.NotEmpty(OnLayer(doc, "开口检查"));
+            // A short last segment does not make its end a T joint on its own polyline.
+            Host.NewDoc();
+            Host.Type("_Polyline 0,0 100,0 100,50 0,50 0,49 ");
+            Run("CurveOpenCheck", Acute.Cmd.CurveOpenCheck.Entry.Run, "1", "");
+            Assert.Equal(new[] { "缺口" }, OpenCheckKinds(doc));
         }
 
         [Fact]

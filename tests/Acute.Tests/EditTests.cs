@@ -171,6 +171,11 @@ namespace Acute.Tests
             Run("FindCoincidentLinesToLayer", Acute.Cmd.FindCoincidentLinesToLayer.Entry.Run, "all", "");
             Assert.Equal(new[] { 100.0, 100, 100 }, LengthsOn(doc, "重合线"));
             Assert.Equal(5, doc.Objects.Count());
+            // Lines that coincide within the tolerance are found even when their directions differ slightly.
+            Host.NewDoc();
+            Host.Type("_Line 0,0 100,0"); Host.Type("_Line 0,0 100,0.0005");
+            Run("FindCoincidentLinesToLayer", Acute.Cmd.FindCoincidentLinesToLayer.Entry.Run, "all", "");
+            Assert.Equal(2, LengthsOn(doc, "重合线").Length);
         }
 
         [Fact]
@@ -215,6 +220,13 @@ namespace Acute.Tests
             Assert.Contains("尺寸看不懂", o);
             Assert.Equal(new[] { Math.Round(10 * Math.PI, 3), 80 }, LengthsOn(doc, "内孔"));
             Assert.Equal(4, doc.Objects.Count());
+            // A saved nested layer path is made with its parent layer.
+            System.IO.File.WriteAllLines(AcuteIni.PathOf("RhinoInnerHoleLayer.txt"), new[] { "layer=孔::小孔" });
+            Host.NewDoc();
+            Host.Type("_Rectangle 0,0 200,100"); Host.Type("_Rectangle 10,10 30,30");
+            Run("InnerHoleLayer", Acute.Cmd.InnerHoleLayer.Entry.Run, "all", "40*40");
+            int nested = doc.Layers.FindByFullPath("孔::小孔", -1);
+            Assert.Single(doc.Objects, o => nested >= 0 && o.Attributes.LayerIndex == nested);
         }
 
         [Fact]
@@ -240,6 +252,15 @@ namespace Acute.Tests
             Host.Actions("0");
             Run("ConnectClosest", Acute.Cmd.ConnectClosest.Entry.Run, "all", "");
             Assert.True(Curves(doc).Single().IsClosed);
+            // The joined curve keeps its first line's layer, and a curve that joins nothing stays as it was.
+            Host.NewDoc();
+            Host.Type("_Layer Parts"); Host.Type("_Line 0,0 99,0"); Host.Type("_Line 100,1 100,49"); Host.Type("_Circle 300,0 5");
+            var circle = doc.Objects.Last().Id;
+            Host.Type("_Layer Default");
+            Host.Actions("0");
+            Run("ConnectClosest", Acute.Cmd.ConnectClosest.Entry.Run, "all", "");
+            Assert.Equal(new[] { "Parts", "Parts" }, doc.Objects.Select(o => LayerOf(doc, o)));
+            Assert.Contains(circle, doc.Objects.Select(o => o.Id));
         }
 
         [Fact]

@@ -110,6 +110,12 @@ namespace Acute.Tests
             Clip = "";
             Run("PartSizeTable", Acute.Cmd.PartSizeTable.Entry.Run, "1", "100,0");
             Assert.Equal("序号\t名称\t长\t宽\t数量\r\n1\t\t1200\t600\t3\r\n\t合计\t\t\t3\r\n", Clip);
+            // A name in its own text above the rows names them, so equal sizes of two parts stay apart.
+            Host.NewDoc();
+            Host.Type("_Text 0,80 5 A"); Host.Type("_Text 0,60 5 500x300=1"); Host.Type("_Text 0,40 5 B"); Host.Type("_Text 0,20 5 500x300=2");
+            Clip = "";
+            Run("PartSizeTable", Acute.Cmd.PartSizeTable.Entry.Run, "all", "100,0");
+            Assert.Equal("序号\t名称\t长\t宽\t数量\r\n1\tA\t500\t300\t1\r\n2\tB\t500\t300\t2\r\n\t合计\t\t\t3\r\n", Clip);
         }
 
         [Fact]

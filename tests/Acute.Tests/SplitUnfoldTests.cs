@@ -129,6 +129,16 @@ namespace Acute.Tests
             Assert.Equal(new Point3d(500, 0, 0), outline.Min, new Host.PointTol()); Assert.Equal(new Point3d(610, 260, 0), outline.Max, new Host.PointTol());
             int bend = doc.Layers.FindByFullPath("临时切割", -1);
             Assert.Equal(2 * 100 + 3 * 50, doc.Objects.Where(x => x.Attributes.LayerIndex == bend).Sum(x => ((Curve)x.Geometry).GetLength()), 6);
+            // A flat panel made of two faces side by side unfolds with its one real bend only.
+            Host.NewDoc();
+            Brep Face(params Point3d[] p) => Brep.CreatePlanarBreps(new PolylineCurve(p.Concat(new[] { p[0] })), 0.001)[0];
+            doc.Objects.AddBrep(Brep.JoinBreps(new[] {
+                Face(new Point3d(0, 0, 0), new Point3d(50, 0, 0), new Point3d(50, 50, 0), new Point3d(0, 50, 0)),
+                Face(new Point3d(50, 0, 0), new Point3d(100, 0, 0), new Point3d(100, 50, 0), new Point3d(50, 50, 0)),
+                Face(new Point3d(100, 0, 0), new Point3d(100, 50, 0), new Point3d(100, 50, 20), new Point3d(100, 0, 20)) }, 0.001).Single());
+            Run("SmartUnfoldFromLargest", Acute.Cmd.SmartUnfoldFromLargest.Entry.Run, null, "1", "500,0");
+            bend = doc.Layers.FindByFullPath("临时切割", -1);
+            Assert.Equal(50, doc.Objects.Where(x => x.Attributes.LayerIndex == bend).Sum(x => ((Curve)x.Geometry).GetLength()), 6);
         }
     
         static GeometryBase[] OnLayer(RhinoDoc d, string layer)
