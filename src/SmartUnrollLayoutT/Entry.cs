@@ -88,14 +88,14 @@ namespace Acute.Cmd.SmartUnrollLayoutT
             onUnrollIdle = delegate
             {
                 ThickNative.UnrollIO ioOut = default(ThickNative.UnrollIO);
-                // ok starts at 1, so a poll that leaves it untouched does not count as confirmed.
-                int ok = 1;
+                // outcome starts at 1, so a poll that leaves it untouched does not count as confirmed.
+                int outcome = 1;
                 int state;
                 try
                 {
                     // State 0 means the dialog is still open. State 1 means it has closed and
-                    // ioOut and ok are filled. Any other value ends like a cancel below.
-                    state = ThickNative.ThicknessDialogPoll(ref ioOut, ref ok);
+                    // ioOut and outcome are filled. Any other value ends like a cancel below.
+                    state = ThickNative.ThicknessDialogPoll(ref ioOut, ref outcome);
                 }
                 catch
                 {
@@ -106,9 +106,9 @@ namespace Acute.Cmd.SmartUnrollLayoutT
 
                 RhinoApp.Idle -= onUnrollIdle;          // 要么确定、要么取消，都摘牌
 
-                // State 1 with ok 1 stores the dialog values and then falls through to the cancel
+                // State 1 with outcome 1 stores the dialog values and then falls through to the cancel
                 // message below, so edits are kept even though the layout does not run.
-                if (state == 1 && ok == 1)
+                if (state == 1 && outcome == 1)
                 {
                     try
                     {
@@ -122,9 +122,9 @@ namespace Acute.Cmd.SmartUnrollLayoutT
                     }
                 }
 
-                // Only state 1 with ok 0 passes, and that is the one case that runs the layout
+                // Only state 1 with outcome 0 passes, and that is the one case that runs the layout
                 // with the returned values.
-                if (state != 1 || ok != 0)
+                if (state != 1 || outcome != 0)
                 {
                     RhinoApp.WriteLine("智能展开+布局(扣板厚)：已取消。");
                     return;

@@ -309,20 +309,20 @@ namespace Acute.Cmd.SurfacePunch
             {
                 // Filled by the poll with the panel's current values once it has closed.
                 SurfacePunchNative.SurfacePunchIO o = default(SurfacePunchNative.SurfacePunchIO);
-                int isOk = 1, st;
+                int outcome = 1, st;
                 // An exception while polling unhooks the handler so it does not fire on every idle
                 // tick.
-                try { st = SurfacePunchNative.SurfacePunchDialogPoll(ref o, ref isOk); }
+                try { st = SurfacePunchNative.SurfacePunchDialogPoll(ref o, ref outcome); }
                 catch { RhinoApp.Idle -= onIdle; return; }
                 if (st == 0) return;                                  // 还没按确定 / 取消
                 // Unhooked before any work so Execute runs at most once for this panel.
                 RhinoApp.Idle -= onIdle;
-                // With status 1 and isOk 1 the panel values are saved and the command then reports
+                // With status 1 and outcome 1 the panel values are saved and the command then reports
                 // cancelled.
-                if (st == 1 && isOk == 1) SaveCfg(FromIO(o));
-                // Execution goes on only when st is 1 and isOk is 0; every other finished status
+                if (st == 1 && outcome == 1) SaveCfg(FromIO(o));
+                // Execution goes on only when st is 1 and outcome is 0; every other finished status
                 // reports cancelled.
-                if (st != 1 || isOk != 0) { RhinoApp.WriteLine("曲面开孔：已取消。"); return; }
+                if (st != 1 || outcome != 0) { RhinoApp.WriteLine("曲面开孔：已取消。"); return; }
 
                 // FromIO clamps the panel values, so Execute gets a positive diameter, pitches and
                 // counts.
