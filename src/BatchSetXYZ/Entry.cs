@@ -25,7 +25,7 @@ namespace Acute.Cmd.BatchSetXYZ
         /// <summary>
         /// Tolerance below which a size, step or target counts as zero.
         /// </summary>
-        private const double Eps = 2.3283064365386963e-10;
+        private const double Eps = RhinoMath.ZeroTolerance;
 
         /// <summary>
         /// 批量修改 XYZ 尺寸。

@@ -153,7 +153,7 @@ namespace Acute.Cmd.FastGroupByXGap
                         if (!box.IsValid) continue;
                         // Curves whose bounding-box diagonal is at or below this tiny threshold
                         // are skipped, so degenerate curves cannot form clusters of their own.
-                        if (box.Diagonal.Length <= 2.3283064365386963e-10) continue;
+                        if (box.Diagonal.Length <= RhinoMath.ZeroTolerance) continue;
                         // Attributes are duplicated so that the rearranged copies can reuse the
                         // source's layer and display settings without changing the picked objects.
                         items.Add(new CurveItem
@@ -218,7 +218,7 @@ namespace Acute.Cmd.FastGroupByXGap
                             double height = bbox.Max.Y - bbox.Min.Y;
                             // A flat cluster gets no label, adds nothing to the total, and has no
                             // entry in textOfGroup.
-                            if (height <= 2.3283064365386963e-10) continue;
+                            if (height <= RhinoMath.ZeroTolerance) continue;
 
                             // The height, in millimetres, and the allowance are floored separately before adding.
                             // For example, a height of 123.9 with an allowance of 20.5 gives the

@@ -49,7 +49,7 @@ namespace Acute.Cmd.FilterSelectedCurvesByLength
 			// A tolerance that is not above a tiny positive threshold falls back to the model
 			// tolerance, never below 0.01. For example, with target 50 and tolerance 0.01, a curve
 			// of 50.008 matches and one of 50.02 does not.
-			double tol = settings.Tolerance > 2.3283064365386963e-10 ? settings.Tolerance : Math.Max(doc.ModelAbsoluteTolerance, 0.01);
+			double tol = settings.Tolerance > RhinoMath.ZeroTolerance ? settings.Tolerance : Math.Max(doc.ModelAbsoluteTolerance, 0.01);
 			var matchedIds = new List<Guid>();
 			int invalidCount = 0;
 

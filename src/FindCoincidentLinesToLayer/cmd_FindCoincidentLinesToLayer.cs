@@ -140,7 +140,7 @@ namespace Acute.Cmd.FindCoincidentLinesToLayer
 			// A tolerance that is not above a tiny positive threshold, including zero or a
 			// negative value, falls back to the model tolerance, never below 0.001. For example,
 			// tolerance 0 in a document at 0.0001 gives 0.001.
-			var tol = settings.Tolerance > 2.3283064365386963e-10 ? settings.Tolerance : Math.Max(doc.ModelAbsoluteTolerance, 0.001);
+			var tol = settings.Tolerance > RhinoMath.ZeroTolerance ? settings.Tolerance : Math.Max(doc.ModelAbsoluteTolerance, 0.001);
 			var items = new List<CurveItem>();
 			int invalidCount = 0;
 
@@ -464,7 +464,7 @@ namespace Acute.Cmd.FindCoincidentLinesToLayer
 		/// </summary>
 		private static long Quantize(double value, double step)
 		{
-			if (step <= 2.3283064365386963e-10)
+			if (step <= RhinoMath.ZeroTolerance)
 				step = 1e-6;
 			return (long)Math.Round(value / step, MidpointRounding.AwayFromZero);
 		}

@@ -35,7 +35,7 @@ namespace Acute.Cmd.KeyholeCutSimple
         /// join and close tolerance for keyhole segments. It does not depend on the model
         /// tolerance, which ValidateSettings uses instead.
         /// </summary>
-        private const double ZeroTolerance = 2.3283064365386963e-10;
+        private const double ZeroTolerance = RhinoMath.ZeroTolerance;
 
         public static void Run()
         {

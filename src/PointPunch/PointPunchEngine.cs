@@ -1146,7 +1146,7 @@ namespace Acute.Cmd.PointPunch
                         // RoundLen longer than the diameter turns the round hole into a stadium of
                         // that overall length. For example, HoleDia 8 and RoundLen 20 give a 20×8
                         // slot, while RoundLen 0 gives a plain circle.
-                        if (extra > dia + 2.3283064365386963e-10)
+                        if (extra > dia + RhinoMath.ZeroTolerance)
                         {
                             Curve stadium = SlotCurve(pl, extra, dia, tol);    // 圆孔总长大于孔径 → 长圆孔
                             return stadium;
@@ -1185,7 +1185,7 @@ namespace Acute.Cmd.PointPunch
             double r = wid / 2.0;
             double s = Math.Max(0, (len - wid) / 2.0);
             // When the straight part is almost zero the stadium is just a circle of the width.
-            if (s <= 2.3283064365386963e-10) return new Circle(pl, r).ToNurbsCurve();
+            if (s <= RhinoMath.ZeroTolerance) return new Circle(pl, r).ToNurbsCurve();
 
             Point3d c1 = new Point3d(s, r, 0), c2 = new Point3d(-s, r, 0);
             Point3d c3 = new Point3d(-s, -r, 0), c4 = new Point3d(s, -r, 0);

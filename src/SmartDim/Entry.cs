@@ -43,7 +43,7 @@ namespace Acute.Cmd.SmartDim
             if (geometry == null) { RhinoApp.WriteLine("新标注不是线性标注，未调整比例。"); return; }
 
             var value = geometry.NumericValue;
-            if (value <= 2.3283064365386963e-10) { RhinoApp.WriteLine("标注长度无效，未调整比例。"); return; }
+            if (value <= RhinoMath.ZeroTolerance) { RhinoApp.WriteLine("标注长度无效，未调整比例。"); return; }
 
             var scale = value / target;
             scale = Math.Max(fixedMon, Math.Min(max, scale));

@@ -276,7 +276,7 @@ namespace Acute.Cmd.SmartGroup
                 // AreaOf returns 0 when the area cannot be computed, so such curves fall below the
                 // tiny threshold on the next line and are dropped.
                 double area = AreaOf(frameCrv);
-                if (area <= 2.3283064365386963e-10) continue;
+                if (area <= RhinoMath.ZeroTolerance) continue;
                 cands.Add(new Frame { Owner = items[a], Crv = frameCrv, BBox = frameCrv.GetBoundingBox(true), Area = area });
             }
 
@@ -415,7 +415,7 @@ namespace Acute.Cmd.SmartGroup
             // Ends that coincide within the tiny threshold yet do not form a closed curve are
             // rejected rather than patched.
             double gap = c.PointAtStart.DistanceTo(c.PointAtEnd);
-            if (gap <= 2.3283064365386963e-10) return c.IsClosed ? c : null;
+            if (gap <= RhinoMath.ZeroTolerance) return c.IsClosed ? c : null;
             // If MakeClosed fails the code falls through to the joining line.
             if (gap <= tol && c.MakeClosed(tol)) return c;
 

@@ -82,7 +82,7 @@ namespace Acute.Cmd.SmartGroupCurves
                 // 如果这个线已经被打过组，跳过
                 if (groupedIds.Contains(outerRect.Id)) continue;
                 // Outlines whose area is at or below this tiny threshold are skipped.
-                if (outerRect.Area <= 2.3283064365386963e-10) continue; // 防呆阈值，跳过面积几乎为零的外框
+                if (outerRect.Area <= RhinoMath.ZeroTolerance) continue; // 防呆阈值，跳过面积几乎为零的外框
 
                 var groupMemberIds = new List<System.Guid>();
                 groupMemberIds.Add(outerRect.Id); // 加入外框本身

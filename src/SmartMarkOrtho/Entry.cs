@@ -291,7 +291,7 @@ namespace Acute.Cmd.SmartMarkOrtho
             // Side is turned toward the text point. The tiny squared-length threshold skips this
             // when the text point sits on the midpoint, where the sign of the dot product is
             // meaningless.
-            if (offsetToText.SquareLength > 2.3283064365386963e-10 && Vector3d.Multiply(offsetToText, side) < 0)
+            if (offsetToText.SquareLength > RhinoMath.ZeroTolerance && Vector3d.Multiply(offsetToText, side) < 0)
             {
                 side = -side;
             }

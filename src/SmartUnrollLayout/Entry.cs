@@ -1258,7 +1258,7 @@ namespace Acute.Cmd.SmartUnrollLayout
                 catch { }
                 // Faces with no measurable area count as area 1, so every face still gets samples
                 // and total stays positive.
-                if (a <= 2.3283064365386963e-10) a = 1;
+                if (a <= RhinoMath.ZeroTolerance) a = 1;
                 areas[i] = a;
                 total += a;
             }
@@ -1523,9 +1523,9 @@ namespace Acute.Cmd.SmartUnrollLayout
                 // Each offset is divided by the overall box size on that axis, with a tiny floor
                 // against zero. Example: overall X 0..100 and Y 0..20 with centre (50,10), part
                 // centre (90,12): dx = 0.4 and dy = 0.1, so the part goes +X.
-                double dx = Math.Abs(dv.X) / Math.Max(diag.X, 2.3283064365386963e-10);
-                double dy = Math.Abs(dv.Y) / Math.Max(diag.Y, 2.3283064365386963e-10);
-                double dz = Math.Abs(dv.Z) / Math.Max(diag.Z, 2.3283064365386963e-10);
+                double dx = Math.Abs(dv.X) / Math.Max(diag.X, RhinoMath.ZeroTolerance);
+                double dy = Math.Abs(dv.Y) / Math.Max(diag.Y, RhinoMath.ZeroTolerance);
+                double dz = Math.Abs(dv.Z) / Math.Max(diag.Z, RhinoMath.ZeroTolerance);
                 // 按包围盒尺寸归一化后取最大的轴; 平局优先 X, 再 Y
                 double maxD = Math.Max(dx, Math.Max(dy, dz));
                 // A part centred on the overall centre is not moved.
@@ -1599,7 +1599,7 @@ namespace Acute.Cmd.SmartUnrollLayout
                 usedDirs[dir]++;
 
                 // 位移几乎为零就不动
-                if (Math.Abs(off_x) <= 2.3283064365386963e-10 && Math.Abs(off_y) <= 2.3283064365386963e-10 && Math.Abs(off_z) <= 2.3283064365386963e-10) continue;
+                if (Math.Abs(off_x) <= RhinoMath.ZeroTolerance && Math.Abs(off_y) <= RhinoMath.ZeroTolerance && Math.Abs(off_z) <= RhinoMath.ZeroTolerance) continue;
 
                 // One translation is applied to the working Brep, its candidate points and the
                 // document object, keeping them in step. Candidate face indices are unaffected by

@@ -930,7 +930,7 @@ namespace Acute.Cmd.SurfacePunch
             double half = Math.Max(0, (len - wid) / 2);
             // Below this threshold the straight sides are too short to matter, so a circle of the
             // same width is returned.
-            if (half <= 2.3283064365386963e-10) return new Circle(pl, rad).ToNurbsCurve();   // 总长没撑开直径 ⇒ 就是圆
+            if (half <= RhinoMath.ZeroTolerance) return new Circle(pl, rad).ToNurbsCurve();   // 总长没撑开直径 ⇒ 就是圆
 
             // 四段首尾相接：右半圆、下直边、左半圆、上直边
             var topRight = new Point3d(half, rad, 0);       // +X 方向的直线端点（上面一条）
