@@ -142,9 +142,9 @@ namespace Acute.Cmd.SmartUnrollLayout
             io.layerDot = Clip(DotLayerName ?? "注释点", 63);
             io.explodeSpacing = ExplodeSpacing;
             // The struct carries flags as ints, so true becomes 1 and false becomes 0.
-            io.groupDotWithSource = (GroupDotWithSource != false) ? 1 : 0;
-            io.explodeSources = (ExplodeSources != false) ? 1 : 0;
-            io.familyPrefix = (FamilyPrefix != false) ? 1 : 0;
+            io.groupDotWithSource = GroupDotWithSource ? 1 : 0;
+            io.explodeSources = ExplodeSources ? 1 : 0;
+            io.familyPrefix = FamilyPrefix ? 1 : 0;
             io.familyPlane = FamilyPlane;
             io.familyGap = FamilyGap;
             return io;

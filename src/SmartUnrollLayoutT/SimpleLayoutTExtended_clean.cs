@@ -175,10 +175,10 @@ namespace Acute.Cmd.SmartUnrollLayoutT
 
                 heightAxis = HeightAxis,
                 explodeSpacing = ExplodeSpacing,
-                groupDotWithSource = GroupDotWithSource != false ? 1 : 0,
-                explodeSources = ExplodeSources != false ? 1 : 0,
+                groupDotWithSource = GroupDotWithSource ? 1 : 0,
+                explodeSources = ExplodeSources ? 1 : 0,
 
-                familyPrefix = FamilyPrefix != false ? 1 : 0,
+                familyPrefix = FamilyPrefix ? 1 : 0,
                 familyPlane = FamilyPlane,
                 familyGap = FamilyGap
             };
