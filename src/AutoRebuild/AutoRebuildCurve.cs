@@ -67,7 +67,7 @@ namespace Acute.Cmd.AutoRebuild
 
             // 逐条重建；没重建的线留到最后，检查是否和已重建的线重合
             var newCurves = new List<Curve>();
-            var changed = new List<Tuple<Curve, List<RhinoObject>>>();
+            var untouched = new List<Tuple<Curve, List<RhinoObject>>>();
 
             foreach (var w in work)
             {
@@ -95,9 +95,9 @@ namespace Acute.Cmd.AutoRebuild
                     // compare like with like.
                     st.NodesAfter += before;
                     ArLog.Write($"  [{w.Item2.Count} 条原线, {(w.Item1.IsClosed ? "闭合" : "开放")}] 节点 {before}: {(st.Fail > fail0 ? $"{st.Fail - fail0} 处(拆到两段一组也)达不到精度" : "没有转角小的节点")}, 不动");
-                    // Despite its name, this list holds the untouched curves, which are checked
-                    // later as possible duplicates.
-                    changed.Add(w);
+                    // This list holds the untouched curves, which are checked later as possible
+                    // duplicates.
+                    untouched.Add(w);
                     continue;
                 }
 
@@ -135,7 +135,7 @@ namespace Acute.Cmd.AutoRebuild
             // 收尾：没重建的线如果整条压在某条已重建的线(重建前的形状)上，就是重复线，删掉。
             // 只有替换模式下才做：不替换时原线本来就都留着。
             if (cfg.Replace && newCurves.Count > 0)
-                foreach (var c in changed)
+                foreach (var c in untouched)
                     if (newCurves.Any(nc => LiesOn(c.Item1, nc, tol * 10)))
                         foreach (var o in c.Item2)
                             if (doc.Objects.Delete(o.Id, true)) { st.Dups++; ArLog.Write($"  重复线(和重建前的线重合)一起删了 {o.Id}"); }
@@ -393,19 +393,19 @@ namespace Acute.Cmd.AutoRebuild
             // pieces.
             var joined = Curve.JoinCurves(run, tol * 10, false);
             if (joined == null || joined.Length != 1) return null;
-            var sum0 = joined[0];
+            var chain = joined[0];
             // acc is the larger of the user's accuracy and the model tolerance.
             double acc = Math.Max(cfg.Tol, tol);
 
             // ① 直线圆弧模式：开放线先认直线，整圈认圆，否则认圆弧
             if (cfg.Exact)
             {
-                if (!wholeLoop && sum0.IsLinear(acc))
+                if (!wholeLoop && chain.IsLinear(acc))
                 {
                     st.Lines++;
-                    return new LineCurve(sum0.PointAtStart, sum0.PointAtEnd);
+                    return new LineCurve(chain.PointAtStart, chain.PointAtEnd);
                 }
-                var nc = sum0.ToNurbsCurve();
+                var nc = chain.ToNurbsCurve();
                 if (wholeLoop && nc != null && nc.TryGetCircle(out var c0, acc))
                 { st.Arcs++; return new ArcCurve(c0); }
                 // Requiring an angle below 2π keeps closed circles out of the open-arc path.
@@ -413,7 +413,7 @@ namespace Acute.Cmd.AutoRebuild
                 {
                     var ac = new ArcCurve(arc);
                     // 起点/终点必须贴上原线：TryGetArc 有时返回更短的弧。
-                    if (ac.PointAtStart.DistanceTo(sum0.PointAtStart) <= acc && ac.PointAtEnd.DistanceTo(sum0.PointAtEnd) <= acc)
+                    if (ac.PointAtStart.DistanceTo(chain.PointAtStart) <= acc && ac.PointAtEnd.DistanceTo(chain.PointAtEnd) <= acc)
                     { st.Arcs++; return ac; }
                 }
             }
@@ -424,12 +424,12 @@ namespace Acute.Cmd.AutoRebuild
             {
                 // The third argument, preserveTangents, keeps the end tangents of open runs so
                 // they meet their neighbours cleanly.
-                var x = sum0.Rebuild(pts, 3, !wholeLoop);
+                var x = chain.Rebuild(pts, 3, !wholeLoop);
                 if (x == null) return null;
                 if (wholeLoop && !x.IsClosed && !x.MakeClosed(acc)) return null;
                 // A candidate rebuild is accepted only if its two-way sampled deviation is within
                 // acc.
-                return Deviation(sum0, x) <= acc ? x : null;
+                return Deviation(chain, x) <= acc ? x : null;
             }
             // 二分只试十来次，不用从 4 起一个个往上试。
             var result = Rebuild(maxPts);
@@ -456,16 +456,16 @@ namespace Acute.Cmd.AutoRebuild
             {
                 // Fit is the fallback used when even maxPts points cannot reach acc. Its fit
                 // tolerance is half of acc.
-                var ed = sum0.Fit(3, acc * 0.5, 0.0);
+                var fitted = chain.Fit(3, acc * 0.5, 0.0);
                 // 整圈拟合后要能闭合
-                if (ed != null && wholeLoop && !ed.IsClosed && !ed.MakeClosed(acc)) ed = null;
+                if (fitted != null && wholeLoop && !fitted.IsClosed && !fitted.MakeClosed(acc)) fitted = null;
                 // The fitted curve must have at most maxPts points, no internal kinks, and be
                 // within acc of the original. An open fit must also keep both ends within tol *
                 // 10.
-                if (ed != null && ed.ToNurbsCurve() is NurbsCurve ed_n && ed_n.Points.Count <= maxPts
-                    && Segments(ed, tol).Count == 1 && Deviation(sum0, ed) <= acc
-                    && (wholeLoop || ed.PointAtStart.DistanceTo(sum0.PointAtStart) <= tol * 10 && ed.PointAtEnd.DistanceTo(sum0.PointAtEnd) <= tol * 10))
-                { st.Splines++; return ed; }
+                if (fitted != null && fitted.ToNurbsCurve() is NurbsCurve fittedNurbs && fittedNurbs.Points.Count <= maxPts
+                    && Segments(fitted, tol).Count == 1 && Deviation(chain, fitted) <= acc
+                    && (wholeLoop || fitted.PointAtStart.DistanceTo(chain.PointAtStart) <= tol * 10 && fitted.PointAtEnd.DistanceTo(chain.PointAtEnd) <= tol * 10))
+                { st.Splines++; return fitted; }
             }
             catch { }
 

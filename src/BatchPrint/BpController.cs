@@ -121,9 +121,9 @@ namespace Acute.Cmd.BatchPrint
 
       if (action == (int)BpAction.ManualRect || action == (int)BpAction.ManualClosed)
       {
-        bool closed = (action == (int)BpAction.ManualClosed);
+        bool append = (action == (int)BpAction.ManualClosed);
         // ManualDrawLoop adds straight into s_frames and returns only how many pages it added.
-        int added = BpEngine.ManualDrawLoop(doc, pl, s_frames, closed, s_conduit);
+        int added = BpEngine.ManualDrawLoop(doc, pl, s_frames, append, s_conduit);
         BpPanel.PushFrames(s_frames);
         doc.Views.Redraw();
         string msg = added > 0 ? string.Format("已添加 {0} 个手动打印框（当前共 {1} 页）。", added, s_frames.Count)

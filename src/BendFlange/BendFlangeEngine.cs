@@ -542,7 +542,7 @@ namespace Acute.Cmd.BendFlange
             // Miter mode leaves the ranges alone and is cut after the flanges exist.
             if (opt.Corner == 0) return;
             // 对接: 两边各扣 半 gap。搭接: 一片让出 板厚 + gap。
-            double miterLen = Math.Max(opt.Thickness + Math.Max(opt.Gap, 0.0), tol * 10);
+            double lapLen = Math.Max(opt.Thickness + Math.Max(opt.Gap, 0.0), tol * 10);
             foreach (var cn in corners)
             {
                 double dA, dB;
@@ -553,8 +553,8 @@ namespace Acute.Cmd.BendFlange
                 {
                     // 搭接: 短的那片让出 板厚 + gap, 长的那片不动
                     bool aLong = cn.A.Axis.GetLength() >= cn.B.Axis.GetLength();
-                    dA = aLong ? 0.0 : miterLen;
-                    dB = aLong ? miterLen : 0.0;
+                    dA = aLong ? 0.0 : lapLen;
+                    dB = aLong ? lapLen : 0.0;
                 }
                 ShrinkEnd(cn.A, cn.EndA, dA);
                 ShrinkEnd(cn.B, cn.EndB, dB);
@@ -821,32 +821,32 @@ namespace Acute.Cmd.BendFlange
             }
         }
 
-        private static Curve ReliefOutline(Point3d p, Vector3d along, Vector3d into, Plane pl
+        private static Curve ReliefOutline(Point3d p, Vector3d along, Vector3d outward, Plane pl
             , int shape, double w, double d)
         {
-            // into is the task's outward direction, so outDir here points into the plate.
-            var outDir = -into;
+            // outward is the task's outward direction; inward is its reverse and points into the plate.
+            var inward = -outward;
             double r = w * 0.5;
             if (shape == 3)                             // 圆孔
             {
                 // The hole centre sits d - w/2 inside the endpoint, so the circle reaches depth d.
                 // Defaults w 2 and d 3 give centre 2 inside and radius 1.
-                Point3d c = p + outDir * Math.Max(d - w * 0.5, 0.0);
+                Point3d c = p + inward * Math.Max(d - w * 0.5, 0.0);
                 return new ArcCurve(new Circle(new Plane(c, pl.ZAxis), r));
             }
             Vector3d half = along * (w * 0.5);
             // The rectangle is centred on the endpoint along the edge, starts r past the bend line
             // on the flange side, and reaches d into the plate. Defaults span 1 outside to 3
             // inside.
-            Point3d e0 = p - half + into * r;
-            Point3d e1 = p + half + into * r;
-            Point3d e2 = e1 + outDir * (d + r);
-            Point3d e3 = e0 + outDir * (d + r);
+            Point3d e0 = p - half + outward * r;
+            Point3d e1 = p + half + outward * r;
+            Point3d e2 = e1 + inward * (d + r);
+            Point3d e3 = e0 + inward * (d + r);
             if (shape == 1) return new PolylineCurve(new[] { e0, e1, e2, e3, e0 });
             // 圆头槽: 末端换成半圆; 做不出来就退回方槽
             double s2 = Math.Max(d + r - w * 0.5, 0.0);
-            Point3d q0 = e0 + outDir * s2, q1 = e1 + outDir * s2;
-            Point3d qm = q0 + (q1 - q0) * 0.5 + outDir * (w * 0.5);
+            Point3d q0 = e0 + inward * s2, q1 = e1 + inward * s2;
+            Point3d qm = q0 + (q1 - q0) * 0.5 + inward * (w * 0.5);
             // Arc runs from q1 through the apex to q0, so the four pieces form one loop
             // e0-e1-q1-arc-q0-e0.
             var arc = new Arc(q1, qm, q0);

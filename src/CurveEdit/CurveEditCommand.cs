@@ -129,7 +129,7 @@ namespace Acute.Cmd.CurveEdit
             if (picked == null) return;
             // The undo record is closed in finally, so a throw partway still leaves the edits done
             // so far as one undoable step.
-            uint userData = doc.BeginUndoRecord("统一线长");
+            uint undo = doc.BeginUndoRecord("统一线长");
             int changed = 0, skippedClosed = 0, failed = 0;
             try
             {
@@ -157,7 +157,7 @@ namespace Acute.Cmd.CurveEdit
                     else failed++;
                 }
             }
-            finally { doc.EndUndoRecord(userData); }
+            finally { doc.EndUndoRecord(undo); }
             doc.Views.Redraw();
             // The all-closed message takes priority, so it only shows when nothing changed.
             if (changed == 0 && skippedClosed > 0) { RhinoApp.WriteLine("曲线编辑：选中的都是闭合曲线，统一长度只处理开放的线。"); return; }
@@ -189,7 +189,7 @@ namespace Acute.Cmd.CurveEdit
             catch { }
             List<ObjRef> picked = PickCurves("选择要延伸的曲线 (只处理开放曲线)");
             if (picked == null) return;
-            uint userData = doc.BeginUndoRecord((ext >= 0.0) ? "延伸曲线" : "缩短曲线");
+            uint undo = doc.BeginUndoRecord((ext >= 0.0) ? "延伸曲线" : "缩短曲线");
             int changedEnds = 0, changedCurves = 0, skippedClosed = 0, skippedShort = 0;
             try
             {
@@ -246,7 +246,7 @@ namespace Acute.Cmd.CurveEdit
                     if (doc.Objects.Replace(objRef, nc)) { changedEnds += thisEnds; changedCurves++; }
                 }
             }
-            finally { doc.EndUndoRecord(userData); }
+            finally { doc.EndUndoRecord(undo); }
             doc.Views.Redraw();
             // When nothing changed, the closed-curve reason is reported first, then the too-short
             // reason, then the direction reason.
@@ -310,7 +310,7 @@ namespace Acute.Cmd.CurveEdit
             if (doc == null) return;
             List<ObjRef> picked = PickCurves("选择要节点拆分的曲线");
             if (picked == null) return;
-            uint userData = doc.BeginUndoRecord("节点拆分");
+            uint undo = doc.BeginUndoRecord("节点拆分");
             int splitCurves = 0, splitPieces = 0, skipped = 0;
             try
             {
@@ -341,7 +341,7 @@ namespace Acute.Cmd.CurveEdit
                     splitPieces += made;
                 }
             }
-            finally { doc.EndUndoRecord(userData); }
+            finally { doc.EndUndoRecord(undo); }
             doc.Views.Redraw();
             if (splitCurves == 0) { RhinoApp.WriteLine("曲线编辑：没有可拆分的节点(选中的线本来就是单段)。"); return; }
             string summary = string.Format("曲线编辑：节点拆分完成，{0} 个对象 → {1} 段", splitCurves, splitPieces);

@@ -999,7 +999,7 @@ namespace Acute.Cmd.DimManager
                         // 文字被写死、和「数值 × 长度系数」对不上的尺寸标注:选中并列到命令行,
                         // 改回实测值点「还原实测值」(清手改文字、系数归 1)即可。
                         var edited = new List<RhinoObject>();
-                        var csv = new List<string>();
+                        var report = new List<string>();
                         foreach (var o in native)
                         {
                             var d = o.Geometry as Dimension;
@@ -1013,8 +1013,8 @@ namespace Acute.Cmd.DimManager
                             // Only the first twelve cases are listed on the command line and the
                             // rest are summarised by count. Each line shows the first eight
                             // characters of the object id.
-                            if (csv.Count < 12)
-                                csv.Add(string.Format("  写的是 \"{0}\"，实测 {1}  ({2})",
+                            if (report.Count < 12)
+                                report.Add(string.Format("  写的是 \"{0}\"，实测 {1}  ({2})",
                                     d.PlainUserText, Num(d.NumericValue * (d.LengthFactor != 0 ? d.LengthFactor : 1)),
                                     o.Id.ToString().Substring(0, 8)));
                         }
@@ -1022,9 +1022,9 @@ namespace Acute.Cmd.DimManager
                         if (edited.Count == 0)
                         { r.Message = string.Format("查了 {0} 条尺寸标注，没有手改过的。", nDim); break; }
                         RhinoApp.WriteLine("标注管理：以下标注的文字被写死了，与实测对不上：");
-                        foreach (var line in csv) RhinoApp.WriteLine(line);
-                        if (edited.Count > csv.Count)
-                            RhinoApp.WriteLine("  …… 另有 " + (edited.Count - csv.Count) + " 条");
+                        foreach (var line in report) RhinoApp.WriteLine(line);
+                        if (edited.Count > report.Count)
+                            RhinoApp.WriteLine("  …… 另有 " + (edited.Count - report.Count) + " 条");
                         // Leaves exactly the flagged dimensions selected.
                         doc.Objects.UnselectAll();
                         doc.Objects.Select(edited.Select(o => o.Id));

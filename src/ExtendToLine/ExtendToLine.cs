@@ -113,14 +113,14 @@ namespace Acute.Cmd.ExtendToLine
             }
             // No hit at all leaves Kind 1.
             if (prs.Count == 0) return r;
-            bool soft = false, past = false;
+            bool touching = false, crossing = false;
             double best = double.MaxValue, bp = 0;
             // Sorts the hits into three groups: endpoint touches, interior crossings, and
             // extension hits, where only the nearest extension hit is kept.
             foreach (double p in prs)
             {
-                if (Math.Abs(p) <= edge || Math.Abs(p - 1) <= edge) { soft = true; continue; }          // 端点已在边界上
-                if (p > 0 && p < 1) { past = true; continue; }                                     // 交点在线内部, 已穿过边界
+                if (Math.Abs(p) <= edge || Math.Abs(p - 1) <= edge) { touching = true; continue; }          // 端点已在边界上
+                if (p > 0 && p < 1) { crossing = true; continue; }                                     // 交点在线内部, 已穿过边界
                 // Distance beyond the nearer endpoint, e.g. len 10: p 1.3 gives 3 past To, and p
                 // −0.2 gives 2 before From, so −0.2 wins.
                 double d = p > 1 ? (p - 1) * len : (-p) * len;
@@ -128,8 +128,8 @@ namespace Acute.Cmd.ExtendToLine
             }
             // An endpoint touch outranks an interior crossing, which outranks any extension hit,
             // so a line already touching or crossing is never extended.
-            if (soft) { r.Kind = 3; return r; }
-            if (past) { r.Kind = 2; return r; }
+            if (touching) { r.Kind = 3; return r; }
+            if (crossing) { r.Kind = 2; return r; }
             if (best == double.MaxValue) return r;                                   // Kind 保持 1 (边界不在延长线上)
             var pt = ln.PointAt(bp);
             r.AtEnd = bp > 1;
@@ -213,7 +213,7 @@ namespace Acute.Cmd.ExtendToLine
                 if (gr != GetResult.Object) break;
             rounds++;
 
-            int ok = 0, atEnd = 0, parallel = 0, abrd = 0, miss = 0;
+            int ok = 0, atEnd = 0, parallel = 0, unreached = 0, miss = 0;
             // Each round gets its own undo record, and finally closes it even if a replace throws.
             uint undo = doc.BeginUndoRecord("延伸到线");
             try
@@ -227,14 +227,14 @@ namespace Acute.Cmd.ExtendToLine
                     {
                         case 0:
                             // A failed replace is counted along with the lines that miss.
-                            if (doc.Objects.Replace(re.ObjectId, new LineCurve(r.NewLine))) ok++; else abrd++;
+                            if (doc.Objects.Replace(re.ObjectId, new LineCurve(r.NewLine))) ok++; else unreached++;
                             break;
                         case 2:
                         // Touching (3) and crossing (2) are both reported as already at the
                         // boundary.
                         case 3: atEnd++; break;
                         case 4: parallel++; break;
-                        default: abrd++; break;
+                        default: unreached++; break;
                     }
                 }
             }
@@ -244,7 +244,7 @@ namespace Acute.Cmd.ExtendToLine
             if (atEnd > 0) msg += "，" + atEnd + " 根已经碰到或穿过边界(没动)";
             if (parallel > 0) msg += "，" + parallel + " 根和边界平行";
             // The hint to switch the toggle only shows when the boundary is treated as finite.
-            if (abrd > 0) msg += "，" + abrd + " 根往哪头都碰不到边界" + (s_infinite ? "" : "(可把「边界当无限长」改成 是)");
+            if (unreached > 0) msg += "，" + unreached + " 根往哪头都碰不到边界" + (s_infinite ? "" : "(可把「边界当无限长」改成 是)");
             if (miss > 0) msg += "，" + miss + " 根不是直线(多段线/曲线先炸开)";
             RhinoApp.WriteLine(msg + "。");
             }

@@ -749,49 +749,49 @@ namespace Acute.Cmd.ObjectTools
             var pairs = new List<Pair>();
             // Every placed copy is matched on its own; several copies can end up sharing one
             // target.
-            var boxes = FindTagged(doc, TagKey);
-            if (boxes.Count == 0) return pairs;
+            var copies = FindTagged(doc, TagKey);
+            if (copies.Count == 0) return pairs;
 
-            var cur = new List<RhinoObject>();
+            var targets = new List<RhinoObject>();
             // Candidate targets are untagged curves among normal objects only, so hidden or locked
             // curves are never paired.
             var set = new ObjectEnumeratorSettings { NormalObjects = true, IncludeLights = false, IncludeGrips = false };
             foreach (var o in doc.Objects.GetObjectList(set))
                 if (o != null && o.Geometry != null && !HasTag(o, TagKey) && !HasTag(o, BoxKey)
-                    && o.Geometry is Curve) cur.Add(o);
-            if (cur.Count == 0) return pairs;
-            // Boxes are computed once, in the same order as cur, instead of again for every copy.
-            var curB = cur.Select(o => o.Geometry.GetBoundingBox(cp)).ToList();
+                    && o.Geometry is Curve) targets.Add(o);
+            if (targets.Count == 0) return pairs;
+            // Boxes are computed once, in the same order as targets, instead of again for every copy.
+            var targetBoxes = targets.Select(o => o.Geometry.GetBoundingBox(cp)).ToList();
 
             var byTarget = new Dictionary<Guid, Pair>();
-            foreach (var b in boxes)
+            foreach (var copy in copies)
             {
-                var bb = b.Geometry.GetBoundingBox(cp);
+                var bb = copy.Geometry.GetBoundingBox(cp);
                 if (!bb.IsValid) continue;
                 double cx = (bb.Min.X + bb.Max.X) / 2, cy = (bb.Min.Y + bb.Max.Y) / 2;
                 int best = -1; double bestD = double.MaxValue, bestA = double.MaxValue;
-                for (int i = 0; i < cur.Count; i++)
+                for (int i = 0; i < targets.Count; i++)
                 {
-                    var o = curB[i];
-                    if (!o.IsValid) continue;
+                    var tb = targetBoxes[i];
+                    if (!tb.IsValid) continue;
                     // The distance is from the copy's centre to the nearest point of the curve's
                     // box, and it is zero when the centre is inside. For a centre at (5,5) and a
                     // box from 0 to 10 on both axes, d = 0.
-                    double dx = cx < o.Min.X ? o.Min.X - cx : (cx > o.Max.X ? cx - o.Max.X : 0);
-                    double dy = cy < o.Min.Y ? o.Min.Y - cy : (cy > o.Max.Y ? cy - o.Max.Y : 0);
+                    double dx = cx < tb.Min.X ? tb.Min.X - cx : (cx > tb.Max.X ? cx - tb.Max.X : 0);
+                    double dy = cy < tb.Min.Y ? tb.Min.Y - cy : (cy > tb.Max.Y ? cy - tb.Max.Y : 0);
                     double d = dx * dx + dy * dy;
-                    double area = (o.Max.X - o.Min.X) * (o.Max.Y - o.Min.Y);
+                    double area = (tb.Max.X - tb.Min.X) * (tb.Max.Y - tb.Min.Y);
                     // Ties within 1e-12 go to the smaller box area, so a copy inside nested
                     // outlines pairs with the innermost one.
                     if (d < bestD - 1e-12 || (Math.Abs(d - bestD) <= 1e-12 && area < bestA))
                     { best = i; bestD = d; bestA = area; }
                 }
                 if (best < 0) continue;
-                var tid = cur[best].Id;
+                var tid = targets[best].Id;
                 Pair p;
                 if (!byTarget.TryGetValue(tid, out p))
                 { p = new Pair(); p.TargetIds.Add(tid); byTarget[tid] = p; pairs.Add(p); }
-                p.CopyIds.Add(b.Id);
+                p.CopyIds.Add(copy.Id);
             }
             return pairs;
         }

@@ -142,21 +142,21 @@ namespace Acute.Cmd.PartInfo
             {
                 // Strings start empty so the structure passed by ref has no null members.
                 PartInfoNative.PartInfoIO cur = new PartInfoNative.PartInfoIO { font = "", layer = "", fields = "" };
-                int st = 1;
-                int k;
+                int outcome = 1;
+                int state;
                 // Polled once per idle tick; 0 means still open, so the handler returns and waits
                 // for the next tick. An exception detaches the handler so a failing panel is not
                 // polled forever.
-                try { k = PartInfoNative.PartInfoDialogPoll(ref cur, ref st); }
+                try { state = PartInfoNative.PartInfoDialogPoll(ref cur, ref outcome); }
                 catch { RhinoApp.Idle -= onIdle; return; }
-                if (k == 0) return;
+                if (state == 0) return;
                 // The panel is finished from here on, so polling stops before any work that could
                 // throw.
                 RhinoApp.Idle -= onIdle;
-                // k=1 with st=1 keeps the edited settings but still ends as cancelled; only k=1
-                // with st=0 goes on to label parts.
-                if (k == 1 && st == 1) SaveCfg(FromIO(cur));
-                if (k != 1 || st != 0) { RhinoApp.WriteLine("零件信息：已取消。"); return; }
+                // state=1 with outcome=1 keeps the edited settings but still ends as cancelled; only state=1
+                // with outcome=0 goes on to label parts.
+                if (state == 1 && outcome == 1) SaveCfg(FromIO(cur));
+                if (state != 1 || outcome != 0) { RhinoApp.WriteLine("零件信息：已取消。"); return; }
                 Opt done = FromIO(cur);
                 SaveCfg(done);
                 // Uses the document captured when Run started, not whichever document is active at
@@ -221,8 +221,8 @@ namespace Acute.Cmd.PartInfo
                 List<double> spans = units
                     .Select(u => Math.Max(u.Box.Max.X - u.Box.Min.X, u.Box.Max.Y - u.Box.Min.Y))
                     .OrderBy(x => x).ToList();
-                double medium = spans[spans.Count / 2];
-                height = Math.Max(1.0, Math.Round(medium * 0.035 * 2) / 2.0);
+                double median = spans[spans.Count / 2];
+                height = Math.Max(1.0, Math.Round(median * 0.035 * 2) / 2.0);
             }
             double gap = o.Gap > 0 ? o.Gap : height;
 
@@ -272,7 +272,7 @@ namespace Acute.Cmd.PartInfo
                     BoundingBox b = u.Box;
                     double cx = (b.Min.X + b.Max.X) * 0.5;
                     double cy = (b.Min.Y + b.Max.Y) * 0.5;
-                    double zz = b.Min.Z;
+                    double baseZ = b.Min.Z;
 
                     Point3d origin;
                     TextJustification just;
@@ -280,7 +280,7 @@ namespace Acute.Cmd.PartInfo
                     // the left edge; vertically middle in both cases.
                     if (o.Place == 1) // 零件内 居中（左对齐时靠左）
                     {
-                        origin = o.Align == 1 ? new Point3d(b.Min.X + height, cy, zz) : new Point3d(cx, cy, zz);
+                        origin = o.Align == 1 ? new Point3d(b.Min.X + height, cy, baseZ) : new Point3d(cx, cy, baseZ);
                         just = o.Align == 1
                             ? (TextJustification.Left | TextJustification.Middle)
                             : (TextJustification.Center | TextJustification.Middle);
@@ -290,7 +290,7 @@ namespace Acute.Cmd.PartInfo
                         // Below: the text top sits gap below the box bottom, centred or flush with
                         // the left edge. A box spanning Y 0 to 100 with gap 5 puts the text top at
                         // Y = -5.
-                        origin = o.Align == 1 ? new Point3d(b.Min.X, b.Min.Y - gap, zz) : new Point3d(cx, b.Min.Y - gap, zz);
+                        origin = o.Align == 1 ? new Point3d(b.Min.X, b.Min.Y - gap, baseZ) : new Point3d(cx, b.Min.Y - gap, baseZ);
                         just = o.Align == 1
                             ? (TextJustification.Left | TextJustification.Top)
                             : (TextJustification.Center | TextJustification.Top);
@@ -446,8 +446,8 @@ namespace Acute.Cmd.PartInfo
                     bool inside = false;
                     for (int j = 0; j < i; j++)
                     {
-                        var fi = closedC[j].B; var fl = closedC[i].B;
-                        if (fl.Min.X < fi.Min.X - tol || fl.Max.X > fi.Max.X + tol || fl.Min.Y < fi.Min.Y - tol || fl.Max.Y > fi.Max.Y + tol) continue;
+                        var bigBox = closedC[j].B; var smallBox = closedC[i].B;
+                        if (smallBox.Min.X < bigBox.Min.X - tol || smallBox.Max.X > bigBox.Max.X + tol || smallBox.Min.Y < bigBox.Min.Y - tol || smallBox.Max.Y > bigBox.Max.Y + tol) continue;
                         Plane pl;
                         // Loops that are not planar within max(100 × tol, 0.5) are tested in world
                         // XY.

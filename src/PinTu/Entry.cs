@@ -164,17 +164,17 @@ namespace Acute.Cmd.PinTu
             };
 
             // -------- 1. 生成种子点 ----------
-            var pts2 = new List<Point3d>();
+            var seeds = new List<Point3d>();
             // Aims for at least 45 seeds, or about 12 percent more than requested; 105 gives 117.
-            int maxTry = Math.Max(45, (int)(blockCount.Number() * 1.12));
+            int seedTarget = Math.Max(45, (int)(blockCount.Number() * 1.12));
             // Spacing shrinks as randomness rises: chaos 0.9 gives 0.518 unit.
             double minDist = unit * (0.68 - chaos * 0.18);
 
-            for (int tryCount = 0; tryCount < maxTry * 300 && pts2.Count < maxTry; tryCount++)
+            for (int tryCount = 0; tryCount < seedTarget * 300 && seeds.Count < seedTarget; tryCount++)
             {
                 var p = RandomPointInBoundary();
                 bool far = true;
-                foreach (var q in pts2)
+                foreach (var q in seeds)
                 {
                     if (p.DistanceTo(q) < minDist)
                     {
@@ -185,40 +185,40 @@ namespace Acute.Cmd.PinTu
 
                 if (far)
                 {
-                    pts2.Add(p);
+                    seeds.Add(p);
                 }
             }
 
             // 兜底：只在点数不够时少量补
-            while (pts2.Count < maxTry)
+            while (seeds.Count < seedTarget)
             {
-                // Top-up points ignore the spacing rule, so the seed count always reaches maxTry.
-                pts2.Add(RandomPointInBoundary());
+                // Top-up points ignore the spacing rule, so the seed count always reaches seedTarget.
+                seeds.Add(RandomPointInBoundary());
             }
 
             // -------- 2. 温和的距离松弛 ----------
             // 只做轻微排斥，防止太近；不要做强力均匀化。
             for (int r = 0; r < 2; r++)
             {
-                for (int i = 0; i < pts2.Count; i++)
+                for (int i = 0; i < seeds.Count; i++)
                 {
-                    var p = pts2[i];
+                    var p = seeds[i];
 
                     var force = Vector3d.Zero;
                     int count = 0;
-                    for (int j = 0; j < pts2.Count; j++)
+                    for (int j = 0; j < seeds.Count; j++)
                     {
                         if (i == j)
                         {
                             continue;
                         }
 
-                        double d = p.DistanceTo(pts2[j]);
+                        double d = p.DistanceTo(seeds[j]);
                         // Only neighbours closer than 0.9 unit push, harder as they get closer;
                         // coincident points are skipped because a zero vector cannot be unitized.
                         if (d > 1e-6 && d < unit * 0.90)
                         {
-                            var v = p - pts2[j];
+                            var v = p - seeds[j];
                             v.Unitize();
                             force += v * ((unit * 0.90 - d) / unit);
                             count++;
@@ -232,7 +232,7 @@ namespace Acute.Cmd.PinTu
                         var candidate = p + force * (unit * 0.12);
                         if (Inside(candidate))
                         {
-                            pts2[i] = candidate;
+                            seeds[i] = candidate;
                         }
                     }
                 }
@@ -240,17 +240,17 @@ namespace Acute.Cmd.PinTu
 
             // -------- 3. 构建局部邻接，而不是全部点互相连 ----------
             var allPairs = new List<Tuple<int, int, double>>();
-            for (int i = 0; i < pts2.Count; i++)
+            for (int i = 0; i < seeds.Count; i++)
             {
                 var nearest = new List<Tuple<int, double>>();
-                for (int j = 0; j < pts2.Count; j++)
+                for (int j = 0; j < seeds.Count; j++)
                 {
                     if (i == j)
                     {
                         continue;
                     }
 
-                    double d2 = Dist2(pts2[i], pts2[j]);
+                    double d2 = Dist2(seeds[i], seeds[j]);
                     // 4.2 squared units is a radius of about 2.05 units.
                     if (d2 < unit * unit * 4.2)   // 只考虑局部
                     {
@@ -269,7 +269,7 @@ namespace Acute.Cmd.PinTu
             }
 
             var pairSet = new HashSet<string>();
-            int[] degree = new int[pts2.Count];
+            int[] degree = new int[seeds.Count];
             var selected = new List<Tuple<int, int>>();
 
             // Greedy pass from the shortest pair up: an edge is kept only if neither end has 5
@@ -301,7 +301,7 @@ namespace Acute.Cmd.PinTu
                 }
 
                 // 中点必须在边界内
-                var mid = (pts2[a] + pts2[b]) / 2.0;
+                var mid = (seeds[a] + seeds[b]) / 2.0;
                 if (!Inside(mid))
                 {
                     continue;
@@ -318,7 +318,7 @@ namespace Acute.Cmd.PinTu
 
             foreach (var pair in selected)
             {
-                var soft = MakeSoftJigsawEdge(pts2[pair.Item1], pts2[pair.Item2]);
+                var soft = MakeSoftJigsawEdge(seeds[pair.Item1], seeds[pair.Item2]);
                 if (soft == null)
                 {
                     continue;

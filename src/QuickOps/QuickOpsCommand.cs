@@ -756,17 +756,17 @@ namespace Acute.Cmd.QuickOps
                     case QuickOp.GapY:
                     {
                         // 按间距沿 X / Y 排开, 群组当一件
-                        bool ax = op == QuickOp.GapX;
-                        ObjRef[] refs = Pick("选要沿 " + (ax ? "X" : "Y") + " 按间距 " + F(v1) + " 排开的对象(回车确认)", ObjectType.AnyObject);
+                        bool alongX = op == QuickOp.GapX;
+                        ObjRef[] refs = Pick("选要沿 " + (alongX ? "X" : "Y") + " 按间距 " + F(v1) + " 排开的对象(回车确认)", ObjectType.AnyObject);
                         if (refs == null) return;
                         // The undo record opens before the piece count is known; the finally block
                         // closes it in both outcomes.
                         begin();
-                        int gn = DistributeGap(doc, refs, cp, ax, v1, result);
+                        int gn = DistributeGap(doc, refs, cp, alongX, v1, result);
                         // Returning here leaves note null, so no reselection or summary line
                         // follows this message.
                         if (gn < 0) { RhinoApp.WriteLine("❌ 至少要两件才能排开(一个群组算一件)。"); return; }
-                        note = gn + " 件沿 " + (ax ? "X" : "Y") + " 排开, 间距 " + F(v1);
+                        note = gn + " 件沿 " + (alongX ? "X" : "Y") + " 排开, 间距 " + F(v1);
                         break;
                     }
                     case QuickOp.Divide:
@@ -869,8 +869,8 @@ namespace Acute.Cmd.QuickOps
             other.ClosestPoint(c.PointAtStart, out t0); other.ClosestPoint(c.PointAtEnd, out t1);
             // Keeps the end that lies farther from the other curve. If the start is 10 away and
             // the end 1 away, the point at 10% along the domain, near the start, is returned.
-            bool togoEnd = c.PointAtStart.DistanceTo(other.PointAt(t0)) >= c.PointAtEnd.DistanceTo(other.PointAt(t1));
-            return c.PointAt(c.Domain.ParameterAt(togoEnd ? 0.1 : 0.9));
+            bool keepStart = c.PointAtStart.DistanceTo(other.PointAt(t0)) >= c.PointAtEnd.DistanceTo(other.PointAt(t1));
+            return c.PointAt(c.Domain.ParameterAt(keepStart ? 0.1 : 0.9));
         }
 
         private static bool HasSelected(RhinoDoc doc, ObjectType filter)

@@ -283,7 +283,7 @@ namespace Acute.Cmd.QuickOps {
             }
             var def = DefaultLetters();
             // Works on a copy, so the caller's dictionary is never changed.
-            var bad = new Dictionary<QuickOp, string>(d); // 残缺(没字母)或同名: 按默认补
+            var repaired = new Dictionary<QuickOp, string>(d); // 残缺(没字母)或同名: 按默认补
             // Maps each default letter run to the op that owns it by default, for detecting
             // clashes below.
             var used = new Dictionary<string, QuickOp>(StringComparer.OrdinalIgnoreCase);
@@ -292,7 +292,7 @@ namespace Acute.Cmd.QuickOps {
             }
             foreach (var op in All) {
                 string v;
-                bool broken = !bad.TryGetValue(op, out v) || !Regex.IsMatch(v ?? "", "^[A-Za-z]+$");
+                bool broken = !repaired.TryGetValue(op, out v) || !Regex.IsMatch(v ?? "", "^[A-Za-z]+$");
                 // An entry is reset when it equals another op's default letters, whatever that op
                 // currently uses. For example, Move set to "C" (Copy's default) falls back to "M",
                 // and any op custom-set to "M" is then reset as well, so the defaults stay
@@ -301,11 +301,11 @@ namespace Acute.Cmd.QuickOps {
                     broken = true; // 同名
                 }
                 if (broken) {
-                    bad[op] = def[op];
+                    repaired[op] = def[op];
                 }
             }
             // 兜底(防写坏): 不通过就退默认
-            return CheckLetters(bad) == null ? bad : DefaultLetters();
+            return CheckLetters(repaired) == null ? repaired : DefaultLetters();
         }
 
         /// <summary>
@@ -682,15 +682,15 @@ namespace Acute.Cmd.QuickOps {
             res = Line.Unset;
             cut = Point3d.Unset;
             var o = ln.PointAt(sx);
-            bool first;
+            bool keepToSide;
             // Example: ln from (-10,0) to (10,0) crossing at sx = 0.5 with keep at (5,0) projects
             // to 0.75, so the To half is kept.
             if (keep.IsValid) {
-                first = ln.ClosestParameter(keep) > sx; // pick 在交点之后, 留后半截
+                keepToSide = ln.ClosestParameter(keep) > sx; // pick 在交点之后, 留后半截
             } else {
-                first = ln.To.DistanceTo(o) >= ln.From.DistanceTo(o); // 留长得多的那一侧
+                keepToSide = ln.To.DistanceTo(o) >= ln.From.DistanceTo(o); // 留长得多的那一侧
             }
-            var far = first ? ln.To : ln.From;
+            var far = keepToSide ? ln.To : ln.From;
             var dd = far - o;
             // The kept side must be longer than d, otherwise the cut would land past the line's
             // end.
@@ -701,7 +701,7 @@ namespace Acute.Cmd.QuickOps {
             cut = o + dd * d;
             // The remaining piece keeps the original direction: from the cut to To, or from From
             // to the cut.
-            res = first ? new Line(cut, ln.To) : new Line(ln.From, cut);
+            res = keepToSide ? new Line(cut, ln.To) : new Line(ln.From, cut);
             return true;
         }
 

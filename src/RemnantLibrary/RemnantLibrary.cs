@@ -60,7 +60,7 @@ namespace Acute.Cmd.RemnantLibrary
             var at = gp.Point();
 
             // --- 外形 + 标签照抄余料库里的余料 ---
-            uint idx = doc.BeginUndoRecord("余料放到图上");
+            uint undo = doc.BeginUndoRecord("余料放到图上");
             try
             {
                 double x = at.X;
@@ -75,7 +75,7 @@ namespace Acute.Cmd.RemnantLibrary
                     x += it.W + 100;
                 }
             }
-            finally { if (idx > 0) doc.EndUndoRecord(idx); }
+            finally { if (undo > 0) doc.EndUndoRecord(undo); }
             doc.Views.Redraw();
             RhinoApp.WriteLine(string.Format("余料库: {0} 块余料放到图上了({1})。", items.Count, string.Join("、", items.Select(it => it.No))));
         }

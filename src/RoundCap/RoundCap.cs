@@ -212,7 +212,7 @@ namespace Acute.Cmd.RoundCap
         // ---------------- 写文档: 一笔撤销内两条线改成修过的 + 半圆 ----------------
         static void Commit(RhinoDoc doc, Guid id1, Guid id2, RoundCapResult r)
         {
-            uint idx = doc.BeginUndoRecord("圆头收口");
+            uint undo = doc.BeginUndoRecord("圆头收口");
             try
             {
                 var o1 = doc.Objects.FindId(id1);
@@ -229,7 +229,7 @@ namespace Acute.Cmd.RoundCap
                 doc.Objects.AddArc(r.Arc, attr);
                 doc.Objects.UnselectAll();
             }
-            finally { doc.EndUndoRecord(idx); doc.Views.Redraw(); }
+            finally { doc.EndUndoRecord(undo); doc.Views.Redraw(); }
         }
 
         // ---------------- 选取 + 解析 ----------------

@@ -252,10 +252,10 @@ namespace Acute.Cmd.SmartUnrollLayoutT
                 // ColumnKey ascending, then higher CenterY first, then smaller CenterX first.
                 sources.Sort((a, b) =>
                 {
-                    int cx = a.ColumnKey.CompareTo(b.ColumnKey);
-                    if (cx != 0) return cx;
-                    cx = b.CenterY.CompareTo(a.CenterY);
-                    if (cx != 0) return cx;
+                    int cmp = a.ColumnKey.CompareTo(b.ColumnKey);
+                    if (cmp != 0) return cmp;
+                    cmp = b.CenterY.CompareTo(a.CenterY);
+                    if (cmp != 0) return cmp;
                     return a.CenterX.CompareTo(b.CenterX);
                 });
 

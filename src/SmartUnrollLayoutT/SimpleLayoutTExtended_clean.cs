@@ -289,8 +289,8 @@ namespace Acute.Cmd.SmartUnrollLayoutT
 
                 if (lines.Length > 19 && int.TryParse(lines[19], out int axis)) settings.HeightAxis = axis;
                 // Any nonzero integer turns a flag on, so "2" counts as true.
-                if (lines.Length > 20 && int.TryParse(lines[20], out int driveSource)) settings.GroupDotWithSource = driveSource != 0;
-                if (lines.Length > 21 && int.TryParse(lines[21], out int edge2)) settings.ExplodeSources = edge2 != 0;
+                if (lines.Length > 20 && int.TryParse(lines[20], out int groupDot)) settings.GroupDotWithSource = groupDot != 0;
+                if (lines.Length > 21 && int.TryParse(lines[21], out int explode)) settings.ExplodeSources = explode != 0;
                 if (lines.Length > 22 && double.TryParse(lines[22], out double gap) && gap >= 0.0) settings.ExplodeSpacing = gap;
 
                 if (lines.Length > 23 && int.TryParse(lines[23], out int prefix)) settings.FamilyPrefix = prefix != 0;

@@ -126,7 +126,7 @@ namespace Acute.Cmd.SuperNesting
             int[] roles = null;
             double[] outSheetSizes = null;
             SuperNestNative.N210Placement[] places = null;
-            SuperNestNative.SuperNestOut res2 = default(SuperNestNative.SuperNestOut);
+            SuperNestNative.SuperNestOut nestOut = default(SuperNestNative.SuperNestOut);
             int partCount = 0;
 
             // Each pass rebuilds layers, parts and open curves from sel. Every continue
@@ -800,7 +800,7 @@ namespace Acute.Cmd.SuperNesting
                     RhinoApp.WriteLine("锐角智排：排版期间当前文档被切换了，本次结果不落图(避免搬错文档的对象)。");
                     return;
                 }
-                res2 = result.Out;
+                nestOut = result.Out;
                 places = result.Places;
                 outSheetSizes = result.SheetSizes;
                 sheetRepeat = result.SheetRepeat;
@@ -828,7 +828,7 @@ namespace Acute.Cmd.SuperNesting
 
                 // The panel asked for shaped sheets. They are collected here and sent to the panel
                 // on the next pass.
-                if (res2.acquireSheets == 1)
+                if (nestOut.acquireSheets == 1)
                 {
                     var getSheets = new GetObject();
                     getSheets.SetCommandPrompt("选择要当【异形板材】的闭合曲线（可多选；选项「余料库」= 从余料库里勾选余料）");
@@ -943,7 +943,7 @@ namespace Acute.Cmd.SuperNesting
                     if (cutAdded)
                         RhinoApp.WriteLine("锐角智排：排版面板里有图层改成了【排版】，零件按新的图层角色重新识别，请在复核页里确认。");
                 }
-                else if (res2.reacquire == 1)
+                else if (nestOut.reacquire == 1)
                 {
                     skipReview = false;
                     var getParts = new GetObject();
@@ -967,7 +967,7 @@ namespace Acute.Cmd.SuperNesting
                     // Neither sheets nor a reselect was requested. A result that was not applied
                     // cancels the command, and an applied one leaves the loop unless a layer was
                     // changed to Cut.
-                    if (res2.applied == 0)
+                    if (nestOut.applied == 0)
                     {
                         RhinoApp.WriteLine("锐角智排：已取消，未应用。");
                         return;
@@ -978,8 +978,8 @@ namespace Acute.Cmd.SuperNesting
                 }
             }
 
-            // Placement stage. Every index into places below is bounded by res2.placeCount.
-            if (res2.placeCount <= 0)
+            // Placement stage. Every index into places below is bounded by nestOut.placeCount.
+            if (nestOut.placeCount <= 0)
             {
                 RhinoApp.WriteLine("锐角智排：无落点可应用。");
                 return;
@@ -1101,18 +1101,18 @@ namespace Acute.Cmd.SuperNesting
             Func<int, double> sheetW = s =>
             {
                 double v = s * 2 + 1 < outSheetSizes.Length ? outSheetSizes[s * 2] : 0;
-                return v > 0 ? v : res2.sheetW;
+                return v > 0 ? v : nestOut.sheetW;
             };
             Func<int, double> sheetH = s =>
             {
                 double v = s * 2 + 1 < outSheetSizes.Length ? outSheetSizes[s * 2 + 1] : 0;
-                return v > 0 ? v : res2.sheetH;
+                return v > 0 ? v : nestOut.sheetH;
             };
             int maxSheet = 0;
             // The count covers the panel's sheet total and the highest sheet index used by any
             // placement, and is never below 1.
-            for (int pi = 0; pi < res2.placeCount; pi++) maxSheet = Math.Max(maxSheet, places[pi].sheet);
-            int sheetCount = Math.Max(Math.Max(res2.sheetsUsed, maxSheet + 1), 1);
+            for (int pi = 0; pi < nestOut.placeCount; pi++) maxSheet = Math.Max(maxSheet, places[pi].sheet);
+            int sheetCount = Math.Max(Math.Max(nestOut.sheetsUsed, maxSheet + 1), 1);
             double maxH = 0;
             for (int si = 0; si < sheetCount; si++) maxH = Math.Max(maxH, sheetH(si));
             double maxW = 0;
@@ -1124,7 +1124,7 @@ namespace Acute.Cmd.SuperNesting
             // SelectionGap below them. With allBox.Min.Y = 0 and maxH = 1220, originY is -1320, so
             // that sheet spans -1320 to -100.
             double originY = allBox.Min.Y - SelectionGap - maxH;
-            if (res2.manualPlace != 0)
+            if (nestOut.manualPlace != 0)
             {
                 var getPt = new GetPoint();
                 getPt.SetCommandPrompt("指定排版结果放置点（回车用默认位置：原图形正下方）");
@@ -1147,14 +1147,14 @@ namespace Acute.Cmd.SuperNesting
             // orders fill columns first. Rows go downward.
             var sheetX = new double[sheetCount];
             var sheetY = new double[sheetCount];
-            int cols = Math.Max(1, res2.sheetCols);
-            int rows = Math.Max(1, res2.sheetRows);
-            double stepX = maxW + res2.sheetGap;
-            double stepY = maxH + res2.sheetGap;
+            int cols = Math.Max(1, nestOut.sheetCols);
+            int rows = Math.Max(1, nestOut.sheetRows);
+            double stepX = maxW + nestOut.sheetGap;
+            double stepY = maxH + nestOut.sheetGap;
             for (int si = 0; si < sheetCount; si++)
             {
                 int row, col;
-                if (res2.sheetOrder == 0)
+                if (nestOut.sheetOrder == 0)
                 {
                     col = si % cols;
                     row = si / cols;
@@ -1174,7 +1174,7 @@ namespace Acute.Cmd.SuperNesting
             var extent = BoundingBox.Empty;
             int placedCount = 0;
             int vanished = 0;
-            for (int pi = 0; pi < res2.placeCount; pi++)
+            for (int pi = 0; pi < nestOut.placeCount; pi++)
             {
                 var pl = places[pi];
                 if (pl.shapeIndex < 0 || pl.shapeIndex >= partCount) continue;
@@ -1234,7 +1234,7 @@ namespace Acute.Cmd.SuperNesting
                 RhinoApp.WriteLine(string.Format("锐角智排：有 {0} 个原图形在排版期间已从文档里消失(被删或被撤销)，这部分没能搬过去。", vanished));
             // In move mode only parts that produced at least one copy have their members deleted.
             // A part whose copies all failed keeps its originals.
-            if (res2.copyMode != 0)
+            if (nestOut.copyMode != 0)
             {
                 RhinoApp.WriteLine(string.Format("锐角智排：复制排版 —— 原来的 {0} 个图形留在原地未改动。", placedSet.Count));
             }
@@ -1246,7 +1246,7 @@ namespace Acute.Cmd.SuperNesting
             }
             foreach (var nid in newIds) doc.Objects.Select(nid, true);
 
-            if (res2.createFrame != 0)
+            if (nestOut.createFrame != 0)
             {
                 // The color value is unpacked with red in the lowest byte, then green, then blue.
                 // A positive frame width also sets the plot weight.
@@ -1255,16 +1255,16 @@ namespace Acute.Cmd.SuperNesting
                     var fa = doc.CreateDefaultAttributes();
                     fa.ColorSource = ObjectColorSource.ColorFromObject;
                     fa.ObjectColor = System.Drawing.Color.FromArgb((int)(cref & 255), (int)((cref >> 8) & 255), (int)((cref >> 16) & 255));
-                    if (res2.frameWidthMm > 0)
+                    if (nestOut.frameWidthMm > 0)
                     {
                         fa.PlotWeightSource = ObjectPlotWeightSource.PlotWeightFromObject;
-                        fa.PlotWeight = res2.frameWidthMm;
+                        fa.PlotWeight = nestOut.frameWidthMm;
                     }
                     return fa;
                 };
-                var frameAttr = frameAttrOf(res2.frameColor);
+                var frameAttr = frameAttrOf(nestOut.frameColor);
                 // A zero duplicate-frame color falls back to a fixed built-in value.
-                var dupAttr = frameAttrOf(res2.dupFrameColor != 0u ? res2.dupFrameColor : 3973120u);
+                var dupAttr = frameAttrOf(nestOut.dupFrameColor != 0u ? nestOut.dupFrameColor : 3973120u);
 
                 // Measures a flat XY array and keeps the given ring curves. Without curves it
                 // builds a closed polyline from the array. Arrays with fewer than three points
@@ -1452,13 +1452,13 @@ namespace Acute.Cmd.SuperNesting
                 }
             }
 
-            if (res2.addLegend != 0)
+            if (nestOut.addLegend != 0)
             {
                 // 每块板实际用到的高度
                 var usedTop = new double[Math.Max(1, sheetCount)];
                 // Tracks how far up each sheet placements reach, so the legend can report the
                 // length actually used.
-                for (int pi = 0; pi < res2.placeCount && pi < places.Length; pi++)
+                for (int pi = 0; pi < nestOut.placeCount && pi < places.Length; pi++)
                 {
                     var pl = places[pi];
                     if (pl.sheet < 0 || pl.sheet >= sheetCount) continue;
@@ -1467,7 +1467,7 @@ namespace Acute.Cmd.SuperNesting
                 }
                 var legendAttr = doc.CreateDefaultAttributes();
                 legendAttr.ColorSource = ObjectColorSource.ColorFromObject;
-                legendAttr.ObjectColor = System.Drawing.Color.FromArgb((int)(res2.frameColor & 255), (int)((res2.frameColor >> 8) & 255), (int)((res2.frameColor >> 16) & 255));
+                legendAttr.ObjectColor = System.Drawing.Color.FromArgb((int)(nestOut.frameColor & 255), (int)((nestOut.frameColor >> 8) & 255), (int)((nestOut.frameColor >> 16) & 255));
                 int legends = 0;
                 for (int si = 0; si < sheetCount; si++)
                 {
@@ -1477,7 +1477,7 @@ namespace Acute.Cmd.SuperNesting
                     // A top of 0.5 or less counts as unused and reports the full height. Otherwise
                     // the margin is added and capped at the height: h 2440, top 1500 and margin 10
                     // give 1510.
-                    double usedLen = usedTop[si] > 0.5 ? Math.Min(h, usedTop[si] + res2.margin) : h;
+                    double usedLen = usedTop[si] > 0.5 ? Math.Min(h, usedTop[si] + nestOut.margin) : h;
                     // The text height is h/300, kept between 0.8 and 8. A 1220 sheet gives about
                     // 4.07, and a 3000 sheet gives 8.
                     double textH = Math.Max(0.8, Math.Min(8.0, h / 300.0));
@@ -2559,11 +2559,11 @@ namespace Acute.Cmd.SuperNesting
             Func<Point3d, string> key = pt => string.Format("{0}:{1}", Math.Round(pt.X / q), Math.Round(pt.Y / q));
             for (int v = 0; v < src.Count; v++)
             {
-                var w = src[v].crv;
-                string ka = key(w.PointAtStart), kb = key(w.PointAtEnd);
+                var crv = src[v].crv;
+                string ka = key(crv.PointAtStart), kb = key(crv.PointAtEnd);
                 string ends = string.CompareOrdinal(ka, kb) <= 0 ? ka + "|" + kb : kb + "|" + ka;
-                string sig = (w.IsClosed ? "C" : "O") + "#" + ends + "#" + key(w.PointAtNormalizedLength(0.5)) + "#"
-                             + Math.Round(w.GetLength() / q).ToString() + "#" + src[v].slot.ToString();
+                string sig = (crv.IsClosed ? "C" : "O") + "#" + ends + "#" + key(crv.PointAtNormalizedLength(0.5)) + "#"
+                             + Math.Round(crv.GetLength() / q).ToString() + "#" + src[v].slot.ToString();
                 alive[v] = seen.Add(sig);
                 if (!alive[v]) nDup++;
             }
@@ -2692,10 +2692,10 @@ namespace Acute.Cmd.SuperNesting
                 bool nested = false;
                 foreach (int oi in outers)
                 {
-                    var hp = rings[oi].box;
-                    var hw = rings[ri].box;
-                    if (hw.Min.X > hp.Max.X + eps || hw.Max.X < hp.Min.X - eps || hw.Min.Y > hp.Max.Y + eps || hw.Max.Y < hp.Min.Y - eps) continue;
-                    bool boxInside = containsXY(hp, hw);
+                    var outerBox = rings[oi].box;
+                    var ringBox = rings[ri].box;
+                    if (ringBox.Min.X > outerBox.Max.X + eps || ringBox.Max.X < outerBox.Min.X - eps || ringBox.Min.Y > outerBox.Max.Y + eps || ringBox.Max.Y < outerBox.Min.Y - eps) continue;
+                    bool boxInside = containsXY(outerBox, ringBox);
                     bool small = rings[ri].area < rings[oi].area * 0.25;
                     if (!boxInside && !small) continue;
                     RegionContainment rel;
@@ -2988,28 +2988,28 @@ namespace Acute.Cmd.SuperNesting
         /// </summary>
         sealed class UnionFind
         {
-            int[] p;
+            int[] _parent;
 
             public UnionFind(int n)
             {
-                p = new int[Math.Max(0, n)];
-                for (int i = 0; i < p.Length; i++) p[i] = i;
+                _parent = new int[Math.Max(0, n)];
+                for (int i = 0; i < _parent.Length; i++) _parent[i] = i;
             }
 
             public void Resize(int n)
             {
-                if (n <= p.Length) return;
-                int old = p.Length;
-                Array.Resize(ref p, n);
-                for (int i = old; i < n; i++) p[i] = i;
+                if (n <= _parent.Length) return;
+                int old = _parent.Length;
+                Array.Resize(ref _parent, n);
+                for (int i = old; i < n; i++) _parent[i] = i;
             }
 
             public int Find(int x)
             {
-                while (p[x] != x)
+                while (_parent[x] != x)
                 {
-                    p[x] = p[p[x]];
-                    x = p[x];
+                    _parent[x] = _parent[_parent[x]];
+                    x = _parent[x];
                 }
                 return x;
             }
@@ -3018,7 +3018,7 @@ namespace Acute.Cmd.SuperNesting
             {
                 a = Find(a);
                 b = Find(b);
-                if (a != b) p[a] = b;
+                if (a != b) _parent[a] = b;
             }
         }
     }

@@ -42,8 +42,8 @@ namespace Acute.Cmd._AcuteGeom
             // 失败也没关系，返回原曲线，由 caller 决定。
             if (!c.IsClosed)
             {
-                double gap2 = c.PointAtStart.DistanceTo(c.PointAtEnd);
-                if (gap2 <= gap && c.GetLength() > gap * 4.0)
+                double endGap = c.PointAtStart.DistanceTo(c.PointAtEnd);
+                if (endGap <= gap && c.GetLength() > gap * 4.0)
                 {
                     // Closing works on a copy so that a failed attempt leaves the input untouched;
                     // a NURBS conversion is then tried as a second route.

@@ -65,7 +65,7 @@ namespace Acute.Cmd._AcuteRemnant
             var list = new List<RhinoObject>();
             // Indices of the two remnant layers, or -1 when missing, in which case the matching
             // check below is skipped. Unlike LayerOf, this does not create the layers.
-            int lyTag = doc.Layers.FindByFullPath(cfg.Layer, -1);
+            int lyOutline = doc.Layers.FindByFullPath(cfg.Layer, -1);
             int lyMark = doc.Layers.FindByFullPath(cfg.MarkLayer, -1);
             // Locked objects are counted; hidden and deleted ones are not.
             var filter = new ObjectEnumeratorSettings
@@ -76,7 +76,7 @@ namespace Acute.Cmd._AcuteRemnant
             foreach (RhinoObject obj in doc.Objects.GetObjectList(filter))
             {
                 if (obj == null || obj.Id == frameId) { continue; }
-                if (lyTag >= 0 && obj.Attributes.LayerIndex == lyTag) { continue; }
+                if (lyOutline >= 0 && obj.Attributes.LayerIndex == lyOutline) { continue; }
                 if (lyMark >= 0 && obj.Attributes.LayerIndex == lyMark) { continue; }
                 // Only the XY extent of the box is compared, so Z is ignored.
                 BoundingBox bb = obj.Geometry.GetBoundingBox(true);

@@ -135,8 +135,8 @@ namespace Acute.Cmd._AcuteRemnant
 
         private void Reload()
         {
-            int mod;
-            _all = RemnantLib.Load(_path, out mod);
+            int next;
+            _all = RemnantLib.Load(_path, out next);
             // Sorted by RemnantLib.NumOf of each number rather than by the number text.
             _all.Sort((a, b) => RemnantLib.NumOf(a.No).CompareTo(RemnantLib.NumOf(b.No)));
             Refill();
@@ -207,16 +207,16 @@ namespace Acute.Cmd._AcuteRemnant
                 "从余料库删掉 {0} 块余料: {1}?\n删了不能撤回(图上画的框和标签不动)。", sel.Count, names),
                 "余料库", MessageBoxButtons.YesNo, MessageBoxType.Question);
             if (a != DialogResult.Yes) { return; }
-            int mod;
+            int next;
             // Works on a fresh read of the file, not on _all, so the saved list starts from the
-            // file as it is now; the mod value from this read is handed to Save.
-            var lib = RemnantLib.Load(_path, out mod);
+            // file as it is now; the next value from this read is handed to Save.
+            var lib = RemnantLib.Load(_path, out next);
             // Matched by number, so every entry with a selected number is removed, duplicates
             // included.
             var del = new HashSet<string>(sel.Select(it => it.No));
             lib.RemoveAll(it => del.Contains(it.No));
             string err;
-            if (!RemnantLib.Save(_path, lib, mod, out err))
+            if (!RemnantLib.Save(_path, lib, next, out err))
             {
                 MessageBox.Show(this, "余料库存不进去: " + err, "余料库", MessageBoxType.Error);
             }

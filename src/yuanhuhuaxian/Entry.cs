@@ -219,12 +219,12 @@ namespace Acute.Cmd.yuanhuhuaxian {
             io.targetLayer = settings.TargetLayer ?? "";
 
             string tsv = string.Join("\t", layerNames);
-            int dr;
+            int dialogResult;
             try
             {
                 // The dialog edits io in place through the ref struct and returns a code; any
                 // exception from the call ends the command with a message box.
-                dr = ArcHelperNative.ShowArcHelperDialog(ref io, tsv);
+                dialogResult = ArcHelperNative.ShowArcHelperDialog(ref io, tsv);
             }
             catch (Exception ex)
             {
@@ -235,7 +235,7 @@ namespace Acute.Cmd.yuanhuhuaxian {
             // Result 1 stores only a non-empty source, non-empty target and positive length, then
             // the check below ends the command without drawing. Any result other than 0 or 1 ends
             // it without saving.
-            if (dr == 1)
+            if (dialogResult == 1)
             {
                 if (!String.IsNullOrWhiteSpace(io.sourceLayer))
                     settings.SourceLayer = io.sourceLayer;
@@ -247,7 +247,7 @@ namespace Acute.Cmd.yuanhuhuaxian {
                 settings.Save();
             }
 
-            if (dr != 0)
+            if (dialogResult != 0)
                 return;
 
             // For result 0 the dialog values are taken as given, including an empty source or a
