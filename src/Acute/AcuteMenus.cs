@@ -88,7 +88,7 @@ namespace Acute
                     || string.Equals(m.Title, key, StringComparison.OrdinalIgnoreCase)) { only = m.Title; break; }
 
             var scripts = new List<string>();
-            var submenus = new List<IntPtr>();
+            var unattachedSubmenus = new List<IntPtr>();
             var hMenu = CreatePopupMenu();
             if (hMenu == IntPtr.Zero) return false;
             try
@@ -104,7 +104,7 @@ namespace Acute
                         // Only submenus that failed to attach are kept, so finally can destroy
                         // them separately.
                         if (AppendMenuW(hMenu, MF_POPUP, (UIntPtr)(ulong)(long)sub, m.Title)) { }
-                        else submenus.Add(sub);
+                        else unattachedSubmenus.Add(sub);
                     }
 
                 // With no items there is nothing to show; the finally block still frees the
@@ -131,7 +131,7 @@ namespace Acute
             }
             finally
             {
-                foreach (var s in submenus) DestroyMenu(s);
+                foreach (var s in unattachedSubmenus) DestroyMenu(s);
                 DestroyMenu(hMenu);
             }
         }

@@ -125,9 +125,9 @@ namespace Acute
             if (!_registered || string.IsNullOrEmpty(version)) return;
             try
             {
-                string flag = StatePath();
+                string statePath = StatePath();
                 string last = null;
-                try { if (System.IO.File.Exists(flag)) last = System.IO.File.ReadAllText(flag).Trim(); } catch { }
+                try { if (System.IO.File.Exists(statePath)) last = System.IO.File.ReadAllText(statePath).Trim(); } catch { }
                 // Ordinal match against the stored text: stored 1.2 with current 1.2 returns here,
                 // while 1.3 continues. A missing or unreadable file leaves last null, which never
                 // matches.
@@ -140,7 +140,7 @@ namespace Acute
                     RhinoApp.Idle -= once;
                     // The version is recorded before opening, so a failed open is not retried on
                     // the next start.
-                    try { System.IO.File.WriteAllText(flag, version); } catch { }
+                    try { System.IO.File.WriteAllText(statePath, version); } catch { }
                     try { Rhino.UI.Panels.OpenPanel(typeof(AcuteToolboxPanel).GUID); AcuteLog.Write("  工具箱    装完首启，自动打开一次(版本 " + version + ")"); }
                     catch (Exception ex) { AcuteLog.Write("  工具箱    首启自动打开失败 " + ex.Message); }
                 };

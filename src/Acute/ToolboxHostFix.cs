@@ -64,10 +64,10 @@ namespace Acute
                 RECT cr; GetClientRect(ours, out cr);
                 sb.Append(" | 我们 窗").Append(wr.Right - wr.Left).Append('x').Append(wr.Bottom - wr.Top)
                   .Append(" 客户区").Append(cr.Right).Append('x').Append(cr.Bottom);
-                RECT gr2;
-                if (child != IntPtr.Zero && GetWindowRect(child, out gr2))
-                    sb.Append(" Qt").Append(gr2.Right - gr2.Left).Append('x').Append(gr2.Bottom - gr2.Top)
-                      .Append(" Qt右缘差").Append(wr.Right - gr2.Right);
+                RECT qtRect;
+                if (child != IntPtr.Zero && GetWindowRect(child, out qtRect))
+                    sb.Append(" Qt").Append(qtRect.Right - qtRect.Left).Append('x').Append(qtRect.Bottom - qtRect.Top)
+                      .Append(" Qt右缘差").Append(wr.Right - qtRect.Right);
                 IntPtr p = GetParent(ours);
                 RECT pr;
                 if (p != IntPtr.Zero && GetWindowRect(p, out pr))

@@ -346,12 +346,12 @@ namespace Acute.Cmd.AutoFrame
 
                 if (textObj?.Geometry is TextEntity textEntity)
                 {
-                    double h0_old = SmartMarkBaseH(ortho);
+                    double baseH = SmartMarkBaseH(ortho);
                     double L = textEntity.TextHeight;
                     // rhSM is the current height relative to the base. Example: base 3.5 and text
                     // 7 give rhSM 2; target 50 then gives kSM 25, and the text becomes 175 = 50 ×
                     // 3.5.
-                    double rhSM = L / Math.Max(1e-9, h0_old);
+                    double rhSM = L / Math.Max(1e-9, baseH);
                     // 目标倍数（物件本体已缩放时为 1，否则为 targetScale）÷ 当前相对基准字高的倍数
                     double kSM = (Math.Abs(objTransformScale - 1.0) > 1e-9 ? 1.0 : targetScale) / Math.Max(1e-9, rhSM);
 

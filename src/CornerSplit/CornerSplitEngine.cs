@@ -266,8 +266,8 @@ namespace Acute.Cmd.CornerSplit
             }
             // Runs on every idle tick while the panel is open. A poll result of 0 means the user
             // has not finished, so it returns and waits. Any other result, or an exception from
-            // the poll, removes the handler first, so Execute runs at most once per Run. Only rr 1
-            // with result 0 splits. rr 1 with result 1 saves the panel's settings without
+            // the poll, removes the handler first, so Execute runs at most once per Run. Only state
+            // 1 with result 0 splits. State 1 with result 1 saves the panel's settings without
             // splitting, and every other outcome is reported as cancelled. The document captured
             // at Run time is the one split.
             EventHandler onIdle = null;
@@ -276,22 +276,22 @@ namespace Acute.Cmd.CornerSplit
                 // handed to the poll by reference.
                 CornerSplitNative.CornerSplitIO bio = new CornerSplitNative.CornerSplitIO { font = "", layer = "" };
                 int result = 1;
-                int rr;
+                int state;
                 try
                 {
-                    rr = CornerSplitNative.CornerSplitDialogPoll(ref bio, ref result);
+                    state = CornerSplitNative.CornerSplitDialogPoll(ref bio, ref result);
                 }
                 catch
                 {
                     RhinoApp.Idle -= onIdle;
                     return;
                 }
-                if (rr == 0)
+                if (state == 0)
                     return;
                 RhinoApp.Idle -= onIdle;
-                if (rr == 1 && result == 1)
+                if (state == 1 && result == 1)
                     SaveCfg(FromIO(bio));
-                if (rr != 1 || result != 0)
+                if (state != 1 || result != 0)
                 {
                     RhinoApp.WriteLine("拐角分割：已取消。");
                     return;

@@ -155,7 +155,7 @@ namespace Acute.Cmd.CurveOpenCheck
             }
 
             // 4) 剩下的断头：找离它最近的另一条线，近的判成 T接，其余按所属段再分
-            var highlySafe = new List<int>();
+            var farEnds = new List<int>();
             // T-check targets are the segments of each joined curve, or the whole curve when
             // DuplicateSegments returns none; segments of the end's own joined curve are skipped.
             var segList = new List<Curve>();
@@ -191,13 +191,13 @@ namespace Acute.Cmd.CurveOpenCheck
                 if (best <= gapMax)
                     issues.Add(new OcIssue { Kind = "T接", At = lp,
                         Note = best <= tol * 2 ? "搭在线中间, 那条线没打断" : string.Format(System.Globalization.CultureInfo.InvariantCulture, "离旁边的线 {0:0.###}", best) });
-                else highlySafe.Add(idx);
+                else farEnds.Add(idx);
             }
 
             // Groups hold at most two ends, since each joined curve has two. When both ends of one
             // curve are left, they form a single gap noted with the start-to-end distance; a lone
             // end is reported as "断头".
-            foreach (var grp in highlySafe.GroupBy(i => loose[i].Item2))
+            foreach (var grp in farEnds.GroupBy(i => loose[i].Item2))
             {
                 var lst = grp.ToList();
                 if (lst.Count == 2)

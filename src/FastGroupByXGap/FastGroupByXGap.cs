@@ -87,19 +87,19 @@ namespace Acute.Cmd.FastGroupByXGap
             {
                 var io2 = new GroupHeightNative.GroupHeightIO();
                 int sel = 1;
-                int cn;
+                int state;
                 // A poll result of 0 means nothing to do yet, so the handler returns and runs
                 // again on the next idle. If the poll throws, the handler unsubscribes so it
                 // cannot throw on every idle tick.
-                try { cn = GroupHeightNative.GroupHeightDialogPoll(ref io2, ref sel); }
+                try { state = GroupHeightNative.GroupHeightDialogPoll(ref io2, ref sel); }
                 catch { RhinoApp.Idle -= onGhIdle; return; }
-                if (cn == 0) return;
+                if (state == 0) return;
                 // Unsubscribing before any work makes one close of the panel lead to exactly one
                 // run.
                 RhinoApp.Idle -= onGhIdle;
                 // Only 1 counts as confirmed. Any other nonzero value is treated as a cancel, and
                 // the settings are then not saved.
-                if (cn != 1)
+                if (state != 1)
                 {
                     RhinoApp.WriteLine("自动测量高度并标注：已取消。");
                     return;
@@ -470,7 +470,7 @@ namespace Acute.Cmd.FastGroupByXGap
                     var box = boxes[originalIndex];
                     // This translation puts the cluster box's min corner at (startX, yTarget) and
                     // leaves Z unchanged.
-                    var moveBackToZero = Transform.Translation(new Vector3d(
+                    var toRowSlot = Transform.Translation(new Vector3d(
                         startX - box.Min.X,
                         yTarget - box.Min.Y,
                         0.0));
@@ -480,7 +480,7 @@ namespace Acute.Cmd.FastGroupByXGap
                     {
                         var c = item.Curve.DuplicateCurve();
                         if (c == null) continue;
-                        c.Transform(moveBackToZero);
+                        c.Transform(toRowSlot);
 
                         // Copies reuse the source attributes, or defaults if none were captured.
                         // Name and group membership are cleared so the copies do not join the
@@ -509,7 +509,7 @@ namespace Acute.Cmd.FastGroupByXGap
                             var nt = originText.Duplicate() as TextEntity;
                             if (nt != null)
                             {
-                                nt.Transform(moveBackToZero);
+                                nt.Transform(toRowSlot);
                                 var attr = o.Attributes.Duplicate();
                                 attr.Name = null;
                                 attr.RemoveFromAllGroups();

@@ -51,8 +51,8 @@ namespace Acute.Cmd.FindShortOverlappingLines
                 if (lines.Length > 1 && double.TryParse(lines[1], out d)) s.Tolerance = d;
                 double angle;
                 if (lines.Length > 2 && double.TryParse(lines[2], out angle)) s.AngleToleranceDegrees = angle;
-                bool flag;
-                if (lines.Length > 3 && bool.TryParse(lines[3], out flag)) s.IncludeEqualLength = flag;
+                bool includeEqual;
+                if (lines.Length > 3 && bool.TryParse(lines[3], out includeEqual)) s.IncludeEqualLength = includeEqual;
                 bool move;
                 if (lines.Length > 4 && bool.TryParse(lines[4], out move)) s.MoveToLayer = move;
                 bool select;

@@ -101,15 +101,15 @@ namespace Acute.Cmd.MakeDashedCurves
                 ObjectAttributes attr = rhObj.Attributes.Duplicate();
                 attr.AddToGroup(groupIndex);
 
-                double currentT = 0.0;
+                double currentDist = 0.0;
                 bool hasBroken = false;
 
                 // Example: with length 32, solid 10 and gap 5, the pieces cover 0 to 10, 15 to 25
                 // and 30 to 32, and the last one is cut short at the curve end.
-                while (currentT < length)
+                while (currentDist < length)
                 {
-                    double startDist = currentT;
-                    double endDist = currentT + solidLen;
+                    double startDist = currentDist;
+                    double endDist = currentDist + solidLen;
                     if (endDist > length) endDist = length;
 
                     double startParam, endParam;
@@ -129,7 +129,7 @@ namespace Acute.Cmd.MakeDashedCurves
                         }
                     }
 
-                    currentT += solidLen + gapLen;
+                    currentDist += solidLen + gapLen;
                 }
 
                 // The original is deleted only if at least one piece was added.

@@ -484,7 +484,7 @@ namespace Acute.Cmd.PartQuote {
 			int layer = LayerIndex(doc, "报价标注", Color.FromArgb(0, 128, 255));
 
 			// 先把每个零件的字和包围盒算出来，再清旧标注 + 写新的（一个撤销步里完成）
-			var lines2 = new List<Tuple<PartQuoteCore.Part, List<string>, double, Point3d, BoundingBox>>();
+			var labels = new List<Tuple<PartQuoteCore.Part, List<string>, double, Point3d, BoundingBox>>();
 			double sum = 0;
 			foreach (var x in parts) {
 				var pr = PartQuoteCore.QuoteOf(x, r);
@@ -498,7 +498,7 @@ namespace Acute.Cmd.PartQuote {
 				// below the last baseline and one height above the first. With 3 lines at height
 				// 10, Y spans from at.Y−35 to at.Y+10.
 				var box = new BoundingBox(at.X, at.Y - 1.6 * ht * (lns.Count - 1) - 0.3 * ht, at.Z, at.X + w, at.Y + ht, at.Z);
-				lines2.Add(Tuple.Create(x, lns, ht, at, box));
+				labels.Add(Tuple.Create(x, lns, ht, at, box));
 			}
 
 			// 要替换的旧标注：选中的报价组，加上跟新标注位置重叠的报价组
@@ -508,7 +508,7 @@ namespace Acute.Cmd.PartQuote {
 			// Scans visible, unlocked annotations carrying AcuteQuote; a group is replaced when
 			// its box touches or overlaps any new label's box.
 			foreach (var g in GroupTexts(doc.Objects.GetObjectList(new ObjectEnumeratorSettings { ObjectTypeFilter = Rhino.DocObjects.ObjectType.Annotation, HiddenObjects = false, LockedObjects = false }).Where(o => !string.IsNullOrEmpty(o.Attributes.GetUserString("AcuteQuote"))))) {
-				if (!g.Tagged || !lines2.Any(pl => pl.Item5.Min.X <= g.Box.Max.X && pl.Item5.Max.X >= g.Box.Min.X && pl.Item5.Min.Y <= g.Box.Max.Y && pl.Item5.Max.Y >= g.Box.Min.Y)) continue;
+				if (!g.Tagged || !labels.Any(label => label.Item5.Min.X <= g.Box.Max.X && label.Item5.Max.X >= g.Box.Min.X && label.Item5.Min.Y <= g.Box.Max.Y && label.Item5.Max.Y >= g.Box.Min.Y)) continue;
 				tagged.Add(g.Key); foreach (var o in g.Objs) del.Add(o.Id);
 			}
 
@@ -518,16 +518,16 @@ namespace Acute.Cmd.PartQuote {
 			var made = new List<Guid>();
 			try {
 				foreach (var id in del) doc.Objects.Delete(id, true);
-				foreach (var pl in lines2) {
+				foreach (var label in labels) {
 					// All lines of one label share a fresh key, so a later run groups them back
 					// together as one "q:" group.
 					string key = Guid.NewGuid().ToString("N");
 					var oa = new ObjectAttributes { LayerIndex = layer };
 					oa.SetUserString("AcuteQuote", key);
 					var grp = new List<Guid>();
-					for (int i = 0; i < pl.Item2.Count; i++) {
-						var at = new Point3d(pl.Item4.X, pl.Item4.Y - 1.6 * pl.Item3 * i, pl.Item4.Z);   // 往下排，各行左对齐
-						var id = AddText(doc, pl.Item2[i], at, pl.Item3, TextJustification.Left | TextJustification.Bottom, font, oa);
+					for (int i = 0; i < label.Item2.Count; i++) {
+						var at = new Point3d(label.Item4.X, label.Item4.Y - 1.6 * label.Item3 * i, label.Item4.Z);   // 往下排，各行左对齐
+						var id = AddText(doc, label.Item2[i], at, label.Item3, TextJustification.Left | TextJustification.Bottom, font, oa);
 						if (id != Guid.Empty) grp.Add(id);
 					}
 					// A one-line label is not grouped.

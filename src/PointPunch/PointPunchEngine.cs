@@ -455,7 +455,7 @@ namespace Acute.Cmd.PointPunch
 
                 // mark is the hole count before this line, so holes.Count - mark is what this line
                 // added, including through-holes.
-                int mark = holes.Count; string fx = null;
+                int mark = holes.Count; string lineWhy = null;
                 if (twoEnds)
                 {
                     // 孔心 = 线的两个端点
@@ -466,10 +466,10 @@ namespace Acute.Cmd.PointPunch
                         // On a curved face the tangent-plane offset leaves the surface, so the
                         // point is projected back; if that fails the offset point is used as it
                         // is.
-                        if (ProjectToFace(c.Faces[k].Face, pl.Origin, out Point3d fix2)) pl.Origin = fix2;   // 再贴回面上
+                        if (ProjectToFace(c.Faces[k].Face, pl.Origin, out Point3d onFace)) pl.Origin = onFace;   // 再贴回面上
                         holes.AddRange(PlaceHole(c, k, pl, slotLen, 0, lineId, out string why));
                         // Only the first end's failure reason is kept for the log and summary.
-                        if (fx == null) fx = why;
+                        if (lineWhy == null) lineWhy = why;
                     }
                 }
                 else
@@ -482,14 +482,14 @@ namespace Acute.Cmd.PointPunch
                     // pointing from start to end, KeyholeCurve puts the HoleDia circle at the
                     // start end and the Dia2 circle at the far end.
                     holes.AddRange(PlaceHole(c, k, pl, 0, dist, lineId, out string why));
-                    fx = why;
+                    lineWhy = why;
                 }
-                var pots = c.Faces[k];
-                PpLog.Write($"  线 #{li + 1} {P(ps)} → {P(pe)}: 落在 对象#{pots.TargetIdx + 1} 面#{pots.FaceIdx}, " +
-                            $"开了 {holes.Count - mark} 个孔{(holes.Count > mark ? "(含打穿: " + string.Join(",", holes.Skip(mark).Select(h => "对象#" + (c.Faces[h.FaceKey].TargetIdx + 1) + "面#" + c.Faces[h.FaceKey].FaceIdx)) + ")" : "; " + (fx ?? "放不下"))}");
+                var faceInfo = c.Faces[k];
+                PpLog.Write($"  线 #{li + 1} {P(ps)} → {P(pe)}: 落在 对象#{faceInfo.TargetIdx + 1} 面#{faceInfo.FaceIdx}, " +
+                            $"开了 {holes.Count - mark} 个孔{(holes.Count > mark ? "(含打穿: " + string.Join(",", holes.Skip(mark).Select(h => "对象#" + (c.Faces[h.FaceKey].TargetIdx + 1) + "面#" + c.Faces[h.FaceKey].FaceIdx)) + ")" : "; " + (lineWhy ?? "放不下"))}");
                 // A line counts as used if it added any hole, even when only one end fit.
                 if (holes.Count > mark) usedLines++;
-                else { skipFull++; if (fullWhys.Count < 5) fullWhys.Add($"      线 #{li + 1}: {fx ?? "放不下"}"); }
+                else { skipFull++; if (fullWhys.Count < 5) fullWhys.Add($"      线 #{li + 1}: {lineWhy ?? "放不下"}"); }
             }
 
             string what = o.Shape == kSlot ? "个腰孔" : (keyhole ? "个锁眼孔" : "个孔");
@@ -1370,7 +1370,7 @@ namespace Acute.Cmd.PointPunch
             foreach (Curve c in cutters) { BoundingBox b = c.GetBoundingBox(true); if (b.IsValid) maxD = Math.Max(maxD, b.Diagonal.Length); }
             if (maxD <= 0) return null;
 
-            List<Brep> b3 = new List<Brep>();
+            List<Brep> kept = new List<Brep>();
             int removed = 0;
             foreach (BrepFace nf in splitb.Faces)
             {
@@ -1391,12 +1391,12 @@ namespace Acute.Cmd.PointPunch
                 }
                 if (isHole) { removed++; continue; }
                 Brep one = nf.DuplicateFace(false);
-                if (one != null) b3.Add(one);
+                if (one != null) kept.Add(one);
             }
             // If no piece was removed, no hole was actually made, so null is returned instead of a
             // copy of the whole face.
-            if (removed == 0 || b3.Count == 0) return null;
-            return b3;
+            if (removed == 0 || kept.Count == 0) return null;
+            return kept;
         }
 
         // =============================================================== //

@@ -1187,17 +1187,17 @@ namespace Acute.Cmd.QuickFlange
                 var tA = ch[i].C.TangentAtEnd; var tB = ch[j].C.TangentAtStart;
                 // Tangents within 0.5° mean a smooth joint: the midpoint of the two inner ends is
                 // used, with a straight seam and no wrap.
-                bool bounced = Vector3d.VectorAngle(tA, tB) < RhinoMath.ToRadians(0.5);
+                bool smooth = Vector3d.VectorAngle(tA, tB) < RhinoMath.ToRadians(0.5);
                 Point3d qc;
                 // Square corner at (100,0), inward width 10: the inner lines y=10 and x=90 meet at
                 // (90,10), and the miter seam runs from (100,0) to (90,10).
-                if (bounced || !Hit(ei[i], ei[j], pe, W, tol, out qc)) qc = Mid(ch[i].I.PointAtEnd, ch[j].I.PointAtStart);
+                if (smooth || !Hit(ei[i], ei[j], pe, W, tol, out qc)) qc = Mid(ch[i].I.PointAtEnd, ch[j].I.PointAtStart);
                 corners[i] = qc;
                 var seam = new Line(pe, qc);
                 // Long-wrap lets the longer strip run through the corner and short-wrap the
                 // shorter one. In the same square, with the bottom strip winning, the seam becomes
                 // (100,10)→(90,10), which gives the corner square to the bottom strip.
-                if (!bounced && corner != 0)
+                if (!smooth && corner != 0)
                 {
                     double li = ch[i].C.GetLength();
                     double lj = ch[j].C.GetLength();

@@ -101,7 +101,7 @@ namespace Acute.Cmd.SelectSame
 
             // Pool items are grouped without expansion, so a group contributes only its members
             // that are in the pool. Sample items are expanded to the whole group.
-            List<SsItem> commands = MakeItems(doc, pool, group);
+            List<SsItem> poolItems = MakeItems(doc, pool, group);
             var sWork = MakeItems(doc, samples, group, expandGroup: true);
             var sw = Stopwatch.StartNew();
             // A single id set across all samples, so a candidate matching several samples is
@@ -117,9 +117,9 @@ namespace Acute.Cmd.SelectSame
                 // without even adding it to hit. If that happens for every sample, hit stays empty
                 // and the message below is printed.
                 if (!matcher.AnyActive) continue;
-                for (int ci = 0; ci < commands.Count; ci++)
+                for (int ci = 0; ci < poolItems.Count; ci++)
                 {
-                    var C = commands[ci];
+                    var C = poolItems[ci];
                     // 跳过成员已全部命中的条目(加速)
                     if (C.Objs.All(o => hit.Contains(o.Id))) continue;
                     // A match adds every member of the item, so with grouping the whole group is
@@ -155,7 +155,7 @@ namespace Acute.Cmd.SelectSame
             // keeps the number format fixed.
             RhinoApp.WriteLine(string.Format(CultureInfo.InvariantCulture,
                 "选相同：条件[{0}]，样本 {1} 个，在 {2} 个物件里找到相同的 {3} 个(含样本){4}，公差 {5:0.####}{6}，用时 {7:0.00}s。",
-                string.Join("+", usedNames), sWork.Count, commands.Count, n, append ? "，已追加到当前选择" : "",
+                string.Join("+", usedNames), sWork.Count, poolItems.Count, n, append ? "，已追加到当前选择" : "",
                 io.tol, io.tolPercent != 0 ? "%" : "mm", sw.Elapsed.TotalSeconds));
             if (dropped.Count > 0) RhinoApp.WriteLine("  样本身上没有、已忽略的条件：" + string.Join("、", dropped));
         }

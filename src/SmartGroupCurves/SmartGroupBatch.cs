@@ -116,15 +116,15 @@ namespace Acute.Cmd.SmartGroupCurves
 
                         // Each point is tested against the outline in the world XY plane; a point
                         // within 0.01 of the outline reports Coincident.
-                        var stPoint = outerRect.Crv.Contains(startP, Plane.WorldXY, tolerance);
-                        var midPoint = outerRect.Crv.Contains(midP, Plane.WorldXY, tolerance);
-                        var endPoint = outerRect.Crv.Contains(endP, Plane.WorldXY, tolerance);
+                        var startIn = outerRect.Crv.Contains(startP, Plane.WorldXY, tolerance);
+                        var midIn = outerRect.Crv.Contains(midP, Plane.WorldXY, tolerance);
+                        var endIn = outerRect.Crv.Contains(endP, Plane.WorldXY, tolerance);
 
                         // 判定边界：起点、中点、终点都落在内部或者边上（允许内包、交界或者共线重合）
                         bool isContained =
-                            (stPoint == PointContainment.Inside || stPoint == PointContainment.Coincident) &&
-                            (midPoint == PointContainment.Inside || midPoint == PointContainment.Coincident) &&
-                            (endPoint == PointContainment.Inside || endPoint == PointContainment.Coincident);
+                            (startIn == PointContainment.Inside || startIn == PointContainment.Coincident) &&
+                            (midIn == PointContainment.Inside || midIn == PointContainment.Coincident) &&
+                            (endIn == PointContainment.Inside || endIn == PointContainment.Coincident);
 
                         if (isContained)
                         {

@@ -371,13 +371,13 @@ namespace Acute.Cmd.SmartMarkOrtho
             // to the span. The text therefore lies flat in the construction plane with its
             // baseline along the span.
             var xAxis = ReadableAxis(markPlane, axis);
-            var yAxis = markPlane.Normal;
-            if (!yAxis.Unitize())
+            var normal = markPlane.Normal;
+            if (!normal.Unitize())
             {
-                yAxis = Vector3d.ZAxis;
+                normal = Vector3d.ZAxis;
             }
-            var zAxis = Vector3d.CrossProduct(yAxis, xAxis);
-            var plane = BuildTextPlane(textAnchor, xAxis, zAxis);
+            var yAxis = Vector3d.CrossProduct(normal, xAxis);
+            var plane = BuildTextPlane(textAnchor, xAxis, yAxis);
             var text = new TextEntity
             {
                 Plane = plane,

@@ -146,13 +146,12 @@ namespace Acute.Cmd.SmartUnfoldFromLargest
                 foreach (var c in innerFlat) c.Transform(toOrigin);
 
                 var sx = overall.Max.X - overall.Min.X;
-                // Despite its name, sz is the Y extent; both sizes are only shown in the prompt,
-                // to one decimal place.
-                var sz = overall.Max.Y - overall.Min.Y;
+                // Both sizes are only shown in the prompt, to one decimal place.
+                var sy = overall.Max.Y - overall.Min.Y;
 
                 // 交互摆放：预览跟随鼠标放置展开图（基准点 = 左下角），Esc=取消。
                 var gp = new GetPoint();
-                gp.SetCommandPrompt(string.Format("点击放置展开图（基准点=左下角，{0:0.#} × {1:0.#}）", sx, sz));
+                gp.SetCommandPrompt(string.Format("点击放置展开图（基准点=左下角，{0:0.#} × {1:0.#}）", sx, sy));
                 // Each redraw draws translated duplicates, so the stored curves stay at the origin
                 // until the final placement transform.
                 gp.DynamicDraw += (sender, ea) =>

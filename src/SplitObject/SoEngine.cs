@@ -1307,11 +1307,11 @@ namespace Acute.Cmd.SplitObject
             // wherever they lie.
             HashSet<int> stripGroups = new HashSet<int>(outerObj != null ? (outerObj.Attributes.GetGroupList() ?? new int[0]) : new int[0]);
             HashSet<Guid> outerSet = new HashSet<Guid>(new[] { s.Outer.SrcId }.Concat(s.Inner.Select(h => h.SrcId)));
-            double gmax, gmx, gmy, gmn;
-            s.Outer.BBox(out gmx, out gmy, out gmn, out gmax);
+            double x0, y0, x1, y1;
+            s.Outer.BBox(out x0, out y0, out x1, out y1);
             // Diagonal of the outer ring's local box, used to tell small glyph curves from large
             // shapes.
-            double gDiag = Math.Sqrt((gmn - gmx) * (gmn - gmx) + (gmy - gmax) * (gmy - gmax));
+            double gDiag = Math.Sqrt((x1 - x0) * (x1 - x0) + (y0 - y1) * (y0 - y1));
             // Curves that look like converted glyphs are collected here and decided together.
             List<Tuple<Guid, BoundingBox, string>> deferred = new List<Tuple<Guid, BoundingBox, string>>();
             ObjectEnumeratorSettings oSet = new ObjectEnumeratorSettings

@@ -279,12 +279,12 @@ namespace Acute.Cmd.chongjianquxian
             {
                 // A fresh array on each poll receives the panel's edited profiles, up to maxCap of
                 // them.
-                var dirty = new RebuildNative.RebuildProfile[maxCap];
+                var profiles = new RebuildNative.RebuildProfile[maxCap];
                 int outCount = 0, outSelected = 0, outcome = 0;
                 int rc2;
                 // An exception while polling unhooks the handler, so a failing panel is not polled
                 // on every idle.
-                try { rc2 = RebuildNative.RebuildDialogPoll(dirty, maxCap, ref outCount, ref outSelected, ref outcome); }
+                try { rc2 = RebuildNative.RebuildDialogPoll(profiles, maxCap, ref outCount, ref outSelected, ref outcome); }
                 catch { Rhino.RhinoApp.Idle -= onIdle; return; }
                 if (rc2 == 0) return;                 // 面板未结束 → 下一次 idle 继续轮询
                 Rhino.RhinoApp.Idle -= onIdle;        // 已结束 → 摘钩
@@ -299,7 +299,7 @@ namespace Acute.Cmd.chongjianquxian
                 var newKeys = new Dictionary<int, string>();
                 for (int i = 0; i < n; i++)
                 {
-                    var d = dirty[i];
+                    var d = profiles[i];
                     // Panel slot i is written to profile i+1, each profile to its own file.
                     new ScriptSettings
                     {
