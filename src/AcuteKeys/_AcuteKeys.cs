@@ -108,10 +108,10 @@ namespace Acute.Cmd.AcuteKeys {
         /// </summary>
         static void SaveStore(Dictionary<string, string> d) {
             try {
-                var sb = new List<string>();
-                sb.Add("[SecondKeys]");
-                foreach (var kv in d.OrderBy(x => x.Key)) sb.Add(kv.Key + "=" + kv.Value);
-                File.WriteAllLines(StorePath, sb, Encoding.UTF8);
+                var lines = new List<string>();
+                lines.Add("[SecondKeys]");
+                foreach (var kv in d.OrderBy(x => x.Key)) lines.Add(kv.Key + "=" + kv.Value);
+                File.WriteAllLines(StorePath, lines, Encoding.UTF8);
             } catch { }
         }
 

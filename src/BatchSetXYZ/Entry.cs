@@ -172,7 +172,7 @@ namespace Acute.Cmd.BatchSetXYZ
             }
             if (selected.Count == 0) return;
 
-            uint stream = doc.BeginUndoRecord("微调 " + axisName + " 尺寸");
+            uint undoRecord = doc.BeginUndoRecord("微调 " + axisName + " 尺寸");
             int applied = 0, skipped = 0;
             List<Guid> changed = new List<Guid>();
             try
@@ -221,7 +221,7 @@ namespace Acute.Cmd.BatchSetXYZ
                     else skipped++;
                 }
             }
-            finally { doc.EndUndoRecord(stream); }
+            finally { doc.EndUndoRecord(undoRecord); }
 
             // New ids are reselected so the next nudge, which starts from the current selection,
             // acts on the same objects.
@@ -257,7 +257,7 @@ namespace Acute.Cmd.BatchSetXYZ
             var ids = go.Objects().Select(x => x.ObjectId).Distinct().ToList();
             if (ids.Count == 0) return;
 
-            uint stream = doc.BeginUndoRecord("批量修改 XYZ 尺寸");
+            uint undoRecord = doc.BeginUndoRecord("批量修改 XYZ 尺寸");
             int applied = 0, skipped = 0;
             try
             {
@@ -278,14 +278,14 @@ namespace Acute.Cmd.BatchSetXYZ
 
                     // Null means an enabled axis is flat, its target is not positive, or no axis
                     // is enabled.
-                    double[] target = ComputeScales(settings, size);
-                    if (target == null) { skipped++; continue; }
+                    double[] scales = ComputeScales(settings, size);
+                    if (scales == null) { skipped++; continue; }
 
                     Point3d anchor = ResolveAnchor(bbox, settings.AnchorMode);
 
                     Plane plane = Plane.WorldXY;
                     plane.Origin = anchor;
-                    Transform xf = Transform.Scale(plane, target[0], target[1], target[2]);
+                    Transform xf = Transform.Scale(plane, scales[0], scales[1], scales[2]);
                     if (!xf.IsValid) { skipped++; continue; }
 
                     Guid newId = doc.Objects.Transform(id, xf, true);
@@ -293,7 +293,7 @@ namespace Acute.Cmd.BatchSetXYZ
                     else skipped++;
                 }
             }
-            finally { doc.EndUndoRecord(stream); }
+            finally { doc.EndUndoRecord(undoRecord); }
 
             doc.Views.Redraw();
             RhinoApp.WriteLine("已修改 " + applied + " 个图形。" + (skipped > 0 ? " 跳过 " + skipped + " 个。" : ""));

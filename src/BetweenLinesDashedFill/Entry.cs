@@ -135,7 +135,7 @@ namespace Acute.Cmd.BetweenLinesDashedFill
             // One group is created up front so that every dash of this run can join it; -1 means
             // no grouping.
             int groupIndex = settings.GroupOutput ? doc.Groups.Add() : -1;
-            int addedLineGroups = 0;
+            int addedRows = 0;
             int addedCurveCount = 0;
 
             // A zero return from BeginUndoRecord means no record was opened, so EndUndoRecord is
@@ -192,7 +192,7 @@ namespace Acute.Cmd.BetweenLinesDashedFill
                     }
 
                     // The row counts as generated even if some of its dashes failed to be added.
-                    addedLineGroups++;
+                    addedRows++;
                 }
             }
             finally
@@ -204,7 +204,7 @@ namespace Acute.Cmd.BetweenLinesDashedFill
             }
 
             doc.Views.Redraw();
-            RhinoApp.WriteLine("完成：自动生成 " + addedLineGroups + " 排错位虚实线，共写入 " + addedCurveCount + " 条线段。");
+            RhinoApp.WriteLine("完成：自动生成 " + addedRows + " 排错位虚实线，共写入 " + addedCurveCount + " 条线段。");
         }
 
         /// <summary>

@@ -172,12 +172,12 @@ namespace Acute.Cmd.EarTab
             // The face and free-edge counts are only passed to the dialog.
             int freeEdges = ctx.Faces.Sum(fi => fi.FreeEdges.Count);
 
-            string patchErrInitial;
+            string err;
             // The dialog is reached through EarTabNative. A failed load shows its error text and
             // ends the command before any geometry changes.
-            if (!EarTabNative.EnsureLoaded(out patchErrInitial))
+            if (!EarTabNative.EnsureLoaded(out err))
             {
-                Dialogs.ShowMessage(patchErrInitial, "手动放耳");
+                Dialogs.ShowMessage(err, "手动放耳");
                 return;
             }
 

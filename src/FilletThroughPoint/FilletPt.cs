@@ -786,7 +786,7 @@ namespace Acute.Cmd.FilletThroughPoint
                 cand.Add(new double[] { t1, t2 });
             }
 
-            FilletPtResult best = null; double bestCost = double.MaxValue; bool sTrimmed = false;
+            FilletPtResult best = null; double bestCost = double.MaxValue; bool bestBothTrimmed = false;
             foreach (double[] h in cand)
             {
                 Point3d A1; Vector3d d1; A.Eval(h[0], out A1, out d1);
@@ -820,7 +820,7 @@ namespace Acute.Cmd.FilletThroughPoint
                 // Any candidate beats none, one where both curves trim beats one where they do
                 // not, and among equals the one whose tangent points lie nearest the picked point
                 // wins; a candidate without both trims never displaces one with both.
-                if (best == null || (both && !sTrimmed) || (both == sTrimmed && cost < bestCost))
+                if (best == null || (both && !bestBothTrimmed) || (both == bestBothTrimmed && cost < bestCost))
                 {
                     // A candidate whose trims fail is still Ok and carries a TrimError, with a
                     // separate message when a failing curve is closed, because LSeg.Keep never
@@ -832,7 +832,7 @@ namespace Acute.Cmd.FilletThroughPoint
                         TrimError = (c1 == null && A.Closed) || (c2 == null && B.Closed) ? "整圆 / 单根封闭的曲线修剪不了(关掉「修剪」只画圆弧)。"
                                   : (c1 == null || c2 == null) ? "有一条线不够长：切点落在线的外面了(圆角太大，或者点在交点另一边)。" : null
                     };
-                    bestCost = cost; sTrimmed = both;
+                    bestCost = cost; bestBothTrimmed = both;
                 }
             }
             if (best == null)
@@ -847,16 +847,16 @@ namespace Acute.Cmd.FilletThroughPoint
         }
 
         /// <summary>Bring a solution made in the curves' own plane back into world space, and read off the trimmed line segments.</summary>
-        private static void ToWorld(FilletPtResult r, Transform toW, FSeg s1, FSeg s2)
+        private static void ToWorld(FilletPtResult r, Transform toWorld, FSeg s1, FSeg s2)
         {
             // Arc and Point3d are structs, so each is copied, transformed and written back; the
             // kept curves are transformed in place.
-            Arc ar = r.Arc; ar.Transform(toW); r.Arc = ar;
-            Point3d c = r.Center; c.Transform(toW); r.Center = c;
-            Point3d t1 = r.T1; t1.Transform(toW); r.T1 = t1;
-            Point3d t2 = r.T2; t2.Transform(toW); r.T2 = t2;
-            if (r.Kept1 != null) r.Kept1.Transform(toW);
-            if (r.Kept2 != null) r.Kept2.Transform(toW);
+            Arc ar = r.Arc; ar.Transform(toWorld); r.Arc = ar;
+            Point3d c = r.Center; c.Transform(toWorld); r.Center = c;
+            Point3d t1 = r.T1; t1.Transform(toWorld); r.T1 = t1;
+            Point3d t2 = r.T2; t2.Transform(toWorld); r.T2 = t2;
+            if (r.Kept1 != null) r.Kept1.Transform(toWorld);
+            if (r.Kept2 != null) r.Kept2.Transform(toWorld);
             // For straight input the kept curves are also read as lines, filling New1 and New2 as
             // Solve does.
             if (s1.IsLine && r.Kept1 != null) r.New1 = new Line(r.Kept1.PointAtStart, r.Kept1.PointAtEnd);

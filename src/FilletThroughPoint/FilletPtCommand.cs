@@ -195,7 +195,7 @@ namespace Acute.Cmd.FilletThroughPoint
                 GetPoint gA = new GetPoint();
                 gA.SetCommandPrompt("点圆弧起点(第一条线上的点; 直线 / 圆弧 / 曲线, 多段线 / 封闭曲线的段都行)");
                 gA.AddOptionToggle("线上起点", ref onLineOpt);
-                int dOA = gA.AddOptionList("起点", DirNames, dirOpt);
+                int dirOptIdx = gA.AddOptionList("起点", DirNames, dirOpt);
                 gA.AddOptionToggle("修剪", ref trimOpt);
 
                 GetResult ra = gA.Get();
@@ -203,7 +203,7 @@ namespace Acute.Cmd.FilletThroughPoint
                 {
                     // Changing the start option only updates dirOpt; while the on-line toggle
                     // stays 是, the prompt repeats with that choice.
-                    if (gA.OptionIndex() == dOA) dirOpt = gA.Option().CurrentListOptionIndex;
+                    if (gA.OptionIndex() == dirOptIdx) dirOpt = gA.Option().CurrentListOptionIndex;
                     if (onLineOpt.CurrentValue) continue;
                     // Turning the toggle off saves all settings and restarts in the default mode.
                     s_onLine = false;
@@ -356,7 +356,7 @@ namespace Acute.Cmd.FilletThroughPoint
 
         static void Commit(RhinoDoc doc, SegPick a, SegPick b, FRes r, TrimPlan plan, bool trim, string undoName)
         {
-            bool same = trim && plan != null && plan.ArcJoined;  // 拼得回去才拼，拼不回来画成独立物件
+            bool arcJoined = trim && plan != null && plan.ArcJoined;  // 拼得回去才拼，拼不回来画成独立物件
             uint ur = doc.BeginUndoRecord(undoName);
             try
             {
@@ -376,7 +376,7 @@ namespace Acute.Cmd.FilletThroughPoint
                 }
                 // When the arc was joined into the rebuilt curve, no arc is added and that curve's
                 // Id is selected instead.
-                Guid arcId = same ? a.Id : doc.Objects.AddArc(r.Arc, attr);
+                Guid arcId = arcJoined ? a.Id : doc.Objects.AddArc(r.Arc, attr);
                 doc.Objects.UnselectAll();
                 // AddArc returns Guid.Empty on failure, and then nothing is selected.
                 if (arcId != Guid.Empty) doc.Objects.Select(arcId);
@@ -390,7 +390,7 @@ namespace Acute.Cmd.FilletThroughPoint
                 doc.Views.Redraw();
             }
             RhinoApp.WriteLine("✅ " + undoName + "：半径 " + r.Radius.ToString("0.###")
-                + (!trim ? "(没修剪)。" : same ? "，圆弧已拼进原来那根线。" : "，线已修剪到切点。"));
+                + (!trim ? "(没修剪)。" : arcJoined ? "，圆弧已拼进原来那根线。" : "，线已修剪到切点。"));
         }
 
         // 解析点到的物件: 一条线, 或者 多段线 / 合并的曲线里点到的那一段

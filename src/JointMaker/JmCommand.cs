@@ -255,8 +255,8 @@ namespace Acute.Cmd.JointMaker
         {
             // With direction confirmation on, a fourth prompt is added; N is the total step count
             // shown in each prompt.
-            bool two = p.ConfirmDir;
-            string N = two ? "4" : "3";
+            bool askSide = p.ConfirmDir;
+            string N = askSide ? "4" : "3";
 
             List<RhinoObject> shapeObjs, innerObjs;
             if (!PickBatch(doc, p,
@@ -297,7 +297,7 @@ namespace Acute.Cmd.JointMaker
             Vector3d D = P2 - P1; D.Unitize();
             Vector3d N0 = Vector3d.CrossProduct(plane.ZAxis, D); N0.Unitize();
 
-            if (two)
+            if (askSide)
             {
                 var gpSide = new GetPoint();
                 gpSide.SetCommandPrompt("4/4: 在要移走的那一半上【点一下】");
@@ -757,7 +757,7 @@ namespace Acute.Cmd.JointMaker
                     note = "提示：选中的线里没有图层「" + want + "」上的闭合线，这次按最大那条闭合线所在的图层「" + useLayer + "」当轮廓图层。";
             }
 
-            int closedOffLayer = 0;
+            int openOnLayer = 0;
             // An outline must be both on the chosen layer and closed. Every other picked curve,
             // including open curves on that layer, becomes an inner line.
             foreach (RhinoObject o in batch)
@@ -766,12 +766,12 @@ namespace Acute.Cmd.JointMaker
                 bool isClosed = o.Geometry is Curve c && c.IsClosed;
 
                 if (onShape && isClosed) { shapeObjs.Add(o); continue; }
-                if (onShape) closedOffLayer++;          // 在轮廓图层但不闭合
+                if (onShape) openOnLayer++;          // 在轮廓图层但不闭合
                 innerObjs.Add(o);
             }
 
             string info = "轮廓图层「" + useLayer + "」：" + shapeObjs.Count + " 条闭合线作为图形轮廓，另有 "
-                        + innerObjs.Count + " 条线跟随处理" + (closedOffLayer > 0 ? "（其中 " + closedOffLayer + " 条在轮廓图层上但没闭合）" : "") + "。";
+                        + innerObjs.Count + " 条线跟随处理" + (openOnLayer > 0 ? "（其中 " + openOnLayer + " 条在轮廓图层上但没闭合）" : "") + "。";
             // A layer-fallback hint and the summary are joined by a newline; PickBatch replaces it
             // when logging.
             note = note.Length > 0 ? note + "\n" + info : info;

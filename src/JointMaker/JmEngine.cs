@@ -269,10 +269,10 @@ namespace Acute.Cmd.JointMaker
                         }
 
                         // The two lists are filled in step. moving becomes the new piece list with
-                        // full offsets. staying records, for the same bricks, only the shift this
+                        // full offsets. cutShift records, for the same bricks, only the shift this
                         // cut added; finite cuts use it to attach follower fragments.
                         List<Tuple<Brep, Vector3d>> moving = new List<Tuple<Brep, Vector3d>>();
-                        List<Tuple<Brep, Vector3d>> staying = new List<Tuple<Brep, Vector3d>>();
+                        List<Tuple<Brep, Vector3d>> cutShift = new List<Tuple<Brep, Vector3d>>();
                         foreach (Tuple<Brep, Vector3d> pc in pieces)
                         {
                             List<Brep> mv, sy;
@@ -294,13 +294,13 @@ namespace Acute.Cmd.JointMaker
                             if (sy.Count + mm.Count > 0 && mv.Count + mm.Count > 0) geom.DidSplit = true;
                             // For example, with move 5 and N = (0,1,0), a piece already offset by
                             // (5,0,0) ends up at (5,5,0).
-                            foreach (Brep b in mv) { moving.Add(Tuple.Create(b, pc.Item2 + cu.N * move)); staying.Add(Tuple.Create(b, cu.N * move)); }
+                            foreach (Brep b in mv) { moving.Add(Tuple.Create(b, pc.Item2 + cu.N * move)); cutShift.Add(Tuple.Create(b, cu.N * move)); }
                             foreach (Brep b in mm)
                             {
                                 moving.Add(Tuple.Create(b, pc.Item2 - cu.N * move));
-                                staying.Add(Tuple.Create(b, -cu.N * move));
+                                cutShift.Add(Tuple.Create(b, -cu.N * move));
                             }
-                            foreach (Brep b in sy) { moving.Add(Tuple.Create(b, pc.Item2)); staying.Add(Tuple.Create(b, Vector3d.Zero)); }
+                            foreach (Brep b in sy) { moving.Add(Tuple.Create(b, pc.Item2)); cutShift.Add(Tuple.Create(b, Vector3d.Zero)); }
                         }
                         JmLog.Write("    切前 " + pieces.Count + " 块 → 切后 " + moving.Count + " 块" + (geom.DidSplit ? "" : " (★没切开)"));
                         pieces = moving;
@@ -330,11 +330,11 @@ namespace Acute.Cmd.JointMaker
                                     // For a finite cut, a fragment takes this cut's shift from the
                                     // nearest brick, found by distance from its arc-length
                                     // midpoint. A brick that contains the point has distance 0.
-                                    if (geom.Finite && staying.Count > 0)
+                                    if (geom.Finite && cutShift.Count > 0)
                                     {
                                         // 有限刀: 内部线跟着离它最近的那块料走
                                         Point3d qm = MidOf(s.Item1);
-                                        Tuple<Brep, Vector3d> best = staying.OrderBy(sp0 => DistTo(sp0.Item1, qm)).First();
+                                        Tuple<Brep, Vector3d> best = cutShift.OrderBy(sp0 => DistTo(sp0.Item1, qm)).First();
                                         np.Add(Tuple.Create(s.Item1, pc.Item2 + best.Item2));
                                         continue;
                                     }
@@ -1043,8 +1043,8 @@ namespace Acute.Cmd.JointMaker
                 // consistent.
                 if (minLen > maxLen) minLen = maxLen;
             }
-            // gap is the nominal piece length; holes this wide or more are not avoided.
-            double gap = bycount ? S / count : maxLen;
+            // pieceLen is the nominal piece length; holes this wide or more are not avoided.
+            double pieceLen = bycount ? S / count : maxLen;
 
             // 孔在 u 向的范围; 比半块还宽的大孔不躲
             List<double[]> holes = new List<double[]>();
@@ -1055,7 +1055,7 @@ namespace Acute.Cmd.JointMaker
             {
                 List<Point3d> co = Samples(loops[bi], 96);
                 double hu0 = co.Min(fU), hu1 = co.Max(fU);
-                if (hu1 - hu0 >= gap * 0.5) { bigHoles++; continue; }
+                if (hu1 - hu0 >= pieceLen * 0.5) { bigHoles++; continue; }
                 holes.Add(new[] { hu0, hu1 });
             }
             bool tri = p.Shape == 1;

@@ -294,20 +294,20 @@ namespace Acute.Cmd.LayerManager
 
             if (!ValidPath(path, out why)) return -1;
 
-            int before = -1;
+            int newIdx = -1;
             // AddPath builds any missing parents along the way. Its return value is used as the
             // new index, and an exception message becomes the reason.
-            try { before = doc.Layers.AddPath(Normalize(path), color); }
+            try { newIdx = doc.Layers.AddPath(Normalize(path), color); }
             catch (Exception e) { why = e.Message; }
             // An index that does not point at a live layer counts as a failure; a generic reason
             // is used when the call gave none.
-            if (!Valid(doc, before))
+            if (!Valid(doc, newIdx))
             {
                 if (why == null) why = "图层表写不进";
                 return -1;
             }
             created = true;
-            return before;
+            return newIdx;
         }
 
         /// <summary>

@@ -87,7 +87,7 @@ namespace Acute.Cmd.LinePunch
 
             // 收集可用的线，记下最长那条的长度和是否闭合，给面板预览用。
             var crvs = new List<Guid>();
-            double longest = 0; bool allClosed = false;
+            double longest = 0; bool longestClosed = false;
             for (int i = 0; i < go.ObjectCount; i++)
             {
                 var ro = go.Object(i).Object();
@@ -100,9 +100,9 @@ namespace Acute.Cmd.LinePunch
                 // twice.
                 if (crvs.Contains(ro.Id)) continue; // 重复选中去重
                 crvs.Add(ro.Id);
-                // allClosed is reassigned together with longest, so it holds the closed state of
+                // longestClosed is reassigned together with longest, so it holds the closed state of
                 // the longest curve only.
-                if (L > longest) { longest = L; allClosed = crv.IsClosed; }
+                if (L > longest) { longest = L; longestClosed = crv.IsClosed; }
             }
             if (crvs.Count == 0) { RhinoApp.WriteLine("按线排孔：选中的对象里没有可用的线。"); return; }
 
@@ -114,7 +114,7 @@ namespace Acute.Cmd.LinePunch
             var io = ToIO(LoadCfg());
             io.guideLen = longest;
             io.curveCount = crvs.Count;
-            io.closed = allClosed ? 1 : 0;
+            io.closed = longestClosed ? 1 : 0;
 
             int rc;
             try { rc = LinePunchNative.ShowLinePunchDialogModeless(ref io); }

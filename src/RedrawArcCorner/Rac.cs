@@ -296,7 +296,7 @@ namespace Acute.Cmd.RedrawArcCorner
             // On a closed curve, the first and last runs touch the seam that was placed inside the
             // longest run, so they are always kept as lines.
             if(closed && n>0){ isL[0]=true; isL[n-1]=true; }
-            List<bool> junk = new List<bool>(isL);
+            List<bool> result = new List<bool>(isL);
             double spacing = s.Count>1 ? s[0].DistanceTo(s[1]) : 0;
             // A short run flanked by lines is promoted to a line when it spans at least two sample
             // steps and its chord exceeds cap, the larger of 4·Tol and 2.5 sample spacings. A
@@ -310,7 +310,7 @@ namespace Acute.Cmd.RedrawArcCorner
                 if(!prevLine || !nextLine) continue;
                 if(raw[i][1]-raw[i][0] < 2) continue;
                 if(s[raw[i][0]].DistanceTo(s[raw[i][1]]) <= cap) continue;
-                junk[i]=true;
+                result[i]=true;
             }
             // This repeats until nothing changes. Where two adjacent line runs bend by between
             // 0.3° and 20°, the shorter one is turned back into a gap run, unless it is a seam run
@@ -323,7 +323,7 @@ namespace Acute.Cmd.RedrawArcCorner
                 removed=false;
                 for(int i=0;i+1<n;i++)
                 {
-                    if(!junk[i] || !junk[i+1]) continue;
+                    if(!result[i] || !result[i+1]) continue;
                     Vector3d a = s[raw[i][1]]-s[raw[i][0]];
                     Vector3d b = s[raw[i+1][1]]-s[raw[i+1][0]];
                     double la = a.Length, lb = b.Length;
@@ -333,12 +333,12 @@ namespace Acute.Cmd.RedrawArcCorner
                     int drop = la<lb?i:i+1;
                     if(closed && (drop==0 || drop==n-1)) continue;
                     int keep = drop==i ? i-1 : i+2;
-                    if(keep<0 || keep>=n || junk[keep]) continue;
-                    junk[drop]=false;
+                    if(keep<0 || keep>=n || result[keep]) continue;
+                    result[drop]=false;
                     removed=true;
                 }
             }
-            return junk;
+            return result;
         }
         /// <summary>
         /// Extends the previous line instead of starting a new one when a run continues from its
@@ -482,39 +482,39 @@ namespace Acute.Cmd.RedrawArcCorner
             // sh is the sine of half the opening angle; near 0 or 1, the radius formulas below
             // divide by almost zero.
             if(sh<=1e-6 || sh>=0.999999999){ why="两条直线的夹角不对"; return false; }
-            // meanR becomes the smallest distance from V to the sampled polyline near the gap,
+            // gapDist becomes the smallest distance from V to the sampled polyline near the gap,
             // then is refined by the closest point on the source curve between the same
             // parameters.
-            double meanR = double.MaxValue;
+            double gapDist = double.MaxValue;
             int fromIdx = Math.Max(aLo, g0-2);
             int toIdx = Math.Min(bHi, g1+2);
-            for(int i=fromIdx;i<toIdx;i++) meanR = Math.Min(meanR, new Line(s[i],s[i+1]).DistanceTo(V, true));
-            if(fromIdx>=toIdx){ Point3d p0 = s[g0]; meanR = p0.DistanceTo(V); }
+            for(int i=fromIdx;i<toIdx;i++) gapDist = Math.Min(gapDist, new Line(s[i],s[i+1]).DistanceTo(V, true));
+            if(fromIdx>=toIdx){ Point3d p0 = s[g0]; gapDist = p0.DistanceTo(V); }
             if(fromIdx<toIdx && tp[fromIdx] < tp[toIdx])
             {
                 Curve sub = crv.Trim(tp[fromIdx], tp[toIdx]);
                 double ct;
                 if(sub!=null && sub.ClosestPoint(V, out ct))
                 {
-                    double cand = meanR;
+                    double cand = gapDist;
                     Point3d p = sub.PointAt(ct);
-                    meanR = Math.Min(cand, p.DistanceTo(V));
+                    gapDist = Math.Min(cand, p.DistanceTo(V));
                 }
             }
             double R;
             if(o.FixedR>0) R=o.FixedR;
-            else if(meanR <= tol*3) R=0;
+            else if(gapDist <= tol*3) R=0;
             else
             {
                 // A circle of radius r tangent to both lines comes within r(1−sh)/sh of V, and
                 // inverting that gives t; e.g. at 90° a gap 2.071 from V gives sh ≈ 0.7071 and t ≈
                 // 5.
-                double t = meanR*sh/(1-sh);
+                double t = gapDist*sh/(1-sh);
                 double d0 = t/tg;
                 List<Point3d> cand = new List<Point3d>();
                 // The fitting points are the gap samples plus line samples on each side while they
                 // stay within lim of V.
-                double lim = Math.Max(d0*1.5, meanR*2);
+                double lim = Math.Max(d0*1.5, gapDist*2);
                 for(int i=g0;i>=aLo;i--){ Point3d p=s[i]; if(p.DistanceTo(V)<=lim) cand.Add(p); else break; }
                 for(int i=g0+1;i<g1;i++) cand.Add(s[i]);
                 for(int i=g1;i<=bHi;i++){ Point3d p=s[i]; if(p.DistanceTo(V)<=lim) cand.Add(p); else break; }

@@ -83,14 +83,14 @@ namespace Acute.Cmd.SheetMetalUnfold
             List<TextEntity> existing = CollectMarks(doc, Math.Max(0.1, io.textHeight));
             SheetPerf.Lap("收集文档里已有的编号", ref tk);
             List<FlatPart> ok = new List<FlatPart>();
-            int noSolid = 0, failN = 0, totalFace = 0, unrollN = 0;
+            int solidCount = 0, failN = 0, totalFace = 0, unrollN = 0;
             RhinoApp.WriteLine("正在展开，请稍候...");
             foreach (KeyValuePair<Guid, Brep> item in picked)
             {
                 Brep b = item.Value;
                 // Closed solids are still unfolded, but they are counted for a warning because the
                 // faces on both sides get laid out.
-                if (b.IsSolid) noSolid++;
+                if (b.IsSolid) solidCount++;
                 totalFace += b.Faces.Count;
                 FlatPart fp = null;
                 long ft = SheetPerf.Tick();
@@ -118,8 +118,8 @@ namespace Acute.Cmd.SheetMetalUnfold
                 "规模: 选中 {0} 件 共 {1} 个面；展开成功 {2}(其中走原生Unroller {3})，失败 {4}；文档里已有编号 {5} 个",
                 picked.Count, totalFace, ok.Count, unrollN, failN, existing.Count));
             doc.Objects.UnselectAll();
-            if (noSolid > 0)
-                RhinoApp.WriteLine("⚠ 选中的有 " + noSolid + " 个是封闭实体。钣金展开按【单层面=外皮】处理，实体会连背面一起摊开，结果多半不对 —— 请抽出外表面再展。");
+            if (solidCount > 0)
+                RhinoApp.WriteLine("⚠ 选中的有 " + solidCount + " 个是封闭实体。钣金展开按【单层面=外皮】处理，实体会连背面一起摊开，结果多半不对 —— 请抽出外表面再展。");
             if (failN > 0) RhinoApp.WriteLine("⚠ 有 " + failN + " 件展不开(不是可展开曲面?)，已跳过。");
             if (ok.Count == 0) { RhinoApp.WriteLine("没有得到展开结果。"); return; }
 
@@ -513,7 +513,7 @@ namespace Acute.Cmd.SheetMetalUnfold
             if (brep.Faces[root].OrientationIsReversed) start = new Plane(start.Origin, start.XAxis, -start.YAxis);
             start.Origin = cen[root];
             Transform toXY = Transform.PlaneToPlane(start, Plane.WorldXY);
-            double rotDeg = 0;
+            double rotRad = 0;
             int pick = -1;
             {
                 List<double[]> dirs = new List<double[]>();
@@ -542,13 +542,13 @@ namespace Acute.Cmd.SheetMetalUnfold
                     // Example: a winning group at angle 0, with bends along X, gives π/2 and turns
                     // those bends vertical; a group at π/2 gives 0. The value is passed to
                     // Rotation as an angle in radians.
-                    rotDeg = Math.PI / 2 - w[0];
+                    rotRad = Math.PI / 2 - w[0];
                     pick = (int)w[2];
                 }
             }
             // Every flattened piece of geometry below is placed with t * map[face], meaning the
             // face's own transform first, then toXY, then this turn.
-            Transform t = Transform.Rotation(rotDeg, Vector3d.ZAxis, Point3d.Origin) * toXY;
+            Transform t = Transform.Rotation(rotRad, Vector3d.ZAxis, Point3d.Origin) * toXY;
 
             fp.Planar = true;
             fp.RootToFlat = t;
@@ -927,7 +927,7 @@ namespace Acute.Cmd.SheetMetalUnfold
             int fn = brep.Faces.Count;
             // 按面积分发抽样点数
             double[] arr = new double[fn];
-            double centerR = 0.0;
+            double totalArea = 0.0;
             for (int i = 0; i < fn; i++)
             {
                 double fa = 0;
@@ -940,7 +940,7 @@ namespace Acute.Cmd.SheetMetalUnfold
                 }
                 // A zero, tiny or failed area still gets weight 1, so every face is sampled.
                 if (fa <= RhinoMath.ZeroTolerance) fa = 1;
-                arr[i] = fa; centerR += fa;
+                arr[i] = fa; totalArea += fa;
             }
             // 按 Guid 定种子，同一件每次撒的点一样
             Random rnd = new Random(id.GetHashCode());
@@ -948,7 +948,7 @@ namespace Acute.Cmd.SheetMetalUnfold
             {
                 // Example: target 300 and a face holding a quarter of the total area gives 75
                 // points. Every face gets at least 4, so the total can exceed target.
-                int n = Math.Max(4, (int)Math.Round(target * arr[fi] / centerR));
+                int n = Math.Max(4, (int)Math.Round(target * arr[fi] / totalArea));
                 BrepFace f = brep.Faces[fi];
                 Interval u = f.Domain(0), v = f.Domain(1);
                 // 网格格数按两倍点数取，落在修剪区外的格子会被跳过

@@ -59,7 +59,7 @@ public static class SheetDrawing
         }
         int L_cut = SheetUtil.Layer(doc, SheetUtil.Name(io.layerCut, "0"), System.Drawing.Color.Black);
         int L_inner = SheetUtil.Layer(doc, SheetUtil.Name(io.layerInner, "开槽图层"), System.Drawing.Color.Red);
-        int L_hole = SheetUtil.Layer(doc, SheetUtil.Name(io.layerMark, "打标图层"), System.Drawing.Color.Blue);
+        int L_mark = SheetUtil.Layer(doc, SheetUtil.Name(io.layerMark, "打标图层"), System.Drawing.Color.Blue);
         int L_down = SheetUtil.Layer(doc, SheetUtil.Name(io.layerBendDown, "折弯线-下折"), System.Drawing.Color.Magenta);
         int L_up = SheetUtil.Layer(doc, SheetUtil.Name(io.layerBendUp, "折弯线-上折"), System.Drawing.Color.Gray);
         int L_dim = SheetUtil.Layer(doc, "展开标注", System.Drawing.Color.Green);
@@ -119,8 +119,8 @@ public static class SheetDrawing
                         if (b.Crv.LengthParameter(seg, out double t0) && b.Crv.LengthParameter(L - seg, out double t1))
                         {
                             var a = b.Crv.Trim(b.Crv.Domain.T0, t0); var c2 = b.Crv.Trim(t1, b.Crv.Domain.T1);
-                            if (a != null) items.Add(new DrawItem { Geo = a, Layer = L_hole, Part = i, Machining = true });
-                            if (c2 != null) items.Add(new DrawItem { Geo = c2, Layer = L_hole, Part = i, Machining = true });
+                            if (a != null) items.Add(new DrawItem { Geo = a, Layer = L_mark, Part = i, Machining = true });
+                            if (c2 != null) items.Add(new DrawItem { Geo = c2, Layer = L_mark, Part = i, Machining = true });
                         }
                     }
                     else
@@ -144,7 +144,7 @@ public static class SheetDrawing
                 }
             }
             foreach (var m in P.Marks)
-                items.Add(new DrawItem { Geo = m, Layer = L_hole, Part = i, Machining = true, MarkText = true, TextH = m.TextHeight });
+                items.Add(new DrawItem { Geo = m, Layer = L_mark, Part = i, Machining = true, MarkText = true, TextH = m.TextHeight });
             SheetPerf.Lap("出图-外形/折弯线/编号", ref T);
 
             if (io.dimOuter != 0)
@@ -175,10 +175,10 @@ public static class SheetDrawing
             if (io.bendSketch != 0 && P.Planar && P.Bends.Count > 0)
             {
                 cursorStart = Place(BendSketch.Build(doc, P, io, h, L_name), items, ref drawn, cursorStart, hh, h, i);
-                bool topview = io.sketchType == 1 || io.sketchType == 4;
-                bool loco = io.sketchType == 2 || io.sketchType == 5;
-                if (topview) cursorStart = Place(BendSketch.Views(P, L_name, false), items, ref drawn, cursorStart, hh, h, i);
-                if (loco) cursorStart = Place(BendSketch.Views(P, L_name, true), items, ref drawn, cursorStart, hh, h, i);
+                bool isoView = io.sketchType == 1 || io.sketchType == 4;
+                bool threeView = io.sketchType == 2 || io.sketchType == 5;
+                if (isoView) cursorStart = Place(BendSketch.Views(P, L_name, false), items, ref drawn, cursorStart, hh, h, i);
+                if (threeView) cursorStart = Place(BendSketch.Views(P, L_name, true), items, ref drawn, cursorStart, hh, h, i);
             }
             SheetPerf.Lap("出图-折弯示意(切截面/视图)", ref T);
 

@@ -218,8 +218,8 @@ namespace Acute.Cmd.SheetMetalUnfold
                 // The log goes to an ri folder next to this assembly; an unknown location or any
                 // IO error drops the text silently.
                 if (string.IsNullOrEmpty(dir)) return;
-                string z = Path.Combine(dir, "ri"); Directory.CreateDirectory(z);
-                File.AppendAllText(Path.Combine(z, "sheetunfold.log"), text);
+                string logDir = Path.Combine(dir, "ri"); Directory.CreateDirectory(logDir);
+                File.AppendAllText(Path.Combine(logDir, "sheetunfold.log"), text);
             }
             catch { }
         }

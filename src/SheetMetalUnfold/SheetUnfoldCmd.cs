@@ -85,16 +85,16 @@ namespace Acute.Cmd.SheetMetalUnfold
             _layersDirty = false;
             RhinoDoc doc = RhinoDoc.ActiveDoc;
             if (doc == null) return;
-            var sb = new List<string>();
+            var paths = new List<string>();
             foreach (Layer l in doc.Layers)
             {
                 // Deleted and reference layers are not offered to the panel.
                 if (l == null || l.IsDeleted || l.IsReference) continue;
-                sb.Add(l.FullPath);
+                paths.Add(l.FullPath);
             }
             // Full paths are joined with tabs; for example, layers "A" and "A::B" go over as
             // "A\tA::B". A native failure is ignored.
-            try { SheetNative.SheetUnfoldPanelSetLayers(string.Join("\t", sb)); }
+            try { SheetNative.SheetUnfoldPanelSetLayers(string.Join("\t", paths)); }
             catch { }
         }
 
@@ -169,22 +169,22 @@ namespace Acute.Cmd.SheetMetalUnfold
             }
 
             SheetNative.SheetUnfoldIO io; io = default(SheetNative.SheetUnfoldIO);
-            int pico; int pact = 0;
+            int pollResult; int pact = 0;
             // If the main poll throws, everything is unhooked, and the panel is not served again
             // until Run is called.
-            try { pico = SheetNative.SheetUnfoldPanelPoll(ref io, ref pact); }
+            try { pollResult = SheetNative.SheetUnfoldPanelPoll(ref io, ref pact); }
             catch { Unhook(); return; }
-            if (pico == 0) return;                    // 没客户端在收，或这次没动静
+            if (pollResult == 0) return;                    // 没客户端在收，或这次没动静
             // -1 saves the panel's last settings before unhooking; other negatives unhook without
             // saving.
-            if (pico < 0)
+            if (pollResult < 0)
             {
-                if (pico == -1) SheetCfg.SaveUnfold(io);
+                if (pollResult == -1) SheetCfg.SaveUnfold(io);
                 Unhook();
                 return;
             }
             // Only 1 means a button was pressed; larger values are ignored.
-            if (pico != 1) return;
+            if (pollResult != 1) return;
 
             // Saved before dispatch, so the next Run opens with these values even if the action
             // fails.

@@ -15,10 +15,10 @@ namespace Acute.Cmd.SmartDim
     {
         public static void Run()
         {
-            // Scale is value / target clamped to [fixedMon, max]; e.g. a 35-unit dimension gives
+            // Scale is value / target clamped to [minScale, maxScale]; e.g. a 35-unit dimension gives
             // 5, clamped to 3, and 0.035 gives 0.005, raised to 0.01.
-            var fixedMon = 0.01;
-            var max = 3.0;
+            var minScale = 0.01;
+            var maxScale = 3.0;
             var target = 7.0;
             var doc = RhinoDoc.ActiveDoc;
             if (doc == null) { RhinoApp.WriteLine("未找到当前 Rhino 文档。"); return; }
@@ -46,7 +46,7 @@ namespace Acute.Cmd.SmartDim
             if (value <= RhinoMath.ZeroTolerance) { RhinoApp.WriteLine("标注长度无效，未调整比例。"); return; }
 
             var scale = value / target;
-            scale = Math.Max(fixedMon, Math.Min(max, scale));
+            scale = Math.Max(minScale, Math.Min(maxScale, scale));
 
             var replacement = (geometry.Duplicate() as LinearDimension);
             if (replacement == null) { RhinoApp.WriteLine("复制标注失败。"); return; }

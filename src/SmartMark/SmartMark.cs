@@ -314,9 +314,9 @@ namespace Acute.Cmd.SmartMark
             Point3d lineP2 = ProjectPointToAxisLine(p2, textPoint, axis);
             // Signed offsets along the axis from lineP1: the text is at 4 and the line end at 10,
             // and since 0 ≤ 4 ≤ 10 the text lies inside the span.
-            double textRatio = Vector3d.Multiply(textPoint - lineP1, axis);
-            double lineRatio = Vector3d.Multiply(lineP2 - lineP1, axis);
-            bool insideMeasurementRange = textRatio >= 0.0 && textRatio <= lineRatio;
+            double textOffset = Vector3d.Multiply(textPoint - lineP1, axis);
+            double lineLength = Vector3d.Multiply(lineP2 - lineP1, axis);
+            bool insideMeasurementRange = textOffset >= 0.0 && textOffset <= lineLength;
             // The text is lifted off the line by half its height plus a fixed 6.0. A text height
             // of 3.5 gives 7.75, which places the text at (4,12.75) in the example.
             Point3d textPlacement = textPoint + (side * (textHeight * 0.5 + 6.0));

@@ -79,12 +79,12 @@ namespace Acute.Cmd.SmartUnrollLayout
             onUnrollIdle = (sender, ev) =>
             {
                 UnrollNative.UnrollIO curIO = new UnrollNative.UnrollIO();
-                int pool = 1;
+                int outcome = 1;
                 int st;
                 // Polled once per idle tick. A status of 0 keeps the handler subscribed. Any other
                 // status, or an exception from the call, unsubscribes it, so polling stops for
                 // good.
-                try { st = UnrollNative.UnrollLayoutDialogPoll(ref curIO, ref pool); }
+                try { st = UnrollNative.UnrollLayoutDialogPoll(ref curIO, ref outcome); }
                 catch (Exception)
                 {
                     RhinoApp.Idle -= onUnrollIdle;
@@ -93,9 +93,9 @@ namespace Acute.Cmd.SmartUnrollLayout
                 if (st == 0) return;
                 RhinoApp.Idle -= onUnrollIdle;
 
-                // Status 1 with pool 1 saves the panel values but still ends as cancelled just
-                // below. Status 1 with pool 0 is the only combination that reaches RunScript.
-                if (st == 1 && pool == 1)
+                // Status 1 with outcome 1 saves the panel values but still ends as cancelled just
+                // below. Status 1 with outcome 0 is the only combination that reaches RunScript.
+                if (st == 1 && outcome == 1)
                 {
                     try
                     {
@@ -106,7 +106,7 @@ namespace Acute.Cmd.SmartUnrollLayout
                     catch (Exception ex) { Log("取消时存参数失败: " + ex); }
                 }
 
-                if (st != 1 || pool != 0)
+                if (st != 1 || outcome != 0)
                 {
                     RhinoApp.WriteLine("智能展开+布局：已取消。");
                     return;
@@ -287,9 +287,9 @@ namespace Acute.Cmd.SmartUnrollLayout
                         return;
                     }
 
-                    // Despite its name, addedCount counts parts whose label only fitted after the
-                    // clearances were relaxed; it drives the closing warning.
-                    int addedCount = 0;
+                    // Counts parts whose label only fitted after the clearances were relaxed; it drives
+                    // the closing warning.
+                    int relaxedCount = 0;
                     // Layers are found or created by full path; a blank name falls back to a layer
                     // called Default. The colours are applied only when a leaf layer is newly
                     // created.
@@ -348,7 +348,7 @@ namespace Acute.Cmd.SmartUnrollLayout
                         // usable area) places the text at UnrolledPoint and the dot at SourcePoint
                         // instead.
                         int anchorIdx = ChooseAnchorIndex(item, id, settings, doc.ModelAbsoluteTolerance, out relaxed);
-                        if (relaxed) addedCount++;
+                        if (relaxed) relaxedCount++;
                         // Flat and source candidate lists are index-paired, so one index gives
                         // both the text point on the flat piece and the dot point on the original.
                         Point3d picked = anchorIdx >= 0 ? item.FlatCandidates[anchorIdx] : item.UnrolledPoint;
@@ -372,11 +372,11 @@ namespace Acute.Cmd.SmartUnrollLayout
 
                     doc.Views.Redraw();
                     RhinoApp.WriteLine("完成：已展开排版 " + placed.Count + " 个对象，并生成编号。");
-                    if (addedCount > 0)
+                    if (relaxedCount > 0)
                     {
-                        RhinoApp.WriteLine("注意：有 " + addedCount + " 个零件放不下设定的安全距离，已自动放宽，请检查这些编号。");
+                        RhinoApp.WriteLine("注意：有 " + relaxedCount + " 个零件放不下设定的安全距离，已自动放宽，请检查这些编号。");
                     }
-                    Log("脚本完成, 放宽距离的零件数=" + addedCount);
+                    Log("脚本完成, 放宽距离的零件数=" + relaxedCount);
                 }
                 finally
                 {
@@ -1078,15 +1078,15 @@ namespace Acute.Cmd.SmartUnrollLayout
                 }
 
                 var pairing = PairPointsWithFlats(candidates, flatCandidates);
-                List<Point3d> flatCandsPaired = pairing.Item1, flatCandsOut = pairing.Item2;
-                Point3d flatRepPaired = flatCandsOut.Count > 0 ? flatCandsOut[0] : BoundingBoxOf(breps).Center;
+                List<Point3d> pairedSeeds = pairing.Item1, pairedFlats = pairing.Item2;
+                Point3d flatRepPaired = pairedFlats.Count > 0 ? pairedFlats[0] : BoundingBoxOf(breps).Center;
 
                 item = new UnrolledItem(
                     breps,
-                    flatCandsPaired.Count > 0 ? flatCandsPaired[0] : srcRepr,
+                    pairedSeeds.Count > 0 ? pairedSeeds[0] : srcRepr,
                     flatRepPaired,
-                    flatCandsPaired,
-                    flatCandsOut
+                    pairedSeeds,
+                    pairedFlats
                 );
                 return true;
             }

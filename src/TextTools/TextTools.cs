@@ -170,7 +170,7 @@ namespace Acute.Cmd.TextTools
 
                 // 让 C# 把图层栈拍平成完整路径递给 C++（C++ 是独立模型，访问
                 // ActiveDoc 的图层会让 Rhino 宿主崩）。
-                var layerCsv = string.Join("\t", doc.Layers
+                var layerTsv = string.Join("\t", doc.Layers
                     .Where(l => l != null && !l.IsDeleted)
                     .Select(l => l.FullPath)
                     .Where(n => !string.IsNullOrEmpty(n)));
@@ -179,7 +179,7 @@ namespace Acute.Cmd.TextTools
                 if (mode == 0)
                 {
                     int r;
-                    try { r = TextToolsNative.ShowTextSerialDialog(ref io, layerCsv); }
+                    try { r = TextToolsNative.ShowTextSerialDialog(ref io, layerTsv); }
                     catch (Exception ex) { Dialogs.ShowMessage("调用参数窗异常：" + ex.Message, "文字处理"); break; }
                     if (r == 1) { TextToolsSettings.Save(io); continue; }   // 换模式
                     if (r != 0) continue;
@@ -194,7 +194,7 @@ namespace Acute.Cmd.TextTools
                     var io2 = QuickTextSettings.Load(doc);
                     var before = io2.startText;  // 顺序编号关着时，文字框里没被改动，别把输入框清空
                     int r2;
-                    try { r2 = TextToolsNative.ShowQuickTextDialog(ref io2, layerCsv); }
+                    try { r2 = TextToolsNative.ShowQuickTextDialog(ref io2, layerTsv); }
                     catch (Exception ex) { Dialogs.ShowMessage("调用快速文字异常：" + ex.Message, "文字处理"); break; }
                     if (r2 == 1)
                     {

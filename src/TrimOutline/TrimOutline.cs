@@ -393,20 +393,20 @@ namespace Acute.Cmd.TrimOutline
                 : "已选 " + res.Regions.Count + " 个区域, 接着点(点已选区域 = 取消), 回车确定");
             gp.AcceptNothing(true);
             int optAuto = gp.AddOption("自动外轮廓");
-            var tog = new OptionToggle(cfg.Combine, "否", "是");
-            var dele = new OptionToggle(cfg.Delete, "否", "是");
+            var combineOpt = new OptionToggle(cfg.Combine, "否", "是");
+            var deleteOpt = new OptionToggle(cfg.Delete, "否", "是");
             // The gap option is limited to the range 0 to 1,000,000.
             var gapOpt = new OptionDouble(cfg.Gap, 0, 1000000);
-            gp.AddOptionToggle("合并区域", ref tog);
+            gp.AddOptionToggle("合并区域", ref combineOpt);
             gp.AddOptionDouble("补缝", ref gapOpt);
-            gp.AddOptionToggle("删除原线", ref dele);
+            gp.AddOptionToggle("删除原线", ref deleteOpt);
             var gr = gp.Get();
 
             if (gr == GetResult.Option) {
                 // 参数变化: 补缝变了要重新预处理; 合并开关只需重求区域
                 bool gapChanged = Math.Abs(gapOpt.CurrentValue - cfg.Gap) > 1e-12;
-                bool combChanged = tog.CurrentValue != cfg.Combine;
-                cfg.Combine = tog.CurrentValue; cfg.Delete = dele.CurrentValue; cfg.Gap = gapOpt.CurrentValue; cfg.Save();
+                bool combChanged = combineOpt.CurrentValue != cfg.Combine;
+                cfg.Combine = combineOpt.CurrentValue; cfg.Delete = deleteOpt.CurrentValue; cfg.Gap = gapOpt.CurrentValue; cfg.Save();
                 // The automatic option ends the loop at once with the automatic result and drops
                 // any picks.
                 if (gp.OptionIndex() == optAuto) { picks.Clear(); res = auto; ok = true; break; }

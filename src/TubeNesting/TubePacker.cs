@@ -119,17 +119,17 @@ namespace Acute.Cmd.TubeNesting {
 
                 int gi = groups.Count;
 
-                int cap2 = best;
+                int remaining = best;
 
-                // The latest group before gi whose delta holds cap2 was added on top of a sum that
+                // The latest group before gi whose delta holds remaining was added on top of a sum that
                 // earlier groups alone could reach. Subtracting its width and limiting the next
                 // search to groups before it rebuilds one valid choice.
-                while (cap2 > 0) {
+                while (remaining > 0) {
                     int found = -1, ci;
 
                     for (ci = gi - 1; ci >= 0; ci--)
 
-                        if ((cols[ci][cap2 / 64] & (1UL << (cap2 & 63))) != 0) { found = ci; break; }
+                        if ((cols[ci][remaining / 64] & (1UL << (remaining & 63))) != 0) { found = ci; break; }
 
                     if (found < 0) break; // 最佳点已经不能溯到
                     var gr = groups[found];
@@ -141,7 +141,7 @@ namespace Acute.Cmd.TubeNesting {
                         bar.Pieces.Add(items[idx]);
                         items.RemoveAt(idx);
                     }
-                    cap2 -= gr.width;
+                    remaining -= gr.width;
                     gi = found;
                 }
 

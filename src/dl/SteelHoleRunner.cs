@@ -33,9 +33,9 @@ namespace Acute.Cmd.dl
             var doc = RhinoDoc.ActiveDoc;
             if (doc == null) { RhinoApp.WriteLine("未找到当前 Rhino 文档。"); return; }
 
-            string napErr;
-            if (!SteelHoleNative.EnsureLoaded(out napErr))
-            { Dialogs.ShowMessage(napErr, "钢板孔位"); return; }
+            string err;
+            if (!SteelHoleNative.EnsureLoaded(out err))
+            { Dialogs.ShowMessage(err, "钢板孔位"); return; }
 
             var io = SteelHoleSettings.Load();
             var plates = TryUsePreselected(doc);
@@ -158,13 +158,13 @@ namespace Acute.Cmd.dl
             if (!rect.IsClosed || !rect.TryGetPolyline(out poly) || !IsRectangle(ref poly))
             { if (!quiet) RhinoApp.WriteLine("错误：请选择封闭的矩形外框。"); return false; }
 
-            Plane plate0;
+            Plane fitPlane;
             // Only the fitted plane's normal, and its X axis as a fallback, are used; its origin
             // and in-plane orientation are dropped.
-            if (Plane.FitPlaneToPoints(poly, out plate0) != PlaneFitResult.Success)
+            if (Plane.FitPlaneToPoints(poly, out fitPlane) != PlaneFitResult.Success)
             { if (!quiet) RhinoApp.WriteLine("错误：无法从外框拟合板材平面。"); return false; }
 
-            Vector3d n = plate0.Normal;
+            Vector3d n = fitPlane.Normal;
             // The normal is flipped to point toward +Z, or toward +Y when it lies flat, or toward
             // +X when it lies along X. For example, an outline drawn clockwise in the XY plane
             // with normal (0,0,-1) gets (0,0,1), so the winding direction never changes the
@@ -177,7 +177,7 @@ namespace Acute.Cmd.dl
             Vector3d width = poly[1] - poly[0];
             width -= width * n * n;
             if (!width.Unitize())
-                width = plate0.XAxis;
+                width = fitPlane.XAxis;
 
             Vector3d third = Vector3d.CrossProduct(n, width);
             Vector3d xAxis = width;
@@ -448,19 +448,19 @@ namespace Acute.Cmd.dl
             }
 
             // 长孔板：长圆孔 + 外框线（+ 偏移外框）
-            var dr1 = new List<Guid>(slots) { doc.Objects.AddCurve(rect, frameAttr) };
-            if (offsetRect != null) dr1.Add(doc.Objects.AddCurve(offsetRect));
+            var slotSheetIds = new List<Guid>(slots) { doc.Objects.AddCurve(rect, frameAttr) };
+            if (offsetRect != null) slotSheetIds.Add(doc.Objects.AddCurve(offsetRect));
             Curve offsetSource = offsetRect ?? rect;
 
             // 圆孔板：圆孔 + 外框（有偏移时用偏移外框）
-            var dr2 = new List<Guid>(circles) { doc.Objects.AddCurve(offsetSource.DuplicateCurve(), offsetRect == null ? frameAttr : null) };
+            var circleSheetIds = new List<Guid>(circles) { doc.Objects.AddCurve(offsetSource.DuplicateCurve(), offsetRect == null ? frameAttr : null) };
             // 中心孔：开在板中心
             int centerMode = io.centerHoleMode;
             double centerR = (centerMode >= 1 && centerMode <= 3 && io.centerHoleDia > 0) ? io.centerHoleDia / 2.0 : 0.0;
             if (centerR > 0 && (centerMode == 2 || centerMode == 3))
-                dr1.Add(doc.Objects.AddCircle(new Circle(plate, centerR)));
+                slotSheetIds.Add(doc.Objects.AddCircle(new Circle(plate, centerR)));
             if (centerR > 0 && (centerMode == 1 || centerMode == 3))
-                dr2.Add(doc.Objects.AddCircle(new Circle(plate, centerR)));
+                circleSheetIds.Add(doc.Objects.AddCircle(new Circle(plate, centerR)));
 
             string markText = (io.markText ?? "").Trim();
             if (markText.Length > 0 && io.markHeight > 0)
@@ -472,19 +472,19 @@ namespace Acute.Cmd.dl
                 // 先在板平面上造一份文字量宽度（造不出就按字数估），
                 // 再按这个宽度确定落点，最后在落点的平面上造正式的文字。
                 TextEntity tlen = MakeMark(doc, markText, plate, io.markHeight);
-                double slotLen2 = io.markHeight * markText.Length * 0.6;
+                double textWidth = io.markHeight * markText.Length * 0.6;
                 if (tlen != null)
                 {
                     var tb = tlen.GetBoundingBox(plate);
-                    if (tb.IsValid && tb.Max.X - tb.Min.X > 0) slotLen2 = tb.Max.X - tb.Min.X;
+                    if (tb.IsValid && tb.Max.X - tb.Min.X > 0) textWidth = tb.Max.X - tb.Min.X;
                 }
                 // PlaceMark works in plate coordinates around the center. The returned point is
                 // mapped to world, and false means the fallback spot below the center hole was
                 // used.
-                markFit = PlaceMark(halfW, halfH, slotLen2, io.markHeight, centerR, pts, holeDia / 2.0, slotRX, slotRY, out double tx, out double ty);
+                markFit = PlaceMark(halfW, halfH, textWidth, io.markHeight, centerR, pts, holeDia / 2.0, slotRX, slotRY, out double tx, out double ty);
                 Plane markAt = new Plane(plate.PointAt(tx, ty, 0), plate.XAxis, plate.YAxis);
                 // 两块板各造一份。
-                var targets = new[] { dr1, dr2 };
+                var targets = new[] { slotSheetIds, circleSheetIds };
                 // Each sheet gets its own text or curves, because the round-hole sheet's objects
                 // are moved later.
                 foreach (var target in targets)
@@ -545,22 +545,22 @@ namespace Acute.Cmd.dl
                 // Fresh uniquely named groups are made for every plate, so each plate's two sheets
                 // end up in separate groups.
                 int gSlot = AddGroup(doc, "钢板_长孔组");
-                if (gSlot >= 0) doc.Groups.AddToGroup(gSlot, dr1);
+                if (gSlot >= 0) doc.Groups.AddToGroup(gSlot, slotSheetIds);
                 int gCircle = AddGroup(doc, "钢板_圆孔组");
-                if (gCircle >= 0) doc.Groups.AddToGroup(gCircle, dr2);
+                if (gCircle >= 0) doc.Groups.AddToGroup(gCircle, circleSheetIds);
             }
 
             // 圆孔板沿板法向平移，避免和长孔板叠在一起
             var move = Transform.Translation(plate.Normal * io.moveDist);
-            foreach (var id in dr2) doc.Objects.Transform(id, move, true);
+            foreach (var id in circleSheetIds) doc.Objects.Transform(id, move, true);
 
             // 「生成后删除选中」：删掉原始外框。
             if (io.deleteSource != 0)
                 doc.Objects.Delete(p.Src, true);
 
             // These ids are used by Build for the optional selection of new objects.
-            created.AddRange(dr1);
-            created.AddRange(dr2);
+            created.AddRange(slotSheetIds);
+            created.AddRange(circleSheetIds);
             return true;
         }
 
@@ -781,16 +781,16 @@ namespace Acute.Cmd.dl
             // Example: length 44 and diameter 22 give off 11 and radius 11, with arcs centered at
             // x = ±11 and straight sides from -11 to 11 at y = ±11, so the slot is 44 long in
             // total; off is clamped at 0.
-            double dist = diameter / 2;
+            double radius = diameter / 2;
             double off = Math.Max(0.0, (length - diameter) / 2);
             var slot = new PolyCurve();
             // The segments run right arc from top to bottom, bottom side, left arc from bottom to
             // top, then top side, so each one starts where the previous ended and the curve
             // closes.
-            slot.Append(new Arc(plane.PointAt(off, dist, 0), plane.PointAt(off + dist, 0, 0), plane.PointAt(off, -dist, 0)));
-            slot.Append(new Line(plane.PointAt(off, -dist, 0), plane.PointAt(-off, -dist, 0)));
-            slot.Append(new Arc(plane.PointAt(-off, -dist, 0), plane.PointAt(-off - dist, 0, 0), plane.PointAt(-off, dist, 0)));
-            slot.Append(new Line(plane.PointAt(-off, dist, 0), plane.PointAt(off, dist, 0)));
+            slot.Append(new Arc(plane.PointAt(off, radius, 0), plane.PointAt(off + radius, 0, 0), plane.PointAt(off, -radius, 0)));
+            slot.Append(new Line(plane.PointAt(off, -radius, 0), plane.PointAt(-off, -radius, 0)));
+            slot.Append(new Arc(plane.PointAt(-off, -radius, 0), plane.PointAt(-off - radius, 0, 0), plane.PointAt(-off, radius, 0)));
+            slot.Append(new Line(plane.PointAt(-off, radius, 0), plane.PointAt(off, radius, 0)));
             return doc.Objects.AddCurve(slot);
         }
     }

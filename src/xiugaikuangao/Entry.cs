@@ -95,10 +95,10 @@ namespace Acute.Cmd.xiugaikuangao {
 
         // Width and height of the curve's box along the construction plane's X and Y axes; a curve
         // with no extent in either direction is skipped.
-        double minX = bbox.Max.X - bbox.Min.X;
-        double minY = bbox.Max.Y - bbox.Min.Y;
+        double width = bbox.Max.X - bbox.Min.X;
+        double height = bbox.Max.Y - bbox.Min.Y;
 
-        if (minX < RhinoMath.ZeroTolerance || minY < RhinoMath.ZeroTolerance) {
+        if (width < RhinoMath.ZeroTolerance || height < RhinoMath.ZeroTolerance) {
           continue;
         }
 
@@ -108,11 +108,11 @@ namespace Acute.Cmd.xiugaikuangao {
         if (modeString == "宽度" || modeString == "宽高同时") {
           // The factor makes the width grow by exactly the entered amount: a width of 100 plus 10
           // gives 110 / 100 = 1.1.
-          ratioX = (minX + addedValue) / minX;
+          ratioX = (width + addedValue) / width;
         }
 
         if (modeString == "高度" || modeString == "宽高同时") {
-          ratioY = (minY + addedValue) / minY;
+          ratioY = (height + addedValue) / height;
         }
 
         // 提取曲线的本地边界框中心点(工作平面坐标), 换回世界坐标作为变换锚点
