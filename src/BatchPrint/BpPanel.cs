@@ -148,7 +148,7 @@ namespace Acute.Cmd.BatchPrint
       catch { Unhook(); return; }
       if (r < 0) { Unhook(); return; }
       // Any other return value or action code is ignored for this tick.
-      if (r == 1 && action >= 1 && action <= 13)
+      if (r == 1 && action >= 1 && action <= BpAct.Max)
       {
         // These edits need no user input from Rhino, so they run right away in the Idle handler
         // instead of through a command.

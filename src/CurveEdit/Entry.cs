@@ -110,9 +110,9 @@ namespace Acute.Cmd.CurveEdit
                 ceBusy = true;
                 try
                 {
-                    if (op == 1) CurveEditOps.UnifyLength(pio.len, pio.anchor);
-                    else if (op == 2) CurveEditOps.Extend(pio.ext, pio.vert != 0, pio.horz != 0);
-                    else if (op == 3) CurveEditOps.NodeSplit();
+                    if (op == CurveEditNative.ActionUnify) CurveEditOps.UnifyLength(pio.len, pio.anchor);
+                    else if (op == CurveEditNative.ActionExtend) CurveEditOps.Extend(pio.ext, pio.vert != 0, pio.horz != 0);
+                    else if (op == CurveEditNative.ActionNodeSplit) CurveEditOps.NodeSplit();
                 }
                 catch (Exception e) { RhinoApp.WriteLine("曲线编辑异常：" + e.Message); }
                 finally { ceBusy = false; }

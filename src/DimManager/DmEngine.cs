@@ -67,7 +67,7 @@ namespace Acute.Cmd.DimManager
         {
             // Action 22 ignores scope. It enumerates only hidden objects, including those on
             // locked layers, and keeps the wanted kinds.
-            if (action == 22)
+            if (action == DmAct.ShowHidden)
             {
                 var es = new ObjectEnumeratorSettings
                 {
@@ -689,8 +689,8 @@ namespace Acute.Cmd.DimManager
             // for every other action this is an error.
             if (objs.Count == 0)
             {
-                r.Message = action == 22 ? "没有隐藏的标注。" : what + "标注里没有勾选类型的标注。";
-                r.Error = action != 22;
+                r.Message = action == DmAct.ShowHidden ? "没有隐藏的标注。" : what + "标注里没有勾选类型的标注。";
+                r.Error = action != DmAct.ShowHidden;
                 return r;
             }
 
@@ -698,13 +698,13 @@ namespace Acute.Cmd.DimManager
             // when the tolerance is zero.
             double tol = Math.Max(doc.ModelAbsoluteTolerance, 1e-6);
             // 只看或只选中的动作(统计、检查手改、选中)不建撤销记录
-            uint undo = (action == 1 || action == 17 || action == 20) ? 0
+            uint undo = (action == DmAct.Stat || action == DmAct.Check || action == DmAct.Select) ? 0
                       : doc.BeginUndoRecord("标注管理 · " + DmAct.Names[action]);
             try
             {
                 switch (action)
                 {
-                    case 1:     // 统计
+                    case DmAct.Stat:     // 统计
                     {
                         // Scales are rounded to three decimals before grouping, so 2.0004 and 2
                         // share a bucket. The six most common buckets are listed as value×count.
@@ -729,7 +729,7 @@ namespace Acute.Cmd.DimManager
                             nEdited > 0 ? " ★其中 " + nEdited + " 条尺寸标注的文字是手改的、和实测对不上(点「检查手改标注」看是哪几条)。" : "");
                         break;
                     }
-                    case 2:     // 删除
+                    case DmAct.Delete:     // 删除
                     {
                         // The breakdown is built before deleting, while the objects are still
                         // intact.
@@ -743,7 +743,7 @@ namespace Acute.Cmd.DimManager
                         r.Error = d == 0;
                         break;
                     }
-                    case 3:     // 去重
+                    case DmAct.Dedupe:     // 去重
                     {
                         // The first annotation with a given key text and point set is kept in list
                         // order, and later matches are deleted. Only native annotations take part,
@@ -766,13 +766,13 @@ namespace Acute.Cmd.DimManager
                                           : "没有重复的标注。";
                         break;
                     }
-                    case 4:     // 比例设为指定值
-                    case 6:     // 按图幅定比例
+                    case DmAct.ScaleSet:     // 比例设为指定值
+                    case DmAct.ScaleAuto:     // 按图幅定比例
                     {
                         // Action 4 takes the target straight from io.scale; action 6 replaces it
                         // with an estimate.
                         double k = io.scale; string pre = "";
-                        if (action == 6)
+                        if (action == DmAct.ScaleAuto)
                         {
                             // 按图幅估比例:整个标注的包围盒对角线 ÷ (150 × 当前样式字高),再取最近的常用比例
                             var bb = BoundingBox.Empty;
@@ -802,7 +802,7 @@ namespace Acute.Cmd.DimManager
                         if (objs.Any(o => Kind(o) == 4)) r.Message += "(注释点是屏幕上的固定大小，没有比例，跳过)";
                         break;
                     }
-                    case 5:     // 按倍数缩放
+                    case DmAct.ScaleMul:     // 按倍数缩放
                     {
                         double f = io.factor;
                         // The message for a non-positive factor is given here, before any change
@@ -813,7 +813,7 @@ namespace Acute.Cmd.DimManager
                         r.Message = string.Format("{0}标注 {1} 条在各自的大小上乘了 {2}(字高、箭头、间距一起变)。", what, done, Num(f));
                         break;
                     }
-                    case 7:     // 比例归一
+                    case DmAct.ScaleNorm:     // 比例归一
                     {
                         // Values are rounded to six decimals so tiny floating differences do not
                         // split the mode.
@@ -856,7 +856,7 @@ namespace Acute.Cmd.DimManager
                             Num(k), done, lfFix > 0 ? "，其中 " + lfFix + " 条的长度系数归了 1" : "");
                         break;
                     }
-                    case 8:     // 统一字高
+                    case DmAct.TextH:     // 统一字高
                     {
                         double h = io.textH;
                         if (!(h > 0))
@@ -869,7 +869,7 @@ namespace Acute.Cmd.DimManager
                         r.Message = string.Format("{0}标注 {1} 条的字高统一成 {2}(图上看到的高度)。", what, done, Num(h));
                         break;
                     }
-                    case 9:     // 小数位数
+                    case DmAct.Decimals:     // 小数位数
                     {
                         // Clamped to 0..6, so 9 becomes 6 and -1 becomes 0.
                         int dec = Math.Max(0, Math.Min(6, io.decimals));
@@ -890,26 +890,26 @@ namespace Acute.Cmd.DimManager
                                              : "范围里没有尺寸标注。";
                         break;
                     }
-                    case 10:    // 自定义前后缀
-                    case 11:    // 后缀 T
-                    case 12:    // 后缀 TT
-                    case 13:    // 前缀 Φ
-                    case 14:    // 加括号
-                    case 15:    // 去掉前后缀
+                    case DmAct.Affix:    // 自定义前后缀
+                    case DmAct.AddT:    // 后缀 T
+                    case DmAct.AddTT:    // 后缀 TT
+                    case DmAct.AddPhi:    // 前缀 Φ
+                    case DmAct.AddParen:    // 加括号
+                    case DmAct.ClearAffix:    // 去掉前后缀
                     {
                         // Action 15 leaves both strings empty and clears instead of adding.
                         string pre = "", suf = "";
                         switch (action)
                         {
-                            case 10: pre = io.prefix ?? ""; suf = io.suffix ?? ""; break;
-                            case 11: suf = "T"; break;
-                            case 12: suf = "TT"; break;
-                            case 13: pre = "Φ"; break;
-                            case 14: pre = "("; suf = ")"; break;
+                            case DmAct.Affix: pre = io.prefix ?? ""; suf = io.suffix ?? ""; break;
+                            case DmAct.AddT: suf = "T"; break;
+                            case DmAct.AddTT: suf = "TT"; break;
+                            case DmAct.AddPhi: pre = "Φ"; break;
+                            case DmAct.AddParen: pre = "("; suf = ")"; break;
                         }
                         // Only the custom action can end up with nothing to add; the fixed actions
                         // always set at least one string.
-                        if (action == 10 && pre.Length == 0 && suf.Length == 0)
+                        if (action == DmAct.Affix && pre.Length == 0 && suf.Length == 0)
                         { r.Message = "前缀和后缀都是空的。"; r.Error = true; return r; }
                         int done = 0;
                         foreach (var o in native)
@@ -919,7 +919,7 @@ namespace Acute.Cmd.DimManager
                                 if (d == null) return false;
                                 string p = d.Prefix ?? "", s = d.Suffix ?? "";
                                 string np, ns;
-                                if (action == 15) { np = ""; ns = ""; }
+                                if (action == DmAct.ClearAffix) { np = ""; ns = ""; }
                                 else
                                 {
                                     // Adding is idempotent: a prefix already at the start or a
@@ -942,7 +942,7 @@ namespace Acute.Cmd.DimManager
                             {
                                 string t = g.PlainText ?? "";
                                 string nt = t;
-                                if (action == 15)
+                                if (action == DmAct.ClearAffix)
                                 {
                                     // Removal strips Φ and then ( from the front. At the end it
                                     // strips only the first match among ), TT and T. So "(12)"
@@ -968,12 +968,12 @@ namespace Acute.Cmd.DimManager
                         int nTotal = native.Count(o => Kind(o) == 1) + marks.Count;
                         r.Message = nTotal > 0
                             ? string.Format("{0} 条尺寸标注{1}{2}。", done,
-                                action == 15 ? "去掉了前后缀" : "加上了 " + pre + "数字" + suf,
+                                action == DmAct.ClearAffix ? "去掉了前后缀" : "加上了 " + pre + "数字" + suf,
                                 done < nTotal ? "(另 " + (nTotal - done) + " 条本来就是这样，没动)" : "")
                             : "前后缀只对尺寸标注(和智能标注)有效，范围里没有。";
                         break;
                     }
-                    case 16:    // 还原实测值
+                    case DmAct.Restore:    // 还原实测值
                     {
                         int done = 0;
                         foreach (var o in native)
@@ -994,7 +994,7 @@ namespace Acute.Cmd.DimManager
                                              : "范围里的尺寸标注本来就是实测值。";
                         break;
                     }
-                    case 17:    // 检查手改标注
+                    case DmAct.Check:    // 检查手改标注
                     {
                         // 文字被写死、和「数值 × 长度系数」对不上的尺寸标注:选中并列到命令行,
                         // 改回实测值点「还原实测值」(清手改文字、系数归 1)即可。
@@ -1033,7 +1033,7 @@ namespace Acute.Cmd.DimManager
                         r.Error = true;                 // 染红:这是检查结果,不是「全都正常」
                         break;
                     }
-                    case 18:    // 移到图层
+                    case DmAct.ToLayer:    // 移到图层
                     {
                         // May create a new layer, which then falls inside this action's undo
                         // record.
@@ -1051,7 +1051,7 @@ namespace Acute.Cmd.DimManager
                         r.Message = string.Format("{0}标注 {1} 条移到了图层「{2}」。", what, done, doc.Layers[li].FullPath);
                         break;
                     }
-                    case 19:    // 改用样式
+                    case DmAct.ApplyStyle:    // 改用样式
                     {
                         // Looks the style up by exact name; a null name is looked up as an empty
                         // string.
@@ -1065,12 +1065,12 @@ namespace Acute.Cmd.DimManager
                         break;
                     }
                     // Selecting opens no undo record, since it changes no geometry or attributes.
-                    case 20:    // 选中
+                    case DmAct.Select:    // 选中
                         doc.Objects.UnselectAll();
                         doc.Objects.Select(objs.Select(o => o.Id));
                         r.Message = string.Format("选中了{0}标注 {1} 条({2})。", what, n, KindText(doc, objs));
                         break;
-                    case 21:    // 隐藏
+                    case DmAct.Hide:    // 隐藏
                     {
                         int done = 0;
                         // Hidden objects come back only through action 22, whose collection
@@ -1080,7 +1080,7 @@ namespace Acute.Cmd.DimManager
                         r.Message = string.Format("隐藏了{0}标注 {1} 条(点「显示隐藏的标注」能显示回来)。", what, n);
                         break;
                     }
-                    case 22:    // 显示隐藏的标注
+                    case DmAct.ShowHidden:    // 显示隐藏的标注
                     {
                         int done = 0;
                         // Shows the hidden annotations that Collect gathered for action 22.

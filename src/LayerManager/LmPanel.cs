@@ -167,7 +167,7 @@ namespace Acute.Cmd.LayerManager
 			if (rc < 0) { Unhook(); return; }   // 窗口没了，别再每帧去碰它
 			// Only actions 1 to 29 are dispatched; any other value falls through to the refresh
 			// check.
-			if (rc == 1 && action >= 1 && action <= 29)
+			if (rc == 1 && action >= 1 && action <= LmAct.Max)
 			{
 				s_io = io; s_action = action;
 				if (!RhinoApp.RunScript("_LayerManager", false))

@@ -115,21 +115,21 @@ namespace Acute.Cmd.ObjectTools
             }
             switch (action)
             {
-                case 1: AddBox(doc, io); break;
-                case 2: DeleteTagged(doc, BoxKey, "框"); break;
-                case 3: Pick(doc); break;
-                case 4: AddShape(doc, io); break;
-                case 5: SelectTagged(doc); break;
+                case ObjectToolsNative.ActionAddBox: AddBox(doc, io); break;
+                case ObjectToolsNative.ActionDelBox: DeleteTagged(doc, BoxKey, "框"); break;
+                case ObjectToolsNative.ActionPick: Pick(doc); break;
+                case ObjectToolsNative.ActionAdd: AddShape(doc, io); break;
+                case ObjectToolsNative.ActionSelect: SelectTagged(doc); break;
                 // Removing the placed copies makes the remembered pairs useless, so they are
                 // dropped together.
-                case 6: DeleteTagged(doc, TagKey, "图形"); _pairs.Clear(); break;
-                case 7: Weld(doc); break;
+                case ObjectToolsNative.ActionDelete: DeleteTagged(doc, TagKey, "图形"); _pairs.Clear(); break;
+                case ObjectToolsNative.ActionWeld: Weld(doc); break;
                 // Direction signs: 8 moves left, 11 right, 9 up, 10 down along the
                 // construction-plane axes.
-                case 8: Move(doc, io, -1, 0); break;
-                case 11: Move(doc, io, 1, 0); break;
-                case 9: Move(doc, io, 0, 1); break;
-                case 10: Move(doc, io, 0, -1); break;
+                case ObjectToolsNative.ActionLeft: Move(doc, io, -1, 0); break;
+                case ObjectToolsNative.ActionRight: Move(doc, io, 1, 0); break;
+                case ObjectToolsNative.ActionUp: Move(doc, io, 0, 1); break;
+                case ObjectToolsNative.ActionDown: Move(doc, io, 0, -1); break;
             }
         }
 

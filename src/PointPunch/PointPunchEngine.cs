@@ -148,7 +148,7 @@ namespace Acute.Cmd.PointPunch
             {
                 // In line mode only a slot turns, by LineAngle relative to the line; other shapes
                 // get no extra angle, so they follow the line frame directly.
-                o.HoleAngle = (o.Shape == 2) ? o.LineAngle : 0;       // 腰孔转到所选的线上（不用再填孔角度）
+                o.HoleAngle = (o.Shape == kSlot) ? o.LineAngle : 0;       // 腰孔转到所选的线上（不用再填孔角度）
             }
             ctx.Opt = o;
 
@@ -290,7 +290,7 @@ namespace Acute.Cmd.PointPunch
             // gave a hole.
             if (c == null) return -1;
             if (!c.MultiFace && ts.Count < 2) o.Through = 0;
-            if (o.PickMode == 1) o.HoleAngle = (o.Shape == 2) ? o.LineAngle : 0;
+            if (o.PickMode == 1) o.HoleAngle = (o.Shape == kSlot) ? o.LineAngle : 0;
             c.Opt = o;
             PpLog.Begin(c);
             var holes = HolesFromCurves(c, lines.Select(l => new KeyValuePair<Guid, Curve>(Guid.Empty, l)).ToList());

@@ -36,8 +36,8 @@ namespace Acute.Cmd.QuickFlange
         const double kKinkDeg = 3.0; // 比这大的折角才算拐角
         /// <summary>
         /// Corner style codes kept in Opt.Corner and written to the config file. They also index
-        /// kCornerName, so the order must match, and BuildPlanarRun compares against 0 and 1
-        /// directly.
+        /// kCornerName, so the order must match, and BuildPlanarRun compares against kMiter
+        /// and kLongWrap.
         /// </summary>
         const int kMiter = 0;
         const int kLongWrap = 1;
@@ -1197,11 +1197,11 @@ namespace Acute.Cmd.QuickFlange
                 // Long-wrap lets the longer strip run through the corner and short-wrap the
                 // shorter one. In the same square, with the bottom strip winning, the seam becomes
                 // (100,10)→(90,10), which gives the corner square to the bottom strip.
-                if (!smooth && corner != 0)
+                if (!smooth && corner != kMiter)
                 {
                     double li = ch[i].C.GetLength();
                     double lj = ch[j].C.GetLength();
-                    if (corner == 1 ? li >= lj : li <= lj)
+                    if (corner == kLongWrap ? li >= lj : li <= lj)
                     {
                         // When the winner's inner line lies ahead of the corner along the other
                         // strip's tangent (an inward flange), the seam starts where that line

@@ -32,8 +32,8 @@ namespace Acute.Cmd.RemnantLibrary
 
             // --- 弹 Eto 对话框选余料 ---
             var libDlg = new RemnantLibDialog(false);
-            // Stops unless the dialog returns 2 and at least one piece was picked.
-            if (libDlg.ShowModal(RhinoEtoApp.MainWindow) != 2 || libDlg.Picked.Count == 0) return;
+            // Stops unless the dialog returns RcPlace and at least one piece was picked.
+            if (libDlg.ShowModal(RhinoEtoApp.MainWindow) != RemnantLibDialog.RcPlace || libDlg.Picked.Count == 0) return;
             var items = libDlg.Picked;
 
             var cfg = RemnantConfig.Load();

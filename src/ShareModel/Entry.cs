@@ -54,11 +54,11 @@ namespace Acute.Cmd.ShareModel
                 var fin = ShareOps.TakeFinished();
                 if (fin != null) { try {
                     if (fin.Error == null) {
-                        ShareModelNative.ShareModelPanelSetStatus(2, "已生成。有效期到 " + fin.ExpiresText + "，手机扫码或把网址发给客户即可。", fin.Url);
+                        ShareModelNative.ShareModelPanelSetStatus(ShareModelNative.StateOk, "已生成。有效期到 " + fin.ExpiresText + "，手机扫码或把网址发给客户即可。", fin.Url);
                         var h = ShareOps.AddHistory(fin.Name, fin.Url, fin.ExpiresText);
                         try { ShareModelNative.ShareModelPanelAddHistory(h.name, h.url, h.created, h.expires); } catch {}
                     }
-                    else ShareModelNative.ShareModelPanelSetStatus(3, fin.Error, null);
+                    else ShareModelNative.ShareModelPanelSetStatus(ShareModelNative.StateError, fin.Error, null);
                 } catch {} }
                 ShareModelNative.ShareModelIO pollIo = new ShareModelNative.ShareModelIO();
                 int action = 0;
@@ -75,11 +75,11 @@ namespace Acute.Cmd.ShareModel
                 shareBusy = true;
                 try
                 {
-                    if (action == 1) { int n = ShareOps.Pick(); if (n >= 0) ShareModelNative.ShareModelPanelSetSelection(n); }
-                    else if (action == 2) ShareOps.Generate(pollIo);
-                    else if (action == 3) ShareOps.ClearHistory();
+                    if (action == ShareModelNative.ActionPick) { int n = ShareOps.Pick(); if (n >= 0) ShareModelNative.ShareModelPanelSetSelection(n); }
+                    else if (action == ShareModelNative.ActionGenerate) ShareOps.Generate(pollIo);
+                    else if (action == ShareModelNative.ActionClearHistory) ShareOps.ClearHistory();
                 }
-                catch (Exception ex) { RhinoApp.WriteLine("手机看图异常：" + ex.Message); try { ShareModelNative.ShareModelPanelSetStatus(3, "出错了：" + ex.Message, null); } catch {} }
+                catch (Exception ex) { RhinoApp.WriteLine("手机看图异常：" + ex.Message); try { ShareModelNative.ShareModelPanelSetStatus(ShareModelNative.StateError, "出错了：" + ex.Message, null); } catch {} }
                 finally { shareBusy = false; }
             };
             RhinoApp.Idle += onShareIdle;

@@ -81,11 +81,11 @@ namespace Acute.Cmd.SheetMetalUnfold
             _io = io;
             switch (action)
             {
-                case 1: Select(doc); break;
-                case 2: MoveAll(doc); break;
-                case 3: MoveOne(doc); break;
-                case 4: RotateOne(doc); break;
-                case 5: Confirm(doc); return;
+                case SheetNative.MarkSelect: Select(doc); break;
+                case SheetNative.MarkMoveAll: MoveAll(doc); break;
+                case SheetNative.MarkMoveOne: MoveOne(doc); break;
+                case SheetNative.MarkRotateOne: RotateOne(doc); break;
+                case SheetNative.MarkConfirm: Confirm(doc); return;
             }
             Refresh(doc);
         }

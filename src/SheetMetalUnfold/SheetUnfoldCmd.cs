@@ -200,14 +200,14 @@ namespace Acute.Cmd.SheetMetalUnfold
             // again.
             try
             {
-                if (pact == 1) SheetUnfolder.Run(io, false);      // 先展开(含标注)
-                else if (pact == 5) SheetUnfolder.Run(io, true);  // 切刀(不标注)
-                else if (pact == 2) ManualMark.Run(io);           // 人工打标
-                else if (pact == 3) OpenMarkPanel(io);            // 批量打标：开板子
-                else if (pact == 4) MarkConvert.Run(io);          // 标记转注释
-                else if (pact == 6) PresetSave(io);               // 配置方案：保存
-                else if (pact == 7) PresetDelete(io);             // 删除配置方案
-                else if (pact == 8) PresetLoad(io);               // 载入配置方案
+                if (pact == SheetNative.ActUnfold) SheetUnfolder.Run(io, false);            // 先展开(含标注)
+                else if (pact == SheetNative.ActUnfoldSpread) SheetUnfolder.Run(io, true);  // 切刀(不标注)
+                else if (pact == SheetNative.ActManualMark) ManualMark.Run(io);             // 人工打标
+                else if (pact == SheetNative.ActBatchMark) OpenMarkPanel(io);               // 批量打标：开板子
+                else if (pact == SheetNative.ActConvert) MarkConvert.Run(io);               // 标记转注释
+                else if (pact == SheetNative.ActPresetSave) PresetSave(io);                 // 配置方案：保存
+                else if (pact == SheetNative.ActPresetDelete) PresetDelete(io);             // 删除配置方案
+                else if (pact == SheetNative.ActPresetLoad) PresetLoad(io);                 // 载入配置方案
             }
             catch (Exception ex)
             {

@@ -72,8 +72,8 @@ namespace Acute.Cmd.SmartArrange
                 {
                     // Direction 1 passes true and 2 passes false to Execute; any other value only
                     // saves the settings.
-                    if (direction == 1) BatchArrangeOps.Execute(true, r.spacing, r.recognizeGroup != 0);
-                    else if (direction == 2) BatchArrangeOps.Execute(false, r.spacing, r.recognizeGroup != 0);
+                    if (direction == BatchArrangeNative.ActionArrangeX) BatchArrangeOps.Execute(true, r.spacing, r.recognizeGroup != 0);
+                    else if (direction == BatchArrangeNative.ActionArrangeY) BatchArrangeOps.Execute(false, r.spacing, r.recognizeGroup != 0);
                 }
                 catch (Exception e) { RhinoApp.WriteLine("智能视图间距排列异常：" + e.Message); }
                 finally { arrangeBusy = false; }

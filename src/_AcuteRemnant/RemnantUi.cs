@@ -22,7 +22,7 @@ namespace Acute.Cmd._AcuteRemnant
     {
         public static List<RemnantItem> PickForNesting()
         {
-            try { var d = new RemnantLibDialog(true); return d.ShowModal(RhinoEtoApp.MainWindow) == 1 ? d.Picked : new List<RemnantItem>(); }
+            try { var d = new RemnantLibDialog(true); return d.ShowModal(RhinoEtoApp.MainWindow) == RemnantLibDialog.RcPick ? d.Picked : new List<RemnantItem>(); }
             catch (Exception ex) { RhinoApp.WriteLine("余料库打不开: " + ex.Message); return new List<RemnantItem>(); }
         }
         /// <summary>
