@@ -700,9 +700,8 @@ namespace Acute.Cmd.AutoFrame
                 }
 
                 // ⑥ 绘制图框
-                var created2 = DrawFrame(doc, plane, ox, oy, zRef, p, plans.Count, frameLayer, opt);
                 // Only frame object ids are returned, not the moved or copied objects.
-                created.AddRange(created2);
+                created.AddRange(DrawFrame(doc, plane, ox, oy, zRef, p, plans.Count, frameLayer, opt));
             }
             return created;
         }

@@ -133,7 +133,7 @@ namespace Acute.Cmd.BatchPrint
             List<RhinoObject> objs;
             // Scope 1 asks the user to window-select; any other scope takes every visible,
             // non-deleted object that is not a light or grip.
-            if (io.scope == 1)
+            if (io.scope == (int)BpScope.Window)
             {
                 var go = new GetObject();
                 go.SetCommandPrompt("框选要识别图框的区域（整片框选即可），回车确认");
@@ -585,8 +585,7 @@ namespace Acute.Cmd.BatchPrint
                         // are ignored.
                         try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(pdfParen) { UseShellExecute = true }); } catch { }
                     }
-                    string msg = $"已生成合并 PDF（共 {frames.Count} 页）：{pdfParen}";
-                    return msg;
+                    return $"已生成合并 PDF（共 {frames.Count} 页）：{pdfParen}";
                 }
 
                 if (io.outMode == 1) // 单独 PDF（每框一个）
@@ -617,8 +616,7 @@ namespace Acute.Cmd.BatchPrint
                     {
                         try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(fol) { UseShellExecute = true }); } catch { }
                     }
-                    string msg = $"已保存 {frames.Count} 个单独 PDF 到：{fol}";
-                    return msg;
+                    return $"已保存 {frames.Count} 个单独 PDF 到：{fol}";
                 }
 
                 // 直接打印到打印机（所有页一次发送）
@@ -643,8 +641,7 @@ namespace Acute.Cmd.BatchPrint
                             isError = true;
                             return "发送到打印机失败（请检查打印机状态或纸张设置）。";
                         }
-                        string msg = $"已一次性发送 {frames.Count} 页（每页 {copies} 份）到打印机：{printer}";
-                        return msg;
+                        return $"已一次性发送 {frames.Count} 页（每页 {copies} 份）到打印机：{printer}";
                     }
                     finally
                     {

@@ -281,10 +281,8 @@ namespace Acute.Cmd.BatchSetXYZ
                     double[] scales = ComputeScales(settings, size);
                     if (scales == null) { skipped++; continue; }
 
-                    Point3d anchor = ResolveAnchor(bbox, settings.AnchorMode);
-
                     Plane plane = Plane.WorldXY;
-                    plane.Origin = anchor;
+                    plane.Origin = ResolveAnchor(bbox, settings.AnchorMode);
                     Transform xf = Transform.Scale(plane, scales[0], scales[1], scales[2]);
                     if (!xf.IsValid) { skipped++; continue; }
 

@@ -78,7 +78,7 @@ namespace Acute.Cmd.DualSectionUnfold
                 NurbsCurve nc = ccp.ToNurbsCurve();
                 if (nc != null) foreach (ControlPoint cp in nc.Points) pts.Add(cp.Location);
             }
-            bool planar = Plane.FitPlaneToPoints(pts, out pl, out double dev) == 0 && dev <= tol * 10;
+            bool planar = Plane.FitPlaneToPoints(pts, out pl, out double dev) == PlaneFitResult.Success && dev <= tol * 10;
             if (planar && Math.Abs(pl.Normal.Z) <= .999)
             {
                 // 平面不水平时按法向重建 X/Y 轴。
@@ -99,8 +99,7 @@ namespace Acute.Cmd.DualSectionUnfold
                 if (!planar) { a = Curve.ProjectToPlane(a, pl) ?? a; b = Curve.ProjectToPlane(b, pl) ?? b; }
             }
             // 原点取第一条线的起点。
-            Point3d pubPt = pts[0];
-            pl.Origin = pubPt;
+            pl.Origin = pts[0];
 
             // From here both curves lie in 2D with Z as the plane normal, so later cross products
             // use only their Z component as the turn direction.

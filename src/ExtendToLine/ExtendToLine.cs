@@ -173,8 +173,7 @@ namespace Acute.Cmd.ExtendToLine
             gb.GeometryFilter = ObjectType.Curve;
             gb.SubObjectSelect = false;
             gb.EnablePreSelect(false, true);
-            var resB = gb.Get();
-            if (resB != GetResult.Object) return;
+            if (gb.Get() != GetResult.Object) return;
             var bre = gb.Object(0);
             var bd = bre.Curve();
             if (bd == null) return;

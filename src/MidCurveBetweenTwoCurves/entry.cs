@@ -86,9 +86,8 @@ namespace Acute.Cmd.MidCurveBetweenTwoCurves
 
             double tol = Math.Max(doc.ModelAbsoluteTolerance, 0.001);
             bool reverseB = ShouldReverse(a, b);
-            int sampleCount = DefaultSampleCount;
 
-            List<Point3d> midPts = BuildMidPoints(a, b, reverseB, sampleCount);
+            List<Point3d> midPts = BuildMidPoints(a, b, reverseB, DefaultSampleCount);
             if (midPts.Count < 2)
             {
                 RhinoApp.WriteLine("无法生成中间线。");
@@ -211,8 +210,7 @@ namespace Acute.Cmd.MidCurveBetweenTwoCurves
                 Polyline pl = new Polyline(points);
                 if (pl.Count >= 4)
                 {
-                    PolylineCurve plc = new PolylineCurve(pl);
-                    return plc;
+                    return new PolylineCurve(pl);
                 }
             }
 

@@ -434,7 +434,7 @@ namespace Acute.Cmd.PartInfo
                 // Sorted by XY box area, largest first, so any loop that could contain another is
                 // checked before it.
                 var closedC = joined.Where(c => c != null && c.IsClosed)
-                                    .Select(c => new { C = c, B = ((GeometryBase)c).GetBoundingBox(true) })
+                                    .Select(c => new { C = c, B = c.GetBoundingBox(true) })
                                     .OrderByDescending(x => (x.B.Max.X - x.B.Min.X) * (x.B.Max.Y - x.B.Min.Y))
                                     .ToList();
                 var outers = new List<Curve>();

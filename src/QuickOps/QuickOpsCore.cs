@@ -897,8 +897,7 @@ namespace Acute.Cmd.QuickOps {
             // the joint with the rest of the curve. The trim therefore removes the free end and
             // leaves the piece still attached. Example: for A-B-C clicked on A-B, keep sits just
             // before B.
-            var m = s.PointAt(s.Domain.ParameterAt(idx == 0 ? 0.99 : 0.01));
-            keep = m;
+            keep = s.PointAt(s.Domain.ParameterAt(idx == 0 ? 0.99 : 0.01));
             return true;
         }
 

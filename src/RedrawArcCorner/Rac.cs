@@ -489,16 +489,14 @@ namespace Acute.Cmd.RedrawArcCorner
             int fromIdx = Math.Max(aLo, g0-2);
             int toIdx = Math.Min(bHi, g1+2);
             for(int i=fromIdx;i<toIdx;i++) gapDist = Math.Min(gapDist, new Line(s[i],s[i+1]).DistanceTo(V, true));
-            if(fromIdx>=toIdx){ Point3d p0 = s[g0]; gapDist = p0.DistanceTo(V); }
+            if(fromIdx>=toIdx){ gapDist = s[g0].DistanceTo(V); }
             if(fromIdx<toIdx && tp[fromIdx] < tp[toIdx])
             {
                 Curve sub = crv.Trim(tp[fromIdx], tp[toIdx]);
                 double ct;
                 if(sub!=null && sub.ClosestPoint(V, out ct))
                 {
-                    double cand = gapDist;
-                    Point3d p = sub.PointAt(ct);
-                    gapDist = Math.Min(cand, p.DistanceTo(V));
+                    gapDist = Math.Min(gapDist, sub.PointAt(ct).DistanceTo(V));
                 }
             }
             double R;

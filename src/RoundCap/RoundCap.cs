@@ -197,13 +197,11 @@ namespace Acute.Cmd.RoundCap
                 }
                 // Cancelling the cap point ends the whole command, not just this pair.
                 if (gr != GetResult.Point && gr != GetResult.Nothing) break;
-                var r = ch;
 
                 // 结果在手 → 才动文档
-                var b1 = r1.ObjectId; var b2 = r2.ObjectId;
-                Commit(doc, b1, b2, r);
+                Commit(doc, r1.ObjectId, r2.ObjectId, ch);
                 n++;
-                RhinoApp.WriteLine("✅ 圆头收口：半径 " + r.Radius.ToString("0.###") + "，两条线已修到切点。");
+                RhinoApp.WriteLine("✅ 圆头收口：半径 " + ch.Radius.ToString("0.###") + "，两条线已修到切点。");
             }
 
             if (n > 1) RhinoApp.WriteLine("✅ 圆头收口：共收了 " + n + " 个口。");

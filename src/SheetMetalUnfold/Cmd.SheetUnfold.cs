@@ -102,8 +102,7 @@ namespace Acute.Cmd.SheetMetalUnfold
                 // the Unroller path ran; planar parts do not show it.
                 if (SheetPerf.On)
                 {
-                    double dtv = SheetPerf.Ms(ft);
-                    SheetPerf.Part(dtv, string.Format(CultureInfo.InvariantCulture,
+                    SheetPerf.Part(SheetPerf.Ms(ft), string.Format(CultureInfo.InvariantCulture,
                         "{0} 面{1} 边{2} {3}", item.Key.ToString().Substring(0, 8), b.Faces.Count, b.Edges.Count,
                         fp != null ? ((fp.Planar ? "平面展开" : "原生Unroller[" + LastUnrollPath + "]")
                             + " 折弯" + fp.Bends.Count + " 切割线" + fp.Cut.Count) : "失败"));
@@ -850,7 +849,7 @@ namespace Acute.Cmd.SheetMetalUnfold
                 {
                     Point3d cp;
                     if (k < nc) cp = fp.SrcCand[k];
-                    else if (k < nc + nm) { Plane pl = marks[k - nc].Plane; cp = pl.Origin; }
+                    else if (k < nc + nm) cp = marks[k - nc].Plane.Origin;
                     else cp = h3[k - nc - nm];
                     ur.AddFollowingGeometry(new TextDot(k.ToString(CultureInfo.InvariantCulture), cp));
                 }

@@ -361,8 +361,7 @@ public static class SheetDrawing
 
         if (io.textToCurves != 0 && markIds.Count > 0)
         {
-            var g = "打标文字转曲(逐件跑一次Explode命令 ×" + markIds.Count + ")";
-            SheetPerf.Lap(g, ref T);
+            SheetPerf.Lap("打标文字转曲(逐件跑一次Explode命令 ×" + markIds.Count + ")", ref T);
         }
         // 分拣:按件逐个选中导出。
         if (io.sortFiles != 0) { ExportDxf(doc, parts, loopIds, io); SheetPerf.Lap("分拣DXF(逐件跑一次Export命令)", ref T); }

@@ -1335,8 +1335,7 @@ namespace Acute.Cmd.SmartUnrollLayout
                     Color = p == parts.Length - 1 ? color : System.Drawing.Color.Black,
                     ParentLayerId = parentIdx >= 0 ? doc.Layers[parentIdx].Id : Guid.Empty
                 };
-                int newIdx = doc.Layers.Add(newLayer);
-                parentIdx = newIdx;
+                parentIdx = doc.Layers.Add(newLayer);
             }
 
             return doc.Layers.FindByFullPath(fullPath, -1);

@@ -50,8 +50,7 @@ namespace Acute.Cmd.SplitObject
         double u;
         // The starting ring gets a larger value (0.4) than the other rings (0.01), since the ray
         // begins on that ring itself.
-        bool hit_ = s.Ring(rr).RayHit(P, D, rr == fromR ? 0.4 : 0.01, out u);
-        if (!hit_)
+        if (!s.Ring(rr).RayHit(P, D, rr == fromR ? 0.4 : 0.01, out u))
           continue;
         Point2d C = s.Ring(rr).PointAt(u);
         double d = C.DistanceTo(P);

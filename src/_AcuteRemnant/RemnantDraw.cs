@@ -13,7 +13,6 @@ using System.Drawing;
 using System.Linq;
 using Rhino;
 using Rhino.DocObjects;
-using Rhino.DocObjects.Tables;
 using Rhino.Geometry;
 
 namespace Acute.Cmd._AcuteRemnant
@@ -40,11 +39,9 @@ namespace Acute.Cmd._AcuteRemnant
             }
             if (ix < 0)
             {
-                LayerTable lt = doc.Layers;
-                var nl = new Layer { Name = name, Color = color };
                 // A new layer goes in with the given colour; if Add returns a negative index, the
                 // unlock step is skipped and that index is returned as it is.
-                ix = lt.Add(nl);
+                ix = doc.Layers.Add(new Layer { Name = name, Color = color });
             }
             if (ix >= 0)
             {
