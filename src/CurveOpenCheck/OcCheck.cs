@@ -155,15 +155,17 @@ namespace Acute.Cmd.CurveOpenCheck
             }
 
             // 4) 剩下的断头：找离它最近的另一条线，近的判成 T接，其余按所属段再分
-            var highlySafe = new List<int>();
+            var farEnds = new List<int>();
             // T-check targets are the segments of each joined curve, or the whole curve when
-            // DuplicateSegments returns none.
+            // DuplicateSegments returns none; segments of the end's own joined curve are skipped.
             var segList = new List<Curve>();
-            foreach (var cj in joined)
+            var segOwner = new List<int>();
+            for (int n = 0; n < joined.Length; n++)
             {
+                var cj = joined[n];
                 var pieces = cj.DuplicateSegments();
-                if (pieces == null || pieces.Length == 0) segList.Add(cj);
-                else segList.AddRange(pieces);
+                if (pieces == null || pieces.Length == 0) { segList.Add(cj); segOwner.Add(n); }
+                else { segList.AddRange(pieces); segOwner.AddRange(Enumerable.Repeat(n, pieces.Length)); }
             }
             foreach (int idx in unmatched)
             {
@@ -171,8 +173,10 @@ namespace Acute.Cmd.CurveOpenCheck
                 if (used.Contains(idx)) continue;
                 var lp = loose[idx].Item1;
                 double best = double.MaxValue;
-                foreach (var c in segList)
+                for (int s = 0; s < segList.Count; s++)
                 {
+                    var c = segList[s];
+                    if (segOwner[s] == loose[idx].Item2) continue;
                     // 端点就在这个头上的线段不算
                     if (c.PointAtStart.DistanceTo(lp) <= tol || c.PointAtEnd.DistanceTo(lp) <= tol) continue;
                     double t;
@@ -187,13 +191,13 @@ namespace Acute.Cmd.CurveOpenCheck
                 if (best <= gapMax)
                     issues.Add(new OcIssue { Kind = "T接", At = lp,
                         Note = best <= tol * 2 ? "搭在线中间, 那条线没打断" : string.Format(System.Globalization.CultureInfo.InvariantCulture, "离旁边的线 {0:0.###}", best) });
-                else highlySafe.Add(idx);
+                else farEnds.Add(idx);
             }
 
             // Groups hold at most two ends, since each joined curve has two. When both ends of one
             // curve are left, they form a single gap noted with the start-to-end distance; a lone
             // end is reported as "断头".
-            foreach (var grp in highlySafe.GroupBy(i => loose[i].Item2))
+            foreach (var grp in farEnds.GroupBy(i => loose[i].Item2))
             {
                 var lst = grp.ToList();
                 if (lst.Count == 2)

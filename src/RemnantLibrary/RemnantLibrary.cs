@@ -32,8 +32,8 @@ namespace Acute.Cmd.RemnantLibrary
 
             // --- 弹 Eto 对话框选余料 ---
             var libDlg = new RemnantLibDialog(false);
-            // Stops unless the dialog returns 2 and at least one piece was picked.
-            if (libDlg.ShowModal(RhinoEtoApp.MainWindow) != 2 || libDlg.Picked.Count == 0) return;
+            // Stops unless the dialog returns RcPlace and at least one piece was picked.
+            if (libDlg.ShowModal(RhinoEtoApp.MainWindow) != RemnantLibDialog.RcPlace || libDlg.Picked.Count == 0) return;
             var items = libDlg.Picked;
 
             var cfg = RemnantConfig.Load();
@@ -60,7 +60,7 @@ namespace Acute.Cmd.RemnantLibrary
             var at = gp.Point();
 
             // --- 外形 + 标签照抄余料库里的余料 ---
-            uint idx = doc.BeginUndoRecord("余料放到图上");
+            uint undo = doc.BeginUndoRecord("余料放到图上");
             try
             {
                 double x = at.X;
@@ -75,7 +75,7 @@ namespace Acute.Cmd.RemnantLibrary
                     x += it.W + 100;
                 }
             }
-            finally { if (idx > 0) doc.EndUndoRecord(idx); }
+            finally { if (undo > 0) doc.EndUndoRecord(undo); }
             doc.Views.Redraw();
             RhinoApp.WriteLine(string.Format("余料库: {0} 块余料放到图上了({1})。", items.Count, string.Join("、", items.Select(it => it.No))));
         }

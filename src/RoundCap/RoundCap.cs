@@ -197,13 +197,11 @@ namespace Acute.Cmd.RoundCap
                 }
                 // Cancelling the cap point ends the whole command, not just this pair.
                 if (gr != GetResult.Point && gr != GetResult.Nothing) break;
-                var r = ch;
 
                 // 结果在手 → 才动文档
-                var b1 = r1.ObjectId; var b2 = r2.ObjectId;
-                Commit(doc, b1, b2, r);
+                Commit(doc, r1.ObjectId, r2.ObjectId, ch);
                 n++;
-                RhinoApp.WriteLine("✅ 圆头收口：半径 " + r.Radius.ToString("0.###") + "，两条线已修到切点。");
+                RhinoApp.WriteLine("✅ 圆头收口：半径 " + ch.Radius.ToString("0.###") + "，两条线已修到切点。");
             }
 
             if (n > 1) RhinoApp.WriteLine("✅ 圆头收口：共收了 " + n + " 个口。");
@@ -212,7 +210,7 @@ namespace Acute.Cmd.RoundCap
         // ---------------- 写文档: 一笔撤销内两条线改成修过的 + 半圆 ----------------
         static void Commit(RhinoDoc doc, Guid id1, Guid id2, RoundCapResult r)
         {
-            uint idx = doc.BeginUndoRecord("圆头收口");
+            uint undo = doc.BeginUndoRecord("圆头收口");
             try
             {
                 var o1 = doc.Objects.FindId(id1);
@@ -229,7 +227,7 @@ namespace Acute.Cmd.RoundCap
                 doc.Objects.AddArc(r.Arc, attr);
                 doc.Objects.UnselectAll();
             }
-            finally { doc.EndUndoRecord(idx); doc.Views.Redraw(); }
+            finally { doc.EndUndoRecord(undo); doc.Views.Redraw(); }
         }
 
         // ---------------- 选取 + 解析 ----------------

@@ -85,16 +85,16 @@ namespace Acute.Cmd.SheetMetalUnfold
             _layersDirty = false;
             RhinoDoc doc = RhinoDoc.ActiveDoc;
             if (doc == null) return;
-            var sb = new List<string>();
+            var paths = new List<string>();
             foreach (Layer l in doc.Layers)
             {
                 // Deleted and reference layers are not offered to the panel.
                 if (l == null || l.IsDeleted || l.IsReference) continue;
-                sb.Add(l.FullPath);
+                paths.Add(l.FullPath);
             }
             // Full paths are joined with tabs; for example, layers "A" and "A::B" go over as
             // "A\tA::B". A native failure is ignored.
-            try { SheetNative.SheetUnfoldPanelSetLayers(string.Join("\t", sb)); }
+            try { SheetNative.SheetUnfoldPanelSetLayers(string.Join("\t", paths)); }
             catch { }
         }
 
@@ -169,22 +169,22 @@ namespace Acute.Cmd.SheetMetalUnfold
             }
 
             SheetNative.SheetUnfoldIO io; io = default(SheetNative.SheetUnfoldIO);
-            int pico; int pact = 0;
+            int pollResult; int pact = 0;
             // If the main poll throws, everything is unhooked, and the panel is not served again
             // until Run is called.
-            try { pico = SheetNative.SheetUnfoldPanelPoll(ref io, ref pact); }
+            try { pollResult = SheetNative.SheetUnfoldPanelPoll(ref io, ref pact); }
             catch { Unhook(); return; }
-            if (pico == 0) return;                    // 没客户端在收，或这次没动静
+            if (pollResult == 0) return;                    // 没客户端在收，或这次没动静
             // -1 saves the panel's last settings before unhooking; other negatives unhook without
             // saving.
-            if (pico < 0)
+            if (pollResult < 0)
             {
-                if (pico == -1) SheetCfg.SaveUnfold(io);
+                if (pollResult == -1) SheetCfg.SaveUnfold(io);
                 Unhook();
                 return;
             }
             // Only 1 means a button was pressed; larger values are ignored.
-            if (pico != 1) return;
+            if (pollResult != 1) return;
 
             // Saved before dispatch, so the next Run opens with these values even if the action
             // fails.
@@ -200,14 +200,14 @@ namespace Acute.Cmd.SheetMetalUnfold
             // again.
             try
             {
-                if (pact == 1) SheetUnfolder.Run(io, false);      // 先展开(含标注)
-                else if (pact == 5) SheetUnfolder.Run(io, true);  // 切刀(不标注)
-                else if (pact == 2) ManualMark.Run(io);           // 人工打标
-                else if (pact == 3) OpenMarkPanel(io);            // 批量打标：开板子
-                else if (pact == 4) MarkConvert.Run(io);          // 标记转注释
-                else if (pact == 6) PresetSave(io);               // 配置方案：保存
-                else if (pact == 7) PresetDelete(io);             // 删除配置方案
-                else if (pact == 8) PresetLoad(io);               // 载入配置方案
+                if (pact == SheetNative.ActUnfold) SheetUnfolder.Run(io, false);            // 先展开(含标注)
+                else if (pact == SheetNative.ActUnfoldSpread) SheetUnfolder.Run(io, true);  // 切刀(不标注)
+                else if (pact == SheetNative.ActManualMark) ManualMark.Run(io);             // 人工打标
+                else if (pact == SheetNative.ActBatchMark) OpenMarkPanel(io);               // 批量打标：开板子
+                else if (pact == SheetNative.ActConvert) MarkConvert.Run(io);               // 标记转注释
+                else if (pact == SheetNative.ActPresetSave) PresetSave(io);                 // 配置方案：保存
+                else if (pact == SheetNative.ActPresetDelete) PresetDelete(io);             // 删除配置方案
+                else if (pact == SheetNative.ActPresetLoad) PresetLoad(io);                 // 载入配置方案
             }
             catch (Exception ex)
             {
@@ -374,7 +374,7 @@ namespace Acute.Cmd.SheetMetalUnfold
             // layer is added, with the given color.
             int idx = doc.Layers.FindByFullPath(name, -1);
             if (idx >= 0) { return idx; }
-            return doc.Layers.Add(new Rhino.DocObjects.Layer { Name = name, Color = color });
+            return doc.Layers.AddPath(name, color);
         }
 
         // ════════════════════════════════════════════════

@@ -291,7 +291,7 @@ namespace Acute.Cmd.SmartMarkOrtho
             // Side is turned toward the text point. The tiny squared-length threshold skips this
             // when the text point sits on the midpoint, where the sign of the dot product is
             // meaningless.
-            if (offsetToText.SquareLength > 2.3283064365386963e-10 && Vector3d.Multiply(offsetToText, side) < 0)
+            if (offsetToText.SquareLength > RhinoMath.ZeroTolerance && Vector3d.Multiply(offsetToText, side) < 0)
             {
                 side = -side;
             }
@@ -371,13 +371,13 @@ namespace Acute.Cmd.SmartMarkOrtho
             // to the span. The text therefore lies flat in the construction plane with its
             // baseline along the span.
             var xAxis = ReadableAxis(markPlane, axis);
-            var yAxis = markPlane.Normal;
-            if (!yAxis.Unitize())
+            var normal = markPlane.Normal;
+            if (!normal.Unitize())
             {
-                yAxis = Vector3d.ZAxis;
+                normal = Vector3d.ZAxis;
             }
-            var zAxis = Vector3d.CrossProduct(yAxis, xAxis);
-            var plane = BuildTextPlane(textAnchor, xAxis, zAxis);
+            var yAxis = Vector3d.CrossProduct(normal, xAxis);
+            var plane = BuildTextPlane(textAnchor, xAxis, yAxis);
             var text = new TextEntity
             {
                 Plane = plane,

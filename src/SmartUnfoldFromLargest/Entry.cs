@@ -64,8 +64,7 @@ namespace Acute.Cmd.SmartUnfoldFromLargest
                 if (string.IsNullOrWhiteSpace(name)) name = "Default";
                 var idx = doc.Layers.FindByFullPath(name, -1);
                 if (idx >= 0) return idx;
-                var layer = new Layer { Name = name, Color = color };
-                return doc.Layers.Add(layer);
+                return doc.Layers.AddPath(name, color);
             }
 
             // Returns null on any exception, on empty output, or when no output piece is valid;
@@ -147,13 +146,12 @@ namespace Acute.Cmd.SmartUnfoldFromLargest
                 foreach (var c in innerFlat) c.Transform(toOrigin);
 
                 var sx = overall.Max.X - overall.Min.X;
-                // Despite its name, sz is the Y extent; both sizes are only shown in the prompt,
-                // to one decimal place.
-                var sz = overall.Max.Y - overall.Min.Y;
+                // Both sizes are only shown in the prompt, to one decimal place.
+                var sy = overall.Max.Y - overall.Min.Y;
 
                 // 交互摆放：预览跟随鼠标放置展开图（基准点 = 左下角），Esc=取消。
                 var gp = new GetPoint();
-                gp.SetCommandPrompt(string.Format("点击放置展开图（基准点=左下角，{0:0.#} × {1:0.#}）", sx, sz));
+                gp.SetCommandPrompt(string.Format("点击放置展开图（基准点=左下角，{0:0.#} × {1:0.#}）", sx, sy));
                 // Each redraw draws translated duplicates, so the stored curves stay at the origin
                 // until the final placement transform.
                 gp.DynamicDraw += (sender, ea) =>
@@ -336,6 +334,9 @@ namespace Acute.Cmd.SmartUnfoldFromLargest
                 // neighbour's transform.
                 var visited = new Dictionary<int, Transform>();
                 visited[baseFace] = Transform.Identity;
+                // Maps each reached face to the face that starts its coplanar group.
+                var groupOf = new Dictionary<int, int>();
+                groupOf[baseFace] = baseFace;
 
                 var queue = new Queue<int>();
                 queue.Enqueue(baseFace);
@@ -359,6 +360,7 @@ namespace Acute.Cmd.SmartUnfoldFromLargest
                         if (Coplanar(currIdx, adjIdx) && !FoldedFlatOnTop(currIdx, adjIdx, edge))
                         {
                             visited[adjIdx] = visited[currIdx];
+                            groupOf[adjIdx] = groupOf[currIdx];
                             queue.Enqueue(adjIdx);
                             continue;
                         }
@@ -394,6 +396,7 @@ namespace Acute.Cmd.SmartUnfoldFromLargest
                         // original plane; composing with the current face's transform then carries
                         // it on into the base plane.
                         visited[adjIdx] = visited[currIdx] * rot;
+                        groupOf[adjIdx] = adjIdx;
                         queue.Enqueue(adjIdx);
                     }
                 }
@@ -412,6 +415,7 @@ namespace Acute.Cmd.SmartUnfoldFromLargest
                 var toWorld = Transform.PlaneToPlane(basePlane, Plane.WorldXY);
 
                 var flatFaces = new List<Brep>();
+                var groupFaces = new Dictionary<int, List<Brep>>();
                 int unfoldedCount = 0;
                 for (int i = 0; i < faceCount; i++)
                 {
@@ -419,7 +423,15 @@ namespace Acute.Cmd.SmartUnfoldFromLargest
                     unfoldedCount++;
                     var face = brep.Faces[i].DuplicateFace(false);
                     face.Transform(toWorld * visited[i]);
-                    flatFaces.Add(face);
+                    if (!groupFaces.ContainsKey(groupOf[i])) groupFaces[groupOf[i]] = new List<Brep>();
+                    groupFaces[groupOf[i]].Add(face);
+                }
+                // Faces merged as coplanar become one face, so their shared edges are not bends.
+                foreach (var g in groupFaces.Values)
+                {
+                    var gj = Brep.JoinBreps(g, tol);
+                    if (gj == null || gj.Length == 0) { flatFaces.AddRange(g); continue; }
+                    foreach (var gb in gj) { gb.MergeCoplanarFaces(tol); flatFaces.Add(gb); }
                 }
                 // Faces left out of visited are curved faces or faces not reached through shared
                 // planar edges.

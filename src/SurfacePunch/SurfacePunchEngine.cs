@@ -309,20 +309,20 @@ namespace Acute.Cmd.SurfacePunch
             {
                 // Filled by the poll with the panel's current values once it has closed.
                 SurfacePunchNative.SurfacePunchIO o = default(SurfacePunchNative.SurfacePunchIO);
-                int isOk = 1, st;
+                int outcome = 1, st;
                 // An exception while polling unhooks the handler so it does not fire on every idle
                 // tick.
-                try { st = SurfacePunchNative.SurfacePunchDialogPoll(ref o, ref isOk); }
+                try { st = SurfacePunchNative.SurfacePunchDialogPoll(ref o, ref outcome); }
                 catch { RhinoApp.Idle -= onIdle; return; }
                 if (st == 0) return;                                  // 还没按确定 / 取消
                 // Unhooked before any work so Execute runs at most once for this panel.
                 RhinoApp.Idle -= onIdle;
-                // With status 1 and isOk 1 the panel values are saved and the command then reports
+                // With status 1 and outcome 1 the panel values are saved and the command then reports
                 // cancelled.
-                if (st == 1 && isOk == 1) SaveCfg(FromIO(o));
-                // Execution goes on only when st is 1 and isOk is 0; every other finished status
+                if (st == 1 && outcome == 1) SaveCfg(FromIO(o));
+                // Execution goes on only when st is 1 and outcome is 0; every other finished status
                 // reports cancelled.
-                if (st != 1 || isOk != 0) { RhinoApp.WriteLine("曲面开孔：已取消。"); return; }
+                if (st != 1 || outcome != 0) { RhinoApp.WriteLine("曲面开孔：已取消。"); return; }
 
                 // FromIO clamps the panel values, so Execute gets a positive diameter, pitches and
                 // counts.
@@ -930,7 +930,7 @@ namespace Acute.Cmd.SurfacePunch
             double half = Math.Max(0, (len - wid) / 2);
             // Below this threshold the straight sides are too short to matter, so a circle of the
             // same width is returned.
-            if (half <= 2.3283064365386963e-10) return new Circle(pl, rad).ToNurbsCurve();   // 总长没撑开直径 ⇒ 就是圆
+            if (half <= RhinoMath.ZeroTolerance) return new Circle(pl, rad).ToNurbsCurve();   // 总长没撑开直径 ⇒ 就是圆
 
             // 四段首尾相接：右半圆、下直边、左半圆、上直边
             var topRight = new Point3d(half, rad, 0);       // +X 方向的直线端点（上面一条）

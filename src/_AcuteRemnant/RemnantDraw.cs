@@ -13,7 +13,6 @@ using System.Drawing;
 using System.Linq;
 using Rhino;
 using Rhino.DocObjects;
-using Rhino.DocObjects.Tables;
 using Rhino.Geometry;
 
 namespace Acute.Cmd._AcuteRemnant
@@ -40,11 +39,9 @@ namespace Acute.Cmd._AcuteRemnant
             }
             if (ix < 0)
             {
-                LayerTable lt = doc.Layers;
-                var nl = new Layer { Name = name, Color = color };
                 // A new layer goes in with the given colour; if Add returns a negative index, the
                 // unlock step is skipped and that index is returned as it is.
-                ix = lt.Add(nl);
+                ix = doc.Layers.Add(new Layer { Name = name, Color = color });
             }
             if (ix >= 0)
             {
@@ -65,7 +62,7 @@ namespace Acute.Cmd._AcuteRemnant
             var list = new List<RhinoObject>();
             // Indices of the two remnant layers, or -1 when missing, in which case the matching
             // check below is skipped. Unlike LayerOf, this does not create the layers.
-            int lyTag = doc.Layers.FindByFullPath(cfg.Layer, -1);
+            int lyOutline = doc.Layers.FindByFullPath(cfg.Layer, -1);
             int lyMark = doc.Layers.FindByFullPath(cfg.MarkLayer, -1);
             // Locked objects are counted; hidden and deleted ones are not.
             var filter = new ObjectEnumeratorSettings
@@ -76,7 +73,7 @@ namespace Acute.Cmd._AcuteRemnant
             foreach (RhinoObject obj in doc.Objects.GetObjectList(filter))
             {
                 if (obj == null || obj.Id == frameId) { continue; }
-                if (lyTag >= 0 && obj.Attributes.LayerIndex == lyTag) { continue; }
+                if (lyOutline >= 0 && obj.Attributes.LayerIndex == lyOutline) { continue; }
                 if (lyMark >= 0 && obj.Attributes.LayerIndex == lyMark) { continue; }
                 // Only the XY extent of the box is compared, so Z is ignored.
                 BoundingBox bb = obj.Geometry.GetBoundingBox(true);
