@@ -3,7 +3,7 @@
  * originals. RunScript joins the picked curves and splits the results into closed and open. It
  * then asks for the amount and mode, and scales a copy of each closed curve about its box centre
  * along the active construction plane's axes. Finally it deletes every picked object and adds the
- * scaled closed curves and the open leftovers back.
+ * scaled closed curves, the closed curves it could not scale and the open leftovers back.
  */
 using System;
 using System.Collections.Generic;
@@ -88,17 +88,19 @@ namespace Acute.Cmd.xiugaikuangao {
 
       // 4. 执行变换 (仅改变纯封闭的曲线)
       List<Curve> newCurves = new List<Curve>();
+      List<Curve> keptCurves = new List<Curve>();
 
       foreach (var curve in closedCurves) {
         Plane currentPlane = doc.Views.ActiveView.ActiveViewport.ConstructionPlane();
         BoundingBox bbox = curve.GetBoundingBox(currentPlane);
 
         // Width and height of the curve's box along the construction plane's X and Y axes; a curve
-        // with no extent in either direction is skipped.
+        // with no extent in either direction is kept unchanged.
         double width = bbox.Max.X - bbox.Min.X;
         double height = bbox.Max.Y - bbox.Min.Y;
 
         if (width < RhinoMath.ZeroTolerance || height < RhinoMath.ZeroTolerance) {
+          keptCurves.Add(curve);
           continue;
         }
 
@@ -137,7 +139,7 @@ namespace Acute.Cmd.xiugaikuangao {
       }
 
       // 添加修改后的新封闭曲线
-      foreach (var crv in newCurves) {
+      foreach (var crv in newCurves.Concat(keptCurves)) {
         doc.Objects.AddCurve(crv);
       }
 

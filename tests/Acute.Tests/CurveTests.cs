@@ -239,9 +239,14 @@ namespace Acute.Tests
         {
             var doc = Host.NewDoc();
             Host.Type("_Rectangle 200,100 300,150");
-            var o = Run("xiugaikuangao", Acute.Cmd.xiugaikuangao.Entry.Run, "1", "", "10", ""); _out.WriteLine(o);
-            var b = Curves(doc).Single().GetBoundingBox(true);
+            // An upright outline has no height on the top plane: it stays as it was.
+            doc.Objects.AddCurve(new PolylineCurve(new[] { new Point3d(400, 0, 0), new Point3d(410, 0, 0), new Point3d(410, 0, 10), new Point3d(400, 0, 10), new Point3d(400, 0, 0) }));
+            var o = Run("xiugaikuangao", Acute.Cmd.xiugaikuangao.Entry.Run, "1,2", "", "10", ""); _out.WriteLine(o);
+            var c = Curves(doc);
+            Assert.Equal(2, c.Length);
+            var b = c.Single(x => x.GetBoundingBox(true).Min.X < 300).GetBoundingBox(true);
             Assert.Equal(new Point3d(195, 100, 0), b.Min, new Host.PointTol()); Assert.Equal(new Point3d(305, 150, 0), b.Max, new Host.PointTol());
+            Assert.Equal(new Point3d(410, 0, 10), c.Single(x => x.GetBoundingBox(true).Min.X >= 300).GetBoundingBox(true).Max, new Host.PointTol());
         }
 
         [Fact]
