@@ -74,14 +74,10 @@ namespace Acute
             // An ACUTERH_DIR value is tried before every fixed folder, so it wins whenever the
             // library exists there.
             if (!string.IsNullOrEmpty(env)) candidates.Add(env);
-            // 固定的安装/开发路径
-            candidates.Add(@"E:\AcuteRH\bin");
-            candidates.Add(@"C:\Acute\Rhino\bin");
-            candidates.Add(@"D:\AcuteRH\bin");
-            candidates.Add(@"E:\Scripts\AcuteRH\bin");
             // 插件自身所在目录
             try {
-                // The plug-in's own folder and its AcuteRH and bin subfolders are tried last.
+                // The plug-in's own folder and its AcuteRH and bin subfolders come before the fixed
+                // folders.
                 var dir = System.IO.Path.GetDirectoryName(typeof(ToolboxNative).Assembly.Location);
                 if (!string.IsNullOrEmpty(dir)) {
                     candidates.Add(dir);
@@ -89,6 +85,11 @@ namespace Acute
                     candidates.Add(System.IO.Path.Combine(dir, "bin"));
                 }
             } catch { }
+            // 固定的安装/开发路径
+            candidates.Add(@"E:\AcuteRH\bin");
+            candidates.Add(@"C:\Acute\Rhino\bin");
+            candidates.Add(@"D:\AcuteRH\bin");
+            candidates.Add(@"E:\Scripts\AcuteRH\bin");
             foreach (var c in candidates) {
                 try {
                     var p = System.IO.Path.Combine(c, "AcuteRHEngine.dll");

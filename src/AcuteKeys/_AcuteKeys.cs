@@ -46,11 +46,11 @@ namespace Acute.Cmd.AcuteKeys {
             var dirs = new List<string>();
             var env = Environment.GetEnvironmentVariable("ACUTERH_DIR");
             if (!string.IsNullOrEmpty(env)) dirs.Add(env);
+            try { var here = Path.GetDirectoryName(typeof(KeyMgrNative).Assembly.Location); if (!string.IsNullOrEmpty(here)) { dirs.Add(here); dirs.Add(Path.Combine(here, "AcuteRH")); } } catch { }
             dirs.Add(@"E:\AcuteRH\bin");
             dirs.Add(@"C:\Acute\Rhino\bin");
             dirs.Add(@"D:\AcuteRH\bin");
             dirs.Add(@"E:\Scripts\AcuteRH\bin");
-            try { var here = Path.GetDirectoryName(typeof(KeyMgrNative).Assembly.Location); if (!string.IsNullOrEmpty(here)) { dirs.Add(here); dirs.Add(Path.Combine(here, "AcuteRH")); } } catch { }
             foreach (var d in dirs) {
                 // A folder whose file exists but will not load is skipped, and the search goes on
                 // to the next folder.

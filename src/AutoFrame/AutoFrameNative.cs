@@ -72,19 +72,17 @@ namespace Acute.Cmd.AutoFrame
         [DllImport("AcuteRHEngine.dll", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.StdCall)]
         public static extern void AutoFramePanelStatus(string text, int isError);
 
-        /// <summary>加载引擎 AcuteRHEngine.dll（依次尝试环境变量、固定目录与插件所在目录）。</summary>
+        /// <summary>加载引擎 AcuteRHEngine.dll（依次尝试环境变量、插件所在目录与固定目录）。</summary>
         public static bool EnsureLoaded(out string err)
         {
             err = null;
             if (_loaded) return true;
-            // Candidates are tried in order: the environment variable folder, two fixed folders,
-            // then the plug-in's folder and its subfolders. The first folder where the file exists
+            // Candidates are tried in order: the environment variable folder, the plug-in's folder
+            // and its subfolders, then two fixed folders. The first folder where the file exists
             // and loads wins.
             var list = new List<string>();
             string fromEnv = Environment.GetEnvironmentVariable("ACUTERH_DIR");
             if (!string.IsNullOrEmpty(fromEnv)) list.Add(fromEnv);
-            list.Add(@"C:\Acute\Rhino\bin");
-            list.Add(@"E:\AcuteVS\Acute-RC\hosts\rhino\AcuteRH\bin");
             try
             {
                 // Any exception from resolving the assembly folder is swallowed, which skips only
@@ -99,6 +97,8 @@ namespace Acute.Cmd.AutoFrame
                 }
             }
             catch { }
+            list.Add(@"C:\Acute\Rhino\bin");
+            list.Add(@"E:\AcuteVS\Acute-RC\hosts\rhino\AcuteRH\bin");
             foreach (string dir in list)
             {
                 try

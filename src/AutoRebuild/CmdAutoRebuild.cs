@@ -204,14 +204,10 @@ namespace Acute.Cmd.AutoRebuild
             if (_loaded) return true;
             // in case env var missing, fall back to known installs
             var cands = new List<string>();
-            // Probe order: the environment variable, then fixed folders, then the add-in's own
-            // folder and its AcuteRH subfolder; the first folder holding a loadable file wins.
+            // Probe order: the environment variable, then the add-in's own folder and its AcuteRH
+            // subfolder, then fixed folders; the first folder holding a loadable file wins.
             var env = Environment.GetEnvironmentVariable("ACUTERH_DIR");
             if (!string.IsNullOrEmpty(env)) cands.Add(env);
-            cands.Add(@"E:\AcuteRH\bin");
-            cands.Add(@"C:\Acute\Rhino\bin");
-            cands.Add(@"D:\AcuteRH\bin");
-            cands.Add(@"E:\Scripts\AcuteRH\bin");
             try
             {
                 // Location can be empty, e.g. for an assembly loaded from bytes, hence the empty
@@ -221,6 +217,10 @@ namespace Acute.Cmd.AutoRebuild
                 if (!string.IsNullOrEmpty(dir)) { cands.Add(dir); cands.Add(System.IO.Path.Combine(dir, "AcuteRH")); }
             }
             catch { }
+            cands.Add(@"E:\AcuteRH\bin");
+            cands.Add(@"C:\Acute\Rhino\bin");
+            cands.Add(@"D:\AcuteRH\bin");
+            cands.Add(@"E:\Scripts\AcuteRH\bin");
             foreach (var d in cands)
             {
                 try

@@ -14,7 +14,7 @@ using Rhino.UI;
 namespace Acute.Cmd.BatchPrint
 {
   /// <summary>批量打印原生面板接口。
-  /// 打开前确保 AcuteRHEngine 已进进程（ACUTERH_DIR / C:\Acute\Rhino\bin / 当前程序集目录）。</summary>
+  /// 打开前确保 AcuteRHEngine 已进进程（ACUTERH_DIR / 当前程序集目录 / C:\Acute\Rhino\bin）。</summary>
   public static class BatchPrintNative
   {
     /// <summary>
@@ -104,13 +104,11 @@ namespace Acute.Cmd.BatchPrint
     {
       err = null;
       if (_loaded) { return true; }
-      // Search order: the environment variable first, then fixed install folders, then the
-      // assembly's own folder and its subfolders. The first candidate that exists and loads wins.
+      // Search order: the environment variable first, then the assembly's own folder and its
+      // subfolders, then fixed install folders. The first candidate that exists and loads wins.
       var dirs = new System.Collections.Generic.List<string>();
       string env = System.Environment.GetEnvironmentVariable("ACUTERH_DIR");
       if (!string.IsNullOrEmpty(env)) { dirs.Add(env); }
-      dirs.Add(@"C:\Acute\Rhino\bin");
-      dirs.Add(@"E:\AcuteVS\Acute-RC\hosts\rhino\AcuteRH\bin");
       try
       {
         string d = System.IO.Path.GetDirectoryName(typeof(BatchPrintNative).Assembly.Location);
@@ -123,6 +121,8 @@ namespace Acute.Cmd.BatchPrint
         }
       }
       catch { /* ignore */ }
+      dirs.Add(@"C:\Acute\Rhino\bin");
+      dirs.Add(@"E:\AcuteVS\Acute-RC\hosts\rhino\AcuteRH\bin");
       foreach (string dir in dirs)
       {
         try

@@ -132,22 +132,18 @@ namespace Acute.Cmd.BatchSetXYZ
         private static bool _loaded;
 
         /// <summary>
-        /// 确保 AcuteRHEngine.dll 已加载：依次尝试环境变量 ACUTERH_DIR、约定目录、插件同目录及其 AcuteRH 子目录。
+        /// 确保 AcuteRHEngine.dll 已加载：依次尝试环境变量 ACUTERH_DIR、插件同目录及其 AcuteRH 子目录、约定目录。
         /// </summary>
         public static bool EnsureLoaded(out string err)
         {
             err = null;
             if (_loaded) return true;
             var cands = new List<string>();
-            // Folders are tried in list order: the environment variable first, then the fixed
-            // install folders, then the plug-in assembly's own folder and its AcuteRH subfolder.
+            // Folders are tried in list order: the environment variable first, then the plug-in
+            // assembly's own folder and its AcuteRH subfolder, then the fixed install folders.
             // The first folder whose DLL LoadLibraryW accepts wins.
             string env = Environment.GetEnvironmentVariable("ACUTERH_DIR");
             if (!string.IsNullOrEmpty(env)) cands.Add(env);
-            cands.Add(@"E:\AcuteRH\bin");
-            cands.Add(@"C:\Acute\Rhino\bin");
-            cands.Add(@"D:\AcuteRH\bin");
-            cands.Add(@"E:\Scripts\AcuteRH\bin");
             try
             {
                 // Assembly.Location can be empty for assemblies not loaded from a file, hence the
@@ -160,6 +156,10 @@ namespace Acute.Cmd.BatchSetXYZ
                 }
             }
             catch { }
+            cands.Add(@"E:\AcuteRH\bin");
+            cands.Add(@"C:\Acute\Rhino\bin");
+            cands.Add(@"D:\AcuteRH\bin");
+            cands.Add(@"E:\Scripts\AcuteRH\bin");
             foreach (string d in cands)
             {
                 try

@@ -66,10 +66,6 @@ namespace Acute.Cmd.BatchSmartDim
             var tries = new List<string>();
             string env = Environment.GetEnvironmentVariable("ACUTERH_DIR");
             if (!string.IsNullOrEmpty(env)) tries.Add(env);
-            tries.Add(@"E:\AcuteRH\bin");
-            tries.Add(@"C:\Acute\Rhino\bin");
-            tries.Add(@"D:\AcuteRH\bin");
-            tries.Add(@"E:\Scripts\AcuteRH\bin");
             try
             {
                 string asmDir = Path.GetDirectoryName(typeof(BatchDimNative).Assembly.Location);
@@ -80,6 +76,10 @@ namespace Acute.Cmd.BatchSmartDim
                 }
             }
             catch { }
+            tries.Add(@"E:\AcuteRH\bin");
+            tries.Add(@"C:\Acute\Rhino\bin");
+            tries.Add(@"D:\AcuteRH\bin");
+            tries.Add(@"E:\Scripts\AcuteRH\bin");
 
             foreach (string d in tries)
             {

@@ -56,16 +56,12 @@ namespace Acute.Cmd.BendFlange
             err = null;
             if (_loaded) return true;
 
-            // Probe order is the ACUTERH_DIR environment variable if set, then fixed directories,
-            // then the plug-in assembly's folder and its AcuteRH subfolder. The first directory
-            // where the file exists and loads wins.
+            // Probe order is the ACUTERH_DIR environment variable if set, then the plug-in
+            // assembly's folder and its AcuteRH subfolder, then fixed directories. The first
+            // directory where the file exists and loads wins.
             var tries = new List<string>();
             string env = Environment.GetEnvironmentVariable("ACUTERH_DIR");
             if (!string.IsNullOrEmpty(env)) tries.Add(env);
-            tries.Add(@"E:\AcuteRH\bin");
-            tries.Add(@"C:\Acute\Rhino\bin");
-            tries.Add(@"D:\AcuteRH\bin");
-            tries.Add(@"E:\Scripts\AcuteRH\bin");
             // Any failure resolving the assembly location only leaves those two entries out.
             try
             {
@@ -77,6 +73,10 @@ namespace Acute.Cmd.BendFlange
                 }
             }
             catch { }
+            tries.Add(@"E:\AcuteRH\bin");
+            tries.Add(@"C:\Acute\Rhino\bin");
+            tries.Add(@"D:\AcuteRH\bin");
+            tries.Add(@"E:\Scripts\AcuteRH\bin");
 
             foreach (string d in tries)
             {

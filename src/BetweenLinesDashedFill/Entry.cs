@@ -778,8 +778,8 @@ namespace Acute.Cmd.BetweenLinesDashedFill
         private static bool _loaded;
 
         /// <summary>
-        /// Tries an environment variable directory, then several fixed directories, then the
-        /// assembly's folder and a subfolder of it. The first file that exists and loads wins. Once
+        /// Tries an environment variable directory, then the assembly's folder and a subfolder of
+        /// it, then several fixed directories. The first file that exists and loads wins. Once
         /// the library is loaded by full path, the DllImport entry point resolves to that module,
         /// which is why this must run before ShowDashedFillDialog.
         /// </summary>
@@ -797,10 +797,6 @@ namespace Acute.Cmd.BetweenLinesDashedFill
             {
                 candidates.Add(envDir);
             }
-            candidates.Add("E:\\AcuteRH\\bin");
-            candidates.Add("C:\\Acute\\Rhino\\bin");
-            candidates.Add("D:\\AcuteRH\\bin");
-            candidates.Add("E:\\Scripts\\AcuteRH\\bin");
             try
             {
                 string asmDir = Path.GetDirectoryName(typeof(DashedFillNative).Assembly.Location);
@@ -811,6 +807,10 @@ namespace Acute.Cmd.BetweenLinesDashedFill
                 }
             }
             catch { }
+            candidates.Add("E:\\AcuteRH\\bin");
+            candidates.Add("C:\\Acute\\Rhino\\bin");
+            candidates.Add("D:\\AcuteRH\\bin");
+            candidates.Add("E:\\Scripts\\AcuteRH\\bin");
 
             foreach (var dir in candidates)
             {

@@ -42,11 +42,10 @@ namespace Acute.Cmd.BoxGenerate
             err = null;
             if (_loaded) return true;
             var dirs = new List<string>();
-            // The environment variable's folder is tried first, then a fixed install folder, then
-            // the assembly's own folder and its two subfolders.
+            // The environment variable's folder is tried first, then the assembly's own folder and
+            // its two subfolders, then a fixed install folder.
             string env = System.Environment.GetEnvironmentVariable("ACUTERH_DIR");
             if (!string.IsNullOrEmpty(env)) dirs.Add(env);
-            dirs.Add(@"C:\Acute\Rhino\bin");
             try
             {
                 // Errors while reading the assembly location only drop those candidate folders.
@@ -54,6 +53,7 @@ namespace Acute.Cmd.BoxGenerate
                 if (!string.IsNullOrEmpty(here)) { dirs.Add(here); dirs.Add(Path.Combine(here, "bin")); dirs.Add(Path.Combine(here, "AcuteRH")); }
             }
             catch { }
+            dirs.Add(@"C:\Acute\Rhino\bin");
             foreach (string d in dirs)
             {
                 try

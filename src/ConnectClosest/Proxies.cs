@@ -54,8 +54,8 @@ namespace Acute.Cmd.ConnectClosest
         public static extern int ConnectDialogPoll(ref ConnectIO io, ref int outcome);
         static bool _loaded;
         /// <summary>
-        /// Searches a directory from an environment variable first, then fixed install folders,
-        /// then this assembly's folder and a subfolder of it. It stops at the first file that
+        /// Searches a directory from an environment variable first, then this assembly's folder and
+        /// a subfolder of it, then fixed install folders. It stops at the first file that
         /// exists and loads. A success is cached, so later calls return at once.
         /// </summary>
         public static bool EnsureLoaded(out string err)
@@ -65,16 +65,16 @@ namespace Acute.Cmd.ConnectClosest
             var dirs = new List<string>();
             string env = Environment.GetEnvironmentVariable("ACUTERH_DIR");
             if (!string.IsNullOrEmpty(env)) dirs.Add(env);
-            dirs.Add(@"E:\AcuteRH\bin");
-            dirs.Add(@"C:\Acute\Rhino\bin");
-            dirs.Add(@"D:\AcuteRH\bin");
-            dirs.Add(@"E:\Scripts\AcuteRH\bin");
             try
             {
                 string a = System.IO.Path.GetDirectoryName(typeof(ConnectNative).Assembly.Location);
                 if (!string.IsNullOrEmpty(a)) { dirs.Add(a); dirs.Add(System.IO.Path.Combine(a, "AcuteRH")); }
             }
             catch { }
+            dirs.Add(@"E:\AcuteRH\bin");
+            dirs.Add(@"C:\Acute\Rhino\bin");
+            dirs.Add(@"D:\AcuteRH\bin");
+            dirs.Add(@"E:\Scripts\AcuteRH\bin");
             foreach (var d in dirs)
             {
                 try

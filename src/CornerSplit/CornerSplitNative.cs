@@ -35,16 +35,12 @@ namespace Acute.Cmd.CornerSplit
             err = null;
             if (_loaded) return true;
 
-            // Candidates are the folder named by the ACUTERH_DIR variable if set, then a fixed
-            // list of install folders, then this assembly's folder and its AcuteRH subfolder; the
-            // first one holding a loadable copy wins.
+            // Candidates are the folder named by the ACUTERH_DIR variable if set, then this
+            // assembly's folder and its AcuteRH subfolder, then a fixed list of install folders;
+            // the first one holding a loadable copy wins.
             var roots = new System.Collections.Generic.List<string>();
             var env = Environment.GetEnvironmentVariable("ACUTERH_DIR");
             if (!string.IsNullOrEmpty(env)) roots.Add(env);
-            roots.Add(@"E:\AcuteRH\bin");
-            roots.Add(@"C:\Acute\Rhino\bin");
-            roots.Add(@"D:\AcuteRH\bin");
-            roots.Add(@"E:\Scripts\AcuteRH\bin");
             try
             {
                 var self = typeof(CornerSplitNative).Assembly.Location;
@@ -56,6 +52,10 @@ namespace Acute.Cmd.CornerSplit
                 }
             }
             catch { }
+            roots.Add(@"E:\AcuteRH\bin");
+            roots.Add(@"C:\Acute\Rhino\bin");
+            roots.Add(@"D:\AcuteRH\bin");
+            roots.Add(@"E:\Scripts\AcuteRH\bin");
 
             foreach (var root in roots)
             {

@@ -430,8 +430,8 @@ namespace Acute.Cmd.CurveEdit
 
         /// <summary>
         /// Tries each candidate folder in order and stops at the first one whose engine file exists
-        /// and loads. The environment variable is tried first, then fixed folders, then the
-        /// add-in's own folder and its subfolder. On failure err holds the message to show, and the
+        /// and loads. The environment variable is tried first, then the add-in's own folder and its
+        /// subfolder, then fixed folders. On failure err holds the message to show, and the
         /// method returns false.
         /// </summary>
         public static bool EnsureLoaded(out string err)
@@ -441,10 +441,6 @@ namespace Acute.Cmd.CurveEdit
             var dirs = new List<string>();
             string env = Environment.GetEnvironmentVariable("ACUTERH_DIR");
             if (!string.IsNullOrEmpty(env)) dirs.Add(env);
-            dirs.Add(@"E:\AcuteRH\bin");
-            dirs.Add(@"C:\Acute\Rhino\bin");
-            dirs.Add(@"D:\AcuteRH\bin");
-            dirs.Add(@"E:\Scripts\AcuteRH\bin");
             try
             {
                 // Reading the assembly location can throw, so those two candidates are added only
@@ -457,6 +453,10 @@ namespace Acute.Cmd.CurveEdit
                 }
             }
             catch { }
+            dirs.Add(@"E:\AcuteRH\bin");
+            dirs.Add(@"C:\Acute\Rhino\bin");
+            dirs.Add(@"D:\AcuteRH\bin");
+            dirs.Add(@"E:\Scripts\AcuteRH\bin");
             foreach (string d in dirs)
             {
                 try

@@ -48,16 +48,16 @@ namespace Acute.Cmd.DualSectionUnfold
         {
             err = null;
             if (_loaded) return true;
-            // Searched in order: the ACUTERH_DIR variable, fixed install folders, then this
-            // assembly's folder and its AcuteRH subfolder. The first folder whose DLL exists and
+            // Searched in order: the ACUTERH_DIR variable, this assembly's folder and its AcuteRH
+            // subfolder, then fixed install folders. The first folder whose DLL exists and
             // loads wins. Loading it by full path lets the DllImport, which names only the file,
             // bind to that module.
             var cands = new System.Collections.Generic.List<string>();
             string d = Environment.GetEnvironmentVariable("ACUTERH_DIR");
             if (!string.IsNullOrEmpty(d)) cands.Add(d);
+            try { string p = System.IO.Path.GetDirectoryName(typeof(DualSectionNative).Assembly.Location); if (!string.IsNullOrEmpty(p)) { cands.Add(p); cands.Add(System.IO.Path.Combine(p, "AcuteRH")); } } catch { }
             cands.Add(@"E:\AcuteRH\bin"); cands.Add(@"C:\Acute\Rhino\bin"); cands.Add(@"D:\AcuteRH\bin");
             cands.Add(@"E:\Scripts\AcuteRH\bin");
-            try { string p = System.IO.Path.GetDirectoryName(typeof(DualSectionNative).Assembly.Location); if (!string.IsNullOrEmpty(p)) { cands.Add(p); cands.Add(System.IO.Path.Combine(p, "AcuteRH")); } } catch { }
             foreach (var c in cands)
             {
                 try { string q = System.IO.Path.Combine(c, "AcuteRHEngine.dll"); if (System.IO.File.Exists(q) && LoadLibraryW(q) != IntPtr.Zero) { _loaded = true; return true; } } catch { }

@@ -39,13 +39,10 @@ namespace Acute.Cmd.EarTab
             if (_loaded) return true;
             var dirs = new List<string>();
             // Candidates are tried in list order, so a directory named by the environment variable
-            // takes precedence over the fixed install folders and the plug-in's own folder.
+            // takes precedence over the plug-in's own folder, and that over the fixed install
+            // folders.
             string env = Environment.GetEnvironmentVariable("ACUTERH_DIR");
             if (!string.IsNullOrEmpty(env)) dirs.Add(env);
-            dirs.Add(@"E:\AcuteRH\bin");
-            dirs.Add(@"C:\Acute\Rhino\bin");
-            dirs.Add(@"D:\AcuteRH\bin");
-            dirs.Add(@"E:\Scripts\AcuteRH\bin");
             try
             {
                 // If the assembly location cannot be read, only these two candidates are dropped.
@@ -53,6 +50,10 @@ namespace Acute.Cmd.EarTab
                 if (!string.IsNullOrEmpty(asmDir)) { dirs.Add(asmDir); dirs.Add(Path.Combine(asmDir, "AcuteRH")); }
             }
             catch { }
+            dirs.Add(@"E:\AcuteRH\bin");
+            dirs.Add(@"C:\Acute\Rhino\bin");
+            dirs.Add(@"D:\AcuteRH\bin");
+            dirs.Add(@"E:\Scripts\AcuteRH\bin");
             foreach (var d in dirs)
             {
                 try

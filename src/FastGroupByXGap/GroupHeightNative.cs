@@ -108,14 +108,10 @@ namespace Acute.Cmd.FastGroupByXGap
         {
             err = null;
             if (_loaded) return true;
-            // 依次在环境变量目录、几个固定目录和本程序集所在目录里找 AcuteRHEngine.dll
+            // 依次在环境变量目录、本程序集所在目录和几个固定目录里找 AcuteRHEngine.dll
             var candidates = new List<string>();
             string env = Environment.GetEnvironmentVariable("ACUTERH_DIR");
             if (!string.IsNullOrEmpty(env)) candidates.Add(env);
-            candidates.Add(@"E:\AcuteRH\bin");
-            candidates.Add(@"C:\Acute\Rhino\bin");
-            candidates.Add(@"D:\AcuteRH\bin");
-            candidates.Add(@"E:\Scripts\AcuteRH\bin");
             try
             {
                 // Location can fail or be empty, and then the assembly's own folder is skipped.
@@ -127,6 +123,10 @@ namespace Acute.Cmd.FastGroupByXGap
                 }
             }
             catch { }
+            candidates.Add(@"E:\AcuteRH\bin");
+            candidates.Add(@"C:\Acute\Rhino\bin");
+            candidates.Add(@"D:\AcuteRH\bin");
+            candidates.Add(@"E:\Scripts\AcuteRH\bin");
             foreach (var dir in candidates)
             {
                 try

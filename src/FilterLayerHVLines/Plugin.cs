@@ -214,8 +214,8 @@ namespace Acute.Cmd.FilterLayerHVLines
     private static extern IntPtr LoadLibraryW(string p);
 
     /// <summary>
-    /// Tries the folders in order: the ACUTERH_DIR variable, four fixed folders, then this
-    /// assembly's folder and its AcuteRH subfolder. The first folder whose DLL LoadLibraryW accepts
+    /// Tries the folders in order: the ACUTERH_DIR variable, this assembly's folder and its
+    /// AcuteRH subfolder, then four fixed folders. The first folder whose DLL LoadLibraryW accepts
     /// wins, and _loaded caches that success. Probe errors are skipped rather than thrown.
     /// </summary>
     public static bool EnsureLoaded(out string err)
@@ -225,16 +225,16 @@ namespace Acute.Cmd.FilterLayerHVLines
       var paths = new List<string>();
       var env = Environment.GetEnvironmentVariable("ACUTERH_DIR");
       if (!string.IsNullOrEmpty(env)) paths.Add(env);
-      paths.Add(@"E:\AcuteRH\bin");
-      paths.Add(@"C:\Acute\Rhino\bin");
-      paths.Add(@"D:\AcuteRH\bin");
-      paths.Add(@"E:\Scripts\AcuteRH\bin");
       try
       {
         var selfDir = System.IO.Path.GetDirectoryName(typeof(HvLineFilterNative).Assembly.Location);
         if (!string.IsNullOrEmpty(selfDir)) { paths.Add(selfDir); paths.Add(System.IO.Path.Combine(selfDir, "AcuteRH")); }
       }
       catch { }
+      paths.Add(@"E:\AcuteRH\bin");
+      paths.Add(@"C:\Acute\Rhino\bin");
+      paths.Add(@"D:\AcuteRH\bin");
+      paths.Add(@"E:\Scripts\AcuteRH\bin");
       foreach (var p in paths)
       {
         try

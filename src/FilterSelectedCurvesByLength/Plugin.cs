@@ -89,14 +89,10 @@ namespace Acute.Cmd.FilterSelectedCurvesByLength
     {
       err = null;
       if (_loaded) return true;
-      // 常见路径候选：先读环境变量，然后常见研发/产品目录
+      // 常见路径候选：先读环境变量，然后本插件目录，最后常见研发/产品目录
       var paths = new System.Collections.Generic.List<string>();
       var env = Environment.GetEnvironmentVariable("ACUTERH_DIR");
       if (!string.IsNullOrEmpty(env)) paths.Add(env);
-      paths.Add(@"E:\AcuteRH\bin");
-      paths.Add(@"C:\Acute\Rhino\bin");
-      paths.Add(@"D:\AcuteRH\bin");
-      paths.Add(@"E:\Scripts\AcuteRH\bin");
       // 本机插件自己的 bin（同 AcuteRHEngine.dll 可能被复制到插件目录的情况）
       try
       {
@@ -104,6 +100,10 @@ namespace Acute.Cmd.FilterSelectedCurvesByLength
         if (!string.IsNullOrEmpty(selfDir)) { paths.Add(selfDir); paths.Add(System.IO.Path.Combine(selfDir, "AcuteRH")); }
       }
       catch { }
+      paths.Add(@"E:\AcuteRH\bin");
+      paths.Add(@"C:\Acute\Rhino\bin");
+      paths.Add(@"D:\AcuteRH\bin");
+      paths.Add(@"E:\Scripts\AcuteRH\bin");
       foreach (var p in paths)
       {
         try

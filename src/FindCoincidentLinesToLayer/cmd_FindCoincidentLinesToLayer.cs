@@ -687,8 +687,8 @@ namespace Acute.Cmd.FindCoincidentLinesToLayer
 		private static bool _loaded = false;
 
 		/// <summary>
-		/// Tries the ACUTERH_DIR environment variable first, then fixed folders, then this
-		/// assembly's folder and its AcuteRH subfolder. The first AcuteRHEngine.dll that exists and
+		/// Tries the ACUTERH_DIR environment variable first, then this assembly's folder and its
+		/// AcuteRH subfolder, then fixed folders. The first AcuteRHEngine.dll that exists and
 		/// loads wins. Loading it before the DllImport call lets that call bind to the module
 		/// already in memory.
 		/// </summary>
@@ -700,10 +700,6 @@ namespace Acute.Cmd.FindCoincidentLinesToLayer
 			var candidates = new System.Collections.Generic.List<string>();
 			var env = Environment.GetEnvironmentVariable("ACUTERH_DIR");
 			if (!string.IsNullOrEmpty(env)) candidates.Add(env);
-			candidates.Add(@"E:\AcuteRH\bin");
-			candidates.Add(@"C:\Acute\Rhino\bin");
-			candidates.Add(@"D:\AcuteRH\bin");
-			candidates.Add(@"E:\Scripts\AcuteRH\bin");
 			try
 			{
 				var here = System.IO.Path.GetDirectoryName(typeof(CoincidentLineNative).Assembly.Location);
@@ -714,6 +710,10 @@ namespace Acute.Cmd.FindCoincidentLinesToLayer
 				}
 			}
 			catch { }
+			candidates.Add(@"E:\AcuteRH\bin");
+			candidates.Add(@"C:\Acute\Rhino\bin");
+			candidates.Add(@"D:\AcuteRH\bin");
+			candidates.Add(@"E:\Scripts\AcuteRH\bin");
 
 			foreach (var dir in candidates)
 			{

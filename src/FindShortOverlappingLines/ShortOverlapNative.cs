@@ -78,8 +78,8 @@ namespace Acute.Cmd.FindShortOverlappingLines
         }
 
         /// <summary>
-        /// Candidate folders are tried in order: the ACUTERH_DIR environment variable, several
-        /// fixed folders, then the assembly's own folder and its AcuteRH subfolder. The first
+        /// Candidate folders are tried in order: the ACUTERH_DIR environment variable, the
+        /// assembly's own folder and its AcuteRH subfolder, then several fixed folders. The first
         /// existing file that LoadLibraryW loads wins. Errors for one candidate are ignored and the
         /// search moves on.
         /// </summary>
@@ -91,10 +91,6 @@ namespace Acute.Cmd.FindShortOverlappingLines
             var candidates = new List<string>();
             var env = Environment.GetEnvironmentVariable("ACUTERH_DIR");
             if (!string.IsNullOrEmpty(env)) candidates.Add(env);
-            candidates.Add(@"E:\AcuteRH\bin");
-            candidates.Add(@"C:\Acute\Rhino\bin");
-            candidates.Add(@"D:\AcuteRH\bin");
-            candidates.Add(@"E:\Scripts\AcuteRH\bin");
             try
             {
                 var selfDir = Path.GetDirectoryName(typeof(ShortOverlapNative).Assembly.Location);
@@ -105,6 +101,10 @@ namespace Acute.Cmd.FindShortOverlappingLines
                 }
             }
             catch { }
+            candidates.Add(@"E:\AcuteRH\bin");
+            candidates.Add(@"C:\Acute\Rhino\bin");
+            candidates.Add(@"D:\AcuteRH\bin");
+            candidates.Add(@"E:\Scripts\AcuteRH\bin");
 
             foreach (var dir in candidates)
             {

@@ -58,22 +58,22 @@ namespace Acute.Cmd.JointMaker
         {
             err = null;
             if (_loaded) return true;
-            // Folders are tried in order: the environment override first, then the fixed install
-            // folders, then this assembly's folder and its AcuteRH subfolder. The first folder
+            // Folders are tried in order: the environment override first, then this assembly's
+            // folder and its AcuteRH subfolder, then the fixed install folders. The first folder
             // holding a loadable engine wins.
             var dirs = new System.Collections.Generic.List<string>();
             var env = System.Environment.GetEnvironmentVariable("ACUTERH_DIR");
             if (!string.IsNullOrEmpty(env)) dirs.Add(env);
-            dirs.Add(@"E:\AcuteRH\bin");
-            dirs.Add(@"C:\Acute\Rhino\bin");
-            dirs.Add(@"D:\AcuteRH\bin");
-            dirs.Add(@"E:\Scripts\AcuteRH\bin");
             try {
                 // Assembly.Location can be empty, so an empty result adds no folders, and any
                 // exception here is ignored.
                 string here = System.IO.Path.GetDirectoryName(typeof(JointNative).Assembly.Location);
                 if (!string.IsNullOrEmpty(here)) { dirs.Add(here); dirs.Add(System.IO.Path.Combine(here, "AcuteRH")); }
             } catch { }
+            dirs.Add(@"E:\AcuteRH\bin");
+            dirs.Add(@"C:\Acute\Rhino\bin");
+            dirs.Add(@"D:\AcuteRH\bin");
+            dirs.Add(@"E:\Scripts\AcuteRH\bin");
             foreach (string d in dirs)
             {
                 try

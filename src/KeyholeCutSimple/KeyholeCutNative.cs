@@ -30,14 +30,10 @@ namespace Acute.Cmd.KeyholeCutSimple
             err = null;
             if (_loaded) return true;
             var cands = new List<string>();
-            // The candidate order sets the priority: the ACUTERH_DIR variable first, then fixed
-            // folders, then this assembly's folder and its AcuteRH subfolder.
+            // The candidate order sets the priority: the ACUTERH_DIR variable first, then this
+            // assembly's folder and its AcuteRH subfolder, then fixed folders.
             string env = Environment.GetEnvironmentVariable("ACUTERH_DIR");
             if (!string.IsNullOrEmpty(env)) cands.Add(env);
-            cands.Add(@"E:\AcuteRH\bin");
-            cands.Add(@"C:\Acute\Rhino\bin");
-            cands.Add(@"D:\AcuteRH\bin");
-            cands.Add(@"E:\Scripts\AcuteRH\bin");
             try
             {
                 string raw = typeof(KeyholeCutNative).Assembly.Location;
@@ -48,6 +44,10 @@ namespace Acute.Cmd.KeyholeCutSimple
                 }
             }
             catch { }
+            cands.Add(@"E:\AcuteRH\bin");
+            cands.Add(@"C:\Acute\Rhino\bin");
+            cands.Add(@"D:\AcuteRH\bin");
+            cands.Add(@"E:\Scripts\AcuteRH\bin");
             foreach (string d in cands)
             {
                 try

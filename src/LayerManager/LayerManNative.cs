@@ -1,7 +1,7 @@
 /*
  * Declares the exports of AcuteRHEngine.dll and loads that library before any export is called.
- * EnsureLoaded tries the ACUTERH_DIR folder, then fixed folders, then the assembly's own folder
- * and its AcuteRH subfolder. It loads the first file that exists with LoadLibraryW, so later
+ * EnsureLoaded tries the ACUTERH_DIR folder, then the assembly's own folder and its AcuteRH
+ * subfolder, then fixed folders. It loads the first file that exists with LoadLibraryW, so later
  * DllImport calls by that file name bind to the module already loaded. LayerManIO is the block the
  * poll call fills with a panel action's data.
  */
@@ -83,15 +83,15 @@ namespace Acute.Cmd.LayerManager
 			var dirs = new List<string>();
 			string env = Environment.GetEnvironmentVariable("ACUTERH_DIR");
 			if (!string.IsNullOrEmpty(env)) dirs.Add(env);
-			// These folders are tried in this order, after the environment folder.
-			dirs.Add(@"E:\AcuteRH\bin"); dirs.Add(@"C:\Acute\Rhino\bin");
-			dirs.Add(@"D:\AcuteRH\bin"); dirs.Add(@"E:\Scripts\AcuteRH\bin");
 			try
 			{
 				string me = Path.GetDirectoryName(typeof(LayerManNative).Assembly.Location);
 				if (!string.IsNullOrEmpty(me)) { dirs.Add(me); dirs.Add(Path.Combine(me, "AcuteRH")); }
 			}
 			catch { }
+			// These folders are tried in this order, after the environment and assembly folders.
+			dirs.Add(@"E:\AcuteRH\bin"); dirs.Add(@"C:\Acute\Rhino\bin");
+			dirs.Add(@"D:\AcuteRH\bin"); dirs.Add(@"E:\Scripts\AcuteRH\bin");
 			foreach (string d in dirs)
 			{
 				try

@@ -59,7 +59,7 @@ namespace Acute.Cmd.LinePunch
         /// <summary>
         /// Loads the engine DLL by full path, so later DllImport calls that use the bare file name
         /// find the module already in the process. The environment-variable folder is tried first,
-        /// then fixed folders, then this assembly's folder and its AcuteRH subfolder. The first
+        /// then this assembly's folder and its AcuteRH subfolder, then fixed folders. The first
         /// file that loads wins, and errors on any candidate are ignored.
         /// </summary>
         public static bool EnsureLoaded(out string err)
@@ -69,10 +69,6 @@ namespace Acute.Cmd.LinePunch
             var cands = new List<string>();
             string env = Environment.GetEnvironmentVariable("ACUTERH_DIR");
             if (!string.IsNullOrEmpty(env)) cands.Add(env);
-            cands.Add(@"E:\AcuteRH\bin");
-            cands.Add(@"C:\Acute\Rhino\bin");
-            cands.Add(@"D:\AcuteRH\bin");
-            cands.Add(@"E:\Scripts\AcuteRH\bin");
             try
             {
                 string asmDir = System.IO.Path.GetDirectoryName(typeof(LinePunchNative).Assembly.Location);
@@ -83,6 +79,10 @@ namespace Acute.Cmd.LinePunch
                 }
             }
             catch { }
+            cands.Add(@"E:\AcuteRH\bin");
+            cands.Add(@"C:\Acute\Rhino\bin");
+            cands.Add(@"D:\AcuteRH\bin");
+            cands.Add(@"E:\Scripts\AcuteRH\bin");
             foreach (string d in cands)
             {
                 try

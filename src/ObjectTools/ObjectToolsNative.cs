@@ -39,21 +39,21 @@ namespace Acute.Cmd.ObjectTools
             err = null;
             if (_loaded) return true;
             // The search goes in this order: the folder from the environment variable when it is
-            // set, then the fixed folders, then the assembly's own folder and its AcuteRH
-            // subfolder, and the first folder that loads wins.
+            // set, then the assembly's own folder and its AcuteRH subfolder, then the fixed
+            // folders, and the first folder that loads wins.
             var cands = new System.Collections.Generic.List<string>();
             string en = Environment.GetEnvironmentVariable("ACUTERH_DIR");
             if (!string.IsNullOrEmpty(en)) cands.Add(en);
-            cands.Add(@"E:\AcuteRH\bin");
-            cands.Add(@"C:\Acute\Rhino\bin");
-            cands.Add(@"D:\AcuteRH\bin");
-            cands.Add(@"E:\Scripts\AcuteRH\bin");
             try {
                 // This is guarded, so a missing assembly location only drops the two
                 // assembly-relative candidates and does not stop the search.
                 string ad = System.IO.Path.GetDirectoryName(typeof(ObjectToolsNative).Assembly.Location);
                 if (!string.IsNullOrEmpty(ad)) { cands.Add(ad); cands.Add(System.IO.Path.Combine(ad, "AcuteRH")); }
             } catch {}
+            cands.Add(@"E:\AcuteRH\bin");
+            cands.Add(@"C:\Acute\Rhino\bin");
+            cands.Add(@"D:\AcuteRH\bin");
+            cands.Add(@"E:\Scripts\AcuteRH\bin");
             foreach (var d in cands) {
                 try {
                     string p = System.IO.Path.Combine(d, "AcuteRHEngine.dll");

@@ -17,8 +17,8 @@ namespace Acute.Cmd.PartInfo
         private static extern IntPtr LoadLibraryW(string p);
 
         /// <summary>
-        /// Candidates are tried in this order: the ACUTERH_DIR variable, the fixed install folder,
-        /// a bin subfolder beside this assembly, then this assembly's own folder. The first file
+        /// Candidates are tried in this order: the ACUTERH_DIR variable, a bin subfolder beside this
+        /// assembly, this assembly's own folder, then the fixed install folder. The first file
         /// that exists and loads wins, and false is returned only when every candidate fails.
         /// </summary>
         public static bool EnsureLoaded(out string err)
@@ -30,10 +30,9 @@ namespace Acute.Cmd.PartInfo
             var cands = new System.Collections.Generic.List<string>();
             var env = System.Environment.GetEnvironmentVariable("ACUTERH_DIR");
             if (!string.IsNullOrEmpty(env)) cands.Add(env);
-            cands.Add(@"C:\Acute\Rhino\bin");
             try
             {
-                // Any exception here is swallowed, so the search still goes on with the earlier
+                // Any exception here is swallowed, so the search still goes on with the other
                 // candidates.
                 string self = System.IO.Path.GetDirectoryName(typeof(PartInfoNative).Assembly.Location);
                 if (!string.IsNullOrEmpty(self))
@@ -43,6 +42,7 @@ namespace Acute.Cmd.PartInfo
                 }
             }
             catch { }
+            cands.Add(@"C:\Acute\Rhino\bin");
             foreach (var dir in cands)
             {
                 try

@@ -91,15 +91,11 @@ namespace Acute.Cmd.PointPunch
             // Once a candidate has loaded, later calls return at once without searching again.
             if (_loaded) return true;
             var dirs = new List<string>();
-            // Search order is the environment-variable folder, then fixed install folders, then
-            // this assembly's folder and its AcuteRH subfolder; the first folder holding a
+            // Search order is the environment-variable folder, then this assembly's folder and its
+            // AcuteRH subfolder, then fixed install folders; the first folder holding a
             // loadable dll wins.
             string env = Environment.GetEnvironmentVariable("ACUTERH_DIR");
             if (!string.IsNullOrEmpty(env)) dirs.Add(env);
-            dirs.Add(@"E:\AcuteRH\bin");
-            dirs.Add(@"C:\Acute\Rhino\bin");
-            dirs.Add(@"D:\AcuteRH\bin");
-            dirs.Add(@"E:\Scripts\AcuteRH\bin");
             try
             {
                 string bin = Path.GetDirectoryName(typeof(PointPunchNative).Assembly.Location);
@@ -110,6 +106,10 @@ namespace Acute.Cmd.PointPunch
                 }
             }
             catch { }
+            dirs.Add(@"E:\AcuteRH\bin");
+            dirs.Add(@"C:\Acute\Rhino\bin");
+            dirs.Add(@"D:\AcuteRH\bin");
+            dirs.Add(@"E:\Scripts\AcuteRH\bin");
             foreach (var dir in dirs)
             {
                 try

@@ -40,21 +40,20 @@ namespace Acute.Cmd.QuickFlange
         {
             err = null;
             if (_loaded) return true;
-            // Folders are tried in order: ACUTERH_DIR when set, then three fixed folders, then the
-            // assembly's bin subfolder and the assembly folder. The first folder holding a
+            // Folders are tried in order: ACUTERH_DIR when set, then the assembly's bin subfolder
+            // and the assembly folder, then three fixed folders. The first folder holding a
             // loadable copy wins.
             var c = new List<string>();
             var env = Environment.GetEnvironmentVariable("ACUTERH_DIR");
             if (!string.IsNullOrEmpty(env)) c.Add(env);
-            c.Add(@"C:\Acute\Rhino\bin");
-            c.Add(@"E:\AcuteRH\bin");
-            c.Add(@"D:\AcuteRH\bin");
-            // Any exception while reading the assembly location only drops these last two
-            // candidates.
+            // Any exception while reading the assembly location only drops these two candidates.
             try {
                 var asmDir = Path.GetDirectoryName(typeof(QuickFlangeNative).Assembly.Location);
                 if (!string.IsNullOrEmpty(asmDir)) { c.Add(Path.Combine(asmDir, "bin")); c.Add(asmDir); }
             } catch {}
+            c.Add(@"C:\Acute\Rhino\bin");
+            c.Add(@"E:\AcuteRH\bin");
+            c.Add(@"D:\AcuteRH\bin");
             foreach (var d in c)
             {
                 try {

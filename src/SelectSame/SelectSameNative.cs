@@ -30,21 +30,21 @@ namespace Acute.Cmd.SelectSame
         {
             err = null;
             if (_loaded) return true;
-            // The folder named by the environment variable first, then the fixed folders, then
-            // this assembly's folder and its "AcuteRH" subfolder.
+            // The folder named by the environment variable first, then this assembly's folder and
+            // its "AcuteRH" subfolder, then the fixed folders.
             var cands = new System.Collections.Generic.List<string>();
             string d = Environment.GetEnvironmentVariable("ACUTERH_DIR");
             if (!string.IsNullOrEmpty(d)) cands.Add(d);
-            cands.Add(@"E:\AcuteRH\bin");
-            cands.Add(@"C:\Acute\Rhino\bin");
-            cands.Add(@"D:\AcuteRH\bin");
-            cands.Add(@"E:\Scripts\AcuteRH\bin");
             try
             {
                 string here = System.IO.Path.GetDirectoryName(typeof(SelectSameNative).Assembly.Location);
                 if (!string.IsNullOrEmpty(here)) { cands.Add(here); cands.Add(System.IO.Path.Combine(here, "AcuteRH")); }
             }
             catch { }
+            cands.Add(@"E:\AcuteRH\bin");
+            cands.Add(@"C:\Acute\Rhino\bin");
+            cands.Add(@"D:\AcuteRH\bin");
+            cands.Add(@"E:\Scripts\AcuteRH\bin");
             foreach (string dir in cands)
             {
                 try

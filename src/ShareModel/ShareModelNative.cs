@@ -48,14 +48,10 @@ namespace Acute.Cmd.ShareModel
             if (_loaded) return true;
 
             var dirs = new System.Collections.Generic.List<string>();
-            // An environment variable override comes first, then the fixed folders, then the
-            // plug-in's own folder and a subfolder of it.
+            // An environment variable override comes first, then the plug-in's own folder and a
+            // subfolder of it, then the fixed folders.
             string env = Environment.GetEnvironmentVariable("ACUTERH_DIR");
             if (!string.IsNullOrEmpty(env)) dirs.Add(env);
-            dirs.Add(@"E:\AcuteRH\bin");
-            dirs.Add(@"C:\Acute\Rhino\bin");
-            dirs.Add(@"D:\AcuteRH\bin");
-            dirs.Add(@"E:\Scripts\AcuteRH\bin");
             try
             {
                 // Assembly.Location can be empty, for example for an assembly loaded from bytes,
@@ -64,6 +60,10 @@ namespace Acute.Cmd.ShareModel
                 if (!string.IsNullOrEmpty(asmDir)) { dirs.Add(asmDir); dirs.Add(System.IO.Path.Combine(asmDir, "AcuteRH")); }
             }
             catch { }
+            dirs.Add(@"E:\AcuteRH\bin");
+            dirs.Add(@"C:\Acute\Rhino\bin");
+            dirs.Add(@"D:\AcuteRH\bin");
+            dirs.Add(@"E:\Scripts\AcuteRH\bin");
 
             foreach (var dir in dirs)
             {

@@ -51,8 +51,8 @@ namespace Acute.Cmd.SheetMetalUnfold
         static extern IntPtr LoadLibraryW(string p);
 
         /// <summary>
-        /// Searches folders in order: the ACUTERH_DIR environment variable if set, several fixed
-        /// install folders, then the assembly's own folder and a subfolder beside it. The first
+        /// Searches folders in order: the ACUTERH_DIR environment variable if set, the assembly's
+        /// own folder and a subfolder beside it, then several fixed install folders. The first
         /// folder whose file exists and loads wins.
         /// </summary>
         public static bool EnsureLoaded(out string err)
@@ -62,10 +62,6 @@ namespace Acute.Cmd.SheetMetalUnfold
             var dirs = new List<string>();
             string env = Environment.GetEnvironmentVariable("ACUTERH_DIR");
             if (!string.IsNullOrEmpty(env)) dirs.Add(env);
-            dirs.Add(@"E:\AcuteRH\bin");
-            dirs.Add(@"C:\Acute\Rhino\bin");
-            dirs.Add(@"D:\AcuteRH\bin");
-            dirs.Add(@"E:\Scripts\AcuteRH\bin");
             try
             {
                 // Assembly.Location can be empty, for example for an assembly loaded from bytes.
@@ -78,6 +74,10 @@ namespace Acute.Cmd.SheetMetalUnfold
                 }
             }
             catch { }
+            dirs.Add(@"E:\AcuteRH\bin");
+            dirs.Add(@"C:\Acute\Rhino\bin");
+            dirs.Add(@"D:\AcuteRH\bin");
+            dirs.Add(@"E:\Scripts\AcuteRH\bin");
             foreach (var d in dirs)
             {
                 try

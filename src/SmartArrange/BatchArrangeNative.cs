@@ -1,8 +1,8 @@
 /*
  * Binds the native batch-arrange panel calls and makes sure their engine library is in the process
  * before they run. EnsureLoaded must be called first. It walks candidate folders in order: an
- * environment variable, fixed install folders, then this assembly's folder and its AcuteRH
- * subfolder. It loads the first engine file it finds, after which the DllImport calls by bare file
+ * environment variable, this assembly's folder and its AcuteRH subfolder, then fixed install
+ * folders. It loads the first engine file it finds, after which the DllImport calls by bare file
  * name resolve to the module already loaded. A success is remembered in a static flag, and a
  * failure hands back a message for the caller to show. BatchArrangeIO carries spacing and the
  * group flag both ways by reference.
@@ -53,15 +53,11 @@ namespace Acute.Cmd.SmartArrange
 
             var cands = new List<string>();
 
-            // 1) 环境变量直指引擎目录；2) 已知的安装目录。最上面的优先。
+            // 1) 环境变量直指引擎目录。最上面的优先。
             string env = Environment.GetEnvironmentVariable("ACUTERH_DIR");
             if (!string.IsNullOrEmpty(env)) cands.Add(env);
-            cands.Add(@"E:\AcuteRH\bin");
-            cands.Add(@"C:\Acute\Rhino\bin");
-            cands.Add(@"D:\AcuteRH\bin");
-            cands.Add(@"E:\Scripts\AcuteRH\bin");
 
-            // 3) 跟着本 dll 走：本目录及其下的 AcuteRH 子目录
+            // 2) 跟着本 dll 走：本目录及其下的 AcuteRH 子目录
             try
             {
                 // Location is an empty string for an assembly loaded from bytes, hence the check
@@ -74,6 +70,11 @@ namespace Acute.Cmd.SmartArrange
                 }
             }
             catch { }
+            // 3) 已知的安装目录
+            cands.Add(@"E:\AcuteRH\bin");
+            cands.Add(@"C:\Acute\Rhino\bin");
+            cands.Add(@"D:\AcuteRH\bin");
+            cands.Add(@"E:\Scripts\AcuteRH\bin");
 
             foreach (string dir in cands)
             {

@@ -47,15 +47,11 @@ namespace Acute.Cmd.SmartGroup
             err = null;
             if (_loaded) return true;
 
-            // Search order is the environment variable, then fixed directories, then the
-            // assembly's folder and its AcuteRH subfolder; the first file that loads wins.
+            // Search order is the environment variable, then the assembly's folder and its AcuteRH
+            // subfolder, then fixed directories; the first file that loads wins.
             var dirs = new System.Collections.Generic.List<string>();
             var env = System.Environment.GetEnvironmentVariable("ACUTERH_DIR");
             if (!string.IsNullOrEmpty(env)) dirs.Add(env);
-            dirs.Add(@"E:\AcuteRH\bin");
-            dirs.Add(@"C:\Acute\Rhino\bin");
-            dirs.Add(@"D:\AcuteRH\bin");
-            dirs.Add(@"E:\Scripts\AcuteRH\bin");
             try
             {
                 // Assembly.Location can be empty, for example for an assembly loaded from bytes,
@@ -68,6 +64,10 @@ namespace Acute.Cmd.SmartGroup
                 }
             }
             catch { }
+            dirs.Add(@"E:\AcuteRH\bin");
+            dirs.Add(@"C:\Acute\Rhino\bin");
+            dirs.Add(@"D:\AcuteRH\bin");
+            dirs.Add(@"E:\Scripts\AcuteRH\bin");
 
             foreach (var d in dirs)
             {

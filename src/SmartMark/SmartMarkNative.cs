@@ -69,8 +69,8 @@ namespace Acute.Cmd.SmartMark
         public static extern int ShowSmartMarkDialog(ref SmartMarkIO io);
 
         /// <summary>
-        /// Tries the ACUTERH_DIR environment folder first, then fixed install folders, then the
-        /// assembly's own folder and its AcuteRH subfolder. The first folder where the file exists
+        /// Tries the ACUTERH_DIR environment folder first, then the assembly's own folder and its
+        /// AcuteRH subfolder, then fixed install folders. The first folder where the file exists
         /// and LoadLibraryW returns a handle wins. On failure err holds a user-facing message and
         /// false is returned.
         /// </summary>
@@ -82,10 +82,6 @@ namespace Acute.Cmd.SmartMark
             var cands = new List<string>();
             string env = Environment.GetEnvironmentVariable("ACUTERH_DIR");
             if (!string.IsNullOrEmpty(env)) cands.Add(env);
-            cands.Add(@"E:\AcuteRH\bin");
-            cands.Add(@"C:\Acute\Rhino\bin");
-            cands.Add(@"D:\AcuteRH\bin");
-            cands.Add(@"E:\Scripts\AcuteRH\bin");
             try
             {
                 // Assembly.Location can be empty for an assembly loaded from memory, hence the
@@ -98,6 +94,10 @@ namespace Acute.Cmd.SmartMark
                 }
             }
             catch { }
+            cands.Add(@"E:\AcuteRH\bin");
+            cands.Add(@"C:\Acute\Rhino\bin");
+            cands.Add(@"D:\AcuteRH\bin");
+            cands.Add(@"E:\Scripts\AcuteRH\bin");
 
             foreach (var d in cands)
             {

@@ -441,14 +441,10 @@ namespace Acute.Cmd.SmartUnrollLayout
             err = null;
             if (_loaded) return true;
             var cands = new System.Collections.Generic.List<string>();
-            // A folder named by the environment variable is tried first, ahead of the fixed
-            // folders.
+            // A folder named by the environment variable is tried first, then the assembly's
+            // folders, ahead of the fixed folders.
             string env = System.Environment.GetEnvironmentVariable("ACUTERH_DIR");
             if (!string.IsNullOrEmpty(env)) cands.Add(env);
-            cands.Add(@"E:\AcuteRH\bin");
-            cands.Add(@"C:\Acute\Rhino\bin");
-            cands.Add(@"D:\AcuteRH\bin");
-            cands.Add(@"E:\Scripts\AcuteRH\bin");
             try
             {
                 // Reading the assembly location can fail or give an empty string, so these two
@@ -458,6 +454,10 @@ namespace Acute.Cmd.SmartUnrollLayout
                 if (!string.IsNullOrEmpty(asmDir)) { cands.Add(asmDir); cands.Add(System.IO.Path.Combine(asmDir, "AcuteRH")); }
             }
             catch { }
+            cands.Add(@"E:\AcuteRH\bin");
+            cands.Add(@"C:\Acute\Rhino\bin");
+            cands.Add(@"D:\AcuteRH\bin");
+            cands.Add(@"E:\Scripts\AcuteRH\bin");
             foreach (string d in cands)
             {
                 try

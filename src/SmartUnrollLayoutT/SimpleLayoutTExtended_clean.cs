@@ -458,8 +458,8 @@ namespace Acute.Cmd.SmartUnrollLayoutT
 
         /// <summary>
         /// Tries each candidate folder in turn and stops at the first one where the library exists
-        /// and loads. The order is the environment variable, then the fixed install folders, then
-        /// this assembly's folder and its subfolder. Once the module is loaded into the process,
+        /// and loads. The order is the environment variable, then this assembly's folder and its
+        /// subfolder, then the fixed install folders. Once the module is loaded into the process,
         /// the DllImport declarations that use the same file name resolve to it.
         /// </summary>
         public static bool EnsureLoaded(out string err)
@@ -477,15 +477,10 @@ namespace Acute.Cmd.SmartUnrollLayoutT
                 paths.Add(env);
             }
 
-            paths.Add(@"E:\AcuteRH\bin");
-            paths.Add(@"C:\Acute\Rhino\bin");
-            paths.Add(@"D:\AcuteRH\bin");
-            paths.Add(@"E:\Scripts\AcuteRH\bin");
-
             try
             {
                 // The try block and the empty check keep an unavailable assembly location from
-                // stopping the search; the folders already added still count.
+                // stopping the search; the other folders still count.
                 string here = System.IO.Path.GetDirectoryName(typeof(ThickNative).Assembly.Location);
                 if (!string.IsNullOrEmpty(here))
                 {
@@ -496,6 +491,11 @@ namespace Acute.Cmd.SmartUnrollLayoutT
             catch
             {
             }
+
+            paths.Add(@"E:\AcuteRH\bin");
+            paths.Add(@"C:\Acute\Rhino\bin");
+            paths.Add(@"D:\AcuteRH\bin");
+            paths.Add(@"E:\Scripts\AcuteRH\bin");
 
             foreach (string dir in paths)
             {

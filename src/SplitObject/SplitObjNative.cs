@@ -68,20 +68,20 @@ namespace Acute.Cmd.SplitObject
         {
             err = null;
             if (_loaded) return true;
-            // Folders are tried in order: the environment override first, then the fixed install
-            // folders, then this assembly's folder and its AcuteRH subfolder. The first folder
+            // Folders are tried in order: the environment override first, then this assembly's
+            // folder and its AcuteRH subfolder, then the fixed install folders. The first folder
             // holding a loadable engine wins.
             var dirs = new System.Collections.Generic.List<string>();
             var env = System.Environment.GetEnvironmentVariable("ACUTERH_DIR");
             if (!string.IsNullOrEmpty(env)) dirs.Add(env);
-            dirs.Add(@"E:\AcuteRH\bin");
-            dirs.Add(@"C:\Acute\Rhino\bin");
-            dirs.Add(@"D:\AcuteRH\bin");
-            dirs.Add(@"E:\Scripts\AcuteRH\bin");
             try {
                 string here = System.IO.Path.GetDirectoryName(typeof(SplitObjNative).Assembly.Location);
                 if (!string.IsNullOrEmpty(here)) { dirs.Add(here); dirs.Add(System.IO.Path.Combine(here, "AcuteRH")); }
             } catch { }
+            dirs.Add(@"E:\AcuteRH\bin");
+            dirs.Add(@"C:\Acute\Rhino\bin");
+            dirs.Add(@"D:\AcuteRH\bin");
+            dirs.Add(@"E:\Scripts\AcuteRH\bin");
             foreach (string d in dirs)
             {
                 try

@@ -732,7 +732,7 @@ namespace Acute.Cmd.SuperNesting
             return sb.ToString();
         }
 
-        // 引擎候选目录链(环境变量优先,其后固定路径,最后程序集旁)。
+        // 引擎候选目录链(环境变量优先,其后程序集旁,最后固定路径)。
         static System.Collections.Generic.List<string> CandidateDirs()
         {
             // A new list is built on every call, so FindNestUi can insert BinDir at the front
@@ -740,10 +740,6 @@ namespace Acute.Cmd.SuperNesting
             var cands = new System.Collections.Generic.List<string>();
             string env = Environment.GetEnvironmentVariable("ACUTERH_DIR");
             if (!string.IsNullOrEmpty(env)) cands.Add(env);
-            cands.Add(@"E:\AcuteRH\bin");
-            cands.Add(@"C:\Acute\Rhino\bin");
-            cands.Add(@"D:\AcuteRH\bin");
-            cands.Add(@"E:\Scripts\AcuteRH\bin");
             // 程序集旁 / AcuteRH 子目录
             try {
                 string asmDir = System.IO.Path.GetDirectoryName(typeof(SuperNestNative).Assembly.Location);
@@ -752,6 +748,10 @@ namespace Acute.Cmd.SuperNesting
                     cands.Add(System.IO.Path.Combine(asmDir, "AcuteRH"));
                 }
             } catch {}
+            cands.Add(@"E:\AcuteRH\bin");
+            cands.Add(@"C:\Acute\Rhino\bin");
+            cands.Add(@"D:\AcuteRH\bin");
+            cands.Add(@"E:\Scripts\AcuteRH\bin");
             return cands;
         }
 

@@ -51,15 +51,11 @@ namespace Acute.Cmd.SurfacePunch
             err = null;
             if (_loaded) return true;
             // Candidate order decides which copy wins: the environment variable first, then the
-            // fixed directories, then the assembly's folder and its subfolder. The first DLL that
+            // assembly's folder and its subfolder, then the fixed directories. The first DLL that
             // exists and loads ends the search.
             var cands = new System.Collections.Generic.List<string>();
             string env = Environment.GetEnvironmentVariable("ACUTERH_DIR");
             if (!string.IsNullOrEmpty(env)) cands.Add(env);
-            cands.Add(@"E:\AcuteRH\bin");
-            cands.Add(@"C:\Acute\Rhino\bin");
-            cands.Add(@"D:\AcuteRH\bin");
-            cands.Add(@"E:\Scripts\AcuteRH\bin");
             try
             {
                 // Any failure while getting the assembly's folder is swallowed, which only drops
@@ -68,6 +64,10 @@ namespace Acute.Cmd.SurfacePunch
                 if (!string.IsNullOrEmpty(asmDir)) { cands.Add(asmDir); cands.Add(System.IO.Path.Combine(asmDir, "AcuteRH")); }
             }
             catch { }
+            cands.Add(@"E:\AcuteRH\bin");
+            cands.Add(@"C:\Acute\Rhino\bin");
+            cands.Add(@"D:\AcuteRH\bin");
+            cands.Add(@"E:\Scripts\AcuteRH\bin");
             foreach (string dir in cands)
             {
                 try

@@ -62,20 +62,20 @@ namespace Acute.Cmd.TextTools
             // call.
             if (_loaded) return true;
             var dirs = new List<string>();
-            // Folders are tried in order: the environment-variable folder first, then the fixed
-            // folders, then the assembly's folder and its AcuteRH subfolder.
+            // Folders are tried in order: the environment-variable folder first, then the
+            // assembly's folder and its AcuteRH subfolder, then the fixed folders.
             string env = Environment.GetEnvironmentVariable("ACUTERH_DIR");
             if (!string.IsNullOrEmpty(env)) dirs.Add(env);
-            dirs.Add(@"E:\AcuteRH\bin");
-            dirs.Add(@"C:\Acute\Rhino\bin");
-            dirs.Add(@"D:\AcuteRH\bin");
-            dirs.Add(@"E:\Scripts\AcuteRH\bin");
             try
             {
                 string me = Path.GetDirectoryName(typeof(TextToolsNative).Assembly.Location);
                 if (!string.IsNullOrEmpty(me)) { dirs.Add(me); dirs.Add(Path.Combine(me, "AcuteRH")); }
             }
             catch { }
+            dirs.Add(@"E:\AcuteRH\bin");
+            dirs.Add(@"C:\Acute\Rhino\bin");
+            dirs.Add(@"D:\AcuteRH\bin");
+            dirs.Add(@"E:\Scripts\AcuteRH\bin");
             foreach (var d in dirs)
             {
                 try

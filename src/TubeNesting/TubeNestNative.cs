@@ -28,20 +28,20 @@ namespace Acute.Cmd.TubeNesting {
             // Success is cached, and a failed search is tried again on the next call.
             if (_loaded) return true;
             var cands = new List<string>();
-            // Candidates are tried in order: a folder from an environment variable, then fixed
-            // folders, then this assembly's folder and a subfolder of it. Loading by full path
+            // Candidates are tried in order: a folder from an environment variable, then this
+            // assembly's folder and a subfolder of it, then fixed folders. Loading by full path
             // lets the later DllImport, which uses a bare file name, bind to the module already in
             // the process.
             string env = Environment.GetEnvironmentVariable("ACUTERH_DIR");
             if (!string.IsNullOrEmpty(env)) cands.Add(env);
-            cands.Add(@"E:\AcuteRH\bin");
-            cands.Add(@"C:\Acute\Rhino\bin");
-            cands.Add(@"D:\AcuteRH\bin");
-            cands.Add(@"E:\Scripts\AcuteRH\bin");
             try {
                 string myDir = System.IO.Path.GetDirectoryName(typeof(TubeNestNative).Assembly.Location);
                 if (!string.IsNullOrEmpty(myDir)) { cands.Add(myDir); cands.Add(System.IO.Path.Combine(myDir, "AcuteRH")); }
             } catch { }
+            cands.Add(@"E:\AcuteRH\bin");
+            cands.Add(@"C:\Acute\Rhino\bin");
+            cands.Add(@"D:\AcuteRH\bin");
+            cands.Add(@"E:\Scripts\AcuteRH\bin");
             foreach (var dir in cands) {
                 try { var p = System.IO.Path.Combine(dir, "AcuteRHEngine.dll"); if (System.IO.File.Exists(p) && LoadLibraryW(p) != IntPtr.Zero) { _loaded = true; return true; } } catch { }
             }

@@ -659,7 +659,7 @@ namespace Acute.Cmd.chongjianquxian
             [System.Runtime.InteropServices.In, System.Runtime.InteropServices.Out] RebuildProfile[] profiles, int cap,
             ref int outCount, ref int outSelected, ref int outcome);
 
-        // 定位 AcuteRHEngine.dll 并 LoadLibrary(依次尝试环境变量 ACUTERH_DIR、固定目录和程序集目录)。
+        // 定位 AcuteRHEngine.dll 并 LoadLibrary(依次尝试环境变量 ACUTERH_DIR、程序集目录和固定目录)。
         private static bool _loaded = false;
         /// <summary>
         /// After a successful load, _loaded makes later calls return at once; a failed search is
@@ -673,10 +673,6 @@ namespace Acute.Cmd.chongjianquxian
             var cands = new System.Collections.Generic.List<string>();
             string env = System.Environment.GetEnvironmentVariable("ACUTERH_DIR");
             if (!string.IsNullOrEmpty(env)) cands.Add(env);
-            cands.Add("E:\\AcuteRH\\bin");
-            cands.Add("C:\\Acute\\Rhino\\bin");
-            cands.Add("D:\\AcuteRH\\bin");
-            cands.Add("E:\\Scripts\\AcuteRH\\bin");
             try
             {
                 string asmDir = System.IO.Path.GetDirectoryName(typeof(RebuildNative).Assembly.Location);
@@ -687,6 +683,10 @@ namespace Acute.Cmd.chongjianquxian
                 }
             }
             catch { }
+            cands.Add("E:\\AcuteRH\\bin");
+            cands.Add("C:\\Acute\\Rhino\\bin");
+            cands.Add("D:\\AcuteRH\\bin");
+            cands.Add("E:\\Scripts\\AcuteRH\\bin");
 
             // The first candidate folder whose file loads wins; loading it by full path means the
             // DllImport declarations, which name the library without a path, find the module

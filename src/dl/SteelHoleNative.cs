@@ -30,16 +30,16 @@ namespace Acute.Cmd.dl
             var dirs = new List<string>();
             string env = Environment.GetEnvironmentVariable("ACUTERH_DIR");
             if (!string.IsNullOrEmpty(env)) dirs.Add(env);
-            // The environment folder is tried first, then the fixed folders, then the assembly's
-            // folder and its subfolder. A folder whose DLL exists but won't load is skipped, and
+            // The environment folder is tried first, then the assembly's folder and its subfolder,
+            // then the fixed folders. A folder whose DLL exists but won't load is skipped, and
             // the search goes on.
-            dirs.AddRange(new[] { @"E:\AcuteRH\bin", @"C:\Acute\Rhino\bin", @"D:\AcuteRH\bin", @"E:\Scripts\AcuteRH\bin" });
             try
             {
                 string own = Path.GetDirectoryName(typeof(SteelHoleNative).Assembly.Location);
                 if (!string.IsNullOrEmpty(own)) { dirs.Add(own); dirs.Add(Path.Combine(own, "AcuteRH")); }
             }
             catch { }
+            dirs.AddRange(new[] { @"E:\AcuteRH\bin", @"C:\Acute\Rhino\bin", @"D:\AcuteRH\bin", @"E:\Scripts\AcuteRH\bin" });
             foreach (var dir in dirs)
             {
                 try

@@ -403,8 +403,8 @@ namespace Acute.Cmd.yuanhuhuaxian {
     private static extern IntPtr LoadLibraryW(string p);
 
     /// <summary>
-    /// Tries folders in order: the ACUTERH_DIR environment variable, a fixed set of install
-    /// folders, then this assembly's folder and its AcuteRH subfolder. The first folder where
+    /// Tries folders in order: the ACUTERH_DIR environment variable, this assembly's folder and
+    /// its AcuteRH subfolder, then a fixed set of install folders. The first folder where
     /// AcuteRHEngine.dll exists and LoadLibraryW succeeds wins. Once the module is in the process,
     /// the bare-name import of ShowArcHelperDialog binds to it. Per-folder exceptions are skipped,
     /// and if nothing loads, err carries the message shown by the caller.
@@ -415,14 +415,14 @@ namespace Acute.Cmd.yuanhuhuaxian {
         var probes = new List<string>();
         string env = System.Environment.GetEnvironmentVariable("ACUTERH_DIR");
         if (!String.IsNullOrEmpty(env)) probes.Add(env);
-        probes.Add("E:\\AcuteRH\\bin");
-        probes.Add("C:\\Acute\\Rhino\\bin");
-        probes.Add("D:\\AcuteRH\\bin");
-        probes.Add("E:\\Scripts\\AcuteRH\\bin");
         try {
             string asmDir = System.IO.Path.GetDirectoryName(typeof(ArcHelperNative).Assembly.Location);
             if (!String.IsNullOrEmpty(asmDir)) { probes.Add(asmDir); probes.Add(System.IO.Path.Combine(asmDir, "AcuteRH")); }
         } catch {}
+        probes.Add("E:\\AcuteRH\\bin");
+        probes.Add("C:\\Acute\\Rhino\\bin");
+        probes.Add("D:\\AcuteRH\\bin");
+        probes.Add("E:\\Scripts\\AcuteRH\\bin");
         foreach (var dir in probes) {
             try {
                 string dll = System.IO.Path.Combine(dir, "AcuteRHEngine.dll");

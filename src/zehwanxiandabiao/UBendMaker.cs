@@ -309,19 +309,19 @@ namespace Acute.Cmd.zehwanxiandabiao
             // call.
             if (_loaded) return true;
             var cand = new System.Collections.Generic.List<string>();
-            // Candidates are tried in order: the ACUTERH_DIR variable, fixed folders on several
-            // drives, then the plugin's own folder and its AcuteRH subfolder. The first existing
+            // Candidates are tried in order: the ACUTERH_DIR variable, the plugin's own folder and
+            // its AcuteRH subfolder, then fixed folders on several drives. The first existing
             // file that loads wins.
             string e = System.Environment.GetEnvironmentVariable("ACUTERH_DIR");
             if (!string.IsNullOrEmpty(e)) cand.Add(e);
-            cand.Add(@"E:\AcuteRH\bin"); cand.Add(@"C:\Acute\Rhino\bin");
-            cand.Add(@"D:\AcuteRH\bin"); cand.Add(@"E:\Scripts\AcuteRH\bin");
             try
             {
                 string dir = System.IO.Path.GetDirectoryName(typeof(BendMarkNative).Assembly.Location);
                 if (!string.IsNullOrEmpty(dir)) { cand.Add(dir); cand.Add(System.IO.Path.Combine(dir, "AcuteRH")); }
             }
             catch { }
+            cand.Add(@"E:\AcuteRH\bin"); cand.Add(@"C:\Acute\Rhino\bin");
+            cand.Add(@"D:\AcuteRH\bin"); cand.Add(@"E:\Scripts\AcuteRH\bin");
             foreach (string d in cand)
             {
                 try
